@@ -1,0 +1,124 @@
+using DorneRa.Application.Coordinators;
+using DorneRa.Domain;
+
+namespace DorneRa.Application.Services;
+
+/// <summary>
+/// Projects one recorded event onto live instrument state; the removed set carries instrument keys
+/// whose definition said the instrument is absent.
+/// </summary>
+internal static class RecordedMarketProjection
+{
+    public static void Apply(
+        InstrumentRuntimeCoordinator runtime,
+        HashSet<string> removed,
+        ReplayEvent item)
+    {
+        if (item.Kind == ReplayEventKind.Capture)
+        {
+            RecordingCaptureEvent.Validate(item);
+            return;
+        }
+        // Only capture events may carry a capture payload; any other kind with one is rejected.
+        if (item.Capture is not null)
+            throw InvalidPayload();
+        if (item.Kind == ReplayEventKind.InstrumentDefinition)
+        {
+            var definition = item.Definition ?? throw InvalidPayload();
+            runtime.EnsureInstrument(
+                definition.Instrument,
+                definition.Preferences,
+                isPinned: true,
+                isSystem: definition.IsSystemInstrument);
+            runtime.SetInstrumentRole(
+                definition.Instrument.StableKey,
+                definition.IsSystemInstrument);
+            if (definition.RuntimeStatus is { } status)
+                runtime.ApplyReplayStatus(definition.Instrument.StableKey, status);
+            // A definition without a runtime status counts as present, so it clears any earlier
+            // removal.
+            if (definition.RuntimeStatus is { IsPresent: false })
+                removed.Add(definition.Instrument.StableKey);
+            else
+                removed.Remove(definition.Instrument.StableKey);
+            // When the recording has no benchmark list, benchmarks are resolved from every
+            // instrument currently held, including the one just ensured.
+            runtime.SetBenchmarks(definition.Benchmarks
+                ?? LegacyBenchmarkRelationResolver.Resolve(
+                    [],
+                    runtime.Snapshot().Select(state => state.Instrument).ToArray()));
+            return;
+        }
+
+        // Events for an instrument marked absent are dropped until a later definition marks it
+        // present again.
+        if (removed.Contains(item.InstrumentKey))
+            return;
+        // Data can arrive before any definition; a pinned placeholder keyed and labelled by the
+        // raw instrument key keeps the event from being lost.
+        if (runtime.GetState(item.InstrumentKey) is null)
+            runtime.EnsureInstrument(
+                new()
+                {
+                    PersistenceKey = item.InstrumentKey,
+                    DisplaySymbol = item.InstrumentKey,
+                    Currency = "",
+                    SecurityType = "",
+                },
+                new() { InstrumentKey = item.InstrumentKey },
+                isPinned: true);
+        switch (item.Kind)
+        {
+            case ReplayEventKind.Quote:
+                var quote = item.Quote ?? throw InvalidPayload();
+                // Only these last-price sources are kept as recorded; for any other source the
+                // last price, last size and volume are zeroed, and component volume cleared,
+                // before applying.
+                runtime.ApplyQuote(quote.LastSource switch
+                {
+                    QuoteLastSource.BidAsk or QuoteLastSource.Midpoint or QuoteLastSource.FallbackLast =>
+                        quote,
+                    _ => quote with
+                    {
+                        Last = 0m,
+                        LastSize = 0m,
+                        Volume = 0,
+                        Components = quote.Components is null
+                            ? null
+                            : quote.Components with { Volume = null },
+                    },
+                });
+                break;
+            case ReplayEventKind.RealtimeBar:
+                runtime.ApplyRealtimeBar(item.Bar ?? throw InvalidPayload());
+                break;
+            case ReplayEventKind.HistoricalRealtimeBar:
+                runtime.ApplyHistoricalRealtimeBar(item.Bar ?? throw InvalidPayload());
+                break;
+            case ReplayEventKind.HistoricalBars:
+                runtime.ApplyHistoricalBars([item.HistoricalBar ?? throw InvalidPayload()]);
+                break;
+            case ReplayEventKind.DailyBar:
+                runtime.ApplyDailyBar(
+                    item.DailyBar ?? throw InvalidPayload(),
+                    item.IsContext,
+                    isFullSend: false);
+                break;
+            case ReplayEventKind.TradePrint:
+                // Context prints go to the historical path rather than the live trade path.
+                if (item.IsContext)
+                    runtime.ApplyHistoricalTradePrint(item.Trade ?? throw InvalidPayload());
+                else
+                    runtime.ApplyTradePrint(item.Trade ?? throw InvalidPayload());
+                break;
+            case ReplayEventKind.MarketDepth:
+                runtime.ApplyMarketDepth(item.Depth ?? throw InvalidPayload());
+                break;
+            default:
+                throw InvalidPayload();
+        }
+    }
+
+    private static InvalidDataException InvalidPayload() =>
+        new("Recording payload does not match its event type.");
+}

@@ -1,0 +1,42 @@
+using DorneRa.Domain.Results;
+
+namespace DorneRa.Application.Services;
+
+/// <summary>
+/// Immutable snapshot of recovery progress; IsComplete sits outside the positional parameters, so
+/// it must be set with an initializer or a with-expression.
+/// </summary>
+public sealed record SessionRecoveryProgressSnapshot(
+    int Loaded,
+    int Total,
+    int Pending,
+    int Refreshing,
+    int Incomplete,
+    double Percent,
+    bool Indeterminate,
+    string Summary,
+    string Message,
+    string Details)
+{
+    public bool IsComplete { get; init; }
+}
+
+/// <summary>
+/// Per-instrument recovery state; the optional members default to null or zero, so callers may omit
+/// them.
+/// </summary>
+public sealed record SessionRecoveryStatus(
+    string InstrumentKey,
+    string Symbol,
+    string Stage,
+    string Message,
+    int CompletedWindows,
+    int TotalWindows,
+    long Events,
+    DateTimeOffset? Cursor = null,
+    DateTimeOffset? SessionStart = null,
+    long AvailableBars = 0,
+    string? Context = null,
+    long CoveredSlots = 0,
+    long ExpectedSlots = 0,
+    DateTimeOffset? ResumeAt = null);

@@ -1,0 +1,12 @@
+namespace DorneRa.Domain;
+
+/// <summary>
+/// The first member, Waiting, is the default value.
+/// </summary>
+public enum BacktestStudyPhase
+{
+    Waiting,
+    Warmup,
+    Running,
+    Completed
+}

@@ -1,0 +1,38 @@
+namespace DorneRa.Domain;
+
+/// <summary>
+/// Protection state of an automatic protective bracket.
+/// </summary>
+public enum BracketProtectionState
+{
+    NotEstablished,
+    Established,
+    FullyProtected,
+    PartiallyProtected,
+    Unprotected,
+}
+
+/// <summary>
+/// One monitor cycle's assessment of an intent's remaining protection.
+/// </summary>
+public sealed record BracketProtectionAssessment(
+    string IntentId,
+    BracketProtectionState State,
+    decimal? OpenQuantity,
+    decimal? StopRemaining,
+    decimal? TargetRemaining,
+    IReadOnlyList<string> Reasons)
+{
+    /// <summary>
+    /// Only Established, or a value outside the named members, blocks new entries. Every other
+    /// named state, including Unprotected, returns false.
+    /// </summary>
+    public bool BlocksNewEntries => State switch
+    {
+        BracketProtectionState.NotEstablished or
+        BracketProtectionState.FullyProtected or
+        BracketProtectionState.PartiallyProtected or
+        BracketProtectionState.Unprotected => false,
+        _ => true,
+    };
+}

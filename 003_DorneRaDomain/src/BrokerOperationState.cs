@@ -1,0 +1,13 @@
+namespace DorneRa.Domain;
+
+/// <summary>
+/// Skipped is a terminal outcome separate from Succeeded and Failed.
+/// </summary>
+public enum BrokerOperationState
+{
+    Pending,
+    Running,
+    Succeeded,
+    Failed,
+    Skipped,
+}

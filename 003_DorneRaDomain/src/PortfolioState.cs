@@ -1,0 +1,17 @@
+namespace DorneRa.Domain;
+
+/// <summary>
+/// UI-facing lifecycle of broker account and positions data.
+/// </summary>
+public enum PortfolioState
+{
+    /// <summary>
+    /// Historical marks data loaded from a recording rather than from a live account.
+    /// </summary>
+    Empty,
+    Loading,
+    Ready,
+    Unavailable,
+    Faulted,
+    Historical
+}

@@ -1,0 +1,11 @@
+namespace DorneRa.Domain;
+
+public enum QuoteVoiceValueMode
+{
+    /// <summary>
+    /// Last is the default spoken value.
+    /// </summary>
+    Last,
+    DeltaPoints,
+    DeltaPercent
+}

@@ -1,0 +1,6 @@
+namespace DorneRa.Commercial;
+
+/// <summary>
+/// Outcome of a closing upload attempt.
+/// </summary>
+public enum MarketClosingUpload { NoBatch, Confirmed, Deferred }

@@ -1,0 +1,105 @@
+using DorneRa.Streaming;
+using System.Text.Json.Serialization;
+
+namespace DorneRa.IB.Transport.Official;
+
+/// <summary>
+/// IB string tick.
+/// </summary>
+public sealed record OfficialIbStringTick : OfficialIbMarketTick
+{
+    public int RequestId { get; init; }
+    public int Field { get; init; }
+    public string Value { get; init; } = string.Empty;
+    /// <summary>
+    /// Defaults to the moment the record is built, not the broker's event time, unless the creator
+    /// sets it.
+    /// </summary>
+    public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
+}
+
+/// <summary>
+/// IB generic tick.
+/// </summary>
+public sealed record OfficialIbGenericTick : OfficialIbMarketTick
+{
+    public int RequestId { get; init; }
+    public int Field { get; init; }
+    public double Value { get; init; }
+    public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
+}
+
+/// <summary>
+/// IB real-time bar update.
+/// </summary>
+public sealed record OfficialIbRealtimeBarTick : OfficialIbMarketTick
+{
+    public int RequestId { get; init; }
+    public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
+    public decimal Open { get; init; }
+    public decimal High { get; init; }
+    public decimal Low { get; init; }
+    public decimal Close { get; init; }
+    public decimal Wap { get; init; }
+    public long Volume { get; init; }
+    public int TradeCount { get; init; }
+}
+
+/// <summary>
+/// Historical data request parameters.
+/// </summary>
+public sealed record OfficialIbHistoricalDataRequest
+{
+    /// <summary>
+    /// Left empty, the end time is passed as an empty string rather than a set moment.
+    /// </summary>
+    public string EndDateTime { get; init; } = string.Empty;
+    /// <summary>
+    /// Defaults ask for 60 seconds of 5-second bars, which is 12 bars per request.
+    /// </summary>
+    public string Duration { get; init; } = "60 S";
+    public string BarSize { get; init; } = "5 secs";
+    public string WhatToShow { get; init; } = "TRADES";
+    public bool UseRegularTradingHours { get; init; }
+    /// <summary>
+    /// Defaults to 1, passed to the broker as the date format code.
+    /// </summary>
+    public int DateFormat { get; init; } = 1;
+
+    /// <summary>
+    /// Optional. Key of the instrument the request is for.
+    /// </summary>
+    public string InstrumentKey { get; init; } = string.Empty;
+
+    /// <summary>
+    /// Optional. Label for the instrument the request is for.
+    /// </summary>
+    public string InstrumentLabel { get; init; } = string.Empty;
+
+    public string Operation { get; init; } = "historical-bars";
+
+    /// <summary>
+    /// Always ignored, so serializing the request never writes the callback; a copy rebuilt from
+    /// JSON has no PacingChanged handler and must have one attached again.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.Always)]
+    public Action<DateTimeOffset?>? PacingChanged { get; init; }
+}
+
+/// <summary>
+/// Historical bar returned by the broker.
+/// </summary>
+public sealed record OfficialIbHistoricalBar
+{
+    /// <summary>
+    /// Kept as the broker's raw text, not parsed into a time value.
+    /// </summary>
+    public string Time { get; init; } = string.Empty;
+    public decimal Open { get; init; }
+    public decimal High { get; init; }
+    public decimal Low { get; init; }
+    public decimal Close { get; init; }
+    public decimal Wap { get; init; }
+    public long Volume { get; init; }
+    public int TradeCount { get; init; }
+}
