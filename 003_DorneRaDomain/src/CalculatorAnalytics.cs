@@ -1,28 +1,5 @@
 namespace DorneRa.Domain;
 
-public sealed record RealtimeBarSnapshot
-{
-    public string InstrumentKey { get; init; } = string.Empty;
-    /// <summary>
-    /// Five seconds by default, matching the "5 secs" BarSize a backfill request asks for.
-    /// </summary>
-    public int BarSizeSeconds { get; init; } = 5;
-    /// <summary>
-    /// Defaults to the moment of construction, so a bar built without an explicit timestamp records
-    /// when it was created rather than when it traded.
-    /// </summary>
-    public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
-    public decimal Open { get; init; }
-    public decimal High { get; init; }
-    public decimal Low { get; init; }
-    public decimal Close { get; init; }
-    public long Volume { get; init; }
-    public decimal Wap { get; init; }
-    public int TradeCount { get; init; }
-    public bool Realtime { get; init; } = true;
-    public bool Closed { get; init; }
-}
-
 public sealed record DailyBarSnapshot
 {
     /// <summary>

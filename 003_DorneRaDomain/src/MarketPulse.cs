@@ -2,32 +2,6 @@ using System.Globalization;
 
 namespace DorneRa.Domain;
 
-public enum MarketPulseRole
-{
-    SecondaryIndex,
-    Cac40,
-    DowJones,
-    EurUsd,
-    Oil,
-    Gold,
-    Bitcoin
-}
-
-public enum MarketSessionState
-{
-    Unknown,
-    Closed,
-    Open,
-    AfterHours
-}
-
-public sealed record MarketPulseItemDefinition
-{
-    public required MarketPulseRole Role { get; init; }
-    public required int DisplayOrder { get; init; }
-    public required string DisplayLabel { get; init; }
-}
-
 public sealed record MarketPulseLayoutDocument
 {
     public const int CurrentBootstrapVersion = 2;
@@ -80,8 +54,6 @@ public sealed record MarketPulseLayoutDocument
         return byRole.Values.ToList();
     }
 }
-
-public sealed record MarketSessionWindow(DateOnly LocalDate, DateTimeOffset StartUtc, DateTimeOffset EndUtc);
 
 public static class MarketSessionResolver
 {

@@ -20,7 +20,7 @@ public static class BracketProtectionEvaluator
             [reason]);
 
         if (intent.State is OrderIntentState.PrepareFailed or OrderIntentState.Unknown or OrderIntentState.Reconciling)
-            return Outcome(BracketProtectionState.NotSubmitted, "No transport call was recorded for this intention.");
+            return Outcome(BracketProtectionState.NotTransmitted, "No transport call was recorded for this intention.");
 
         var plan = intent.Plan;
         var draft = plan.Draft;
@@ -195,7 +195,7 @@ public static class BracketProtectionEvaluator
             // all-closed case returned earlier.
             if (open == 0 && IsClosed(entry))
                 return Outcome(
-                    BracketProtectionState.OrphanedExits,
+                    BracketProtectionState.OrphanedExit,
                     "Entry exposure is closed, but at least one exit is not confirmed cancelled or filled.");
             // An exit larger than the open quantity would overshoot into a reverse position.
             if (open > 0 && ((targetRemaining > open) || (stopRemaining > open)))
@@ -272,7 +272,7 @@ public static class BracketProtectionEvaluator
         // NotSubmitted and Closed are returned without live checks, since neither depends on
         // current state.
         var result = Evaluate(intent, context.Ledger);
-        if (result.State is BracketProtectionState.NotSubmitted or BracketProtectionState.Closed)
+        if (result.State is BracketProtectionState.NotTransmitted or BracketProtectionState.Closed)
             return result;
         var session = context.Session;
         var portfolio = context.Portfolio;
@@ -312,7 +312,7 @@ public static class BracketProtectionEvaluator
     {
         // This has the same early return as the live path.
         var result = Evaluate(intent, ledger);
-        if (result.State is BracketProtectionState.NotSubmitted or BracketProtectionState.Closed)
+        if (result.State is BracketProtectionState.NotTransmitted or BracketProtectionState.Closed)
             return result;
         if (!ObservedAccountSnapshots.Complete(intent.Plan.Draft.Account, portfolio, ledger, now, maxAge))
             return result with {
