@@ -6,7 +6,7 @@ namespace DorneRa.Domain;
 
 public sealed record AccountStopRiskAmendmentAssessment(
    [property: JsonRequired] AccountStopRiskEvidence Current,
-   [property: JsonRequired] AccountStopRiskComponent ProjectedComponent,
+   [property: JsonRequired] AccountStopRiskComponent? ProjectedComponent,
    [property: JsonRequired] decimal? ProjectedTotal,
    [property: JsonRequired] IReadOnlyList<string> Reasons)
 {

@@ -62,6 +62,8 @@ public sealed record MarketDepthLevel
 /// <summary>Ordered Level II state. Only quotes are represented; no trading or order object exists.</summary>
 public sealed record MarketDepthSnapshot
 {
+    public static MarketDepthSnapshot Empty { get; } = new();
+
     /// <summary>
     /// WhenWritingNull never drops the default empty string, so an unset exchange is still written
     /// to JSON as "".

@@ -63,6 +63,34 @@ public static partial class OrderAmendmentContract
             throw new InvalidDataException("Specify a supported, positive price change that differs from the observed order.");
     }
 
+    /// <summary>
+    /// A restored OCA exit pair (replacement stop plus limit target) may have one live leg changed:
+    /// the target's limit price or the stop's stop or trailing amount, never its quantity.
+    /// </summary>
+    private static void ValidateOcaReplacementReview(OrderAmendmentPlan plan)
+    {
+        var source = plan.ReplacementStop!;
+        var isTarget = OrderProtectionContract.IsTarget(source.Plan, plan.Target.Order);
+        if (!OrderCancellationContract.OwnsTarget(Baseline(plan)) ||
+            plan.ReplacementRevision <= 0 ||
+            plan.Change.TotalQuantity is not null ||
+            (isTarget
+                ? plan.Change.StopPrice is not null || plan.Change.TrailingAmount is not null || plan.Target.Order.OrderType != "LMT"
+                : plan.Change.LimitPrice is not null || plan.Target.Order.OrderType != (source.Plan.TrailingAmount is null ? "STP" : "TRAIL")) ||
+            plan.Target.Order.Quantity != source.Plan.Exposure.Quantity ||
+            plan.Target.LastStatus is not { Status: "Submitted" or "PreSubmitted" } ||
+            plan.Target.Order.Completed ||
+            string.IsNullOrWhiteSpace(plan.Target.Order.OcaGroup) ||
+            plan.Protection.OpenQuantity is not > 0m ||
+            plan.OtherOrders is null ||
+            plan.Bracket.Count(item => item == plan.Target) != 1 ||
+            plan.Bracket.Any(item => item?.Order?.Instrument is null || item.LastStatus is null ||
+                !item.ObservedInCurrentSnapshot ||
+                item.Order.Account != plan.Target.Order.Account ||
+                item.Order.Instrument.ConId != plan.Target.Order.Instrument.ConId))
+            throw new InvalidDataException("A restored OCA exit amendment must change one live leg of the accepted replacement.");
+    }
+
     public static void ValidateReplacementReview(OrderAmendmentPlan plan)
     {
         if (plan.ReplacementStop?.Plan.OcaTarget is not null)
@@ -143,11 +171,11 @@ public static partial class OrderAmendmentContract
         if (plan.Bracket.Count(item => item.Order.OrderReference == parent.Id) != 3 ||
             open != plan.Protection.OpenQuantity ||
             plan.AccountPosition !=
-                (draft.Direction == TradeDirection.Long ? open : -open) ||
+                (draft.Direction == OrderDirection.Buy ? open : -open) ||
             plan.Target.LastStatus.Remaining != open ||
             plan.Target.Order.Quantity != plan.Target.LastStatus.Filled + open ||
             stop is null || stop <= 0m || !ContractPriceGrid.IsAligned(draft.Instrument, stop.Value) ||
-            (draft.Direction == TradeDirection.Long
+            (draft.Direction == OrderDirection.Buy
                 ? stop < draft.StopPrice : stop > draft.StopPrice) ||
             (draft.TrailingAmount is { } draftTrailing ? (trailing is null || trailing <= 0m ||
                 trailing > draftTrailing || trailing % draft.Instrument.MinTick != 0m)

@@ -81,7 +81,7 @@ public sealed record WindowLayoutDocument
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public WorkspaceDisplayProfiles? DisplayProfiles { get; init; }
 
-    public string DisplayProfileSelection { get; init; } = WorkspaceDisplayProfileSelection.DefaultId;
+    public string DisplayProfileSelection { get; init; } = WorkspaceDisplayProfiles.DefaultId;
 
     public HeatMapLayoutDocument HeatMap { get; init; } = new();
 
