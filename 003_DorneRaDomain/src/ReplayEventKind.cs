@@ -1,7 +1,7 @@
 namespace DorneRa.Domain;
 
 /// <summary>
-/// Capture is last; new kinds should be appended so replayed ordinals stay stable.
+/// New kinds are appended after Capture so replayed ordinals stay stable.
 /// </summary>
 public enum ReplayEventKind
 {
@@ -19,5 +19,13 @@ public enum ReplayEventKind
     /// Durable capture lifecycle or queue overflow marker. The marker is diagnostic evidence and
     /// deliberately leaves the broker channel ordered state unchanged.
     /// </summary>
-    Capture
+    Capture,
+    /// <summary>No kind; a cloud row without one is refused.</summary>
+    None,
+    /// <summary>Connection or feed status of the session; no market data.</summary>
+    Status,
+    /// <summary>Trading hours of an instrument; a change starts a new session.</summary>
+    TradingHours,
+    /// <summary>Symbol search samples; no market data.</summary>
+    SymbolSamples
 }

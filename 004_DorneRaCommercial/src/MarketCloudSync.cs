@@ -326,7 +326,7 @@ public sealed class MarketCloudSync(
 
     internal static ReplayEvent CollectorBar(JsonElement row, ResolvedInstrument instrument) => new()
     {
-        Kind = ReplayEventKind.Bar, InstrumentKey = instrument.StableKey, IsContext = true,
+        Kind = ReplayEventKind.RealtimeBar, InstrumentKey = instrument.StableKey, IsContext = true,
         AvailableAtUtc = DateTimeOffset.UtcNow,
         Bar = new()
         {

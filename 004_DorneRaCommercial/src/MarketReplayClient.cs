@@ -17,7 +17,7 @@ var batch=await ko.SendAsync(parameters,null,token);var result=new List<ReplayEv
 var item=recording.Origin=="STREAM"?MarketCloudSync.StreamEvent(document):MarketCloudSync.CollectorBar(document,instrument);
 // Order, execution, account, trading and portfolio data are refused so that only market data
 // leaves the cloud.
-if(item.Kind is ReplayEventKind.None or ReplayEventKind.Order or ReplayEventKind.Execution or ReplayEventKind.Account||item.Trading is not null||item.Portfolio is not null)throw new InvalidDataException("Cloud recording contains a non-market event.");
+if(item.Kind is ReplayEventKind.None or ReplayEventKind.Trading or ReplayEventKind.Portfolio||item.Trading is not null||item.Portfolio is not null)throw new InvalidDataException("Cloud recording contains a non-market event.");
 var key=instrument.StableKey;
 // Every nested payload is rewritten to the chosen instrument's stable key, and ingress and context
 // flags are cleared, so replayed events look like local market data for this contract.
@@ -40,7 +40,7 @@ var events=document.GetProperty("events");
 foreach(JsonElement batchItem in events.EnumerateArray())
 {token.ThrowIfCancellationRequested();if(++expected>count)throw new InvalidDataException("The cloud recording changed during download. Refresh the catalogue.");
 var item=recording.Origin=="STREAM"?MarketCloudSync.StreamEvent(batchItem):MarketCloudSync.CollectorBar(batchItem,instrument);
-if(item.Kind is ReplayEventKind.None or ReplayEventKind.Order or ReplayEventKind.Execution or ReplayEventKind.Account||item.Trading is not null||item.Portfolio is not null)throw new InvalidDataException("The cloud recording contains a non-market event.");
+if(item.Kind is ReplayEventKind.None or ReplayEventKind.Trading or ReplayEventKind.Portfolio||item.Trading is not null||item.Portfolio is not null)throw new InvalidDataException("The cloud recording contains a non-market event.");
 var key=instrument.StableKey;
 yield return item with{InstrumentKey=key,Ingress=null,IsContext=false,
 AvailableAtUtc=recording.Origin=="COLLECTOR"?item.Bar!.TimestampUtc.AddSeconds(5):item.AvailableAtUtc,

@@ -43,7 +43,7 @@ internal sealed class BusinessCaptureReplay
             }
             _tracker.Observe(new ReplayEvent
             {
-                Kind = ReplayEventKind.RecordingCapture,
+                Kind = ReplayEventKind.Capture,
                 Capture = capture,
             });
             // Any marker, including a completion marker, switches on gap checking for every later
@@ -157,7 +157,7 @@ internal sealed class BusinessCaptureReplay
         }
         RecordingCaptureEvent.Validate(new ReplayEvent
         {
-            Kind = ReplayEventKind.RecordingCapture,
+            Kind = ReplayEventKind.Capture,
             Capture = capture,
         });
     }

@@ -71,7 +71,7 @@ public static class CloudReplayCache
                         {
                             Sequence = 1,
                             AvailableAtUtc = item.AvailableAtUtc.ToUniversalTime(),
-                            Kind = ReplayEventKind.Recording,
+                            Kind = ReplayEventKind.Instrument,
                             InstrumentKey = definition.Instrument.StableKey,
                             Definition = definition
                         });

@@ -79,7 +79,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore : IMarketDataArchi
         DateTimeOffset? toUtc,
         [EnumeratorCancellation] CancellationToken token)
     {
-        await foreach (var replayEvent in ReadJournalAsync([ReplayEventKind.Depth], marketDate, instrumentKey, fromUtc, toUtc, false, token))
+        await foreach (var replayEvent in ReadJournalAsync([ReplayEventKind.MarketDepth], marketDate, instrumentKey, fromUtc, toUtc, false, token))
             if (replayEvent.Depth is { } depth)
                 yield return depth with { Levels = depth.Levels.OrderBy(level => level.Position).ToArray() };
     }

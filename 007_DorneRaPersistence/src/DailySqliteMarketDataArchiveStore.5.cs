@@ -108,7 +108,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
         [EnumeratorCancellation] CancellationToken token = default)
     {
         await foreach (var entry in ReadJournalAsync(
-            [ReplayEventKind.TopOfBook],
+            [ReplayEventKind.Quote],
             marketDate, instrumentKey,
             fromUtc, toUtc, takerSession: false, token))
         {

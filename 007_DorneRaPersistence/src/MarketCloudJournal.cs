@@ -79,7 +79,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
             if (result.TryGetValue(time, out var current)
                 && !MarketBarQuality.ShouldReplace(current.Bar, bar)) return;
             result[time] = new()
-            { Kind = ReplayEventKind.BarSeed, IsContext = true, InstrumentKey = $"IB:{conId}",
+            { Kind = ReplayEventKind.HistoricalRealtimeBar, IsContext = true, InstrumentKey = $"IB:{conId}",
               SourceRecordingId = "LOCAL_CACHE", Bar = bar };
         }
         // A day of padding on each side keeps daily files whose UTC day straddles the window.
@@ -143,7 +143,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
         // timestamp under the same rule.
         foreach (var path in JournalsAround(from, to))
         {
-            foreach (var kind in new[] { ReplayEventKind.BarSeed, ReplayEventKind.Bar })
+            foreach (var kind in new[] { ReplayEventKind.HistoricalRealtimeBar, ReplayEventKind.RealtimeBar })
                 await foreach (var e in ReadJournalKindAsync(path, kind, keys, from, to, token))
                     if (e.IsContext && e.Bar is { } bar
                         && bar.TimestampUtc >= from && bar.TimestampUtc < to
@@ -188,12 +188,12 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
             var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { $"IB:{conId}" };
             // Adds every stable key whose definition names this contract, so bars recorded under
             // other keys are found.
-            await foreach (var e in store.ReadKindAsync(ReplayEventKind.Definition, token: token))
+            await foreach (var e in store.ReadKindAsync(ReplayEventKind.Instrument, token: token))
                 if (e.Definition?.Instrument.ConId == conId) keys.Add(e.Definition.Instrument.StableKey);
             foreach (var e in new[]
                 {
-                    ReplayEventKind.Bar,
-                    ReplayEventKind.BarSeed
+                    ReplayEventKind.RealtimeBar,
+                    ReplayEventKind.HistoricalRealtimeBar
                 })
                 await foreach (var bar in store.ReadKindAsync(e, from: from, to: to, token: token))
                     if (bar.Bar is { } b && keys.Contains(bar.InstrumentKey)
@@ -284,7 +284,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
         var sourceId = Guid.ParseExact((string)(await command.ExecuteScalarAsync(token))!, "N");
         var store = new ReplayBlockStore(connection, transaction);
         var definitions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        await foreach (var known in store.ReadKindAsync(ReplayEventKind.Definition,
+        await foreach (var known in store.ReadKindAsync(ReplayEventKind.Instrument,
             token: token))
             if (known.Definition is { } instrument)
                 definitions[instrument.Instrument.StableKey] = instrument.Instrument.ConId;

@@ -109,7 +109,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
         if (item.IsContext) return null;
         return item.Kind switch
         {
-            ReplayEventKind.LatestQuote or ReplayEventKind.Trade => item.Bar?.TimestampUtc,
+            ReplayEventKind.Quote or ReplayEventKind.TradePrint => item.Bar?.TimestampUtc,
             ReplayEventKind.HistoricalBar when item.HistoricalBar is { } h && IsFiveSecondBar(h.BarSize) => h.TimestampUtc,
             _ => null
         };
@@ -298,7 +298,7 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
         var segment = new CaptureSegment(Guid.NewGuid().ToString("N"), identity);
         var durable = new ReplayEvent
         {
-            AvailableAtUtc = available, Kind = ReplayEventKind.RecordingCapture,
+            AvailableAtUtc = available, Kind = ReplayEventKind.Capture,
             Capture = new RecordingCaptureEvent(segment.Id, RecordingCapturePhase.Started, DateTimeOffset.UtcNow)
         };
         if (pending.Stage(durable, publish) is { } published) committed.Add(published);
@@ -328,7 +328,7 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
             var metadata = await EnsureWritableAsync(segment, token);
             var item = new ReplayEvent
             {
-                AvailableAtUtc = available, Kind = ReplayEventKind.RecordingCapture,
+                AvailableAtUtc = available, Kind = ReplayEventKind.Capture,
                 Capture = new RecordingCaptureEvent(metadata.SegmentId, RecordingCapturePhase.Stopped, stopped)
             };
             uint acknowledged;

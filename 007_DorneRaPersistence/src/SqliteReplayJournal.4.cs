@@ -78,14 +78,14 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 ? targetEvents.Where(entry => !string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase)).ToList()
                 : targetEvents.ToList();
             var definedKeys = retainedTargetEvents
-                .Where(entry => entry.Event.Kind != ReplayEventKind.Definition)
+                .Where(entry => entry.Event.Kind != ReplayEventKind.Instrument)
                 .Select(entry => RecoveryEventKey(entry.Event))
                 .ToHashSet(StringComparer.Ordinal);
             // Only book, trade, session and vendor events for this instrument are merged. Other
             // kinds in the input are ignored, and they count as neither appended nor skipped.
             var candidateEvents = events
                 .Where(item => string.Equals(item.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase))
-                .Where(item => item.Kind is ReplayEventKind.Bids or ReplayEventKind.Asks or ReplayEventKind.Trade or ReplayEventKind.Session or ReplayEventKind.VendorObservations)
+                .Where(item => item.Kind is ReplayEventKind.Quote or ReplayEventKind.MarketDepth or ReplayEventKind.TradePrint or ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar)
                 .Select(item => (Event: item, Available: RecoveryAvailability(item)))
                 .OrderBy(item => item.Available)
                 .ThenBy(item => item.Event.Kind)
@@ -121,7 +121,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 var targetStart = retainedTargetEvents.Count == 0
                     ? backdatedStart
                     : retainedTargetEvents
-                        .Where(entry => entry.Event.Kind != ReplayEventKind.Definition && string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase))
+                        .Where(entry => entry.Event.Kind != ReplayEventKind.Instrument && string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase))
                         .Select(entry => entry.Available)
                         .Append(backdatedStart)
                         .Min();
@@ -129,7 +129,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 // earliest market time, so they replay before any of its events, including
                 // backdated ones.
                 retainedTargetEvents = retainedTargetEvents
-                    .Select(entry => entry.Event.Kind == ReplayEventKind.Definition && string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase)
+                    .Select(entry => entry.Event.Kind == ReplayEventKind.Instrument && string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase)
                         ? (entry.Event with { AvailableAtUtc = targetStart }, targetStart, entry.OriginalSequence)
                         : entry)
                     .ToList();
@@ -149,7 +149,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 retainedTargetEvents.Add((new ReplayEvent
                 {
                     AvailableAtUtc = firstMarket,
-                    Kind = ReplayEventKind.Definition,
+                    Kind = ReplayEventKind.Instrument,
                     InstrumentKey = targetKey,
                     Definition = definition
                 }, firstMarket, long.MinValue));

@@ -84,7 +84,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 var closed = commit.Stage(new ReplayEvent
                 {
                     AvailableAtUtc = endedAt,
-                    Kind = ReplayEventKind.RecordingCapture,
+                    Kind = ReplayEventKind.Capture,
                     Capture = new RecordingCaptureEvent(
                         segment.Id,
                         RecordingCapturePhase.Ended,

@@ -119,8 +119,8 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 // Only live market events may carry ingress stamps. Context events and other kinds
                 // that carry one are rejected.
                 if (replay.IsContext || replay.Kind
-                    is not (ReplayEventKind.Quote or ReplayEventKind.Bar
-                    or ReplayEventKind.Trade or ReplayEventKind.Depth))
+                    is not (ReplayEventKind.Quote or ReplayEventKind.RealtimeBar
+                    or ReplayEventKind.TradePrint or ReplayEventKind.MarketDepth))
                 {
                     throw new InvalidDataException(
                         "Ingress metadata does not belong to a live market event.");
@@ -130,10 +130,10 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 var expectedKind = replay.Quote is not null
                     ? ReplayEventKind.Quote
                     : replay.Bar is not null
-                        ? ReplayEventKind.Bar
+                        ? ReplayEventKind.RealtimeBar
                         : replay.Trade is not null
-                            ? ReplayEventKind.Trade
-                            : ReplayEventKind.Depth;
+                            ? ReplayEventKind.TradePrint
+                            : ReplayEventKind.MarketDepth;
                 if (replay.Kind != expectedKind)
                     throw new InvalidDataException("Ingress payload does not match its event kind.");
                 // Validation failures are rethrown as data errors so that callers see one

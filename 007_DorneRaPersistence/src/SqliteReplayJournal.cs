@@ -44,7 +44,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
 
         static bool ShouldRemoveDuplicateBar(ReplayEvent item, IDictionary<string, string> fingerprints, ref long conflictingBars)
         {
-            if (item.Kind is not (ReplayEventKind.SecondBar or ReplayEventKind.HistoricalBar) || item.Bar == null)
+            if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar) || item.Bar == null)
                 return false;
             // The unit separator keeps the instrument key and tick count from running together, so
             // "AB"+"12" and "A"+"B12" cannot collide. Ticks are taken in UTC so the same instant
@@ -312,12 +312,12 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
 
     private static bool IsReplaceableLiveEvent(ReplayEvent item, string instrumentKey)
         => item.InstrumentKey.Equals(instrumentKey, StringComparison.OrdinalIgnoreCase) && !item.IsContext &&
-           item.Kind is ReplayEventKind.Quote or ReplayEventKind.SecondBar or ReplayEventKind.HistoricalBar or ReplayEventKind.Trade;
+           item.Kind is ReplayEventKind.Quote or ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar or ReplayEventKind.TradePrint;
 
     private static DateTimeOffset RecoveryAvailability(ReplayEvent item)
     {
         var timestamp = MarketTimestamp(item);
-        if (item.Kind is not (ReplayEventKind.SecondBar or ReplayEventKind.HistoricalBar))
+        if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar))
             return timestamp.ToUniversalTime();
         // A bar is treated as available five seconds after its timestamp rather than at it.
         return timestamp.AddSeconds(5).ToUniversalTime();
@@ -346,22 +346,22 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
 
     private static int ReplayKindRank(ReplayEventKind kind) => kind switch
     {
-        ReplayEventKind.Definition => 0,
+        ReplayEventKind.Instrument => 0,
         ReplayEventKind.Capture => 1,
         ReplayEventKind.Quote => 2,
-        ReplayEventKind.SecondBar or ReplayEventKind.HistoricalBar => 3,
-        ReplayEventKind.Trade => 4,
-        ReplayEventKind.Depth => 5,
+        ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar => 3,
+        ReplayEventKind.TradePrint => 4,
+        ReplayEventKind.MarketDepth => 5,
         _ => 6
     };
 
     private static string RecoveryEventKey(ReplayEvent item) => item.Kind switch
     {
         ReplayEventKind.Quote => JsonSerializer.Serialize(new { item.Kind, item.InstrumentKey, item.IsContext, item.Quote }),
-        ReplayEventKind.SecondBar or ReplayEventKind.HistoricalBar =>
-            JsonSerializer.Serialize(new { Kind = ReplayEventKind.SecondBar, item.InstrumentKey, item.IsContext, item.Bar }),
-        ReplayEventKind.Trade => JsonSerializer.Serialize(new { item.Kind, item.InstrumentKey, item.IsContext, item.Trade }),
-        ReplayEventKind.Depth => JsonSerializer.Serialize(new { item.Kind, item.InstrumentKey, item.IsContext, item.Depth }),
+        ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar =>
+            JsonSerializer.Serialize(new { Kind = ReplayEventKind.RealtimeBar, item.InstrumentKey, item.IsContext, item.Bar }),
+        ReplayEventKind.TradePrint => JsonSerializer.Serialize(new { item.Kind, item.InstrumentKey, item.IsContext, item.Trade }),
+        ReplayEventKind.MarketDepth => JsonSerializer.Serialize(new { item.Kind, item.InstrumentKey, item.IsContext, item.Depth }),
         _ => $"{item.Kind}:{item.InstrumentKey}:{item.Sequence}"
     };
 

@@ -199,7 +199,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         var runtime = _runtimeCoordinator.GetState(instrument.StableKey);
         MarketObserver?.Invoke(new ReplayEvent
         {
-            Kind = ReplayEventKind.InstrumentRegistered,
+            Kind = ReplayEventKind.Instrument,
             AvailableAtUtc = DateTimeOffset.UtcNow,
             InstrumentKey = instrument.StableKey,
             IsContext = true,

@@ -22,7 +22,7 @@ public sealed class AutoTradeRecordedLiquidity
         var local = DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(item.AvailableAtUtc, _zone).DateTime);
         // Any change of local day, forward or backward, drops all instrument state.
         if (_day != local) { _instruments.Clear(); _day = local; }
-        var bar = item.Kind is ReplayEventKind.Bar or ReplayEventKind.BarGapFilled ? item.Bar : null;
+        var bar = item.Kind is ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalRealtimeBar ? item.Bar : null;
         // Only eligible, non-negative bars are counted, and only once their 5-second span has
         // closed, on a 5-second boundary, and on the same local day as the event.
         if (bar is null || !TradePricePolicy.IsEligible(bar)

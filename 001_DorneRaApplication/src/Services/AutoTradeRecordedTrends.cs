@@ -45,7 +45,7 @@ public sealed class AutoTradeRecordedTrends
         // resets state even if it is not a bar.
         if (_day != day) { _minutes.Clear(); _firstMinuteAt.Clear(); _day = day; }
         // Only bar events with an eligible trade price can form a recorded reading.
-        if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.RealtimeBarTick) ||
+        if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalRealtimeBar) ||
             item.Bar is not { } bar || !TradePricePolicy.IsEligible(bar)) return;
         // A sample counts only once its 5-second interval has closed and it lands on a
         // 5-second boundary.

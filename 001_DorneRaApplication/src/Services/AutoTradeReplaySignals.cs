@@ -47,7 +47,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 		// In a market scan, a trading-time event is treated as context and drops the extremes of
 		// that instrument and of every stock benchmarked to it, so a session change starts their
 		// highs and lows again.
-		if(_marketScan && item.Kind==ReplayEventKind.TradingTime)
+		if(_marketScan && item.Kind==ReplayEventKind.TradingHours)
 		{
 			item=item with {IsContext=true};
 			_extremes.Remove(item.InstrumentKey);
@@ -55,7 +55,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 			if(item.InstrumentKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase)||item.InstrumentKey.Equals(_config.BenchmarkKey,StringComparison.OrdinalIgnoreCase)) _lastMarketPoint=null;
 		}
 		gate = gate with {StrategyEnabled = gate.StrategyEnabled && _config.AutoTrade.StrategyEnabled != false};
-		if (item.Kind == ReplayEventKind.Definition && item.Definition is {} definition)
+		if (item.Kind == ReplayEventKind.Instrument && item.Definition is {} definition)
 		{
 			if(definition.Benchmarks is {} relations)
 			{
@@ -132,7 +132,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 		// With a bar wait set, every non-context event goes through Deferred, so events of any
 		// kind can complete a pending minute.
 		if(_config.StockBarWait is {} wait) return item.IsContext?null:Deferred(item,states,gate,occupied,wait);
-		if(item.IsContext||item.Kind!=ReplayEventKind.Bar) return null;
+		if(item.IsContext||item.Kind!=ReplayEventKind.RealtimeBar) return null;
 		var source=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase));
 		var benchmark=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.BenchmarkKey,StringComparison.OrdinalIgnoreCase));
 		var marketPoint=source is null?null:Trend(source,item.AvailableAtUtc);
@@ -157,7 +157,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	{
 		var now=item.AvailableAtUtc;
 		var source=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase));
-		if(item.Kind==ReplayEventKind.Bar)
+		if(item.Kind==ReplayEventKind.RealtimeBar)
 		{
 			var point=source is null?null:Trend(source,now);
 			if(point is null)

@@ -91,7 +91,7 @@ public sealed class FutureTrendBlockSignals
         // When a wait is set, a bar is taken only once it has been available for at least 5
         // seconds past its own timestamp, giving the benchmark bar for the same minute time to
         // arrive.
-        if (item.Kind is not (ReplayEventKind.LiveBar or ReplayEventKind.HistoricalBar) ||
+        if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar) ||
             item.Bar is not { } bar ||
             !TradePricePolicy.IsEligible(bar) ||
             bar.TimestampUtc > item.AvailableAtUtc ||
@@ -108,7 +108,7 @@ public sealed class FutureTrendBlockSignals
                 _benchmarkIndex.AddFirst(bar.TimestampUtc, bar.Close);
 
             pending = _pending;
-            if (pending is not null && !item.IsContext && item.Kind == ReplayEventKind.LiveBar)
+            if (pending is not null && !item.IsContext && item.Kind == ReplayEventKind.RealtimeBar)
             {
                 // Only live, non-context benchmark bars with exactly the block's first or last
                 // timestamp fill a missing price. A price that is already set is never
@@ -136,7 +136,7 @@ public sealed class FutureTrendBlockSignals
         // toward a block.
         if (!item.InstrumentKey.Equals(_sourceKey, StringComparison.OrdinalIgnoreCase) ||
             item.IsContext ||
-            item.Kind != ReplayEventKind.LiveBar ||
+            item.Kind != ReplayEventKind.RealtimeBar ||
             bar.Volume <= 0 ||
             !gate.FeedAlive)
             return timedOut;

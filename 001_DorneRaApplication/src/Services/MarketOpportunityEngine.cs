@@ -69,7 +69,7 @@ public sealed class MarketOpportunityEngine
     }
     public void OnEvent(ReplayEvent item)
     {
-        if(item.Kind is not(ReplayEventKind.QuoteTick or ReplayEventKind.RealtimeBar or ReplayEventKind.MinuteBar or ReplayEventKind.InstrumentState or ReplayEventKind.HistoricalMarketBar))return;
+        if(item.Kind is not(ReplayEventKind.Quote or ReplayEventKind.RealtimeBar or ReplayEventKind.Instrument or ReplayEventKind.HistoricalRealtimeBar))return;
         if(item.AvailableAtUtc==default)throw new InvalidDataException("Market observation requires its reception time.");
         // The clock only moves forward, so an out-of-order reception time never rewinds freshness
         // checks or deferred recomputes.
@@ -85,20 +85,20 @@ public sealed class MarketOpportunityEngine
         // source. A second bar for the same minute whose source differs, with one side Midpoint,
         // is replayed as a context minute bar, so it updates state without producing a
         // notification.
-        if(item.Kind==ReplayEventKind.HistoricalMarketBar&&!item.IsContext&&item.Bar is{} historicalBar)
+        if(item.Kind==ReplayEventKind.HistoricalRealtimeBar&&!item.IsContext&&item.Bar is{} historicalBar)
         {
             var key=(item.InstrumentKey,historicalBar.TimestampUtc);
             if(_liveBars.Add(key))
                 _pairedLiveBars[key]=historicalBar.Source;
             else if(_settings.StockBarWaitSeconds!=null&&_pairedLiveBars.Remove(key,out MarketTradeSource firstSource)&&firstSource!=historicalBar.Source&&(firstSource==MarketTradeSource.Midpoint||historicalBar.Source==MarketTradeSource.Midpoint))
-                item=item with{Kind=ReplayEventKind.MinuteBar,IsContext=true};
+                item=item with{Kind=ReplayEventKind.RealtimeBar,IsContext=true};
         }
         // Minute bars skip the flush so recomputes they defer stay queued until a later non-bar
         // event or snapshot.
-        if(item.Kind!=ReplayEventKind.MinuteBar)FlushDeferredRecomputes();
+        if(item.Kind!=ReplayEventKind.RealtimeBar)FlushDeferredRecomputes();
         // Captured before the projection applies the event, so a changed definition can be
         // detected afterwards.
-        ResolvedInstrument? existingDefinition=item.Kind==ReplayEventKind.InstrumentDefinition?_runtime.GetState(item.InstrumentKey)?.Instrument:null;
+        ResolvedInstrument? existingDefinition=item.Kind==ReplayEventKind.Instrument?_runtime.GetState(item.InstrumentKey)?.Instrument:null;
         RecordedMarketProjection.Apply(_runtime,_removed,item);
         if(item.Quote is{} observedQuote)
             _observedQuoteModes[item.InstrumentKey]=observedQuote.FeedState??_runtime.GetState(item.InstrumentKey)?.QuoteStatus.State??InstrumentFeedStateKind.Unsubscribed;
@@ -107,7 +107,7 @@ public sealed class MarketOpportunityEngine
         bool paired=ResolvePair();
         if(_auto==null)RebuildAuto();
         if(newDay && !paired && _auto!=null)RebuildAuto();
-        else if(item.Kind==ReplayEventKind.InstrumentDefinition&&!paired&&_auto!=null&&(existingDefinition!=item.Definition?.Instrument||item.Definition?.RuntimeStatus is{IsPresent:false}))RebuildAuto();
+        else if(item.Kind==ReplayEventKind.Instrument&&!paired&&_auto!=null&&(existingDefinition!=item.Definition?.Instrument||item.Definition?.RuntimeStatus is{IsPresent:false}))RebuildAuto();
         var states=RuntimeStates();var due=item with{Sequence=++_sequence};
         var ftfShadow=_ftf?.OnEvent(due,new FutureTrendEntryGate{FeedAlive=_session.State==BrokerConnectionState.Connected});if(ftfShadow!=null){_ftfDecision=ftfShadow;_revision++;}
         // While the FTF block waits for exact YM endpoints, any earlier FTF decision is hidden.
@@ -115,7 +115,7 @@ public sealed class MarketOpportunityEngine
         var decision=_auto?.OnEvent(due,states,new AutoTradeGate(),_=>false);if(decision!=null){_autoDecision=decision;_revision++;}
         // A minute bar clears the auto decision, so a decision only survives until the next bar
         // arrives.
-        if(item.Kind==ReplayEventKind.MinuteBar)_autoDecision=null;
+        if(item.Kind==ReplayEventKind.RealtimeBar)_autoDecision=null;
         // Context events update state but never count as ready transitions.
         if(!item.IsContext)NotifyReady(Snapshot(item.AvailableAtUtc));
     }
@@ -151,8 +151,8 @@ public sealed class MarketOpportunityEngine
         // The new scanner is seeded with every current definition, then all stored bars in time
         // order, ties broken by ordinal key, all as context at one timestamp so seeding emits no
         // notification.
-        foreach(var st in currentStates)_auto.OnEvent(new(){Kind=ReplayEventKind.InstrumentDefinition,AvailableAtUtc=now,IsContext=true,InstrumentKey=st.Instrument.StableKey,Definition=new(st.Instrument,st.Preferences,_runtime.GetBenchmarks(),false,null)},currentStates,new AutoTradeGate(),_=>false);
-        foreach(var b in currentStates.SelectMany(s=>s.Bars).OrderBy(b=>b.TimestampUtc).ThenBy(b=>b.InstrumentKey,StringComparer.Ordinal))_auto.OnEvent(new(){Kind=ReplayEventKind.MinuteBar,AvailableAtUtc=now,IsContext=true,InstrumentKey=b.InstrumentKey,Bar=b},currentStates,new AutoTradeGate(),_=>false);
+        foreach(var st in currentStates)_auto.OnEvent(new(){Kind=ReplayEventKind.Instrument,AvailableAtUtc=now,IsContext=true,InstrumentKey=st.Instrument.StableKey,Definition=new(st.Instrument,st.Preferences,_runtime.GetBenchmarks(),false,null)},currentStates,new AutoTradeGate(),_=>false);
+        foreach(var b in currentStates.SelectMany(s=>s.Bars).OrderBy(b=>b.TimestampUtc).ThenBy(b=>b.InstrumentKey,StringComparer.Ordinal))_auto.OnEvent(new(){Kind=ReplayEventKind.RealtimeBar,AvailableAtUtc=now,IsContext=true,InstrumentKey=b.InstrumentKey,Bar=b},currentStates,new AutoTradeGate(),_=>false);
     }
     public MarketOpportunitySnapshot Snapshot(DateTimeOffset now)
     {

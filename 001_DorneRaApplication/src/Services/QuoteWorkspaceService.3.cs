@@ -225,7 +225,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                         var events = trades.Select(t => new ReplayEvent
                         {
                             InstrumentKey = key,
-                            Kind = ReplayEventKind.Trade,
+                            Kind = ReplayEventKind.TradePrint,
                             AvailableAtUtc = now,
                             IsContext = true,
                             Trade = t

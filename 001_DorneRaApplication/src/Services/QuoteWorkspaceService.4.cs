@@ -330,7 +330,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 var events = trades.Select(t => new ReplayEvent
                 {
                     InstrumentKey = key,
-                    Kind = ReplayEventKind.Trade,
+                    Kind = ReplayEventKind.TradePrint,
                     AvailableAtUtc = available,
                     IsContext = true,
                     Trade = t
@@ -338,7 +338,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 events.AddRange(changed.Select(b => new ReplayEvent
                 {
                     InstrumentKey = key,
-                    Kind = ReplayEventKind.Bar,
+                    Kind = ReplayEventKind.RealtimeBar,
                     AvailableAtUtc = available,
                     IsContext = true,
                     Bar = b
@@ -368,7 +368,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             var completed = recovery.Bars.Values.Select(b => new ReplayEvent
             {
                 InstrumentKey = key,
-                Kind = ReplayEventKind.Bar,
+                Kind = ReplayEventKind.RealtimeBar,
                 AvailableAtUtc = _timeProvider.GetUtcNow(),
                 IsContext = true,
                 Bar = b with { IsPartial = false }

@@ -28,7 +28,7 @@ public sealed class RecordedFxRates
     /// </summary>
     public void OnEvent(ReplayEvent item)
     {
-        if (item.Kind == ReplayEventKind.Contract)
+        if (item.Kind == ReplayEventKind.Instrument)
         {
             var instrument = item.Definition?.Instrument;
             if (instrument is not null)

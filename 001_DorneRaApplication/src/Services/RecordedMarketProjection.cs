@@ -22,7 +22,7 @@ internal static class RecordedMarketProjection
         // Only capture events may carry a capture payload; any other kind with one is rejected.
         if (item.Capture is not null)
             throw InvalidPayload();
-        if (item.Kind == ReplayEventKind.InstrumentDefinition)
+        if (item.Kind == ReplayEventKind.Instrument)
         {
             var definition = item.Definition ?? throw InvalidPayload();
             runtime.EnsureInstrument(
@@ -95,7 +95,7 @@ internal static class RecordedMarketProjection
             case ReplayEventKind.HistoricalRealtimeBar:
                 runtime.ApplyHistoricalRealtimeBar(item.Bar ?? throw InvalidPayload());
                 break;
-            case ReplayEventKind.HistoricalBars:
+            case ReplayEventKind.HistoricalBar:
                 runtime.ApplyHistoricalBars([item.HistoricalBar ?? throw InvalidPayload()]);
                 break;
             case ReplayEventKind.DailyBar:

@@ -104,15 +104,15 @@ public static class ReplayCoverageAnalyzer
                         else accumulator.QuoteEvents++;
                     }
                     break;
-                case ReplayEventKind.Trade:
+                case ReplayEventKind.TradePrint:
                     if (item.Trade != null)
                     {
                         if (item.IsContext) accumulator.ContextTradePrints++;
                         else accumulator.TradePrints++;
                     }
                     break;
-                case ReplayEventKind.LiveBar:
-                case ReplayEventKind.LiveBarUpdate:
+                case ReplayEventKind.RealtimeBar:
+                case ReplayEventKind.HistoricalRealtimeBar:
                     // Ineligible live bars are dropped entirely. They are counted nowhere and do
                     // not make the instrument evident.
                     if (item.Bar != null && TradePricePolicy.IsEligible(item.Bar))
