@@ -219,7 +219,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 // when the call returns null because the session is not Ready or market data has
                 // no request id.
                 state.TemporaryDepthRequested = true;
-                if (!(Snapshot.State == BrokerConnectionState.Ready
+                if (!(Snapshot.State == BrokerConnectionState.Connected
                     && state.MarketDataRequestId is not null))
                 {
                     return null;
@@ -542,7 +542,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 Host = options.Host,
                 Port = options.Port,
                 ClientId = options.ClientId,
-                State = BrokerConnectionState.Ready,
+                State = BrokerConnectionState.Connected,
                 CapturePause = null,
                 ConnectedAtUtc = DateTimeOffset.UtcNow,
                 ServerVersion = _transport.ServerVersion,
@@ -735,8 +735,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             return;
         }
 
-        // Any other current-epoch session event marks the connection Ready, which also clears an
+        // Any other current-epoch session event marks the connection Connected, which also clears an
         // earlier Degraded state.
-        UpdateSnapshot(current => current with { State = BrokerConnectionState.Ready });
+        UpdateSnapshot(current => current with { State = BrokerConnectionState.Connected });
     }
 }

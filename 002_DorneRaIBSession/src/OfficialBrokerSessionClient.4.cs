@@ -37,7 +37,7 @@ public sealed partial class OfficialBrokerSessionClient
                     failedSubscription.Request = failedSubscription.Request with
                     {
                         DisabledOptionalFeeds = failedSubscription.Request.DisabledOptionalFeeds
-                            .Append(BrokerFeedKind.TickByTick)
+                            .Append(BrokerFeedKind.Tape)
                             .Distinct()
                             .ToArray()
                     };
@@ -395,7 +395,7 @@ public sealed partial class OfficialBrokerSessionClient
         lock (state.Transactions)
         {
             state.Transactions.ChangeSource(
-                state.Request.IsFeedEnabled(BrokerFeedKind.TickByTick)
+                state.Request.IsFeedEnabled(BrokerFeedKind.Tape)
                     ? MarketTradeSource.TradeByTrade
                     : MarketTradeSource.Derived,
                 _timeProvider.GetUtcNow());
@@ -420,7 +420,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
                 state,
-                BrokerFeedKind.RealTimeBars,
+                BrokerFeedKind.Bars,
                 subscribeAsync: () => _transport.SubscribeRealtimeBarsAsync(contract, cancellationToken),
                 assignRequestId: requestId => state.RealtimeBarsRequestId = requestId,
                 cancellationToken)
@@ -429,7 +429,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
             state,
-            BrokerFeedKind.TickByTick,
+            BrokerFeedKind.Tape,
             subscribeAsync: () => _transport.SubscribeTickByTickTradesAsync(contract, cancellationToken),
             assignRequestId: requestId =>
             {
@@ -444,7 +444,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
             state,
-            BrokerFeedKind.MarketDepth,
+            BrokerFeedKind.Depth,
             subscribeAsync: () => _transport.SubscribeMarketDepthAsync(
                 contract,
                 cancellationToken),
@@ -471,8 +471,8 @@ public sealed partial class OfficialBrokerSessionClient
         // when broker capability disabled it. Any other optional feed is attempted only when
         // enabled.
         if (!state.Request.IsFeedEnabled(feed) &&
-            (feed != BrokerFeedKind.MarketDepth || !state.TemporaryDepthRequested) ||
-            (feed == BrokerFeedKind.MarketDepth &&
+            (feed != BrokerFeedKind.Depth || !state.TemporaryDepthRequested) ||
+            (feed == BrokerFeedKind.Depth &&
              state.Request.IsFeedDisabledByBrokerCapability(feed)))
         {
             var completedCapabilitySkip =
@@ -531,7 +531,7 @@ public sealed partial class OfficialBrokerSessionClient
             // Only OfficialIbRequestException carries a broker code. For any other exception the
             // code is null.
             var code = (exception as OfficialIbRequestException)?.ErrorCode;
-            if (feed == BrokerFeedKind.MarketDepth)
+            if (feed == BrokerFeedKind.Depth)
             {
                 state.DepthRejected = true;
                 state.DepthQuotaRejected = code == 309;
@@ -761,9 +761,9 @@ public sealed partial class OfficialBrokerSessionClient
         return feed switch
         {
             BrokerFeedKind.Quote => FeedKind.Quote,
-            BrokerFeedKind.RealTimeBars => FeedKind.RealtimeBar,
-            BrokerFeedKind.TickByTick => FeedKind.Trade,
-            BrokerFeedKind.MarketDepth => FeedKind.Depth,
+            BrokerFeedKind.Bars => FeedKind.RealtimeBar,
+            BrokerFeedKind.Tape => FeedKind.Trade,
+            BrokerFeedKind.Depth => FeedKind.Depth,
             _ => throw new ArgumentOutOfRangeException(nameof(feed), feed, "Unsupported broker feed.")
         };
     }

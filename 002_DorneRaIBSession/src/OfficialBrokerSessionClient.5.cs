@@ -80,8 +80,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             state.Depth.Reset(state.Instrument.StableKey, _timeProvider.GetUtcNow());
             // Depth is cleared from both disabled lists so the stored request, and any later
             // reconnect, treats depth as wanted again.
-            state.Request = state.Request with { DisabledOptionalFeeds = state.Request.DisabledOptionalFeeds.Where(f => f != BrokerFeedKind.MarketDepth).ToArray(), BrokerCapabilityDisabledOptionalFeeds = state.Request.BrokerCapabilityDisabledOptionalFeeds.Where(f => f != BrokerFeedKind.MarketDepth).ToArray() };
-            var result = await ActivateFeedAsync(state, BrokerFeedKind.MarketDepth, isOptional: true,
+            state.Request = state.Request with { DisabledOptionalFeeds = state.Request.DisabledOptionalFeeds.Where(f => f != BrokerFeedKind.Depth).ToArray(), BrokerCapabilityDisabledOptionalFeeds = state.Request.BrokerCapabilityDisabledOptionalFeeds.Where(f => f != BrokerFeedKind.Depth).ToArray() };
+            var result = await ActivateFeedAsync(state, BrokerFeedKind.Depth, isOptional: true,
                 () => _transport.SubscribeMarketDepthAsync(DorneRa.IB.Transport.Official.OfficialIbContractMapper.ToContract(state.Instrument), cancellationToken),
                 id => AssignDepthRequest(state, id),
                 cancellationToken).ConfigureAwait(false);
@@ -349,8 +349,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         lock (_subscriptionsGate) _subscriptions.TryGetValue(instrumentKey, out state);
         if (state is null) return;
         var originalRequest = state.Request;
-        var disabled = state.Request.DisabledOptionalFeeds.Where(f => f != BrokerFeedKind.TransactionPrecision).ToList();
-        if (!enabled) disabled.Add(BrokerFeedKind.TransactionPrecision);
+        var disabled = state.Request.DisabledOptionalFeeds.Where(f => f != BrokerFeedKind.Tape).ToList();
+        if (!enabled) disabled.Add(BrokerFeedKind.Tape);
         // The preference is stored even when disconnected, so the next connect honours it.
         state.Request = state.Request with { DisabledOptionalFeeds = disabled };
         // A future connect must not resurrect a known no-data tick-by-tick row. A stored disabled
@@ -364,7 +364,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             // A newly confirmed BAR interval must not inherit residual source or evidence from a
             // previous lane. Only its own subscription result may make the source available.
             lock (state.Transactions) state.Transactions.ChangeSource(MarketTradeSource.Unavailable, _timeProvider.GetUtcNow());
-            var result = await ActivateOptionalFeedAsync(state, BrokerFeedKind.TransactionPrecision,
+            var result = await ActivateOptionalFeedAsync(state, BrokerFeedKind.Tape,
                 () => _transport.SubscribeTickByTickTradesAsync(DorneRa.IB.Transport.Official.OfficialIbContractMapper.ToContract(state.Instrument), cancellationToken),
                 id =>
                 {

@@ -340,7 +340,7 @@ public sealed partial class OfficialBrokerSessionClient :
             LastActivation = LastActivation with
             {
                 Feeds = LastActivation.Feeds
-                    .Where(feed => feed.Feed != BrokerFeedKind.MarketDepth)
+                    .Where(feed => feed.Feed != BrokerFeedKind.Depth)
                     .Append(result)
                     .ToArray()
             };

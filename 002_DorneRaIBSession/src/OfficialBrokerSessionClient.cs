@@ -30,9 +30,9 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             // turned off or the broker capability forbids them, so the list never holds a
             // duplicate entry.
             var disabled = state.Request.DisabledOptionalFeeds
-                .Where(feed => feed != BrokerFeedKind.RealtimeBars).ToList();
-            if (!enabled || state.Request.IsFeedDisabledByBrokerCapability(BrokerFeedKind.RealtimeBars))
-                disabled.Add(BrokerFeedKind.RealtimeBars);
+                .Where(feed => feed != BrokerFeedKind.Bars).ToList();
+            if (!enabled || state.Request.IsFeedDisabledByBrokerCapability(BrokerFeedKind.Bars))
+                disabled.Add(BrokerFeedKind.Bars);
             // The request is updated before the connection check so the preference survives a
             // disconnect and applies on the next activation.
             state.Request = state.Request with { DisabledOptionalFeeds = disabled };
@@ -43,7 +43,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 // Already subscribed: returns null instead of opening a second subscription for
                 // the same instrument.
                 if (state.RealtimeBarsRequestId.HasValue) return null;
-                result = await ActivateOptionalFeedAsync(state, BrokerFeedKind.RealtimeBars,
+                result = await ActivateOptionalFeedAsync(state, BrokerFeedKind.Bars,
                     () => _transport.SubscribeRealtimeBarsAsync(OfficialIbContractMapper.ToContract(state.Instrument), cancellationToken),
                     id => state.RealtimeBarsRequestId = id, cancellationToken).ConfigureAwait(false);
             }
@@ -59,7 +59,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 }
                 result = new BrokerFeedSubscriptionResult
                 {
-                    Feed = BrokerFeedKind.RealtimeBars,
+                    Feed = BrokerFeedKind.Bars,
                     IsOptional = true,
                     State = BrokerFeedSubscriptionState.Unavailable,
                     Message = "Bars waiting for selected session warm-up."
@@ -71,7 +71,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             if (activation is not null)
                 state.LastActivation = activation with
                 {
-                    Feeds = activation.Feeds.Where(feed => feed.Feed != BrokerFeedKind.RealtimeBars)
+                    Feeds = activation.Feeds.Where(feed => feed.Feed != BrokerFeedKind.Bars)
                         .Append(result).ToArray()
                 };
             return result;

@@ -11,4 +11,10 @@ public enum BrokerConnectionState
     Reconnecting,
     Connected,
     Faulted,
+    /// <summary>Connected, but a feed waits or the link to the broker was lost.</summary>
+    Degraded,
+    /// <summary>Market capture is paused; account checks are blocked until it resumes.</summary>
+    PausingCapture,
+    /// <summary>A requested disconnect is under way; it never triggers a reconnect.</summary>
+    Disconnecting,
 }

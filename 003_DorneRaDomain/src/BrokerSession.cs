@@ -12,14 +12,14 @@ public sealed record BrokerSubscriptionRequest
     /// and every other feed is on unless it is listed.
     /// </summary>
     public bool IsFeedEnabled(BrokerFeedKind feed) =>
-        feed == BrokerFeedKind.Level1Quotes || !DisabledOptionalFeeds.Contains(feed);
+        feed == BrokerFeedKind.Quote || !DisabledOptionalFeeds.Contains(feed);
 
     /// <summary>
     /// Level 1 quotes are never reported as disabled by broker capability, even when that list
     /// names them.
     /// </summary>
     public bool IsFeedDisabledByBrokerCapability(BrokerFeedKind feed) =>
-        feed != BrokerFeedKind.Level1Quotes && BrokerCapabilityDisabledOptionalFeeds.Contains(feed);
+        feed != BrokerFeedKind.Quote && BrokerCapabilityDisabledOptionalFeeds.Contains(feed);
 }
 
 public sealed record BrokerSessionSnapshot

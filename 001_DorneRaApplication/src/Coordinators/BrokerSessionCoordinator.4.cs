@@ -191,7 +191,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             // The last element has the latest timestamp only when the source is ordered. Shared
             // session bars are sorted above.
             if (archiveBars[^1] is { } last)
-                await RecordDataCapabilityAsync(last.InstrumentKey, BrokerFeedKind.Bar, last.TimestampUtc, cancellationToken, true);
+                await RecordDataCapabilityAsync(last.InstrumentKey, BrokerFeedKind.Bars, last.TimestampUtc, cancellationToken, true);
 
             var archiveSource = archiveLoaded ? "shared session" : "archive";
             var completedMessage =
@@ -247,7 +247,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         if (ordered.Length > 0)
             await RecordDataCapabilityAsync(
                 ordered[^1].InstrumentKey,
-                BrokerFeedKind.Bar,
+                BrokerFeedKind.Bars,
                 ordered[^1].TimestampUtc,
                 cancellationToken,
                 true);

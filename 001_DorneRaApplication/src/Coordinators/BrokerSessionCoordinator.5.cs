@@ -187,7 +187,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             quote.InstrumentKey,
             "quote",
             cancellationToken);
-        QueueDataCapabilityRecord(quote.InstrumentKey, BrokerFeedKind.Market, quote.TimestampUtc, cancellationToken);
+        QueueDataCapabilityRecord(quote.InstrumentKey, BrokerFeedKind.Quote, quote.TimestampUtc, cancellationToken);
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public static class AccountStopRiskCalculator
         }
         // Snapshots must come from the current subscribed connection, start after it connected,
         // not lie in the future, and not be older than MaxAccountAge.
-        if (session.State != BrokerConnectionState.Subscribed || session.ConnectedAtUtc is null
+        if (session.State != BrokerConnectionState.Connected || session.ConnectedAtUtc is null
             || portfolio.Account != proposed.Account || ledger.Account != proposed.Account || portfolio.Connection != BrokerConnectionIdentity.From(session).Key
             || ledger.Connection != portfolio.Connection || portfolio.State != PortfolioState.Complete || !portfolio.AccountReady
             || !portfolio.PositionsComplete || !portfolio.ValuesComplete || ledger.State != TradingLedgerState.Current

@@ -627,7 +627,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.ApplyBrokerCapability(new BrokerFeedCapability
             {
                 InstrumentKey = key,
-                Feed = BrokerFeedKind.RealtimeBars,
+                Feed = BrokerFeedKind.Bars,
                 State = InstrumentFeedStateKind.Refused,
                 Message = error.Message,
                 LastObservedUtc = _timeProvider.GetUtcNow()

@@ -46,8 +46,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         BrokerFeedKind.Quote => "quote",
         BrokerFeedKind.Bars => "bars",
-        BrokerFeedKind.TimeAndSales => "tape",
-        BrokerFeedKind.MarketDepth => "depth",
+        BrokerFeedKind.Tape => "tape",
+        BrokerFeedKind.Depth => "depth",
         _ => "broker"
     };
 

@@ -76,9 +76,9 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         // Distinct keeps the disabled list free of duplicates when preferences or capabilities
         // already disable the feed.
         if (!acquisitionFeeds.BarsEnabled)
-            disabledOptionalFeeds = disabledOptionalFeeds.Append(BrokerFeedKind.RealTimeBars).Distinct().ToArray();
+            disabledOptionalFeeds = disabledOptionalFeeds.Append(BrokerFeedKind.Bars).Distinct().ToArray();
         if (!acquisitionFeeds.PrecisionEnabled)
-            disabledOptionalFeeds = disabledOptionalFeeds.Append(BrokerFeedKind.TimesAndSales).Distinct().ToArray();
+            disabledOptionalFeeds = disabledOptionalFeeds.Append(BrokerFeedKind.Tape).Distinct().ToArray();
 
         var request = new BrokerSubscriptionRequest
         {
@@ -91,9 +91,9 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.ApplyBrokerCapability(capability);
         // A visible trade view re-enables depth for the runtime state unless the broker capability
         // itself forbids it. The request still carries the unfiltered list.
-        var requestedEnabled = !request.TemporaryDepthRequested || brokerCapabilityDisabledOptionalFeeds.Contains(BrokerFeedKind.MarketDepth)
+        var requestedEnabled = !request.TemporaryDepthRequested || brokerCapabilityDisabledOptionalFeeds.Contains(BrokerFeedKind.Depth)
             ? disabledOptionalFeeds
-            : disabledOptionalFeeds.Where(feed => feed != BrokerFeedKind.MarketDepth).ToArray();
+            : disabledOptionalFeeds.Where(feed => feed != BrokerFeedKind.Depth).ToArray();
         _runtime.MarkSubscriptionRequested(instrument.StableKey, requestedEnabled, brokerCapabilityDisabledOptionalFeeds);
         try
         {

@@ -281,20 +281,20 @@ public sealed partial class QuoteWorkspaceService
             .ToArray();
 
     /// <summary>
-    /// Feeds disabled by broker capability are kept, and the user's preference switches add AllLast
-    /// and DepthOfBook; duplicates are removed.
+    /// Feeds disabled by broker capability are kept, and the user's preference switches add Tape
+    /// and Depth; duplicates are removed.
     /// </summary>
     private static IReadOnlyList<BrokerFeedKind> BuildDisabledOptionalFeeds(QuotePreferences preferences, IReadOnlyList<BrokerFeedKind> brokerCapabilityDisabledFeeds)
     {
         var disabled = brokerCapabilityDisabledFeeds.ToList();
         if (!preferences.Feeds.TransactionPrecisionEnabled)
         {
-            disabled.Add(BrokerFeedKind.AllLast);
+            disabled.Add(BrokerFeedKind.Tape);
         }
 
         if (!preferences.Feeds.DepthEnabled)
         {
-            disabled.Add(BrokerFeedKind.DepthOfBook);
+            disabled.Add(BrokerFeedKind.Depth);
         }
 
         return disabled.Distinct().ToArray();
