@@ -64,7 +64,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             // A requested depth feed that is not active does not fail the subscription. The
             // session is marked Degraded and a non-actionable warning is emitted, while the other
             // feeds stay up.
-            if (state.Request.IsFeedEnabled(BrokerFeedKind.Depth) && depth.State != BrokerFeedSubscriptionState.Active)
+            if (state.Request.IsFeedEnabled(BrokerFeedKind.Depth) && depth.State != BrokerFeedSubscriptionState.Accepted)
             {
                 const string message = "L2 depth is temporarily waiting for TWS.";
                 UpdateSnapshot(current => current with
@@ -229,7 +229,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 if (state.DepthRequestId is { } existing && !state.DepthRejected)
                 {
                     return DepthResult(
-                        BrokerFeedSubscriptionState.Active,
+                        BrokerFeedSubscriptionState.AlreadyActive,
                         existing,
                         "Depth already active.");
                 }
@@ -257,7 +257,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                     return new BrokerFeedSubscriptionResult
                     {
                         Feed = BrokerFeedKind.Depth,
-                        State = BrokerFeedSubscriptionState.Unavailable,
+                        State = BrokerFeedSubscriptionState.Skipped,
                         IsOptional = true,
                         IsBrokerCapabilitySkip = true,
                         Message = "Depth unavailable for this contract or account."
@@ -283,7 +283,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             {
                 state.TemporaryDepthRequested = false;
                 return DepthResult(
-                    BrokerFeedSubscriptionState.Active,
+                    BrokerFeedSubscriptionState.AlreadyActive,
                     state.DepthRequestId,
                     "Depth remains enabled by the instrument preference.");
             }
@@ -300,7 +300,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
             state.TemporaryDepthRequested = false;
             var stopped = DepthResult(
-                BrokerFeedSubscriptionState.Unavailable,
+                BrokerFeedSubscriptionState.Skipped,
                 null,
                 "Depth stopped when the Trade window was hidden.");
             state.ReplaceDepthResult(stopped);

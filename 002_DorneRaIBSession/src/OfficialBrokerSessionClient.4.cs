@@ -480,7 +480,7 @@ public sealed partial class OfficialBrokerSessionClient
             return Task.FromResult(new BrokerFeedSubscriptionResult
             {
                 Feed = feed,
-                State = BrokerFeedSubscriptionState.Disabled,
+                State = BrokerFeedSubscriptionState.Skipped,
                 IsOptional = true,
                 IsBrokerCapabilitySkip = completedCapabilitySkip,
                 Message =
@@ -552,7 +552,7 @@ public sealed partial class OfficialBrokerSessionClient
             var result = new BrokerFeedSubscriptionResult
             {
                 Feed = feed,
-                State = BrokerFeedSubscriptionState.Denied,
+                State = BrokerFeedSubscriptionState.Failed,
                 IsOptional = isOptional,
                 ErrorCode = code,
                 Message = message

@@ -61,7 +61,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 {
                     Feed = BrokerFeedKind.Bars,
                     IsOptional = true,
-                    State = BrokerFeedSubscriptionState.Unavailable,
+                    State = BrokerFeedSubscriptionState.Skipped,
                     Message = "Bars waiting for selected session warm-up."
                 };
             }

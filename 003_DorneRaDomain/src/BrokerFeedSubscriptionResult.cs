@@ -10,10 +10,10 @@ public sealed record BrokerFeedSubscriptionResult
     public int? ErrorCode { get; init; }
     public string Message { get; init; } = string.Empty;
     /// <summary>
-    /// Only Subscribed and AlreadyActive count as usable; every other state, including a capability
+    /// Only Accepted and AlreadyActive count as usable; every other state, including a capability
     /// skip, is unusable.
     /// </summary>
-    public bool IsUsable => State is BrokerFeedSubscriptionState.Subscribed
+    public bool IsUsable => State is BrokerFeedSubscriptionState.Accepted
         or BrokerFeedSubscriptionState.AlreadyActive;
 }
 

@@ -56,7 +56,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // through to the hide branch.
                 if (result is not null
                     && (result.State == BrokerFeedSubscriptionState.Failed
-                        || result.State == BrokerFeedSubscriptionState.Unavailable && result.IsBrokerCapabilitySkip))
+                        || result.State == BrokerFeedSubscriptionState.Skipped && result.IsBrokerCapabilitySkip))
                 {
                     await PersistSubscriptionResultAsync(new BrokerSubscriptionResult { InstrumentKey = instrumentKey, Feeds = [result] }, cancellationToken);
                     _runtime.ApplyBrokerCapability(new BrokerFeedCapability

@@ -30,7 +30,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         BrokerSubscriptionResult result,
         CancellationToken cancellationToken)
     {
-        foreach (var feed in result.Feeds.Where(feed => feed.State == BrokerFeedSubscriptionState.Unavailable))
+        foreach (var feed in result.Feeds.Where(feed => feed.State == BrokerFeedSubscriptionState.Skipped))
             await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = DateTimeOffset.UtcNow,

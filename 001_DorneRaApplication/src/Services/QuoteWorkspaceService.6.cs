@@ -60,7 +60,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                     new BrokerFeedSubscriptionResult
                     {
                         Feed = BrokerFeedKind.Quote,
-                        State = BrokerFeedSubscriptionState.Disabled,
+                        State = BrokerFeedSubscriptionState.Skipped,
                         Message = "Outside selected acquisition hours."
                     }
                 ]
