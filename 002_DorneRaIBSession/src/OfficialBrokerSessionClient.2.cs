@@ -102,7 +102,7 @@ public sealed partial class OfficialBrokerSessionClient :
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Thirdparty,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "market-rule",
                 InstrumentKey = resolved.StableKey,
                 Message = $"{resolved.DisplaySymbol}: IB market rule {marketRuleId} unavailable; only the smallest MinTick is known: {exception.Message}"
@@ -192,7 +192,7 @@ public sealed partial class OfficialBrokerSessionClient :
                 {
                     TimestampUtc = DateTimeOffset.UtcNow,
                     Severity = BrokerDiagnosticSeverity.Warning,
-                    Kind = BrokerDiagnosticKind.Thirdparty,
+                    Kind = BrokerDiagnosticKind.Request,
                     Source = "future-search",
                     Message = $"Unable to resolve futures for {query} on {hint.Exchange}: {exception.Message}"
                 });

@@ -94,8 +94,8 @@ public sealed partial class OfficialBrokerSessionClient
                 InstrumentKey = string.IsNullOrWhiteSpace(@event.InstrumentKey)
                     ? route.InstrumentKey
                     : @event.InstrumentKey,
-                Kind = @event.Kind == BrokerDiagnosticKind.Strategic
-                    ? BrokerDiagnosticKind.Activity
+                Kind = @event.Kind == BrokerDiagnosticKind.Subscription
+                    ? BrokerDiagnosticKind.Subscription
                     : @event.Kind,
                 Source = GetFeedSource(route.Kind),
                 Message = PrefixDiagnosticMessage(route.InstrumentDisplaySymbol, @event.Message)
@@ -330,7 +330,7 @@ public sealed partial class OfficialBrokerSessionClient
                 InstrumentKey = state.Instrument.StableKey,
                 RequestId = tick.RequestId,
                 TimestampUtc = tick.TimestampUtc,
-                Kind = BrokerDiagnosticKind.DataIntegrity,
+                Kind = BrokerDiagnosticKind.Decode,
                 Severity = BrokerDiagnosticSeverity.Info,
                 Source = "depth",
                 Message = $"Depth book reset after invalid update: {invalid.Message}"
@@ -779,7 +779,7 @@ public sealed partial class OfficialBrokerSessionClient
             Severity = result.IsOptional
                 ? BrokerDiagnosticSeverity.Warning
                 : BrokerDiagnosticSeverity.Error,
-            Kind = BrokerDiagnosticKind.Activity,
+            Kind = BrokerDiagnosticKind.Subscription,
             Source = GetFeedSource(ToRouteFeedKind(feed)),
             Message = result.Message,
             InstrumentKey = instrumentKey,

@@ -24,7 +24,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
 		_diagnostics.RecordAsync(new()
 		{
 			TimestampUtc = DateTimeOffset.UtcNow, Severity = BrokerDiagnosticSeverity.Warning,
-			Kind = BrokerDiagnosticKind.DailyCloseCorrected, Source = "previous-session-close",
+			Kind = BrokerDiagnosticKind.MarketData, Source = "previous-session-close",
 			InstrumentKey = state.Instrument.StableKey,
 			Message = FormattableString.Invariant(
 				$"{ResolveInstrumentLabel(state.Instrument)}: {reason}; {decision}; session={session:yyyy-MM-dd}, reference={referenceDate:yyyy-MM-dd}, tickClose={brokerClose}, dailyClose={dailyClose}, localClose={candidate?.Close}, confirmedClose={evidence?.Price}. {detail}"),

@@ -142,7 +142,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 {
                     TimestampUtc = DateTimeOffset.UtcNow,
                     Severity = BrokerDiagnosticSeverity.Warning,
-                    Kind = BrokerDiagnosticKind.Message,
+                    Kind = BrokerDiagnosticKind.Request,
                     Source = "base100-backfill",
                     InstrumentKey = request.InstrumentKey,
                     Message =
@@ -201,7 +201,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 {
                     TimestampUtc = DateTimeOffset.UtcNow,
                     Severity = BrokerDiagnosticSeverity.Info,
-                    Kind = BrokerDiagnosticKind.Message,
+                    Kind = BrokerDiagnosticKind.Request,
                     Source = "base100-backfill",
                     InstrumentKey = request.InstrumentKey,
                     Message = completedMessage
@@ -215,8 +215,8 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
-                Severity = BrokerDiagnosticSeverity.Debug,
-                Kind = BrokerDiagnosticKind.Message,
+                Severity = BrokerDiagnosticSeverity.Trace,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "base100-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message =
@@ -258,7 +258,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = requestedBars.Count == 0 ? BrokerDiagnosticSeverity.Warning : BrokerDiagnosticSeverity.Info,
-                Kind = BrokerDiagnosticKind.Message,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "base100-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = completedMessageResult

@@ -25,7 +25,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Requested,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "daily-bar-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = $"{request.InstrumentKey}: daily-bar-backfill skipped because the instrument is not in runtime.",
@@ -39,7 +39,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         {
             TimestampUtc = DateTimeOffset.UtcNow,
             Severity = BrokerDiagnosticSeverity.Info,
-            Kind = BrokerDiagnosticKind.Requested,
+            Kind = BrokerDiagnosticKind.Request,
             Source = "daily-bar-backfill",
             InstrumentKey = request.InstrumentKey,
             Message = $"{label}: daily-bar-backfill request daily bar for {request.Date:yyyy-MM-dd}.",
@@ -53,7 +53,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Requested,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "daily-bar-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = $"{label}: No daily bar returned.",
@@ -104,8 +104,8 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = DateTimeOffset.UtcNow,
-            Severity = BrokerDiagnosticSeverity.Success,
-            Kind = BrokerDiagnosticKind.Requested,
+            Severity = BrokerDiagnosticSeverity.Info,
+            Kind = BrokerDiagnosticKind.Request,
             Source = "daily-bar-backfill",
             InstrumentKey = request.InstrumentKey,
             Message = $"{label}: {gap}",

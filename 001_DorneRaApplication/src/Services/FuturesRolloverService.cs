@@ -256,7 +256,7 @@ public sealed class FuturesRolloverService(
         => await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = _timeProvider.GetUtcNow(),
-            Severity = BrokerDiagnosticSeverity.Information,
+            Severity = BrokerDiagnosticSeverity.Info,
             Kind = BrokerDiagnosticKind.Request,
             Source = "futures-rollover",
             InstrumentKey = newInstrument.StableKey,

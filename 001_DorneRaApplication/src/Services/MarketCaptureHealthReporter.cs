@@ -39,8 +39,8 @@ public sealed class MarketCaptureHealthReporter
 
             // Recovery only counts after a non-informational report, so the first healthy
             // observation reads as a plain observation.
-            var recovered = previouslyReported && previous.Severity != BrokerDiagnosticSeverity.Informational
-                && severity == BrokerDiagnosticSeverity.Informational;
+            var recovered = previouslyReported && previous.Severity != BrokerDiagnosticSeverity.Info
+                && severity == BrokerDiagnosticSeverity.Info;
             var state = queue.ErrorType is not null ? "writer failed"
                 : recovered ? "queue pressure cleared" : severity == BrokerDiagnosticSeverity.Warning ? "queue pressure" : "queue observation";
             var archive = queue.ArchiveWrites is { } durable
@@ -49,7 +49,7 @@ public sealed class MarketCaptureHealthReporter
             events.Add(new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = _clock.GetUtcNow(),
-                Kind = BrokerDiagnosticKind.CapturePath,
+                Kind = BrokerDiagnosticKind.Capture,
                 Severity = severity,
                 Source = $"capture-{queue.Stage}",
                 Message = $"Capture {queue.Stage}: {state}; {queue.Queued:N0}/{(queue.Capacity?.ToString() ?? "unbounded")} queued (peak {queue.HighWatermark:N0}), {queue.WaitingWriters:N0} writers waiting (oldest {queue.OldestWriterWait?.TotalMilliseconds ?? 0:N0} ms), oldest queued {queue.OldestQueuedAge?.TotalMilliseconds ?? 0:N0} ms.{archive}",
@@ -77,6 +77,6 @@ public sealed class MarketCaptureHealthReporter
                 && buffered >= (writes.BufferWindow ?? TimeSpan.Zero) + TimeSpan.FromSeconds(30))
             || (queue.Capacity is { } capacity ? queue.Queued * 5L >= capacity * 4L : queue.Queued >= 10_000)
                 ? BrokerDiagnosticSeverity.Warning
-                : BrokerDiagnosticSeverity.Informational;
+                : BrokerDiagnosticSeverity.Info;
     }
 }

@@ -271,7 +271,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.History,
+                Kind = BrokerDiagnosticKind.MarketData,
                 Source = "historical-backfill",
                 Message = $"Retained intraday history acquisition ended: {error.Message}",
                 ExceptionDetails = error.ToString()
@@ -355,8 +355,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = DateTimeOffset.UtcNow,
-            Severity = BrokerDiagnosticSeverity.Information,
-            Kind = BrokerDiagnosticKind.Benchmark,
+            Severity = BrokerDiagnosticSeverity.Info,
+            Kind = BrokerDiagnosticKind.Session,
             Source = "benchmarks",
             Message = layout.Benchmarks.Count > 0
                 ? $"Loaded {relations.Count} configured benchmark relation(s)."

@@ -35,7 +35,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Error,
+                Kind = BrokerDiagnosticKind.Subscription,
                 Source = ToDiagnosticSource(feed.Feed),
                 InstrumentKey = result.InstrumentKey,
                 Message = feed.Message
@@ -255,7 +255,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                         InstrumentKey = key,
                         TimestampUtc = now,
                         Severity = BrokerDiagnosticSeverity.Error,
-                        Kind = BrokerDiagnosticKind.Backfill,
+                        Kind = BrokerDiagnosticKind.MarketData,
                         Source = "recent-transactions",
                         Message = "Recent transactions remain incomplete: " + exception.Message
                     }, token);

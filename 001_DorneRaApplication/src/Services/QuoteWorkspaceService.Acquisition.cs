@@ -32,7 +32,7 @@ public sealed partial class QuoteWorkspaceService
         {
             // Search failures are logged at debug level and turn into null; cancellation still
             // propagates.
-            await RecordMarketPulseDiagnosticAsync(role, $"Search fallback failed: {exception.Message}", BrokerDiagnosticSeverity.Debug, cancellationToken);
+            await RecordMarketPulseDiagnosticAsync(role, $"Search fallback failed: {exception.Message}", BrokerDiagnosticSeverity.Trace, cancellationToken);
             return null;
         }
     }
