@@ -43,7 +43,7 @@ public sealed partial class OfficialBrokerSessionClient
                     };
                     lock (failedSubscription.Transactions)
                     {
-                        failedSubscription.Transactions.ChangeSource(MarketTradeSource.Derived, _timeProvider.GetUtcNow());
+                        failedSubscription.Transactions.ChangeSource(MarketTradeSource.RtVolume, _timeProvider.GetUtcNow());
                     }
                 }
                 if (route.Kind == FeedKind.Depth)
@@ -255,8 +255,8 @@ public sealed partial class OfficialBrokerSessionClient
             SpecialConditions = tick.SpecialConditions,
             ObservationId = $"{ingress.StreamId}:{ingress.Sequence}",
             Source = tick.TickType == 1
-                ? MarketTradeSource.TradeByTrade
-                : MarketTradeSource.TickByTick,
+                ? MarketTradeSource.Last
+                : MarketTradeSource.AllLast,
             SchemaVersion = 1,
             ReceivedAtUtc = ingress.ReceivedAtUtc,
             BrokerTickType = tick.TickType,
@@ -396,8 +396,8 @@ public sealed partial class OfficialBrokerSessionClient
         {
             state.Transactions.ChangeSource(
                 state.Request.IsFeedEnabled(BrokerFeedKind.Tape)
-                    ? MarketTradeSource.TradeByTrade
-                    : MarketTradeSource.Derived,
+                    ? MarketTradeSource.Last
+                    : MarketTradeSource.RtVolume,
                 _timeProvider.GetUtcNow());
         }
 

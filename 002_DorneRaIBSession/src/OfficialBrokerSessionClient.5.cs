@@ -379,7 +379,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             if (!result.IsUsable)
             {
                 state.Request = originalRequest;
-                lock (state.Transactions) state.Transactions.ChangeSource(MarketTradeSource.Disabled, _timeProvider.GetUtcNow());
+                lock (state.Transactions) state.Transactions.ChangeSource(MarketTradeSource.RtVolume, _timeProvider.GetUtcNow());
                 throw new InvalidOperationException(result.Message);
             }
         }
@@ -390,7 +390,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             await _transport.UnsubscribeTickByTickTradesAsync(id, cancellationToken);
             _routes.TryRemove(id, out _);
             state.TickByTickRequestId = null;
-            lock (state.Transactions) state.Transactions.ChangeSource(MarketTradeSource.Disabled, _timeProvider.GetUtcNow());
+            lock (state.Transactions) state.Transactions.ChangeSource(MarketTradeSource.RtVolume, _timeProvider.GetUtcNow());
         }
         }
         finally { _lifecycleGate.Release(); }

@@ -67,8 +67,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                     tick.Value,
                     tick.TimestampUtc,
                     tick.Field == IBApi.TickType.RT_TRD_VOLUME
-                        ? MarketTradeSource.DelayedRealtimeVolume
-                        : MarketTradeSource.RealtimeVolume);
+                        ? MarketTradeSource.RtTradeVolume
+                        : MarketTradeSource.RtVolume);
 
             if (trade is not null)
             {

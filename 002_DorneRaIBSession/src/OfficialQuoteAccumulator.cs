@@ -224,10 +224,10 @@ public sealed class TransactionBarBuilder {
     readonly HashSet<long> _dirty = [];
     readonly Dictionary<MarketTradeSource, TransactionBarBuilder> _parsers = [];
     public TransactionBarBuilder(string key, DateTimeOffset startedAt) { _key = key; _startedAt = startedAt; }
-    public TradePrint? ParseRtVolume(string payload, DateTimeOffset receivedAt, MarketTradeSource source = MarketTradeSource.Aggregated) {
+    public TradePrint? ParseRtVolume(string payload, DateTimeOffset receivedAt, MarketTradeSource source = MarketTradeSource.RtVolume) {
         // Each non-aggregated source gets its own child builder, so duplicate and ordering checks
         // run per source. The result is re-tagged with the source and tick type 77.
-        if (source != MarketTradeSource.Aggregated) {
+        if (source != MarketTradeSource.RtVolume) {
             if (!_parsers.TryGetValue(source, out var parser))
                 _parsers[source] = parser = new TransactionBarBuilder(_key, _startedAt);
             return parser.ParseRtVolume(payload, receivedAt) is { } parsed ? parsed with { Source = source, BrokerTickType = 77 } : null;
@@ -254,7 +254,7 @@ public sealed class TransactionBarBuilder {
         if (at < _startedAt || at > receivedAt.AddSeconds(5)) return null;
         // A gap is flagged when the cumulative delta differs from the print size. For example,
         // prior 5000 plus size 100 giving 5150 is a gap.
-        var trade = new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = 48, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.Aggregated, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.C != size };
+        var trade = new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = 48, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.RtVolume, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.C != size };
         return trade;
     }
     public void ChangeSource(MarketTradeSource source, DateTimeOffset boundary) {
@@ -284,7 +284,7 @@ public sealed class TransactionBarBuilder {
         // No filler bar is made before any price is known, over an existing bar, or at or before a
         // source boundary.
         if (_lastPrice is not { } price || _bars.ContainsKey(key) || (_sourceBoundary is { } boundary && key <= boundary)) return null;
-        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = 3, IsPartial = source == MarketTradeSource.Aggregated || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
+        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = 3, IsPartial = source == MarketTradeSource.RtVolume || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
         _bars[key] = bar; _notional[key] = 0; Trim();
         return bar;
     }
@@ -310,7 +310,7 @@ public sealed class TransactionBarBuilder {
         var volume = checked((bar?.Volume ?? 0) + (long)trade.Size);
         var notional = (_notional.GetValueOrDefault(key)) + trade.Price * trade.Size;
         var next = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(key), Open = bar?.Open ?? trade.Price, High = Math.Max(bar?.High ?? trade.Price, trade.Price), Low = Math.Min(bar?.Low ?? trade.Price, trade.Price), Close = trade.Price, Volume = volume, Wap = volume > 0 ? notional / volume : trade.Price, TradeCount = (bar?.TradeCount ?? 0) + 1, Source = trade.Source, PricePolicyVersion = 3,
-            IsPartial = decimal.Truncate(trade.Size) != trade.Size || trade.Source is MarketTradeSource.Aggregated or MarketTradeSource.MergedAggregated || bar?.IsPartial == true || key <= _startedAt.ToUnixTimeSeconds() / 5 * 5,
+            IsPartial = decimal.Truncate(trade.Size) != trade.Size || trade.Source is MarketTradeSource.RtVolume or MarketTradeSource.Mixed || bar?.IsPartial == true || key <= _startedAt.ToUnixTimeSeconds() / 5 * 5,
             HasVolumeGap = trade.HasVolumeGap || bar?.HasVolumeGap == true };
         _bars[key] = next; _notional[key] = notional; _dirty.Add(key); Trim();
         return next;

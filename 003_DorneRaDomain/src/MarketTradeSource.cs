@@ -15,5 +15,11 @@ public enum MarketTradeSource
     HistoricalTicks,
     Mixed,
     Last,
-    RtTradeVolume
+    RtTradeVolume,
+    /// <summary>A bar made by the workstation itself rather than by a broker facility.</summary>
+    Synthetic,
+    /// <summary>A bar built from the bid/ask midpoint, as for an index; no trade behind it.</summary>
+    Midpoint,
+    /// <summary>No facility feeds the transaction lane while its subscription is pending.</summary>
+    Unavailable
 }

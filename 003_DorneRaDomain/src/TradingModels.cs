@@ -15,7 +15,7 @@ public sealed record RealtimeBarSnapshot
     /// Defaults to Unknown rather than a real source, so a bar whose origin was never set is not
     /// mistaken for one from a named source.
     /// </summary>
-    public MarketTradeSource Source { get; init; } = MarketTradeSource.Unknown;
+    public MarketTradeSource Source { get; init; } = MarketTradeSource.BrokerBars;
 
     /// <summary>
     /// False by default, so a snapshot counts as a complete bar unless the producer marks it

@@ -212,7 +212,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore : IMarketDataArchi
         // Observation JSON is kept only when it carries information beyond the values: a known
         // source, a partial bar or a volume gap. Otherwise it is NULL, which the conflict clause
         // above relies on.
-        command.Parameters.AddWithValue("$observation_json", bar.Source != MarketTradeSource.Unknown || bar.IsPartial || bar.HasVolumeGap
+        command.Parameters.AddWithValue("$observation_json", bar.Source != MarketTradeSource.BrokerBars || bar.IsPartial || bar.HasVolumeGap
             ? JsonSerializer.Serialize(bar) : DBNull.Value);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }

@@ -852,7 +852,7 @@ public sealed class InstrumentRuntimeCoordinator
 
     /// <summary>
     /// Builds a tape view newest first from an unordered mix of prints. Within each whole second,
-    /// only IbkrGenericTick prints are kept if there are any. Duplicates are then removed by
+    /// only RtTradeVolume prints are kept if there are any. Duplicates are then removed by
     /// ObservationId, or by timestamp, price, size and upper-cased exchange when no id is present.
     /// The result is capped at MaxRuntimeTapePrintsPerInstrument.
     /// </summary>
@@ -860,8 +860,8 @@ public sealed class InstrumentRuntimeCoordinator
         IEnumerable<TradePrint> trades) =>
         trades.GroupBy(t => t.TimestampUtc.ToUnixTimeSeconds()).OrderByDescending(group => group.Key)
             // Prefer IBKR's corroborated day-scoped ID over any same-timestamp exchange guess.
-            .SelectMany(group => (group.Any(t => t.Source == MarketTradeSource.IbkrGenericTick)
-                    ? group.Where(t => t.Source == MarketTradeSource.IbkrGenericTick)
+            .SelectMany(group => (group.Any(t => t.Source == MarketTradeSource.RtTradeVolume)
+                    ? group.Where(t => t.Source == MarketTradeSource.RtTradeVolume)
                     : group).OrderByDescending(t => t.TimestampUtc))
             .DistinctBy(t => t.ObservationId is { } id ? (id, 0L, 0m, 0m, string.Empty)
                 : (string.Empty, t.TimestampUtc.UtcTicks, t.Price, t.Size, t.Exchange.ToUpperInvariant()))
@@ -1771,19 +1771,19 @@ public sealed class InstrumentRuntimeCoordinator
 
     /// <summary>
     /// Merges one print into a tape held newest first, capped at MaxRuntimeTapePrintsPerInstrument.
-    /// Prints are grouped by whole Unix second. An IbkrGenericTick print in a second wins over
-    /// every other source in that second. An incoming non-IbkrGenericTick print for a second
+    /// Prints are grouped by whole Unix second. An RtTradeVolume print in a second wins over
+    /// every other source in that second. An incoming non-RtTradeVolume print for a second
     /// already held by one is dropped, and the current list comes back unchanged.
     /// </summary>
     private static IReadOnlyList<TradePrint> MergeTape(IReadOnlyList<TradePrint> current, TradePrint trade)
     {
         var second = trade.TimestampUtc.ToUnixTimeSeconds();
-        var incomingIsExchangeConfirmed = trade.Source == MarketTradeSource.IbkrGenericTick;
+        var incomingIsExchangeConfirmed = trade.Source == MarketTradeSource.RtTradeVolume;
         // Once IBKR has corroborated a second, any unqualified or local-only print for that
         // same second is an approximate duplicate. Discard it on arrival; do not keep a
         // transient row that can visibly disappear when a later retained tick arrives.
         if (!incomingIsExchangeConfirmed && current.Any(t =>
-                t.Source == MarketTradeSource.IbkrGenericTick &&
+                t.Source == MarketTradeSource.RtTradeVolume &&
                 t.TimestampUtc.ToUnixTimeSeconds() == second))
             return current;
 
@@ -1794,10 +1794,10 @@ public sealed class InstrumentRuntimeCoordinator
             // Removes the earlier copy of the same trade so that the incoming one replaces it, not
             // duplicates it.
             if (IsSameTrade(existing, trade)) continue;
-            // An IbkrGenericTick print evicts the other-source prints of its own second. This is
+            // An RtTradeVolume print evicts the other-source prints of its own second. This is
             // the reverse of the early return above.
             if (incomingIsExchangeConfirmed &&
-                existing.Source != MarketTradeSource.IbkrGenericTick &&
+                existing.Source != MarketTradeSource.RtTradeVolume &&
                 existing.TimestampUtc.ToUnixTimeSeconds() == second) continue;
 
             // Uses >= so that a print tied on timestamp goes before the existing ones. This keeps

@@ -194,7 +194,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 			.All(state=>LastBrokerBar(state) is {} time && time>=close.AddSeconds(-5));
 
 	private static DateTimeOffset? LastBrokerBar(InstrumentRuntimeState state)
-		=> state.Bars.FirstOrDefault(item=>item.Source==MarketTradeSource.Trades) is {} bar ? bar.TimestampUtc : null;
+		=> state.Bars.FirstOrDefault(item=>item.Source==MarketTradeSource.BrokerBars) is {} bar ? bar.TimestampUtc : null;
 
 	private AutoTradeDecision? Evaluate(ReplayEvent item,IReadOnlyList<InstrumentRuntimeState> states,AutoTradeGate gate,Func<string,bool> occupied,InstrumentRuntimeState? source,InstrumentRuntimeState? benchmark,RelativeStrengthPoint? marketPoint)
 	{

@@ -160,7 +160,7 @@ public sealed class MarketSessionMarkers
     /// Only a complete midpoint bar stamped exactly at the bell with a positive close is accepted.
     /// </summary>
     private static bool IsIndexBar(RealtimeBarSnapshot bar, DateTimeOffset timestamp)
-        => bar.TimestampUtc == timestamp && bar.Source == MarketTradeSource.BestBidOfferMidpoint && !bar.IsPartial && bar.Close > 0m;
+        => bar.TimestampUtc == timestamp && bar.Source == MarketTradeSource.Midpoint && !bar.IsPartial && bar.Close > 0m;
 
     private sealed record Market(MarketPulseRole Role, string Symbol, string Label, TimeZoneInfo Zone, TimeOnly Open, TimeOnly Close);
 }

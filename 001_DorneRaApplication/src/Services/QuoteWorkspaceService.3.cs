@@ -53,7 +53,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
 
     private void ObserveUnconfirmedTransaction(TradePrint trade)
     {
-        if (trade.Source is not (MarketTradeSource.QuoteLast or MarketTradeSource.BarInferred)
+        if (trade.Source is not (MarketTradeSource.Last or MarketTradeSource.RtTradeVolume)
             || TradePricePolicy.Eligibility(trade) != TradePriceEligibility.Eligible
             || trade.Price <= 0m
             || trade.Size <= 0m)
@@ -112,7 +112,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         => left.Price == right.Price
            && left.Size == right.Size
            && (left.TimestampUtc == right.TimestampUtc
-               || (left.Source == MarketTradeSource.HistoricalTick || right.Source == MarketTradeSource.HistoricalTick)
+               || (left.Source == MarketTradeSource.HistoricalTicks || right.Source == MarketTradeSource.HistoricalTicks)
                   && (left.TimestampUtc - right.TimestampUtc).Duration() <= TimeSpan.FromSeconds(1));
 
     /// <summary>
@@ -121,7 +121,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// </summary>
     private static bool AlreadyConfirmed(TradePrint signal, TradePrint confirmed)
         => SameTapeExecution(signal, confirmed)
-           && (confirmed.Source != MarketTradeSource.HistoricalTick
+           && (confirmed.Source != MarketTradeSource.HistoricalTicks
                || signal.ReceivedAtUtc is null
                || confirmed.ReceivedAtUtc >= signal.ReceivedAtUtc);
 
@@ -145,7 +145,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// usable live or delayed last price, or when they match it.
     /// </summary>
     private static bool ShouldConfirmSignal(TradePrint signal, QuoteTick? quote)
-        => signal.Source == MarketTradeSource.BarInferred
+        => signal.Source == MarketTradeSource.RtTradeVolume
            || quote is not { Last: > 0m, LastSource: QuoteLastSource.Live or QuoteLastSource.Delayed }
            || MatchesIbLast(signal, quote);
 

@@ -195,7 +195,7 @@ internal sealed class SessionTradeStatistics
 
         internal void Apply(TradePrint trade, decimal size)
         {
-            var historical = trade.Source == MarketTradeSource.Historical;
+            var historical = trade.Source == MarketTradeSource.HistoricalTicks;
             // The first historical print for a second replaces everything live, and from then on
             // live prints for that second are ignored.
             if (historical && !_historical)
