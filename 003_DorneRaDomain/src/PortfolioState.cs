@@ -13,5 +13,9 @@ public enum PortfolioState
     Ready,
     Unavailable,
     Faulted,
-    Historical
+    Historical,
+    /// <summary>The last received data may be outdated; only a new start brings it back.</summary>
+    Stale,
+    /// <summary>Built from local records before any broker snapshot confirms it.</summary>
+    Unverified
 }

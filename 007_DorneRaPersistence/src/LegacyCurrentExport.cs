@@ -134,7 +134,7 @@ public sealed class LegacyCurrentExport
                     var p = snapshot.Portfolio ?? throw new InvalidDataException("Open and load an account in Accounts first.");
                     // Every readiness flag and a completion time must be present; a partial
                     // snapshot yields an error instead of a row with missing values.
-                    if (p.State != PortfolioState.SnapshotComplete || !p.ValuesComplete || !p.AccountReady
+                    if (p.State != PortfolioState.Ready || !p.ValuesComplete || !p.AccountReady
                         || string.IsNullOrWhiteSpace(p.Account) || p.CompletedAtUtc is null)
                         throw new InvalidDataException("A complete ready account value snapshot is required.");
                     notes.Add("Account value currency labels in this capture: " + string.Join(", ", p.Values

@@ -79,8 +79,8 @@ public static class AccountStopRiskCalculator
         // not lie in the future, and not be older than MaxAccountAge.
         if (session.State != BrokerConnectionState.Connected || session.ConnectedAtUtc is null
             || portfolio.Account != proposed.Account || ledger.Account != proposed.Account || portfolio.Connection != BrokerConnectionIdentity.From(session).Key
-            || ledger.Connection != portfolio.Connection || portfolio.State != PortfolioState.Complete || !portfolio.AccountReady
-            || !portfolio.PositionsComplete || !portfolio.ValuesComplete || ledger.State != TradingLedgerState.Current
+            || ledger.Connection != portfolio.Connection || portfolio.State != PortfolioState.Ready || !portfolio.AccountReady
+            || !portfolio.PositionsComplete || !portfolio.ValuesComplete || ledger.State != TradingLedgerState.Ready
             || !ledger.OpenOrdersComplete || !ledger.CompletedOrdersComplete || !ledger.ExecutionsComplete
             || portfolio.StartedAtUtc is null || portfolio.StartedAtUtc < session.ConnectedAtUtc || portfolio.StartedAtUtc > now
             || ledger.StartedAtUtc is null || ledger.StartedAtUtc < session.ConnectedAtUtc || ledger.StartedAtUtc > now

@@ -153,7 +153,7 @@ public static class BracketProtectionEvaluator
                     "Recorded terminal legs and reconciled executions leave no bracket exposure. This is historical evidence, not the current account position.");
             }
 
-            if (ledger.State != TradingLedgerState.Live || !ledger.OpenOrdersComplete
+            if (ledger.State != TradingLedgerState.Ready || !ledger.OpenOrdersComplete
                 || !ledger.ExecutionsComplete || !ledger.CompletedOrdersComplete
                 || legs.Any(item => !item.ObservedInCurrentSnapshot)
                 || liquidationOrders.Concat(protectionOrders).Any(item => !item.ObservedInCurrentSnapshot))

@@ -35,8 +35,8 @@ public static class ObservationAccountCapture
         // marked Invalid so later completeness checks reject it.
         return context! with
         {
-            Portfolio = context!.Portfolio with { State = PortfolioState.Invalid },
-            Ledger = context.Ledger with { State = TradingLedgerState.Invalid }
+            Portfolio = context!.Portfolio with { State = PortfolioState.Faulted },
+            Ledger = context.Ledger with { State = TradingLedgerState.Faulted }
         };
     }
 }

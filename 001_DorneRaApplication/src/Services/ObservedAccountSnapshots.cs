@@ -19,9 +19,9 @@ public static class ObservedAccountSnapshots
 		&& portfolio.Account == account
 		&& ledger.Account == account
 		&& portfolio.Connection == ledger.Connection
-		&& portfolio.State == PortfolioState.Complete
+		&& portfolio.State == PortfolioState.Ready
 		&& portfolio is { AccountReady: true, ValuesComplete: true, PositionsComplete: true }
-		&& ledger.State == TradingLedgerState.Complete
+		&& ledger.State == TradingLedgerState.Ready
 		&& ledger is { OpenOrdersComplete: true, CompletedOrdersComplete: true, ExecutionsComplete: true }
 		&& Fresh(portfolio.StartedAtUtc, portfolio.LastReceivedAtUtc, now, maxAge)
 		&& Fresh(ledger.StartedAtUtc, ledger.LastReceivedAtUtc, now, maxAge);

@@ -27,7 +27,7 @@ public static class ObservedOrderTicketProjection
 			|| ledger.Connection != BrokerConnectionIdentity.From(session).Key
 			|| ledger.Account != selected.Order.Account
 			|| !session.ManagedAccounts.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Contains(ledger.Account)
-			|| ledger.State != TradingLedgerState.Complete || !ledger.OpenOrdersComplete
+			|| ledger.State != TradingLedgerState.Ready || !ledger.OpenOrdersComplete
 			|| !ledger.CompletedOrdersComplete || !ledger.ExecutionsComplete
 			|| ledger.StartedAtUtc is not { } startedAt || startedAt < connectedAt
 			|| ledger.LastReceivedAtUtc is not { } receivedAt || receivedAt < startedAt

@@ -69,7 +69,7 @@ public static class OrderRiskValidator
         // The snapshot must belong to this account and to this host, port and client connection.
         // It must also have started after the current connect, so data from a previous session is
         // not used.
-        if (portfolio.State != PortfolioState.Completed ||
+        if (portfolio.State != PortfolioState.Ready ||
             !portfolio.AccountReady ||
             !portfolio.ValuesComplete ||
             !portfolio.PositionsComplete ||
@@ -84,7 +84,7 @@ public static class OrderRiskValidator
             portfolioAt > context.NowUtc) {
             reasons.Add("Account data is missing, stale or future-dated.");
         }
-        if (ledger.State != TradingLedgerState.Completed ||
+        if (ledger.State != TradingLedgerState.Ready ||
             !ledger.OpenOrdersComplete ||
             !ledger.CompletedOrdersComplete ||
             !ledger.ExecutionsComplete ||

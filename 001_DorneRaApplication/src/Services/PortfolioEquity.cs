@@ -85,7 +85,7 @@ public static class PortfolioEquityHistory
             if (entry.Kind == PortfolioEventKind.Connection) Cut(time, entry.Account == input.Account ? "New account snapshot; continuity must be re-established." : "Another account was selected on this connection.");
             // Points come only from a complete snapshot; losing one after it was complete is a
             // break, while an account that never completed is skipped silently.
-            if (lastState is not { State: PortfolioState.Snapshot }) { if (previous is { State: PortfolioState.Snapshot }) Cut(time, "Account snapshot is unavailable or incomplete."); continue; }
+            if (lastState is not { State: PortfolioState.Ready }) { if (previous is { State: PortfolioState.Ready }) Cut(time, "Account snapshot is unavailable or incomplete."); continue; }
             // Events from an older generation or from another account on the same connection
             // update state but yield no points.
             if (entry.Generation != lastState.Generation || entry.Account != input.Account) continue;
@@ -93,7 +93,7 @@ public static class PortfolioEquityHistory
                 Cut(time, "Reported account currency changed; no conversion was inferred.");
             // Right after a snapshot completes, every NetLiquidation value in it is taken at once;
             // afterwards only an incoming NetLiquidation account update adds a point.
-            var completed = previous is not { State: PortfolioState.Snapshot };
+            var completed = previous is not { State: PortfolioState.Ready };
             var equityValues = completed
                 ? lastState.Values.Where(value => value.Key == "NetLiquidation")
                 : entry.Kind == PortfolioEventKind.Account && entry.Value?.Key == "NetLiquidation" ? new[] { entry.Value } : Enumerable.Empty<AccountValue>();
@@ -124,7 +124,7 @@ public static class PortfolioEquityHistory
         }
         // The first failing condition wins, so an incomplete final state takes precedence over
         // having no points or a stale last value.
-        var status = lastState is not { State: PortfolioState.Snapshot } ? "Last account state is unavailable or incomplete; historical observations only."
+        var status = lastState is not { State: PortfolioState.Ready } ? "Last account state is unavailable or incomplete; historical observations only."
             : points.Count == 0 ? "No usable NetLiquidation observation in the captured prefix."
             : input.PositionUtc - points[^1].ValueReceivedAtUtc > maximumGap ? "Last NetLiquidation observation is older than the configured gap; no value is extrapolated."
             : peaks.Count == 0 ? "Last NetLiquidation observation is unusable; historical observations only." : "Observed account value at the captured prefix; cash-flow effects are not separated.";

@@ -36,7 +36,7 @@ public static class PortfolioProjection
       // Events from another generation or account are dropped, so a superseded session cannot
       // change the view. None and Historical snapshots stay frozen until a Started event arrives.
       if (snapshot.Generation != item.Generation || snapshot.Account != item.Account
-         || snapshot.State is PortfolioState.None or PortfolioState.Historical)
+         || snapshot.State is PortfolioState.Empty or PortfolioState.Historical)
       {
          return snapshot;
       }
@@ -183,7 +183,7 @@ public static class PortfolioProjection
       var complete = next.ValuesComplete && next.PositionsComplete && next.AccountReady;
       return next with
       {
-         State = complete ? PortfolioState.Current : PortfolioState.Loading,
+         State = complete ? PortfolioState.Ready : PortfolioState.Loading,
          CompletedAtUtc = complete
             ? next.CompletedAtUtc ?? item.ReceivedAtUtc : null,
          Message = complete
@@ -198,7 +198,7 @@ public static class PortfolioProjection
       DateTimeOffset now)
    {
       if (pnl is null) return "No recorded P&L response.";
-      if (snapshot.State is not (PortfolioState.Loading or PortfolioState.Current))
+      if (snapshot.State is not (PortfolioState.Loading or PortfolioState.Ready))
       {
          return "Historical / unavailable account snapshot.";
       }

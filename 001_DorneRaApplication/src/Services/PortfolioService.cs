@@ -48,15 +48,15 @@ public sealed class PortfolioService : IAsyncDisposable
                 return snapshot with {
                     State = ShutdownError is null ?
                         PortfolioState.Stale :
-                        PortfolioState.Error,
+                        PortfolioState.Faulted,
                     Message = ShutdownError is null ?
                         "Capture is stopping; recorded values are historical." :
                         "Capture shutdown failed: " + ShutdownError.Message
                 };
             // Requested and Complete rows are only trusted while the broker reports Connected.
             // Otherwise they are shown as Stale without changing the stored snapshot.
-            return snapshot.State is PortfolioState.Requested or
-                    PortfolioState.Complete &&
+            return snapshot.State is PortfolioState.Loading or
+                    PortfolioState.Ready &&
                    source.Snapshot.State != BrokerConnectionState.Connected ?
                 snapshot with {
                     State = PortfolioState.Stale,
@@ -137,7 +137,7 @@ public sealed class PortfolioService : IAsyncDisposable
             Account = _selected,
             Generation = Guid.NewGuid().ToString("N"),
             Connection = connection,
-            State = PortfolioState.Requested,
+            State = PortfolioState.Loading,
             StartedAtUtc = _clock.GetUtcNow(),
             Message = "Requesting complete account and position snapshots."
         };
@@ -197,12 +197,12 @@ public sealed class PortfolioService : IAsyncDisposable
                     }
                     var before = _snapshot;
                     var after = PortfolioProjection.Apply(before, item);
-                    if (after.State == PortfolioState.Complete) {
+                    if (after.State == PortfolioState.Ready) {
                         await store.SaveSnapshotAsync(after, _lifetime.Token);
                         // Reconciliation against the saved baseline runs only on the first
                         // transition to Complete. Clearing _previous stops later Complete events
                         // from reporting again.
-                        if (before.State != PortfolioState.Complete &&
+                        if (before.State != PortfolioState.Ready &&
                             _previous is { } previous) {
                             var report = Reconcile(previous, after);
                             after = after with { Message = after.Message + " " + report };
@@ -230,7 +230,7 @@ public sealed class PortfolioService : IAsyncDisposable
                 // The public Snapshot getter is used here, so a Stale or stopping overlay becomes
                 // part of the stored error state.
                 Volatile.Write(ref _snapshot, Snapshot with {
-                    State = PortfolioState.Error,
+                    State = PortfolioState.Faulted,
                     Message = "Portfolio journal/stream failed: " + failure.Message
                 });
                 // Journal and unsubscribe failures are ignored here so the original stream failure
@@ -276,7 +276,7 @@ public sealed class PortfolioService : IAsyncDisposable
             var session = source.Snapshot;
             if (session.State != BrokerConnectionState.Connected ||
                 !Accounts.Contains(_selected)) {
-                if (_snapshot.State is PortfolioState.Requested or PortfolioState.Complete)
+                if (_snapshot.State is PortfolioState.Loading or PortfolioState.Ready)
                     await InvalidateCoreAsync(PortfolioEventKind.Invalidated,
                         "IB connection/account unavailable. Displayed rows are last known values.",
                         cancellationToken);
@@ -292,7 +292,7 @@ public sealed class PortfolioService : IAsyncDisposable
             }
             // The 30-second limit is measured from StartedAtUtc. A capture that is still
             // incomplete becomes an Error and is never shown as an empty portfolio.
-            if (_snapshot.State == PortfolioState.Requested &&
+            if (_snapshot.State == PortfolioState.Loading &&
                 _clock.GetUtcNow() - _snapshot.StartedAtUtc > TimeSpan.FromSeconds(30)) {
                 await InvalidateCoreAsync(PortfolioEventKind.Error,
                     "Snapshot incomplete after 30 seconds. Refresh to retry; no empty portfolio is inferred.",
@@ -301,7 +301,7 @@ public sealed class PortfolioService : IAsyncDisposable
             }
         } catch (Exception failure) when (failure is not OperationCanceledException) {
             LastError = failure.Message;
-            _snapshot = _snapshot with { State = PortfolioState.Error, Message = failure.Message };
+            _snapshot = _snapshot with { State = PortfolioState.Faulted, Message = failure.Message };
         } finally { _gate.Release(); }
     }
     private async Task InvalidateCoreAsync(PortfolioEventKind kind, string message,

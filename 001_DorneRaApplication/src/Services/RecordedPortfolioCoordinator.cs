@@ -31,7 +31,7 @@ public sealed class RecordedPortfolioCoordinator
                 .ToArray())
                 _states[key] = _states[key] with
                 {
-                    State = PortfolioState.LastKnown,
+                    State = PortfolioState.Historical,
                     Message = "Another account/generation was selected. These are last recorded values.",
                 };
             // The snapshot is rebuilt from empty, discarding any earlier state under this key.

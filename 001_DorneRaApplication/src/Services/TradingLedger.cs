@@ -37,7 +37,7 @@ public sealed class TradingLedger
             StrategyPaperRefresh.Validate(progress);
             // Local records may create the header before any broker snapshot exists. They mark it
             // Unverified, and a later SnapshotStart replaces that header.
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -73,7 +73,7 @@ public sealed class TradingLedger
         {
             ScheduledCloseContract.Validate(item);
             var progress = item.ScheduledClose!;
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -101,7 +101,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Protection event identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -132,7 +132,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Liquidation event identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -154,7 +154,7 @@ public sealed class TradingLedger
         if (item.Kind is TradingEventKind.AmendmentRiskCheck)
         {
             OrderAmendmentRiskCheckValidator.Validate(item);
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -176,7 +176,7 @@ public sealed class TradingLedger
         if (item.Kind is TradingEventKind.RiskRejection)
         {
             OrderRiskRejectionContract.Validate(item);
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -203,7 +203,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Cancellation identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -230,7 +230,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Amendment identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -258,7 +258,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Intent identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -295,20 +295,20 @@ public sealed class TradingLedger
                 Account = item.Account,
                 Connection = item.Connection,
                 Generation = item.Generation,
-                State = TradingLedgerState.Receiving,
+                State = TradingLedgerState.Loading,
                 StartedAtUtc = item.ReceivedAtUtc,
                 LastReceivedAtUtc = item.ReceivedAtUtc,
                 Message = "Receiving open orders, completed orders and the executions available from IB."
             };
         }
-        else if (_header.State == TradingLedgerState.Pending)
+        else if (_header.State == TradingLedgerState.Empty)
         {
             _header = new TradingLedgerSnapshot
             {
                 Account = item.Account,
                 Connection = item.Connection,
                 Generation = item.Generation,
-                State = TradingLedgerState.Failed,
+                State = TradingLedgerState.Faulted,
                 Message = "No start of snapshot was recorded for this ledger."
             };
         }
@@ -390,19 +390,19 @@ public sealed class TradingLedger
             case TradingEventKind.SnapshotOrdersEnd:
                 // End markers count only while receiving or already completed. After Stale or
                 // Failed they are ignored, so a broken snapshot cannot be promoted to Completed.
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { OpenOrdersComplete = true };
                 }
                 break;
             case TradingEventKind.SnapshotCompletedOrdersEnd:
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { CompletedOrdersComplete = true };
                 }
                 break;
             case TradingEventKind.SnapshotExecutionsEnd:
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { ExecutionsComplete = true };
                 }
@@ -411,19 +411,19 @@ public sealed class TradingLedger
                 _header = _header with { State = TradingLedgerState.Stale, Message = item.Message };
                 break;
             case TradingEventKind.Error:
-                _header = _header with { State = TradingLedgerState.Failed, Message = item.Message };
+                _header = _header with { State = TradingLedgerState.Faulted, Message = item.Message };
                 break;
         }
         // The snapshot becomes Completed only once all three end markers have arrived within this
         // generation, in any order.
-        if (_header.State == TradingLedgerState.Receiving
+        if (_header.State == TradingLedgerState.Loading
             && _header.OpenOrdersComplete
             && _header.CompletedOrdersComplete
             && _header.ExecutionsComplete)
         {
             _header = _header with
             {
-                State = TradingLedgerState.Completed,
+                State = TradingLedgerState.Ready,
                 Message = "IB snapshot received. Execution history is limited to what IB returned; absent orders are not inferred cancelled. Refresh to discover other clients' orders."
             };
         }
