@@ -183,7 +183,7 @@ public sealed class OfficialQuoteAccumulator {
             if (_components.HaltState is { } haltAt && tick.TimestampUtc < haltAt) return Snapshot(instrumentKey, tick.TimestampUtc);
             _components = _components with { HaltState = tick.TimestampUtc };
             // Any halt code other than 0, 1 or 2 maps to Unknown.
-            HaltState = tick.Value switch { 0 => TradingHaltState.Active, 1 => TradingHaltState.Halted, 2 => TradingHaltState.HaltedNoGuarantee, _ => TradingHaltState.Unknown };
+            HaltState = tick.Value switch { 0 => TradingHaltState.NotHalted, 1 => TradingHaltState.GeneralHalt, 2 => TradingHaltState.VolatilityHalt, _ => TradingHaltState.Unknown };
         } else if (tick.Field is 46) Shortable = StableNumerics.ToDecimal(tick.Value);
         return Snapshot(instrumentKey, tick.TimestampUtc);
     }

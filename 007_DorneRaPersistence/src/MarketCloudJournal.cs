@@ -56,7 +56,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
             if (haltStart is { } start && boundary.Key > from && start < to)
                 intervals.Add(new(start < from ? from : start, boundary.Key < to ? boundary.Key : to, state));
             state = boundary.Value;
-            haltStart = state is TradingHaltState.NotTradable or TradingHaltState.OutsideActiveTradingHours
+            haltStart = state is TradingHaltState.GeneralHalt or TradingHaltState.VolatilityHalt
                 ? boundary.Key : null;
         }
         if (haltStart is { } open && open < observedEnd)

@@ -224,7 +224,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	/// Outside a market scan only a confirmed un-halted quote counts; a market scan also accepts an
 	/// unknown halt state.
 	/// </summary>
-	private bool CanMeasureReference(InstrumentRuntimeState state) => state.Quote?.HaltState == TradingHaltState.None || _marketScan && state.Quote?.HaltState == TradingHaltState.Unknown;
+	private bool CanMeasureReference(InstrumentRuntimeState state) => state.Quote?.HaltState == TradingHaltState.NotHalted || _marketScan && state.Quote?.HaltState == TradingHaltState.Unknown;
 
 	/// <summary>Expose extreme-aware inputs for the same foundation-backed scan rows.</summary>
 	public IReadOnlyList<AutoTradeCandidateInput> ReadInputs(IReadOnlyList<InstrumentRuntimeState> states,DateTimeOffset now,Func<string,bool>? occupied=null)
@@ -246,7 +246,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 				// A high or low counts as recent only if it is not in the future and is younger
 				// than ExtremeLifetime.
 				bool Recent(DateTimeOffset? time)=>time is {} value&&value<=now&&now-value<_config.AutoTrade.ExtremeLifetime;
-				return new AutoTradeCandidateInput(instrument,_enabled.Contains(state.Instrument.StableKey)&&(!_marketScan||MarketSessionEligibility.Resolve(state.Instrument,now)==MarketSessionState.Open),Fresh(state,now),quote?.HaltState==TradingHaltState.None,occupied?.Invoke(state.Instrument.StableKey)==true,quote?.Last??decimal.Zero,quote?.Bid??decimal.Zero,quote?.Ask??decimal.Zero,point?.Delta,Recent(extreme?.HighAt),Recent(extreme?.LowAt),quote?.Shortable,quote?.ShortableShares,_liquidity.Snapshot(state.Instrument.StableKey,now,_config.AutoTrade.MaximumTrendAge),
+				return new AutoTradeCandidateInput(instrument,_enabled.Contains(state.Instrument.StableKey)&&(!_marketScan||MarketSessionEligibility.Resolve(state.Instrument,now)==MarketSessionState.Open),Fresh(state,now),quote?.HaltState==TradingHaltState.NotHalted,occupied?.Invoke(state.Instrument.StableKey)==true,quote?.Last??decimal.Zero,quote?.Bid??decimal.Zero,quote?.Ask??decimal.Zero,point?.Delta,Recent(extreme?.HighAt),Recent(extreme?.LowAt),quote?.Shortable,quote?.ShortableShares,_liquidity.Snapshot(state.Instrument.StableKey,now,_config.AutoTrade.MaximumTrendAge),
 					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity=="")?.Direction??AutoTradeGroupDirection.Mixed,
 					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity==row.Classification.Activity.Trim())?.Direction??AutoTradeGroupDirection.Mixed);
 			})

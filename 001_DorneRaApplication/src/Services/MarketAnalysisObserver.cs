@@ -63,18 +63,18 @@ public sealed class MarketAnalysisObserver
                 && (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Live
                 && QuoteFreshness.Fresh(timestamp, nowUtc, TimeSpan.FromSeconds(30))
                 && timestamp >= haltOccurred
-                && quote.HaltState is TradingHaltState.NotHalted or TradingHaltState.VolatilityHalted or TradingHaltState.TradingHalted)
+                && quote.HaltState is TradingHaltState.NotHalted or TradingHaltState.VolatilityHalt or TradingHaltState.GeneralHalt)
             {
                 if (quote.HaltState != operationalHalt)
                 {
-                    if (quote.HaltState is TradingHaltState.VolatilityHalted or TradingHaltState.TradingHalted)
+                    if (quote.HaltState is TradingHaltState.VolatilityHalt or TradingHaltState.GeneralHalt)
                     {
                         Add(MarketAnalysisKind.HaltStarted, timestamp!.Value,
-                            quote.HaltState == TradingHaltState.VolatilityHalted
+                            quote.HaltState == TradingHaltState.VolatilityHalt
                                 ? "Volatility halt · trading suspended"
                                 : "Trading halt · trading suspended");
                     }
-                    else if (operationalHalt is TradingHaltState.VolatilityHalted or TradingHaltState.TradingHalted)
+                    else if (operationalHalt is TradingHaltState.VolatilityHalt or TradingHaltState.GeneralHalt)
                     {
                         Add(MarketAnalysisKind.HaltResumed, timestamp!.Value, "Trading resumed · halt lifted");
                     }

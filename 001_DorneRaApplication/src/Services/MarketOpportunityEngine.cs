@@ -166,8 +166,8 @@ public sealed class MarketOpportunityEngine
         bool marketFresh=connected&&Fresh(fce,now)&&Fresh(ym,now)&&fce!=null&&ym!=null&&
             MarketSessionEligibility.Resolve(fce.Instrument,now)==MarketSessionState.Open&&
             MarketSessionEligibility.Resolve(ym.Instrument,now)==MarketSessionState.Open&&
-            fce.Quote?.HaltState is not TradingHaltState.Halted and not TradingHaltState.Unknown&&
-            ym.Quote?.HaltState is not TradingHaltState.Halted and not TradingHaltState.Unknown;
+            fce.Quote?.HaltState is not TradingHaltState.GeneralHalt and not TradingHaltState.Unknown&&
+            ym.Quote?.HaltState is not TradingHaltState.GeneralHalt and not TradingHaltState.Unknown;
         var inputs=_auto?.ReadInputs(states,now)??[];
         var blockers=new List<MarketScanBlocker>();
         if(!connected)blockers.Add(new("session-unavailable","","Market session disconnected or paused"));
@@ -179,7 +179,7 @@ public sealed class MarketOpportunityEngine
             // The anchor blocker applies to the FCE row only; YM is checked for session, freshness
             // and halt.
             if(_auto?.ReadTrend(row,now)==null&&row==fce)blockers.Add(new("reference-anchor-missing",row.Instrument.StableKey,_auto?.DescribeAnchor(row.Instrument,now)??"Reference anchor unavailable"));
-            if(row.Quote?.HaltState==TradingHaltState.Halted)blockers.Add(new("reference-halted",row.Instrument.StableKey,$"{row.Instrument.DisplaySymbol}: trading suspended"));
+            if(row.Quote?.HaltState==TradingHaltState.GeneralHalt)blockers.Add(new("reference-halted",row.Instrument.StableKey,$"{row.Instrument.DisplaySymbol}: trading suspended"));
         }
         var auto=_autoDecision;
         // Regime-undetermined is reported only when nothing else already blocks.
@@ -218,7 +218,7 @@ public sealed class MarketOpportunityEngine
                 // same extreme yields the same id and is notified once per day.
                 strategySignalId=SignalId("autotrade-selection-v1",state.Instrument,auto.Direction,trigger.Value);
             }
-            if(!connected||!marketFresh||!Fresh(state,now)||state.Quote is null||state.Quote.HaltState==TradingHaltState.Halted)
+            if(!connected||!marketFresh||!Fresh(state,now)||state.Quote is null||state.Quote.HaltState==TradingHaltState.GeneralHalt)
             {
                 currentState=MarketOpportunityState.Blocked;
                 reasons.Add(!connected?"Market session disconnected or paused":"Quote, market reference or halt state is unavailable / stale");
@@ -247,9 +247,9 @@ public sealed class MarketOpportunityEngine
             return row;
         }).ToArray();
         // The FTF block is Ready for two minutes after its decision became available, only when
-        // both legs are fresh and explicitly Trading; any other halt state blocks.
+        // both legs are fresh and explicitly NotHalted; any other halt state blocks.
         MarketOpportunityState blockState=_ftfDecision!=null
-            ?marketFresh&&fce?.Quote?.HaltState==TradingHaltState.Trading&&ym?.Quote?.HaltState==TradingHaltState.Trading
+            ?marketFresh&&fce?.Quote?.HaltState==TradingHaltState.NotHalted&&ym?.Quote?.HaltState==TradingHaltState.NotHalted
                 ?_ftfDecision.Reason==FutureTrendDecisionReason.Passed?(now>=_ftfDecision.AvailableAtUtc.AddMinutes(2)?MarketOpportunityState.Expired:MarketOpportunityState.Ready):MarketOpportunityState.Blocked
                 :MarketOpportunityState.Blocked
             :MarketOpportunityState.Watching;
@@ -258,9 +258,9 @@ public sealed class MarketOpportunityEngine
         var futureReasons=new List<string>();
         foreach(var futureState in new[]{fce,ym}.OfType<InstrumentRuntimeState>())
         {
-            // Trading, Halted and VolatilityPause are treated as an observed suspension status;
+            // NotHalted, GeneralHalt and VolatilityHalt are treated as an observed suspension status;
             // anything else, including no quote, adds a blocker.
-            if(futureState.Quote?.HaltState is not (TradingHaltState.Trading or TradingHaltState.Halted or TradingHaltState.VolatilityPause))
+            if(futureState.Quote?.HaltState is not (TradingHaltState.NotHalted or TradingHaltState.GeneralHalt or TradingHaltState.VolatilityHalt))
             {
                 string reason=$"FTF {futureState.Instrument.DisplaySymbol}: suspension {futureState.Quote?.HaltState?.ToString() ?? "unobserved"}; signal blocked";
                 futureReasons.Add(reason);
