@@ -20,4 +20,12 @@ public enum PortfolioEventKind
     /// connection remains authoritative and continues processing ordinary events.
     /// </summary>
     Capture,
+    /// <summary>Keep-alive from the broker; it changes no value.</summary>
+    Heartbeat,
+    /// <summary>Capture stopped; the last snapshot is kept but may be outdated.</summary>
+    Stopped,
+    /// <summary>The broker subscription began; a note only, no value.</summary>
+    SubscriptionStarted,
+    /// <summary>The broker subscription failed; a note only, no value.</summary>
+    SubscriptionFailed,
 }

@@ -90,7 +90,7 @@ internal sealed class BusinessCaptureReplay
 
     public static void Validate(PortfolioEvent item)
     {
-        if (item.Kind != PortfolioEventKind.RecordingCapture || item.Capture is null)
+        if (item.Kind != PortfolioEventKind.Capture || item.Capture is null)
         {
             throw new InvalidDataException("Unexpected portfolio capture metadata.");
         }
@@ -103,7 +103,7 @@ internal sealed class BusinessCaptureReplay
 
     public static void Validate(TradingEvent item)
     {
-        if (item.Kind != TradingEventKind.RecordingCapture || item.Capture is null)
+        if (item.Kind != TradingEventKind.Capture || item.Capture is null)
         {
             throw new InvalidDataException("Unexpected trading capture metadata.");
         }
@@ -412,7 +412,7 @@ internal sealed class BusinessCaptureWriter
                     Account = "$capture",
                     Connection = "$capture",
                     Generation = _segment,
-                    Kind = TradingEventKind.RecordingCapture,
+                    Kind = TradingEventKind.Capture,
                     ReceivedAtUtc = received,
                     Capture = capture,
                 })
@@ -422,7 +422,7 @@ internal sealed class BusinessCaptureWriter
                     Account = "$capture",
                     Connection = "$capture",
                     Generation = _segment,
-                    Kind = PortfolioEventKind.RecordingCapture,
+                    Kind = PortfolioEventKind.Capture,
                     ReceivedAtUtc = received,
                     Capture = capture,
                 });
@@ -493,7 +493,7 @@ internal static class BusinessJournalPayload
     {
         // Callers may never pass markers. Only BusinessCaptureWriter writes them, inside the
         // append transaction.
-        if (item.Capture is not null || item.Kind == PortfolioEventKind.RecordingCapture)
+        if (item.Capture is not null || item.Kind == PortfolioEventKind.Capture)
         {
             throw new InvalidDataException("Capture markers belong to the journal owner.");
         }
@@ -503,7 +503,7 @@ internal static class BusinessJournalPayload
 
     public static string Serialize(TradingEvent item)
     {
-        if (item.Capture is not null || item.Kind == TradingEventKind.RecordingCapture)
+        if (item.Capture is not null || item.Kind == TradingEventKind.Capture)
         {
             throw new InvalidDataException("Capture markers belong to the journal owner.");
         }

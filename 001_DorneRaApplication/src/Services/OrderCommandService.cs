@@ -366,7 +366,7 @@ public sealed partial class OrderCommandService(
             Change = change, LinkedRiskAcknowledged = acknowledged, Context = captured, ExpectedReview = expected });
         (OrderAmendmentPlan plan, OrderAmendmentRiskReport report) = EvaluateAmendmentRiskCheck(check);
         check = check with { Report = report };
-        var ev = new TradingEvent { Id = check.Id, Kind = TradingEventKind.AmendmentRiskCheck,
+        var ev = new TradingEvent { Id = check.Id, Kind = TradingEventKind.OrderAmendmentRiskChecked,
             Account = check.Parent.Plan.Draft.Account, Connection = BrokerConnectionIdentity.From(captured.Session).Key,
             Generation = "amend-risk:" + check.Id, ReceivedAtUtc = captured.NowUtc, AmendmentRiskCheck = check,
             Message = report.Allowed ? "Amendment risk check passed; this is not broker acceptance." : string.Join("\n", report.Reasons) };

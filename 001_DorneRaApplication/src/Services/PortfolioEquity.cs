@@ -27,9 +27,9 @@ public static class PortfolioEquityHistory
                 var key = (eventFrame.Account, eventFrame.Generation);
                 // The latest connection event per account and generation decides which connection
                 // later account events belong to.
-                if (eventFrame.Kind == PortfolioEventKind.Connection) connections[key] = eventFrame.Connection;
+                if (eventFrame.Kind == PortfolioEventKind.SnapshotStarted) connections[key] = eventFrame.Connection;
                 // Without a matching recorded connection, an account alone is not enough to join replay history.
-                if ((eventFrame.Kind == PortfolioEventKind.Connection && eventFrame.Connection == connection) ||
+                if ((eventFrame.Kind == PortfolioEventKind.SnapshotStarted && eventFrame.Connection == connection) ||
                     (eventFrame.Account == account && connections.GetValueOrDefault(key) == connection))
                     inputs.Add(new(eventFrame, value.AvailableAtUtc));
             }
@@ -82,21 +82,21 @@ public static class PortfolioEquityHistory
             var previous = lastState;
             coordinator.Apply(new() { Kind = ReplayEventKind.Portfolio, Sequence = ordinal, AvailableAtUtc = entry.ReceivedAtUtc, SourceRecordingId = input.SourceRecordingId, Portfolio = entry });
             lastState = coordinator.Snapshot().FirstOrDefault(row => row.Portfolio.Account == input.Account && row.Portfolio.Connection == input.Connection)?.Portfolio;
-            if (entry.Kind == PortfolioEventKind.Connection) Cut(time, entry.Account == input.Account ? "New account snapshot; continuity must be re-established." : "Another account was selected on this connection.");
+            if (entry.Kind == PortfolioEventKind.SnapshotStarted) Cut(time, entry.Account == input.Account ? "New account snapshot; continuity must be re-established." : "Another account was selected on this connection.");
             // Points come only from a complete snapshot; losing one after it was complete is a
             // break, while an account that never completed is skipped silently.
             if (lastState is not { State: PortfolioState.Ready }) { if (previous is { State: PortfolioState.Ready }) Cut(time, "Account snapshot is unavailable or incomplete."); continue; }
             // Events from an older generation or from another account on the same connection
             // update state but yield no points.
             if (entry.Generation != lastState.Generation || entry.Account != input.Account) continue;
-            if (entry.Kind == PortfolioEventKind.Account && entry.Value?.Key == "Currency" && previous?.Values.FirstOrDefault(value => value.Key == "Currency" && value.Currency == entry.Value.Currency)?.RawValue != entry.Value.RawValue)
+            if (entry.Kind == PortfolioEventKind.AccountValue && entry.Value?.Key == "Currency" && previous?.Values.FirstOrDefault(value => value.Key == "Currency" && value.Currency == entry.Value.Currency)?.RawValue != entry.Value.RawValue)
                 Cut(time, "Reported account currency changed; no conversion was inferred.");
             // Right after a snapshot completes, every NetLiquidation value in it is taken at once;
             // afterwards only an incoming NetLiquidation account update adds a point.
             var completed = previous is not { State: PortfolioState.Ready };
             var equityValues = completed
                 ? lastState.Values.Where(value => value.Key == "NetLiquidation")
-                : entry.Kind == PortfolioEventKind.Account && entry.Value?.Key == "NetLiquidation" ? new[] { entry.Value } : Enumerable.Empty<AccountValue>();
+                : entry.Kind == PortfolioEventKind.AccountValue && entry.Value?.Key == "NetLiquidation" ? new[] { entry.Value } : Enumerable.Empty<AccountValue>();
             if (completed && !equityValues.Any()) Cut(time, "Complete snapshot contains no NetLiquidation observation.");
             foreach (var value in equityValues)
             {

@@ -19,7 +19,7 @@ public static class PortfolioProjection
    public static PortfolioSnapshot Apply(PortfolioSnapshot snapshot,
       PortfolioEvent item)
    {
-      if (item.Kind == PortfolioEventKind.Started)
+      if (item.Kind == PortfolioEventKind.SnapshotStarted)
       {
          // Started builds a fresh snapshot, discarding every value, position and P&L from the
          // previous generation.
@@ -49,11 +49,11 @@ public static class PortfolioProjection
             Message = "Waiting for the recorded reconciliation snapshot.",
          };
       }
-      if (item.Kind is PortfolioEventKind.Unavailable or PortfolioEventKind.ProtocolError)
+      if (item.Kind is PortfolioEventKind.Invalidated or PortfolioEventKind.Error)
       {
          return snapshot with
          {
-            State = item.Kind == PortfolioEventKind.ProtocolError
+            State = item.Kind == PortfolioEventKind.Error
                ? PortfolioState.Unavailable : PortfolioState.Stale,
             Message = item.Message,
          };
@@ -69,7 +69,7 @@ public static class PortfolioProjection
       var next = snapshot with { LastReceivedAtUtc = item.ReceivedAtUtc };
       switch (item.Kind)
       {
-         case PortfolioEventKind.Value:
+         case PortfolioEventKind.AccountValue:
             var value = item.Value ?? throw new InvalidDataException("Missing account value.");
             // Values are keyed by key and currency. A new value replaces the old one for that
             // pair, and the list stays sorted for stable display.
@@ -135,7 +135,7 @@ public static class PortfolioProjection
                next = next with { FlatPositionObservedAtUtcByConId = flatMoments };
             }
             break;
-         case PortfolioEventKind.Pnl:
+         case PortfolioEventKind.BrokerPnl:
             var pnl = item.Pnl ?? throw new InvalidDataException("Missing broker P&L.");
             if (pnl.ConId is null)
             {

@@ -154,7 +154,7 @@ public sealed class PortfolioService : IAsyncDisposable
                 Account = _selected,
                 Generation = _snapshot.Generation,
                 Connection = connection,
-                Kind = PortfolioEventKind.SubscriptionRequested,
+                Kind = PortfolioEventKind.SnapshotStarted,
                 ReceivedAtUtc = _clock.GetUtcNow()
             }, token);
             await source.SubscribePortfolioAsync(_selected, _snapshot.Generation,
@@ -190,7 +190,7 @@ public sealed class PortfolioService : IAsyncDisposable
                         continue;
                     // A connection change on the current capture triggers a resubscribe, unless
                     // shutdown has begun.
-                    if (item.Kind == PortfolioEventKind.ConnectionChanged) {
+                    if (item.Kind == PortfolioEventKind.ConnectionRestored) {
                         if (Volatile.Read(ref _stopping) == 0)
                             await SubscribeCoreAsync(_lifetime.Token);
                         continue;
@@ -209,7 +209,7 @@ public sealed class PortfolioService : IAsyncDisposable
                             await store.AppendAsync(new PortfolioEvent {
                                 Account = after.Account, Connection = after.Connection,
                                 Generation = after.Generation,
-                                Kind = PortfolioEventKind.SnapshotReconciled,
+                                Kind = PortfolioEventKind.Reconciliation,
                                 ReceivedAtUtc = _clock.GetUtcNow(), Message = report
                             }, _lifetime.Token);
                             _previous = null;

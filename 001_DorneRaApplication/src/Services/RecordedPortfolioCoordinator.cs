@@ -21,7 +21,7 @@ public sealed class RecordedPortfolioCoordinator
             _journal.Dequeue();
         var archiveKey = (source, entry.Account, entry.Generation);
 
-        if (entry.Kind == PortfolioEventKind.ConnectionStarted)
+        if (entry.Kind == PortfolioEventKind.SnapshotStarted)
         {
             _connections[archiveKey] = entry.Connection;
             // A new start on a connection demotes every other state of that journal on the same
@@ -46,7 +46,7 @@ public sealed class RecordedPortfolioCoordinator
             {
                 Account = entry.Account,
                 Generation = entry.Generation,
-                State = PortfolioState.NeedsSnapshot,
+                State = PortfolioState.Faulted,
                 Message = $"No start of snapshot was recorded for this generation. {entry.Message}",
             };
             return;
@@ -56,7 +56,7 @@ public sealed class RecordedPortfolioCoordinator
         // Entries for a generation other than the one held for this connection are ignored.
         if (_states.TryGetValue(stateKey, out var current) && current.Generation == entry.Generation)
             _states[stateKey] = entry.Kind is PortfolioEventKind.SubscriptionStarted
-                or PortfolioEventKind.SubscriptionRestarted or PortfolioEventKind.SubscriptionFailed
+                or PortfolioEventKind.ConnectionRestored or PortfolioEventKind.SubscriptionFailed
                 ? current with { Message = entry.Message }
                 : PortfolioProjection.Apply(current, entry);
     }

@@ -138,7 +138,7 @@ public sealed class ScheduledCloseService(
         var progress = new ScheduledCloseProgress(definition, occurrence, phase, now, message) { CommandId = commandId, Evidence = evidence };
         var tradingEvent = new TradingEvent
         {
-            Kind = TradingEventKind.ScheduledCloseProgress, Account = definition.CloseTarget!.Account, Connection = definition.CloseTarget.Connection,
+            Kind = TradingEventKind.ScheduledCloseChanged, Account = definition.CloseTarget!.Account, Connection = definition.CloseTarget.Connection,
             Generation = "scheduled-close:" + occurrence.Id, ReceivedAtUtc = progress.UpdatedAtUtc, ScheduledClose = progress, Message = message,
         };
         // The event is validated before it is appended, so an invalid event throws and nothing is

@@ -30,7 +30,7 @@ public sealed class TradingLedger
         // Every event is passed to the combined paper journal first, before any validation or
         // identity check here, so it also sees events that this method later rejects or ignores.
         _combinedPaper.Apply(item);
-        if (item.Kind is TradingEventKind.StrategyPaperProgress)
+        if (item.Kind is TradingEventKind.StrategyPaperChanged)
         {
             StrategyPaperContract.Validate(item);
             var progress = item.StrategyPaper!;
@@ -69,7 +69,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.ScheduledCloseProgress)
+        if (item.Kind is TradingEventKind.ScheduledCloseChanged)
         {
             ScheduledCloseContract.Validate(item);
             var progress = item.ScheduledClose!;
@@ -92,7 +92,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.ProtectionIntent)
+        if (item.Kind is TradingEventKind.OrderProtectionChanged)
         {
             var protection = item.Protection ?? throw new InvalidDataException("Missing protection.");
             OrderProtectionContract.Validate(protection);
@@ -123,7 +123,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.LiquidationIntent)
+        if (item.Kind is TradingEventKind.OrderLiquidationChanged)
         {
             var liquidation = item.Liquidation ?? throw new InvalidDataException("Missing liquidation.");
             OrderLiquidationContract.Validate(liquidation);
@@ -151,7 +151,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.AmendmentRiskCheck)
+        if (item.Kind is TradingEventKind.OrderAmendmentRiskChecked)
         {
             OrderAmendmentRiskCheckValidator.Validate(item);
             if (_header.State == TradingLedgerState.Empty)
@@ -173,7 +173,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.RiskRejection)
+        if (item.Kind is TradingEventKind.OrderRiskRejected)
         {
             OrderRiskRejectionContract.Validate(item);
             if (_header.State == TradingLedgerState.Empty)
@@ -196,7 +196,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.CancellationIntent)
+        if (item.Kind is TradingEventKind.OrderCancellationChanged)
         {
             var cancellation = item.Cancellation ?? throw new InvalidDataException("Missing recorded cancellation.");
             if (cancellation.Plan.Connection.Key != item.Connection || cancellation.Plan.Target.Order.Account != item.Account)
@@ -222,7 +222,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.AmendmentIntent)
+        if (item.Kind is TradingEventKind.OrderAmendmentChanged)
         {
             var amendment = item.Amendment ?? throw new InvalidDataException("Missing recorded amendment.");
             if (amendment.Plan.Connection.Key != item.Connection
@@ -249,7 +249,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.OrderIntent)
+        if (item.Kind is TradingEventKind.OrderIntentChanged)
         {
             var intent = item.Intent ?? throw new InvalidDataException("Missing recorded order intent.");
             OrderReconciliation.ValidateEvent(item);
@@ -281,7 +281,7 @@ public sealed class TradingLedger
         // A new snapshot may start for the same account and connection only. It resets the header,
         // including the three completion flags, but keeps orders, statuses and executions from
         // earlier generations.
-        if (item.Kind is TradingEventKind.SnapshotStart)
+        if (item.Kind is TradingEventKind.SnapshotStarted)
         {
             if (_header.Connection.Length > 0)
             {
@@ -322,7 +322,7 @@ public sealed class TradingLedger
         _header = _header with { LastReceivedAtUtc = item.ReceivedAtUtc };
         switch (item.Kind)
         {
-            case TradingEventKind.Order:
+            case TradingEventKind.OpenOrder:
                 var order = item.Order ?? throw new InvalidDataException("Missing order.");
                 if (order.Account != _header.Account) throw new InvalidDataException("Order account mismatch.");
                 var key = Key(order.PermanentId, order.ClientId, order.OrderId, item.Generation);
@@ -344,7 +344,7 @@ public sealed class TradingLedger
                 }
                 _orders[key] = (order, item.Generation);
                 break;
-            case TradingEventKind.Status:
+            case TradingEventKind.OrderStatus:
                 var status = item.OrderStatus ?? throw new InvalidDataException("Missing order status.");
                 var statusKey = Key(status.PermanentId, status.ClientId, status.OrderId, item.Generation);
                 // A status without a permanent ID is matched by client and order ID within the
@@ -387,7 +387,7 @@ public sealed class TradingLedger
                 var commission = item.Commission ?? throw new InvalidDataException("Missing commission.");
                 _commissions[commission.ExecutionId] = commission;
                 break;
-            case TradingEventKind.SnapshotOrdersEnd:
+            case TradingEventKind.OpenOrdersComplete:
                 // End markers count only while receiving or already completed. After Stale or
                 // Failed they are ignored, so a broken snapshot cannot be promoted to Completed.
                 if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
@@ -395,19 +395,19 @@ public sealed class TradingLedger
                     _header = _header with { OpenOrdersComplete = true };
                 }
                 break;
-            case TradingEventKind.SnapshotCompletedOrdersEnd:
+            case TradingEventKind.CompletedOrdersComplete:
                 if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { CompletedOrdersComplete = true };
                 }
                 break;
-            case TradingEventKind.SnapshotExecutionsEnd:
+            case TradingEventKind.ExecutionsComplete:
                 if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { ExecutionsComplete = true };
                 }
                 break;
-            case TradingEventKind.Staleness:
+            case TradingEventKind.Invalidated:
                 _header = _header with { State = TradingLedgerState.Stale, Message = item.Message };
                 break;
             case TradingEventKind.Error:
