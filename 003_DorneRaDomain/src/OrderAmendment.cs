@@ -48,12 +48,11 @@ public sealed record OrderAmendmentIntent
     public string Message { get; init; } = "";
 
     /// <summary>
-    /// Counts Draft and Blocked as pending along with the submission and confirmation states, so a
-    /// blocked amendment still reads as open; any state not listed, including one added later,
+    /// Counts Prepared as pending along with the claimed and sent states, so an amendment that a
+    /// check blocked still reads as open; any state not listed, including one added later,
     /// reads as not pending.
     /// </summary>
-    public bool IsPending => State is OrderAmendmentState.Draft
-        or OrderAmendmentState.PendingSubmission
-        or OrderAmendmentState.AwaitingConfirmation
-        or OrderAmendmentState.Blocked;
+    public bool IsPending => State is OrderAmendmentState.Prepared
+        or OrderAmendmentState.TransmissionClaimed
+        or OrderAmendmentState.SentAwaitingBroker;
 }

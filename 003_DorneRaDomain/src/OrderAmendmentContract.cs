@@ -173,7 +173,7 @@ public static partial class OrderAmendmentContract
             {
                 OrderAmendmentState.Prepared => OrderCancellationState.Prepared,
                 OrderAmendmentState.Discarded => OrderCancellationState.Discarded,
-                _ => OrderCancellationState.Transmitted
+                _ => OrderCancellationState.TransmissionClaimed
             },
             CreatedAtUtc = intent.CreatedAtUtc,
             UpdatedAtUtc = intent.UpdatedAtUtc,

@@ -11,8 +11,7 @@ public sealed record OrderCancellationIntent
     public PaperSessionConsent? PaperConfirmation { get; init; }
     public string Message { get; init; } = "";
     public bool IsPending => State is OrderCancellationState.Prepared
-        or OrderCancellationState.NeedsFreshBrokerEvidence
-        or OrderCancellationState.PendingPaperConfirmation
+        or OrderCancellationState.SentAwaitingBroker
         or OrderCancellationState.TransmissionClaimed;
 }
 

@@ -12,7 +12,7 @@ public sealed record OrderLiquidationIntent
     public decimal? ExecutedQuantity { get; init; }
     public decimal? RemainingExposure { get; init; }
     public string Message { get; init; } = "";
-    public bool IsPending => State is OrderLiquidationState.Prepared or OrderLiquidationState.ReadyToSend or OrderLiquidationState.Sending or OrderLiquidationState.Cancelling;
+    public bool IsPending => State is OrderLiquidationState.Prepared or OrderLiquidationState.TransmissionClaimed or OrderLiquidationState.SentAwaitingBroker;
     /// <summary>
     /// Any state other than Prepared, Discarded or StoppedBeforeSend counts as possibly sent, so
     /// new states default to "may have transmitted".

@@ -53,7 +53,7 @@ public static class ScheduledCloseContract
             occurrence.PlannedUtc > progress.UpdatedAtUtc || occurrence.UpdatedUtc > progress.UpdatedAtUtc ||
             occurrence.PlannedUtc == DateTimeOffset.MinValue ||
             (progress.Phase is not (ScheduledClosePhase.Occurrence or ScheduledClosePhase.Closed) &&
-             occurrence.State != SessionRunState.Pending) ||
+             occurrence.State != SessionRunState.Running) ||
             progress.Phase == ScheduledClosePhase.Closed && occurrence.State != SessionRunState.Completed ||
             progress.Message.Length > 8000)
             throw new InvalidDataException("Invalid scheduled close identity, phase or occurrence.");
@@ -65,8 +65,8 @@ public static class ScheduledCloseContract
             throw new InvalidDataException("Invalid scheduled or manual occurrence ID.");
         // These phases imply a command was actually issued, so a command ID must be present
         // exactly when one of them is recorded.
-        bool sent = progress.Phase is ScheduledClosePhase.Submitted or ScheduledClosePhase.AlreadyQuiet or
-            ScheduledClosePhase.RecoveryNeeded or ScheduledClosePhase.Rejected;
+        bool sent = progress.Phase is ScheduledClosePhase.CancellationPrepared or ScheduledClosePhase.CancellationObserved or
+            ScheduledClosePhase.LiquidationPrepared or ScheduledClosePhase.LiquidationObserved;
         if (sent != (!string.IsNullOrWhiteSpace(progress.CommandId)) || progress.CommandId?.Length > 100)
             throw new InvalidDataException("Scheduled close command reference does not match its phase.");
         ScheduledCloseEvidence? open = progress.Evidence;

@@ -19,7 +19,7 @@ public static class BracketProtectionEvaluator
             targetRemaining,
             [reason]);
 
-        if (intent.State is OrderIntentState.PrepareFailed or OrderIntentState.Unknown or OrderIntentState.Reconciling)
+        if (intent.State is OrderIntentState.StoppedBeforeSend or OrderIntentState.Prepared or OrderIntentState.Discarded)
             return Outcome(BracketProtectionState.NotTransmitted, "No transport call was recorded for this intention.");
 
         var plan = intent.Plan;

@@ -69,7 +69,7 @@ public sealed partial class OrderCommandService(
             // The first check runs before the claim is persisted, so a stale plan is refused while
             // nothing is durable yet.
             await CheckAmendmentUnchanged(parent, intent.Plan, intent.Id, cancellationToken, intent.Id,
-                OrderAmendmentRiskStage.PersistClaim);
+                OrderAmendmentRiskStage.BeforeClaim);
             DateTimeOffset claimedAt = _time.GetUtcNow();
             OrderAmendmentIntent claimed = intent with
             {
@@ -89,7 +89,7 @@ public sealed partial class OrderCommandService(
                 cancellationToken.ThrowIfCancellationRequested();
                 // Revalidate immediately before external I/O under the serialization lock.
                 await CheckAmendmentUnchanged(parent, intent.Plan, intent.Id, cancellationToken, intent.Id,
-                    OrderAmendmentRiskStage.Transport);
+                    OrderAmendmentRiskStage.BeforeTransport);
                 if (Consent != consent)
                     throw new InvalidOperationException("Paper confirmation expired or was disabled before amendment.");
                 // This flag is set before the call, so any exception from the call itself is
@@ -98,7 +98,7 @@ public sealed partial class OrderCommandService(
                 await orders.AmendOrderAsync(intent.Id, intent.Plan, cancellationToken);
                 sent = claimed with
                 {
-                    State = OrderAmendmentState.Sent,
+                    State = OrderAmendmentState.SentAwaitingBroker,
                     UpdatedAtUtc = _time.GetUtcNow(),
                     Message = "Native amendment call returned. Refresh the broker snapshot to observe the requested parameters; acceptance and executions remain separate."
                 };
@@ -115,7 +115,7 @@ public sealed partial class OrderCommandService(
                 Disarm();
                 sent = claimed with
                 {
-                    State = invoked ? OrderAmendmentState.Uncertain : OrderAmendmentState.Failed,
+                    State = invoked ? OrderAmendmentState.Uncertain : OrderAmendmentState.StoppedBeforeSend,
                     UpdatedAtUtc = _time.GetUtcNow(),
                     Message = (invoked ? "Amendment outcome uncertain. Reconcile with IB. " : "Stopped before the transport call. ") + exception.Message
                 };
@@ -154,7 +154,7 @@ public sealed partial class OrderCommandService(
             // Prepared, Discarded, Failed and finished states are not reconcilable. Only states
             // where a call may have happened are accepted.
             if (intent.State is not (OrderAmendmentState.TransmissionClaimed
-                or OrderAmendmentState.Sent or OrderAmendmentState.Uncertain))
+                or OrderAmendmentState.SentAwaitingBroker or OrderAmendmentState.Uncertain))
                 throw new InvalidOperationException("Select a transmitted or uncertain amendment.");
             OrderIntent parent = await Get(intent.Plan.ParentIntentId, cancellationToken);
             OrderRiskContext snapshot = await WithStoredIntents(cancellationToken);
@@ -218,8 +218,8 @@ public sealed partial class OrderCommandService(
                 RequireProtectionAmendmentResult(intent, source, snapshot);
             OrderAmendmentIntent reconciled = intent with
             {
-                State = terminal ? OrderAmendmentState.Cancelled
-                    : exitRebalance ? OrderAmendmentState.ExpectedChange : OrderAmendmentState.Reconciled,
+                State = terminal ? OrderAmendmentState.TerminalBeforeConfirmation
+                    : exitRebalance ? OrderAmendmentState.ObservedRebalancedQuantity : OrderAmendmentState.ObservedRequestedParameters,
                 UpdatedAtUtc = _time.GetUtcNow(),
                 Message = terminal ? "The exact order is terminal. This does not establish whether the amendment was accepted before termination; inspect executions and protections."
                     : exitRebalance ? "New exit executions changed the exposure. The accepted exit now matches that exposure with all other native parameters preserved. Recalculate any remaining repair; this does not prove that this request caused the change."
@@ -380,7 +380,7 @@ public sealed partial class OrderCommandService(
         // At the transport stage, the recorded report is compared with one built from a fresh
         // context. If account risk changed while the proof was being persisted, review runs again,
         // up to stabilityRetries more times (two by default), before stopping short of transport.
-        if (stage == OrderAmendmentRiskStage.Transport)
+        if (stage == OrderAmendmentRiskStage.BeforeTransport)
         {
             OrderRiskContext refreshed = await AmendmentContext(amendmentId, token);
             var current = EvaluateAmendmentRiskCheck(check with { Context = CaptureAmendmentRiskInputs(refreshed) }).Report;

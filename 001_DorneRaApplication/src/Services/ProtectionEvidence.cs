@@ -33,7 +33,7 @@ public static partial class ProtectionEvidence
             // The latest transmitted amendment by revision defines the expected stop and trail; a
             // field it leaves unset falls back to the target order's value.
             var amendment = ledger.Amendments.Where(item => item.Plan.ReplacementStop?.Id == intent.Id
-                && item.State == OrderAmendmentState.Transmitted)
+                && item.State == OrderAmendmentState.ObservedRequestedParameters)
                 .OrderByDescending(item => item.Plan.ReplacementRevision).FirstOrDefault();
             decimal? expectedStop = amendment is null
                 ? intent.Plan.StopPrice

@@ -27,7 +27,7 @@ public sealed class ScheduledCloseService(
     {
         if (definition.Action != SessionTaskAction.ScheduledClose || occurrence.State == SessionRunState.Completed)
             return Task.CompletedTask;
-        return Record(definition, occurrence, ScheduledClosePhase.Observed, occurrence.Message, null, null, token);
+        return Record(definition, occurrence, ScheduledClosePhase.Occurrence, occurrence.Message, null, null, token);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ public sealed class ScheduledCloseService(
             if (review.Evidence.OpenQuantity == 0m
                 && review.Evidence.Orders.All(OrderLiquidationContract.Terminal))
             {
-                await Record(definition, occurrence, ScheduledClosePhase.AlreadyFlat,
+                await Record(definition, occurrence, ScheduledClosePhase.Closed,
                     "All owned orders are terminal and the fresh account position is flat.", null, review.Evidence, token);
                 return;
             }
@@ -78,7 +78,7 @@ public sealed class ScheduledCloseService(
                 await WaitForTerminal(target.Account, cancellation.Plan.Target.Order.OrderReference,
                     cancellation.Plan.Target.Order.OrderId, cancellation.Plan.Target.Order.ClientId, token);
                 var reconciled = await _commands.ReconcileCancellationAsync(cancellation.Id, token);
-                await Record(definition, occurrence, ScheduledClosePhase.CancellationReconciled, reconciled.Message,
+                await Record(definition, occurrence, ScheduledClosePhase.CancellationObserved, reconciled.Message,
                     reconciled.Id, null, token);
             }
             else
@@ -94,7 +94,7 @@ public sealed class ScheduledCloseService(
                 await WaitForTerminal(target.Account, liquidation.Id, liquidation.Plan.Reservation.FirstOrderId,
                     liquidation.Plan.Connection.ClientId, token);
                 var result = await _commands.ReconcileLiquidationAsync(liquidation.Id, token);
-                await Record(definition, occurrence, ScheduledClosePhase.LiquidationReconciled, result.Message,
+                await Record(definition, occurrence, ScheduledClosePhase.LiquidationObserved, result.Message,
                     result.Id, null, token);
                 // Nonzero exposure after a terminal exit stops the run instead of looping into a
                 // second market exit.
@@ -133,7 +133,7 @@ public sealed class ScheduledCloseService(
         DateTimeOffset now = _clock.GetUtcNow();
         // Only AlreadyFlat marks the occurrence Completed; other phases record progress and leave
         // it running.
-        if (phase == ScheduledClosePhase.AlreadyFlat)
+        if (phase == ScheduledClosePhase.Closed)
             occurrence = occurrence with { State = SessionRunState.Completed, UpdatedUtc = now, Message = message };
         var progress = new ScheduledCloseProgress(definition, occurrence, phase, now, message) { CommandId = commandId, Evidence = evidence };
         var tradingEvent = new TradingEvent

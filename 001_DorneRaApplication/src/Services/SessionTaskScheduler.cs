@@ -81,7 +81,7 @@ public sealed class SessionTaskScheduler
                     // The id is the rule id plus the local date, so each rule yields at most one
                     // occurrence per local day and the claim stays idempotent across runners.
                     var occurrence = new SessionOccurrence($"{rule.Id}:{date:yyyy-MM-dd}", rule.Id, rule.Name, date, planned.Value,
-                        expired ? SessionRunState.Skipped : SessionRunState.Queued, expired ? "Catch-up window expired." : "Execution started; outcome pending.", now)
+                        expired ? SessionRunState.Skipped : SessionRunState.Running, expired ? "Catch-up window expired." : "Execution started; outcome pending.", now)
                     {
                         BackupTask = rule.Action == SessionTaskAction.WorkstationBackup ? rule : null,
                         WindowPositionsTask = rule.Action == SessionTaskAction.WindowPositionRestore ? rule : null
@@ -112,7 +112,7 @@ public sealed class SessionTaskScheduler
                 var expired = executionTime - candidate.Occurrence.PlannedUtc > TimeSpan.FromMinutes(candidate.Rule.MaximumLatenessMinutes);
                 var occurrence = candidate.Occurrence with
                 {
-                    State = expired ? SessionRunState.Skipped : SessionRunState.Queued,
+                    State = expired ? SessionRunState.Skipped : SessionRunState.Running,
                     Message = expired ? "Catch-up window expired." : "Execution started; outcome pending.",
                     UpdatedUtc = executionTime
                 };
@@ -184,7 +184,7 @@ public sealed class SessionTaskScheduler
             // scheduled date-based id.
             var occurrence = new SessionOccurrence(
                 "manual:" + Guid.NewGuid().ToString("N"), rule.Id, rule.Name,
-                DateOnly.FromDateTime(now.UtcDateTime), now, SessionRunState.Queued, "Manual execution started.", now)
+                DateOnly.FromDateTime(now.UtcDateTime), now, SessionRunState.Running, "Manual execution started.", now)
             {
                 BackupTask = rule.Action == SessionTaskAction.WorkstationBackup ? rule : null,
                 WindowPositionsTask = rule.Action == SessionTaskAction.WindowPositionRestore ? rule : null
@@ -217,13 +217,13 @@ public sealed class SessionTaskScheduler
             else { await _execute(rule, actionCancellation.Token); message = "Completed."; }
             // The success result is validated before being reported; a rejected backup receipt
             // falls into the failure path below.
-            Domain.ScheduledWorkstationBackup.ValidateOccurrence(occurrence with { State = SessionRunState.Succeeded, UpdatedUtc = _clock.GetUtcNow(), BackupResult = backup });
-            state = SessionRunState.Succeeded;
+            Domain.ScheduledWorkstationBackup.ValidateOccurrence(occurrence with { State = SessionRunState.Completed, UpdatedUtc = _clock.GetUtcNow(), BackupResult = backup });
+            state = SessionRunState.Completed;
         }
         catch (OperationCanceledException) when (actionCancellation.IsCancellationRequested)
         {
             backup = null;
-            state = SessionRunState.Cancelled;
+            state = SessionRunState.Interrupted;
             message = "Interrupted. Review the resulting state before retrying.";
         }
         catch (Exception exception)
