@@ -964,7 +964,7 @@ public sealed class InstrumentRuntimeCoordinator
             // that freshness restarts on the new connection.
             InstrumentFeedStatus AwaitNewConnection(InstrumentFeedStatus status) =>
                 status.State is InstrumentFeedStateKind.Inactive or
-                    InstrumentFeedStateKind.UnsupportedByBroker or
+                    InstrumentFeedStateKind.Unsupported or
                     InstrumentFeedStateKind.Error ? status :
                 status with
                 {
@@ -1523,7 +1523,7 @@ public sealed class InstrumentRuntimeCoordinator
     private InstrumentFeedStatus CreateSkippedFeedStatus(InstrumentFeedStatus current, string label) =>
         current with
         {
-            State = InstrumentFeedStateKind.UnsupportedByBroker,
+            State = InstrumentFeedStateKind.Unsupported,
             Message = label + " skipped: disabled by preference or broker capability.",
             LastChangedUtc = _clock.GetUtcNow()
         };
@@ -1575,7 +1575,7 @@ public sealed class InstrumentRuntimeCoordinator
         var state = TryResolveMarketDataTypeState(entry, out var marketDataTypeState)
             ? marketDataTypeState
             : IsUnsupportedDiagnostic(entry)
-                ? InstrumentFeedStateKind.UnsupportedByBroker
+                ? InstrumentFeedStateKind.Unsupported
                 : IsDelayedDiagnostic(entry)
                     ? InstrumentFeedStateKind.Delayed
                     : InstrumentFeedStateKind.Error;

@@ -78,7 +78,7 @@ public static class LegacyWeekViewProjection
                 // current weekday. Use the same quote-driven current session; observed
                 // prices/volume need not already have entered DailyBars.
                 if (!state.IsSubscribed || state.IsStale || state.Quote is not { } quote ||
-                    (quote.FeedState ?? state.QuoteStatus.State) != InstrumentFeedStateKind.Observed ||
+                    (quote.FeedState ?? state.QuoteStatus.State) != InstrumentFeedStateKind.Live ||
                     !QuoteFreshness.Fresh(quote.TimestampUtc, nowUtc, TimeSpan.FromDays(1)) ||
                     MarketAnalysisService.MarketDate(state.Instrument, quote.TimestampUtc) != today)
                     break;

@@ -175,7 +175,7 @@ public sealed class MarketAnalysisService
         (rule == QuoteFreshnessRule.Tradable
             ? quote.TimestampUtc <= now && QuoteFreshness.BarHeartbeat(state.Bars, now)
             : QuoteFreshness.Last(quote, now, maximumAge)) &&
-        (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Streaming;
+        (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Live;
 
     private static decimal? Percent(decimal? value, decimal? reference) =>
         value is null || reference is not > 0m ? null : (value.Value / reference.Value - 1m) * 100m;

@@ -101,7 +101,7 @@ public sealed class MarketOpportunityEngine
         ResolvedInstrument? existingDefinition=item.Kind==ReplayEventKind.Instrument?_runtime.GetState(item.InstrumentKey)?.Instrument:null;
         RecordedMarketProjection.Apply(_runtime,_removed,item);
         if(item.Quote is{} observedQuote)
-            _observedQuoteModes[item.InstrumentKey]=observedQuote.FeedState??_runtime.GetState(item.InstrumentKey)?.QuoteStatus.State??InstrumentFeedStateKind.Unsubscribed;
+            _observedQuoteModes[item.InstrumentKey]=observedQuote.FeedState??_runtime.GetState(item.InstrumentKey)?.QuoteStatus.State??InstrumentFeedStateKind.Inactive;
         // Only an unchanged pair is followed by these rebuild checks; a changed pair already
         // rebuilt the auto scanner inside ResolvePair.
         bool paired=ResolvePair();
@@ -292,7 +292,7 @@ public sealed class MarketOpportunityEngine
     /// from an earlier session never count. Bar7002 freshness uses the bar heartbeat; otherwise
     /// last-trade and book ages are checked separately.
     /// </summary>
-    bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Unsubscribed)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
+    bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Inactive)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
         &&(_settings.QuoteFreshness==QuoteFreshnessRule.Bar7002?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
     void NotifyReady(MarketOpportunitySnapshot snapshot)
     {

@@ -151,8 +151,8 @@ public static class OrderRiskValidator
         // Quote sizes are checked separately from prices. A zero bid or ask size fails even when
         // both prices are valid.
         if (market is not { IsSubscribed: true, IsStale: false, QuoteStatus.State:
-                InstrumentFeedStateKind.Healthy } ||
-            quote is not { FeedState: null or InstrumentFeedStateKind.Healthy } ||
+                InstrumentFeedStateKind.Live } ||
+            quote is not { FeedState: null or InstrumentFeedStateKind.Live } ||
             !QuoteFreshness.Book(quote, context.NowUtc,
                 policy.MaxQuoteAge, requireNbbo: true) ||
             quote.HaltState != TradingHaltState.NotHalted ||

@@ -252,7 +252,7 @@ public static class PortfolioProjection
       // Every input must be current and consistent. A quote in another currency, or older than 30
       // seconds, gives no estimate.
       if (quote is null || state is null || !state.IsSubscribed || state.IsStale
-         || state.QuoteStatus.State != InstrumentFeedStateKind.Current
+         || state.QuoteStatus.State != InstrumentFeedStateKind.Live
          || !QuoteFreshness.Last(quote, now, TimeSpan.FromSeconds(30)) || quote.Last <= 0m
          || marketMultiplier is not > 0m || currency.Length == 0
          || state.Instrument.Currency != currency)

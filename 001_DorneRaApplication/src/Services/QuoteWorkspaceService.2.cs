@@ -46,7 +46,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // Temporary depth is requested only when the saved preferences leave depth off and
                 // the feed has not been classified as unavailable. Otherwise the permanent
                 // subscription or the refusal already decides it.
-                if (visible && !state.Preferences.Feeds.DepthEnabled && state.DepthStatus.State != InstrumentFeedStateKind.Unavailable)
+                if (visible && !state.Preferences.Feeds.DepthEnabled && state.DepthStatus.State != InstrumentFeedStateKind.Unsupported)
                 {
                     _runtime.SetTemporaryDepthRequested(instrumentKey, true);
                 }
@@ -63,7 +63,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                     {
                         InstrumentKey = instrumentKey,
                         Feed = BrokerFeedKind.Depth,
-                        State = BrokerCapabilityClassifier.ClassifySubscriptionResult(result) ?? InstrumentFeedStateKind.Refused,
+                        State = BrokerCapabilityClassifier.ClassifySubscriptionResult(result) ?? InstrumentFeedStateKind.Unsupported,
                         ErrorCode = result.ErrorCode,
                         Message = result.Message,
                         LastObservedUtc = _timeProvider.GetUtcNow()
@@ -110,7 +110,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         {
             InstrumentKey = key,
             Feed = BrokerFeedKind.Depth,
-            State = InstrumentFeedStateKind.Unknown,
+            State = InstrumentFeedStateKind.Pending,
             Message = "Depth retry requested.",
             LastObservedUtc = _timeProvider.GetUtcNow()
         }, token);
@@ -628,7 +628,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             {
                 InstrumentKey = key,
                 Feed = BrokerFeedKind.Bars,
-                State = InstrumentFeedStateKind.Refused,
+                State = InstrumentFeedStateKind.Unsupported,
                 Message = error.Message,
                 LastObservedUtc = _timeProvider.GetUtcNow()
             });

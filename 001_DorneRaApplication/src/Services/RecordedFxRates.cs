@@ -61,10 +61,9 @@ public sealed class RecordedFxRates
                     (!status.IsSubscribed ||
                      status.IsStale ||
                      status.QuoteStatus.State is
-                        InstrumentFeedStateKind.Disconnected or
-                        InstrumentFeedStateKind.Stopped or
+                        InstrumentFeedStateKind.Inactive or
                         InstrumentFeedStateKind.Error or
-                        InstrumentFeedStateKind.NoData))
+                        InstrumentFeedStateKind.Unsupported))
                     _quotes.Remove(item.InstrumentKey);
             }
         }

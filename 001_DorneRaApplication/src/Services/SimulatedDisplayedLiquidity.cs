@@ -38,7 +38,7 @@ public sealed class SimulatedDisplayedLiquidity
     }
     public void Observe(ReplayEvent item)
     {
-        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Available) || quote.HaltState != TradingHaltState.NotHalted) return;
+        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Live) || quote.HaltState != TradingHaltState.NotHalted) return;
         var key = Identity(item.InstrumentKey);
         if (!_books.TryGetValue(key, out var book)) _books[key] = book = new Book();
         // A quote older than the book's latest is dropped whole and counts as stale for both of
@@ -68,7 +68,7 @@ public sealed class SimulatedDisplayedLiquidity
     /// <summary>Returns remaining unconsumed visible size at the current event's exact best quote.</summary>
     public decimal Available(ReplayEvent item, bool buy)
     {
-        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Available) || quote.HaltState != TradingHaltState.NotHalted) return 0;
+        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Live) || quote.HaltState != TradingHaltState.NotHalted) return 0;
         var price = buy ? item.Quote?.Ask : item.Quote?.Bid;
         // Capacity exists only if this exact event last wrote the level at the book's latest
         // timestamp with the same displayed size. Otherwise the result is zero.
