@@ -17,5 +17,11 @@ public enum SessionTaskAction
     ApplyPreset,
     CloseBracket,
     BackupWorkstation,
-    ApplyWindowPositions
+    ApplyWindowPositions,
+    /// <summary>Saves a snapshot of the workspace.</summary>
+    WorkspaceSnapshot,
+    /// <summary>Writes a diagnostic bundle.</summary>
+    DiagnosticBundle,
+    /// <summary>Restores the saved workspace layout.</summary>
+    LayoutRestore
 }

@@ -25,7 +25,7 @@ public sealed class ScheduledCloseService(
     /// </summary>
     public Task ObserveOccurrenceAsync(SessionTaskDefinition definition, SessionOccurrence occurrence, CancellationToken token = default)
     {
-        if (definition.Action != SessionTaskAction.ScheduledClose || occurrence.State == SessionRunState.Completed)
+        if (definition.Action != SessionTaskAction.CloseBracket || occurrence.State == SessionRunState.Completed)
             return Task.CompletedTask;
         return Record(definition, occurrence, ScheduledClosePhase.Occurrence, occurrence.Message, null, null, token);
     }

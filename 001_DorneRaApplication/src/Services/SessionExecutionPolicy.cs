@@ -21,13 +21,13 @@ public static class SessionExecutionPolicy
         if (manual)
         {
             SessionTaskAction action = rule.Action;
-            if (action != SessionTaskAction.ScheduledClose && action != SessionTaskAction.WorkstationBackup)
+            if (action != SessionTaskAction.CloseBracket && action != SessionTaskAction.BackupWorkstation)
                 return null;
             return "Only the execution computer (" + executor + ") runs scheduled closes and workstation backups.";
         }
         // Automatically, only reminders fire on non-executors; every other action is left to the
         // executor.
-        if (rule.Action != SessionTaskAction.Reminder)
+        if (rule.Action != SessionTaskAction.Notification)
             return "Executed by the execution computer (" + executor + ").";
         return null;
     }

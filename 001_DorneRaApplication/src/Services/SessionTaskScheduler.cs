@@ -59,7 +59,7 @@ public sealed class SessionTaskScheduler
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var instrument = instruments.FirstOrDefault(state => state.Instrument.StableKey.Equals(rule.InstrumentKey, StringComparison.OrdinalIgnoreCase))?.Instrument;
-                var zone = rule.Trigger == SessionTaskTrigger.AbsoluteTime
+                var zone = rule.Trigger == SessionTaskTrigger.LocalTime
                     ? MarketSessionResolver.ResolveTimeZone(rule.TimeZoneId)
                     : instrument is null ? null : MarketSessionResolver.ResolveTimeZone(instrument.TimeZoneId);
                 if (zone is null) continue;
@@ -83,8 +83,8 @@ public sealed class SessionTaskScheduler
                     var occurrence = new SessionOccurrence($"{rule.Id}:{date:yyyy-MM-dd}", rule.Id, rule.Name, date, planned.Value,
                         expired ? SessionRunState.Skipped : SessionRunState.Running, expired ? "Catch-up window expired." : "Execution started; outcome pending.", now)
                     {
-                        BackupTask = rule.Action == SessionTaskAction.WorkstationBackup ? rule : null,
-                        WindowPositionsTask = rule.Action == SessionTaskAction.WindowPositionRestore ? rule : null
+                        BackupTask = rule.Action == SessionTaskAction.BackupWorkstation ? rule : null,
+                        WindowPositionsTask = rule.Action == SessionTaskAction.ApplyWindowPositions ? rule : null
                     };
                     due.Add((rule, occurrence));
                 }
@@ -186,8 +186,8 @@ public sealed class SessionTaskScheduler
                 "manual:" + Guid.NewGuid().ToString("N"), rule.Id, rule.Name,
                 DateOnly.FromDateTime(now.UtcDateTime), now, SessionRunState.Running, "Manual execution started.", now)
             {
-                BackupTask = rule.Action == SessionTaskAction.WorkstationBackup ? rule : null,
-                WindowPositionsTask = rule.Action == SessionTaskAction.WindowPositionRestore ? rule : null
+                BackupTask = rule.Action == SessionTaskAction.BackupWorkstation ? rule : null,
+                WindowPositionsTask = rule.Action == SessionTaskAction.ApplyWindowPositions ? rule : null
             };
             if (await _store.TryClaimAsync(occurrence, cancellationToken)) await ExecuteClaimedAsync(rule, occurrence, cancellationToken);
         }
@@ -258,9 +258,9 @@ public sealed class SessionTaskScheduler
         {
             // A workstation backup changes the accepted action contract. A plan that
             // silently accepts that action under version 1 is too old to understand it.
-            if (rule.Action == SessionTaskAction.WorkstationBackup && plan.Version < 2)
+            if (rule.Action == SessionTaskAction.BackupWorkstation && plan.Version < 2)
                 throw new ArgumentException("Workstation backup tasks require session plan version 2.");
-            if (rule.Action == SessionTaskAction.WindowPositionRestore)
+            if (rule.Action == SessionTaskAction.ApplyWindowPositions)
             {
                 if (plan.Version < 3)
                     throw new ArgumentException("Window-position tasks require session plan version 3.");
@@ -273,12 +273,12 @@ public sealed class SessionTaskScheduler
             if (rule.RequiresReview && rule.Enabled) throw new ArgumentException("Review and save a recovered task before enabling it.");
             if (string.IsNullOrWhiteSpace(rule.Id) || rule.Id.Length > 100 || string.IsNullOrWhiteSpace(rule.Name) || rule.Name.Length > 120 || rule.Message.Length > 2000 ||
                 !Enum.IsDefined(rule.Action) || !Enum.IsDefined(rule.Trigger) || rule.MaximumLatenessMinutes is < 1 or > 1440 || rule.OffsetMinutes is < -1440 or > 1440 || rule.Weekdays is < 1 or > 127 ||
-                (rule.Trigger == SessionTaskTrigger.AbsoluteTime && (MarketSessionResolver.ResolveTimeZone(rule.TimeZoneId) is null || !TryParseLocalTime(rule.LocalTime, out _))))
+                (rule.Trigger == SessionTaskTrigger.LocalTime && (MarketSessionResolver.ResolveTimeZone(rule.TimeZoneId) is null || !TryParseLocalTime(rule.LocalTime, out _))))
                 throw new ArgumentException($"Invalid schedule settings for {rule.Name}.");
-            if ((rule.Trigger != SessionTaskTrigger.AbsoluteTime || rule.Action is SessionTaskAction.WorkspaceSnapshot or SessionTaskAction.DiagnosticBundle or SessionTaskAction.LayoutRestore) && string.IsNullOrWhiteSpace(rule.InstrumentKey)) throw new ArgumentException($"Select an instrument for {rule.Name}.");
-            if (rule.Action == SessionTaskAction.OpenPreset && string.IsNullOrWhiteSpace(rule.PresetId)) throw new ArgumentException("Select a preset.");
+            if ((rule.Trigger != SessionTaskTrigger.LocalTime || rule.Action is SessionTaskAction.WorkspaceSnapshot or SessionTaskAction.DiagnosticBundle or SessionTaskAction.LayoutRestore) && string.IsNullOrWhiteSpace(rule.InstrumentKey)) throw new ArgumentException($"Select an instrument for {rule.Name}.");
+            if (rule.Action == SessionTaskAction.ApplyPreset && string.IsNullOrWhiteSpace(rule.PresetId)) throw new ArgumentException("Select a preset.");
             // A close-orders target is checked only once the task has been reviewed.
-            if (rule.Action == SessionTaskAction.CloseOrders && !rule.RequiresReview)
+            if (rule.Action == SessionTaskAction.CloseBracket && !rule.RequiresReview)
                 DorneRa.Domain.ScheduledCloseContract.ValidateTarget(rule);
         }
     }
@@ -287,8 +287,8 @@ public sealed class SessionTaskScheduler
     public static SessionPlanDocument WithRequiredVersion(SessionPlanDocument plan) => plan.Version is not (1 or 2 or 3) ? plan : plan with
     {
         Version = Math.Max(plan.Version,
-            plan.Tasks.Any(t => t.Action == SessionTaskAction.WindowPositionRestore) ? 3 :
-            plan.Tasks.Any(t => t.Action == SessionTaskAction.WorkstationBackup)
+            plan.Tasks.Any(t => t.Action == SessionTaskAction.ApplyWindowPositions) ? 3 :
+            plan.Tasks.Any(t => t.Action == SessionTaskAction.BackupWorkstation)
                 ? 2 : 1)
     };
 
@@ -303,7 +303,7 @@ public sealed class SessionTaskScheduler
             return;
         ValidateTask(rule);
         // Window-position evidence must belong to the same reviewed task and carry no backup data.
-        if (rule.Action != SessionTaskAction.WindowPositionRestore ||
+        if (rule.Action != SessionTaskAction.ApplyWindowPositions ||
             rule.Id != occurrence.TaskId || rule.Name != occurrence.Name ||
             occurrence.BackupTask is not null || occurrence.BackupResult is not null)
             throw new ArgumentException("The window-position occurrence does not match its reviewed action.");
@@ -313,7 +313,7 @@ public sealed class SessionTaskScheduler
     public static DateTimeOffset? PlannedTime(SessionTaskDefinition rule, DateOnly date, ResolvedInstrument? instrument)
     {
         DateTimeOffset value;
-        if (rule.Trigger != SessionTaskTrigger.AbsoluteTime)
+        if (rule.Trigger != SessionTaskTrigger.LocalTime)
         {
             if (instrument is null)
                 return null;
@@ -322,7 +322,7 @@ public sealed class SessionTaskScheduler
                 return null;
             // Open uses the start of the first regular window and close the end of the last, so
             // split sessions trigger once per day.
-            value = rule.Trigger == SessionTaskTrigger.SessionOpen ? windows[0].StartUtc : windows[^1].EndUtc;
+            value = rule.Trigger == SessionTaskTrigger.MarketOpen ? windows[0].StartUtc : windows[^1].EndUtc;
         }
         else
         {
@@ -344,7 +344,7 @@ public sealed class SessionTaskScheduler
         value = value.AddMinutes(rule.OffsetMinutes);
         // The trading-day check uses the market date of the final shifted time, so an offset that
         // crosses midnight tests the day it actually lands on.
-        if (rule.Trigger == SessionTaskTrigger.AbsoluteTime && rule.RequireTradingDay && rule.InstrumentKey.Length > 0 &&
+        if (rule.Trigger == SessionTaskTrigger.LocalTime && rule.RequireTradingDay && rule.InstrumentKey.Length > 0 &&
             (instrument is null || MarketSessionResolver.GetRegularSessionWindows(instrument, MarketAnalysisService.MarketDate(instrument, value)).Count == 0))
             return null;
         return value;
