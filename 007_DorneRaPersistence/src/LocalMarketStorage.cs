@@ -59,7 +59,7 @@ public sealed class LocalMarketStorage(
             DateOnly? day = DateOnly.TryParseExact(Path.GetFileNameWithoutExtension(group.Key), "yyyy-MM-dd",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ? parsed : null;
             Guid? sourceId = null; long? head = null; string? journalWarning = null;
-            if (kind == LocalStorageKind.HistoricalJournal)
+            if (kind == LocalStorageKind.Journal)
                 try
                 {
                     (sourceId, head) = await JournalHead(group.Key, token).ConfigureAwait(false);
@@ -83,18 +83,18 @@ public sealed class LocalMarketStorage(
             // Order matters: any doubt (unreadable journal, no sync state, mismatched cursor)
             // yields Unknown before an upload is ever confirmed. An empty journal (head 0) with no
             // cursor counts as uploaded because there is nothing to send.
-            var upload = kind != LocalStorageKind.HistoricalJournal ? LocalUploadState.NotApplicable
-                : journalWarning != null || syncState is null || (cursor is not null && !synchronized) ? LocalUploadState.Unknown
-                : synchronized && cursor!.Sequence == head ? LocalUploadState.Uploaded
-                : cursor is null && sourceId.HasValue && head == 0 ? LocalUploadState.Uploaded
-                : current ? LocalUploadState.AwaitingUpload : LocalUploadState.NotRequested;
+            var upload = kind != LocalStorageKind.Journal ? LocalUploadState.NotApplicable
+                : journalWarning != null || syncState is null || (cursor is not null && !synchronized) ? LocalUploadState.Unverified
+                : synchronized && cursor!.Sequence == head ? LocalUploadState.Confirmed
+                : cursor is null && sourceId.HasValue && head == 0 ? LocalUploadState.Confirmed
+                : current ? LocalUploadState.Pending : LocalUploadState.NotEnrolled;
             // A source removed in the cloud, or a removal list that could not be fetched,
             // overrides any earlier confirmation so the file cannot be released on a stale upload
             // state.
-            if (kind == LocalStorageKind.HistoricalJournal
+            if (kind == LocalStorageKind.Journal
                 && (removedUnavailable || (sourceId.HasValue && removed?.Contains(sourceId.Value) == true)))
             {
-                upload = LocalUploadState.Unknown;
+                upload = LocalUploadState.Unverified;
                 journalWarning = removedUnavailable
                     ? "Copie cloud non vérifiable : connexion au serveur nécessaire avant libération sûre."
                     : "Cette source est concernée par une suppression cloud. Copie locale conservée, confirmation d’envoi invalidée.";
@@ -104,13 +104,13 @@ public sealed class LocalMarketStorage(
             var files = ExistingGroup(group.Key).Select(Snapshot).OfType<FileSnapshot>().ToArray();
             if (files.Length == 0) continue;
             var bytes = files.Sum(f => f.Bytes);
-            var warning = kind == LocalStorageKind.SettingsAndQueues ? "Réglages, licences et files d’attente conservés." : null;
+            var warning = kind == LocalStorageKind.Other ? "Réglages, licences et files d’attente conservés." : null;
             // Day and Today are UTC dates; with Today 2024-05-10, files dated 05-09 and later get
             // this warning. A null day compares false here.
-            if (day >= Today.AddDays(-1) && kind != LocalStorageKind.LegacyReceipts)
+            if (day >= Today.AddDays(-1) && kind != LocalStorageKind.Legacy)
                 warning = "Aujourd’hui et hier : fichiers récents protégés (dates UTC).";
-            if ((kind == LocalStorageKind.HistoricalJournal || kind == LocalStorageKind.GeneratedSessionBars
-                 || kind == LocalStorageKind.GeneratedSessionTrades) && day == null) warning = "Date du fichier inconnue.";
+            if ((kind == LocalStorageKind.Journal || kind == LocalStorageKind.Projection
+                 || kind == LocalStorageKind.SessionCache) && day == null) warning = "Date du fichier inconnue.";
             // The SHM file is skipped because SQLite rewrites it on every open, including the
             // read-only open done above, so its write time says nothing about activity.
             if (files.Any(f => !f.Path.EndsWith("-shm", StringComparison.Ordinal)
@@ -157,8 +157,8 @@ public sealed class LocalMarketStorage(
                 // confirmedOnly; it is held back at start until it can be released.
                 if (fresh is not null && Same(item, fresh) && fresh.CanDelete
                     && (!confirmedOnly || fresh.CanRelease
-                        || (waitForUpload && fresh.Kind == LocalStorageKind.HistoricalJournal
-                            && fresh.SourceId is not null && fresh.UploadState == LocalUploadState.AwaitingUpload)))
+                        || (waitForUpload && fresh.Kind == LocalStorageKind.Journal
+                            && fresh.SourceId is not null && fresh.UploadState == LocalUploadState.Pending)))
                     continue;
                 throw new InvalidOperationException(
                     $"La sélection a changé ou contient un fichier protégé : {item.Key}. Actualiser l’inventaire.");
@@ -219,8 +219,8 @@ public sealed class LocalMarketStorage(
             // Waiting items are checked before the keep test so an unconfirmed journal under a
             // waiting plan is carried over rather than reported as kept.
             if (Same(planned, item) && item.CanDelete && plan.WaitForUpload
-                && item.Kind == LocalStorageKind.HistoricalJournal
-                && item.UploadState == LocalUploadState.AwaitingUpload)
+                && item.Kind == LocalStorageKind.Journal
+                && item.UploadState == LocalUploadState.Pending)
             {
                 waiting.Add(planned);
                 messages.Add("En attente d’envoi : " + planned.Key);
@@ -282,16 +282,16 @@ public sealed class LocalMarketStorage(
     private static LocalStorageKind Kind(string key)
     {
         if (key.StartsWith("archives/market/", StringComparison.Ordinal) && key.EndsWith(".sqlite", StringComparison.Ordinal))
-            return LocalStorageKind.HistoricalJournal;
-        if (LegacyPrefixes.Any(prefix => key.StartsWith(prefix, StringComparison.Ordinal))) return LocalStorageKind.LegacyReceipts;
-        if (key.StartsWith("archives/cache/", StringComparison.Ordinal)) return LocalStorageKind.GeneratedSessionTrades;
+            return LocalStorageKind.Journal;
+        if (LegacyPrefixes.Any(prefix => key.StartsWith(prefix, StringComparison.Ordinal))) return LocalStorageKind.Legacy;
+        if (key.StartsWith("archives/cache/", StringComparison.Ordinal)) return LocalStorageKind.SessionCache;
         // Only files directly under archives/ count as session bars; deeper paths fall through to
         // the later rules.
         if (key.StartsWith("archives/", StringComparison.Ordinal) && key.Count(c => c == '/') == 1 && key.EndsWith(".sqlite", StringComparison.Ordinal))
-            return LocalStorageKind.GeneratedSessionBars;
-        if (key.StartsWith("cache/", StringComparison.Ordinal)) return LocalStorageKind.MarketIndex;
+            return LocalStorageKind.Projection;
+        if (key.StartsWith("cache/", StringComparison.Ordinal)) return LocalStorageKind.QueryCache;
         if (key.StartsWith("logs/", StringComparison.Ordinal)) return LocalStorageKind.Logs;
-        return LocalStorageKind.SettingsAndQueues;
+        return LocalStorageKind.Other;
     }
 
     private static IEnumerable<string> Enumerate(string path)

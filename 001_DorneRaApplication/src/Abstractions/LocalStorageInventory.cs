@@ -19,7 +19,7 @@ public sealed record LocalStorageItem(
     /// </summary>
     public bool CanDelete => Protection is null;
     public bool CanRelease =>
-        CanDelete && Kind == LocalStorageKind.Archive && UploadState == LocalUploadState.Confirmed;
+        CanDelete && Kind == LocalStorageKind.Journal && UploadState == LocalUploadState.Confirmed;
 
     /// <summary>
     /// Never negative: a confirmed sequence ahead of the last one yields 0; null when no last
