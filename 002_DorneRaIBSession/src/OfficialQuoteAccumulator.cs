@@ -67,7 +67,7 @@ public sealed class OfficialQuoteAccumulator {
                 };
                 Last = tick.Price;
                 // Only field 68 is marked delayed. Field 4 counts as realtime.
-                _lastSource = tick.Field is 68 ? QuoteLastSource.DelayedRealtime : QuoteLastSource.Realtime;
+                _lastSource = tick.Field is 68 ? QuoteLastSource.IbDelayedLast : QuoteLastSource.IbLast;
                 break;
             case 9 or 75:
                 // Previous close and the 13, 26 and 52 week fields carry no stamp, so the last
@@ -246,7 +246,7 @@ public sealed class TransactionBarBuilder {
         if (_lastRt is { } last && (millis < last.V || (volume < last.C && millis == last.V) || (millis == last.V && price == last.P && size == last.S && volume == last.C))) return null;
         // The first sample, and any sample whose cumulative volume equals the prior one, counts as
         // corroborating. A changed cumulative marks a new boundary.
-        var observation = _lastRt is not { } priorRt || priorRt.C == volume ? RtVolumeObservationKind.CorroboratingSample : RtVolumeObservationKind.NewCumulativeBoundary;
+        var observation = _lastRt is not { } priorRt || priorRt.C == volume ? RtVolumeObservationKind.Snapshot : RtVolumeObservationKind.Incremental;
         var previousRt = _lastRt;
         // The sample is recorded before the time-window check, so a print outside the window still
         // advances duplicate detection.

@@ -72,7 +72,7 @@ public static class TradePricePolicy
               trade.RtVolumeObservation == RtVolumeObservationKind.Snapshot
             ? "Instantané RT77 : aucun nouvel échange confirmé"
             : trade.Source == MarketTradeSource.RtTradeVolume &&
-              trade.RtVolumeObservation == RtVolumeObservationKind.FirstPartialWindow
+              trade.RtVolumeObservation == RtVolumeObservationKind.Unknown
             ? "Ancienne observation RT77 : continuité du flux non établie"
             : !IsEligible(trade)
             ? trade.Source == MarketTradeSource.RtVolume

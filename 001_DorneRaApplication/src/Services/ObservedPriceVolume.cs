@@ -25,7 +25,7 @@ public static class ObservedPriceVolume
 		// Otherwise only a true last quote with a market observation and a volume time on today's
 		// market date counts.
 		if (quote == null ||
-			quote.LastSource != QuoteLastSource.True ||
+			quote.LastSource != QuoteLastSource.IbLast ||
 			!QuoteFreshness.HasMarketObservation(quote))
 		{
 			return null;

@@ -131,7 +131,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// </summary>
     private static bool MatchesIbLast(TradePrint signal, QuoteTick? quote)
     {
-        if (quote is not { Last: > 0m, LastSource: QuoteLastSource.Live or QuoteLastSource.Delayed }
+        if (quote is not { Last: > 0m, LastSource: QuoteLastSource.IbLast or QuoteLastSource.IbDelayedLast }
             || signal.Price != quote.Last
             || quote.LastSize > 0m && signal.Size != quote.LastSize)
             return false;
@@ -146,7 +146,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// </summary>
     private static bool ShouldConfirmSignal(TradePrint signal, QuoteTick? quote)
         => signal.Source == MarketTradeSource.RtTradeVolume
-           || quote is not { Last: > 0m, LastSource: QuoteLastSource.Live or QuoteLastSource.Delayed }
+           || quote is not { Last: > 0m, LastSource: QuoteLastSource.IbLast or QuoteLastSource.IbDelayedLast }
            || MatchesIbLast(signal, quote);
 
     private async Task MonitorLiveTapeAsync()

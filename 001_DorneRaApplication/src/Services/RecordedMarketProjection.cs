@@ -76,7 +76,7 @@ internal static class RecordedMarketProjection
                 // before applying.
                 runtime.ApplyQuote(quote.LastSource switch
                 {
-                    QuoteLastSource.BidAsk or QuoteLastSource.Midpoint or QuoteLastSource.FallbackLast =>
+                    QuoteLastSource.Synthetic =>
                         quote,
                     _ => quote with
                     {

@@ -91,7 +91,7 @@ public static class ReplayCoverageAnalyzer
                     accumulator.ObservePrice(bar.Low, bar.High);
                 if (item.HistoricalBar is { } derived)
                     accumulator.ObservePrice(derived.Low, derived.High);
-                if (item.Quote is { } quote && quote.LastSource != QuoteLastSource.None)
+                if (item.Quote is { } quote && quote.LastSource != QuoteLastSource.Unknown)
                     accumulator.ObservePrice(quote.Last, quote.Last);
             }
 
