@@ -10,4 +10,6 @@ public enum BrokerOperationState
     Succeeded,
     Failed,
     Skipped,
+    /// <summary>Stopped before it finished, as on a disconnect; queued work is kept.</summary>
+    Cancelled,
 }

@@ -37,7 +37,7 @@ public static class OrderLiquidationContract
             string.IsNullOrWhiteSpace(plan.Reference) || plan.Reference.Length > 45 || plan.Connection is null || plan.Connection.Key != parent.Plan.Connection.Key || string.IsNullOrWhiteSpace(plan.TradingGeneration) || plan.ReviewedAtUtc == DateTimeOffset.MinValue ||
             !plan.UnprotectedRiskAcknowledged || plan.Reservation is not { Count: 1, FirstOrderId: >= 0 } || plan.Reservation.ClientId != plan.Connection.ClientId || plan.Connection.ConnectedAtUtc == DateTimeOffset.MinValue || string.IsNullOrWhiteSpace(plan.Connection.Host) ||
             plan.Connection.Port is < 1 or > 65535 || plan.OpenQuantity != decimal.Truncate(plan.OpenQuantity) || plan.Quantity <= 0 || plan.Quantity != decimal.Truncate(plan.Quantity) || plan.OpenQuantity < plan.Quantity ||
-            plan.AccountPosition != (draft.Direction == OrderDirection.Long ? plan.OpenQuantity : -plan.OpenQuantity) ||
+            plan.AccountPosition != (draft.Direction == OrderDirection.Buy ? plan.OpenQuantity : -plan.OpenQuantity) ||
             plan.PriorOrders is not { Count: >= 3 } || plan.PriorOrders.Any(item => item?.Order?.Instrument is not { } orderContract || item.LastStatus is null || !item.ObservedInCurrentSnapshot || !Terminal(item) || item.Order.PermanentId <= 0 || item.Order.Account != draft.Account || item.Order.ClientId != plan.Connection.ClientId || orderContract.ConId != contract.ConId ||
                   item.LastStatus.OrderId != item.Order.OrderId || item.LastStatus.PermanentId != item.Order.PermanentId || item.LastStatus.ClientId != item.Order.ClientId || item.LastStatus.ParentId != item.Order.ParentId || item.Order.Quantity is not > 0 ||
                   item.LastStatus.Filled is null or < 0 || item.LastStatus.Filled > item.Order.Quantity || item.LastStatus.Filled != item.ExecutionQuantity ||
@@ -55,7 +55,7 @@ public static class OrderLiquidationContract
         // filled 30 and target 0 gives an open quantity of 70.
         if (plan.PriorOrders.Select(item => item.Order.PermanentId).Distinct().Count() != plan.PriorOrders.Count || plan.PriorOrders.Any(item => item.Order.OrderId == plan.Reservation.FirstOrderId) ||
             entry.ExecutionQuantity - plan.PriorOrders.Where(item => item != entry).Sum(item => item.ExecutionQuantity) != plan.OpenQuantity ||
-            plan.PriorOrders.Any(item => item.Order.Side != (item == entry ? draft.Direction == OrderDirection.Long ? "BUY" : "SELL" : draft.Direction == OrderDirection.Long ? "SELL" : "BUY")))
+            plan.PriorOrders.Any(item => item.Order.Side != (item == entry ? draft.Direction == OrderDirection.Buy ? "BUY" : "SELL" : draft.Direction == OrderDirection.Buy ? "SELL" : "BUY")))
             throw new InvalidDataException("Liquidation history does not explain the reviewed open exposure.");
     }
 }

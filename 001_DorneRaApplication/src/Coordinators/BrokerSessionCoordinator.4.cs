@@ -207,7 +207,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                     Message = completedMessage
                 },
                 cancellationToken);
-            UpsertBase100Operation(request, BrokerOperationState.Completed, completedMessage);
+            UpsertBase100Operation(request, BrokerOperationState.Succeeded, completedMessage);
             return;
         }
 
@@ -265,6 +265,6 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             },
             cancellationToken);
         _runtimeCoordinator.Base100AnchorBackfillQueue.MarkCompleted(request);
-        UpsertBase100Operation(request, BrokerOperationState.Completed, $"Completed with {requestedBars.Count} bars.");
+        UpsertBase100Operation(request, BrokerOperationState.Succeeded, $"Completed with {requestedBars.Count} bars.");
     }
 }

@@ -110,7 +110,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             InstrumentKey = request.InstrumentKey,
             Message = $"{label}: {gap}",
         }, cancellationToken);
-        UpsertDailyBarOperation(request, BrokerOperationState.Completed, gap);
+        UpsertDailyBarOperation(request, BrokerOperationState.Succeeded, gap);
     }
 
     public async Task IngestQuoteAsync(QuoteTick quote, CancellationToken cancellationToken, MarketIngressStamp? ingress = null)

@@ -192,7 +192,7 @@ public static class AccountStopRiskCalculator
                     }
                     // A long bracket takes the highest fill price and a short one the lowest, so a
                     // split fill is valued at its worst fill and risk is never understated.
-                    basis = draft.Direction == OrderDirection.Long ? prices.Max(e => e.Price) : prices.Min(e => e.Price);
+                    basis = draft.Direction == OrderDirection.Buy ? prices.Max(e => e.Price) : prices.Min(e => e.Price);
                 }
                 var risk = NominalRisk(draft.Direction, quantity.Value, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide);
                 riskAtRisk += risk;
@@ -251,7 +251,7 @@ public static class AccountStopRiskCalculator
     /// 48, multiplier 1, fee 0.01: 10 * (2 * 1 + 0.02) = 20.2.
     /// </summary>
     private static decimal NominalRisk(OrderDirection direction, decimal quantity, decimal basis, decimal stop, decimal multiplier, decimal fee) =>
-        quantity * (Math.Max(0, direction == OrderDirection.Long ? basis - stop : stop - basis) * multiplier + 2m * fee);
+        quantity * (Math.Max(0, direction == OrderDirection.Buy ? basis - stop : stop - basis) * multiplier + 2m * fee);
 
     /// <summary>
     /// A position and a draft are the same risk contract only when ConId, security type, currency

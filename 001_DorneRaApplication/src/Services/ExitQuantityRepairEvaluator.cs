@@ -55,7 +55,7 @@ public static class ExitQuantityRepairEvaluator
         var stop = legs[2].Order.StopPrice; var entry = legs[0].ExecutionAveragePrice;
         if (stop is not > 0 || entry is not > 0 || parent.Policy.Currency != instrument.Currency || parent.Policy.EstimatedFeePerUnitPerSide < 0) throw new InvalidOperationException("Known stop, effective entry average, risk currency and fee estimate are required.");
         // A stop already past the entry on the profitable side is clamped to zero price risk.
-        var directional = Math.Max(0, parent.Plan.Draft.Direction == OrderDirection.Long ? entry.Value - stop.Value : stop.Value - entry.Value);
+        var directional = Math.Max(0, parent.Plan.Draft.Direction == OrderDirection.Buy ? entry.Value - stop.Value : stop.Value - entry.Value);
         // When a trailing amount is present, the larger of it and the fixed stop distance is used.
         if (legs[2].Order.TrailingAmount is { } trail) directional = Math.Max(directional, trail);
         // Fees are counted for both entry and exit. For example, 10 open, entry 50, stop 48,

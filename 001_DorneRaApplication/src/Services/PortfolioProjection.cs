@@ -202,7 +202,7 @@ public static class PortfolioProjection
       {
          return "Historical / unavailable account snapshot.";
       }
-      if (pnl.State == BrokerPnlState.Failed) return "Unavailable: " + pnl.Message;
+      if (pnl.State == BrokerPnlState.Unavailable) return "Unavailable: " + pnl.Message;
       // A receipt time ahead of the clock would give a negative age, so it is reported instead of
       // treated as fresh.
       if (now < pnl.ReceivedAtUtc) return "Receipt timestamp is ahead of the session clock.";
