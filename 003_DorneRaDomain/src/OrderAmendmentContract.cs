@@ -143,11 +143,11 @@ public static partial class OrderAmendmentContract
         if (plan.Bracket.Count(item => item.Order.OrderReference == parent.Id) != 3 ||
             open != plan.Protection.OpenQuantity ||
             plan.AccountPosition !=
-                (draft.Direction == TradeDirection.Long ? open : -open) ||
+                (draft.Direction == OrderDirection.Buy ? open : -open) ||
             plan.Target.LastStatus.Remaining != open ||
             plan.Target.Order.Quantity != plan.Target.LastStatus.Filled + open ||
             stop is null || stop <= 0m || !ContractPriceGrid.IsAligned(draft.Instrument, stop.Value) ||
-            (draft.Direction == TradeDirection.Long
+            (draft.Direction == OrderDirection.Buy
                 ? stop < draft.StopPrice : stop > draft.StopPrice) ||
             (draft.TrailingAmount is { } draftTrailing ? (trailing is null || trailing <= 0m ||
                 trailing > draftTrailing || trailing % draft.Instrument.MinTick != 0m)
