@@ -32,7 +32,7 @@ public static class CombinedObservationContract
 
         // The priority strategy runs first; each dispatch must appear strictly later in this
         // order, which also rejects duplicates and unknown strategies.
-        var order = combined.Priority == BacktestStrategyPriority.FutureTrendFollowing
+        var order = combined.Priority == BacktestStrategyPriority.FutureTrendFirst
             ? new[] { BacktestStrategy.FutureTrendFollowing, BacktestStrategy.AutoTrade }
             : new[] { BacktestStrategy.AutoTrade, BacktestStrategy.FutureTrendFollowing };
         var expectedReservations = new List<BracketDraft>();

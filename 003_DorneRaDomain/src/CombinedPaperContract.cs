@@ -206,7 +206,7 @@ public static class CombinedPaperContract
         }
         var member = source.CombinedMember;
         var member_ok = member?.Member is >= 1 and <= 2 &&
-          member.Strategy is BacktestStrategy.Momentum or BacktestStrategy.AutoTrade &&
+          member.Strategy is BacktestStrategy.FutureTrendFollowing or BacktestStrategy.AutoTrade &&
           !string.IsNullOrWhiteSpace(source.PaperMandateId) &&
           member.Label == intent.Plan.Draft.Strategy &&
           member.BatchId == BatchKey(source.SessionId, source.FrameIndex) &&

@@ -105,7 +105,7 @@ public sealed class BacktestRunLibrary
                     !File.Exists(Path.Combine(folder, "result.json")))
                     throw new InvalidDataException("Incomplete or unsupported run index.");
                 if (summary.SchemaVersion == 3 &&
-                    summary.SignalRuleVersion != (summary.Configuration.Strategy == BacktestStrategy.AutotradeFollowThroughFailureMa
+                    summary.SignalRuleVersion != (summary.Configuration.Strategy == BacktestStrategy.Combined
                         ? "ftf-autotrade-shared-account-v2"
                         : "autotrade-simulated-account-selection-v2"))
                     throw new InvalidDataException("AutoTrade v2 index has an incompatible signal method.");

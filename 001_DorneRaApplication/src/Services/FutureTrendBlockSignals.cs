@@ -190,7 +190,7 @@ public sealed class FutureTrendBlockSignals
             null,
             null,
             0,
-            FutureTrendDecisionReason.InsufficientHistory,
+            FutureTrendDecisionReason.MissingBenchmark,
             gate);
         if ((benchmarkFirst is null) || (benchmarkLast is null))
             return decision;
@@ -209,9 +209,9 @@ public sealed class FutureTrendBlockSignals
         var sourceUp = last.Close >= first.Close;
         var benchmarkUp = benchmarkLast >= benchmarkFirst;
         if (sourceUp != benchmarkUp)
-            return decision with { Reason = FutureTrendDecisionReason.IndependentMovement };
+            return decision with { Reason = FutureTrendDecisionReason.OpposedDirections };
         if (relative == 0)
-            return decision with { Reason = FutureTrendDecisionReason.NoRelativeDifference };
+            return decision with { Reason = FutureTrendDecisionReason.EqualPerformance };
 
         var direction = sourceUp ? 1 : -1;
         // The contract that moved further in the shared direction is the candidate. Both falling,
@@ -231,12 +231,12 @@ public sealed class FutureTrendBlockSignals
         {
             Reason = !gate.TradingEnabled ? FutureTrendDecisionReason.TradingDisabled
                 : !gate.StrategyEnabled ? FutureTrendDecisionReason.StrategyDisabled
-                : gate.DailyLossHit ? FutureTrendDecisionReason.LossLimit
-                : !gate.RiskValuationAvailable ? FutureTrendDecisionReason.RiskValuationUnavailable
-                : !inside ? FutureTrendDecisionReason.OutsideWindow
+                : gate.DailyLossHit ? FutureTrendDecisionReason.DailyLossHit
+                : !gate.RiskValuationAvailable ? FutureTrendDecisionReason.IncompleteValuation
+                : !inside ? FutureTrendDecisionReason.OutsideTradingHours
                 : (gate.SourceSlotOccupied || gate.BenchmarkSlotOccupied)
-                    ? FutureTrendDecisionReason.SlotOccupied
-                    : FutureTrendDecisionReason.Actionable
+                    ? FutureTrendDecisionReason.OccupiedSlot
+                    : FutureTrendDecisionReason.Signal
         };
     }
 

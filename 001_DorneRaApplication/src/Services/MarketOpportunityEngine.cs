@@ -194,7 +194,7 @@ public sealed class MarketOpportunityEngine
             if(selected==null)
             {
                 return new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,
-                    auto?.Direction??0,session==MarketSessionState.Open?MarketOpportunityState.Watching:MarketOpportunityState.Blocked,false,null,null,null,
+                    auto?.Direction??0,session==MarketSessionState.Open?MarketOpportunityState.Waiting:MarketOpportunityState.Excluded,false,null,null,null,
                     input?.RelativeStrength,null,session!=MarketSessionState.Open?
                         [session==MarketSessionState.Closed?"Market closed":"Regular-session calendar unavailable"]:blockers.Count>0?
                         blockers.Select(b=>b.Message).ToArray():["Waiting for the next live market evaluation"])
@@ -209,7 +209,7 @@ public sealed class MarketOpportunityEngine
             // A ready signal lasts two minutes from its extreme. Example: extreme at 10:00:30
             // gives Ready until 10:02:30, then Expired.
             var age=trigger?.AddMinutes(2);
-            var currentState=reasons.Count>0?MarketOpportunityState.Blocked:MarketOpportunityState.Watching;
+            var currentState=reasons.Count>0?MarketOpportunityState.Excluded:MarketOpportunityState.Waiting;
             string? strategySignalId=null;
             if(ready&&!selected.Exclusions.Contains(AutoTradeExclusion.NoRecentExtreme)&&trigger!=null)
             {
@@ -220,14 +220,14 @@ public sealed class MarketOpportunityEngine
             }
             if(!connected||!marketFresh||!Fresh(state,now)||state.Quote is null||state.Quote.HaltState==TradingHaltState.GeneralHalt)
             {
-                currentState=MarketOpportunityState.Blocked;
+                currentState=MarketOpportunityState.Excluded;
                 reasons.Add(!connected?"Market session disconnected or paused":"Quote, market reference or halt state is unavailable / stale");
             }
             // Passed and NoDecision leave the state as computed; any other gate reason blocks
             // every selected stock.
             if(auto.Reason is not(AutoTradeDecisionReason.Passed or AutoTradeDecisionReason.NoDecision))
-                {currentState=MarketOpportunityState.Blocked;reasons.Add("Market gate: "+auto.Reason);}
-            if(currentState==MarketOpportunityState.Watching)reasons.Add("Waiting for a new relative-trend extreme");
+                {currentState=MarketOpportunityState.Excluded;reasons.Add("Market gate: "+auto.Reason);}
+            if(currentState==MarketOpportunityState.Waiting)reasons.Add("Waiting for a new relative-trend extreme");
             if(input?.RelativeStrength==null)reasons.Add(_auto?.DescribeAnchor(state.Instrument,now)??"Stock anchor unavailable");
             if(state.Quote?.HaltState==TradingHaltState.Unknown)reasons.Add("Suspension status unavailable; signal blocked");
             if(!marketFresh)reasons.AddRange(blockers.Select(b=>b.Message));
@@ -235,7 +235,7 @@ public sealed class MarketOpportunityEngine
             // notification fires.
             if(session!=MarketSessionState.Open)
             {
-                currentState=MarketOpportunityState.Blocked;ready=false;strategySignalId=null;
+                currentState=MarketOpportunityState.Excluded;ready=false;strategySignalId=null;
                 reasons.Insert(0,session==MarketSessionState.Closed?"Market closed":"Regular-session calendar unavailable");
             }
             var row=new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,auto!.Direction,
@@ -250,11 +250,11 @@ public sealed class MarketOpportunityEngine
         // both legs are fresh and explicitly NotHalted; any other halt state blocks.
         MarketOpportunityState blockState=_ftfDecision!=null
             ?marketFresh&&fce?.Quote?.HaltState==TradingHaltState.NotHalted&&ym?.Quote?.HaltState==TradingHaltState.NotHalted
-                ?_ftfDecision.Reason==FutureTrendDecisionReason.Passed?(now>=_ftfDecision.AvailableAtUtc.AddMinutes(2)?MarketOpportunityState.Expired:MarketOpportunityState.Ready):MarketOpportunityState.Blocked
-                :MarketOpportunityState.Blocked
-            :MarketOpportunityState.Watching;
+                ?_ftfDecision.Reason==FutureTrendDecisionReason.Signal?(now>=_ftfDecision.AvailableAtUtc.AddMinutes(2)?MarketOpportunityState.Expired:MarketOpportunityState.Ready):MarketOpportunityState.Excluded
+                :MarketOpportunityState.Excluded
+            :MarketOpportunityState.Waiting;
         if(_ftf?.AwaitingBenchmark==true)blockers.Add(new(deadline?"benchmark-alignment-missing":"benchmark-aligning",_benchmarkKey,deadline?"Exact YM endpoint unavailable after the 5 s reception window; no signal":$"Waiting for exact YM endpoints until {_ftf.BenchmarkDeadlineUtc:HH:mm:ss} UTC"));
-        else if(_ftfDecision?.Reason==FutureTrendDecisionReason.BenchmarkCoverageUnavailable)blockers.Add(new("benchmark-alignment-missing",_benchmarkKey,"FTF block not aligned: exact YM endpoint missing; no signal emitted"));
+        else if(_ftfDecision?.Reason==FutureTrendDecisionReason.MissingBenchmark)blockers.Add(new("benchmark-alignment-missing",_benchmarkKey,"FTF block not aligned: exact YM endpoint missing; no signal emitted"));
         var futureReasons=new List<string>();
         foreach(var futureState in new[]{fce,ym}.OfType<InstrumentRuntimeState>())
         {

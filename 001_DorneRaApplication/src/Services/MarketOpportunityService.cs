@@ -142,12 +142,12 @@ public sealed class MarketOpportunityService : IAsyncDisposable
                         ],
                         Opportunities = snapshot.Opportunities.Select(row => row with
                         {
-                            State = MarketOpportunityState.Blocked,
+                            State = MarketOpportunityState.Excluded,
                             Reasons = ["Market scan failed"],
                         }).ToArray(),
                         Futures = snapshot.Futures with
                         {
-                            State = MarketOpportunityState.Blocked,
+                            State = MarketOpportunityState.Excluded,
                             Reasons = [$"Market scan stopped: {_failure}", .. snapshot.Futures.Reasons],
                         },
                     };

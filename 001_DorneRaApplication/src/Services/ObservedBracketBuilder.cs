@@ -26,8 +26,8 @@ public static class ObservedBracketBuilder
         var entry = direction > 0 ? decimal.Ceiling(quote.Ask / tick) * tick : decimal.Floor(quote.Bid / tick) * tick;
         // Amount-based protection becomes a price distance by dividing by quantity times
         // multiplier, e.g. 500 over 2 contracts times 50 gives 5 points.
-        var wholeStop = signal.ProtectionUnit == BacktestProtectionUnit.Points ? signal.StopPoints : signal.StopAmount / (quantity * multiplier);
-        var wholeTarget = signal.ProtectionUnit == BacktestProtectionUnit.Points ? signal.TargetPoints : signal.TargetAmount / (quantity * multiplier);
+        var wholeStop = signal.ProtectionUnit == BacktestProtectionUnit.PricePoints ? signal.StopPoints : signal.StopAmount / (quantity * multiplier);
+        var wholeTarget = signal.ProtectionUnit == BacktestProtectionUnit.PricePoints ? signal.TargetPoints : signal.TargetAmount / (quantity * multiplier);
         // Distances round up to whole ticks, so a 5.1 stop with a 0.25 tick becomes 5.25, never
         // tighter than configured.
         var stopDistance = decimal.Ceiling(wholeStop / tick) * tick;

@@ -9,7 +9,7 @@ public sealed class SimulatedDisplayedLiquidity
     private long _observations, _unchanged, _stale, _constrained;
     public SimulatedDisplayedLiquidity(BacktestLiquidityPolicy? policy = null)
     {
-        _policy = policy ?? BacktestLiquidityPolicy.Residual; if (!Enum.IsDefined(_policy)) throw new ArgumentException("Unsupported displayed-liquidity policy.", nameof(policy));
+        _policy = policy ?? BacktestLiquidityPolicy.ObservedCapacityV1; if (!Enum.IsDefined(_policy)) throw new ArgumentException("Unsupported displayed-liquidity policy.", nameof(policy));
     }
     public BacktestLiquidityPolicy Policy => _policy;
     /// <summary>
@@ -61,7 +61,7 @@ public sealed class SimulatedDisplayedLiquidity
             // shrinkage removes from it without going below zero. For example, displayed 10 with
             // available 4 that drops to 7 leaves 1. Any other policy resets availability to the
             // full displayed size.
-            if (_policy == BacktestLiquidityPolicy.Residual) available = size >= old.Displayed ? old.Available + (size - old.Displayed) : Math.Max(0m, old.Available - (old.Displayed - size));
+            if (_policy == BacktestLiquidityPolicy.ObservedCapacityV1) available = size >= old.Displayed ? old.Available + (size - old.Displayed) : Math.Max(0m, old.Available - (old.Displayed - size));
         }
         book.Levels[levelKey] = new Level(size, available, item.Sequence, item.SourceRecordingId);
     }

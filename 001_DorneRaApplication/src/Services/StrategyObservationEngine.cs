@@ -35,14 +35,14 @@ public sealed class StrategyObservationEngine
         var signals = _config.Signals;
         // The combined strategy and the combined method must appear together; either one alone is
         // rejected below.
-        if (signals.Strategy == BacktestStrategy.CombinedObservation && method == "committed-combined-account-priority-v4")
+        if (signals.Strategy == BacktestStrategy.Combined && method == "committed-combined-account-priority-v4")
         {
             _combined = new CombinedStrategyObservationEngine(_config, benchmarkIndex);
             return;
         }
         if (method == "committed-combined-account-priority-v4" || _config.CombinedLabels is not null)
             throw new ArgumentException("Combined observation metadata requires the combined strategy and method.");
-        if (string.IsNullOrWhiteSpace(_config.Account) || _config.Connection is not { } connection || string.IsNullOrWhiteSpace(connection.Host) || connection.Port <= 0 || connection.ClientId < 0 || connection.ConnectedAtUtc == default || string.IsNullOrWhiteSpace(_config.StrategyLabel) || _config.StrategyLabel.Length > 80 || signals.Strategy is not (BacktestStrategy.FutureTrendFilter or BacktestStrategy.AutoTradeReplay) || signals.StrategyPriority is not null || signals.AutoTradeAdmission is not null || signals.RuleSet != FutureTrendRuleSet.FreshRecordedFeed || signals.ExecutionModel != BacktestExecutionModel.DecideThenWait || signals.StudyStartUtc is not null || signals.StudyEndUtc is not null ||
+        if (string.IsNullOrWhiteSpace(_config.Account) || _config.Connection is not { } connection || string.IsNullOrWhiteSpace(connection.Host) || connection.Port <= 0 || connection.ClientId < 0 || connection.ConnectedAtUtc == default || string.IsNullOrWhiteSpace(_config.StrategyLabel) || _config.StrategyLabel.Length > 80 || signals.Strategy is not (BacktestStrategy.FutureTrendFollowing or BacktestStrategy.AutoTrade) || signals.StrategyPriority is not null || signals.AutoTradeAdmission is not null || signals.RuleSet != FutureTrendRuleSet.Legacy13BarBlocksV1 || signals.ExecutionModel != BacktestExecutionModel.NextQuoteSizeV1 || signals.StudyStartUtc is not null || signals.StudyEndUtc is not null ||
             !Enum.IsDefined(signals.ProtectionUnit) ||
             signals.Quantity <= 0 || signals.Quantity != decimal.Truncate(signals.Quantity) ||
             signals.StopAmount <= 0 || signals.TargetAmount <= 0 || signals.StopPoints <= 0 ||
@@ -52,7 +52,7 @@ public sealed class StrategyObservationEngine
         // Snapshots and live market data are off, so market state comes only from the replayed
         // events.
         _runtime = new InstrumentRuntimeCoordinator(_clock, accountSnapshotsEnabled: false, marketDataEnabled: false);
-        if (signals.Strategy == BacktestStrategy.FutureTrendFilter)
+        if (signals.Strategy == BacktestStrategy.FutureTrendFollowing)
             _ftf = new(signals.SourceKey, signals.BenchmarkKey, signals.TradingTimeZoneId, signals.TradingStart, signals.TradingEnd, benchmarkIndex);
         else
             _auto = new(signals, false);
@@ -150,7 +150,7 @@ public sealed class StrategyObservationEngine
             { AccountSelection = selection });
         }
         if (!enabled) accountReasons.Add("New proposals are disabled for this observation session.");
-        var signal = ftf?.Reason == FutureTrendDecisionReason.Open || auto?.Reason == AutoTradeDecisionReason.OpenedPosition;
+        var signal = ftf?.Reason == FutureTrendDecisionReason.Signal || auto?.Reason == AutoTradeDecisionReason.OpenedPosition;
         if (!signal) accountReasons.Add($"Market signal: {(ftf?.Reason.ToString() ?? auto!.Reason.ToString())}");
         BracketDraft? draft = null;
         OrderRiskReport? report = null;

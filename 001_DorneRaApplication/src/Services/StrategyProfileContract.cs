@@ -24,7 +24,7 @@ public static class StrategyProfileContract
     /// Label depends only on the strategy type; CombinedKnv gets its own method.
     /// </summary>
     public static string Method(StrategyProfileSettings settings)
-        => settings.Signals.Strategy == BacktestStrategy.CombinedKnv
+        => settings.Signals.Strategy == BacktestStrategy.Combined
             ? "committed-combined-account-priority-v4"
             : "committed-signal-component-freshness-v3";
 
