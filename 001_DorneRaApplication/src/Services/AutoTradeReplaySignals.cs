@@ -247,8 +247,8 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 				// than ExtremeLifetime.
 				bool Recent(DateTimeOffset? time)=>time is {} value&&value<=now&&now-value<_config.AutoTrade.ExtremeLifetime;
 				return new AutoTradeCandidateInput(instrument,_enabled.Contains(state.Instrument.StableKey)&&(!_marketScan||MarketSessionEligibility.Resolve(state.Instrument,now)==MarketSessionState.Open),Fresh(state,now),quote?.HaltState==TradingHaltState.NotHalted,occupied?.Invoke(state.Instrument.StableKey)==true,quote?.Last??decimal.Zero,quote?.Bid??decimal.Zero,quote?.Ask??decimal.Zero,point?.Delta,Recent(extreme?.HighAt),Recent(extreme?.LowAt),quote?.Shortable,quote?.ShortableShares,_liquidity.Snapshot(state.Instrument.StableKey,now,_config.AutoTrade.MaximumTrendAge),
-					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity=="")?.Direction??AutoTradeGroupDirection.Mixed,
-					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity==row.Classification.Activity.Trim())?.Direction??AutoTradeGroupDirection.Mixed);
+					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity=="")?.Direction??AutoTradeGroupDirection.Neutral,
+					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity==row.Classification.Activity.Trim())?.Direction??AutoTradeGroupDirection.Neutral);
 			})
 			.ToArray();
 	}

@@ -183,7 +183,7 @@ public sealed class MarketOpportunityEngine
         }
         var auto=_autoDecision;
         // Regime-undetermined is reported only when nothing else already blocks.
-        if(auto?.Reason==AutoTradeDecisionReason.DirectionUndetermined&&blockers.Count==0)blockers.Add(new("regime-undetermined",_sourceKey,"Reference prices available; FR/US strategy regime not determined from the current market inputs"));
+        if(auto?.Reason==AutoTradeDecisionReason.MissingMarketSignal&&blockers.Count==0)blockers.Add(new("regime-undetermined",_sourceKey,"Reference prices available; FR/US strategy regime not determined from the current market inputs"));
         var legacy=AutoTradeLegacySignalProjection.Project(auto==null?null:new(null,auto,null,null,StrategyObservationDisposition.Observed,[]));
         string market=marketFresh?legacy?.Market??"—":"—";
         string trend=marketFresh?legacy?.Trend??"—":"—";
@@ -202,7 +202,7 @@ public sealed class MarketOpportunityEngine
             }
             // No-recent-extreme and negative-relative-trend do not block; they leave the row
             // Watching.
-            var reasons=selected.Exclusions.Where(reason=>reason!=AutoTradeExclusion.NoRecentExtreme&&reason!=AutoTradeExclusion.NegativeRelativeTrend)
+            var reasons=selected.Exclusions.Where(reason=>reason!=AutoTradeExclusion.NoRecentExtreme&&reason!=AutoTradeExclusion.WrongRelativeDirection)
                 .Select(Words).ToList();
             bool ready=reasons.Count==0;
             var trigger=_auto?.ExtremeAt(state.Instrument.StableKey,auto!.Direction);
@@ -225,7 +225,7 @@ public sealed class MarketOpportunityEngine
             }
             // Passed and NoDecision leave the state as computed; any other gate reason blocks
             // every selected stock.
-            if(auto.Reason is not(AutoTradeDecisionReason.Passed or AutoTradeDecisionReason.NoDecision))
+            if(auto.Reason is not(AutoTradeDecisionReason.Candidate or AutoTradeDecisionReason.NoCandidate))
                 {currentState=MarketOpportunityState.Excluded;reasons.Add("Market gate: "+auto.Reason);}
             if(currentState==MarketOpportunityState.Waiting)reasons.Add("Waiting for a new relative-trend extreme");
             if(input?.RelativeStrength==null)reasons.Add(_auto?.DescribeAnchor(state.Instrument,now)??"Stock anchor unavailable");
@@ -307,7 +307,7 @@ public sealed class MarketOpportunityEngine
             Notify("ftf",$"{pairKey}/{ftf.BlockEndUtc:O}/{ftf.Direction}",$"FTF · {pairKey} · {(ftf.Direction>0?"BUY":"SELL")} opportunity");
     }
     static string SignalId(string strategy,ResolvedInstrument instrument,int direction,DateTimeOffset trigger)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{strategy}|{instrument.StableKey}|{instrument.ConId}|{direction}|{trigger:O}")));
-    static string Words(AutoTradeExclusion reason)=>reason switch{AutoTradeExclusion.SelectionTooSparse=>"Positive bars too infrequent",AutoTradeExclusion.InsufficientCompletedMinuteVolume=>"Insufficient completed-minute volume",AutoTradeExclusion.InsufficientMeanPositiveBarVolume=>"Insufficient mean positive-bar volume",AutoTradeExclusion.LiquidityUnavailable=>"Liquidity unavailable",AutoTradeExclusion.NoRecentExtreme=>"No recent extreme",_=>reason.ToString()};
+    static string Words(AutoTradeExclusion reason)=>reason switch{AutoTradeExclusion.InfrequentBars=>"Positive bars too infrequent",AutoTradeExclusion.InsufficientMinuteVolume=>"Insufficient completed-minute volume",AutoTradeExclusion.InsufficientBarVolume=>"Insufficient mean positive-bar volume",AutoTradeExclusion.MissingLiquidity=>"Liquidity unavailable",AutoTradeExclusion.NoRecentExtreme=>"No recent extreme",_=>reason.ToString()};
     /// <summary>
     /// Settable clock driven by event reception times, so replay and live share the same time
     /// logic.

@@ -132,7 +132,7 @@ public sealed class StrategyObservationEngine
             var selection = AutoTradeAccountRiskSelection.Evaluate(
                 auto, _config, risk, accountReasons, reservations);
             var selected = selection.EvaluatedCandidates.FirstOrDefault(c => c.InstrumentKey == selection.SelectedCandidateKey);
-            var marketOpened = auto.Reason == AutoTradeDecisionReason.OpenedPosition;
+            var marketOpened = auto.Reason == AutoTradeDecisionReason.Candidate;
             if (!marketOpened)
                 accountReasons.Add($"Market signal: {auto.Reason}");
             else if (selected is null)
@@ -150,7 +150,7 @@ public sealed class StrategyObservationEngine
             { AccountSelection = selection });
         }
         if (!enabled) accountReasons.Add("New proposals are disabled for this observation session.");
-        var signal = ftf?.Reason == FutureTrendDecisionReason.Signal || auto?.Reason == AutoTradeDecisionReason.OpenedPosition;
+        var signal = ftf?.Reason == FutureTrendDecisionReason.Signal || auto?.Reason == AutoTradeDecisionReason.Candidate;
         if (!signal) accountReasons.Add($"Market signal: {(ftf?.Reason.ToString() ?? auto!.Reason.ToString())}");
         BracketDraft? draft = null;
         OrderRiskReport? report = null;
