@@ -32,7 +32,7 @@ public sealed record LegacyRangeGapReadout(
 
     public static LegacyRangeGapReadout Calculate(DailyBarSnapshot? previous, decimal? low, decimal? high)
     {
-        var state = RangeGapState.Unavailable;
+        var state = RangeGapState.Unknown;
         decimal? remaining = null;
 
         if (HasValidReference(previous)
@@ -44,20 +44,20 @@ public sealed record LegacyRangeGapReadout(
             // 105 against prior high 102 gives 3 points remaining.
             if (validLow > previous!.High)
             {
-                state = RangeGapState.Above;
+                state = RangeGapState.Bullish;
                 remaining = validLow - previous.High;
             }
             else if (validHigh < previous.Low)
             {
                 // Below mirrors Above: the session high must sit under the prior low, e.g. prior
                 // low 98 and high 96 gives 2.
-                state = RangeGapState.Below;
+                state = RangeGapState.Bearish;
                 remaining = previous.Low - validHigh;
             }
             else
             {
                 // Any overlap with the prior range yields zero rather than a signed distance.
-                state = RangeGapState.InsideRange;
+                state = RangeGapState.Filled;
                 remaining = 0m;
             }
         }

@@ -265,8 +265,8 @@ public sealed class MarketAnalysisService
         // of a relative reading.
         var currentUnavailable = IsFresh(state, now, TimeSpan.FromSeconds(30)) && current is not null
             ? benchmark is null || IsFresh(benchmark, now, TimeSpan.FromSeconds(30)) && benchmarkCurrent is not null
-            ? null : DailyRelativeStatus.ReferenceUnavailable
-            : DailyRelativeStatus.InstrumentNotCurrent;
+            ? null : DailyRelativeStatus.BenchmarkQuoteUnavailable
+            : DailyRelativeStatus.SourceQuoteUnavailable;
         var latestHistory = history.LastOrDefault();
         var sourceReferenceValid = PreviousSessionCloseResolver.CanUseForCurrentDailyReturn(
             state, latestHistory, currentDate);
@@ -281,8 +281,8 @@ public sealed class MarketAnalysisService
             currentUnavailable, sourceReferenceValid, benchmarkReferenceValid)
             with { Trend = base100?.CurrentTrend ?? new DailyTrendReading
             {
-                Kind = DailyTrendKind.IntradayMean,
-                Status = DailyTrendStatus.Unavailable,
+                Kind = DailyTrendKind.IntradayBase100,
+                Status = DailyTrendStatus.Base100Missing,
                 Description = "Current Trend requires the captured intraday benchmark and its common-minute Base100 observations."
             } });
         return rows;
@@ -303,17 +303,17 @@ public sealed class MarketAnalysisService
         // unavailable status overrides all of them, and a missing source price is checked before
         // any benchmark check.
         var status = benchmarkKey is null ? DailyRelativeStatus.NoBenchmark
-            : unavailable ?? (close is > 0m ? benchmarkDate != date ? DailyRelativeStatus.BenchmarkDateMismatch
-            : benchmarkClose is not > 0m ? DailyRelativeStatus.MissingBenchmarkPrice
-            : previous is not { Close: > 0m } ? DailyRelativeStatus.MissingSourceReference
-            : benchmarkPrevious is not { Close: > 0m } ? DailyRelativeStatus.MissingBenchmarkReference
+            : unavailable ?? (close is > 0m ? benchmarkDate != date ? DailyRelativeStatus.EndDateMismatch
+            : benchmarkClose is not > 0m ? DailyRelativeStatus.BenchmarkCloseUnavailable
+            : previous is not { Close: > 0m } ? DailyRelativeStatus.SourceReferenceMissing
+            : benchmarkPrevious is not { Close: > 0m } ? DailyRelativeStatus.BenchmarkReferenceMissing
             : previous.Date != benchmarkPrevious.Date ? DailyRelativeStatus.ReferenceDateMismatch
-            : !sourceReferenceValid ? DailyRelativeStatus.MissingSourceReference
-            : !benchmarkReferenceValid ? DailyRelativeStatus.MissingBenchmarkReference
-            : DailyRelativeStatus.Measured : DailyRelativeStatus.MissingSourcePrice);
+            : !sourceReferenceValid ? DailyRelativeStatus.SourceReferenceMissing
+            : !benchmarkReferenceValid ? DailyRelativeStatus.BenchmarkReferenceMissing
+            : DailyRelativeStatus.Available : DailyRelativeStatus.SourceCloseUnavailable);
         var row = new DailyAnalysisRow(date,
             open, high, low, close is > 0m ? close : null, volume,
-            change, status is DailyRelativeStatus.Measured ? change - benchmarkChange : null, current)
+            change, status is DailyRelativeStatus.Available ? change - benchmarkChange : null, current)
             { ReferenceDate = previous?.Date, ReferenceClose = sourceReferenceValid
                 ? previous is { Close: > 0m } ? previous.Close : null : null,
                 PriceObservedAtUtc = observed, Comparison = new()

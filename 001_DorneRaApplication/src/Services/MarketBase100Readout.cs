@@ -32,8 +32,8 @@ public sealed record MarketBase100Readout(string SourceKey, string SourceSymbol,
         // Checks run in a fixed order and the first failure wins: malformed points, then no strict
         // reconstruction, then disagreement with the live indicator, source quote, benchmark
         // quote, and finally the 90-second age of the last common minute.
-        var status = malformed ? DailyTrendStatus.Mismatch : !strict ? DailyTrendStatus.NotAvailable : !agrees ? DailyTrendStatus.Mismatch : !Fresh(state, now) ? DailyTrendStatus.MissingQuote : benchmark is null || !benchmark.Instrument.StableKey.Equals(other, StringComparison.OrdinalIgnoreCase) || !Fresh(benchmark, now) ? DailyTrendStatus.MissingBenchmark : now - latest!.TimestampUtc <= MaximumCommonMinuteAge ? DailyTrendStatus.Available : DailyTrendStatus.Stale;
-        var basis = status switch { DailyTrendStatus.Available => "Intraday Trend: source Base100 minus benchmark Base100 at the last common recorded minute (percentage points).", DailyTrendStatus.Mismatch => "Recorded Base100 identities, anchor, values or latest indicator disagree; current Trend is unavailable.", DailyTrendStatus.NotAvailable => "No established common-minute Base100 reconstruction; quote-based fallback Trend is not used here.", DailyTrendStatus.MissingQuote => "Source last quote is missing, stale, future, inactive or from another Paris market date; retained Base100 points remain inspectable.", DailyTrendStatus.MissingBenchmark => "Benchmark last quote is missing, stale, future, inactive or from another Paris market date; retained Base100 points remain inspectable.", _ => "The last common Base100 minute is older than 90 seconds; retained points remain inspectable, current Trend is unavailable." };
+        var status = malformed ? DailyTrendStatus.Base100Inconsistent : !strict ? DailyTrendStatus.Base100Missing : !agrees ? DailyTrendStatus.Base100Inconsistent : !Fresh(state, now) ? DailyTrendStatus.SourceQuoteUnavailable : benchmark is null || !benchmark.Instrument.StableKey.Equals(other, StringComparison.OrdinalIgnoreCase) || !Fresh(benchmark, now) ? DailyTrendStatus.BenchmarkQuoteUnavailable : now - latest!.TimestampUtc <= MaximumCommonMinuteAge ? DailyTrendStatus.Available : DailyTrendStatus.CommonMinuteStale;
+        var basis = status switch { DailyTrendStatus.Available => "Intraday Trend: source Base100 minus benchmark Base100 at the last common recorded minute (percentage points).", DailyTrendStatus.Base100Inconsistent => "Recorded Base100 identities, anchor, values or latest indicator disagree; current Trend is unavailable.", DailyTrendStatus.Base100Missing => "No established common-minute Base100 reconstruction; quote-based fallback Trend is not used here.", DailyTrendStatus.SourceQuoteUnavailable => "Source last quote is missing, stale, future, inactive or from another Paris market date; retained Base100 points remain inspectable.", DailyTrendStatus.BenchmarkQuoteUnavailable => "Benchmark last quote is missing, stale, future, inactive or from another Paris market date; retained Base100 points remain inspectable.", _ => "The last common Base100 minute is older than 90 seconds; retained points remain inspectable, current Trend is unavailable." };
         token.ThrowIfCancellationRequested();
         // The benchmark symbol prefers the live benchmark state and falls back to the indicator's
         // recorded symbol. Value is set only when Available, but the observation time and Base100
@@ -56,16 +56,16 @@ public sealed record MarketBase100Readout(string SourceKey, string SourceSymbol,
     public static DailyTrendReading Historical(decimal? open, decimal? close)
     {
         const string basis = "Historical Trend = round(close × 100 / open, 4) − 100, using legacy double arithmetic; distinct from dated close-to-close variation and intraday Base100 difference.";
-        // A missing, zero or negative open or close yields NotAvailable rather than a number.
-        if (open is not > 0 || close is not > 0) return new() { Kind = DailyTrendKind.Historical, Status = DailyTrendStatus.NotAvailable, Description = basis + " Positive recorded open and close are required; legacy's missing-price −100 placeholder is not displayed as a return." };
+        // A missing, zero or negative open or close yields HistoricalPricesMissing rather than a number.
+        if (open is not > 0 || close is not > 0) return new() { Kind = DailyTrendKind.HistoricalOpenClose, Status = DailyTrendStatus.HistoricalPricesMissing, Description = basis + " Positive recorded open and close are required; legacy's missing-price −100 placeholder is not displayed as a return." };
         try
         {
             var ratio = StableNumerics.ToDouble(close.Value) * 100.0 / StableNumerics.ToDouble(open.Value);
             // The ratio is rounded first and then 100 is subtracted. For example, open 80 and
             // close 81 give a ratio of 101.25 and a Trend of 1.25.
             var value = decimal.Round(StableNumerics.ToDecimal(StableNumerics.Round(ratio, 4, MidpointRounding.ToEven) - 100.0), 4);
-            return new() { Kind = DailyTrendKind.Historical, Status = DailyTrendStatus.Available, Value = value, Description = basis };
+            return new() { Kind = DailyTrendKind.HistoricalOpenClose, Status = DailyTrendStatus.Available, Value = value, Description = basis };
         }
-        catch (OverflowException) { return new() { Kind = DailyTrendKind.Historical, Status = DailyTrendStatus.ExceedsDecimalRange, Description = basis + " The value exceeds decimal display range." }; }
+        catch (OverflowException) { return new() { Kind = DailyTrendKind.HistoricalOpenClose, Status = DailyTrendStatus.HistoricalValueOutOfRange, Description = basis + " The value exceeds decimal display range." }; }
     }
 }
