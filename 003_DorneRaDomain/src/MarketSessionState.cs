@@ -15,4 +15,6 @@ public enum MarketSessionState
     Open,
     AfterHours,
     Closed,
+    /// <summary>No session on this exchange day; the day's data is final.</summary>
+    Holiday,
 }

@@ -69,14 +69,14 @@ public sealed class MarketAnalysisObserver
                 {
                     if (quote.HaltState is TradingHaltState.VolatilityHalt or TradingHaltState.GeneralHalt)
                     {
-                        Add(MarketAnalysisKind.HaltStarted, timestamp!.Value,
+                        Add(MarketAnalysisKind.TradingHalt, timestamp!.Value,
                             quote.HaltState == TradingHaltState.VolatilityHalt
                                 ? "Volatility halt · trading suspended"
                                 : "Trading halt · trading suspended");
                     }
                     else if (operationalHalt is TradingHaltState.VolatilityHalt or TradingHaltState.GeneralHalt)
                     {
-                        Add(MarketAnalysisKind.HaltResumed, timestamp!.Value, "Trading resumed · halt lifted");
+                        Add(MarketAnalysisKind.TradingResumed, timestamp!.Value, "Trading resumed · halt lifted");
                     }
                 }
 
@@ -161,7 +161,7 @@ public sealed class MarketAnalysisObserver
                     DisplaySymbol = state.Instrument.DisplaySymbol,
                     Kind = kind,
                     Message = (buying ? "BUYING" : "SELLING") + " block (" + (size.HasValue ? Quantity(size.Value) : "—") + ")" + At(at),
-                    Direction = buying ? MarketAnalysisDirection.Buying : MarketAnalysisDirection.Selling,
+                    Direction = buying ? MarketAnalysisDirection.Up : MarketAnalysisDirection.Down,
                     Evidence = FormattableString.Invariant($"bid size {LiquidityNumber(current.BidSize)} / ask size {LiquidityNumber(current.AskSize)} · threshold {threshold}")
                 });
             }
@@ -181,8 +181,8 @@ public sealed class MarketAnalysisObserver
                     Kind = kind,
                     Message = "Transaction (" + Quantity(bar.Volume) + ")" + At(bar.Close),
                     Direction = previousClose <= 0 || bar.Close <= 0 || bar.Close == previousClose
-                        ? MarketAnalysisDirection.Unknown
-                        : bar.Close > previousClose ? MarketAnalysisDirection.Buying : MarketAnalysisDirection.Selling,
+                        ? MarketAnalysisDirection.None
+                        : bar.Close > previousClose ? MarketAnalysisDirection.Up : MarketAnalysisDirection.Down,
                     Evidence = FormattableString.Invariant($"five-second volume {bar.Volume} · threshold {threshold}")
                 });
             }

@@ -16,14 +16,14 @@ public sealed class MarketSessionMarkers
     private static readonly Market[] Markets =
     [
         new(
-            MarketPulseRole.FranceIndex,
+            MarketPulseRole.Cac40,
             "CAC40",
             "CAC 40",
             Paris,
             new TimeOnly(9, 1),
             new TimeOnly(17, 29, 55)),
         new(
-            MarketPulseRole.USIndex,
+            MarketPulseRole.DowJones,
             "INDU",
             "Dow Jones",
             NewYork,
@@ -86,9 +86,9 @@ public sealed class MarketSessionMarkers
         DateTimeOffset nowUtc,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
-        foreach (var kind in new[] { MarketAnalysisKind.IndexOpeningMarker, MarketAnalysisKind.IndexClosingMarker })
+        foreach (var kind in new[] { MarketAnalysisKind.SessionOpen, MarketAnalysisKind.SessionClose })
         {
-            var opening = kind == MarketAnalysisKind.IndexOpeningMarker;
+            var opening = kind == MarketAnalysisKind.SessionOpen;
             var localEvent = date.ToDateTime(opening ? market.Open : market.Close);
             var timestamp = new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(localEvent, market.Zone));
             var marker = (market.Role, date, kind);

@@ -39,7 +39,7 @@ public sealed partial class QuoteWorkspaceService
 
     private static bool MatchesMarketPulseRole(ResolvedInstrument instrument, MarketPulseRole role) => role switch
     {
-        MarketPulseRole.CAC40 => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("CAC40", StringComparison.OrdinalIgnoreCase),
+        MarketPulseRole.Cac40 => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("CAC40", StringComparison.OrdinalIgnoreCase),
         MarketPulseRole.DowJones => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("INDU", StringComparison.OrdinalIgnoreCase),
         _ => false
     };
@@ -141,9 +141,9 @@ public sealed partial class QuoteWorkspaceService
 
     private static string FormatMarketPulseRole(MarketPulseRole role) => role switch
     {
-        MarketPulseRole.CAC40 => "CAC 40",
+        MarketPulseRole.Cac40 => "CAC 40",
         MarketPulseRole.DowJones => "Dow Jones",
-        MarketPulseRole.Euro => "EUR/USD",
+        MarketPulseRole.EurUsd => "EUR/USD",
         MarketPulseRole.Oil => "Oil",
         MarketPulseRole.Gold => "Gold",
         MarketPulseRole.Bitcoin => "Bitcoin",
