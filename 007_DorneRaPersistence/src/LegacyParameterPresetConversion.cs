@@ -466,15 +466,15 @@ public static class LegacyParameterPresetConversion
     private static readonly Dictionary<string, QuoteVoiceMode> Frequency = new(StringComparer.Ordinal)
     {
         ["_FREQUENCY_NONE"] = QuoteVoiceMode.None,
-        ["_FREQUENCY_REALTIME"] = QuoteVoiceMode.Realtime,
+        ["_FREQUENCY_REALTIME"] = QuoteVoiceMode.RealTime,
         ["_FREQUENCY_ROUNDEDONLY"] = QuoteVoiceMode.RoundedOnly,
         ["_FREQUENCY_TIMER"] = QuoteVoiceMode.Timer
     };
     private static readonly Dictionary<string, QuoteVoiceValueMode> VoiceUnits = new(StringComparer.Ordinal)
     {
-        ["_UNIT_VALUE"] = QuoteVoiceValueMode.LastPrice,
-        ["_UNIT_PERCENTAGE"] = QuoteVoiceValueMode.Variation,
-        ["_UNIT_POINT"] = QuoteVoiceValueMode.Delta
+        ["_UNIT_VALUE"] = QuoteVoiceValueMode.Last,
+        ["_UNIT_PERCENTAGE"] = QuoteVoiceValueMode.DeltaPercent,
+        ["_UNIT_POINT"] = QuoteVoiceValueMode.DeltaPoints
     };
     private static readonly string[] VisibilitySuffixes = { "_FORM_ALTERNATIVE_VISIBLE", "_FORM_VISIBLE", "_FORM_SHOW" };
     private static readonly string[] PositionSuffixes =
@@ -630,7 +630,7 @@ public static class LegacyParameterPresetConversion
             voice = group.Key.Item2
                 ? voice with { Mode = Frequency[selected[0].Suffix] }
                 : voice with { ValueMode = VoiceUnits[selected[0].Suffix],
-                    FractionDigitsToSpeak = VoiceUnits[selected[0].Suffix] == QuoteVoiceValueMode.LastPrice ? voice.FractionDigitsToSpeak : 2 };
+                    FractionDigitsToSpeak = VoiceUnits[selected[0].Suffix] == QuoteVoiceValueMode.Last ? voice.FractionDigitsToSpeak : 2 };
             var preferences = proposed.Preferences[group.Key.Item1];
             proposed.Preferences[group.Key.Item1] = preferences with { Audio = preferences.Audio with { Voice = voice } };
             foreach (var row in group)
@@ -652,7 +652,7 @@ public static class LegacyParameterPresetConversion
             var row = rows[index];
             if (row.Disposition != LegacyParameterDisposition.Mapped || !row.Parameter.EndsWith("_VOICE_TRUNCATE_Y", StringComparison.Ordinal)) continue;
             var key = row.Target[..row.Target.IndexOf(" · ", StringComparison.Ordinal)];
-            if (proposed.Preferences[key].Audio.Voice.ValueMode == QuoteVoiceValueMode.LastPrice) continue;
+            if (proposed.Preferences[key].Audio.Voice.ValueMode == QuoteVoiceValueMode.Last) continue;
             // The value 2 is restored only when a ValueMode radio was mapped for this key, because
             // that group already set 2 for delta speech.
             var restoredPriceDecimals = rows.Any(entry => entry.Disposition == LegacyParameterDisposition.Mapped && entry.Target == key + " · Audio.Voice.ValueMode")
@@ -719,9 +719,9 @@ public static class LegacyParameterPresetConversion
             // 256 characters. 40 covers the longest suffix used here.
             if (prefix.Length + 40 > 256) { notes.Add(prefix + ": generated parameter names exceed the legacy limit; instrument settings omitted."); continue; }
             if (!captured.Preferences.TryGetValue(key, out var preferences)) { notes.Add(prefix + ": no captured preferences; no default values invented."); continue; }
-            // Truncation is exported only for LastPrice speech, the only mode where the review
+            // Truncation is exported only for Last speech, the only mode where the review
             // reads it back.
-            foreach (var rule in Quotes.Where(rule => rule.Key != "_VOICE_TRUNCATE_Y" || preferences.Audio.Voice.ValueMode == QuoteVoiceValueMode.LastPrice))
+            foreach (var rule in Quotes.Where(rule => rule.Key != "_VOICE_TRUNCATE_Y" || preferences.Audio.Voice.ValueMode == QuoteVoiceValueMode.Last))
             {
                 var value = rule.Key switch
                 {
@@ -743,7 +743,7 @@ public static class LegacyParameterPresetConversion
                 values.Add(prefix + voice.Key, Text(preferences.Audio.Voice.Mode == voice.Value));
             foreach (var unit in VoiceUnits)
                 values.Add(prefix + unit.Key, Text(preferences.Audio.Voice.ValueMode == unit.Value));
-            if (preferences.Audio.Voice.ValueMode != QuoteVoiceValueMode.LastPrice && preferences.Audio.Voice.FractionDigitsToSpeak != 2)
+            if (preferences.Audio.Voice.ValueMode != QuoteVoiceValueMode.Last && preferences.Audio.Voice.FractionDigitsToSpeak != 2)
                 notes.Add(prefix + ": legacy delta speech uses two fractional digits; its stored v4 fractional-digit option is not represented.");
         }
         return (new System.Collections.ObjectModel.ReadOnlyDictionary<string, string>(values), notes.AsReadOnly());

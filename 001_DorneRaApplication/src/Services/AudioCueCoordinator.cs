@@ -119,7 +119,7 @@ public sealed class AudioCueCoordinator
         if (string.IsNullOrWhiteSpace(lastText)) lastText = "trois cent soixante-sept virgule neuf cinq un";
         return new AudioCue
         {
-            Kind = AudioCueKind.Test,
+            Kind = AudioCueKind.TestSpeech,
             InstrumentKey = state.Instrument.StableKey,
             DisplaySymbol = state.Instrument.DisplaySymbol,
             SpeechText = lastText,
@@ -147,7 +147,7 @@ public sealed class AudioCueCoordinator
         if (string.IsNullOrWhiteSpace(path)) return null;
         return new AudioCue
         {
-            Kind = AudioCueKind.SoundTest,
+            Kind = AudioCueKind.TestSound,
             InstrumentKey = state.Instrument.StableKey,
             DisplaySymbol = state.Instrument.DisplaySymbol,
             SoundPath = path,
@@ -226,7 +226,7 @@ public sealed class AudioCueCoordinator
             if (string.IsNullOrWhiteSpace(path)) return null;
             return new AudioCue
             {
-                Kind = AudioCueKind.SoundTest,
+                Kind = AudioCueKind.TestSound,
                 SoundPath = path,
                 Volume = _settings.Volume,
                 TimestampUtc = nowUtc
@@ -322,10 +322,10 @@ public sealed class AudioCueCoordinator
             return;
 
         var voice = state.Preferences.Audio.Voice;
-        if (voice.Mode is QuoteVoiceMode.Off or QuoteVoiceMode.Timer || !HasChanged(old.Last, current.Last))
+        if (voice.Mode is QuoteVoiceMode.None or QuoteVoiceMode.Timer || !HasChanged(old.Last, current.Last))
             return;
-        // Integral mode: announce only when the whole-number part changes.
-        if (voice.Mode == QuoteVoiceMode.Integral)
+        // RoundedOnly mode: announce only when the whole-number part changes.
+        if (voice.Mode == QuoteVoiceMode.RoundedOnly)
         {
             // Truncate rounds toward zero, so 101.99 and 101.01 both give 101. Moving from 101.99
             // to 102.00 announces, while moving from 101.01 to 101.99 stays silent.
@@ -377,7 +377,7 @@ public sealed class AudioCueCoordinator
         _lastSpeechUtc[state.Instrument.StableKey] = nowUtc;
         cues.Add(new AudioCue
         {
-            Kind = AudioCueKind.SpeechLast,
+            Kind = AudioCueKind.Speech,
             InstrumentKey = state.Instrument.StableKey,
             DisplaySymbol = state.Instrument.DisplaySymbol,
             SpeechText = text,

@@ -17,11 +17,11 @@ public sealed class PriceSpeechFormatter
         // but the check below then returns empty, so a raw price is never spoken as a variation.
         var value = voice.ValueMode switch
         {
-            QuoteVoiceValueMode.PreviousCloseVariationPoints when state.Quote.PreviousClose is > 0m => state.Quote.Last - state.Quote.PreviousClose.Value,
-            QuoteVoiceValueMode.PreviousCloseVariationPercent when state.Quote.PreviousClose is > 0m => (state.Quote.Last - state.Quote.PreviousClose.Value) / state.Quote.PreviousClose.Value * 100m,
+            QuoteVoiceValueMode.DeltaPoints when state.Quote.PreviousClose is > 0m => state.Quote.Last - state.Quote.PreviousClose.Value,
+            QuoteVoiceValueMode.DeltaPercent when state.Quote.PreviousClose is > 0m => (state.Quote.Last - state.Quote.PreviousClose.Value) / state.Quote.PreviousClose.Value * 100m,
             _ => state.Quote.Last
         };
-        if (state.Quote.PreviousClose is not > 0m && voice.ValueMode != QuoteVoiceValueMode.ExactLast)
+        if (state.Quote.PreviousClose is not > 0m && voice.ValueMode != QuoteVoiceValueMode.Last)
             return string.Empty;
         var parts = new List<string>();
         if (voice.IncludeInstrumentName && !string.IsNullOrWhiteSpace(state.Instrument.DisplaySymbol))
@@ -35,8 +35,8 @@ public sealed class PriceSpeechFormatter
         {
             var unit = voice.ValueMode switch
             {
-                QuoteVoiceValueMode.PreviousCloseVariationPoints => "points",
-                QuoteVoiceValueMode.PreviousCloseVariationPercent => "pour cent",
+                QuoteVoiceValueMode.DeltaPoints => "points",
+                QuoteVoiceValueMode.DeltaPercent => "pour cent",
                 _ => ResolveUnit(state.Instrument.Currency)
             };
             if (!string.IsNullOrWhiteSpace(unit)) parts.Add(unit);
