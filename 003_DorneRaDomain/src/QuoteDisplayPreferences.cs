@@ -19,10 +19,10 @@ public sealed record QuoteDisplayPreferences
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public QuotePriceDisplayPreferences PriceDisplay { get; init; } =
-        new(QuotePriceDisplayMode.Decimal, 2);
+        new(QuotePriceDisplayMode.Precision, 2);
 
     public DeltaDisplayMode DeltaDisplayMode { get; init; }
-        = DeltaDisplayMode.Absolute;
+        = DeltaDisplayMode.Points;
 
     public bool ShowLegend { get; init; } = true;
 
@@ -76,7 +76,7 @@ public sealed record QuoteChartPreferences
         = QuoteChartBarInterval.FiveMinutes;
     public bool ShowVolume { get; init; } = true;
     public QuoteChartRenderMode RenderMode { get; init; }
-        = QuoteChartRenderMode.Bars;
+        = QuoteChartRenderMode.Candles;
     public bool ShowHigh { get; init; } = true;
     public bool ShowLow { get; init; } = true;
     public bool ShowPreviousClose { get; init; } = true;

@@ -76,7 +76,7 @@ public sealed record WindowLayoutDocument
 
     public string DisplayTimeZoneId { get; init; } = WorkspaceTimeZone.DefaultId;
 
-    public WorkspaceDisplayMode DisplayMode { get; init; } = WorkspaceDisplayMode.Light;
+    public WorkspaceDisplayMode DisplayMode { get; init; } = WorkspaceDisplayMode.FR;
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public WorkspaceDisplayProfiles? DisplayProfiles { get; init; }

@@ -27,7 +27,7 @@ public static class WorkspaceLayoutMigration
         // Computed before the profile list is rebuilt, so it reflects the old document only. It
         // decides the selection below when no old selection was saved.
         bool regional = oldProfiles?.Find("fr") is not null
-            || cards.Count > 0 || document.Window.DisplayMode != WorkspaceDisplayMode.Main;
+            || cards.Count > 0 || document.Window.DisplayMode != WorkspaceDisplayMode.FR;
         List<WorkspaceDisplayProfile> profiles = [];
         foreach (WorkspaceDisplayProfile profile in oldProfiles?.Profiles ?? [])
         {

@@ -257,7 +257,7 @@ public sealed class JsonWorkspaceLayoutStore : IWorkspaceLayoutStore
         SelectedToolTab = WorkspacePanelLayout.NormalizeToolTab(window.SelectedToolTab),
         SelectedSettingsTab = WorkspacePanelLayout.NormalizeSettingsTab(window.SelectedSettingsTab),
         DisplayTimeZoneId = WorkspaceTimeZone.NormalizeId(window.DisplayTimeZoneId),
-        DisplayMode = Enum.IsDefined(window.DisplayMode) ? window.DisplayMode : WorkspaceDisplayMode.Day,
+        DisplayMode = Enum.IsDefined(window.DisplayMode) ? window.DisplayMode : WorkspaceDisplayMode.FR,
         Markets = NormalizeMarkets(window.Markets),
         HeatMap = NormalizeHeatMap(window.HeatMap),
         FloatingDashboard = NormalizeFloatingDashboard(window.FloatingDashboard),

@@ -301,7 +301,7 @@ public static class LegacyParameterPresetConversion
                 (p, v) => p with { Triggers = set(p.Triggers, v) }, p => get(p.Triggers));
 
         Quote("_UNIT_POURCENT", "Display.DeltaDisplayMode", Bool,
-            (p, v) => p with { Display = p.Display with { DeltaDisplayMode = bool.Parse(v) ? DeltaDisplayMode.Percentage : DeltaDisplayMode.Value } },
+            (p, v) => p with { Display = p.Display with { DeltaDisplayMode = bool.Parse(v) ? DeltaDisplayMode.Percentage : DeltaDisplayMode.Points } },
             p => p.Display.DeltaDisplayMode);
         Quote("_CHARTS_VOLUMES", "Chart.ShowVolume", Bool, (p, v) => p with { Chart = p.Chart with { ShowVolume = bool.Parse(v) } }, p => p.Chart.ShowVolume);
         Quote("_OPTIONS_CONTRACTNAME", "Audio.Voice.IncludeInstrumentName", Bool,

@@ -259,7 +259,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	private bool Fresh(InstrumentRuntimeState state,DateTimeOffset now)
 		=> state.IsSubscribed && !state.IsStale && state.BarsStatus.State == InstrumentFeedStateKind.Live &&
 			state.Quote is {Last:>0m} quote && (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Live &&
-			(_config.QuoteFreshness == QuoteFreshnessRule.LastTrade
+			(_config.QuoteFreshness == QuoteFreshnessRule.FeedHeartbeat
 				? quote.TimestampUtc <= now && QuoteFreshness.BarHeartbeat(state.Bars,now)
 				: QuoteFreshness.Last(quote,now,_config.LastTradeAge())
 					&& QuoteFreshness.Book(quote,now,_config.MaxQuoteAge,false));

@@ -49,7 +49,7 @@ public sealed class MarketAnalysisService
             // A crossed book (ask below bid) or a zero bid yields no spread and the "No valid
             // bid/ask" reason.
             var spread = observed is { Bid: > 0m, Ask: var ask } && ask >= observed.Bid &&
-                (options.QuoteFreshness == QuoteFreshnessRule.Tradable
+                (options.QuoteFreshness == QuoteFreshnessRule.FeedHeartbeat
                     ? fresh
                     : QuoteFreshness.Book(observed, nowUtc, options.MaximumQuoteAge))
                 ? (ask - observed.Bid) / observed.Bid * 100m : (decimal?)null;
@@ -170,9 +170,9 @@ public sealed class MarketAnalysisService
     /// age; both rules also require subscription, a positive last and a streaming feed.
     /// </summary>
     private static bool IsFresh(InstrumentRuntimeState state, DateTimeOffset now, TimeSpan maximumAge,
-        QuoteFreshnessRule rule = QuoteFreshnessRule.Observed) =>
+        QuoteFreshnessRule rule = QuoteFreshnessRule.ComponentAge) =>
         state.IsSubscribed && !state.IsStale && state.Quote is { Last: > 0m } quote &&
-        (rule == QuoteFreshnessRule.Tradable
+        (rule == QuoteFreshnessRule.FeedHeartbeat
             ? quote.TimestampUtc <= now && QuoteFreshness.BarHeartbeat(state.Bars, now)
             : QuoteFreshness.Last(quote, now, maximumAge)) &&
         (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Live;

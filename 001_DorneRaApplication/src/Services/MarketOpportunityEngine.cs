@@ -289,11 +289,11 @@ public sealed class MarketOpportunityEngine
     /// <summary>
     /// Fresh needs a live subscribed quote and bar feed, positive last and bid with ask at or above
     /// bid, and every quote component stamped at or after the current connection start, so values
-    /// from an earlier session never count. Bar7002 freshness uses the bar heartbeat; otherwise
+    /// from an earlier session never count. FeedHeartbeat freshness uses the bar heartbeat; otherwise
     /// last-trade and book ages are checked separately.
     /// </summary>
     bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Inactive)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
-        &&(_settings.QuoteFreshness==QuoteFreshnessRule.Bar7002?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
+        &&(_settings.QuoteFreshness==QuoteFreshnessRule.FeedHeartbeat?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
     void NotifyReady(MarketOpportunitySnapshot snapshot)
     {
         // Each key notifies once per distinct id; a repeated id is ignored, so a Ready row seen on
