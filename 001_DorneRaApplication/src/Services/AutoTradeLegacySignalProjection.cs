@@ -13,7 +13,7 @@ public static class AutoTradeLegacySignalProjection
         // label and a slot count between 1 and 1,000; anything else yields null.
         if (configuration is null
             || configuration.Signals?.Strategy is not BacktestStrategy.AutoTrade
-            || snapshot is not { State: StrategyObservationState.Live }
+            || snapshot is not { State: StrategyObservationState.Observing }
             || configuration.Connection is null
             || string.IsNullOrWhiteSpace(configuration.Account)
             || configuration.Risk.MaxPositionSlots is < 1 or > 1_000
@@ -37,7 +37,7 @@ public static class AutoTradeLegacySignalProjection
         StrategyObservationConfiguration? configuration,
         StrategyObservationSnapshot? snapshot)
     {
-        if (configuration is null || snapshot is not { State: StrategyObservationState.Live }
+        if (configuration is null || snapshot is not { State: StrategyObservationState.Observing }
             || snapshot.LastDecision is not { } decision)
             return null;
         // Combined strategies take the label from the AutoTrade entry of the combined labels;

@@ -184,7 +184,7 @@ public sealed class MarketOpportunityEngine
         var auto=_autoDecision;
         // Regime-undetermined is reported only when nothing else already blocks.
         if(auto?.Reason==AutoTradeDecisionReason.MissingMarketSignal&&blockers.Count==0)blockers.Add(new("regime-undetermined",_sourceKey,"Reference prices available; FR/US strategy regime not determined from the current market inputs"));
-        var legacy=AutoTradeLegacySignalProjection.Project(auto==null?null:new(null,auto,null,null,StrategyObservationDisposition.Observed,[]));
+        var legacy=AutoTradeLegacySignalProjection.Project(auto==null?null:new(null,auto,null,null,StrategyObservationDisposition.NoSignal,[]));
         string market=marketFresh?legacy?.Market??"—":"—";
         string trend=marketFresh?legacy?.Trend??"—":"—";
         var opportunities=states.Where(s=>s.Instrument.SecurityType=="STK").Select(state=>{

@@ -301,9 +301,9 @@ public static class ReplayCoverageAnalyzer
                 : off > 0 || grid > 0
                     ? ReplayCoverageStatus.Incomplete
                     : missing > 0
-                        ? ReplayCoverageStatus.Partial
+                        ? ReplayCoverageStatus.Incomplete
                         : accumulator.DuplicateBars > 0
-                            ? ReplayCoverageStatus.Duplicates
+                            ? ReplayCoverageStatus.CompleteWithDuplicates
                             : ReplayCoverageStatus.Complete;
 
         var detail = scheduleAvailable

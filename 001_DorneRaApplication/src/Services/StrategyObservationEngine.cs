@@ -144,7 +144,7 @@ public sealed class StrategyObservationEngine
             if (!enabled) accountReasons.Add("New proposals are disabled for this observation session.");
             // Precedence is no signal, then disabled, then no selected candidate, then accepted.
             // Reasons alone do not block here.
-            var accountDisposition = !marketOpened ? StrategyObservationDisposition.NoSignal : !enabled ? StrategyObservationDisposition.DisabledNoOrder : selected is null ? StrategyObservationDisposition.Blocked : StrategyObservationDisposition.AcceptedNoOrder;
+            var accountDisposition = !marketOpened ? StrategyObservationDisposition.NoSignal : !enabled ? StrategyObservationDisposition.Disabled : selected is null ? StrategyObservationDisposition.Rejected : StrategyObservationDisposition.Eligible;
             return new(_index, _path, record, enabled, risk, new(
                 ftf, auto, selected?.Draft, selected?.Risk, accountDisposition, [.. accountReasons.Distinct()])
             { AccountSelection = selection });
@@ -181,7 +181,7 @@ public sealed class StrategyObservationEngine
         }
         // Unlike the selection path, any collected reason blocks an enabled signal, including risk
         // report reasons and pacing.
-        var disposition = !signal ? StrategyObservationDisposition.NoSignal : !enabled ? StrategyObservationDisposition.DisabledNoOrder : accountReasons.Count > 0 ? StrategyObservationDisposition.Blocked : StrategyObservationDisposition.AcceptedNoOrder;
+        var disposition = !signal ? StrategyObservationDisposition.NoSignal : !enabled ? StrategyObservationDisposition.Disabled : accountReasons.Count > 0 ? StrategyObservationDisposition.Rejected : StrategyObservationDisposition.Eligible;
         return new(_index, _path, record, enabled, risk, new(
             ftf, auto, draft, report, disposition, [.. accountReasons.Distinct()]));
     }

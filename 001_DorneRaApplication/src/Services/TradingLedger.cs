@@ -56,7 +56,7 @@ public sealed class TradingLedger
             {
                 StrategyPaperContract.ValidateProgress(recorded, progress);
             }
-            else if (progress.Mandate.RefreshMode.HasValue && progress.Outcome != StrategyPaperOutcome.None)
+            else if (progress.Mandate.RefreshMode.HasValue && progress.Outcome != StrategyPaperOutcome.Activated)
             {
                 throw new InvalidDataException("The owned paper mandate has no recorded activation.");
             }
