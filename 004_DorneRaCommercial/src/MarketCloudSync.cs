@@ -589,7 +589,7 @@ public sealed class MarketCloudSync(
                 var name = Path.GetFileName(file);
                 var previous = state.Cursors.GetValueOrDefault(name);
                 MarketCloudPage page;
-                ReportActivity(MarketSyncPhase.ReadingSqlite, name, previous?.Sequence ?? 0);
+                ReportActivity(MarketSyncPhase.Preparing, name, previous?.Sequence ?? 0);
                 try { page = await ReadJournalPageAsync(file, previous, token); }
                 catch (Exception ex)
                 {
@@ -608,7 +608,7 @@ public sealed class MarketCloudSync(
                 // the whole backlog.
                 while ((previous?.SourceId != page.SourceId || (previous?.Sequence ?? 0) < page.LastSequence) && pages++ < 3)
                 {
-                    ReportActivity(MarketSyncPhase.Uploading, name, page.LastSequence);
+                    ReportActivity(MarketSyncPhase.Sending, name, page.LastSequence);
                     page = await UploadJournalPageAsync(file, previous, page, token);
                     await ConfirmPageAsync(state, name, previous, page, token);
                     // The next read resumes from the cursor just confirmed, not from the page that

@@ -49,7 +49,7 @@ internal sealed class BusinessCaptureReplay
             // Any marker, including a completion marker, switches on gap checking for every later
             // event.
             _tracking = true;
-            if (capture.Phase == RecordingCapturePhase.Beginning)
+            if (capture.Phase == RecordingCapturePhase.Started)
             {
                 _open.Add(segment);
             }
@@ -273,7 +273,7 @@ internal sealed class BusinessCaptureWriter
         {
             // The payload is cached so that a rolled-back first attempt reinserts byte-identical
             // JSON. The later verification compares the exact string.
-            _startPayload ??= Marker(_startId, RecordingCapturePhase.Beginning, received);
+            _startPayload ??= Marker(_startId, RecordingCapturePhase.Started, received);
             await using var upgrade = connection.CreateCommand();
             upgrade.Transaction = transaction;
             // The version bump and the begin marker commit or roll back together with the first

@@ -79,7 +79,7 @@ public sealed class CloudConnectionCatalog(ICloudSettingsClient client, string p
                 try
                 {
                     captured = _journal ?? throw new InvalidOperationException("Load the local catalogue first.");
-                    if (captured.Conflicts.Length > 0) { SynchronizationFailed?.Invoke(ConnectionCatalogFailure.ManualRepair); return; }
+                    if (captured.Conflicts.Length > 0) { SynchronizationFailed?.Invoke(ConnectionCatalogFailure.Conflict); return; }
                     if (remote.AccountId.Length == 0) throw new JsonException("Catalogue account is missing.");
                     // Nothing to do when there are no local edits and the server still holds the
                     // same ETag for the same account.
@@ -111,7 +111,7 @@ public sealed class CloudConnectionCatalog(ICloudSettingsClient client, string p
                         _journal = captured with { Local = merged, Baseline = remote, ETag = snapshot.ETag, Conflicts = conflicts, Pending = true };
                         await PersistAsync(cancellationToken);
                         ProfilesChanged?.Invoke(merged.Profiles.ToArray());
-                        SynchronizationFailed?.Invoke(ConnectionCatalogFailure.ManualRepair);
+                        SynchronizationFailed?.Invoke(ConnectionCatalogFailure.Conflict);
                         return;
                     }
                     _journal = captured;
@@ -155,7 +155,7 @@ public sealed class CloudConnectionCatalog(ICloudSettingsClient client, string p
             throw new IOException("Connection catalogue is changing on another computer. Synchronization will retry.");
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
-        catch (Exception) { SynchronizationFailed?.Invoke(ConnectionCatalogFailure.Retry); }
+        catch (Exception) { SynchronizationFailed?.Invoke(ConnectionCatalogFailure.Deferred); }
         finally { _sync.Release(); }
     }
 

@@ -253,7 +253,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
             // The confirmed sequence must be the final block and that block must mark the capture
             // as ended.
             if (last?.Sequence != sequence || last.Capture
-                is not { Phase: RecordingCapturePhase.Ended }) return false;
+                is not { Phase: RecordingCapturePhase.Completed }) return false;
         }
         // Waits up to five seconds for other connections' locks before the checkpoint fails.
         command.CommandText = "PRAGMA busy_timeout=5000";

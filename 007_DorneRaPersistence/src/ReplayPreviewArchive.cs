@@ -49,7 +49,7 @@ public sealed class ReplayPreviewArchive : IReplayArchive
             bool observation = tables.Contains("cloud_history_info");
             return new(Path.GetFullPath(path), DateTimeOffset.Parse(first, System.Globalization.CultureInfo.InvariantCulture), DateTimeOffset.Parse(end, System.Globalization.CultureInfo.InvariantCulture),
                 last, last, !observation, "Interactive preview · integrity and data coverage are being checked in the background. Backtests and repairs require the verified recording.")
-                { SourceFingerprint = Preview, MergeIdentity = identity, Kind = observation ? ReplayRecordingKind.ObservationHistory : ReplayRecordingKind.MarketHistory };
+                { SourceFingerprint = Preview, MergeIdentity = identity, Kind = observation ? ReplayRecordingKind.CloudMarket : ReplayRecordingKind.Market };
         }
         finally { await connection.DisposeAsync(); }
     }

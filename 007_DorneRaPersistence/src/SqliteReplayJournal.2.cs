@@ -329,7 +329,7 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
             var item = new ReplayEvent
             {
                 AvailableAtUtc = available, Kind = ReplayEventKind.Capture,
-                Capture = new RecordingCaptureEvent(metadata.SegmentId, RecordingCapturePhase.Stopped, stopped)
+                Capture = new RecordingCaptureEvent(metadata.SegmentId, RecordingCapturePhase.Completed, stopped)
             };
             uint acknowledged;
             try { acknowledged = await AppendAsync(item, token, !notified.Contains(segment)); }

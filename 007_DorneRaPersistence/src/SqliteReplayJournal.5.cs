@@ -87,7 +87,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                     Kind = ReplayEventKind.Capture,
                     Capture = new RecordingCaptureEvent(
                         segment.Id,
-                        RecordingCapturePhase.Ended,
+                        RecordingCapturePhase.Completed,
                         capturedAt)
                 }, hasSubscribers);
 

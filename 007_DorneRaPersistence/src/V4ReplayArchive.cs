@@ -79,7 +79,7 @@ public sealed class V4ReplayArchive :
             // appended after the cloud text, or nothing is appended when it is null.
             return descriptor with
             {
-                Kind = ReplayRecordingKind.ImportedCloudDataset,
+                Kind = ReplayRecordingKind.CloudMarket,
                 HasReceptionOrder = false,
                 SourceRecordingId = source,
                 QualityMessage = quality + " " + descriptor.CaptureSummary?.QualityMessage
@@ -106,9 +106,9 @@ public sealed class V4ReplayArchive :
     {
         // Every kind except trading and portfolio, including imported cloud datasets, streams
         // through the market journal reader.
-        var source = archive.Kind == ReplayRecordingKind.TradingExecution
+        var source = archive.Kind == ReplayRecordingKind.Trading
             ? _trading.ReadAsync(archive, cancellationToken)
-            : archive.Kind == ReplayRecordingKind.PortfolioMonitoring
+            : archive.Kind == ReplayRecordingKind.Portfolio
                 ? _portfolio.ReadAsync(archive, cancellationToken)
                 : _journal.ReadAsync(archive, cancellationToken);
         // Items are forwarded lazily, so cancellation reaches the inner reader while iteration
