@@ -28,7 +28,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
         _httpClient = httpClient;
         _locator = locator ?? VelopackLocator.Current;
         Snapshot = NewSnapshot(
-            DesktopUpdateStatus.Ready,
+            DesktopUpdateStatus.Idle,
             "Updates are ready to check.");
     }
 
@@ -59,7 +59,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
 
     private async Task<DesktopUpdateSnapshot> CheckCoreAsync(CancellationToken cancellationToken)
     {
-        var downloaded = Snapshot.Status == DesktopUpdateStatus.UpdateReady ? Snapshot.Candidate : null;
+        var downloaded = Snapshot.Status == DesktopUpdateStatus.ReadyToApply ? Snapshot.Candidate : null;
         _manager = null;
         _pendingUpdate = null;
         Snapshot = NewSnapshot(DesktopUpdateStatus.Checking, "Checking the signed release channel…");
@@ -76,7 +76,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
             {
                 // Portable Windows copies and non-installed builds are not updated automatically.
                 return Snapshot = NewSnapshot(
-                    DesktopUpdateStatus.Unavailable,
+                    DesktopUpdateStatus.NotInstalled,
                     "Automatic updates are available only for an installed " + _configuration.ProductName + " package.",
                     currentVersion);
             }
@@ -149,7 +149,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
             {
                 await VerifyPackageAsync(candidate, cancellationToken);
                 return Snapshot = NewSnapshot(
-                    DesktopUpdateStatus.UpdateReady,
+                    DesktopUpdateStatus.ReadyToApply,
                     "The verified update is ready. Use Apply now to install it and restart " +
                         _configuration.ProductName + ".",
                     currentVersion,
@@ -157,7 +157,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
             }
 
             return Snapshot = NewSnapshot(
-                DesktopUpdateStatus.UpdateAvailable,
+                DesktopUpdateStatus.Available,
                 _configuration.ProductName + " " + verified.Version + " is ready to download.",
                 currentVersion,
                 candidate);
@@ -189,7 +189,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
         try
         {
             var checked_ = await CheckCoreAsync(cancellationToken);
-            if (checked_.Status != DesktopUpdateStatus.UpdateAvailable)
+            if (checked_.Status != DesktopUpdateStatus.Available)
             {
                 return checked_;
             }
@@ -233,7 +233,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
             await VerifyPackageAsync(Snapshot.Candidate, cancellationToken);
             return Snapshot = Snapshot with
             {
-                Status = DesktopUpdateStatus.UpdateReady,
+                Status = DesktopUpdateStatus.ReadyToApply,
                 ProgressPercent = 100,
                 UserMessage = "The verified update is ready. Use Apply now to install it and restart " +
                     _configuration.ProductName + ".",
@@ -243,7 +243,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
         {
             Snapshot = Snapshot with
             {
-                Status = DesktopUpdateStatus.UpdateAvailable,
+                Status = DesktopUpdateStatus.Available,
                 UserMessage = "The update download was cancelled.",
             };
             throw;
@@ -287,7 +287,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
 
         if (_manager is null
             || _pendingUpdate is null
-            || Snapshot.Status != DesktopUpdateStatus.UpdateReady)
+            || Snapshot.Status != DesktopUpdateStatus.ReadyToApply)
         {
             throw new InvalidOperationException("No verified downloaded update is ready to apply.");
         }
@@ -300,7 +300,7 @@ public sealed class DesktopUpdateService : IDesktopUpdateService
 
         Snapshot = Snapshot with
         {
-            Status = DesktopUpdateStatus.Restarting,
+            Status = DesktopUpdateStatus.Applying,
             UserMessage = _configuration.ProductName + " will restart to apply the update.",
         };
         return Snapshot;
