@@ -262,14 +262,14 @@ public sealed class CommercialApiException : CommercialAccessException
         string? problemType = null)
         : base(
             problemType == "https://vendor.example/problems/pairing-required"
-                ? CommercialFailureKind.PairingRequired
+                ? CommercialFailureKind.NotPaired
                 : statusCode == HttpStatusCode.TooManyRequests
                     ? CommercialFailureKind.RateLimited
                     : statusCode == HttpStatusCode.BadRequest
                         ? CommercialFailureKind.BadRequest
                         : (int)statusCode >= 500
-                            ? CommercialFailureKind.ServiceUnavailable
-                            : CommercialFailureKind.Rejected,
+                            ? CommercialFailureKind.ServiceFailure
+                            : CommercialFailureKind.RequestRejected,
             message,
             correlationId)
     {

@@ -26,7 +26,7 @@ public sealed record CommercialRuntimeConfiguration
     {
         // A disabled configuration counts as valid without checking the address, issuer, audience
         // or keys, so those may be left unset in that mode.
-        if (Mode == CommercialGateMode.Disabled)
+        if (Mode == CommercialGateMode.DevelopmentDisabled)
         {
             return null;
         }

@@ -89,7 +89,7 @@ public sealed class EntitlementService : IEntitlementService
                 Access = new()
                 {
                     IsAllowed = false,
-                    Status = EntitlementAccessStatus.NoCredential,
+                    Status = EntitlementAccessStatus.Pending,
                     Source = EntitlementAccessSource.Server,
                     Reason = "This installation is pending account activation."
                 },
@@ -151,7 +151,7 @@ public sealed class EntitlementService : IEntitlementService
             var pendingActivation = state.CachedEntitlement is null;
             return Result(
                 verified,
-                pendingActivation ? EntitlementAccessSource.Server : EntitlementAccessSource.Signed,
+                pendingActivation ? EntitlementAccessSource.Server : EntitlementAccessSource.Server,
                 trustedTime,
                 serverReached: true);
         }
@@ -163,7 +163,7 @@ public sealed class EntitlementService : IEntitlementService
                 Access = new()
                 {
                     IsAllowed = false,
-                    Status = EntitlementAccessStatus.NoCredential
+                    Status = EntitlementAccessStatus.Pending
                 },
                 ServerReached = true,
                 RequiresReregistration = true
@@ -239,8 +239,8 @@ public sealed class EntitlementService : IEntitlementService
     {
         var state = await RequireCredentialAsync(cancellationToken);
         var result = await _apiClient.GetPairingAsync(pairingId, state.InstallationToken, cancellationToken);
-        // Statuses other than Approved are passed through without touching stored state.
-        if (result.Status != PairingStatus.Approved)
+        // Statuses other than Claimed are passed through without touching stored state.
+        if (result.Status != PairingStatus.Claimed)
         {
             return new()
             {
@@ -265,7 +265,7 @@ public sealed class EntitlementService : IEntitlementService
             cancellationToken);
         return new()
         {
-            Status = PairingStatus.Approved,
+            Status = PairingStatus.Claimed,
             Entitlement = Result(
                 verified,
                 EntitlementAccessSource.Server,
@@ -300,7 +300,7 @@ public sealed class EntitlementService : IEntitlementService
                     state with { HighestTrustedTimeUtc = trustedTime },
                     cancellationToken);
             }
-            return Result(verified, EntitlementAccessSource.Cached, trustedTime, serverReached);
+            return Result(verified, EntitlementAccessSource.SecureCache, trustedTime, serverReached);
         }
         catch (EntitlementVerificationException exception)
         {

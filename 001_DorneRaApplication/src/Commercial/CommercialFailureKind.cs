@@ -16,5 +16,9 @@ public enum CommercialFailureKind
     Conflict,
     ServiceFailure,
     MalformedContract,
-    SecureStorageFailure
+    SecureStorageFailure,
+    /// <summary>The server asked the client to slow down (HTTP 429).</summary>
+    RateLimited,
+    /// <summary>The server refused the request for another client-side reason.</summary>
+    RequestRejected
 }

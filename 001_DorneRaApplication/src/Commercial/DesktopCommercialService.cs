@@ -28,19 +28,6 @@ public enum CommercialGateMode
 }
 
 /// <summary>
-/// Failure categories used to choose a CommercialResolution.
-/// </summary>
-public enum CommercialFailureKind
-{
-    Unknown,
-    PairingRequired,
-    Connection,
-    RateLimited,
-    ServiceUnavailable,
-    RequestRejected,
-}
-
-/// <summary>
 /// Action offered to the user to resolve a commercial failure.
 /// </summary>
 public enum CommercialResolution
