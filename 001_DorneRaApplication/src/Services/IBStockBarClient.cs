@@ -39,15 +39,6 @@ public sealed record Base100AnchorBackfillOptions
     public static Base100AnchorBackfillOptions Default { get; } = new();
 }
 
-public enum Base100AnchorBackfillState
-{
-    Queued,
-    Requested,
-    Completed,
-    Failed,
-    AlreadyPresent
-}
-
 public sealed record Base100AnchorBackfillRequest
 {
     public string InstrumentKey { get; init; } = string.Empty;
