@@ -64,7 +64,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             // A requested depth feed that is not active does not fail the subscription. The
             // session is marked Degraded and a non-actionable warning is emitted, while the other
             // feeds stay up.
-            if (state.Request.IsFeedEnabled(BrokerFeedKind.Depth) && depth.State != BrokerFeedSubscriptionState.Active)
+            if (state.Request.IsFeedEnabled(BrokerFeedKind.Depth) && depth.State != BrokerFeedSubscriptionState.Accepted)
             {
                 const string message = "L2 depth is temporarily waiting for TWS.";
                 UpdateSnapshot(current => current with
@@ -219,7 +219,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 // when the call returns null because the session is not Ready or market data has
                 // no request id.
                 state.TemporaryDepthRequested = true;
-                if (!(Snapshot.State == BrokerConnectionState.Ready
+                if (!(Snapshot.State == BrokerConnectionState.Connected
                     && state.MarketDataRequestId is not null))
                 {
                     return null;
@@ -229,7 +229,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 if (state.DepthRequestId is { } existing && !state.DepthRejected)
                 {
                     return DepthResult(
-                        BrokerFeedSubscriptionState.Active,
+                        BrokerFeedSubscriptionState.AlreadyActive,
                         existing,
                         "Depth already active.");
                 }
@@ -257,7 +257,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                     return new BrokerFeedSubscriptionResult
                     {
                         Feed = BrokerFeedKind.Depth,
-                        State = BrokerFeedSubscriptionState.Unavailable,
+                        State = BrokerFeedSubscriptionState.Skipped,
                         IsOptional = true,
                         IsBrokerCapabilitySkip = true,
                         Message = "Depth unavailable for this contract or account."
@@ -283,7 +283,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             {
                 state.TemporaryDepthRequested = false;
                 return DepthResult(
-                    BrokerFeedSubscriptionState.Active,
+                    BrokerFeedSubscriptionState.AlreadyActive,
                     state.DepthRequestId,
                     "Depth remains enabled by the instrument preference.");
             }
@@ -300,7 +300,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
             state.TemporaryDepthRequested = false;
             var stopped = DepthResult(
-                BrokerFeedSubscriptionState.Unavailable,
+                BrokerFeedSubscriptionState.Skipped,
                 null,
                 "Depth stopped when the Trade window was hidden.");
             state.ReplaceDepthResult(stopped);
@@ -542,7 +542,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 Host = options.Host,
                 Port = options.Port,
                 ClientId = options.ClientId,
-                State = BrokerConnectionState.Ready,
+                State = BrokerConnectionState.Connected,
                 CapturePause = null,
                 ConnectedAtUtc = DateTimeOffset.UtcNow,
                 ServerVersion = _transport.ServerVersion,
@@ -735,8 +735,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             return;
         }
 
-        // Any other current-epoch session event marks the connection Ready, which also clears an
+        // Any other current-epoch session event marks the connection Connected, which also clears an
         // earlier Degraded state.
-        UpdateSnapshot(current => current with { State = BrokerConnectionState.Ready });
+        UpdateSnapshot(current => current with { State = BrokerConnectionState.Connected });
     }
 }

@@ -37,13 +37,13 @@ public sealed partial class OfficialBrokerSessionClient
                     failedSubscription.Request = failedSubscription.Request with
                     {
                         DisabledOptionalFeeds = failedSubscription.Request.DisabledOptionalFeeds
-                            .Append(BrokerFeedKind.TickByTick)
+                            .Append(BrokerFeedKind.Tape)
                             .Distinct()
                             .ToArray()
                     };
                     lock (failedSubscription.Transactions)
                     {
-                        failedSubscription.Transactions.ChangeSource(MarketTradeSource.Derived, _timeProvider.GetUtcNow());
+                        failedSubscription.Transactions.ChangeSource(MarketTradeSource.RtVolume, _timeProvider.GetUtcNow());
                     }
                 }
                 if (route.Kind == FeedKind.Depth)
@@ -94,8 +94,8 @@ public sealed partial class OfficialBrokerSessionClient
                 InstrumentKey = string.IsNullOrWhiteSpace(@event.InstrumentKey)
                     ? route.InstrumentKey
                     : @event.InstrumentKey,
-                Kind = @event.Kind == BrokerDiagnosticKind.Strategic
-                    ? BrokerDiagnosticKind.Activity
+                Kind = @event.Kind == BrokerDiagnosticKind.Subscription
+                    ? BrokerDiagnosticKind.Subscription
                     : @event.Kind,
                 Source = GetFeedSource(route.Kind),
                 Message = PrefixDiagnosticMessage(route.InstrumentDisplaySymbol, @event.Message)
@@ -255,8 +255,8 @@ public sealed partial class OfficialBrokerSessionClient
             SpecialConditions = tick.SpecialConditions,
             ObservationId = $"{ingress.StreamId}:{ingress.Sequence}",
             Source = tick.TickType == 1
-                ? MarketTradeSource.TradeByTrade
-                : MarketTradeSource.TickByTick,
+                ? MarketTradeSource.Last
+                : MarketTradeSource.AllLast,
             SchemaVersion = 1,
             ReceivedAtUtc = ingress.ReceivedAtUtc,
             BrokerTickType = tick.TickType,
@@ -330,7 +330,7 @@ public sealed partial class OfficialBrokerSessionClient
                 InstrumentKey = state.Instrument.StableKey,
                 RequestId = tick.RequestId,
                 TimestampUtc = tick.TimestampUtc,
-                Kind = BrokerDiagnosticKind.DataIntegrity,
+                Kind = BrokerDiagnosticKind.Decode,
                 Severity = BrokerDiagnosticSeverity.Info,
                 Source = "depth",
                 Message = $"Depth book reset after invalid update: {invalid.Message}"
@@ -395,9 +395,9 @@ public sealed partial class OfficialBrokerSessionClient
         lock (state.Transactions)
         {
             state.Transactions.ChangeSource(
-                state.Request.IsFeedEnabled(BrokerFeedKind.TickByTick)
-                    ? MarketTradeSource.TradeByTrade
-                    : MarketTradeSource.Derived,
+                state.Request.IsFeedEnabled(BrokerFeedKind.Tape)
+                    ? MarketTradeSource.Last
+                    : MarketTradeSource.RtVolume,
                 _timeProvider.GetUtcNow());
         }
 
@@ -420,7 +420,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
                 state,
-                BrokerFeedKind.RealTimeBars,
+                BrokerFeedKind.Bars,
                 subscribeAsync: () => _transport.SubscribeRealtimeBarsAsync(contract, cancellationToken),
                 assignRequestId: requestId => state.RealtimeBarsRequestId = requestId,
                 cancellationToken)
@@ -429,7 +429,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
             state,
-            BrokerFeedKind.TickByTick,
+            BrokerFeedKind.Tape,
             subscribeAsync: () => _transport.SubscribeTickByTickTradesAsync(contract, cancellationToken),
             assignRequestId: requestId =>
             {
@@ -444,7 +444,7 @@ public sealed partial class OfficialBrokerSessionClient
 
         results.Add(await ActivateOptionalFeedAsync(
             state,
-            BrokerFeedKind.MarketDepth,
+            BrokerFeedKind.Depth,
             subscribeAsync: () => _transport.SubscribeMarketDepthAsync(
                 contract,
                 cancellationToken),
@@ -471,8 +471,8 @@ public sealed partial class OfficialBrokerSessionClient
         // when broker capability disabled it. Any other optional feed is attempted only when
         // enabled.
         if (!state.Request.IsFeedEnabled(feed) &&
-            (feed != BrokerFeedKind.MarketDepth || !state.TemporaryDepthRequested) ||
-            (feed == BrokerFeedKind.MarketDepth &&
+            (feed != BrokerFeedKind.Depth || !state.TemporaryDepthRequested) ||
+            (feed == BrokerFeedKind.Depth &&
              state.Request.IsFeedDisabledByBrokerCapability(feed)))
         {
             var completedCapabilitySkip =
@@ -480,7 +480,7 @@ public sealed partial class OfficialBrokerSessionClient
             return Task.FromResult(new BrokerFeedSubscriptionResult
             {
                 Feed = feed,
-                State = BrokerFeedSubscriptionState.Disabled,
+                State = BrokerFeedSubscriptionState.Skipped,
                 IsOptional = true,
                 IsBrokerCapabilitySkip = completedCapabilitySkip,
                 Message =
@@ -531,7 +531,7 @@ public sealed partial class OfficialBrokerSessionClient
             // Only OfficialIbRequestException carries a broker code. For any other exception the
             // code is null.
             var code = (exception as OfficialIbRequestException)?.ErrorCode;
-            if (feed == BrokerFeedKind.MarketDepth)
+            if (feed == BrokerFeedKind.Depth)
             {
                 state.DepthRejected = true;
                 state.DepthQuotaRejected = code == 309;
@@ -552,7 +552,7 @@ public sealed partial class OfficialBrokerSessionClient
             var result = new BrokerFeedSubscriptionResult
             {
                 Feed = feed,
-                State = BrokerFeedSubscriptionState.Denied,
+                State = BrokerFeedSubscriptionState.Failed,
                 IsOptional = isOptional,
                 ErrorCode = code,
                 Message = message
@@ -761,9 +761,9 @@ public sealed partial class OfficialBrokerSessionClient
         return feed switch
         {
             BrokerFeedKind.Quote => FeedKind.Quote,
-            BrokerFeedKind.RealTimeBars => FeedKind.RealtimeBar,
-            BrokerFeedKind.TickByTick => FeedKind.Trade,
-            BrokerFeedKind.MarketDepth => FeedKind.Depth,
+            BrokerFeedKind.Bars => FeedKind.RealtimeBar,
+            BrokerFeedKind.Tape => FeedKind.Trade,
+            BrokerFeedKind.Depth => FeedKind.Depth,
             _ => throw new ArgumentOutOfRangeException(nameof(feed), feed, "Unsupported broker feed.")
         };
     }
@@ -779,7 +779,7 @@ public sealed partial class OfficialBrokerSessionClient
             Severity = result.IsOptional
                 ? BrokerDiagnosticSeverity.Warning
                 : BrokerDiagnosticSeverity.Error,
-            Kind = BrokerDiagnosticKind.Activity,
+            Kind = BrokerDiagnosticKind.Subscription,
             Source = GetFeedSource(ToRouteFeedKind(feed)),
             Message = result.Message,
             InstrumentKey = instrumentKey,

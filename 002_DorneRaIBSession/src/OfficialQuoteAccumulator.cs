@@ -67,7 +67,7 @@ public sealed class OfficialQuoteAccumulator {
                 };
                 Last = tick.Price;
                 // Only field 68 is marked delayed. Field 4 counts as realtime.
-                _lastSource = tick.Field is 68 ? QuoteLastSource.DelayedRealtime : QuoteLastSource.Realtime;
+                _lastSource = tick.Field is 68 ? QuoteLastSource.IbDelayedLast : QuoteLastSource.IbLast;
                 break;
             case 9 or 75:
                 // Previous close and the 13, 26 and 52 week fields carry no stamp, so the last
@@ -183,7 +183,7 @@ public sealed class OfficialQuoteAccumulator {
             if (_components.HaltState is { } haltAt && tick.TimestampUtc < haltAt) return Snapshot(instrumentKey, tick.TimestampUtc);
             _components = _components with { HaltState = tick.TimestampUtc };
             // Any halt code other than 0, 1 or 2 maps to Unknown.
-            HaltState = tick.Value switch { 0 => TradingHaltState.Active, 1 => TradingHaltState.Halted, 2 => TradingHaltState.HaltedNoGuarantee, _ => TradingHaltState.Unknown };
+            HaltState = tick.Value switch { 0 => TradingHaltState.NotHalted, 1 => TradingHaltState.GeneralHalt, 2 => TradingHaltState.VolatilityHalt, _ => TradingHaltState.Unknown };
         } else if (tick.Field is 46) Shortable = StableNumerics.ToDecimal(tick.Value);
         return Snapshot(instrumentKey, tick.TimestampUtc);
     }
@@ -224,10 +224,10 @@ public sealed class TransactionBarBuilder {
     readonly HashSet<long> _dirty = [];
     readonly Dictionary<MarketTradeSource, TransactionBarBuilder> _parsers = [];
     public TransactionBarBuilder(string key, DateTimeOffset startedAt) { _key = key; _startedAt = startedAt; }
-    public TradePrint? ParseRtVolume(string payload, DateTimeOffset receivedAt, MarketTradeSource source = MarketTradeSource.Aggregated) {
+    public TradePrint? ParseRtVolume(string payload, DateTimeOffset receivedAt, MarketTradeSource source = MarketTradeSource.RtVolume) {
         // Each non-aggregated source gets its own child builder, so duplicate and ordering checks
         // run per source. The result is re-tagged with the source and tick type 77.
-        if (source != MarketTradeSource.Aggregated) {
+        if (source != MarketTradeSource.RtVolume) {
             if (!_parsers.TryGetValue(source, out var parser))
                 _parsers[source] = parser = new TransactionBarBuilder(_key, _startedAt);
             return parser.ParseRtVolume(payload, receivedAt) is { } parsed ? parsed with { Source = source, BrokerTickType = 77 } : null;
@@ -246,7 +246,7 @@ public sealed class TransactionBarBuilder {
         if (_lastRt is { } last && (millis < last.V || (volume < last.C && millis == last.V) || (millis == last.V && price == last.P && size == last.S && volume == last.C))) return null;
         // The first sample, and any sample whose cumulative volume equals the prior one, counts as
         // corroborating. A changed cumulative marks a new boundary.
-        var observation = _lastRt is not { } priorRt || priorRt.C == volume ? RtVolumeObservationKind.CorroboratingSample : RtVolumeObservationKind.NewCumulativeBoundary;
+        var observation = _lastRt is not { } priorRt || priorRt.C == volume ? RtVolumeObservationKind.Snapshot : RtVolumeObservationKind.Incremental;
         var previousRt = _lastRt;
         // The sample is recorded before the time-window check, so a print outside the window still
         // advances duplicate detection.
@@ -254,7 +254,7 @@ public sealed class TransactionBarBuilder {
         if (at < _startedAt || at > receivedAt.AddSeconds(5)) return null;
         // A gap is flagged when the cumulative delta differs from the print size. For example,
         // prior 5000 plus size 100 giving 5150 is a gap.
-        var trade = new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = 48, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.Aggregated, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.C != size };
+        var trade = new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = 48, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.RtVolume, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.C != size };
         return trade;
     }
     public void ChangeSource(MarketTradeSource source, DateTimeOffset boundary) {
@@ -284,7 +284,7 @@ public sealed class TransactionBarBuilder {
         // No filler bar is made before any price is known, over an existing bar, or at or before a
         // source boundary.
         if (_lastPrice is not { } price || _bars.ContainsKey(key) || (_sourceBoundary is { } boundary && key <= boundary)) return null;
-        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = 3, IsPartial = source == MarketTradeSource.Aggregated || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
+        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = 3, IsPartial = source == MarketTradeSource.RtVolume || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
         _bars[key] = bar; _notional[key] = 0; Trim();
         return bar;
     }
@@ -310,7 +310,7 @@ public sealed class TransactionBarBuilder {
         var volume = checked((bar?.Volume ?? 0) + (long)trade.Size);
         var notional = (_notional.GetValueOrDefault(key)) + trade.Price * trade.Size;
         var next = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(key), Open = bar?.Open ?? trade.Price, High = Math.Max(bar?.High ?? trade.Price, trade.Price), Low = Math.Min(bar?.Low ?? trade.Price, trade.Price), Close = trade.Price, Volume = volume, Wap = volume > 0 ? notional / volume : trade.Price, TradeCount = (bar?.TradeCount ?? 0) + 1, Source = trade.Source, PricePolicyVersion = 3,
-            IsPartial = decimal.Truncate(trade.Size) != trade.Size || trade.Source is MarketTradeSource.Aggregated or MarketTradeSource.MergedAggregated || bar?.IsPartial == true || key <= _startedAt.ToUnixTimeSeconds() / 5 * 5,
+            IsPartial = decimal.Truncate(trade.Size) != trade.Size || trade.Source is MarketTradeSource.RtVolume or MarketTradeSource.Mixed || bar?.IsPartial == true || key <= _startedAt.ToUnixTimeSeconds() / 5 * 5,
             HasVolumeGap = trade.HasVolumeGap || bar?.HasVolumeGap == true };
         _bars[key] = next; _notional[key] = notional; _dirty.Add(key); Trim();
         return next;

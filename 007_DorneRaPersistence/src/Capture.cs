@@ -43,13 +43,13 @@ internal sealed class BusinessCaptureReplay
             }
             _tracker.Observe(new ReplayEvent
             {
-                Kind = ReplayEventKind.RecordingCapture,
+                Kind = ReplayEventKind.Capture,
                 Capture = capture,
             });
             // Any marker, including a completion marker, switches on gap checking for every later
             // event.
             _tracking = true;
-            if (capture.Phase == RecordingCapturePhase.Beginning)
+            if (capture.Phase == RecordingCapturePhase.Started)
             {
                 _open.Add(segment);
             }
@@ -90,7 +90,7 @@ internal sealed class BusinessCaptureReplay
 
     public static void Validate(PortfolioEvent item)
     {
-        if (item.Kind != PortfolioEventKind.RecordingCapture || item.Capture is null)
+        if (item.Kind != PortfolioEventKind.Capture || item.Capture is null)
         {
             throw new InvalidDataException("Unexpected portfolio capture metadata.");
         }
@@ -103,7 +103,7 @@ internal sealed class BusinessCaptureReplay
 
     public static void Validate(TradingEvent item)
     {
-        if (item.Kind != TradingEventKind.RecordingCapture || item.Capture is null)
+        if (item.Kind != TradingEventKind.Capture || item.Capture is null)
         {
             throw new InvalidDataException("Unexpected trading capture metadata.");
         }
@@ -157,7 +157,7 @@ internal sealed class BusinessCaptureReplay
         }
         RecordingCaptureEvent.Validate(new ReplayEvent
         {
-            Kind = ReplayEventKind.RecordingCapture,
+            Kind = ReplayEventKind.Capture,
             Capture = capture,
         });
     }
@@ -273,7 +273,7 @@ internal sealed class BusinessCaptureWriter
         {
             // The payload is cached so that a rolled-back first attempt reinserts byte-identical
             // JSON. The later verification compares the exact string.
-            _startPayload ??= Marker(_startId, RecordingCapturePhase.Beginning, received);
+            _startPayload ??= Marker(_startId, RecordingCapturePhase.Started, received);
             await using var upgrade = connection.CreateCommand();
             upgrade.Transaction = transaction;
             // The version bump and the begin marker commit or roll back together with the first
@@ -412,7 +412,7 @@ internal sealed class BusinessCaptureWriter
                     Account = "$capture",
                     Connection = "$capture",
                     Generation = _segment,
-                    Kind = TradingEventKind.RecordingCapture,
+                    Kind = TradingEventKind.Capture,
                     ReceivedAtUtc = received,
                     Capture = capture,
                 })
@@ -422,7 +422,7 @@ internal sealed class BusinessCaptureWriter
                     Account = "$capture",
                     Connection = "$capture",
                     Generation = _segment,
-                    Kind = PortfolioEventKind.RecordingCapture,
+                    Kind = PortfolioEventKind.Capture,
                     ReceivedAtUtc = received,
                     Capture = capture,
                 });
@@ -493,7 +493,7 @@ internal static class BusinessJournalPayload
     {
         // Callers may never pass markers. Only BusinessCaptureWriter writes them, inside the
         // append transaction.
-        if (item.Capture is not null || item.Kind == PortfolioEventKind.RecordingCapture)
+        if (item.Capture is not null || item.Kind == PortfolioEventKind.Capture)
         {
             throw new InvalidDataException("Capture markers belong to the journal owner.");
         }
@@ -503,7 +503,7 @@ internal static class BusinessJournalPayload
 
     public static string Serialize(TradingEvent item)
     {
-        if (item.Capture is not null || item.Kind == TradingEventKind.RecordingCapture)
+        if (item.Capture is not null || item.Kind == TradingEventKind.Capture)
         {
             throw new InvalidDataException("Capture markers belong to the journal owner.");
         }

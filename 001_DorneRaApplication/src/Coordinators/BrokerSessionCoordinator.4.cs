@@ -142,7 +142,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 {
                     TimestampUtc = DateTimeOffset.UtcNow,
                     Severity = BrokerDiagnosticSeverity.Warning,
-                    Kind = BrokerDiagnosticKind.Message,
+                    Kind = BrokerDiagnosticKind.Request,
                     Source = "base100-backfill",
                     InstrumentKey = request.InstrumentKey,
                     Message =
@@ -191,7 +191,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             // The last element has the latest timestamp only when the source is ordered. Shared
             // session bars are sorted above.
             if (archiveBars[^1] is { } last)
-                await RecordDataCapabilityAsync(last.InstrumentKey, BrokerFeedKind.Bar, last.TimestampUtc, cancellationToken, true);
+                await RecordDataCapabilityAsync(last.InstrumentKey, BrokerFeedKind.Bars, last.TimestampUtc, cancellationToken, true);
 
             var archiveSource = archiveLoaded ? "shared session" : "archive";
             var completedMessage =
@@ -201,13 +201,13 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 {
                     TimestampUtc = DateTimeOffset.UtcNow,
                     Severity = BrokerDiagnosticSeverity.Info,
-                    Kind = BrokerDiagnosticKind.Message,
+                    Kind = BrokerDiagnosticKind.Request,
                     Source = "base100-backfill",
                     InstrumentKey = request.InstrumentKey,
                     Message = completedMessage
                 },
                 cancellationToken);
-            UpsertBase100Operation(request, BrokerOperationState.Completed, completedMessage);
+            UpsertBase100Operation(request, BrokerOperationState.Succeeded, completedMessage);
             return;
         }
 
@@ -215,8 +215,8 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
-                Severity = BrokerDiagnosticSeverity.Debug,
-                Kind = BrokerDiagnosticKind.Message,
+                Severity = BrokerDiagnosticSeverity.Trace,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "base100-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message =
@@ -247,7 +247,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         if (ordered.Length > 0)
             await RecordDataCapabilityAsync(
                 ordered[^1].InstrumentKey,
-                BrokerFeedKind.Bar,
+                BrokerFeedKind.Bars,
                 ordered[^1].TimestampUtc,
                 cancellationToken,
                 true);
@@ -258,13 +258,13 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = requestedBars.Count == 0 ? BrokerDiagnosticSeverity.Warning : BrokerDiagnosticSeverity.Info,
-                Kind = BrokerDiagnosticKind.Message,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "base100-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = completedMessageResult
             },
             cancellationToken);
         _runtimeCoordinator.Base100AnchorBackfillQueue.MarkCompleted(request);
-        UpsertBase100Operation(request, BrokerOperationState.Completed, $"Completed with {requestedBars.Count} bars.");
+        UpsertBase100Operation(request, BrokerOperationState.Succeeded, $"Completed with {requestedBars.Count} bars.");
     }
 }

@@ -25,7 +25,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Requested,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "daily-bar-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = $"{request.InstrumentKey}: daily-bar-backfill skipped because the instrument is not in runtime.",
@@ -39,7 +39,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         {
             TimestampUtc = DateTimeOffset.UtcNow,
             Severity = BrokerDiagnosticSeverity.Info,
-            Kind = BrokerDiagnosticKind.Requested,
+            Kind = BrokerDiagnosticKind.Request,
             Source = "daily-bar-backfill",
             InstrumentKey = request.InstrumentKey,
             Message = $"{label}: daily-bar-backfill request daily bar for {request.Date:yyyy-MM-dd}.",
@@ -53,7 +53,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Requested,
+                Kind = BrokerDiagnosticKind.Request,
                 Source = "daily-bar-backfill",
                 InstrumentKey = request.InstrumentKey,
                 Message = $"{label}: No daily bar returned.",
@@ -104,13 +104,13 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = DateTimeOffset.UtcNow,
-            Severity = BrokerDiagnosticSeverity.Success,
-            Kind = BrokerDiagnosticKind.Requested,
+            Severity = BrokerDiagnosticSeverity.Info,
+            Kind = BrokerDiagnosticKind.Request,
             Source = "daily-bar-backfill",
             InstrumentKey = request.InstrumentKey,
             Message = $"{label}: {gap}",
         }, cancellationToken);
-        UpsertDailyBarOperation(request, BrokerOperationState.Completed, gap);
+        UpsertDailyBarOperation(request, BrokerOperationState.Succeeded, gap);
     }
 
     public async Task IngestQuoteAsync(QuoteTick quote, CancellationToken cancellationToken, MarketIngressStamp? ingress = null)
@@ -187,7 +187,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             quote.InstrumentKey,
             "quote",
             cancellationToken);
-        QueueDataCapabilityRecord(quote.InstrumentKey, BrokerFeedKind.Market, quote.TimestampUtc, cancellationToken);
+        QueueDataCapabilityRecord(quote.InstrumentKey, BrokerFeedKind.Quote, quote.TimestampUtc, cancellationToken);
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         var runtime = _runtimeCoordinator.GetState(instrument.StableKey);
         MarketObserver?.Invoke(new ReplayEvent
         {
-            Kind = ReplayEventKind.InstrumentRegistered,
+            Kind = ReplayEventKind.Instrument,
             AvailableAtUtc = DateTimeOffset.UtcNow,
             InstrumentKey = instrument.StableKey,
             IsContext = true,

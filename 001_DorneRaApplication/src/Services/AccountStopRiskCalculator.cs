@@ -77,10 +77,10 @@ public static class AccountStopRiskCalculator
         }
         // Snapshots must come from the current subscribed connection, start after it connected,
         // not lie in the future, and not be older than MaxAccountAge.
-        if (session.State != BrokerConnectionState.Subscribed || session.ConnectedAtUtc is null
+        if (session.State != BrokerConnectionState.Connected || session.ConnectedAtUtc is null
             || portfolio.Account != proposed.Account || ledger.Account != proposed.Account || portfolio.Connection != BrokerConnectionIdentity.From(session).Key
-            || ledger.Connection != portfolio.Connection || portfolio.State != PortfolioState.Complete || !portfolio.AccountReady
-            || !portfolio.PositionsComplete || !portfolio.ValuesComplete || ledger.State != TradingLedgerState.Current
+            || ledger.Connection != portfolio.Connection || portfolio.State != PortfolioState.Ready || !portfolio.AccountReady
+            || !portfolio.PositionsComplete || !portfolio.ValuesComplete || ledger.State != TradingLedgerState.Ready
             || !ledger.OpenOrdersComplete || !ledger.CompletedOrdersComplete || !ledger.ExecutionsComplete
             || portfolio.StartedAtUtc is null || portfolio.StartedAtUtc < session.ConnectedAtUtc || portfolio.StartedAtUtc > now
             || ledger.StartedAtUtc is null || ledger.StartedAtUtc < session.ConnectedAtUtc || ledger.StartedAtUtc > now
@@ -192,7 +192,7 @@ public static class AccountStopRiskCalculator
                     }
                     // A long bracket takes the highest fill price and a short one the lowest, so a
                     // split fill is valued at its worst fill and risk is never understated.
-                    basis = draft.Direction == OrderDirection.Long ? prices.Max(e => e.Price) : prices.Min(e => e.Price);
+                    basis = draft.Direction == OrderDirection.Buy ? prices.Max(e => e.Price) : prices.Min(e => e.Price);
                 }
                 var risk = NominalRisk(draft.Direction, quantity.Value, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide);
                 riskAtRisk += risk;
@@ -251,7 +251,7 @@ public static class AccountStopRiskCalculator
     /// 48, multiplier 1, fee 0.01: 10 * (2 * 1 + 0.02) = 20.2.
     /// </summary>
     private static decimal NominalRisk(OrderDirection direction, decimal quantity, decimal basis, decimal stop, decimal multiplier, decimal fee) =>
-        quantity * (Math.Max(0, direction == OrderDirection.Long ? basis - stop : stop - basis) * multiplier + 2m * fee);
+        quantity * (Math.Max(0, direction == OrderDirection.Buy ? basis - stop : stop - basis) * multiplier + 2m * fee);
 
     /// <summary>
     /// A position and a draft are the same risk contract only when ConId, security type, currency

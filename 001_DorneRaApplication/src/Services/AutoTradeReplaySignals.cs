@@ -47,7 +47,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 		// In a market scan, a trading-time event is treated as context and drops the extremes of
 		// that instrument and of every stock benchmarked to it, so a session change starts their
 		// highs and lows again.
-		if(_marketScan && item.Kind==ReplayEventKind.TradingTime)
+		if(_marketScan && item.Kind==ReplayEventKind.TradingHours)
 		{
 			item=item with {IsContext=true};
 			_extremes.Remove(item.InstrumentKey);
@@ -55,7 +55,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 			if(item.InstrumentKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase)||item.InstrumentKey.Equals(_config.BenchmarkKey,StringComparison.OrdinalIgnoreCase)) _lastMarketPoint=null;
 		}
 		gate = gate with {StrategyEnabled = gate.StrategyEnabled && _config.AutoTrade.StrategyEnabled != false};
-		if (item.Kind == ReplayEventKind.Definition && item.Definition is {} definition)
+		if (item.Kind == ReplayEventKind.Instrument && item.Definition is {} definition)
 		{
 			if(definition.Benchmarks is {} relations)
 			{
@@ -132,7 +132,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 		// With a bar wait set, every non-context event goes through Deferred, so events of any
 		// kind can complete a pending minute.
 		if(_config.StockBarWait is {} wait) return item.IsContext?null:Deferred(item,states,gate,occupied,wait);
-		if(item.IsContext||item.Kind!=ReplayEventKind.Bar) return null;
+		if(item.IsContext||item.Kind!=ReplayEventKind.RealtimeBar) return null;
 		var source=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase));
 		var benchmark=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.BenchmarkKey,StringComparison.OrdinalIgnoreCase));
 		var marketPoint=source is null?null:Trend(source,item.AvailableAtUtc);
@@ -157,7 +157,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	{
 		var now=item.AvailableAtUtc;
 		var source=states.FirstOrDefault(state=>state.Instrument.StableKey.Equals(_config.SourceKey,StringComparison.OrdinalIgnoreCase));
-		if(item.Kind==ReplayEventKind.Bar)
+		if(item.Kind==ReplayEventKind.RealtimeBar)
 		{
 			var point=source is null?null:Trend(source,now);
 			if(point is null)
@@ -194,7 +194,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 			.All(state=>LastBrokerBar(state) is {} time && time>=close.AddSeconds(-5));
 
 	private static DateTimeOffset? LastBrokerBar(InstrumentRuntimeState state)
-		=> state.Bars.FirstOrDefault(item=>item.Source==MarketTradeSource.Trades) is {} bar ? bar.TimestampUtc : null;
+		=> state.Bars.FirstOrDefault(item=>item.Source==MarketTradeSource.BrokerBars) is {} bar ? bar.TimestampUtc : null;
 
 	private AutoTradeDecision? Evaluate(ReplayEvent item,IReadOnlyList<InstrumentRuntimeState> states,AutoTradeGate gate,Func<string,bool> occupied,InstrumentRuntimeState? source,InstrumentRuntimeState? benchmark,RelativeStrengthPoint? marketPoint)
 	{
@@ -224,7 +224,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	/// Outside a market scan only a confirmed un-halted quote counts; a market scan also accepts an
 	/// unknown halt state.
 	/// </summary>
-	private bool CanMeasureReference(InstrumentRuntimeState state) => state.Quote?.HaltState == TradingHaltState.None || _marketScan && state.Quote?.HaltState == TradingHaltState.Unknown;
+	private bool CanMeasureReference(InstrumentRuntimeState state) => state.Quote?.HaltState == TradingHaltState.NotHalted || _marketScan && state.Quote?.HaltState == TradingHaltState.Unknown;
 
 	/// <summary>Expose extreme-aware inputs for the same foundation-backed scan rows.</summary>
 	public IReadOnlyList<AutoTradeCandidateInput> ReadInputs(IReadOnlyList<InstrumentRuntimeState> states,DateTimeOffset now,Func<string,bool>? occupied=null)
@@ -246,9 +246,9 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 				// A high or low counts as recent only if it is not in the future and is younger
 				// than ExtremeLifetime.
 				bool Recent(DateTimeOffset? time)=>time is {} value&&value<=now&&now-value<_config.AutoTrade.ExtremeLifetime;
-				return new AutoTradeCandidateInput(instrument,_enabled.Contains(state.Instrument.StableKey)&&(!_marketScan||MarketSessionEligibility.Resolve(state.Instrument,now)==MarketSessionState.Open),Fresh(state,now),quote?.HaltState==TradingHaltState.None,occupied?.Invoke(state.Instrument.StableKey)==true,quote?.Last??decimal.Zero,quote?.Bid??decimal.Zero,quote?.Ask??decimal.Zero,point?.Delta,Recent(extreme?.HighAt),Recent(extreme?.LowAt),quote?.Shortable,quote?.ShortableShares,_liquidity.Snapshot(state.Instrument.StableKey,now,_config.AutoTrade.MaximumTrendAge),
-					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity=="")?.Direction??AutoTradeGroupDirection.Mixed,
-					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity==row.Classification.Activity.Trim())?.Direction??AutoTradeGroupDirection.Mixed);
+				return new AutoTradeCandidateInput(instrument,_enabled.Contains(state.Instrument.StableKey)&&(!_marketScan||MarketSessionEligibility.Resolve(state.Instrument,now)==MarketSessionState.Open),Fresh(state,now),quote?.HaltState==TradingHaltState.NotHalted,occupied?.Invoke(state.Instrument.StableKey)==true,quote?.Last??decimal.Zero,quote?.Bid??decimal.Zero,quote?.Ask??decimal.Zero,point?.Delta,Recent(extreme?.HighAt),Recent(extreme?.LowAt),quote?.Shortable,quote?.ShortableShares,_liquidity.Snapshot(state.Instrument.StableKey,now,_config.AutoTrade.MaximumTrendAge),
+					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity=="")?.Direction??AutoTradeGroupDirection.Neutral,
+					groups.FirstOrDefault(group=>group.Currency.Equals(state.Instrument.Currency,StringComparison.OrdinalIgnoreCase)&&group.Industry==row.Classification.Industry.Trim()&&group.Activity==row.Classification.Activity.Trim())?.Direction??AutoTradeGroupDirection.Neutral);
 			})
 			.ToArray();
 	}
@@ -259,7 +259,7 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 	private bool Fresh(InstrumentRuntimeState state,DateTimeOffset now)
 		=> state.IsSubscribed && !state.IsStale && state.BarsStatus.State == InstrumentFeedStateKind.Live &&
 			state.Quote is {Last:>0m} quote && (quote.FeedState ?? state.QuoteStatus.State) == InstrumentFeedStateKind.Live &&
-			(_config.QuoteFreshness == QuoteFreshnessRule.LastTrade
+			(_config.QuoteFreshness == QuoteFreshnessRule.FeedHeartbeat
 				? quote.TimestampUtc <= now && QuoteFreshness.BarHeartbeat(state.Bars,now)
 				: QuoteFreshness.Last(quote,now,_config.LastTradeAge())
 					&& QuoteFreshness.Book(quote,now,_config.MaxQuoteAge,false));

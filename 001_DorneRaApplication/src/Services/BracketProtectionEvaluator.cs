@@ -19,7 +19,7 @@ public static class BracketProtectionEvaluator
             targetRemaining,
             [reason]);
 
-        if (intent.State is OrderIntentState.PrepareFailed or OrderIntentState.Unknown or OrderIntentState.Reconciling)
+        if (intent.State is OrderIntentState.StoppedBeforeSend or OrderIntentState.Prepared or OrderIntentState.Discarded)
             return Outcome(BracketProtectionState.NotTransmitted, "No transport call was recorded for this intention.");
 
         var plan = intent.Plan;
@@ -153,7 +153,7 @@ public static class BracketProtectionEvaluator
                     "Recorded terminal legs and reconciled executions leave no bracket exposure. This is historical evidence, not the current account position.");
             }
 
-            if (ledger.State != TradingLedgerState.Live || !ledger.OpenOrdersComplete
+            if (ledger.State != TradingLedgerState.Ready || !ledger.OpenOrdersComplete
                 || !ledger.ExecutionsComplete || !ledger.CompletedOrdersComplete
                 || legs.Any(item => !item.ObservedInCurrentSnapshot)
                 || liquidationOrders.Concat(protectionOrders).Any(item => !item.ObservedInCurrentSnapshot))

@@ -91,7 +91,7 @@ public sealed class FutureTrendBlockSignals
         // When a wait is set, a bar is taken only once it has been available for at least 5
         // seconds past its own timestamp, giving the benchmark bar for the same minute time to
         // arrive.
-        if (item.Kind is not (ReplayEventKind.LiveBar or ReplayEventKind.HistoricalBar) ||
+        if (item.Kind is not (ReplayEventKind.RealtimeBar or ReplayEventKind.HistoricalBar) ||
             item.Bar is not { } bar ||
             !TradePricePolicy.IsEligible(bar) ||
             bar.TimestampUtc > item.AvailableAtUtc ||
@@ -108,7 +108,7 @@ public sealed class FutureTrendBlockSignals
                 _benchmarkIndex.AddFirst(bar.TimestampUtc, bar.Close);
 
             pending = _pending;
-            if (pending is not null && !item.IsContext && item.Kind == ReplayEventKind.LiveBar)
+            if (pending is not null && !item.IsContext && item.Kind == ReplayEventKind.RealtimeBar)
             {
                 // Only live, non-context benchmark bars with exactly the block's first or last
                 // timestamp fill a missing price. A price that is already set is never
@@ -136,7 +136,7 @@ public sealed class FutureTrendBlockSignals
         // toward a block.
         if (!item.InstrumentKey.Equals(_sourceKey, StringComparison.OrdinalIgnoreCase) ||
             item.IsContext ||
-            item.Kind != ReplayEventKind.LiveBar ||
+            item.Kind != ReplayEventKind.RealtimeBar ||
             bar.Volume <= 0 ||
             !gate.FeedAlive)
             return timedOut;
@@ -190,7 +190,7 @@ public sealed class FutureTrendBlockSignals
             null,
             null,
             0,
-            FutureTrendDecisionReason.InsufficientHistory,
+            FutureTrendDecisionReason.MissingBenchmark,
             gate);
         if ((benchmarkFirst is null) || (benchmarkLast is null))
             return decision;
@@ -209,9 +209,9 @@ public sealed class FutureTrendBlockSignals
         var sourceUp = last.Close >= first.Close;
         var benchmarkUp = benchmarkLast >= benchmarkFirst;
         if (sourceUp != benchmarkUp)
-            return decision with { Reason = FutureTrendDecisionReason.IndependentMovement };
+            return decision with { Reason = FutureTrendDecisionReason.OpposedDirections };
         if (relative == 0)
-            return decision with { Reason = FutureTrendDecisionReason.NoRelativeDifference };
+            return decision with { Reason = FutureTrendDecisionReason.EqualPerformance };
 
         var direction = sourceUp ? 1 : -1;
         // The contract that moved further in the shared direction is the candidate. Both falling,
@@ -231,12 +231,12 @@ public sealed class FutureTrendBlockSignals
         {
             Reason = !gate.TradingEnabled ? FutureTrendDecisionReason.TradingDisabled
                 : !gate.StrategyEnabled ? FutureTrendDecisionReason.StrategyDisabled
-                : gate.DailyLossHit ? FutureTrendDecisionReason.LossLimit
-                : !gate.RiskValuationAvailable ? FutureTrendDecisionReason.RiskValuationUnavailable
-                : !inside ? FutureTrendDecisionReason.OutsideWindow
+                : gate.DailyLossHit ? FutureTrendDecisionReason.DailyLossHit
+                : !gate.RiskValuationAvailable ? FutureTrendDecisionReason.IncompleteValuation
+                : !inside ? FutureTrendDecisionReason.OutsideTradingHours
                 : (gate.SourceSlotOccupied || gate.BenchmarkSlotOccupied)
-                    ? FutureTrendDecisionReason.SlotOccupied
-                    : FutureTrendDecisionReason.Actionable
+                    ? FutureTrendDecisionReason.OccupiedSlot
+                    : FutureTrendDecisionReason.Signal
         };
     }
 

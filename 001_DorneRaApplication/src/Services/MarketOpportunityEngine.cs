@@ -69,7 +69,7 @@ public sealed class MarketOpportunityEngine
     }
     public void OnEvent(ReplayEvent item)
     {
-        if(item.Kind is not(ReplayEventKind.QuoteTick or ReplayEventKind.RealtimeBar or ReplayEventKind.MinuteBar or ReplayEventKind.InstrumentState or ReplayEventKind.HistoricalMarketBar))return;
+        if(item.Kind is not(ReplayEventKind.Quote or ReplayEventKind.RealtimeBar or ReplayEventKind.Instrument or ReplayEventKind.HistoricalRealtimeBar))return;
         if(item.AvailableAtUtc==default)throw new InvalidDataException("Market observation requires its reception time.");
         // The clock only moves forward, so an out-of-order reception time never rewinds freshness
         // checks or deferred recomputes.
@@ -85,29 +85,29 @@ public sealed class MarketOpportunityEngine
         // source. A second bar for the same minute whose source differs, with one side Midpoint,
         // is replayed as a context minute bar, so it updates state without producing a
         // notification.
-        if(item.Kind==ReplayEventKind.HistoricalMarketBar&&!item.IsContext&&item.Bar is{} historicalBar)
+        if(item.Kind==ReplayEventKind.HistoricalRealtimeBar&&!item.IsContext&&item.Bar is{} historicalBar)
         {
             var key=(item.InstrumentKey,historicalBar.TimestampUtc);
             if(_liveBars.Add(key))
                 _pairedLiveBars[key]=historicalBar.Source;
             else if(_settings.StockBarWaitSeconds!=null&&_pairedLiveBars.Remove(key,out MarketTradeSource firstSource)&&firstSource!=historicalBar.Source&&(firstSource==MarketTradeSource.Midpoint||historicalBar.Source==MarketTradeSource.Midpoint))
-                item=item with{Kind=ReplayEventKind.MinuteBar,IsContext=true};
+                item=item with{Kind=ReplayEventKind.RealtimeBar,IsContext=true};
         }
         // Minute bars skip the flush so recomputes they defer stay queued until a later non-bar
         // event or snapshot.
-        if(item.Kind!=ReplayEventKind.MinuteBar)FlushDeferredRecomputes();
+        if(item.Kind!=ReplayEventKind.RealtimeBar)FlushDeferredRecomputes();
         // Captured before the projection applies the event, so a changed definition can be
         // detected afterwards.
-        ResolvedInstrument? existingDefinition=item.Kind==ReplayEventKind.InstrumentDefinition?_runtime.GetState(item.InstrumentKey)?.Instrument:null;
+        ResolvedInstrument? existingDefinition=item.Kind==ReplayEventKind.Instrument?_runtime.GetState(item.InstrumentKey)?.Instrument:null;
         RecordedMarketProjection.Apply(_runtime,_removed,item);
         if(item.Quote is{} observedQuote)
-            _observedQuoteModes[item.InstrumentKey]=observedQuote.FeedState??_runtime.GetState(item.InstrumentKey)?.QuoteStatus.State??InstrumentFeedStateKind.Unsubscribed;
+            _observedQuoteModes[item.InstrumentKey]=observedQuote.FeedState??_runtime.GetState(item.InstrumentKey)?.QuoteStatus.State??InstrumentFeedStateKind.Inactive;
         // Only an unchanged pair is followed by these rebuild checks; a changed pair already
         // rebuilt the auto scanner inside ResolvePair.
         bool paired=ResolvePair();
         if(_auto==null)RebuildAuto();
         if(newDay && !paired && _auto!=null)RebuildAuto();
-        else if(item.Kind==ReplayEventKind.InstrumentDefinition&&!paired&&_auto!=null&&(existingDefinition!=item.Definition?.Instrument||item.Definition?.RuntimeStatus is{IsPresent:false}))RebuildAuto();
+        else if(item.Kind==ReplayEventKind.Instrument&&!paired&&_auto!=null&&(existingDefinition!=item.Definition?.Instrument||item.Definition?.RuntimeStatus is{IsPresent:false}))RebuildAuto();
         var states=RuntimeStates();var due=item with{Sequence=++_sequence};
         var ftfShadow=_ftf?.OnEvent(due,new FutureTrendEntryGate{FeedAlive=_session.State==BrokerConnectionState.Connected});if(ftfShadow!=null){_ftfDecision=ftfShadow;_revision++;}
         // While the FTF block waits for exact YM endpoints, any earlier FTF decision is hidden.
@@ -115,7 +115,7 @@ public sealed class MarketOpportunityEngine
         var decision=_auto?.OnEvent(due,states,new AutoTradeGate(),_=>false);if(decision!=null){_autoDecision=decision;_revision++;}
         // A minute bar clears the auto decision, so a decision only survives until the next bar
         // arrives.
-        if(item.Kind==ReplayEventKind.MinuteBar)_autoDecision=null;
+        if(item.Kind==ReplayEventKind.RealtimeBar)_autoDecision=null;
         // Context events update state but never count as ready transitions.
         if(!item.IsContext)NotifyReady(Snapshot(item.AvailableAtUtc));
     }
@@ -151,8 +151,8 @@ public sealed class MarketOpportunityEngine
         // The new scanner is seeded with every current definition, then all stored bars in time
         // order, ties broken by ordinal key, all as context at one timestamp so seeding emits no
         // notification.
-        foreach(var st in currentStates)_auto.OnEvent(new(){Kind=ReplayEventKind.InstrumentDefinition,AvailableAtUtc=now,IsContext=true,InstrumentKey=st.Instrument.StableKey,Definition=new(st.Instrument,st.Preferences,_runtime.GetBenchmarks(),false,null)},currentStates,new AutoTradeGate(),_=>false);
-        foreach(var b in currentStates.SelectMany(s=>s.Bars).OrderBy(b=>b.TimestampUtc).ThenBy(b=>b.InstrumentKey,StringComparer.Ordinal))_auto.OnEvent(new(){Kind=ReplayEventKind.MinuteBar,AvailableAtUtc=now,IsContext=true,InstrumentKey=b.InstrumentKey,Bar=b},currentStates,new AutoTradeGate(),_=>false);
+        foreach(var st in currentStates)_auto.OnEvent(new(){Kind=ReplayEventKind.Instrument,AvailableAtUtc=now,IsContext=true,InstrumentKey=st.Instrument.StableKey,Definition=new(st.Instrument,st.Preferences,_runtime.GetBenchmarks(),false,null)},currentStates,new AutoTradeGate(),_=>false);
+        foreach(var b in currentStates.SelectMany(s=>s.Bars).OrderBy(b=>b.TimestampUtc).ThenBy(b=>b.InstrumentKey,StringComparer.Ordinal))_auto.OnEvent(new(){Kind=ReplayEventKind.RealtimeBar,AvailableAtUtc=now,IsContext=true,InstrumentKey=b.InstrumentKey,Bar=b},currentStates,new AutoTradeGate(),_=>false);
     }
     public MarketOpportunitySnapshot Snapshot(DateTimeOffset now)
     {
@@ -166,8 +166,8 @@ public sealed class MarketOpportunityEngine
         bool marketFresh=connected&&Fresh(fce,now)&&Fresh(ym,now)&&fce!=null&&ym!=null&&
             MarketSessionEligibility.Resolve(fce.Instrument,now)==MarketSessionState.Open&&
             MarketSessionEligibility.Resolve(ym.Instrument,now)==MarketSessionState.Open&&
-            fce.Quote?.HaltState is not TradingHaltState.Halted and not TradingHaltState.Unknown&&
-            ym.Quote?.HaltState is not TradingHaltState.Halted and not TradingHaltState.Unknown;
+            fce.Quote?.HaltState is not TradingHaltState.GeneralHalt and not TradingHaltState.Unknown&&
+            ym.Quote?.HaltState is not TradingHaltState.GeneralHalt and not TradingHaltState.Unknown;
         var inputs=_auto?.ReadInputs(states,now)??[];
         var blockers=new List<MarketScanBlocker>();
         if(!connected)blockers.Add(new("session-unavailable","","Market session disconnected or paused"));
@@ -179,12 +179,12 @@ public sealed class MarketOpportunityEngine
             // The anchor blocker applies to the FCE row only; YM is checked for session, freshness
             // and halt.
             if(_auto?.ReadTrend(row,now)==null&&row==fce)blockers.Add(new("reference-anchor-missing",row.Instrument.StableKey,_auto?.DescribeAnchor(row.Instrument,now)??"Reference anchor unavailable"));
-            if(row.Quote?.HaltState==TradingHaltState.Halted)blockers.Add(new("reference-halted",row.Instrument.StableKey,$"{row.Instrument.DisplaySymbol}: trading suspended"));
+            if(row.Quote?.HaltState==TradingHaltState.GeneralHalt)blockers.Add(new("reference-halted",row.Instrument.StableKey,$"{row.Instrument.DisplaySymbol}: trading suspended"));
         }
         var auto=_autoDecision;
         // Regime-undetermined is reported only when nothing else already blocks.
-        if(auto?.Reason==AutoTradeDecisionReason.DirectionUndetermined&&blockers.Count==0)blockers.Add(new("regime-undetermined",_sourceKey,"Reference prices available; FR/US strategy regime not determined from the current market inputs"));
-        var legacy=AutoTradeLegacySignalProjection.Project(auto==null?null:new(null,auto,null,null,StrategyObservationDisposition.Observed,[]));
+        if(auto?.Reason==AutoTradeDecisionReason.MissingMarketSignal&&blockers.Count==0)blockers.Add(new("regime-undetermined",_sourceKey,"Reference prices available; FR/US strategy regime not determined from the current market inputs"));
+        var legacy=AutoTradeLegacySignalProjection.Project(auto==null?null:new(null,auto,null,null,StrategyObservationDisposition.NoSignal,[]));
         string market=marketFresh?legacy?.Market??"—":"—";
         string trend=marketFresh?legacy?.Trend??"—":"—";
         var opportunities=states.Where(s=>s.Instrument.SecurityType=="STK").Select(state=>{
@@ -194,7 +194,7 @@ public sealed class MarketOpportunityEngine
             if(selected==null)
             {
                 return new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,
-                    auto?.Direction??0,session==MarketSessionState.Open?MarketOpportunityState.Watching:MarketOpportunityState.Blocked,false,null,null,null,
+                    auto?.Direction??0,session==MarketSessionState.Open?MarketOpportunityState.Waiting:MarketOpportunityState.Excluded,false,null,null,null,
                     input?.RelativeStrength,null,session!=MarketSessionState.Open?
                         [session==MarketSessionState.Closed?"Market closed":"Regular-session calendar unavailable"]:blockers.Count>0?
                         blockers.Select(b=>b.Message).ToArray():["Waiting for the next live market evaluation"])
@@ -202,14 +202,14 @@ public sealed class MarketOpportunityEngine
             }
             // No-recent-extreme and negative-relative-trend do not block; they leave the row
             // Watching.
-            var reasons=selected.Exclusions.Where(reason=>reason!=AutoTradeExclusion.NoRecentExtreme&&reason!=AutoTradeExclusion.NegativeRelativeTrend)
+            var reasons=selected.Exclusions.Where(reason=>reason!=AutoTradeExclusion.NoRecentExtreme&&reason!=AutoTradeExclusion.WrongRelativeDirection)
                 .Select(Words).ToList();
             bool ready=reasons.Count==0;
             var trigger=_auto?.ExtremeAt(state.Instrument.StableKey,auto!.Direction);
             // A ready signal lasts two minutes from its extreme. Example: extreme at 10:00:30
             // gives Ready until 10:02:30, then Expired.
             var age=trigger?.AddMinutes(2);
-            var currentState=reasons.Count>0?MarketOpportunityState.Blocked:MarketOpportunityState.Watching;
+            var currentState=reasons.Count>0?MarketOpportunityState.Excluded:MarketOpportunityState.Waiting;
             string? strategySignalId=null;
             if(ready&&!selected.Exclusions.Contains(AutoTradeExclusion.NoRecentExtreme)&&trigger!=null)
             {
@@ -218,16 +218,16 @@ public sealed class MarketOpportunityEngine
                 // same extreme yields the same id and is notified once per day.
                 strategySignalId=SignalId("autotrade-selection-v1",state.Instrument,auto.Direction,trigger.Value);
             }
-            if(!connected||!marketFresh||!Fresh(state,now)||state.Quote is null||state.Quote.HaltState==TradingHaltState.Halted)
+            if(!connected||!marketFresh||!Fresh(state,now)||state.Quote is null||state.Quote.HaltState==TradingHaltState.GeneralHalt)
             {
-                currentState=MarketOpportunityState.Blocked;
+                currentState=MarketOpportunityState.Excluded;
                 reasons.Add(!connected?"Market session disconnected or paused":"Quote, market reference or halt state is unavailable / stale");
             }
             // Passed and NoDecision leave the state as computed; any other gate reason blocks
             // every selected stock.
-            if(auto.Reason is not(AutoTradeDecisionReason.Passed or AutoTradeDecisionReason.NoDecision))
-                {currentState=MarketOpportunityState.Blocked;reasons.Add("Market gate: "+auto.Reason);}
-            if(currentState==MarketOpportunityState.Watching)reasons.Add("Waiting for a new relative-trend extreme");
+            if(auto.Reason is not(AutoTradeDecisionReason.Candidate or AutoTradeDecisionReason.NoCandidate))
+                {currentState=MarketOpportunityState.Excluded;reasons.Add("Market gate: "+auto.Reason);}
+            if(currentState==MarketOpportunityState.Waiting)reasons.Add("Waiting for a new relative-trend extreme");
             if(input?.RelativeStrength==null)reasons.Add(_auto?.DescribeAnchor(state.Instrument,now)??"Stock anchor unavailable");
             if(state.Quote?.HaltState==TradingHaltState.Unknown)reasons.Add("Suspension status unavailable; signal blocked");
             if(!marketFresh)reasons.AddRange(blockers.Select(b=>b.Message));
@@ -235,7 +235,7 @@ public sealed class MarketOpportunityEngine
             // notification fires.
             if(session!=MarketSessionState.Open)
             {
-                currentState=MarketOpportunityState.Blocked;ready=false;strategySignalId=null;
+                currentState=MarketOpportunityState.Excluded;ready=false;strategySignalId=null;
                 reasons.Insert(0,session==MarketSessionState.Closed?"Market closed":"Regular-session calendar unavailable");
             }
             var row=new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,auto!.Direction,
@@ -247,20 +247,20 @@ public sealed class MarketOpportunityEngine
             return row;
         }).ToArray();
         // The FTF block is Ready for two minutes after its decision became available, only when
-        // both legs are fresh and explicitly Trading; any other halt state blocks.
+        // both legs are fresh and explicitly NotHalted; any other halt state blocks.
         MarketOpportunityState blockState=_ftfDecision!=null
-            ?marketFresh&&fce?.Quote?.HaltState==TradingHaltState.Trading&&ym?.Quote?.HaltState==TradingHaltState.Trading
-                ?_ftfDecision.Reason==FutureTrendDecisionReason.Passed?(now>=_ftfDecision.AvailableAtUtc.AddMinutes(2)?MarketOpportunityState.Expired:MarketOpportunityState.Ready):MarketOpportunityState.Blocked
-                :MarketOpportunityState.Blocked
-            :MarketOpportunityState.Watching;
+            ?marketFresh&&fce?.Quote?.HaltState==TradingHaltState.NotHalted&&ym?.Quote?.HaltState==TradingHaltState.NotHalted
+                ?_ftfDecision.Reason==FutureTrendDecisionReason.Signal?(now>=_ftfDecision.AvailableAtUtc.AddMinutes(2)?MarketOpportunityState.Expired:MarketOpportunityState.Ready):MarketOpportunityState.Excluded
+                :MarketOpportunityState.Excluded
+            :MarketOpportunityState.Waiting;
         if(_ftf?.AwaitingBenchmark==true)blockers.Add(new(deadline?"benchmark-alignment-missing":"benchmark-aligning",_benchmarkKey,deadline?"Exact YM endpoint unavailable after the 5 s reception window; no signal":$"Waiting for exact YM endpoints until {_ftf.BenchmarkDeadlineUtc:HH:mm:ss} UTC"));
-        else if(_ftfDecision?.Reason==FutureTrendDecisionReason.BenchmarkCoverageUnavailable)blockers.Add(new("benchmark-alignment-missing",_benchmarkKey,"FTF block not aligned: exact YM endpoint missing; no signal emitted"));
+        else if(_ftfDecision?.Reason==FutureTrendDecisionReason.MissingBenchmark)blockers.Add(new("benchmark-alignment-missing",_benchmarkKey,"FTF block not aligned: exact YM endpoint missing; no signal emitted"));
         var futureReasons=new List<string>();
         foreach(var futureState in new[]{fce,ym}.OfType<InstrumentRuntimeState>())
         {
-            // Trading, Halted and VolatilityPause are treated as an observed suspension status;
+            // NotHalted, GeneralHalt and VolatilityHalt are treated as an observed suspension status;
             // anything else, including no quote, adds a blocker.
-            if(futureState.Quote?.HaltState is not (TradingHaltState.Trading or TradingHaltState.Halted or TradingHaltState.VolatilityPause))
+            if(futureState.Quote?.HaltState is not (TradingHaltState.NotHalted or TradingHaltState.GeneralHalt or TradingHaltState.VolatilityHalt))
             {
                 string reason=$"FTF {futureState.Instrument.DisplaySymbol}: suspension {futureState.Quote?.HaltState?.ToString() ?? "unobserved"}; signal blocked";
                 futureReasons.Add(reason);
@@ -289,11 +289,11 @@ public sealed class MarketOpportunityEngine
     /// <summary>
     /// Fresh needs a live subscribed quote and bar feed, positive last and bid with ask at or above
     /// bid, and every quote component stamped at or after the current connection start, so values
-    /// from an earlier session never count. Bar7002 freshness uses the bar heartbeat; otherwise
+    /// from an earlier session never count. FeedHeartbeat freshness uses the bar heartbeat; otherwise
     /// last-trade and book ages are checked separately.
     /// </summary>
-    bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Unsubscribed)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
-        &&(_settings.QuoteFreshness==QuoteFreshnessRule.Bar7002?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
+    bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Inactive)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
+        &&(_settings.QuoteFreshness==QuoteFreshnessRule.FeedHeartbeat?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
     void NotifyReady(MarketOpportunitySnapshot snapshot)
     {
         // Each key notifies once per distinct id; a repeated id is ignored, so a Ready row seen on
@@ -307,7 +307,7 @@ public sealed class MarketOpportunityEngine
             Notify("ftf",$"{pairKey}/{ftf.BlockEndUtc:O}/{ftf.Direction}",$"FTF · {pairKey} · {(ftf.Direction>0?"BUY":"SELL")} opportunity");
     }
     static string SignalId(string strategy,ResolvedInstrument instrument,int direction,DateTimeOffset trigger)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{strategy}|{instrument.StableKey}|{instrument.ConId}|{direction}|{trigger:O}")));
-    static string Words(AutoTradeExclusion reason)=>reason switch{AutoTradeExclusion.SelectionTooSparse=>"Positive bars too infrequent",AutoTradeExclusion.InsufficientCompletedMinuteVolume=>"Insufficient completed-minute volume",AutoTradeExclusion.InsufficientMeanPositiveBarVolume=>"Insufficient mean positive-bar volume",AutoTradeExclusion.LiquidityUnavailable=>"Liquidity unavailable",AutoTradeExclusion.NoRecentExtreme=>"No recent extreme",_=>reason.ToString()};
+    static string Words(AutoTradeExclusion reason)=>reason switch{AutoTradeExclusion.InfrequentBars=>"Positive bars too infrequent",AutoTradeExclusion.InsufficientMinuteVolume=>"Insufficient completed-minute volume",AutoTradeExclusion.InsufficientBarVolume=>"Insufficient mean positive-bar volume",AutoTradeExclusion.MissingLiquidity=>"Liquidity unavailable",AutoTradeExclusion.NoRecentExtreme=>"No recent extreme",_=>reason.ToString()};
     /// <summary>
     /// Settable clock driven by event reception times, so replay and live share the same time
     /// logic.

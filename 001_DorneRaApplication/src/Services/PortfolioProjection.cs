@@ -19,7 +19,7 @@ public static class PortfolioProjection
    public static PortfolioSnapshot Apply(PortfolioSnapshot snapshot,
       PortfolioEvent item)
    {
-      if (item.Kind == PortfolioEventKind.Started)
+      if (item.Kind == PortfolioEventKind.SnapshotStarted)
       {
          // Started builds a fresh snapshot, discarding every value, position and P&L from the
          // previous generation.
@@ -36,7 +36,7 @@ public static class PortfolioProjection
       // Events from another generation or account are dropped, so a superseded session cannot
       // change the view. None and Historical snapshots stay frozen until a Started event arrives.
       if (snapshot.Generation != item.Generation || snapshot.Account != item.Account
-         || snapshot.State is PortfolioState.None or PortfolioState.Historical)
+         || snapshot.State is PortfolioState.Empty or PortfolioState.Historical)
       {
          return snapshot;
       }
@@ -49,11 +49,11 @@ public static class PortfolioProjection
             Message = "Waiting for the recorded reconciliation snapshot.",
          };
       }
-      if (item.Kind is PortfolioEventKind.Unavailable or PortfolioEventKind.ProtocolError)
+      if (item.Kind is PortfolioEventKind.Invalidated or PortfolioEventKind.Error)
       {
          return snapshot with
          {
-            State = item.Kind == PortfolioEventKind.ProtocolError
+            State = item.Kind == PortfolioEventKind.Error
                ? PortfolioState.Unavailable : PortfolioState.Stale,
             Message = item.Message,
          };
@@ -69,7 +69,7 @@ public static class PortfolioProjection
       var next = snapshot with { LastReceivedAtUtc = item.ReceivedAtUtc };
       switch (item.Kind)
       {
-         case PortfolioEventKind.Value:
+         case PortfolioEventKind.AccountValue:
             var value = item.Value ?? throw new InvalidDataException("Missing account value.");
             // Values are keyed by key and currency. A new value replaces the old one for that
             // pair, and the list stays sorted for stable display.
@@ -135,7 +135,7 @@ public static class PortfolioProjection
                next = next with { FlatPositionObservedAtUtcByConId = flatMoments };
             }
             break;
-         case PortfolioEventKind.Pnl:
+         case PortfolioEventKind.BrokerPnl:
             var pnl = item.Pnl ?? throw new InvalidDataException("Missing broker P&L.");
             if (pnl.ConId is null)
             {
@@ -183,7 +183,7 @@ public static class PortfolioProjection
       var complete = next.ValuesComplete && next.PositionsComplete && next.AccountReady;
       return next with
       {
-         State = complete ? PortfolioState.Current : PortfolioState.Loading,
+         State = complete ? PortfolioState.Ready : PortfolioState.Loading,
          CompletedAtUtc = complete
             ? next.CompletedAtUtc ?? item.ReceivedAtUtc : null,
          Message = complete
@@ -198,11 +198,11 @@ public static class PortfolioProjection
       DateTimeOffset now)
    {
       if (pnl is null) return "No recorded P&L response.";
-      if (snapshot.State is not (PortfolioState.Loading or PortfolioState.Current))
+      if (snapshot.State is not (PortfolioState.Loading or PortfolioState.Ready))
       {
          return "Historical / unavailable account snapshot.";
       }
-      if (pnl.State == BrokerPnlState.Failed) return "Unavailable: " + pnl.Message;
+      if (pnl.State == BrokerPnlState.Unavailable) return "Unavailable: " + pnl.Message;
       // A receipt time ahead of the clock would give a negative age, so it is reported instead of
       // treated as fresh.
       if (now < pnl.ReceivedAtUtc) return "Receipt timestamp is ahead of the session clock.";
@@ -252,7 +252,7 @@ public static class PortfolioProjection
       // Every input must be current and consistent. A quote in another currency, or older than 30
       // seconds, gives no estimate.
       if (quote is null || state is null || !state.IsSubscribed || state.IsStale
-         || state.QuoteStatus.State != InstrumentFeedStateKind.Current
+         || state.QuoteStatus.State != InstrumentFeedStateKind.Live
          || !QuoteFreshness.Last(quote, now, TimeSpan.FromSeconds(30)) || quote.Last <= 0m
          || marketMultiplier is not > 0m || currency.Length == 0
          || state.Instrument.Currency != currency)

@@ -46,7 +46,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // Temporary depth is requested only when the saved preferences leave depth off and
                 // the feed has not been classified as unavailable. Otherwise the permanent
                 // subscription or the refusal already decides it.
-                if (visible && !state.Preferences.Feeds.DepthEnabled && state.DepthStatus.State != InstrumentFeedStateKind.Unavailable)
+                if (visible && !state.Preferences.Feeds.DepthEnabled && state.DepthStatus.State != InstrumentFeedStateKind.Unsupported)
                 {
                     _runtime.SetTemporaryDepthRequested(instrumentKey, true);
                 }
@@ -56,14 +56,14 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // through to the hide branch.
                 if (result is not null
                     && (result.State == BrokerFeedSubscriptionState.Failed
-                        || result.State == BrokerFeedSubscriptionState.Unavailable && result.IsBrokerCapabilitySkip))
+                        || result.State == BrokerFeedSubscriptionState.Skipped && result.IsBrokerCapabilitySkip))
                 {
                     await PersistSubscriptionResultAsync(new BrokerSubscriptionResult { InstrumentKey = instrumentKey, Feeds = [result] }, cancellationToken);
                     _runtime.ApplyBrokerCapability(new BrokerFeedCapability
                     {
                         InstrumentKey = instrumentKey,
                         Feed = BrokerFeedKind.Depth,
-                        State = BrokerCapabilityClassifier.ClassifySubscriptionResult(result) ?? InstrumentFeedStateKind.Refused,
+                        State = BrokerCapabilityClassifier.ClassifySubscriptionResult(result) ?? InstrumentFeedStateKind.Unsupported,
                         ErrorCode = result.ErrorCode,
                         Message = result.Message,
                         LastObservedUtc = _timeProvider.GetUtcNow()
@@ -110,7 +110,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         {
             InstrumentKey = key,
             Feed = BrokerFeedKind.Depth,
-            State = InstrumentFeedStateKind.Unknown,
+            State = InstrumentFeedStateKind.Pending,
             Message = "Depth retry requested.",
             LastObservedUtc = _timeProvider.GetUtcNow()
         }, token);
@@ -271,7 +271,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.History,
+                Kind = BrokerDiagnosticKind.MarketData,
                 Source = "historical-backfill",
                 Message = $"Retained intraday history acquisition ended: {error.Message}",
                 ExceptionDetails = error.ToString()
@@ -355,8 +355,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = DateTimeOffset.UtcNow,
-            Severity = BrokerDiagnosticSeverity.Information,
-            Kind = BrokerDiagnosticKind.Benchmark,
+            Severity = BrokerDiagnosticSeverity.Info,
+            Kind = BrokerDiagnosticKind.Session,
             Source = "benchmarks",
             Message = layout.Benchmarks.Count > 0
                 ? $"Loaded {relations.Count} configured benchmark relation(s)."
@@ -627,8 +627,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.ApplyBrokerCapability(new BrokerFeedCapability
             {
                 InstrumentKey = key,
-                Feed = BrokerFeedKind.RealtimeBars,
-                State = InstrumentFeedStateKind.Refused,
+                Feed = BrokerFeedKind.Bars,
+                State = InstrumentFeedStateKind.Unsupported,
                 Message = error.Message,
                 LastObservedUtc = _timeProvider.GetUtcNow()
             });

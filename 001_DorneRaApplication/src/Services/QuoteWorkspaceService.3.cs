@@ -30,12 +30,12 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         BrokerSubscriptionResult result,
         CancellationToken cancellationToken)
     {
-        foreach (var feed in result.Feeds.Where(feed => feed.State == BrokerFeedSubscriptionState.Unavailable))
+        foreach (var feed in result.Feeds.Where(feed => feed.State == BrokerFeedSubscriptionState.Skipped))
             await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
-                Kind = BrokerDiagnosticKind.Error,
+                Kind = BrokerDiagnosticKind.Subscription,
                 Source = ToDiagnosticSource(feed.Feed),
                 InstrumentKey = result.InstrumentKey,
                 Message = feed.Message
@@ -46,14 +46,14 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         BrokerFeedKind.Quote => "quote",
         BrokerFeedKind.Bars => "bars",
-        BrokerFeedKind.TimeAndSales => "tape",
-        BrokerFeedKind.MarketDepth => "depth",
+        BrokerFeedKind.Tape => "tape",
+        BrokerFeedKind.Depth => "depth",
         _ => "broker"
     };
 
     private void ObserveUnconfirmedTransaction(TradePrint trade)
     {
-        if (trade.Source is not (MarketTradeSource.QuoteLast or MarketTradeSource.BarInferred)
+        if (trade.Source is not (MarketTradeSource.Last or MarketTradeSource.RtTradeVolume)
             || TradePricePolicy.Eligibility(trade) != TradePriceEligibility.Eligible
             || trade.Price <= 0m
             || trade.Size <= 0m)
@@ -112,7 +112,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         => left.Price == right.Price
            && left.Size == right.Size
            && (left.TimestampUtc == right.TimestampUtc
-               || (left.Source == MarketTradeSource.HistoricalTick || right.Source == MarketTradeSource.HistoricalTick)
+               || (left.Source == MarketTradeSource.HistoricalTicks || right.Source == MarketTradeSource.HistoricalTicks)
                   && (left.TimestampUtc - right.TimestampUtc).Duration() <= TimeSpan.FromSeconds(1));
 
     /// <summary>
@@ -121,7 +121,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// </summary>
     private static bool AlreadyConfirmed(TradePrint signal, TradePrint confirmed)
         => SameTapeExecution(signal, confirmed)
-           && (confirmed.Source != MarketTradeSource.HistoricalTick
+           && (confirmed.Source != MarketTradeSource.HistoricalTicks
                || signal.ReceivedAtUtc is null
                || confirmed.ReceivedAtUtc >= signal.ReceivedAtUtc);
 
@@ -131,7 +131,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// </summary>
     private static bool MatchesIbLast(TradePrint signal, QuoteTick? quote)
     {
-        if (quote is not { Last: > 0m, LastSource: QuoteLastSource.Live or QuoteLastSource.Delayed }
+        if (quote is not { Last: > 0m, LastSource: QuoteLastSource.IbLast or QuoteLastSource.IbDelayedLast }
             || signal.Price != quote.Last
             || quote.LastSize > 0m && signal.Size != quote.LastSize)
             return false;
@@ -145,8 +145,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// usable live or delayed last price, or when they match it.
     /// </summary>
     private static bool ShouldConfirmSignal(TradePrint signal, QuoteTick? quote)
-        => signal.Source == MarketTradeSource.BarInferred
-           || quote is not { Last: > 0m, LastSource: QuoteLastSource.Live or QuoteLastSource.Delayed }
+        => signal.Source == MarketTradeSource.RtTradeVolume
+           || quote is not { Last: > 0m, LastSource: QuoteLastSource.IbLast or QuoteLastSource.IbDelayedLast }
            || MatchesIbLast(signal, quote);
 
     private async Task MonitorLiveTapeAsync()
@@ -225,7 +225,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                         var events = trades.Select(t => new ReplayEvent
                         {
                             InstrumentKey = key,
-                            Kind = ReplayEventKind.Trade,
+                            Kind = ReplayEventKind.TradePrint,
                             AvailableAtUtc = now,
                             IsContext = true,
                             Trade = t
@@ -255,7 +255,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                         InstrumentKey = key,
                         TimestampUtc = now,
                         Severity = BrokerDiagnosticSeverity.Error,
-                        Kind = BrokerDiagnosticKind.Backfill,
+                        Kind = BrokerDiagnosticKind.MarketData,
                         Source = "recent-transactions",
                         Message = "Recent transactions remain incomplete: " + exception.Message
                     }, token);

@@ -32,14 +32,14 @@ public sealed partial class QuoteWorkspaceService
         {
             // Search failures are logged at debug level and turn into null; cancellation still
             // propagates.
-            await RecordMarketPulseDiagnosticAsync(role, $"Search fallback failed: {exception.Message}", BrokerDiagnosticSeverity.Debug, cancellationToken);
+            await RecordMarketPulseDiagnosticAsync(role, $"Search fallback failed: {exception.Message}", BrokerDiagnosticSeverity.Trace, cancellationToken);
             return null;
         }
     }
 
     private static bool MatchesMarketPulseRole(ResolvedInstrument instrument, MarketPulseRole role) => role switch
     {
-        MarketPulseRole.CAC40 => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("CAC40", StringComparison.OrdinalIgnoreCase),
+        MarketPulseRole.Cac40 => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("CAC40", StringComparison.OrdinalIgnoreCase),
         MarketPulseRole.DowJones => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) && instrument.Symbol.Equals("INDU", StringComparison.OrdinalIgnoreCase),
         _ => false
     };
@@ -141,9 +141,9 @@ public sealed partial class QuoteWorkspaceService
 
     private static string FormatMarketPulseRole(MarketPulseRole role) => role switch
     {
-        MarketPulseRole.CAC40 => "CAC 40",
+        MarketPulseRole.Cac40 => "CAC 40",
         MarketPulseRole.DowJones => "Dow Jones",
-        MarketPulseRole.Euro => "EUR/USD",
+        MarketPulseRole.EurUsd => "EUR/USD",
         MarketPulseRole.Oil => "Oil",
         MarketPulseRole.Gold => "Gold",
         MarketPulseRole.Bitcoin => "Bitcoin",
@@ -281,20 +281,20 @@ public sealed partial class QuoteWorkspaceService
             .ToArray();
 
     /// <summary>
-    /// Feeds disabled by broker capability are kept, and the user's preference switches add AllLast
-    /// and DepthOfBook; duplicates are removed.
+    /// Feeds disabled by broker capability are kept, and the user's preference switches add Tape
+    /// and Depth; duplicates are removed.
     /// </summary>
     private static IReadOnlyList<BrokerFeedKind> BuildDisabledOptionalFeeds(QuotePreferences preferences, IReadOnlyList<BrokerFeedKind> brokerCapabilityDisabledFeeds)
     {
         var disabled = brokerCapabilityDisabledFeeds.ToList();
         if (!preferences.Feeds.TransactionPrecisionEnabled)
         {
-            disabled.Add(BrokerFeedKind.AllLast);
+            disabled.Add(BrokerFeedKind.Tape);
         }
 
         if (!preferences.Feeds.DepthEnabled)
         {
-            disabled.Add(BrokerFeedKind.DepthOfBook);
+            disabled.Add(BrokerFeedKind.Depth);
         }
 
         return disabled.Distinct().ToArray();

@@ -28,7 +28,7 @@ public sealed class RecordedFxRates
     /// </summary>
     public void OnEvent(ReplayEvent item)
     {
-        if (item.Kind == ReplayEventKind.Contract)
+        if (item.Kind == ReplayEventKind.Instrument)
         {
             var instrument = item.Definition?.Instrument;
             if (instrument is not null)
@@ -61,10 +61,9 @@ public sealed class RecordedFxRates
                     (!status.IsSubscribed ||
                      status.IsStale ||
                      status.QuoteStatus.State is
-                        InstrumentFeedStateKind.Disconnected or
-                        InstrumentFeedStateKind.Stopped or
+                        InstrumentFeedStateKind.Inactive or
                         InstrumentFeedStateKind.Error or
-                        InstrumentFeedStateKind.NoData))
+                        InstrumentFeedStateKind.Unsupported))
                     _quotes.Remove(item.InstrumentKey);
             }
         }

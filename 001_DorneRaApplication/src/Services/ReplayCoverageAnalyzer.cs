@@ -91,7 +91,7 @@ public static class ReplayCoverageAnalyzer
                     accumulator.ObservePrice(bar.Low, bar.High);
                 if (item.HistoricalBar is { } derived)
                     accumulator.ObservePrice(derived.Low, derived.High);
-                if (item.Quote is { } quote && quote.LastSource != QuoteLastSource.None)
+                if (item.Quote is { } quote && quote.LastSource != QuoteLastSource.Unknown)
                     accumulator.ObservePrice(quote.Last, quote.Last);
             }
 
@@ -104,15 +104,15 @@ public static class ReplayCoverageAnalyzer
                         else accumulator.QuoteEvents++;
                     }
                     break;
-                case ReplayEventKind.Trade:
+                case ReplayEventKind.TradePrint:
                     if (item.Trade != null)
                     {
                         if (item.IsContext) accumulator.ContextTradePrints++;
                         else accumulator.TradePrints++;
                     }
                     break;
-                case ReplayEventKind.LiveBar:
-                case ReplayEventKind.LiveBarUpdate:
+                case ReplayEventKind.RealtimeBar:
+                case ReplayEventKind.HistoricalRealtimeBar:
                     // Ineligible live bars are dropped entirely. They are counted nowhere and do
                     // not make the instrument evident.
                     if (item.Bar != null && TradePricePolicy.IsEligible(item.Bar))
@@ -301,9 +301,9 @@ public static class ReplayCoverageAnalyzer
                 : off > 0 || grid > 0
                     ? ReplayCoverageStatus.Incomplete
                     : missing > 0
-                        ? ReplayCoverageStatus.Partial
+                        ? ReplayCoverageStatus.Incomplete
                         : accumulator.DuplicateBars > 0
-                            ? ReplayCoverageStatus.Duplicates
+                            ? ReplayCoverageStatus.CompleteWithDuplicates
                             : ReplayCoverageStatus.Complete;
 
         var detail = scheduleAvailable

@@ -9,7 +9,7 @@ public sealed class SimulatedDisplayedLiquidity
     private long _observations, _unchanged, _stale, _constrained;
     public SimulatedDisplayedLiquidity(BacktestLiquidityPolicy? policy = null)
     {
-        _policy = policy ?? BacktestLiquidityPolicy.Residual; if (!Enum.IsDefined(_policy)) throw new ArgumentException("Unsupported displayed-liquidity policy.", nameof(policy));
+        _policy = policy ?? BacktestLiquidityPolicy.ObservedCapacityV1; if (!Enum.IsDefined(_policy)) throw new ArgumentException("Unsupported displayed-liquidity policy.", nameof(policy));
     }
     public BacktestLiquidityPolicy Policy => _policy;
     /// <summary>
@@ -38,7 +38,7 @@ public sealed class SimulatedDisplayedLiquidity
     }
     public void Observe(ReplayEvent item)
     {
-        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Available) || quote.HaltState != TradingHaltState.Active) return;
+        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Live) || quote.HaltState != TradingHaltState.NotHalted) return;
         var key = Identity(item.InstrumentKey);
         if (!_books.TryGetValue(key, out var book)) _books[key] = book = new Book();
         // A quote older than the book's latest is dropped whole and counts as stale for both of
@@ -61,14 +61,14 @@ public sealed class SimulatedDisplayedLiquidity
             // shrinkage removes from it without going below zero. For example, displayed 10 with
             // available 4 that drops to 7 leaves 1. Any other policy resets availability to the
             // full displayed size.
-            if (_policy == BacktestLiquidityPolicy.Residual) available = size >= old.Displayed ? old.Available + (size - old.Displayed) : Math.Max(0m, old.Available - (old.Displayed - size));
+            if (_policy == BacktestLiquidityPolicy.ObservedCapacityV1) available = size >= old.Displayed ? old.Available + (size - old.Displayed) : Math.Max(0m, old.Available - (old.Displayed - size));
         }
         book.Levels[levelKey] = new Level(size, available, item.Sequence, item.SourceRecordingId);
     }
     /// <summary>Returns remaining unconsumed visible size at the current event's exact best quote.</summary>
     public decimal Available(ReplayEvent item, bool buy)
     {
-        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Available) || quote.HaltState != TradingHaltState.Active) return 0;
+        if (item.IsContext || item.Kind != ReplayEventKind.Quote || item.Quote is not { } quote || quote.TimestampUtc > item.AvailableAtUtc || quote.FeedState is not (null or InstrumentFeedStateKind.Live) || quote.HaltState != TradingHaltState.NotHalted) return 0;
         var price = buy ? item.Quote?.Ask : item.Quote?.Bid;
         // Capacity exists only if this exact event last wrote the level at the book's latest
         // timestamp with the same displayed size. Otherwise the result is zero.

@@ -30,14 +30,14 @@ public sealed class TradingLedger
         // Every event is passed to the combined paper journal first, before any validation or
         // identity check here, so it also sees events that this method later rejects or ignores.
         _combinedPaper.Apply(item);
-        if (item.Kind is TradingEventKind.StrategyPaperProgress)
+        if (item.Kind is TradingEventKind.StrategyPaperChanged)
         {
             StrategyPaperContract.Validate(item);
             var progress = item.StrategyPaper!;
             StrategyPaperRefresh.Validate(progress);
             // Local records may create the header before any broker snapshot exists. They mark it
             // Unverified, and a later SnapshotStart replaces that header.
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -56,7 +56,7 @@ public sealed class TradingLedger
             {
                 StrategyPaperContract.ValidateProgress(recorded, progress);
             }
-            else if (progress.Mandate.RefreshMode.HasValue && progress.Outcome != StrategyPaperOutcome.None)
+            else if (progress.Mandate.RefreshMode.HasValue && progress.Outcome != StrategyPaperOutcome.Activated)
             {
                 throw new InvalidDataException("The owned paper mandate has no recorded activation.");
             }
@@ -69,11 +69,11 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.ScheduledCloseProgress)
+        if (item.Kind is TradingEventKind.ScheduledCloseChanged)
         {
             ScheduledCloseContract.Validate(item);
             var progress = item.ScheduledClose!;
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -92,7 +92,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.ProtectionIntent)
+        if (item.Kind is TradingEventKind.OrderProtectionChanged)
         {
             var protection = item.Protection ?? throw new InvalidDataException("Missing protection.");
             OrderProtectionContract.Validate(protection);
@@ -101,7 +101,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Protection event identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -123,7 +123,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.LiquidationIntent)
+        if (item.Kind is TradingEventKind.OrderLiquidationChanged)
         {
             var liquidation = item.Liquidation ?? throw new InvalidDataException("Missing liquidation.");
             OrderLiquidationContract.Validate(liquidation);
@@ -132,7 +132,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Liquidation event identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -151,10 +151,10 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.AmendmentRiskCheck)
+        if (item.Kind is TradingEventKind.OrderAmendmentRiskChecked)
         {
             OrderAmendmentRiskCheckValidator.Validate(item);
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -173,10 +173,10 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.RiskRejection)
+        if (item.Kind is TradingEventKind.OrderRiskRejected)
         {
             OrderRiskRejectionContract.Validate(item);
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -196,14 +196,14 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.CancellationIntent)
+        if (item.Kind is TradingEventKind.OrderCancellationChanged)
         {
             var cancellation = item.Cancellation ?? throw new InvalidDataException("Missing recorded cancellation.");
             if (cancellation.Plan.Connection.Key != item.Connection || cancellation.Plan.Target.Order.Account != item.Account)
             {
                 throw new InvalidDataException("Cancellation identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -222,7 +222,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.AmendmentIntent)
+        if (item.Kind is TradingEventKind.OrderAmendmentChanged)
         {
             var amendment = item.Amendment ?? throw new InvalidDataException("Missing recorded amendment.");
             if (amendment.Plan.Connection.Key != item.Connection
@@ -230,7 +230,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Amendment identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -249,7 +249,7 @@ public sealed class TradingLedger
             while (_journal.Count > 500) _journal.Dequeue();
             return;
         }
-        if (item.Kind is TradingEventKind.OrderIntent)
+        if (item.Kind is TradingEventKind.OrderIntentChanged)
         {
             var intent = item.Intent ?? throw new InvalidDataException("Missing recorded order intent.");
             OrderReconciliation.ValidateEvent(item);
@@ -258,7 +258,7 @@ public sealed class TradingLedger
             {
                 throw new InvalidDataException("Intent identity mismatch.");
             }
-            if (_header.State == TradingLedgerState.Pending)
+            if (_header.State == TradingLedgerState.Empty)
             {
                 _header = new TradingLedgerSnapshot
                 {
@@ -281,7 +281,7 @@ public sealed class TradingLedger
         // A new snapshot may start for the same account and connection only. It resets the header,
         // including the three completion flags, but keeps orders, statuses and executions from
         // earlier generations.
-        if (item.Kind is TradingEventKind.SnapshotStart)
+        if (item.Kind is TradingEventKind.SnapshotStarted)
         {
             if (_header.Connection.Length > 0)
             {
@@ -295,20 +295,20 @@ public sealed class TradingLedger
                 Account = item.Account,
                 Connection = item.Connection,
                 Generation = item.Generation,
-                State = TradingLedgerState.Receiving,
+                State = TradingLedgerState.Loading,
                 StartedAtUtc = item.ReceivedAtUtc,
                 LastReceivedAtUtc = item.ReceivedAtUtc,
                 Message = "Receiving open orders, completed orders and the executions available from IB."
             };
         }
-        else if (_header.State == TradingLedgerState.Pending)
+        else if (_header.State == TradingLedgerState.Empty)
         {
             _header = new TradingLedgerSnapshot
             {
                 Account = item.Account,
                 Connection = item.Connection,
                 Generation = item.Generation,
-                State = TradingLedgerState.Failed,
+                State = TradingLedgerState.Faulted,
                 Message = "No start of snapshot was recorded for this ledger."
             };
         }
@@ -322,7 +322,7 @@ public sealed class TradingLedger
         _header = _header with { LastReceivedAtUtc = item.ReceivedAtUtc };
         switch (item.Kind)
         {
-            case TradingEventKind.Order:
+            case TradingEventKind.OpenOrder:
                 var order = item.Order ?? throw new InvalidDataException("Missing order.");
                 if (order.Account != _header.Account) throw new InvalidDataException("Order account mismatch.");
                 var key = Key(order.PermanentId, order.ClientId, order.OrderId, item.Generation);
@@ -344,7 +344,7 @@ public sealed class TradingLedger
                 }
                 _orders[key] = (order, item.Generation);
                 break;
-            case TradingEventKind.Status:
+            case TradingEventKind.OrderStatus:
                 var status = item.OrderStatus ?? throw new InvalidDataException("Missing order status.");
                 var statusKey = Key(status.PermanentId, status.ClientId, status.OrderId, item.Generation);
                 // A status without a permanent ID is matched by client and order ID within the
@@ -387,43 +387,43 @@ public sealed class TradingLedger
                 var commission = item.Commission ?? throw new InvalidDataException("Missing commission.");
                 _commissions[commission.ExecutionId] = commission;
                 break;
-            case TradingEventKind.SnapshotOrdersEnd:
+            case TradingEventKind.OpenOrdersComplete:
                 // End markers count only while receiving or already completed. After Stale or
                 // Failed they are ignored, so a broken snapshot cannot be promoted to Completed.
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { OpenOrdersComplete = true };
                 }
                 break;
-            case TradingEventKind.SnapshotCompletedOrdersEnd:
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+            case TradingEventKind.CompletedOrdersComplete:
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { CompletedOrdersComplete = true };
                 }
                 break;
-            case TradingEventKind.SnapshotExecutionsEnd:
-                if (_header.State is TradingLedgerState.Receiving or TradingLedgerState.Completed)
+            case TradingEventKind.ExecutionsComplete:
+                if (_header.State is TradingLedgerState.Loading or TradingLedgerState.Ready)
                 {
                     _header = _header with { ExecutionsComplete = true };
                 }
                 break;
-            case TradingEventKind.Staleness:
+            case TradingEventKind.Invalidated:
                 _header = _header with { State = TradingLedgerState.Stale, Message = item.Message };
                 break;
             case TradingEventKind.Error:
-                _header = _header with { State = TradingLedgerState.Failed, Message = item.Message };
+                _header = _header with { State = TradingLedgerState.Faulted, Message = item.Message };
                 break;
         }
         // The snapshot becomes Completed only once all three end markers have arrived within this
         // generation, in any order.
-        if (_header.State == TradingLedgerState.Receiving
+        if (_header.State == TradingLedgerState.Loading
             && _header.OpenOrdersComplete
             && _header.CompletedOrdersComplete
             && _header.ExecutionsComplete)
         {
             _header = _header with
             {
-                State = TradingLedgerState.Completed,
+                State = TradingLedgerState.Ready,
                 Message = "IB snapshot received. Execution history is limited to what IB returned; absent orders are not inferred cancelled. Refresh to discover other clients' orders."
             };
         }
