@@ -197,20 +197,20 @@ public sealed class MeasuredCaptureQueue<T>
                 Dequeued = _dequeued,
                 Queued = _channel.Reader.Count,
                 HighWatermark = _highWatermark,
-                WaitingWriters = _waitingWriters.Count
+                WaitingWriters = _waitingWriters.Count,
+                OldestQueuedAge = _channel.Reader.TryPeek(out Entry oldest)
+                    ? _clock.GetElapsedTime(oldest.Timestamp, now)
+                    : null,
+                OldestWriterWait = _waitingWriters.First?.Value is { } started
+                    ? _clock.GetElapsedTime(started, now)
+                    : null,
+                LastQueueWait = _lastQueueWait,
+                MaxQueueWait = _maxQueueWait,
+                EnqueuedRecords = _enqueuedRecords,
+                QueuedRecords = _queuedRecords,
+                WriterCompleted = _completed,
+                ErrorType = _errorType
             };
-            snapshot.OldestQueuedAge = _channel.Reader.TryPeek(out Entry oldest)
-                ? _clock.GetElapsedTime(oldest.Timestamp, now)
-                : null;
-            snapshot.OldestWriterWait = _waitingWriters.First?.Value is { } started
-                ? _clock.GetElapsedTime(started, now)
-                : null;
-            snapshot.LastQueueWait = _lastQueueWait;
-            snapshot.MaxQueueWait = _maxQueueWait;
-            snapshot.EnqueuedRecords = _enqueuedRecords;
-            snapshot.QueuedRecords = _queuedRecords;
-            snapshot.WriterCompleted = _completed;
-            snapshot.ErrorType = _errorType;
             return snapshot;
         }
     }
