@@ -178,7 +178,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         var updatedState = _runtime.GetState(preferences.InstrumentKey);
         if (updatedState is not null)
         {
-            await _broker.RecordRuntimeContextAsync(updatedState.Instrument, false, cancellationToken, force: true);
+            await _broker.RecordRuntimeContextAsync(updatedState.Instrument, false, cancellationToken);
         }
         if (prior.Feeds.ExtendedSessionEnabled != preferences.Feeds.ExtendedSessionEnabled
             || prior.Feeds.TransactionPrecisionEnabled != preferences.Feeds.TransactionPrecisionEnabled)
@@ -267,14 +267,14 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         {
             // A failure is only logged, so the loop below still reports a status for each
             // instrument.
-            _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
+            await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
             {
                 TimestampUtc = DateTimeOffset.UtcNow,
                 Severity = BrokerDiagnosticSeverity.Warning,
                 Kind = BrokerDiagnosticKind.MarketData,
                 Source = "historical-backfill",
                 Message = $"Retained intraday history acquisition ended: {error.Message}",
-                ExceptionDetails = error.ToString()
+                Payload = error.ToString()
             }, cancellationToken);
         }
 
@@ -310,6 +310,14 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.SetHistoricalBarLoadInProgress(instrument.StableKey, false, status);
             _runtime.SetHistoricalBarLoadState(instrument.StableKey, status);
         }
+
+        // No result counts as failed; an answered request with no bars is NoData.
+        static HistoricalDataRequestStatus retainedHistoryLoadStatus(InstrumentHistoricalBarResult? result) =>
+            result is not { Success: true } ? HistoricalDataRequestStatus.Failed
+            : result.Bars.Count > 0 ? HistoricalDataRequestStatus.Received
+            : HistoricalDataRequestStatus.NoData;
+        static string description(InstrumentHistoricalBarResult? result) =>
+            result?.Message ?? "Retained intraday history was not acquired.";
     }
 
     private static string FormatDecisionTimestamp(DateTimeOffset? timestampUtc) =>
@@ -350,9 +358,9 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         var first = _runtime.Snapshot().FirstOrDefault();
         if (first is not null)
         {
-            await _broker.RecordRuntimeContextAsync(first.Instrument, false, cancellationToken, force: true);
+            await _broker.RecordRuntimeContextAsync(first.Instrument, false, cancellationToken);
         }
-        _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
+        await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
             TimestampUtc = DateTimeOffset.UtcNow,
             Severity = BrokerDiagnosticSeverity.Info,
@@ -424,7 +432,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         _runtime.MarkAllUnsubscribed("Disconnected.");
         foreach (var state in _runtime.Snapshot())
         {
-            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken, force: true);
+            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken);
         }
     }
 
@@ -479,7 +487,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
+                await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
                 {
                     TimestampUtc = _timeProvider.GetUtcNow(),
                     Severity = BrokerDiagnosticSeverity.Error,
@@ -550,8 +558,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                     _runtime.EnsureInstrument(
                         instrument,
                         preferences,
-                        wasSubscribed,
-                        enforcePrestreamLimit: false);
+                        wasSubscribed);
                 }
                 // Quotes being outside hours unsubscribes the instrument, and quotes coming back
                 // into hours subscribes it. Otherwise a subscribed instrument's feeds change only
@@ -632,7 +639,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 Message = error.Message,
                 LastObservedUtc = _timeProvider.GetUtcNow()
             });
-            _ = await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
+            await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
             {
                 InstrumentKey = key,
                 TimestampUtc = _timeProvider.GetUtcNow(),
@@ -675,7 +682,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         // Intentionally no startup tick.  The candidate timer a few seconds after startup
         // combines the two guarded snapshot and startup schedulers and avoids racing them.
-        using var timer = new PeriodicTimer(IntradayBackfillCheckInterval, _timeProvider);
+        using var timer = new PeriodicTimer(IntradayBarBackfillCheckInterval, _timeProvider);
         while (await timer.WaitForNextTickAsync(cancellationToken))
         {
             if (Session.State != BrokerConnectionState.Connected)
@@ -690,19 +697,19 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _ = await ExpireDelayedCoreTransactionCatchUpsAsync(onlyBroker: true, cancellationToken);
             // The flag is checked again after replay because the replay itself can complete
             // comparability and make the backfill unnecessary.
-            if (Session.CatchUp.RequiresIntradayComparability)
+            if (_startupCatchUp.RequiresIntradayComparability)
             {
                 _ = await BeginStartupIntradayReplayAsync(cancellationToken);
-                if (Session.CatchUp.RequiresIntradayComparability)
+                if (_startupCatchUp.RequiresIntradayComparability)
                 {
                     // Standard session plus visited contract days, on the same global lane and
                     // single page. Startup completion is encoded in the legacy result shape.
                     await BackfillIntradayRealtimeBarsAsync(
-                        Session.CatchUp.Instruments.Values.ToArray(),
+                        _startupCatchUp.Instruments.Values.ToArray(),
                         cancellationToken);
                     // Startup history is marked complete even when the backfill failed, because
                     // BackfillIntradayRealtimeBarsAsync logs failures instead of throwing.
-                    _ = Session.CatchUp.CompleteStartupIntradayHistory(_timeProvider.GetUtcNow());
+                    _ = _startupCatchUp.CompleteStartupIntradayHistory(_timeProvider.GetUtcNow());
                 }
                 continue;
             }

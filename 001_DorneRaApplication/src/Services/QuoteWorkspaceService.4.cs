@@ -114,8 +114,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             if (clockStart < start)
                 start = clockStart;
         }
-        foreach (var window in calendar.Day(extendedHours: true, date).Windows
-            .Concat(calendar.Day(extendedHours: false, date).Windows))
+        foreach (var window in calendar.Day(extended: true, date).Windows
+            .Concat(calendar.Day(extended: false, date).Windows))
         {
             if (window.StartUtc < start)
                 start = window.StartUtc;
@@ -258,8 +258,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 state.Instrument, effective, state.Preferences.Feeds);
             if (windows.Count == 0)
                 return "No completed session interval to recover.";
-            var from = windows.Min(w => w.Start);
-            var to = windows.Max(w => w.End);
+            var from = windows.Min(w => w.From);
+            var to = windows.Max(w => w.To);
             // The saved progress is kept only for the same start, an end that has not shrunk, the
             // same extended-hours setting, and a run that did not finish. Otherwise recovery
             // restarts from scratch.
@@ -300,7 +300,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 var first = ordered.Length == 0 ? from : ordered[0].TimestampUtc;
                 var complete = ordered.Length == 0 || first <= from;
                 var trades = ordered.Where(t => t.TimestampUtc < recovery.To && windows.Any(
-                    w => t.TimestampUtc >= w.Start && t.TimestampUtc < w.End)).ToArray();
+                    w => t.TimestampUtc >= w.From && t.TimestampUtc < w.To)).ToArray();
                 var candidateBars = ObservedTradeCandles.FromHistorical(trades, from, recovery.To);
                 var changed = new List<RealtimeBarSnapshot>();
                 foreach (var incoming in candidateBars)
@@ -405,7 +405,6 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         lock (_liveTapeGate)
             return _liveTapeAttempts.GetValueOrDefault(pair.Key, DateTimeOffset.MinValue);
     }
-    private sealed partial record SessionLoad(DateOnly SessionDate, DateTimeOffset From, int ConId, string Expiry);
     private sealed class EmptyDeferral : IDisposable { public void Dispose() { } }
     private readonly record struct StartupIntradayArchiveWindow(
         DateOnly MarketDate,

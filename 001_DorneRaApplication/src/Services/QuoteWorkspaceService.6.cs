@@ -25,7 +25,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         var resolved = await RefreshContractDetailsIfNeededAsync(instrument, cancellationToken).ConfigureAwait(false);
         var preferences = await _workspace.LoadPreferencesAsync(instrument.StableKey, cancellationToken).ConfigureAwait(false);
-        _runtime.EnsureInstrument(resolved, preferences, publishQuoteSnapshot: false, applyPinning: false);
+        _runtime.EnsureInstrument(resolved, preferences, subscribed: false);
 
         if (warmSession)
         {
@@ -51,7 +51,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.MarkUnsubscribed(instrument.StableKey, "Outside selected acquisition hours.");
             SessionRecovery?.Schedule(resolved, preferences.Feeds);
             _acquisitionFeedPlans.TryRemove(instrument.StableKey, out _);
-            await _broker.RecordRuntimeContextAsync(resolved, false, cancellationToken, suppressMissingSnapshot: true).ConfigureAwait(false);
+            await _broker.RecordRuntimeContextAsync(resolved, false, cancellationToken).ConfigureAwait(false);
             return new BrokerSubscriptionResult
             {
                 InstrumentKey = instrument.StableKey,
@@ -118,7 +118,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             // On any failure, including cancellation, the runtime is marked unsubscribed and the
             // context is recorded with CancellationToken.None so this record is not cancelled too.
             _runtime.MarkUnsubscribed(instrument.StableKey, "Subscription failed.");
-            await _broker.RecordRuntimeContextAsync(instrument, false, CancellationToken.None, suppressMissingSnapshot: true).ConfigureAwait(false);
+            await _broker.RecordRuntimeContextAsync(instrument, false, CancellationToken.None).ConfigureAwait(false);
             // Rethrows with the original stack trace. The throw below only satisfies the compiler.
             ExceptionDispatchInfo.Capture(ex).Throw();
             throw;

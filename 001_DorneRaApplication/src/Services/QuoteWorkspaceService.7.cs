@@ -45,7 +45,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             await SaveWatchlistAsync(preset.Instruments, cancellationToken);
         }
 
-        await RunFuturesRolloverCoreAsync(force: false, cancellationToken);
+        await RunFuturesRolloverCoreAsync(resubscribeReplacements: false, cancellationToken);
         // Reloaded because rollover may have replaced futures in the saved watchlist.
         stored = await _workspace.LoadWatchlistAsync(cancellationToken);
 
@@ -59,7 +59,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // registered again.
                 if (_runtime.GetState(definition.StableKey) is not null) continue;
                 var preferences = await _workspace.LoadPreferencesAsync(definition.StableKey, cancellationToken);
-                _runtime.EnsureInstrument(definition, preferences);
+                _runtime.EnsureInstrument(definition, preferences, subscribed: false);
             }
             await startupContractsReady();
         }

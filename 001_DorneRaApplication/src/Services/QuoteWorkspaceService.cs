@@ -183,7 +183,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             // The revision advances before the save and the edit session is flagged active. If the
             // save throws, the finally block still publishes revision + 1, so a retry with the old
             // revision is rejected.
-            Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsEditSessionActive: true));
+            Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsRunning: true));
             editing = true;
             await _workspace.SaveLayoutAsync(layout with { Dashboard = validated }, cancellationToken);
             return validated;
@@ -193,7 +193,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             // The state is reset only if the edit session was opened. A revision mismatch or a
             // failed load leaves the published state untouched.
             if (editing)
-                Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsEditSessionActive: false));
+                Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsRunning: false));
             _futuresRolloverGate.Release();
         }
     }
@@ -240,14 +240,14 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 BenchmarkInstrumentKey = targetKey,
                 BenchmarkDisplaySymbol = target.DisplaySymbol
             });
-            Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsEditSessionActive: true));
+            Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsRunning: true));
             editing = true;
             await SaveLayoutCoreAsync(layout with { Benchmarks = benchmarks }, cancellationToken);
         }
         finally
         {
             if (editing)
-                Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsEditSessionActive: false));
+                Volatile.Write(ref _rolloverState, new WorkspaceRolloverState(revision + 1L, IsRunning: false));
             _futuresRolloverGate.Release();
         }
     }
@@ -332,7 +332,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             // Clearing the last rollover date lets the rollover pass below run for the new
             // instruments even if it already ran today.
             _lastFuturesRolloverDate = null;
-            await RunFuturesRolloverCoreAsync(force: false, cancellationToken);
+            await RunFuturesRolloverCoreAsync(resubscribeReplacements: false, cancellationToken);
             // The watchlist is reloaded after rollover because rollover may have replaced
             // contracts. Subscribing from the preset list directly could subscribe expired
             // contracts.
