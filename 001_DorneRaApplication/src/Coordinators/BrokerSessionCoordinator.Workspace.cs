@@ -92,21 +92,7 @@ public sealed partial class BrokerSessionCoordinator
                 try
                 {
                     var page = await _sessionClient.BackfillHistoricalRealtimeBarsAsync(instrument, request, cancellationToken);
-                    var historical = page.Select(bar => new HistoricalBarSnapshot
-                    {
-                        InstrumentKey = bar.InstrumentKey,
-                        TimestampUtc = bar.TimestampUtc,
-                        BarSize = barSize,
-                        WhatToShow = request.WhatToShow,
-                        UseRegularTradingHours = request.UseRegularTradingHours,
-                        Open = bar.Open,
-                        High = bar.High,
-                        Low = bar.Low,
-                        Close = bar.Close,
-                        Wap = bar.Wap,
-                        Volume = bar.Volume,
-                        TradeCount = bar.TradeCount
-                    }).ToArray();
+                    var historical = page.Select(bar => QuoteWorkspaceService.ToHistoricalBar(bar, request)).ToArray();
                     foreach (var bar in historical)
                     {
                         await ArchiveMarketDataAsync(

@@ -329,7 +329,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         var from = request.EndTimestampUtc.Subtract(request.Duration);
         return $"{from:HH:mm:ss}-{request.EndTimestampUtc:HH:mm:ss} UTC ({request.BarSize})";
     }
-    private static HistoricalBarSnapshot ToHistoricalBar(
+    internal static HistoricalBarSnapshot ToHistoricalBar(
         RealtimeBarSnapshot bar,
         HistoricalRealtimeBarBackfillRequest request) => new()
         {

@@ -54,15 +54,8 @@ public sealed partial class QuoteWorkspaceService
                 if (log) pending.LastDeferralLog = now;
             }
             if (log)
-                await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
-                {
-                    InstrumentKey = key,
-                    TimestampUtc = now,
-                    Severity = BrokerDiagnosticSeverity.Trace,
-                    Kind = BrokerDiagnosticKind.MarketData,
-                    Source = "tape",
-                    Message = "Live transaction confirmation deferred behind history retrieval."
-                }, token);
+                await RecordTapeDiagnosticAsync(key, BrokerDiagnosticSeverity.Trace,
+                    "Live transaction confirmation deferred behind history retrieval.", token);
             return;
         }
         try
@@ -115,36 +108,33 @@ public sealed partial class QuoteWorkspaceService
                     pending.Due = now + LiveTapeRetryDelay;
             }
             if (left > 0 && pending.Attempts >= LiveTapeMaxAttempts)
-                await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
-                {
-                    InstrumentKey = key,
-                    TimestampUtc = now,
-                    Severity = BrokerDiagnosticSeverity.Warning,
-                    Kind = BrokerDiagnosticKind.MarketData,
-                    Source = "tape",
-                    Message = $"{left} live transaction(s) not found in IB historical ticks after {LiveTapeMaxAttempts} attempts."
-                }, token);
+                await RecordTapeDiagnosticAsync(key, BrokerDiagnosticSeverity.Warning,
+                    $"{left} live transaction(s) not found in IB historical ticks after {LiveTapeMaxAttempts} attempts.", token);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
         catch (Exception exception)
         {
             lock (_liveTapeGate)
                 pending.Due = now + LiveTapeRetryDelay;
-            await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
-            {
-                InstrumentKey = key,
-                TimestampUtc = now,
-                Severity = BrokerDiagnosticSeverity.Error,
-                Kind = BrokerDiagnosticKind.MarketData,
-                Source = "tape",
-                Message = "Live transaction confirmation failed: " + exception.Message
-            }, token);
+            await RecordTapeDiagnosticAsync(key, BrokerDiagnosticSeverity.Error,
+                "Live transaction confirmation failed: " + exception.Message, token);
         }
         finally
         {
             _transactionRecoveryGate.Release();
         }
     }
+
+    private Task RecordTapeDiagnosticAsync(string key, BrokerDiagnosticSeverity severity, string message, CancellationToken token) =>
+        _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
+        {
+            InstrumentKey = key,
+            TimestampUtc = _timeProvider.GetUtcNow(),
+            Severity = severity,
+            Kind = BrokerDiagnosticKind.MarketData,
+            Source = "tape",
+            Message = message
+        }, token);
 
     /// <summary>
     /// Drops pending confirmations deferred past the live window: a print older than the
