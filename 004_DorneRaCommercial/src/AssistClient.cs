@@ -16,6 +16,15 @@ public sealed record CloudStorageInventory(
     string? EstimatedCompressedBytes = null,
     CloudStorageDay[]? Days = null);
 
+/// <summary>Totals over the inspected range; counts and sizes are strings, as the API sends them.</summary>
+public sealed record CloudStorageTotal(string EventCount, string? EstimatedCompressedBytes = null);
+
+/// <summary>Totals of one row family (or STREAM) over the inspected range.</summary>
+public sealed record CloudStorageCategory(string Category, string EventCount, string? EstimatedCompressedBytes = null);
+
+/// <summary>One recording held in the cloud: a (day, contract, source, installation), as ExportAsync reads it.</summary>
+public sealed record CloudStorageEntry(string Day, string Origin, int ConId, string SourceId, string EventCount, string InstallationId);
+
 /// <summary>
 /// Counts and sizes are strings, as the API sends them, so callers must parse them.
 /// </summary>

@@ -284,12 +284,12 @@ public sealed class CommercialApiException : CommercialAccessException
 public sealed record RegistrationApiResult(
     Guid InstallationId,
     string InstallationToken,
-    SignedEntitlement Entitlement,
+    SignedEntitlement? Entitlement,
     DateTimeOffset ServerTimeUtc,
     string Status = "PENDING");
 
 public sealed record EntitlementApiResult(
-    SignedEntitlement Entitlement,
+    SignedEntitlement? Entitlement,
     DateTimeOffset ServerTimeUtc,
     string Status = "ACTIVE",
     string? AccountEmail = null,

@@ -124,8 +124,10 @@ public sealed class EntitlementService : IEntitlementService
 
         try
         {
-            var response = await _apiClient.GetEntitlementAsync(
-                state.InstallationToken, appVersion, cancellationToken);
+            var response = await _apiClient.CheckAsync(
+                state.InstallationId, state.InstallationToken, appVersion,
+                TryVerifyCached(state)?.EntitlementId, cancellationToken);
+            ValidateLocalClock(response.ServerTimeUtc);
             if (response.Entitlement is null)
             {
                 throw new InvalidOperationException("The entitlement response did not include a signed entitlement.");
@@ -153,7 +155,11 @@ public sealed class EntitlementService : IEntitlementService
                 verified,
                 pendingActivation ? EntitlementAccessSource.Server : EntitlementAccessSource.Server,
                 trustedTime,
-                serverReached: true);
+                serverReached: true) with
+            {
+                AccountEmail = response.AccountEmail,
+                AccountContextKnown = response.AccountContextKnown
+            };
         }
         catch (CommercialApiException exception) when (
             exception.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
@@ -163,20 +169,22 @@ public sealed class EntitlementService : IEntitlementService
                 Access = new()
                 {
                     IsAllowed = false,
-                    Status = EntitlementAccessStatus.Pending
+                    Status = EntitlementAccessStatus.Pending,
+                    Reason = $"The licence server refused this installation's credential: {exception.Message}"
                 },
                 ServerReached = true,
                 RequiresReregistration = true
             };
         }
-        catch (CommercialClockSkewException)
+        catch (CommercialClockSkewException exception)
         {
             return new()
             {
                 Access = new()
                 {
                     IsAllowed = false,
-                    Status = EntitlementAccessStatus.Blocked
+                    Status = EntitlementAccessStatus.Blocked,
+                    Reason = exception.Message
                 },
                 ServerReached = true,
                 ClockSkewBlocked = true
@@ -342,7 +350,8 @@ public sealed class EntitlementService : IEntitlementService
         {
             Access = _accessPolicy.Evaluate(entitlement, source, trustedTime),
             Entitlement = entitlement,
-            ServerReached = serverReached
+            ServerReached = serverReached,
+            InstallationRevoked = entitlement.Status == EntitlementAccessStatus.Revoked
         };
     }
 

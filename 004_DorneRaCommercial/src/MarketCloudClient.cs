@@ -238,10 +238,26 @@ public sealed class MarketCloudClient
         ArgumentNullException.ThrowIfNull(events);
         ArgumentNullException.ThrowIfNull(coverage);
 
-        await SendContentAsync(
-            MarketEventsPath,
-            Body(sourceId, batchKey, events, coverage),
-            token);
+        var content = Body(sourceId, batchKey, events, coverage);
+        // A batch over the server's limit is refused before it is sent; the caller halves it.
+        if (content.Headers.ContentLength > MaxCompressedBatchBytes)
+        {
+            content.Dispose();
+            throw new MarketBatchTooLargeException(events.Count);
+        }
+        await _uploadGate.WaitAsync(token);
+        try { await SendContentAsync(MarketEventsPath, content, token); }
+        catch (HttpRequestException exception) when (exception.StatusCode == HttpStatusCode.RequestEntityTooLarge)
+        {
+            throw new MarketBatchTooLargeException(events.Count);
+        }
+        catch (HttpRequestException exception) when (verifyConflict && exception.StatusCode == HttpStatusCode.Conflict)
+        {
+            // The server already holds some of these sequences with other bytes. The batch counts
+            // as delivered only when every row is confirmed identical in substance.
+            if (!await ConfirmExistingJournalAsync(sourceId, events, token)) throw;
+        }
+        finally { _uploadGate.Release(); }
     }
 
     /// <summary>

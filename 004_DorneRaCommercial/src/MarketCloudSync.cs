@@ -267,7 +267,7 @@ public sealed class MarketCloudSync(
             // Each complete bar received covers its own five-second slot.
             .Concat(received.Values.Where(MarketBarQuality.IsComplete).Select(b => b.TimestampUtc)
                 .Select(t => new MarketCoverage(instrument.ConId, "BARS", t,
-                    t.AddSeconds(5) < to ? t.AddSeconds(5) : to))).ToArray();
+                    t.AddSeconds(5) < to ? t.AddSeconds(5) : to, false))).ToArray();
         // Combine bars restored locally with cloud bars, keeping the better bar for each second.
         var evidence = new Dictionary<DateTimeOffset, RealtimeBarSnapshot>();
         await _localGate.WaitAsync(token);
@@ -375,7 +375,7 @@ public sealed class MarketCloudSync(
                 // The key is built from the first and last sequence, so a halved page gets a
                 // different key than the full page it came from.
                 await client.UploadAsync(page.SourceId, $"journal:{page.Events[0].Sequence}:{page.LastSequence}",
-                    page.Events, [], token, retryableOnly: true);
+                    page.Events, [], token, verifyConflict: true);
                 return page;
             }
             catch (MarketBatchTooLargeException) when (page.Events.Count > 1)
@@ -472,10 +472,10 @@ public sealed class MarketCloudSync(
                 // The batch is persisted before sending. If the upload is interrupted by the
                 // budget, the next start resends exactly this page instead of a longer one.
                 await AtomicWrite(ClosingBatchPath(todayName), new ClosingBatch(confirmedSequence, page), token);
-                // retryableOnly is false here, unlike the loop, because the shutdown budget bounds
+                // verifyConflict is false here, unlike the loop, because the shutdown budget bounds
                 // the call.
                 await client.UploadAsync(page.SourceId, $"journal:{page.Events[0].Sequence}:{page.LastSequence}",
-                    page.Events, [], token, retryableOnly: false);
+                    page.Events, [], token, verifyConflict: false);
                 await ConfirmPageAsync(state, todayName, cursor, page, token);
                 return MarketClosingUpload.Confirmed;
             }
@@ -582,6 +582,7 @@ public sealed class MarketCloudSync(
             var current = await credentials.LoadAsync(token);
             if (current?.InstallationId != state.InstallationId)
                 throw new InvalidOperationException("The market installation changed; upload stopped.");
+            await UploadRecoveriesAsync(token);
             foreach (var file in journal.Files().Where(file =>
                 DateOnly.TryParseExact(Path.GetFileNameWithoutExtension(file), "yyyy-MM-dd", out var date) &&
                 (date >= state.FirstDate || (state.RequestedFiles is not null && state.RequestedFiles!.Contains(Path.GetFileName(file), StringComparer.Ordinal)))).OrderBy(f => f, StringComparer.Ordinal))
@@ -629,6 +630,33 @@ public sealed class MarketCloudSync(
             }
         }
         finally { _gate.Release(); }
+    }
+
+    /// <summary>
+    /// Send the queued recovery bundles in order, RecoveryChunk rows a request, the coverage with
+    /// the last one. The bundle records each confirmed chunk, and is deleted once its coverage is
+    /// in the confirmed log.
+    /// </summary>
+    private async Task UploadRecoveriesAsync(CancellationToken token)
+    {
+        foreach (var file in Directory.GetFiles(Pending, "*.json").OrderBy(f => f, StringComparer.Ordinal))
+        {
+            var bundle = await ReadBundle(file, token);
+            // A bundle reset by a journal format change is re-encoded from its events.
+            var rows = bundle.UploadEvents ?? UploadRows(bundle.Instrument, bundle.Events);
+            var chunks = Math.Max(1, (rows.Length + RecoveryChunk - 1) / RecoveryChunk);
+            for (var chunk = bundle.NextChunk; chunk < chunks; chunk++)
+            {
+                var events = rows.Skip(chunk * RecoveryChunk).Take(RecoveryChunk).ToArray();
+                ReportActivity(MarketSyncPhase.Sending, Path.GetFileName(file), events.LastOrDefault()?.Sequence);
+                await client.UploadAsync(bundle.SourceId, $"recovery:{chunk}", events,
+                    chunk == chunks - 1 ? [bundle.Coverage] : [], token);
+                bundle = bundle with { NextChunk = chunk + 1, UploadEvents = rows };
+                if (chunk < chunks - 1) await AtomicWrite(file, bundle, token);
+            }
+            if (_confirmedCoverage.Add(bundle.Coverage)) await AppendConfirmedCoverageAsync(bundle.Coverage, token);
+            File.Delete(file);
+        }
     }
 
     private async Task RunAsync()

@@ -171,7 +171,7 @@ public sealed class TradeJournalSync : IAsyncDisposable
     private async Task<InstallationCredentialState> RequireCredential(CancellationToken token)
     {
         InstallationCredentialState? state = await _credentials.LoadAsync(token);
-        if (state is not { InstallationId: not Guid.Empty } || string.IsNullOrEmpty(state.InstallationToken)) throw new InvalidOperationException("Trade sync requires an activated installation.");
+        if (state is null || state.InstallationId == Guid.Empty || string.IsNullOrEmpty(state.InstallationToken)) throw new InvalidOperationException("Trade sync requires an activated installation.");
         return state;
     }
 
@@ -233,7 +233,6 @@ public sealed class TradeJournalSync : IAsyncDisposable
             catch (Exception failure) { SetStatus("Trade sync pending. Local executions remain queued. " + failure.Message); }
         }
         _lifetime.Dispose();
-        _http.Dispose();
     }
 
     private sealed record Checkpoint(Guid InstallationId, long Sequence);

@@ -40,8 +40,9 @@ public class CommercialAccessException : Exception
     public CommercialAccessException(
         CommercialFailureKind kind,
         string message,
-        string? correlationId = null)
-        : base(message)
+        string? correlationId = null,
+        Exception? innerException = null)
+        : base(message, innerException)
     {
         Kind = kind;
         CorrelationId = correlationId;

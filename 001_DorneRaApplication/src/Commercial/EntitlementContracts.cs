@@ -72,4 +72,10 @@ public sealed record EntitlementRefreshResult
     /// revocation from another computer cannot remove the local access snapshot.
     /// </summary>
     public bool InstallationRevoked { get; init; }
+
+    /// <summary>The server refused the installation credential (401/403): register again.</summary>
+    public bool RequiresReregistration { get; init; }
+
+    /// <summary>The local clock differs too far from the server's; access is blocked until it is corrected.</summary>
+    public bool ClockSkewBlocked { get; init; }
 }

@@ -1,0 +1,89 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using DorneRa.Application.Updates;
+using DorneRa.Updater;
+using HttpStandIn;
+using Velopack.Locators;
+
+namespace DorneRa.Tests.Commercial;
+
+public sealed class UpdateCheckTests
+{
+    [Fact]
+    public async Task A_release_signed_by_a_configured_key_is_offered_and_a_tampered_manifest_is_refused()
+    {
+        var data = Directory.CreateTempSubdirectory("dornera-updates-").FullName;
+        await using var server = await HttpStandInServer.StartAsync(data);
+        using var http = new HttpClient(server.CreateTrustingHandler());
+        // The update signature key is made here; it has nothing to do with the licence check.
+        using var key = RSA.Create(2048);
+
+        var folder = Directory.CreateDirectory(Path.Combine(data, "updates", "stable", "linux-x64")).FullName;
+        var package = RandomNumberGenerator.GetBytes(4096);
+        await File.WriteAllBytesAsync(Path.Combine(folder, "DorneRa-1.1.0-full.nupkg"), package);
+        var feed = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            Assets = new[]
+            {
+                new { PackageId = "DorneRa", Version = "1.1.0", Type = "Full", FileName = "DorneRa-1.1.0-full.nupkg",
+                    SHA1 = Convert.ToHexStringLower(SHA1.HashData(package)), SHA256 = Hex(package), Size = package.LongLength },
+            },
+        });
+        await File.WriteAllBytesAsync(Path.Combine(folder, "releases.linux-x64-stable.json"), feed);
+        var baseUri = new Uri(server.BaseUri, "updates/stable/linux-x64/");
+        var manifest = JsonSerializer.Serialize(new
+        {
+            schemaVersion = 1, product = "DorneRa", channel = "stable", version = "1.1.0", publishedAt = DateTimeOffset.UtcNow,
+            source = new { repository = "dornera/desktop", commit = "0000000", tag = "v1.1.0" },
+            platforms = new[]
+            {
+                new
+                {
+                    rid = "linux-x64", os = "linux", architecture = "x64", updateChannel = "linux-x64-stable", codeSigned = false, notarized = false,
+                    artifacts = new[]
+                    {
+                        new { fileName = "releases.linux-x64-stable.json", kind = "feed", url = new Uri(baseUri, "releases.linux-x64-stable.json"), sha256 = Hex(feed), size = feed.LongLength },
+                        new { fileName = "DorneRa-1.1.0-full.nupkg", kind = "full", url = new Uri(baseUri, "DorneRa-1.1.0-full.nupkg"), sha256 = Hex(package), size = package.LongLength },
+                    },
+                },
+            },
+        }, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        var signature = Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(manifest), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        var envelopePath = Path.Combine(data, "updates", "stable", "manifest.json");
+        Task WriteEnvelopeAsync(string text) => File.WriteAllTextAsync(envelopePath, JsonSerializer.Serialize(new
+        {
+            schemaVersion = 1, algorithm = "RS256", keyId = "release-2026", manifest = text,
+            manifestSha256 = Hex(Encoding.UTF8.GetBytes(text)), signature,
+        }));
+
+        var configuration = new DesktopUpdateConfiguration
+        {
+            ProductName = "DorneRa",
+            RuntimeIdentifier = "linux-x64",
+            Channel = DesktopUpdateChannel.Stable,
+            ManifestUri = new Uri(server.BaseUri, "updates/stable/manifest.json"),
+            PublicKeysById = new Dictionary<string, string> { ["release-2026"] = key.ExportSubjectPublicKeyInfoPem() },
+        };
+        var install = Directory.CreateDirectory(Path.Combine(data, "install")).FullName;
+        var locator = new TestVelopackLocator("DorneRa", "1.0.0", Directory.CreateDirectory(Path.Combine(install, "packages")).FullName,
+            install, install, Path.Combine(install, "Update"), "linux-x64-stable");
+
+        await WriteEnvelopeAsync(manifest);
+        var offered = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
+        Assert.Equal(DesktopUpdateStatus.Available, offered.Status);
+        Assert.Equal("1.0.0", offered.CurrentVersion);
+        Assert.Equal("1.1.0", offered.Candidate!.Version);
+        Assert.Equal(Hex(package), offered.Candidate.PackageSha256);
+
+        // The same signature over another manifest text (its hash recomputed) is refused.
+        await WriteEnvelopeAsync(manifest.Replace("\"1.1.0\"", "\"1.2.0\""));
+        var refused = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
+        Assert.Equal(DesktopUpdateStatus.Failed, refused.Status);
+        Assert.Null(refused.Candidate);
+        Assert.Contains("authenticity", refused.UserMessage);
+        Directory.Delete(data, true);
+    }
+
+    private static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+}
