@@ -51,6 +51,9 @@ public sealed record FuturesRolloverResult
     /// <summary>Applied replacements in instrument-id order.</summary>
     public IReadOnlyList<FuturesRolloverReplacement> Replacements { get; init; } = [];
 
+    /// <summary>System instruments left out of the watchlist by the rollover and dropped from the runtime.</summary>
+    public IReadOnlyList<ResolvedInstrument> RemovedExpiredInstruments { get; init; } = [];
+
     /// <summary>Configuration warnings in instrument-id order.</summary>
     public IReadOnlyList<FuturesRolloverWarning> Warnings { get; init; } = [];
 

@@ -64,6 +64,14 @@ public static class QuoteFreshness
         => Fresh(quote.TimestampUtc, now, maximumAge) &&
            Fresh(LastAt(quote), now, maximumAge);
 
+    /// <summary>
+    /// True when the quote carries any broker market value (a price, a session reference or a
+    /// volume), as opposed to a tick that only reports a feed state.
+    /// </summary>
+    public static bool HasMarketObservation(QuoteTick quote)
+        => quote.Last > 0m || quote.Bid > 0m || quote.Ask > 0m || quote.Open > 0m ||
+           quote.SessionHigh > 0m || quote.SessionLow > 0m || quote.Volume > 0;
+
     public static DateTimeOffset? LastAt(QuoteTick quote)
         => quote.Components is null ? quote.TimestampUtc : quote.Components.Last;
 

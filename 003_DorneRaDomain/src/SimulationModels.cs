@@ -29,6 +29,26 @@ public sealed record SimulatedLiquidityStatistics(
     long Constrained,
     int Levels);
 
+/// <summary>
+/// Displayed size taken by one simulated fill at the exact best quote of one recorded event: the
+/// level it came from, what was displayed and still available, the quantity and what remains.
+/// </summary>
+public sealed record SimulatedLiquidityConsumption(
+    BacktestLiquidityPolicy Policy,
+    string BookIdentity,
+    string Side,
+    decimal Price,
+    long Sequence,
+    string? SourceRecordingId,
+    DateTimeOffset QuoteTimestampUtc,
+    decimal Displayed,
+    decimal AvailableBefore,
+    decimal Quantity,
+    decimal AvailableAfter)
+{
+    public QuoteComponentTimestamps? QuoteComponents { get; init; }
+}
+
 // The backtest engine that fills these is not part of the program; the result keeps their lists.
 public sealed record SimulatedFill;
 public sealed record SimulatedClosedTrade;

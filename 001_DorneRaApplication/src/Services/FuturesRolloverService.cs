@@ -78,10 +78,10 @@ public sealed class FuturesRolloverService(
             await RecordInfoAsync(currentInstrument, next, expiryDate, merged, cancellationToken);
             replacements.Add(new()
             {
-                Previous = currentInstrument,
-                Replacement = next,
+                OldInstrument = currentInstrument,
+                NewInstrument = next,
                 ExpiryDate = expiryDate,
-                MergedWithExistingWatchlistSubscription = merged
+                MergedWithExisting = merged
             });
         }
 
@@ -92,7 +92,7 @@ public sealed class FuturesRolloverService(
         var removed = _runtime.Snapshot().Where(state => state.IsSystemInstrument && !retained.Contains(state.Instrument.StableKey)).ToArray();
         foreach (var state in removed)
         {
-            await _broker.UnsubscribeAsync(state.Instrument, cancellationToken);
+            await _broker.UnsubscribeAsync(state.Instrument.StableKey, cancellationToken);
             _broker.SetDisplayInterest(state.Instrument.StableKey, false);
             _runtime.Remove(state.Instrument.StableKey);
         }
@@ -187,7 +187,7 @@ public sealed class FuturesRolloverService(
         {
             // Forces a daily benchmark reload so the runtime does not keep data for the previous
             // benchmark key.
-            await _broker.RecordRuntimeContextAsync(state.Instrument, cancellationToken: cancellationToken, forceDailyBenchmarkReload: true);
+            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken, force: true);
         }
 
         if (selfReference)

@@ -44,7 +44,7 @@ public sealed class MarketAnalysisService
             var reasons = new List<string>();
             if (!fresh) reasons.Add(observed is null ? "No quote" : $"Quote unavailable, stale or {feed}");
             // 0 is an explicit legacy/No-Halt value in DorneRa.
-            if (observed is not { HaltState: HaltState.NumericFalse }) reasons.Add("Halt status unknown or halted");
+            if (observed is not { HaltState: TradingHaltState.NotHalted }) reasons.Add("Halt status unknown or halted");
             // The spread is measured against the bid, so bid 100 and ask 100.50 give 0.5 percent.
             // A crossed book (ask below bid) or a zero bid yields no spread and the "No valid
             // bid/ask" reason.
@@ -263,7 +263,7 @@ public sealed class MarketAnalysisService
         // The current row requires a fresh instrument and, when a benchmark is set, a fresh
         // benchmark within 30 seconds; otherwise it carries an explicit unavailable status instead
         // of a relative reading.
-        var currentUnavailable = IsFresh(state, now, TimeSpan.FromSeconds(30)) && current is not null
+        DailyRelativeStatus? currentUnavailable = IsFresh(state, now, TimeSpan.FromSeconds(30)) && current is not null
             ? benchmark is null || IsFresh(benchmark, now, TimeSpan.FromSeconds(30)) && benchmarkCurrent is not null
             ? null : DailyRelativeStatus.BenchmarkQuoteUnavailable
             : DailyRelativeStatus.SourceQuoteUnavailable;

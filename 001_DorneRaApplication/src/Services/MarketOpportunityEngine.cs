@@ -147,7 +147,7 @@ public sealed class MarketOpportunityEngine
         _autoDecision=null;
         _auto=null;
         var cfg=new BacktestConfiguration{SourceKey=_sourceKey,BenchmarkKey=_benchmarkKey,TradingTimeZoneId=_settings.TradingTimeZoneId,MaxQuoteAge=TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),MaxLastTradeAge=_settings.MaximumLastTradeAgeSeconds is{} tradeAge?TimeSpan.FromSeconds(tradeAge):null,QuoteFreshness=_settings.QuoteFreshness,StockBarWait=_settings.StockBarWaitSeconds is{} barWait?TimeSpan.FromSeconds(barWait):null,AutoTrade=new(){NativePositionNotional=_settings.LiquidityNotional,EnabledInstrumentKeys=RuntimeStates().Where(s=>s.Instrument.SecurityType=="STK").Select(s=>s.Instrument.StableKey).ToArray()}};
-        _auto=new(cfg,strictLastTradeGate:true);var now=_clock.UtcNow;var currentStates=RuntimeStates();
+        _auto=new(cfg,marketScan:true);var now=_clock.UtcNow;var currentStates=RuntimeStates();
         // The new scanner is seeded with every current definition, then all stored bars in time
         // order, ties broken by ordinal key, all as context at one timestamp so seeding emits no
         // notification.
@@ -240,10 +240,10 @@ public sealed class MarketOpportunityEngine
             }
             var row=new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,auto!.Direction,
                 currentState,ready,strategySignalId,trigger,age,input?.RelativeStrength,selected.Input,reasons.Distinct().ToArray())
-            {SessionState=session,CurrentInput=input};
-            row.TrendEvidence=_auto?.TrendCoverage(state.Instrument);
-            row.NewHighUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,1)?.AddMinutes(2);
-            row.NewLowUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,-1)?.AddMinutes(2);
+            {SessionState=session,CurrentInput=input,
+            TrendEvidence=_auto?.TrendCoverage(state.Instrument),
+            NewHighUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,1)?.AddMinutes(2),
+            NewLowUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,-1)?.AddMinutes(2)};
             return row;
         }).ToArray();
         // The FTF block is Ready for two minutes after its decision became available, only when
@@ -262,7 +262,7 @@ public sealed class MarketOpportunityEngine
             // anything else, including no quote, adds a blocker.
             if(futureState.Quote?.HaltState is not (TradingHaltState.NotHalted or TradingHaltState.GeneralHalt or TradingHaltState.VolatilityHalt))
             {
-                string reason=$"FTF {futureState.Instrument.DisplaySymbol}: suspension {futureState.Quote?.HaltState?.ToString() ?? "unobserved"}; signal blocked";
+                string reason=$"FTF {futureState.Instrument.DisplaySymbol}: suspension {futureState.Quote?.HaltState.ToString() ?? "unobserved"}; signal blocked";
                 futureReasons.Add(reason);
                 blockers.Add(new("futures-suspension-unavailable",futureState.Instrument.StableKey,reason));
             }
@@ -293,7 +293,7 @@ public sealed class MarketOpportunityEngine
     /// last-trade and book ages are checked separately.
     /// </summary>
     bool Fresh(InstrumentRuntimeState? state,DateTimeOffset now)=>state is{IsSubscribed:true,IsStale:false,Quote:{} q}&&state.QuoteStatus.State==InstrumentFeedStateKind.Live&&state.BarsStatus.State==InstrumentFeedStateKind.Live&&(q.FeedState??state.QuoteStatus.State)==InstrumentFeedStateKind.Live&&_observedQuoteModes.GetValueOrDefault(state.Instrument.StableKey,InstrumentFeedStateKind.Inactive)==InstrumentFeedStateKind.Live&&q.Last>0&&q.Bid>0&&q.Ask>=q.Bid&&(q.Components is not{} components||components.Last is{} last&&_session.ConnectedAtUtc is{} connectedAt&&last>=connectedAt&&components.Bid is{} bid&&bid>=connectedAt&&components.Ask is{} ask&&ask>=connectedAt&&(components.HaltState??q.TimestampUtc)>=connectedAt)&&q.TimestampUtc>=_session.ConnectedAtUtc
-        &&(_settings.QuoteFreshness==QuoteFreshnessRule.FeedHeartbeat?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireLast:false));
+        &&(_settings.QuoteFreshness==QuoteFreshnessRule.FeedHeartbeat?q.TimestampUtc<=now&&QuoteFreshness.BarHeartbeat(state.Bars,now):QuoteFreshness.Last(q,now,_settings.LastTradeAge())&&QuoteFreshness.Book(q,now,TimeSpan.FromSeconds(_settings.MaximumQuoteAgeSeconds),requireSizes:false));
     void NotifyReady(MarketOpportunitySnapshot snapshot)
     {
         // Each key notifies once per distinct id; a repeated id is ignored, so a Ready row seen on

@@ -28,8 +28,8 @@ internal static class RecordedMarketProjection
             runtime.EnsureInstrument(
                 definition.Instrument,
                 definition.Preferences,
-                isPinned: true,
-                isSystem: definition.IsSystemInstrument);
+                subscribed: true,
+                isSystemInstrument: definition.IsSystemInstrument);
             runtime.SetInstrumentRole(
                 definition.Instrument.StableKey,
                 definition.IsSystemInstrument);
@@ -66,7 +66,7 @@ internal static class RecordedMarketProjection
                     SecurityType = "",
                 },
                 new() { InstrumentKey = item.InstrumentKey },
-                isPinned: true);
+                subscribed: true);
         switch (item.Kind)
         {
             case ReplayEventKind.Quote:
@@ -101,8 +101,7 @@ internal static class RecordedMarketProjection
             case ReplayEventKind.DailyBar:
                 runtime.ApplyDailyBar(
                     item.DailyBar ?? throw InvalidPayload(),
-                    item.IsContext,
-                    isFullSend: false);
+                    item.IsContext);
                 break;
             case ReplayEventKind.TradePrint:
                 // Context prints go to the historical path rather than the live trade path.

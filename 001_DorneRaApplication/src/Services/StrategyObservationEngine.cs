@@ -49,9 +49,9 @@ public sealed class StrategyObservationEngine
             signals.TargetPoints <= 0 || signals.EntryTimeout <= TimeSpan.Zero ||
             signals.EntryTimeout > TimeSpan.FromDays(1) || signals.MaxQuoteAge <= TimeSpan.Zero)
             throw new ArgumentException("Invalid observation account, connection, strategy or bracket configuration.");
-        // Snapshots and live market data are off, so market state comes only from the replayed
+        // The private runtime publishes no updates; market state comes only from the replayed
         // events.
-        _runtime = new InstrumentRuntimeCoordinator(_clock, accountSnapshotsEnabled: false, marketDataEnabled: false);
+        _runtime = new InstrumentRuntimeCoordinator(_clock, publishUpdates: false);
         if (signals.Strategy == BacktestStrategy.FutureTrendFollowing)
             _ftf = new(signals.SourceKey, signals.BenchmarkKey, signals.TradingTimeZoneId, signals.TradingStart, signals.TradingEnd, benchmarkIndex);
         else
@@ -174,7 +174,7 @@ public sealed class StrategyObservationEngine
             {
                 // Pacing considers only claims for this strategy label on the bound connection. A
                 // claim dated after now also blocks.
-                var lastClaim = risk.Ledger.Intents.Where(i => i.TransmissionClaimedAtUtc != null && i.Strategy == _config.StrategyLabel && i.Connection == _config.Connection).Select(i => i.TransmissionClaimedAtUtc).Max();
+                var lastClaim = risk.Ledger.Intents.Where(i => i.TransmissionClaimedAtUtc != null && i.Plan.Draft.Strategy == _config.StrategyLabel && i.Plan.Connection == _config.Connection).Select(i => i.TransmissionClaimedAtUtc).Max();
                 if (lastClaim is { } claimed && (claimed > risk.NowUtc || risk.NowUtc - claimed < _config.Signals.AutoTrade.MinimumEntryInterval))
                     accountReasons.Add("AutoTrade is paced by a recorded transmission claim for this account and strategy.");
             }

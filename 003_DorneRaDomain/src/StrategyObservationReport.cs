@@ -1,0 +1,21 @@
+namespace DorneRa.Domain;
+
+/// <summary>An observation session and the frames of it that carry a strategy decision.</summary>
+public sealed record StrategyObservationReport(
+    StrategyObservationHeader Header,
+    IReadOnlyList<StrategyObservationFrame> Decisions);
+
+/// <summary>Where a running observation stands, and the last decision it made with its frame.</summary>
+public sealed record StrategyObservationSnapshot
+{
+    public StrategyObservationState State { get; init; }
+    public StrategyObservationDecision? LastDecision { get; init; }
+    public long LastDecisionFrameIndex { get; init; }
+}
+
+/// <summary>The record that ends an observation journal: how it ended, when, and after which frame.</summary>
+public sealed record StrategyObservationTerminal(
+    StrategyObservationState State,
+    long LastFrameIndex,
+    DateTimeOffset EndedAtUtc,
+    string Message);
