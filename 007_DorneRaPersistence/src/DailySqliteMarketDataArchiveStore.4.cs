@@ -1,5 +1,4 @@
 using DorneRa.Application.Abstractions;
-using DorneRa.Application.Contracts;
 using DorneRa.Domain;
 using DorneRa.Persistence.MarketStore;
 using Microsoft.Data.Sqlite;

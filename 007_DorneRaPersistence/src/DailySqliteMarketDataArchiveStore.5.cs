@@ -12,11 +12,11 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
     ICommittedMarketSource,
     IPrimedCommittedMarketSource
 {
-    public async IAsyncEnumerable<TradePrint> ReadTradePrintsAsync(
-        string marketDate,
+    private async IAsyncEnumerable<TradePrint> ReadJournalTradesAsync(
+        DateOnly marketDate,
         string instrumentKey,
-        DateTimeOffset fromUtc,
-        DateTimeOffset toUtc,
+        DateTimeOffset? fromUtc,
+        DateTimeOffset? toUtc,
         [EnumeratorCancellation] CancellationToken token = default)
     {
         await foreach (var entry in ReadJournalAsync(
@@ -25,7 +25,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
             NormalizeInstrumentKey(instrumentKey),
             fromUtc,
             toUtc,
-            takerSession: false,
+            includeContext: false,
             token).ConfigureAwait(false))
         {
             // Trade kinds may also produce entries without a trade; those are skipped.
@@ -34,83 +34,23 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
         }
     }
 
-    /// <summary>
-    /// Every <c>.sqlite</c> in <paramref name="directory"/>; when present, require a complete v1+
-    /// format marker or fail — never pass through raw <c>blocks.jsonl</c>.
-    /// </summary>
-    public async IAsyncEnumerable<TradePrint> ReadTradeFilesAsync(
-        string directory,
-        DateTimeOffset fromUtc,
-        DateTimeOffset toUtc,
-        [EnumeratorCancellation] CancellationToken token = default)
-    {
-        if (!Directory.Exists(directory))
-            yield break;
-
-        // Sorted by path so files are read in a stable order.
-        foreach (var file in Directory.EnumerateFiles(directory, "*.sqlite").OrderBy(path => path))
-        {
-            await foreach (var entry in ReadTakerSessionFileAsync(
-                file,
-                TradeKinds,
-                instrumentKey: null,
-                fromUtc,
-                toUtc,
-                takerSession: true,
-                ReplayJournal.DefaultFormat + 1,
-                token).ConfigureAwait(false))
-            {
-                if (entry.Trade is not null)
-                    yield return entry.Trade;
-            }
-        }
-    }
-
-	/// <summary>
-	/// Unlike trade prints, these entries are yielded as read, with no per-entry filtering here.
-	/// </summary>
-	public IAsyncEnumerable<ImbalanceModelContext> ReadImbalanceModelContextsAsync(
-        string marketDate,
-        string instrumentKey,
-        DateTimeOffset fromUtc,
-        DateTimeOffset toUtc,
-        CancellationToken token = default) => ReadJournalAsync(
-            ImbalanceModelContextKinds,
-            marketDate,
-            NormalizeInstrumentKey(instrumentKey),
-            fromUtc,
-            toUtc,
-            token);
-
-    public IAsyncEnumerable<InstrumentTradabilitySnapshot> ReadTradabilitySnapshotsAsync(
-        string marketDate,
-        string instrumentKey,
-        DateTimeOffset fromUtc,
-        DateTimeOffset toUtc,
-        CancellationToken token = default) => ReadJournalAsync(
-            TradabilityKinds,
-            marketDate,
-            NormalizeInstrumentKey(instrumentKey),
-            fromUtc,
-            toUtc,
-            token);
-
-    // Committed-delivery streams (see ICommittedMarketSource): one code path with the journal
-    // store, scoped to this daily store's day/instrument/range with fixed kinds. Named differently
-    // from the daily-semantics methods above to keep the daily contract untouched.
-    IAsyncEnumerable<QuoteTick> ICommittedMarketSource.ReadCommittedQuoteTicksAsync(
+    // Committed-delivery reads: one code path with the journal store, scoped to this daily
+    // store's day/instrument/range with fixed kinds. ICommittedMarketSource itself only streams
+    // (SubscribeCommittedAsync); named differently from the daily-semantics methods above to keep
+    // the daily contract untouched.
+    public IAsyncEnumerable<QuoteTick> ReadCommittedQuoteTicksAsync(
         string instrumentKey, DateTimeOffset fromUtc, DateTimeOffset toUtc, CancellationToken token) =>
-        ReadCommittedQuoteTicksCoreAsync(
+        ReadJournalQuotesAsync(
             MarketDateFor(fromUtc), NormalizeInstrumentKey(instrumentKey), fromUtc, toUtc, token);
 
-    private async IAsyncEnumerable<QuoteTick> ReadCommittedQuoteTicksCoreAsync(
-        string marketDate, string instrumentKey, DateTimeOffset fromUtc, DateTimeOffset toUtc,
+    private async IAsyncEnumerable<QuoteTick> ReadJournalQuotesAsync(
+        DateOnly marketDate, string instrumentKey, DateTimeOffset? fromUtc, DateTimeOffset? toUtc,
         [EnumeratorCancellation] CancellationToken token = default)
     {
         await foreach (var entry in ReadJournalAsync(
             [ReplayEventKind.Quote],
-            marketDate, instrumentKey,
-            fromUtc, toUtc, takerSession: false, token))
+            marketDate, NormalizeInstrumentKey(instrumentKey),
+            fromUtc, toUtc, includeContext: false, token))
         {
             // Keeps only entries that carry a quote.
             if (entry.Quote is { } quote) yield return quote;
@@ -121,22 +61,22 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
     /// The market date comes from fromUtc, so a range that crosses midnight reads only the first
     /// day's file.
     /// </summary>
-    IAsyncEnumerable<TradePrint> ICommittedMarketSource.ReadCommittedTradePrintsAsync(
+    public IAsyncEnumerable<TradePrint> ReadCommittedTradePrintsAsync(
         string instrumentKey, DateTimeOffset fromUtc, DateTimeOffset toUtc, CancellationToken token) =>
-        ReadTradePrintsAsync(
+        ReadJournalTradesAsync(
             MarketDateFor(fromUtc), NormalizeInstrumentKey(instrumentKey), fromUtc, toUtc, token);
 
-    IAsyncEnumerable<MarketDepthSnapshot> ICommittedMarketSource.ReadCommittedDepthBooksAsync(
+    public IAsyncEnumerable<MarketDepthSnapshot> ReadCommittedDepthBooksAsync(
         string instrumentKey, DateTimeOffset fromUtc, DateTimeOffset toUtc, CancellationToken token) =>
-        ReadDepthBooksAsync(
+        ReadDepthAsync(
             MarketDateFor(fromUtc), NormalizeInstrumentKey(instrumentKey), fromUtc, toUtc, token);
 
-    IAsyncEnumerable<RealtimeBarSnapshot> ICommittedMarketSource.ReadCommittedBarsAsync(
+    public IAsyncEnumerable<RealtimeBarSnapshot> ReadCommittedBarsAsync(
         string instrumentKey, DateTimeOffset fromUtc, DateTimeOffset toUtc, CancellationToken token) =>
-        ReadBarsAsync(
+        ReadBarsForUtcDateAsync(
             MarketDateFor(fromUtc), NormalizeInstrumentKey(instrumentKey), fromUtc, toUtc, token);
 
-    // Bars of one UTC day file, one per timestamp (the better-quality bar wins), in time order.
+    // Bars of one day file, one per timestamp (the better-quality bar wins), in time order.
     private async IAsyncEnumerable<RealtimeBarSnapshot> ReadBarsForUtcDateAsync(
         DateOnly utcDate,
         string instrumentKey,
@@ -144,9 +84,9 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
         DateTimeOffset toUtc,
         [EnumeratorCancellation] CancellationToken token = default)
     {
-        // One file per UTC day, named by date, e.g. 2024-03-05 maps to "2024-03-05.sqlite"; a
+        // One file per archive day, named by date, e.g. 2024-03-05 maps to "2024-03-05.sqlite"; a
         // missing day yields nothing rather than failing.
-        var path = Path.Combine(JournalDirectory, $"{utcDate:yyyy-MM-dd}.sqlite");
+        var path = GetArchivePath(utcDate);
         if (!File.Exists(path))
             yield break;
 
@@ -172,7 +112,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
             var store = new ReplayBlockStore(connection, transaction);
             // Historical bars are read first, so a realtime bar at the same timestamp replaces one
             // only when ShouldReplace prefers it.
-            foreach (var kind in new[] { ReplayEventKind.HistoricalBar, ReplayEventKind.RealtimeBar })
+            foreach (var kind in new[] { ReplayEventKind.HistoricalRealtimeBar, ReplayEventKind.RealtimeBar })
             {
                 await foreach (var entry in store.ReadKindAsync(
                     kind, NormalizeInstrumentKey(instrumentKey), fromUtc, toUtc, token))

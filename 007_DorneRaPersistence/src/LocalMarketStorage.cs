@@ -24,7 +24,9 @@ public sealed class LocalMarketStorage(
         "archives/cache/session-trades-v1/", "cache/market-index-v1/"
     ];
 
-    private DateOnly Today => today?.Invoke() ?? DateOnly.FromDateTime(DateTime.UtcNow);
+    // Day files are named by the archive time zone's date (the workstation zone by default).
+    private DateOnly Today => today?.Invoke() ?? DateOnly.FromDateTime(
+        TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, DorneRa.Domain.WorkspaceTimeZone.Resolve(null)).DateTime);
     private string PlanPath => Path.Combine(root, "cloud", "storage-cleanup.json");
 
     private string ResultPath => Path.Combine(root, "cloud", "storage-cleanup-result.json");
@@ -105,7 +107,7 @@ public sealed class LocalMarketStorage(
             if (files.Length == 0) continue;
             var bytes = files.Sum(f => f.Bytes);
             var warning = kind == LocalStorageKind.Other ? "Réglages, licences et files d’attente conservés." : null;
-            // Day and Today are UTC dates; with Today 2024-05-10, files dated 05-09 and later get
+            // Day and Today are archive-day dates; with Today 2024-05-10, files dated 05-09 and later get
             // this warning. A null day compares false here.
             if (day >= Today.AddDays(-1) && kind != LocalStorageKind.Legacy)
                 warning = "Aujourd’hui et hier : fichiers récents protégés (dates UTC).";

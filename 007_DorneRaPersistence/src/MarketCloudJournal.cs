@@ -195,7 +195,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
                     ReplayEventKind.RealtimeBar,
                     ReplayEventKind.HistoricalRealtimeBar
                 })
-                await foreach (var bar in store.ReadKindAsync(e, from: from, to: to, token: token))
+                await foreach (var bar in store.ReadKindAsync(e, fromUtc: from, toUtc: to, token: token))
                     if (bar.Bar is { } b && keys.Contains(bar.InstrumentKey)
                         && b.TimestampUtc >= from && b.TimestampUtc < to
                         && (!result.TryGetValue(b.TimestampUtc, out var old)
@@ -232,7 +232,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
         var head = await LocalMarketStorage.JournalHead(path, token);
         // Only purges when the journal's head still matches the confirmed recording and sequence,
         // so newer unconfirmed data is never removed.
-        if (head.RecordingId != sourceId || head.Sequence != sequence) return false;
+        if (head.SourceId != sourceId || head.MaxSequence != sequence) return false;
         await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
             { DataSource = path, Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
         await connection.OpenAsync(token);

@@ -1,6 +1,5 @@
 using DorneRa.Application.Abstractions;
 using DorneRa.Domain;
-using DorneRa.Persistence.Capture;
 using DorneRa.Persistence.MarketStore;
 using Microsoft.Data.Sqlite;
 using System.Buffers.Binary;
@@ -189,57 +188,6 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
         try { await connection.OpenAsync(cancellationToken); return connection; }
         catch { await connection.DisposeAsync(); throw; }
     }
-    public async Task<IPrimedCommittedMarketSubscription> SubscribeWithHistoryAsync(DateOnly fromUtcDate, int capacity = 10000, CancellationToken token = default)
-    {
-        var current = await GetDescriptorAsync(token);
-        var historyParts = CommittedMarketHistoryResolver.Resolve(current.Path, fromUtcDate.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc), "the market recording");
-        // A current file with no events and nothing before it needs no history, so it becomes a
-        // plain live subscription behind one empty descriptor.
-        if (current.LastSequence == 0 && historyParts.Count == 1)
-        {
-            var subscription = await SubscribeAsync(capacity, token);
-            return new PrimedCommittedMarketSubscription(ReplayArchiveDescriptor.Empty(current.Path), subscription);
-        }
-        var history = new List<ReplayArchiveDescriptor>();
-        ReplayArchiveDescriptor? byteComplete = null;
-        foreach (var part in historyParts)
-        {
-            var inspected = await InspectHistoryPartAsync(part, token);
-            long bytesBefore = 0;
-            // Earlier parts are inspected again for every part, so the work grows with the square
-            // of the part count.
-            for (var index = historyParts.IndexOf(part) - 1; index >= 0; index--)
-                bytesBefore += (await InspectHistoryPartAsync(historyParts[index], token)).ByteLength;
-            if (part.PublishUntilByteComplete)
-            {
-                var total = historyParts.Sum(p => p.EventCount);
-                // checked makes an overflowing subtraction throw rather than wrap into a wrong
-                // limit.
-                var byteLimit = checked(inspected.ByteLength - bytesBefore);
-                byteComplete = inspected with { CoversLastAvailableEvent = false,
-                    SourceFingerprint = part.RecordingPath == current.Path ? null : inspected.SourceFingerprint,
-                    CoverageDescription = $"{inspected.CoverageDescription} as it existed at the start of this observation session ({total - inspected.EventCount} not yet captured events)" };
-                // The byte limit is set only when earlier parts exist or the limit differs from
-                // the part's full length.
-                if (history.Count > 0 || byteLimit != inspected.ByteLength)
-                    byteComplete = byteComplete with { ByteLength = byteLimit };
-                continue; // This is the only partial page in the ordered set.
-            }
-            var isCurrentDay = part.RecordingPath == current.Path;
-            history.Add(inspected with { CoversLastAvailableEvent = isCurrentDay,
-                Scope = isCurrentDay ? inspected.Scope : ReplayArchiveScope.CapturedPrefix,
-                SourceFingerprint = isCurrentDay ? null : inspected.SourceFingerprint,
-                CoverageDescription = isCurrentDay ? $"{inspected.CoverageDescription} from its recording start through this observation session" : $"{inspected.CoverageDescription} through its captured day boundary" });
-        }
-        // When history ends before today's file, an empty descriptor for that file still marks
-        // where live data begins.
-        if (!current.Path.Equals(historyParts[^1].RecordingPath, StringComparison.OrdinalIgnoreCase))
-            history.Add(ReplayArchiveDescriptor.Empty(current.Path));
-        // Any remainder is the definitive tail. No live event has been
-        // accepted or is being published while these captured parts are
-        // prepared and the remainder is opened below.
-        return new PrimedCommittedMarketSubscription(history, await SubscribeFromByteAsync(historyParts[^1].ByteLength, byteComplete, capacity, token));
-    }
     private async Task<ReplayArchiveDescriptor> InspectHistoryPartAsync(CommittedMarketHistoryPart part, CancellationToken token)
     {
         await using var connection = await OpenReadOnlyAsync(part.RecordingPath, token);
@@ -252,7 +200,7 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
             "Complete captured history followed by this writer's future commits. " + item.Capture.QualityMessage)
         { SourceFingerprint = item.Fingerprint, MergeIdentity = item.Identity, CaptureSummary = item.Capture };
     }
-    internal bool TracksCaptureLifecycle => aqc;
+    internal bool TracksCaptureLifecycle => _trackCaptureLifecycle;
     internal sealed class PendingCommit(long nextSequence)
     {
         public List<ReplayEvent> Events { get; } = [];
@@ -278,7 +226,7 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
         string path, SqliteConnection connection, SqliteTransaction transaction, PendingCommit pending,
         DateTimeOffset available, bool publish, List<ReplayEvent> committed, CancellationToken token)
     {
-        if (!aqc) return null;
+        if (!_trackCaptureLifecycle) return null;
         var identity = await ReadIdentityAsync(connection, transaction, token);
         // A file gets at most one capture segment; if the file's identity has changed, it is
         // treated as a different file.
@@ -305,43 +253,6 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
         return segment;
     }
 
-    internal async Task CompleteCaptureAsync(CancellationToken token = default)
-    {
-        var stopped = DateTimeOffset.UtcNow;
-        DateTimeOffset available;
-        if (_lastScanned is { } last)
-            available = last.AvailableAtUtc >= stopped ? last.AvailableAtUtc.AddTicks(1) : stopped;
-        else
-        {
-            // A day can rotate with no staged event. The last whole permit
-            // must remain a prefix of the next day; otherwise its
-            // observed_at_utc cannot resume after the day fence.
-            var first = await ReadBoundaryAsync(true, token);
-            available = first is null || stopped > first.Value.AddTicks(-1) ? stopped : first.Value.AddTicks(-1);
-        }
-        // Segments already notified append their stop event without notifying again.
-        var notified = new HashSet<string>(_captureSegments.Where(pair => pair.Value.Notified).Select(pair => pair.Key), StringComparer.OrdinalIgnoreCase);
-        var segments = ((IReadOnlyCollection<string>)_captureSegments.Keys).ToArray();
-        ReplayEvent? completion = null;
-        foreach (var segment in segments)
-        {
-            var metadata = await EnsureWritableAsync(segment, token);
-            var item = new ReplayEvent
-            {
-                AvailableAtUtc = available, Kind = ReplayEventKind.Capture,
-                Capture = new RecordingCaptureEvent(metadata.SegmentId, RecordingCapturePhase.Completed, stopped)
-            };
-            uint acknowledged;
-            try { acknowledged = await AppendAsync(item, token, !notified.Contains(segment)); }
-            catch (Exception exception) when (TruncatedAppend(exception)) { acknowledged = await RecoverTruncatedAppendAsync(item, token, !notified.Contains(segment)); }
-            // Only the current file's verified result raises ArchiveChanged, after every segment
-            // is stopped.
-            if (string.Equals(segment, _path, StringComparison.OrdinalIgnoreCase) && Integrity.Verify(item.ToArchiveRecord(), acknowledged) is { } result) completion = result;
-            notified.Remove(segment);
-        }
-        _captureSegments.Clear();
-        if (completion is not null) ArchiveChanged?.Invoke(this, completion);
-    }
     private ReplayEvent StampAvailableTime(MarketDataArchiveRecord record)
     {
         var replay = record.ToReplayEvent();

@@ -12,9 +12,22 @@ public sealed partial class SqliteReplayJournal :
 {
     private sealed record CaptureSegment(string Id, string RecordingIdentity);
 
-    private sealed partial class PrimedSubscription : IPrimedCommittedMarketSubscription
+    /// <summary>
+    /// The committed history parts read in availability order, then the live subscription that was
+    /// registered under the writer lock right after that history was bounded.
+    /// </summary>
+    private sealed partial class PrimedSubscription(
+        SqliteReplayJournal archive_, Subscription journal_, CommittedMarketHistoryBoundary registry_) : IPrimedCommittedMarketSubscription
     {
-        public async IAsyncEnumerable<CommittedMarketEvent> ReadAsync([EnumeratorCancellation] CancellationToken token = default)
+        private Exception? _failure;
+
+        public Exception? Failure => Volatile.Read(ref _failure) ?? journal_.Failure;
+
+        public CommittedMarketHistoryBoundary History => registry_;
+
+        public ValueTask DisposeAsync() => journal_.DisposeAsync();
+
+        public async IAsyncEnumerable<CommittedMarketEvent> ReadAllAsync([EnumeratorCancellation] CancellationToken token = default)
         {
             await using var sequence = ReadSequenceAsync(token).GetAsyncEnumerator(token);
             while (true)

@@ -17,12 +17,12 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
     /// every stored event in replay order inside a single transaction. Returns the counts of
     /// appended and skipped events, and whether a definition was added.
     /// </summary>
-    public async Task<ReplayRecordingAppendResult> AppendFileAsync(
+    public async Task<ReplayRecordingAppendResult> AppendRecoveredAsync(
         string recordingPath,
-        InstrumentDefinition definition,
+        ReplayInstrument definition,
         IReadOnlyList<ReplayEvent> events,
-        bool replaceExistingInstrumentData,
-        CancellationToken cancellationToken)
+        bool replaceExistingInstrumentData = false,
+        CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(recordingPath);
         ArgumentNullException.ThrowIfNull(definition);

@@ -20,7 +20,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
     /// </summary>
     public async Task SealCapturesAsync(CancellationToken token)
     {
-        if (!_capturesEnabled)
+        if (!_trackCaptureLifecycle)
         {
             return;
         }

@@ -8,10 +8,10 @@ namespace DorneRa.Persistence;
 public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMarketSource, IPrimedCommittedMarketSource, IReplayRecordingAppender
 {
     /// <summary>Registers a live subscription together with the committed history it continues after.</summary>
-    public async Task<IPrimedCommittedMarketSubscription> SubscribeAfterPrimingAsync(
+    public async Task<IPrimedCommittedMarketSubscription> SubscribeWithHistoryAsync(
         DateOnly fromUtcDate,
-        int capacity,
-        CancellationToken token)
+        int capacity = 10_000,
+        CancellationToken token = default)
     {
         // Capacity must be between 1 and 100,000 inclusive.
         if (capacity < 1 || capacity > 100_000)
@@ -23,15 +23,15 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
             // Registering while the writer is held lets the first poll start directly after
             // this recording's complete seed instead of after a concurrent live append.
             var history = new List<CommittedMarketHistoryPart>();
-            if (Directory.Exists(ArchiveRootDirectory))
+            if (Directory.Exists(_directory))
             {
-                foreach (var path in Directory.GetFiles(ArchiveRootDirectory, "*.sqlite").Order(StringComparer.Ordinal))
+                foreach (var path in Directory.GetFiles(_directory, "*.sqlite").Order(StringComparer.Ordinal))
                 {
                     token.ThrowIfCancellationRequested();
                     if (!DateOnly.TryParseExact(Path.GetFileNameWithoutExtension(path), "yyyy-MM-dd",
                             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var fileDate))
                         continue;
-                    // Files are named by UTC date and read in ordinal path order. Any name that is
+                    // Files are named by their archive-day date and read in ordinal path order. Any name that is
                     // not yyyy-MM-dd, or a date before the requested start, is ignored.
                     if (fileDate < fromUtcDate) continue;
                     var connection = await OpenReadOnlyAsync(path, token);
@@ -73,7 +73,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
         finally { _writer.Release(); }
     }
 
-    public async IAsyncEnumerable<ReplayEvent> ReadAsync(
+    private async IAsyncEnumerable<ReplayEvent> ReadCoreAsync(
         ReplayArchiveDescriptor archive,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken,
         bool verifyPrefix = true)

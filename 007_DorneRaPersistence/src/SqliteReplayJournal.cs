@@ -9,7 +9,7 @@ using Microsoft.Data.Sqlite;
 namespace DorneRa.Persistence;
 
 /// <summary>SQLite market archive that promises every committed row to every subscriber.</summary>
-public sealed partial class SqliteReplayJournal(string directory, bool trackCaptureLifecycle = false) :
+public sealed partial class SqliteReplayJournal(string directory, bool trackCaptureLifecycle = false, TimeZoneInfo? archiveTimeZone = null) :
     IReplayArchive, ICommittedMarketSource, IPrimedCommittedMarketSource, IReplayRecordingAppender
 {
     private const int RecoveryCommitSize = 50000;
@@ -18,6 +18,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
     private readonly Dictionary<string, ReplayInstrument> _definitions = new(StringComparer.OrdinalIgnoreCase);
     private string _directory = directory;
     private bool _trackCaptureLifecycle = trackCaptureLifecycle;
+    private readonly TimeZoneInfo _archiveTimeZone = archiveTimeZone ?? WorkspaceTimeZone.Resolve(null);
     private DateTimeOffset _lastAvailableUtc = DateTimeOffset.MinValue;
     private readonly object _subscriptionsGate = new();
     private readonly HashSet<Subscription> _subscriptions = new();
@@ -392,11 +393,8 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         string path, IReadOnlyList<ReplayInstrument> definitions, CancellationToken token,
         long? lastSequence = null, Action<IReadOnlyList<Application.Services.ReplayCoverageAnalyzer.InstrumentProgress>>? progress = null)
     {
-        var analyzer = new Application.Services.ReplayCoverageAnalyzer(definitions);
-        var descriptor = await InspectCoreAsync(path, analyzer.Observe, token, lastSequence);
-        analyzer.Finish(descriptor.End);
-        progress?.Invoke(analyzer.Snapshot());
-        return (descriptor, analyzer.Report());
+        var (descriptor, coverage) = await InspectCoverageAsync(path, definitions, progress, token, lastSequence);
+        return (descriptor, coverage);
     }
 
     private async Task<ReplayArchiveDescriptor> InspectCoreAsync(
@@ -416,49 +414,94 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
             last = lastSequence.Value;
         }
         var scan = await ScanPrefixAsync(connection, transaction, last, cancellationToken, observe);
-        return new ReplayArchiveDescriptor(Path.GetFullPath(path), scan.Start, scan.End, scan.EventCount, last, true,
-            "Recorded reception order. Quote components use their recorded times when present; older quotes only prove aggregate freshness. Fills are simulated; coverage depends on recorded subscriptions. " + scan.CaptureSummary.QualityMessage)
+        return new ReplayArchiveDescriptor(Path.GetFullPath(path), scan.Start, scan.End, scan.Count, last, true,
+            "Recorded reception order. Quote components use their recorded times when present; older quotes only prove aggregate freshness. Fills are simulated; coverage depends on recorded subscriptions. " + scan.Capture.QualityMessage)
         {
-            SourceFingerprint = scan.SourceFingerprint,
-            MergeIdentity = scan.MergeIdentity,
-            CaptureSummary = scan.CaptureSummary,
+            SourceFingerprint = scan.Fingerprint,
+            MergeIdentity = scan.Identity,
+            CaptureSummary = scan.Capture,
             MarketDates = scan.MarketDates
         };
     }
 
     public IAsyncEnumerable<ReplayEvent> ReadAsync(ReplayArchiveDescriptor archive, CancellationToken cancellationToken = default)
-        => ReadCoreAsync(archive, verifyPrefix: true, cancellationToken);
+        => ReadCoreAsync(archive, cancellationToken, verifyPrefix: true);
 
     internal IAsyncEnumerable<ReplayEvent> ReadPreviewAsync(ReplayArchiveDescriptor archive, CancellationToken token)
-        => ReadCoreAsync(archive, verifyPrefix: false, token);
+        => ReadCoreAsync(archive, token, verifyPrefix: false);
 
-    private async IAsyncEnumerable<ReplayEvent> ReadCoreAsync(ReplayArchiveDescriptor archive, bool verifyPrefix,
-        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Live writer. Each record gets its availability time (never earlier than the last one), then
+    /// the batch is committed to the day file of that time, one transaction per file, and only the
+    /// committed events are handed to the subscribers. Definitions and context rows already in the
+    /// day file are not journaled twice.
+    /// </summary>
+    internal async Task AppendAsync(IReadOnlyList<MarketDataArchiveRecord> records, CancellationToken token)
     {
-        await using var connection = await OpenReadOnlyAsync(archive.StoragePath, cancellationToken);
-        await using var transaction = connection.BeginTransaction(deferred: true);
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        await RequireFormatAsync(connection, transaction, cancellationToken);
-        var last = await new ReplayBlockStore(connection, transaction).MaxSequenceAsync(cancellationToken);
-        if (archive.LastSequence.HasValue)
+        if (records.Count == 0) return;
+        await _writer.WaitAsync(token);
+        try
         {
-            if (archive.LastSequence.Value > last) throw new InvalidDataException("Recording prefix was truncated.");
-            last = archive.LastSequence.Value;
+            if (_captureSealed) throw new InvalidOperationException("The market capture was sealed.");
+            var stamped = records.Select(StampAvailableTime).ToArray();
+            foreach (var day in stamped.GroupBy(item => DayFilePath(item.AvailableAtUtc), StringComparer.Ordinal))
+                await AppendDayAsync(day.Key, day.ToArray(), token);
         }
-        // Full reads rescan the prefix and require fingerprint, merge identity, bounds and count
-        // to match the descriptor; preview reads skip this check.
-        if (verifyPrefix)
+        finally
         {
-            var scan = await ScanPrefixAsync(connection, transaction, last, cancellationToken, null);
-            // An empty fingerprint or blank merge identity in the descriptor disables that
-            // particular comparison.
-            if ((archive.SourceFingerprint.Length > 0 && archive.SourceFingerprint != scan.SourceFingerprint) ||
-                (!string.IsNullOrWhiteSpace(archive.MergeIdentity) && archive.MergeIdentity != scan.MergeIdentity) ||
-                scan.Start != archive.Start || scan.End != archive.End || scan.EventCount != archive.EventCount)
-                throw new InvalidDataException("Recording prefix does not match its merge descriptor.");
+            _writer.Release();
         }
-        await foreach (var item in new ReplayBlockStore(connection, transaction).ReadAsync(0, last, cancellationToken))
-            yield return item;
+    }
+
+    /// <summary>The day file of an availability time: its date in the archive time zone.</summary>
+    private string DayFilePath(DateTimeOffset availableUtc)
+        => Path.Combine(_directory, $"{TimeZoneInfo.ConvertTime(availableUtc, _archiveTimeZone):yyyy-MM-dd}.sqlite");
+
+    private async Task AppendDayAsync(string path, IReadOnlyList<ReplayEvent> events, CancellationToken token)
+    {
+        Directory.CreateDirectory(_directory);
+        var observed = SqliteSchemaMemo.Observe(path);
+        await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+        await connection.OpenAsync(token);
+        using (var pragma = connection.CreateCommand())
+        {
+            pragma.CommandText = "PRAGMA busy_timeout=5000; PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;";
+            await pragma.ExecuteNonQueryAsync(token);
+        }
+        if (!SqliteSchemaMemo.IsEnsured(SchemaMemoScope, path, observed))
+        {
+            await EnsureDayFileAsync(connection, token);
+            SqliteSchemaMemo.MarkEnsured(SchemaMemoScope, path);
+        }
+        await using var transaction = (SqliteTransaction)await connection.BeginTransactionAsync(token);
+        await RequireFormatAsync(connection, transaction, token);
+        var store = new ReplayBlockStore(connection, transaction);
+        var known = await KnownContentAsync(path, store, token);
+        bool publish;
+        lock (_subscriptionsGate) publish = _subscriptions.Count > 0;
+        var pending = new PendingCommit(await store.MaxSequenceAsync(token) + 1);
+        var committed = new List<ReplayEvent>();
+        var segment = await BeginCaptureSegmentAsync(path, connection, transaction, pending, events[0].AvailableAtUtc, publish, committed, token);
+        foreach (var item in events)
+        {
+            if (known.Contains(item)) continue;
+            if (pending.Stage(item, publish) is { } published) committed.Add(published);
+        }
+        await store.AppendAsync(pending.Events, token);
+        await transaction.CommitAsync(token);
+        // Only committed rows reach the caches and the subscribers.
+        foreach (var item in pending.Events) known.Add(item);
+        if (segment is not null) _captureSegments[path] = segment;
+        if (committed.Count == 0) return;
+        lock (_subscriptionsGate)
+        {
+            foreach (var subscription in _subscriptions.ToArray())
+                foreach (var item in committed)
+                    if (!subscription.Publish(new CommittedMarketEvent(Path.GetFullPath(path), item)))
+                    {
+                        _subscriptions.Remove(subscription);
+                        break;
+                    }
+        }
     }
 }

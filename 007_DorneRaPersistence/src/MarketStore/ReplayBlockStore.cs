@@ -123,7 +123,7 @@ internal sealed class ReplayBlockStore(SqliteConnection connection, SqliteTransa
     /// limited to one instrument. Filtering in the block query avoids decoding every event type
     /// for every contract.
     /// </summary>
-    public async IAsyncEnumerable<ReplayEvent> ReadKindAsync(ReplayEventKind kind, string? instrumentKey, DateTimeOffset? fromUtc, DateTimeOffset? toUtc, [EnumeratorCancellation] CancellationToken token)
+    public async IAsyncEnumerable<ReplayEvent> ReadKindAsync(ReplayEventKind kind, string? instrumentKey = null, DateTimeOffset? fromUtc = null, DateTimeOffset? toUtc = null, [EnumeratorCancellation] CancellationToken token = default)
     {
         using var command = Command("""
             SELECT data_sha256, data, raw_length, codec, layout, instrument_key IS NULL FROM replay_blocks
