@@ -110,7 +110,7 @@ public sealed class LocalMarketStorage(
             // Day and Today are archive-day dates; with Today 2024-05-10, files dated 05-09 and later get
             // this warning. A null day compares false here.
             if (day >= Today.AddDays(-1) && kind != LocalStorageKind.Legacy)
-                warning = "Aujourd’hui et hier : fichiers récents protégés (dates UTC).";
+                warning = "Aujourd’hui et hier : fichiers récents protégés (dates de l’archive).";
             if ((kind == LocalStorageKind.Journal || kind == LocalStorageKind.Projection
                  || kind == LocalStorageKind.SessionCache) && day == null) warning = "Date du fichier inconnue.";
             // The SHM file is skipped because SQLite rewrites it on every open, including the
