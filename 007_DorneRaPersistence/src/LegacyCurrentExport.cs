@@ -32,7 +32,7 @@ public sealed class LegacyCurrentExport
     /// Decimals pass through double before formatting, so values with more significant digits than
     /// a double holds are written rounded; the second note tells the reviewer this.
     /// </summary>
-    private static string Number(decimal value) => XmlConvert.ToString(value.ToDouble());
+    private static string Number(decimal value) => XmlConvert.ToString(decimal.ToDouble(value));
     private static string Integer(decimal value)
     {
         // Rejects fractional values and anything outside the 32-bit range, e.g. 2.5 or
@@ -116,7 +116,7 @@ public sealed class LegacyCurrentExport
                             // banker's rounding. Example: open 50, close 51.23 gives 102.46; open
                             // 3, close 2 gives 66.6667. A zero or negative price on either side
                             // writes 0 instead of dividing.
-                            var perf = bar.Open > 0 && bar.Close > 0 ? StableNumerics.Round(bar.Close.ToDouble() * 100.0 / bar.Open.ToDouble(), 4, MidpointRounding.ToEven) : 0.0;
+                            var perf = bar.Open > 0 && bar.Close > 0 ? StableNumerics.Round(decimal.ToDouble(bar.Close) * 100.0 / decimal.ToDouble(bar.Open), 4, MidpointRounding.ToEven) : 0.0;
                             var row = Row(("date", bar.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)), ("stock", Stock(state.Instrument)), ("ouverture", Number(bar.Open)), ("cloture", Number(bar.Close)), ("bas", Number(bar.Low)), ("haut", Number(bar.High)), ("volume", Integer(bar.Volume)), ("perf", XmlConvert.ToString(perf)));
                             var key = (Stock(state.Instrument), bar.Date);
                             // A repeated stock and market date is accepted only when every field

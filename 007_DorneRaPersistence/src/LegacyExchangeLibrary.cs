@@ -1,5 +1,11 @@
 using System.Text.Json;
+using DorneRa.Application.Services;
 namespace DorneRa.Persistence;
+
+/// <summary>What import records beside a copied legacy source; the folder name is the id.</summary>
+public sealed record LegacyExchangeReceipt(int SchemaVersion, Guid Id, LegacyExchangeFamily Family, string OriginalName, string Sha256, long Bytes, int Rows, DateTimeOffset ImportedUtc);
+/// <summary>One published copy of the legacy library: its folder and its receipt.</summary>
+public sealed record LegacyExchangeEntry(string Path, LegacyExchangeReceipt Receipt);
 
 public sealed record LegacyExchangeColumn(string Name, LegacyExchangeValueKind Kind = LegacyExchangeValueKind.Text);
 public sealed record LegacyExchangeFormat(LegacyExchangeFamily Family, string Root, string Row, IReadOnlyList<LegacyExchangeColumn> Columns, string Scope);
@@ -204,7 +210,7 @@ public sealed class LegacyExchangeLibrary(string directory)
             // the destination.
             var check = await LegacyExchangeReader.ReadAsync(temporary, current.Format.Family, ct);
             if (check.Sha256 != preview.Sha256) throw new IOException("The exported legacy copy differs from the source.");
-        }, new(preview.Path), false, token);
+        }, [preview.Path], false, token);
     }
     private static void RequirePlain(string path)
     {

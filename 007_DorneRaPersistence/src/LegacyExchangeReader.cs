@@ -13,17 +13,17 @@ public static class LegacyExchangeReader
     public const int MaximumXmlCharacters = 128 * 1024 * 1024;
     public const int MaximumRows = 100000;
     public const int MaximumValueCharacters = 64 * 1024;
-    public static IReadOnlyList<LegacyExchangeFormat> Formats { get; } = Array.AsReadOnly(
+    public static IReadOnlyList<LegacyExchangeFormat> Formats { get; } = Array.AsReadOnly<LegacyExchangeFormat>(
     [
-        new(LegacyExchangeFamily.Daily, "ArrayOfDaily", "Daily", Array.AsReadOnly<LegacyExchangeColumn>(
-            T("date"), T("stock"), N("ouverture"), N("cloture"), N("bas"), N("haut"), I("volume"), N("perf")),
+        new(LegacyExchangeFamily.Daily, "ArrayOfDaily", "Daily", Array.AsReadOnly<LegacyExchangeColumn>([
+            T("date"), T("stock"), N("ouverture"), N("cloture"), N("bas"), N("haut"), I("volume"), N("perf")]),
             "Daily OHLC, volume and performance. Dates are kept as exported; no instrument identity or session time is inferred."),
-        new(LegacyExchangeFamily.Contracts, "ArrayOfContractsDB", "ContractsDB", Array.AsReadOnly<LegacyExchangeColumn>(
-            T("stock"), T("symbol"), T("type"), I(""), T("expiry"), T("multiplier"), T("exchange"), T("currency"), T("category"), T("industry"), T("activity"), T("subactivity"), N("tick"), T("selected")),
+        new(LegacyExchangeFamily.Contracts, "ArrayOfContractsDB", "ContractsDB", Array.AsReadOnly<LegacyExchangeColumn>([
+            T("stock"), T("symbol"), T("type"), I("tws_id"), T("expiry"), T("multiplier"), T("exchange"), T("currency"), T("category"), T("industry"), T("activity"), T("subactivity"), N("tick"), T("selected")]),
             "Contract definitions and their legacy selection. Reading or importing a copy does not subscribe instruments."),
-        new(LegacyExchangeFamily.Parameters, "ArrayOfParametres", "Parametres", Array.AsReadOnly<LegacyExchangeColumn>(T("parameter"), T("value")), "Original parameter names and values. Importing a copy does not apply settings to this desk."),
-        new(LegacyExchangeFamily.Accounts, "ArrayOfAccounts_Class", "Accounts_Class", Array.AsReadOnly<LegacyExchangeColumn>(T("datetime"), T("account"), N("netvalue"), N("freecash"), N("buyingpower"), N("leverage"), N("realised"), N("unrealised")), "Historical account values. The source format has no currency or time zone; these values are not current broker balances."),
-        new(LegacyExchangeFamily.Trades, "ArrayOfTrades_Class", "Trades_Class", Array.AsReadOnly<LegacyExchangeColumn>(T("id_trade"), T("type"), T("symbol"), T("currency"), T("order_action"), N("price_entry"), N("price_exit"), I("quantity"), T("datetime_entry"), T("datetime_exit"), I("timeintrade"), N("pl_brute"), N("pl_nette"), N("commission"), T("strategy")), "Historical completed trades. Exported times use a twelve-hour clock without time zone. They are kept as text and do not become broker fills or orders.")
+        new(LegacyExchangeFamily.Parameters, "ArrayOfParametres", "Parametres", Array.AsReadOnly<LegacyExchangeColumn>([T("parameter"), T("value")]), "Original parameter names and values. Importing a copy does not apply settings to this desk."),
+        new(LegacyExchangeFamily.Accounts, "ArrayOfAccounts_Class", "Accounts_Class", Array.AsReadOnly<LegacyExchangeColumn>([T("datetime"), T("account"), N("netvalue"), N("freecash"), N("buyingpower"), N("leverage"), N("realised"), N("unrealised")]), "Historical account values. The source format has no currency or time zone; these values are not current broker balances."),
+        new(LegacyExchangeFamily.Trades, "ArrayOfTrades_Class", "Trades_Class", Array.AsReadOnly<LegacyExchangeColumn>([T("id_trade"), T("type"), T("symbol"), T("currency"), T("order_action"), N("price_entry"), N("price_exit"), I("quantity"), T("datetime_entry"), T("datetime_exit"), I("timeintrade"), N("pl_brute"), N("pl_nette"), N("commission"), T("strategy")]), "Historical completed trades. Exported times use a twelve-hour clock without time zone. They are kept as text and do not become broker fills or orders.")
     ]);
     private static LegacyExchangeColumn T(string name) => new(name, LegacyExchangeValueKind.Text);
     private static LegacyExchangeColumn N(string name) => new(name, LegacyExchangeValueKind.Number);
