@@ -349,13 +349,13 @@ public sealed class CloudConnectionSelection : IConnectionSelection
             AutoConnect = entry.AutoConnect,
             LocalClientId = entry.ClientId
         };
-        options.ClientIdOverrides = entry.ClientIdOverrides.Count == 0
-            ? null : new Dictionary<Guid, int>(entry.ClientIdOverrides);
+        options = options with { ClientIdOverrides = entry.ClientIdOverrides.Count == 0
+            ? null : new Dictionary<Guid, int>(entry.ClientIdOverrides) };
         // A per-profile override replaces the installation-wide client ID for the selected profile
         // only.
-        options.ClientId = options.ProfileId is { } profileId
+        options = options with { ClientId = options.ProfileId is { } profileId
             && entry.ClientIdOverrides.TryGetValue(profileId, out var overridden)
-            ? overridden : entry.ClientId;
+            ? overridden : entry.ClientId };
         return options;
     }
 
