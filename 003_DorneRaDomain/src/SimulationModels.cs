@@ -34,7 +34,10 @@ public sealed record SimulatedFill;
 public sealed record SimulatedClosedTrade;
 public sealed record BacktestEquityPoint;
 public sealed record BacktestStrategyDispatch;
-public sealed record BacktestStudyProgress;
+public sealed record BacktestStudyProgress
+{
+    public BacktestStudyPhase Phase { get; init; }
+}
 public sealed record SimulatedOrderEvent;
 public sealed record SimulatedWorkingOrder;
 public sealed record SimulatedPortfolioRisk;
