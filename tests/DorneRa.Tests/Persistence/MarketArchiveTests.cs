@@ -1,0 +1,108 @@
+using System.Text.Json;
+using DorneRa.Domain;
+using DorneRa.Persistence;
+using DorneRa.Persistence.MarketStore;
+
+namespace DorneRa.Tests.Persistence;
+
+public sealed class MarketArchiveTests : IDisposable
+{
+    private static readonly DateTimeOffset At = new(2026, 3, 2, 14, 30, 0, TimeSpan.Zero);
+    private readonly string _root = Directory.CreateTempSubdirectory("dornera-archive-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private static RealtimeBarSnapshot Bar(DateTimeOffset time) => new()
+    {
+        InstrumentKey = "IB:1", TimestampUtc = time, Open = 10.5m, High = 11m, Low = 10m, Close = 10.75m, Wap = 10.6m, Volume = 300, TradeCount = 12
+    };
+
+    private static QuoteTick Quote(DateTimeOffset time) => new()
+    {
+        InstrumentKey = "IB:1", TimestampUtc = time, Bid = 10.7m, Ask = 10.8m, BidSize = 3, AskSize = 4, Last = 10.75m, LastSize = 1
+    };
+
+    [Fact]
+    public async Task Appended_bars_and_quotes_read_back_from_the_day_file_named_in_the_archive_zone()
+    {
+        var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
+        await store.AppendRealtimeBarAsync(Bar(At));
+        await store.AppendRealtimeBarAsync(Bar(At));
+        await store.AppendQuoteAsync(Quote(At.AddSeconds(1)));
+        var day = DateOnly.FromDateTime(At.UtcDateTime);
+
+        var bars = await store.ReadRealtimeBarsAsync(day, "ib:1").ToListAsync();
+        Assert.Equal(Bar(At), Assert.Single(bars));
+        Assert.Equal(Quote(At.AddSeconds(1)), Assert.Single(await store.ReadQuotesAsync(day, "IB:1").ToListAsync()));
+        Assert.Empty(await store.ReadRealtimeBarsAsync(day, "IB:1", At.AddMinutes(1)).ToListAsync());
+
+        // The day of a file is its date in the archive zone: 02:00 UTC is still the 1st in New York,
+        // for the bar tables and the journal alike.
+        var newYork = new DailySqliteMarketDataArchiveStore(Path.Combine(_root, "ny"), "America/New_York");
+        var night = new DateTimeOffset(2026, 3, 2, 2, 0, 0, TimeSpan.Zero);
+        await newYork.AppendRealtimeBarAsync(Bar(night));
+        Assert.Equal(Path.Combine(_root, "ny", "market", "2026-03-01.sqlite"), newYork.GetArchivePath(night));
+        Assert.Single(Directory.GetFiles(Path.Combine(_root, "ny", "market"), "*.sqlite"));
+        Assert.Single(await newYork.ReadRealtimeBarsAsync(new DateOnly(2026, 3, 1), "IB:1").ToListAsync());
+    }
+
+    [Fact]
+    public async Task The_journal_inspects_reads_compacts_and_covers_what_was_appended_and_streams_it_to_subscribers()
+    {
+        var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
+        await using var subscription = await store.SubscribeCommittedAsync();
+        await store.AppendRealtimeBarAsync(Bar(At));
+        await store.AppendRealtimeBarAsync(Bar(At));
+        await store.AppendQuoteAsync(Quote(At.AddSeconds(1)));
+        var path = store.GetArchivePath(At);
+        var journal = new SqliteReplayJournal(Path.GetDirectoryName(path)!);
+
+        var descriptor = await journal.InspectAsync(path);
+        Assert.Equal(3, descriptor.EventCount);
+        var events = await journal.ReadAsync(descriptor).ToListAsync();
+        Assert.Equal([1L, 2L, 3L], events.Select(item => item.Sequence));
+        Assert.Equal([ReplayEventKind.RealtimeBar, ReplayEventKind.RealtimeBar, ReplayEventKind.Quote], events.Select(item => item.Kind));
+
+        using (var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+        {
+            var committed = await subscription.ReadAllAsync(wait.Token).Take(3).ToListAsync(wait.Token);
+            Assert.Equal(events.Select(item => item.Sequence), committed.Select(item => item.Event.Sequence));
+            Assert.All(committed, item => Assert.Equal(Path.GetFullPath(path), item.RecordingPath));
+        }
+
+        var (covered, coverage) = await journal.InspectCoverageAsync(path, [], null, CancellationToken.None);
+        Assert.Equal(descriptor.EventCount, covered.EventCount);
+        Assert.NotNull(coverage);
+
+        // The identical resent bar is the only duplicate; the original is kept beside the result.
+        var compaction = await SqliteReplayJournal.CompactAsync(path);
+        Assert.Equal((3L, 2L, 1L), (compaction.OriginalEvents, compaction.RetainedEvents, compaction.RemovedDuplicateEvents));
+        Assert.True(File.Exists(compaction.BackupPath));
+        Assert.Equal(2, (await journal.InspectAsync(path)).EventCount);
+        // A descriptor of the earlier content no longer matches the compacted file.
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await journal.ReadAsync(descriptor).ToListAsync());
+    }
+
+    [Fact]
+    public void The_block_codec_round_trips_events_through_zstd_and_rejects_trailing_bytes()
+    {
+        var events = Enumerable.Range(1, 200).Select(i => new ReplayEvent
+        {
+            Sequence = i,
+            Kind = i % 2 == 0 ? ReplayEventKind.Quote : ReplayEventKind.RealtimeBar,
+            InstrumentKey = "IB:1",
+            AvailableAtUtc = At.AddSeconds(i),
+            Quote = i % 2 == 0 ? Quote(At.AddSeconds(i)) with { Bid = 10m + i / 100m } : null,
+            Bar = i % 2 == 0 ? null : Bar(At.AddSeconds(i)) with { Volume = i }
+        }).ToList();
+
+        var raw = MarketEventBlockCodec.Encode(events);
+        var compressed = MarketEventBlockCodec.Compress(raw);
+        Assert.True(compressed.Length < raw.Length);
+        var decoded = MarketEventBlockCodec.Decode(MarketEventBlockCodec.Decompress(compressed, raw.Length));
+        Assert.Equal(JsonSerializer.Serialize(events), JsonSerializer.Serialize(decoded));
+
+        Assert.Throws<InvalidDataException>(() => MarketEventBlockCodec.Decode([.. raw, 0]));
+        Assert.Throws<InvalidDataException>(() => MarketEventBlockCodec.Decompress(compressed, raw.Length + 1));
+    }
+}
