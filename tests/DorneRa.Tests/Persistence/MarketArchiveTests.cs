@@ -22,25 +22,31 @@ public sealed class MarketArchiveTests : IDisposable
         InstrumentKey = "IB:1", TimestampUtc = time, Bid = 10.7m, Ask = 10.8m, BidSize = 3, AskSize = 4, Last = 10.75m, LastSize = 1
     };
 
+    /// <summary>A bar, the same bar resent, then a quote, each received when it was stamped.</summary>
+    private static async Task AppendAsync(DailySqliteMarketDataArchiveStore store)
+    {
+        await store.AppendBatchAsync([MarketDataArchiveRecord.FromRealtimeBar(Bar(At)) with { ReceivedAtUtc = At.AddSeconds(5) }]);
+        await store.AppendBatchAsync([MarketDataArchiveRecord.FromRealtimeBar(Bar(At)) with { ReceivedAtUtc = At.AddSeconds(5) }]);
+        await store.AppendBatchAsync([MarketDataArchiveRecord.FromQuote(Quote(At.AddSeconds(6))) with { ReceivedAtUtc = At.AddSeconds(6) }]);
+    }
+
     [Fact]
     public async Task Appended_bars_and_quotes_read_back_from_the_day_file_named_in_the_archive_zone()
     {
         var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
-        await store.AppendRealtimeBarAsync(Bar(At));
-        await store.AppendRealtimeBarAsync(Bar(At));
-        await store.AppendQuoteAsync(Quote(At.AddSeconds(1)));
+        await AppendAsync(store);
         var day = DateOnly.FromDateTime(At.UtcDateTime);
 
         var bars = await store.ReadRealtimeBarsAsync(day, "ib:1").ToListAsync();
         Assert.Equal(Bar(At), Assert.Single(bars));
-        Assert.Equal(Quote(At.AddSeconds(1)), Assert.Single(await store.ReadQuotesAsync(day, "IB:1").ToListAsync()));
+        Assert.Equal(Quote(At.AddSeconds(6)), Assert.Single(await store.ReadQuotesAsync(day, "IB:1").ToListAsync()));
         Assert.Empty(await store.ReadRealtimeBarsAsync(day, "IB:1", At.AddMinutes(1)).ToListAsync());
 
         // The day of a file is its date in the archive zone: 02:00 UTC is still the 1st in New York,
-        // for the bar tables and the journal alike.
+        // for the bar tables (bar time) and the journal (reception time) alike.
         var newYork = new DailySqliteMarketDataArchiveStore(Path.Combine(_root, "ny"), "America/New_York");
         var night = new DateTimeOffset(2026, 3, 2, 2, 0, 0, TimeSpan.Zero);
-        await newYork.AppendRealtimeBarAsync(Bar(night));
+        await newYork.AppendBatchAsync([MarketDataArchiveRecord.FromRealtimeBar(Bar(night)) with { ReceivedAtUtc = night }]);
         Assert.Equal(Path.Combine(_root, "ny", "market", "2026-03-01.sqlite"), newYork.GetArchivePath(night));
         Assert.Single(Directory.GetFiles(Path.Combine(_root, "ny", "market"), "*.sqlite"));
         Assert.Single(await newYork.ReadRealtimeBarsAsync(new DateOnly(2026, 3, 1), "IB:1").ToListAsync());
@@ -51,9 +57,7 @@ public sealed class MarketArchiveTests : IDisposable
     {
         var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
         await using var subscription = await store.SubscribeCommittedAsync();
-        await store.AppendRealtimeBarAsync(Bar(At));
-        await store.AppendRealtimeBarAsync(Bar(At));
-        await store.AppendQuoteAsync(Quote(At.AddSeconds(1)));
+        await AppendAsync(store);
         var path = store.GetArchivePath(At);
         var journal = new SqliteReplayJournal(Path.GetDirectoryName(path)!);
 
