@@ -1,5 +1,3 @@
-using DorneRa.Domain.Commercial;
-
 namespace DorneRa.Application.Commercial;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using DorneRa.Domain.Commercial;
-
 namespace DorneRa.Application.Commercial;
 
 /// <summary>
@@ -72,4 +70,15 @@ public sealed record EntitlementRefreshResult
     /// revocation from another computer cannot remove the local access snapshot.
     /// </summary>
     public bool InstallationRevoked { get; init; }
+
+    /// <summary>
+    /// True when the server refused the stored installation credential, so the installation must
+    /// register again before access can be granted.
+    /// </summary>
+    public bool RequiresReregistration { get; init; }
+
+    /// <summary>
+    /// True when access was blocked because the local clock disagrees with the server time.
+    /// </summary>
+    public bool ClockSkewBlocked { get; init; }
 }

@@ -53,7 +53,7 @@ public interface IDesktopUpdateService
 /// </summary>
 public interface IStartupUpdateAttemptStore
 {
-    StartupUpdateAttempt Read();
+    StartupUpdateAttempt? Read();
     void Write(StartupUpdateAttempt attempt);
     /// <summary>
     /// Clears the record once the attempt has been resolved.
