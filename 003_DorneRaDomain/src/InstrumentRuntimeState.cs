@@ -36,6 +36,11 @@ public sealed record InstrumentRuntimeState
     public IReadOnlyList<RealtimeBarSnapshot> Bars { get; init; } = Array.Empty<RealtimeBarSnapshot>();
     public IReadOnlyList<HistoricalBarSnapshot> HistoricalBars { get; init; } = Array.Empty<HistoricalBarSnapshot>();
     public IReadOnlyList<DailyBarSnapshot> DailyBars { get; init; } = Array.Empty<DailyBarSnapshot>();
+    /// <summary>
+    /// Retained intraday history load: running, and the outcome of the last load (null before any).
+    /// </summary>
+    public bool HistoricalBarLoadInProgress { get; init; }
+    public HistoricalDataRequestStatus? HistoricalBarLoadState { get; init; }
     public InstrumentRuntimeIndicators Indicators { get; init; } = new();
 
     /// <summary>

@@ -1,8 +1,5 @@
 using DorneRa.Application.Abstractions;
-using DorneRa.Application.Abstractions.Coordinators;
-using DorneRa.Application.Abstractions.Materialization;
 using DorneRa.Application.Services;
-using DorneRa.Application.Stores;
 using DorneRa.Domain;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -39,7 +36,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             if (!PreviousSessionCloseResolver.IsPreviousSession(instrument, candidate, session)) break;
             if (PrimarySessionCloseResolver.ClosingWindow(instrument, candidate) is not null) { date = candidate; break; }
         }
-        SessionWindow? window;
+        MarketSessionWindow? window;
         if (date is null || (window = PrimarySessionCloseResolver.ClosingWindow(instrument, date.Value)) is null)
         { await CloseNoticeAsync(state, session, date, brokerClose, null, null, null, "calendar-unavailable", "retain-reference", attempt, "Previous primary closing window unavailable; no download.", token); return false; }
         var persisted = state.DailyBars.LastOrDefault(day => day.Date == date.Value);
@@ -129,8 +126,8 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         // stamped with the confirming trade time.
         var corrected = (latest ?? new DailyBarSnapshot { InstrumentKey = instrument.StableKey, Date = date.Value, TimestampUtc = evidence.TradeTimestampUtc }) with { Close = evidence.Price, CloseEvidence = evidence };
         _runtimeCoordinator.ApplyDailyBar(corrected, false, false);
-        ObserveDailyBars(new SingleItemList<DailyBarSnapshot>(corrected), false);
-        await ArchiveMarketDataAsync(() => _materializationArchive.WriteDailyBarAsync(corrected, token), instrument.StableKey, "previous-close-confirmation", token);
+        ObserveDailyBars(new[] { corrected }, false);
+        await ArchiveMarketDataAsync(() => _marketDataArchive!.AppendDailyBarAsync(corrected, token), instrument.StableKey, "previous-close-confirmation", token);
         // The stored close is replaced even when it equals the broker close; the outcome only
         // labels whether the reference changed.
         await CloseNoticeAsync(state, session, date, brokerClose, persisted?.Close, latestEvidence, evidence, "confirmation-completed", brokerClose == evidence.Price ? "confirmed-reference" : "replace-reference", attempt,

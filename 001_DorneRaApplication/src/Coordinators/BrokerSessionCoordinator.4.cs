@@ -1,13 +1,7 @@
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using DorneRa.Application.Diagnostics;
-using DorneRa.Application.Formatting;
-using DorneRa.Application.IBClient;
-using DorneRa.Application.Rithmic;
 using DorneRa.Application.Services;
-using DorneRa.Application.Scanning;
-using DorneRa.Application.State;
 using DorneRa.Domain;
 
 namespace DorneRa.Application.Coordinators;
@@ -54,7 +48,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 var existing = _closeChecks.GetValueOrDefault(key);
                 // This is null when no daily bar predates the session; null then takes part in the
                 // equality checks below like any other value.
-                var reference = state.DailyBars.LastOrDefault(bar => bar.Session < session)?.Close;
+                var reference = state.DailyBars.LastOrDefault(bar => bar.Date < session)?.Close;
                 var calendar = (state.Instrument.TimeZoneId, state.Instrument.LiquidHours, state.Instrument.TradingHours);
                 // A record is skipped only while session, broker close, daily close and calendar
                 // all match it, and it is done, out of attempts, or waiting to retry. A change to
@@ -87,7 +81,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                     false);
                 try
                 {
-                    var completed = await CheckPreviousCloseAsync(
+                    var completed = await ConfirmPreviousCloseAsync(
                         state,
                         session,
                         brokerClose,
@@ -100,7 +94,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                     {
                         Completed = completed,
                         DailyClose = _runtimeCoordinator.GetState(key)?.DailyBars
-                            .LastOrDefault(bar => bar.Session < session)?.Close
+                            .LastOrDefault(bar => bar.Date < session)?.Close
                     };
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
@@ -234,7 +228,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         foreach (var bar in ordered)
         {
             await ArchiveMarketDataAsync(
-                () => _runtimeCoordinator.Archive?.ArchiveRealtimeBarAsync(bar, cancellationToken) ?? ValueTask.CompletedTask,
+                () => _marketDataArchive!.AppendHistoricalRealtimeBarAsync(bar, cancellationToken),
                 bar.InstrumentKey,
                 "base100-backfill",
                 cancellationToken);

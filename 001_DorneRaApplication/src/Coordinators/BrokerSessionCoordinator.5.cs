@@ -1,7 +1,6 @@
 using System.Threading.Channels;
 using DorneRa.Application.Abstractions;
 using DorneRa.Application.Services;
-using DorneRa.Application.Formatting;
 using DorneRa.Domain;
 
 namespace DorneRa.Application.Coordinators;
@@ -81,7 +80,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 cancellationToken,
                 request.PreserveObservedPreviousClose);
             await ArchiveMarketDataAsync(
-                () => _marketDataArchive!.AppendDailyBarCreatedAsync(historicalDay, cancellationToken),
+                () => _marketDataArchive!.AppendDailyBarAsync(historicalDay, cancellationToken),
                 historicalDay.InstrumentKey,
                 "daily-bar-backfill",
                 cancellationToken);
@@ -164,7 +163,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                     null,
                     "broker-reference-changed",
                     closeState.Quote?.PreviousClose == quote.PreviousClose ? "accept-broker-reference" : "retain-pinned-reference",
-                    afterCents: 0,
+                    attempt: 0,
                     System.FormattableString.Invariant($"Broker tick CLOSE changed from {previousObserved.PreviousClose} to {quote.PreviousClose}; effective reference={closeState.Quote?.PreviousClose}."),
                     cancellationToken,
                     previousObserved.PreviousClose,
@@ -194,7 +193,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
     /// Publishes instrument context to replay observers and to the archive, when one is configured.
     /// History is only included when requested and the instrument exists in runtime.
     /// </summary>
-    private async Task RecordRuntimeContextAsync(ResolvedInstrument instrument, bool includeHistory, CancellationToken cancellationToken, bool isPresent = true)
+    public async Task RecordRuntimeContextAsync(ResolvedInstrument instrument, bool includeHistory = false, CancellationToken cancellationToken = default, bool isPresent = true)
     {
         var runtime = _runtimeCoordinator.GetState(instrument.StableKey);
         MarketObserver?.Invoke(new ReplayEvent

@@ -338,17 +338,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         await RecordRuntimeContextAsync(instrument, includeHistory: true, cancellationToken: cancellationToken);
         return await _sessionClient.SubscribeAsync(instrument, cancellationToken, request);
     }
-    
-     public async Task RecordRuntimeContextAsync(ResolvedInstrument instrument, bool includeHistory,  CancellationToken cancellationToken = default, bool isPresent = true)
-     {
-        await _runtimeCoordinator.RecordContextInstrumentAsync(
-            instrument,
-            isPresent,
-            handoffState: HandoffState.Discovered,
-            includeHistory: includeHistory,
-            contextType: ContextInstrumentType.Backfill,
-            cancellationToken: cancellationToken);
-     }
+
     public Task UnsubscribeAsync(string instrumentKey, CancellationToken cancellationToken = default)
         => _sessionClient.UnsubscribeAsync(instrumentKey, cancellationToken);
 

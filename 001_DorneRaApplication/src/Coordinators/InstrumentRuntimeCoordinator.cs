@@ -25,18 +25,25 @@ public sealed class InstrumentRuntimeCoordinator
     private readonly Channel<InstrumentRuntimeState> _updates = Channel.CreateUnbounded<InstrumentRuntimeState>();
     private readonly bool _publishUpdates;
     private readonly bool _requirePreviousSessionRange;
+    private readonly bool _marketDataEnabled;
     private bool _deferHistoricalRecompute;
     private long _deferredSequence;
     private readonly Dictionary<string, (long Sequence, DateTimeOffset ReceivedAt)> _deferredRecomputes = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// A runtime fed only by recorded events passes accountSnapshotsEnabled and marketDataEnabled
+    /// false: no state snapshot is published (nothing reads them) and no daily-bar backfill is
+    /// queued for a broker.
+    /// </summary>
     public InstrumentRuntimeCoordinator(System.TimeProvider? timeProvider = null, bool publishUpdates = true,
-        bool requirePreviousSessionRange = false)
+        bool requirePreviousSessionRange = false, bool accountSnapshotsEnabled = true, bool marketDataEnabled = true)
     {
         var clock = timeProvider ?? System.TimeProvider.System;
         _clock = clock;
-        _publishUpdates = publishUpdates;
+        _publishUpdates = publishUpdates && accountSnapshotsEnabled;
         _requirePreviousSessionRange = requirePreviousSessionRange;
-        _relativeStrength = new RelativeStrengthCoordinator(now: clock.GetUtcNow);
+        _marketDataEnabled = marketDataEnabled;
+        _relativeStrength = new RelativeStrengthCoordinator(utcNow: clock.GetUtcNow);
     }
 
     public void SetVerifiedEmptyIntervals(string instrumentKey, IReadOnlyList<VerifiedEmptyMarketInterval> intervals)
@@ -583,6 +590,71 @@ public sealed class InstrumentRuntimeCoordinator
         }
     }
 
+    /// <summary>
+    /// Live form of ApplyHistoricalRealtimeBar: the bar also marks the bars feed active and may
+    /// count a new session high or low. A bar from an older market date than the tracked one is
+    /// merged without counting extremes.
+    /// </summary>
+    public void ApplyRealtimeBar(RealtimeBarSnapshot bar)
+    {
+        if (!TradePricePolicy.IsEligible(bar)) return;
+
+        lock (_stateGate)
+        {
+            if (bar.TimestampUtc > _clock.GetUtcNow() ||
+                !_slots.TryGetValue(bar.InstrumentKey, out var slot)) return;
+            _relativeStrength.ApplyRealtimeBar(bar);
+            if (AdvanceExtremeMarketDate(slot, bar.TimestampUtc)) ObserveLiveBarExtremes(slot, bar);
+            slot.State = slot.State with
+            {
+                Bars = MergeBar(slot.State.Bars, bar),
+                IsStale = false,
+                BarsStatus = MarkFeedActive(slot.State.BarsStatus, "Bars live.", "Bars delayed.", bar.TimestampUtc),
+                LastUpdatedUtc = slot.State.LastUpdatedUtc > bar.TimestampUtc
+                    ? slot.State.LastUpdatedUtc
+                    : bar.TimestampUtc
+            };
+            var recomputeKind = RuntimeRecomputeKind.Bars | RuntimeRecomputeKind.Trend;
+            Publish(Recompute(bar.InstrumentKey, recomputeKind));
+            PublishBenchmarkDependents(bar.InstrumentKey, recomputeKind);
+        }
+    }
+
+    /// <summary>
+    /// Retained history of one instrument; every bar is filed under that instrument's key.
+    /// </summary>
+    public void AppendHistoricalBars(string instrumentKey, IReadOnlyList<HistoricalBarSnapshot> bars) =>
+        ApplyHistoricalBars([.. bars.Select(bar => bar.InstrumentKey == instrumentKey ? bar : bar with { InstrumentKey = instrumentKey })]);
+
+    /// <summary>
+    /// A status passed with the flag is stored with it, so a finished load is never shown without
+    /// its outcome.
+    /// </summary>
+    public void SetHistoricalBarLoadInProgress(string instrumentKey, bool inProgress,
+        HistoricalDataRequestStatus? status = null)
+    {
+        lock (_stateGate)
+        {
+            if (!_slots.TryGetValue(instrumentKey, out var slot)) return;
+            slot.State = slot.State with
+            {
+                HistoricalBarLoadInProgress = inProgress,
+                HistoricalBarLoadState = status ?? slot.State.HistoricalBarLoadState
+            };
+            Publish(slot.State);
+        }
+    }
+
+    public void SetHistoricalBarLoadState(string instrumentKey, HistoricalDataRequestStatus status)
+    {
+        lock (_stateGate)
+        {
+            if (!_slots.TryGetValue(instrumentKey, out var slot)) return;
+            slot.State = slot.State with { HistoricalBarLoadState = status };
+            Publish(slot.State);
+        }
+    }
+
     internal bool DeferHistoricalRecompute
     {
         // The read is made without the lock. A stale read only affects whether one bar's recompute
@@ -1107,7 +1179,8 @@ public sealed class InstrumentRuntimeCoordinator
         if (recomputeTrend) slot.TrendMarketDate = marketDate;
         slot.TradeStatistics.SetSession(state.Instrument, state.Preferences.Feeds,
             _clock.GetUtcNow());
-        var trades = slot.TradeStatistics.Snapshot();
+        (long SessionTradeCount, decimal AverageTradeSize, TimeSpan? AverageTimeBetweenTrades, decimal? SessionTradesPerMinute) trades =
+            slot.TradeStatistics.Snapshot();
         var reconstructedVolume = recomputeKind.HasFlag(RuntimeRecomputeKind.HistoricalBars) ||
             recomputeKind.HasFlag(RuntimeRecomputeKind.Trend) ||
             recomputeKind.HasFlag(RuntimeRecomputeKind.All)
@@ -1464,7 +1537,7 @@ public sealed class InstrumentRuntimeCoordinator
     private void QueueDailyBarBackfillIfNeeded(InstrumentRuntimeState state)
     {
         var quote = state.Quote;
-        if (quote is null || quote.Last <= 0) return;
+        if (!_marketDataEnabled || quote is null || quote.Last <= 0) return;
         if (quote.PreviousClose is > 0 &&
             (!_requirePreviousSessionRange || state.Instrument.SecurityType != "STK" ||
              (state.Instrument.Currency is not ("EUR" or "USD")))) return;
