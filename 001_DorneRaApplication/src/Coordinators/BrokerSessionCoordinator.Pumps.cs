@@ -133,53 +133,47 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         }
     }
 
-    private async Task HandleRealtimeBarAsync(RealtimeBarSnapshot bar, MarketIngressStamp? ingress, CancellationToken token)
+    private Task HandleRealtimeBarAsync(RealtimeBarSnapshot bar, MarketIngressStamp? ingress, CancellationToken token)
     {
         _runtimeCoordinator.ApplyRealtimeBar(bar);
-        MarketObserver?.Invoke(new ReplayEvent
-        {
-            Kind = ReplayEventKind.RealtimeBar,
-            AvailableAtUtc = ingress?.ReceivedAtUtc ?? DateTimeOffset.UtcNow,
-            InstrumentKey = bar.InstrumentKey,
-            Ingress = ingress,
-            Bar = bar
-        });
-        await ArchiveMarketDataAsync(() => _marketDataArchive!.AppendRealtimeBarAsync(bar, token), bar.InstrumentKey, "bars", token);
-        QueueDataCapabilityRecord(bar.InstrumentKey, BrokerFeedKind.Bars, bar.TimestampUtc, token);
+        return PublishLiveAsync(new ReplayEvent { Kind = ReplayEventKind.RealtimeBar, Bar = bar }, bar.InstrumentKey, ingress,
+            () => _marketDataArchive!.AppendRealtimeBarAsync(bar, token), "bars", BrokerFeedKind.Bars, bar.TimestampUtc, token);
     }
 
-    private async Task HandleTradeAsync(TradePrint trade, MarketIngressStamp? ingress, CancellationToken token)
+    private Task HandleTradeAsync(TradePrint trade, MarketIngressStamp? ingress, CancellationToken token)
     {
         _runtimeCoordinator.ApplyTradePrint(trade);
         TradeObserver?.Invoke(trade);
-        MarketObserver?.Invoke(new ReplayEvent
-        {
-            Kind = ReplayEventKind.TradePrint,
-            AvailableAtUtc = ingress?.ReceivedAtUtc ?? DateTimeOffset.UtcNow,
-            InstrumentKey = trade.InstrumentKey,
-            Ingress = ingress,
-            Trade = trade
-        });
-        await ArchiveMarketDataAsync(() => _marketDataArchive!.AppendTradePrintAsync(trade, token), trade.InstrumentKey, "tape", token);
-        QueueDataCapabilityRecord(trade.InstrumentKey, BrokerFeedKind.Tape, trade.TimestampUtc, token);
+        return PublishLiveAsync(new ReplayEvent { Kind = ReplayEventKind.TradePrint, Trade = trade }, trade.InstrumentKey, ingress,
+            () => _marketDataArchive!.AppendTradePrintAsync(trade, token), "tape", BrokerFeedKind.Tape, trade.TimestampUtc, token);
     }
 
     /// <summary>
     /// A reset carries no data, so it does not count as proof that the depth feed works.
     /// </summary>
-    private async Task HandleDepthAsync(MarketDepthSnapshot depth, MarketIngressStamp? ingress, CancellationToken token)
+    private Task HandleDepthAsync(MarketDepthSnapshot depth, MarketIngressStamp? ingress, CancellationToken token)
     {
         _runtimeCoordinator.ApplyMarketDepth(depth);
-        MarketObserver?.Invoke(new ReplayEvent
+        return PublishLiveAsync(new ReplayEvent { Kind = ReplayEventKind.MarketDepth, Depth = depth }, depth.InstrumentKey, ingress,
+            () => _marketDataArchive!.AppendMarketDepthAsync(depth, token), "depth", depth.IsReset ? null : BrokerFeedKind.Depth,
+            depth.TimestampUtc, token);
+    }
+
+    /// <summary>
+    /// After runtime state: observers, then the archive, then the capability record. The event is
+    /// available from its ingress receive time when it has one.
+    /// </summary>
+    private async Task PublishLiveAsync(ReplayEvent item, string instrumentKey, MarketIngressStamp? ingress,
+        Func<ValueTask> archive, string source, BrokerFeedKind? feed, DateTimeOffset dataUtc, CancellationToken token)
+    {
+        MarketObserver?.Invoke(item with
         {
-            Kind = ReplayEventKind.MarketDepth,
             AvailableAtUtc = ingress?.ReceivedAtUtc ?? DateTimeOffset.UtcNow,
-            InstrumentKey = depth.InstrumentKey,
-            Ingress = ingress,
-            Depth = depth
+            InstrumentKey = instrumentKey,
+            Ingress = ingress
         });
-        await ArchiveMarketDataAsync(() => _marketDataArchive!.AppendMarketDepthAsync(depth, token), depth.InstrumentKey, "depth", token);
-        if (!depth.IsReset) QueueDataCapabilityRecord(depth.InstrumentKey, BrokerFeedKind.Depth, depth.TimestampUtc, token);
+        await ArchiveMarketDataAsync(archive, instrumentKey, source, token);
+        if (feed is { } capability) QueueDataCapabilityRecord(instrumentKey, capability, dataUtc, token);
     }
 
     private async Task HandleDiagnosticAsync(IBrokerDiagnosticsEvent entry, CancellationToken token)
