@@ -12,10 +12,3 @@ public sealed record StrategyObservationSnapshot
     public StrategyObservationDecision? LastDecision { get; init; }
     public long LastDecisionFrameIndex { get; init; }
 }
-
-/// <summary>The record that ends an observation journal: how it ended, when, and after which frame.</summary>
-public sealed record StrategyObservationTerminal(
-    StrategyObservationState State,
-    long LastFrameIndex,
-    DateTimeOffset EndedAtUtc,
-    string Message);

@@ -94,8 +94,8 @@ public sealed class FuturesRolloverService(
         {
             await _broker.UnsubscribeAsync(state.Instrument.StableKey, cancellationToken);
             _broker.SetDisplayInterest(state.Instrument.StableKey, false);
-            _runtime.Remove(state.Instrument.StableKey);
         }
+        _runtime.RemoveMissing(_runtime.Snapshot().Select(state => state.Instrument.StableKey).Except(removed.Select(state => state.Instrument.StableKey)));
 
         return new()
         {
@@ -185,9 +185,7 @@ public sealed class FuturesRolloverService(
         var state = _runtime.GetState(instrument.StableKey);
         if (state is not null)
         {
-            // Forces a daily benchmark reload so the runtime does not keep data for the previous
-            // benchmark key.
-            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken, force: true);
+            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken);
         }
 
         if (selfReference)

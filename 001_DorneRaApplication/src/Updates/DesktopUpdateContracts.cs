@@ -14,23 +14,6 @@ public sealed record DesktopUpdateSnapshot
 }
 
 /// <summary>
-/// The one release and package that the signed manifest authorizes, with the digest and size the
-/// downloaded file must match.
-/// </summary>
-public sealed record DesktopUpdateCandidate
-{
-    public required string Version { get; init; }
-    public required string RuntimeIdentifier { get; init; }
-    public required string Channel { get; init; }
-    public required Uri FeedBaseUri { get; init; }
-    public required string UpdateChannel { get; init; }
-    public required string PackageFileName { get; init; }
-    public required string PackageSha256 { get; init; }
-    public required long PackageSize { get; init; }
-    public string? ReleaseNotesMarkdown { get; init; }
-}
-
-/// <summary>
 /// A restart to apply the update needs the user's confirmation or a mandatory startup update, and
 /// in either case a broker state that is safe to leave.
 /// </summary>
