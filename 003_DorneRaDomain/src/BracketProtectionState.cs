@@ -45,15 +45,19 @@ public sealed record BracketProtectionAssessment(
     IReadOnlyList<string> Reasons)
 {
     /// <summary>
-    /// Only Established, or a value outside the named members, blocks new entries. Every other
-    /// named state, including Unprotected, returns false.
+    /// The listed states do not block new entries: nothing sent, closed, an accepted bracket
+    /// awaiting entry, or open exposure covered by its stop. Every other state blocks.
     /// </summary>
     public bool BlocksNewEntries => State switch
     {
         BracketProtectionState.NotEstablished or
         BracketProtectionState.FullyProtected or
         BracketProtectionState.PartiallyProtected or
-        BracketProtectionState.Unprotected => false,
+        BracketProtectionState.Unprotected or
+        BracketProtectionState.NotTransmitted or
+        BracketProtectionState.Closed or
+        BracketProtectionState.AwaitingEntry or
+        BracketProtectionState.StopCovered => false,
         _ => true,
     };
 }

@@ -29,6 +29,27 @@ public static class OrderLiquidationContract
     public static string Status(ObservedOrder order) => !order.Order.Completed ? order.LastStatus?.Status ?? order.Order.Status : order.Order.Status;
     public static bool Terminal(ObservedOrder order) => Status(order) is "Filled" or "Cancelled" or "ApiCancelled";
 
+    /// <summary>
+    /// A recorded liquidation carries a valid plan whose order reference is its own id. Past
+    /// Prepared (unless Discarded) it needs its claim time and a paper confirmation for the same
+    /// connection and account; an observed outcome needs its executed and remaining quantities.
+    /// </summary>
+    public static void Validate(OrderLiquidationIntent intent)
+    {
+        ValidatePlan(intent.Plan);
+        if (string.IsNullOrWhiteSpace(intent.Id) || intent.Id != intent.Plan.Reference || !Enum.IsDefined(intent.State) ||
+            intent.CreatedAtUtc == default || intent.UpdatedAtUtc < intent.CreatedAtUtc)
+            throw new InvalidDataException("Invalid liquidation identity, state or time.");
+        if (intent.State is not (OrderLiquidationState.Prepared or OrderLiquidationState.Discarded) &&
+            !(intent.TransmissionClaimedAtUtc is { } claimed && claimed != default && intent.PaperConfirmation is { } consent &&
+              consent.Connection == intent.Plan.Connection && consent.Account == intent.Plan.Parent.Plan.Draft.Account))
+            throw new InvalidDataException("Missing liquidation claim or paper-session evidence.");
+        if (intent.State is OrderLiquidationState.Filled or OrderLiquidationState.TerminalPartialOrUnfilled &&
+            (intent.ExecutedQuantity is not { } executed || executed < 0 || executed > intent.Plan.Quantity || intent.RemainingExposure is null ||
+             (intent.State == OrderLiquidationState.Filled) != (executed == intent.Plan.Quantity)))
+            throw new InvalidDataException("An observed liquidation outcome needs its executed and remaining quantities.");
+    }
+
     public static void ValidatePlan(OrderLiquidationPlan plan)
     {
         var parent = plan?.Parent; var draft = parent?.Plan?.Draft;

@@ -25,6 +25,21 @@ public sealed record StrategyPaperProgress(
 /// <summary>Validates one journal replacement instead of trusting callers arithmetic.</summary>
 public static class StrategyPaperContract
     {
+    /// <summary>
+    /// A strategy paper event carries its progress for the account and connection of the
+    /// mandate's observation, with a named mandate, defined states and a known update time.
+    /// </summary>
+    public static void Validate(TradingEvent item)
+        {
+        var progress = item.StrategyPaper;
+        var configuration = progress?.Mandate?.Observation?.Configuration;
+        if (item.Kind != TradingEventKind.StrategyPaperChanged || progress is null || configuration is null
+            || string.IsNullOrWhiteSpace(progress.Mandate.Id) || !Enum.IsDefined(progress.State) || !Enum.IsDefined(progress.Outcome)
+            || progress.Attempts < 0 || progress.UpdatedAtUtc == default || progress.Message is null
+            || item.Account != configuration.Account || item.Connection != configuration.Connection?.Key)
+            throw new InvalidDataException("Invalid strategy paper event identity or progress.");
+        }
+
     public static void ValidateProgress(StrategyPaperProgress before, StrategyPaperProgress after)
         {
         // Comparing the serialized forms treats a byte-identical rewrite as a no-op, so replaying
@@ -111,4 +126,21 @@ public static class StrategyPaperContract
                 StrategyPaperOutcome.Skipped or StrategyPaperOutcome.IdleRefreshStarted,
             _ => false
             };
+    }
+
+/// <summary>
+/// Refresh evidence belongs to mandates with a refresh mode: a completed refresh carries the
+/// evidence of its request, and no request is dated after the progress that records it.
+/// </summary>
+public static class StrategyPaperRefresh
+    {
+    public static void Validate(StrategyPaperProgress progress)
+        {
+        if ((progress.Refresh is not null || progress.IdleRefresh is not null) && progress.Mandate.RefreshMode is null
+            || progress.Outcome == StrategyPaperOutcome.RefreshCompleted && progress.Refresh is null
+            || progress.Outcome == StrategyPaperOutcome.IdleRefreshCompleted && progress.IdleRefresh is null
+            || progress.Refresh?.RequestedAtUtc > progress.UpdatedAtUtc
+            || progress.IdleRefresh?.RequestedAtUtc > progress.UpdatedAtUtc)
+            throw new InvalidDataException("Strategy paper refresh evidence does not match its mandate or phase.");
+        }
     }

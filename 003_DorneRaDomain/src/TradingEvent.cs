@@ -66,6 +66,8 @@ public sealed record OrderAmendmentRiskReport
 {
     public bool Allowed { get; init; }
     public IReadOnlyList<string> Reasons { get; init; } = [];
+    /// <summary>The account stop-risk budget review, when the parent's policy sets a budget.</summary>
+    public AccountStopRiskAmendmentAssessment? StopRiskBudget { get; init; }
 }
 
 /// <summary>

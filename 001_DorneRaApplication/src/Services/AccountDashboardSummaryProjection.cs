@@ -110,7 +110,7 @@ public static class AccountDashboardSummaryProjection
         // SingleOrDefault throws if two strategy rows share this name.
         if (!report.Result.CompleteSnapshots || strategy is null || strategy.Open != 1 || strategy.Unverified != 0) return empty;
         var open = report.Result.Brackets.Where(item =>
-            item.State == BracketProtectionState.Protected
+            item.State == BracketProtectionState.StopCovered
             && item.OpenQuantity is > 0
             && strategy.IntentIds.Contains(item.IntentId, StringComparer.Ordinal)).ToArray();
         // Zero or several matching brackets cannot name one position, so the dash stays.

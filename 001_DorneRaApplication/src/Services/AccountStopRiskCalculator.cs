@@ -133,7 +133,7 @@ public static class AccountStopRiskCalculator
             foreach (var intent in ledger.Intents.Where(i => i.Plan.Draft.Account == account).OrderBy(i => i.Id, StringComparer.Ordinal))
             {
                 var assessment = assess(intent);
-                if (assessment.State is BracketProtectionState.Cancelled or BracketProtectionState.Completed)
+                if (assessment.State is BracketProtectionState.NotTransmitted or BracketProtectionState.Closed)
                     continue;
                 // An assessment that blocks new entries has no usable quantity, so the bracket's
                 // risk is reported as unknown and not counted.
@@ -171,10 +171,9 @@ public static class AccountStopRiskCalculator
                     continue;
                 }
                 stop = stopOrders[0].Order.StopPrice!.Value;
-                // A bracket that is filled but unprotected is valued on its remaining entry
-                // quantity at the entry limit price, since no executions can yet be trusted for
-                // it.
-                if (assessment.State == BracketProtectionState.FilledUnprotected)
+                // A bracket awaiting entry is valued on its remaining entry quantity at the entry
+                // limit price, since it has no executions yet.
+                if (assessment.State == BracketProtectionState.AwaitingEntry)
                 {
                     // The remaining quantity is stored as the pending quantity below. An amendment
                     // needs it to be zero.
@@ -197,7 +196,7 @@ public static class AccountStopRiskCalculator
                 var risk = NominalRisk(draft.Direction, quantity.Value, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide);
                 riskAtRisk += risk;
                 components.Add(new(intent.Id, draft.Instrument.ConId, draft.Instrument.StableKey, draft.Direction, assessment.OpenQuantity!.Value,
-                    assessment.State == BracketProtectionState.FilledUnprotected ? quantity.Value : 0, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide, risk));
+                    assessment.State == BracketProtectionState.AwaitingEntry ? quantity.Value : 0, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide, risk));
             }
 
             // Every nonzero position must match a bracket counted above. Otherwise its risk would

@@ -252,7 +252,7 @@ public static class BracketProtectionEvaluator
                 && targetRemaining == open;
             string detail = targetProtects ? "Target quantity also matches." : "The target is absent, held or does not fully cover the exposure; inspect it separately.";
             return Outcome(
-                BracketProtectionState.Open,
+                BracketProtectionState.StopCovered,
                 $"An accepted, unheld stop matches the observed open exposure. {detail} Execution price is not guaranteed.");
         }
         catch (OverflowException)

@@ -9,7 +9,7 @@ public static class ExitQuantityRepairEvaluator
     public static ExitQuantityRepairReview Evaluate(OrderIntent parent, OrderRiskContext context)
     {
         var assessment = BracketProtectionEvaluator.EvaluateLive(parent, context);
-        if (assessment.OpenQuantity is not > 0 || assessment.State is BracketProtectionState.NoExposure or BracketProtectionState.Unreconciled) throw new InvalidOperationException("A reconciled positive bracket exposure is required. Missing execution history is not zero exposure.");
+        if (assessment.OpenQuantity is not > 0 || assessment.State is BracketProtectionState.Closed or BracketProtectionState.Indeterminate) throw new InvalidOperationException("A reconciled positive bracket exposure is required. Missing execution history is not zero exposure.");
         var open = assessment.OpenQuantity.Value; if (open != decimal.Truncate(open)) throw new InvalidOperationException("Fractional exit routing is not configured.");
         // Legs are ordered by order id, and the code reads index 0 as the entry, 1 as the target
         // and 2 as the stop. Exactly three legs are required.
@@ -47,7 +47,7 @@ public static class ExitQuantityRepairEvaluator
         // The projected ledger is evaluated again, so a quantity change is accepted only if it
         // actually yields valid protection.
         var repaired = BracketProtectionEvaluator.EvaluateLive(parent, repairedContext);
-        if (repaired.State != BracketProtectionState.ValidProtection) throw new InvalidOperationException("Quantity changes alone do not restore valid protection: " + string.Join(' ', repaired.Reasons));
+        if (repaired.State != BracketProtectionState.StopCovered) throw new InvalidOperationException("Quantity changes alone do not restore valid protection: " + string.Join(' ', repaired.Reasons));
         var instrument = parent.Plan.Draft.Instrument;
         if (instrument.SecurityType is not ("STK" or "FUT")) throw new InvalidOperationException("Exit repair supports resolved stocks and futures.");
         var multiplier = instrument.SecurityType == "STK" && string.IsNullOrEmpty(instrument.Multiplier) ? 1m

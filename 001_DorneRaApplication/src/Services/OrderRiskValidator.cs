@@ -154,7 +154,7 @@ public static class OrderRiskValidator
                 InstrumentFeedStateKind.Live } ||
             quote is not { FeedState: null or InstrumentFeedStateKind.Live } ||
             !QuoteFreshness.Book(quote, context.NowUtc,
-                policy.MaxQuoteAge, requireNbbo: true) ||
+                policy.MaxQuoteAge, requireSizes: true) ||
             quote.HaltState != TradingHaltState.NotHalted ||
             quote.Bid <= 0 || quote.Ask < quote.Bid ||
             quote.AskSize <= 0 || quote.BidSize <= 0) {

@@ -1,5 +1,3 @@
-using DorneRa.Domain.Results;
-
 namespace DorneRa.Application.Services;
 
 /// <summary>
@@ -40,3 +38,22 @@ public sealed record SessionRecoveryStatus(
     long CoveredSlots = 0,
     long ExpectedSlots = 0,
     DateTimeOffset? ResumeAt = null);
+
+/// <summary>
+/// Turns a failed command into the text shown to the user. The services state their refusals in
+/// the messages of the exceptions they throw, so those are shown as written; a cancellation is
+/// named as such, and an unexpected fault is shown with its type so it is not mistaken for a
+/// refusal.
+/// </summary>
+public static class UserFacingMessageFormatter
+{
+    public static string Format(Exception exception) => exception switch
+    {
+        AggregateException aggregate => string.Join(Environment.NewLine,
+            aggregate.Flatten().InnerExceptions.Select(Format).Distinct()),
+        OperationCanceledException => "Cancelled.",
+        InvalidOperationException or InvalidDataException or ArgumentException or NotSupportedException
+            or TimeoutException or IOException => exception.Message,
+        _ => $"Unexpected {exception.GetType().Name}: {exception.Message}",
+    };
+}
