@@ -251,11 +251,17 @@ public sealed partial class OrderCommandService
         return plan;
     }
 
-    /// <summary>A fresh review must explain the same exposure with the same order history.</summary>
+    /// <summary>
+    /// A fresh review must explain the same exposure with the same order history. This exit's own
+    /// record is left out, since once claimed it would otherwise be expected among the orders.
+    /// </summary>
     private async Task CheckLiquidationUnchanged(OrderLiquidationPlan plan, CancellationToken token)
     {
+        OrderRiskContext snapshot = await WithStoredIntents(token);
+        snapshot = snapshot with { Ledger = snapshot.Ledger with {
+            Liquidations = [.. snapshot.Ledger.Liquidations.Where(item => item.Id != plan.Reference)] } };
         OrderLiquidationPlan fresh = ReviewLiquidation(await Get(plan.Parent.Id, token), plan.Reference, plan.Reservation,
-            plan.Quantity, plan.UnprotectedRiskAcknowledged, await WithStoredIntents(token));
+            plan.Quantity, plan.UnprotectedRiskAcknowledged, snapshot);
         static IEnumerable<(int, int, long, decimal)> History(OrderLiquidationPlan item) => item.PriorOrders
             .Select(order => (order.Order.ClientId, order.Order.OrderId, order.Order.PermanentId, order.ExecutionQuantity)).Order();
         if (fresh.Connection != plan.Connection || fresh.OpenQuantity != plan.OpenQuantity || fresh.AccountPosition != plan.AccountPosition
