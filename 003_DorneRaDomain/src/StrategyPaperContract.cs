@@ -127,20 +127,3 @@ public static class StrategyPaperContract
             _ => false
             };
     }
-
-/// <summary>
-/// Refresh evidence belongs to mandates with a refresh mode: a completed refresh carries the
-/// evidence of its request, and no request is dated after the progress that records it.
-/// </summary>
-public static class StrategyPaperRefresh
-    {
-    public static void Validate(StrategyPaperProgress progress)
-        {
-        if ((progress.Refresh is not null || progress.IdleRefresh is not null) && progress.Mandate.RefreshMode is null
-            || progress.Outcome == StrategyPaperOutcome.RefreshCompleted && progress.Refresh is null
-            || progress.Outcome == StrategyPaperOutcome.IdleRefreshCompleted && progress.IdleRefresh is null
-            || progress.Refresh?.RequestedAtUtc > progress.UpdatedAtUtc
-            || progress.IdleRefresh?.RequestedAtUtc > progress.UpdatedAtUtc)
-            throw new InvalidDataException("Strategy paper refresh evidence does not match its mandate or phase.");
-        }
-    }
