@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using DorneRa.Application.Abstractions;
 using DorneRa.Application.Services;
-using DorneRa.Application.Streaming;
 using DorneRa.Domain;
 using DorneRa.IB.Transport.Official;
 
@@ -41,13 +40,15 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         // When the instrument is already subscribed, the new state replaces the old one. The old
         // routes are removed inside the same lock, so events for the old request ids stop reaching
         // the old state before the new state becomes visible.
-        var state = new SubscriptionState(instrument, request ?? BrokerSubscriptionRequest.All);
+        var state = new SubscriptionState(instrument, request ?? new BrokerSubscriptionRequest());
         SubscriptionState? replaced = null;
+        (int? MarketData, int? Bars, int? TickByTick, int? Depth) replacedIds = default;
         lock (_subscriptionsGate)
         {
             _subscriptions.TryGetValue(state.Instrument.StableKey, out replaced);
             if (replaced is not null)
             {
+                replacedIds = (replaced.MarketDataRequestId, replaced.RealtimeBarsRequestId, replaced.TickByTickRequestId, replaced.DepthRequestId);
                 RemoveRoutes(replaced);
             }
             _subscriptions[state.Instrument.StableKey] = state;
@@ -55,12 +56,10 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
         try
         {
-            var (marketData, trades, bars, depth) = await SubscribeStateAsync(
-                state,
-                "Subscribed.",
-                cancellationToken).ConfigureAwait(false);
-
-            var result = new BrokerSubscriptionResult(state.Instrument.StableKey, marketData, trades, bars, depth);
+            var result = await ActivateSubscriptionAsync(state, cancellationToken).ConfigureAwait(false);
+            var depth = result.Feeds.Single(feed => feed.Feed == BrokerFeedKind.Depth);
+            // The replaced state's broker feeds are released once the new ones stand.
+            await UnsubscribeRequestIdsAsync(replacedIds, cancellationToken).ConfigureAwait(false);
             // A requested depth feed that is not active does not fail the subscription. The
             // session is marked Degraded and a non-actionable warning is emitted, while the other
             // feeds stay up.
@@ -72,21 +71,17 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                     State = BrokerConnectionState.Degraded,
                     StatusMessage = message
                 });
-                await EmitDiagnosticAsync(
-                    new BrokerDiagnosticEvent(
-                        _timeProvider.GetUtcNow(),
-                        BrokerDiagnosticLevel.Warning,
-                        PermFail: false,
-                        "Subscriptions",
-                        "Depth subscription unavailable.",
-                        SecondaryCode: null,
-                        RequestId: depth.RequestId,
-                        IsSupplementalHistorical: false,
-                        Reason: DiagnosticReason.OptionalFeedRejected,
-                        IsActionable: false,
-                        VerificationUrl: null,
-                        Detail: depth.Message ?? "IB did not accept a Level 2 market depth request."),
-                    cancellationToken).ConfigureAwait(false);
+                await EmitDiagnosticAsync(new IBrokerDiagnosticsEvent
+                {
+                    TimestampUtc = _timeProvider.GetUtcNow(),
+                    Severity = BrokerDiagnosticSeverity.Warning,
+                    Kind = BrokerDiagnosticKind.Subscription,
+                    Source = "Subscriptions",
+                    Message = "Depth subscription unavailable.",
+                    RequestId = depth.RequestId,
+                    InstrumentKey = state.Instrument.StableKey,
+                    Payload = depth.Message.Length > 0 ? depth.Message : "IB did not accept a Level 2 market depth request."
+                }).ConfigureAwait(false);
             }
 
             return result;
@@ -105,6 +100,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 else
                 {
                     _subscriptions[state.Instrument.StableKey] = replaced;
+                    (replaced.MarketDataRequestId, replaced.RealtimeBarsRequestId, replaced.TickByTickRequestId, replaced.DepthRequestId) = replacedIds;
                     AssignRoutes(replaced);
                 }
             }
@@ -195,6 +191,20 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         }
     }
 
+    private async Task UnsubscribeRequestIdsAsync(
+        (int? MarketData, int? Bars, int? TickByTick, int? Depth) requestIds,
+        CancellationToken cancellationToken)
+    {
+        if (requestIds.MarketData is { } marketDataRequestId)
+            await _transport.UnsubscribeMarketDataAsync(marketDataRequestId, cancellationToken).ConfigureAwait(false);
+        if (requestIds.Bars is { } barsRequestId)
+            await _transport.UnsubscribeRealtimeBarsAsync(barsRequestId, cancellationToken).ConfigureAwait(false);
+        if (requestIds.TickByTick is { } tickByTickRequestId)
+            await _transport.UnsubscribeTickByTickTradesAsync(tickByTickRequestId, cancellationToken).ConfigureAwait(false);
+        if (requestIds.Depth is { } depthRequestId)
+            await _transport.UnsubscribeMarketDepthAsync(depthRequestId, cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task<BrokerFeedSubscriptionResult?> SetTemporaryDepthAsync(
         string instrumentKey,
         bool enabled,
@@ -267,8 +277,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 var result = await ActivateFeedAsync(
                     state,
                     BrokerFeedKind.Depth,
-                    optional: true,
-                    subscribe: () => _transport.SubscribeMarketDepthAsync(
+                    isOptional: true,
+                    subscribeAsync: () => _transport.SubscribeMarketDepthAsync(
                         OfficialIbContractMapper.ToContract(state.Instrument),
                         cancellationToken),
                     assignRequestId: requestId => AssignDepthRequest(state, requestId),
@@ -515,7 +525,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         // connect or rehydration, EnsureConnectionUnchanged aborts this attempt rather than
         // reporting Ready on a link that has already dropped.
         var lossVersion = Volatile.Read(ref _connectionLossVersion);
-        options = await ConnectWithFreeClientIdAsync(options, cancellationToken).ConfigureAwait(false);
+        options = await ConnectWithClientIdRetryAsync(options, cancellationToken).ConfigureAwait(false);
         StartPumps();
         EnsureConnectionUnchanged(lossVersion);
         // Subscriptions are replayed only on reconnects or when asked for, and only after the
@@ -736,7 +746,26 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         }
 
         // Any other current-epoch session event marks the connection Connected, which also clears an
-        // earlier Degraded state.
-        UpdateSnapshot(current => current with { State = BrokerConnectionState.Connected });
+        // earlier Degraded state, and carries its accounts, next order id and server details into
+        // the snapshot. The first event of a new epoch discards the previous epoch's metadata.
+        lock (_snapshotGate)
+        {
+            var newEpoch = _sessionMetadataEpoch != _transport.ConnectionEpoch;
+            _sessionMetadataEpoch = _transport.ConnectionEpoch;
+            UpdateSnapshot(previous =>
+            {
+                var current = newEpoch ? ClearConnectionMetadata(previous) with { ConnectedAtUtc = null } : previous;
+                return current with
+                {
+                    State = BrokerConnectionState.Connected,
+                    ManagedAccounts = @event.ManagedAccounts ?? current.ManagedAccounts,
+                    NextValidOrderId = @event.NextValidOrderId ?? current.NextValidOrderId,
+                    ServerVersion = @event.ServerVersion ?? current.ServerVersion,
+                    ServerTime = @event.ServerTime ?? current.ServerTime,
+                    ServerTimeReceivedAtUtc = @event.IsServerTimeResponse ? @event.TimestampUtc : current.ServerTimeReceivedAtUtc,
+                    ConnectedAtUtc = current.ConnectedAtUtc ?? @event.TimestampUtc
+                };
+            });
+        }
     }
 }

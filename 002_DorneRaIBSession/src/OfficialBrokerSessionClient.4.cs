@@ -744,6 +744,15 @@ public sealed partial class OfficialBrokerSessionClient
         state.ResetRoutes();
     }
 
+    /// <summary>The inverse of <see cref="RemoveRoutes"/>: routes every request id the state holds.</summary>
+    private void AssignRoutes(SubscriptionState state)
+    {
+        if (state.MarketDataRequestId is { } marketDataId) RegisterRoute(state.Instrument, FeedKind.Quote, marketDataId);
+        if (state.RealtimeBarsRequestId is { } barsId) RegisterRoute(state.Instrument, FeedKind.RealtimeBar, barsId);
+        if (state.TickByTickRequestId is { } tickByTickId) RegisterRoute(state.Instrument, FeedKind.Trade, tickByTickId);
+        if (state.DepthRequestId is { } depthId) RegisterRoute(state.Instrument, FeedKind.Depth, depthId);
+    }
+
     private static string GetFeedSource(FeedKind kind)
     {
         return kind switch

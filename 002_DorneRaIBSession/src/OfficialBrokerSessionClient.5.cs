@@ -121,39 +121,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         // The ordered stream exists only after ordered delivery was selected; typed streams serve
         // the other mode.
         if (!_orderedMarketDelivery) throw new InvalidOperationException("Enable ordered market delivery before connecting.");
-        return ReadOrderedAsync(cancellationToken);
-    }
-
-    private async IAsyncEnumerable<BrokerMarketMessage> ReadOrderedAsync([System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken token)
-    {
-        // Only one ordered reader may run at a time. The flag is claimed atomically, so a second
-        // enumeration fails here instead of splitting records between two consumers. An already
-        // cancelled token reports cancellation rather than the single-reader error.
-        if (token.IsCancellationRequested || Interlocked.CompareExchange(ref _orderedReaderActive, 1, 0) != 0)
-        {
-            token.ThrowIfCancellationRequested();
-            throw new InvalidOperationException("Only one ordered market reader is allowed.");
-        }
-        try
-        {
-            await foreach (var record in _marketEvents.Reader.ReadAllAsync(token).ConfigureAwait(false)) yield return record.Message;
-        }
-        finally
-        {
-            bool shouldDrain;
-            lock (_orderedReaderGate)
-            {
-                // The flag is cleared under the same gate that ApplyBarrierAsync and
-                // DrainMarketEventsAsync use. A barrier is therefore either queued while a reader
-                // exists or sees that none does, never half of each.
-                Interlocked.Exchange(ref _orderedReaderActive, 0);
-                shouldDrain = _marketEvents.Count != 0;
-            }
-            // If records are still queued when the only reader leaves, no one will consume them.
-            // The queue is completed with a cancellation so waiting writers and barriers stop
-            // instead of hanging. An empty queue is left open for a later reader.
-            if (shouldDrain) _marketEvents.Reader.TryComplete(new OperationCanceledException());
-        }
+        return ReadMarketMessagesAsync(cancellationToken);
     }
 
     /// <summary>Barrier waits out faults; caller cancellation must complete or tear down before retiring remote rows.</summary>
@@ -223,14 +191,14 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
     {
         // The reader stamps the same observation before normal and forced callbacks. A forced
         // complete second can flush this barrier before its tick, while later bars still wait for it.
-        OfficialIbCadenceTick cadence => CloseObservedBarsAsync(cadence.TimestampUtc, item.Ingress, token),
+        OfficialIbCadenceTick cadence => PublishRealtimeBarsAsync(cadence.TimestampUtc, item.Ingress, token),
         OfficialIbMarketBarrier barrier => ApplyBarrierAsync(barrier, token),
         OfficialIbCapturePauseTick pause => _orderedMarketDelivery
             ? _marketEvents.WriteAsync(new BrokerCapturePause(pause.Pause), token)
             : ValueTask.CompletedTask,
         OfficialIbPriceTick price => ApplyPriceTickAsync(price, item.Ingress, token),
         OfficialIbSizeTick size => ApplySizeTickAsync(size, item.Ingress, token),
-        OfficialIbStringTick text => ApplyStringTickAsync(text, item.Ingress, token),
+        OfficialIbStringTick text => PublishTickStringAsync(text, item.Ingress, token),
         OfficialIbGenericTick generic => ApplyGenericTickAsync(generic, item.Ingress, token),
         OfficialIbRealtimeBarTick bar => ApplyBarAsync(bar, item.Ingress, token),
         OfficialIbTradeTick trade => ApplyTradeAsync(trade, item.Ingress, token),
@@ -238,38 +206,6 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         OfficialIbDepthResetTick reset => ApplyDepthResetAsync(reset, item.Ingress, token),
         _ => throw new InvalidOperationException("Unsupported market callback.")
     };
-
-    private async ValueTask CloseObservedBarsAsync(DateTimeOffset at, MarketIngressStamp ingress, CancellationToken token)
-    {
-        List<BrokerMarketMessage>? closed = null;
-        // Closed bars are gathered under the lock but written after it is released. A full queue
-        // then blocks only this writer, not subscription changes.
-        lock (_subscriptionsGate)
-        {
-            foreach (var subscription in _subscriptions.Values)
-            {
-                var realtime = subscription.RealtimeBars.Complete(at);
-                if (realtime is not null)
-                {
-                    subscription.PublishedBarSnapshot = FreshestBarSnapshot(subscription.PublishedBarSnapshot, realtime);
-                    (closed ??= []).Add(new BrokerRealtimeBarCloseUpdate(realtime, ingress));
-                }
-
-                // The tolerance tracker exists only for some subscriptions; null skips it.
-                if (subscription.Tole?.Complete(at, BrokerTolerance.BarFreezeTimeout) is { } tole)
-                {
-                    (closed ??= []).Add(new BrokerToleranceUpdate(tole, ingress));
-                }
-
-                if (subscription.SecondActivityBars.TryComplete(at) is { } secondActivity)
-                {
-                    (closed ??= []).Add(new BrokerSecondActivityUpdate(secondActivity, ingress));
-                }
-            }
-        }
-        if (closed is null) return;
-        foreach (var update in closed) await _marketEvents.WriteAsync(update, token).ConfigureAwait(false);
-    }
 
     private ValueTask PublishMarketAsync(BrokerMarketEvent item, CancellationToken token)
     {
@@ -394,40 +330,6 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         }
         }
         finally { _lifecycleGate.Release(); }
-    }
-
-    private ValueTask PublishObservedTradeAsync(SubscriptionState subscription, TradePrint trade, MarketIngressStamp ingress, CancellationToken token)
-    {
-        DepthAlignedTrade aligned;
-        BrokerToleranceUpdate? tole;
-        lock (_subscriptionsGate)
-        {
-            aligned = subscription.Transactions.Accept(trade.Price, trade.Size, trade.TimestampUtc, ingress);
-            if (subscription.Tole is not null)
-            {
-                var value = subscription.Tole.Accept(aligned.Print, aligned.Size, aligned.BestBid, aligned.BestAsk, aligned.DepthMidpoint, aligned.DepthTimestampUtc, aligned.AlignmentMilliseconds);
-                tole = value is null ? null : new BrokerToleranceUpdate(value, ingress);
-            }
-            else tole = null;
-        }
-        // In ordered mode, a trade that produces a tolerance update is written only as that
-        // update. Otherwise the plain trade event is written.
-        if (_orderedMarketDelivery)
-        {
-            return tole is null ? _marketEvents.WriteAsync(new BrokerTradeEvent(aligned.Print, ingress), token) : WriteToleranceAsync(tole, token);
-        }
-        return Core(token);
-
-        async ValueTask WriteToleranceAsync(BrokerToleranceUpdate update, CancellationToken cancellationToken) =>
-            await _marketEvents.WriteAsync(update, cancellationToken).ConfigureAwait(false);
-
-        async ValueTask Core(CancellationToken cancellationToken)
-        {
-            await _tradePrints.Writer.WriteAsync(aligned.Print, cancellationToken).ConfigureAwait(false);
-            // The aligned stream only receives trades that had a depth snapshot to align against.
-            if (aligned.DepthTimestampUtc is not null)
-                await _alignedTradePrints.Writer.WriteAsync(aligned, cancellationToken).ConfigureAwait(false);
-        }
     }
 
     public async Task ConnectAsync(BrokerSessionOptions options, CancellationToken cancellationToken = default)

@@ -114,7 +114,6 @@ public sealed partial class OfficialBrokerSessionClient :
         while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            IBrokerEventGateway gateway;
             lock (_reconnectGate)
             {
                 if (_manualDisconnectRequested || _lastOptions is null)
@@ -125,7 +124,6 @@ public sealed partial class OfficialBrokerSessionClient :
                 // The request flag is cleared when an attempt cycle begins. A request that arrives
                 // during the cycle sets it again, and the finally block then restarts the loop.
                 _reconnectRequested = false;
-                gateway = _gateway;
             }
 
             var attempt = 0;
@@ -141,7 +139,7 @@ public sealed partial class OfficialBrokerSessionClient :
 
                 attempt++;
                 var options = _lastOptions;
-                Snapshot.Mutate(current => current with
+                UpdateSnapshot(current => current with
                 {
                     Host = options.Host,
                     Port = options.Port,
@@ -154,17 +152,21 @@ public sealed partial class OfficialBrokerSessionClient :
                 try
                 {
                     await ResetTransportBeforeReconnectAsync(cancellationToken).ConfigureAwait(false);
+                    var lossVersion = Volatile.Read(ref _connectionLossVersion);
                     var session = await _transport.ConnectAsync(options, cancellationToken)
                         .ConfigureAwait(false);
-                    // The order id state is set from the new session before subscriptions are
-                    // restored, since ids from the earlier connection do not carry over.
-                    ConfigureNextValidOrderIdState(session.NextValidOrderId);
-                    // Waits until the gateway has caught up before rehydrating, so subscription
-                    // events are not mixed with events from before the reconnect.
-                    await gateway.WhenCurrentAsync(cancellationToken).ConfigureAwait(false);
-                    await RehydrateSubscriptionsAsync(session.LossVersion, cancellationToken)
+                    // The order id and accounts are set from the new session before subscriptions
+                    // are restored, since ids from the earlier connection do not carry over.
+                    ApplySessionEvent(session);
+                    // Request ids and books of the old connection are void; every subscription
+                    // starts again from empty accumulators.
+                    PrepareSubscriptionsForReconnect();
+                    await RehydrateSubscriptionsAsync(lossVersion, cancellationToken)
                         .ConfigureAwait(false);
-                    break;
+                    UpdateSnapshot(current => current with { ReconnectAttempt = 0, StatusMessage = "Reconnected." });
+                    // A reconnected session ends the loop; a request raised meanwhile restarts it
+                    // from StartReconnectLoop's finally block.
+                    return;
                 }
                 catch (OperationCanceledException exception) when (cancellationToken.IsCancellationRequested)
                 {
@@ -178,31 +180,15 @@ public sealed partial class OfficialBrokerSessionClient :
                     // Each failed attempt drops the transport with no token, so a half-open
                     // session cannot survive into the next attempt.
                     await _transport.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
-                    // Recording-backlog failures are final rather than transient. The state goes
-                    // to Faulted and the exception is rethrown, which ends the loop.
-                    // QueueReconnectLoop refuses to restart while the state is Faulted.
-                    if (exception is MarketCapturePollutionException or OfflineMarketQueueFullException)
-                    {
-                        Snapshot.Mutate(current => current with
-                        {
-                            State = BrokerConnectionState.Faulted,
-                            StatusMessage = "Automatic reconnect stopped: market recording could not be drained: " +
-                                exception.Message
-                        });
-                        throw;
-                    }
-
-                    Snapshot.Mutate(current => current with
+                    UpdateSnapshot(current => current with
                     {
                         State = BrokerConnectionState.Reconnecting,
                         ReconnectAttempt = attempt,
                         StatusMessage = $"Reconnect attempt {attempt} failed: {exception.Message}"
                     });
-                    // Attempt 1 waits 1s, attempt 2 waits 3s, attempt 3 waits 5s, and every
-                    // attempt from 4 on waits 10s. Math.Min clamps the index at the last entry, so
-                    // the loop never runs past the array.
-                    var delay = DefaultReconnectBackoff[
-                        Math.Min(attempt - 1, DefaultReconnectBackoff.Length - 1)];
+                    // With the default backoff, attempt 1 waits 1s, attempt 2 waits 3s, attempt 3
+                    // waits 5s, and every attempt from 4 on waits 10s.
+                    var delay = ResolveReconnectDelay(attempt);
                     await Task.Delay(delay, cancellationToken).ConfigureAwait(false);
                 }
             }

@@ -100,7 +100,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         await PublishMarketAsync(new(ingress with { StreamId = ingress.StreamId + ":trade" }) { Trade = trade }, token);
     }
 
-    public async Task<BrokerSessionOptions> ConnectAsync(
+    private async Task<BrokerSessionOptions> ConnectWithClientIdRetryAsync(
         BrokerSessionOptions options,
         CancellationToken cancellationToken)
     {
@@ -110,7 +110,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         {
             try
             {
-                await _transport.ConnectAsync(options, cancellationToken).ConfigureAwait(false);
+                // The session the transport announced reaches the snapshot before this returns.
+                ApplySessionEvent(await _transport.ConnectAsync(options, cancellationToken).ConfigureAwait(false));
                 return options;
             }
             catch (BrokerClientIdInUseException) when (options.AutomaticClientId && attempt < 10)
@@ -133,8 +134,8 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
                 UpdateSnapshot(s => s with
                 {
-                    RequestedClientId = options.ClientId,
-                    LastError = $"Broker client identity {taken} was already in use; retrying with {options.ClientId}."
+                    ClientId = options.ClientId,
+                    StatusMessage = $"Broker client identity {taken} was already in use; retrying with {options.ClientId}."
                 });
             }
         }

@@ -195,7 +195,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         string epoch;
         try
         {
-            RequireConnection();
+            EnsureConnectedForOperation("change API order access");
             // The epoch captured here ties the write toggle to this connection, so a reconnect
             // during the call makes the transport see a stale epoch.
             epoch = _transport.ConnectionEpoch;
@@ -208,7 +208,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         await _lifecycleGate.WaitAsync();
         try
         {
-            RequireConnection();
+            EnsureConnectedForOperation("change API order access");
             UpdateSnapshot(current => current with
             {
                 RealAccountApiWritesEnabled = _transport.RealAccountApiWritesEnabled,
@@ -469,11 +469,10 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
             try
             {
-                await _transport.ConnectAsync(options, cancellationToken).ConfigureAwait(false);
+                await ConnectTransportAsync(options, isReconnect: false, cancellationToken).ConfigureAwait(false);
                 // A successful connect clears the recorded loss epoch so a later loss on this
                 // connection is handled as new.
                 _lastConnectionLossEpoch = string.Empty;
-                StartPumps();
             }
             catch (Exception error)
             {
@@ -508,7 +507,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         _manualDisconnectRequested = true;
         // The reconnect loop is cancelled before taking the lifecycle gate, since the loop may
         // itself hold or wait on the gate.
-        await CancelReconnectLoopAsync().ConfigureAwait(false);
+        await StopReconnectLoopAsync().ConfigureAwait(false);
         await _lifecycleGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {

@@ -14,6 +14,10 @@ public sealed record PreparedBracket
     public BracketDraft Draft { get; init; } = new();
     public BrokerConnectionIdentity Connection { get; init; } = null!;
     public OrderIdReservation Reservation { get; init; } = new();
+    /// <summary>
+    /// The order reference all three legs carry: the id of the OrderIntent that holds this plan.
+    /// </summary>
+    public string Reference { get; init; } = "";
 }
 
 /// <summary>

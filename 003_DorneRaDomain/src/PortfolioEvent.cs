@@ -32,6 +32,8 @@ public sealed record BrokerPnl
     public decimal? Unrealized { get; init; }
     public decimal? Realized { get; init; }
     public decimal? Quantity { get; init; }
+    /// <summary>The position's market value reported with a per-position P&amp;L (null for the account).</summary>
+    public decimal? Value { get; init; }
     public string Message { get; init; } = "";
 }
 

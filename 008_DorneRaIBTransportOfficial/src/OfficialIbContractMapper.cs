@@ -58,6 +58,13 @@ public static class OfficialIbContractMapper
             0m);
     }
 
+    /// <summary>The contract of an order, execution or position callback; it carries no tick size.</summary>
+    public static ResolvedInstrument ToInstrument(Contract contract)
+    {
+        ArgumentNullException.ThrowIfNull(contract);
+        return ToInstrument(contract, contract.Description, 0m);
+    }
+
     public static ResolvedInstrument ToInstrument(ContractDetails details)
     {
         ArgumentNullException.ThrowIfNull(details);

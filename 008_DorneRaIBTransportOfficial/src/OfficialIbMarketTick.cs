@@ -13,6 +13,9 @@ public sealed record OfficialIbCapturePauseTick(CapturePauseInfo Pause) : Offici
 /// <summary>Marks a Level II restart boundary before replacement rows are replayed.</summary>
 public sealed record OfficialIbDepthResetTick(int RequestId, DateTimeOffset TimestampUtc) : OfficialIbMarketTick;
 
+/// <summary>One-second clock tick queued behind the callbacks received before it.</summary>
+public sealed record OfficialIbCadenceTick(DateTimeOffset TimestampUtc) : OfficialIbMarketTick;
+
 /// <summary>Marks a market-data cancellation fence after rows queued before it.</summary>
 public sealed record OfficialIbMarketBarrier(
     TaskCompletionSource Completion,

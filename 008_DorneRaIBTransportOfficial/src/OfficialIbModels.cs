@@ -103,3 +103,56 @@ public sealed record OfficialIbHistoricalBar
     public long Volume { get; init; }
     public int TradeCount { get; init; }
 }
+
+/// <summary>
+/// Historical tick request parameters; one request asks for up to 1000 ticks ending at
+/// <see cref="EndDateTime"/>.
+/// </summary>
+public sealed record OfficialIbHistoricalTicksRequest
+{
+    /// <summary>
+    /// A repair that may be skipped when it cannot run at once; the transport passes it on as asked.
+    /// </summary>
+    public bool OpportunisticRepair { get; init; }
+    public string EndDateTime { get; init; } = string.Empty;
+    /// <summary>TRADES, BID_ASK or MIDPOINT, in any letter case.</summary>
+    public string WhatToShow { get; init; } = "TRADES";
+    public bool UseRegularTradingHours { get; init; }
+    public bool IgnoreSize { get; init; }
+    public string InstrumentKey { get; init; } = string.Empty;
+    public string InstrumentLabel { get; init; } = string.Empty;
+    public string Operation { get; init; } = "historical-ticks";
+}
+
+/// <summary>Historical ticks returned by the broker; only the list asked for is filled.</summary>
+public sealed record OfficialIbHistoricalTicksResult
+{
+    public IReadOnlyList<OfficialIbHistoricalTradeTick> Trades { get; init; } = [];
+    public IReadOnlyList<OfficialIbHistoricalBidAskTick> BidAsk { get; init; } = [];
+    public IReadOnlyList<OfficialIbHistoricalMidpointTick> Midpoints { get; init; } = [];
+}
+
+public sealed record OfficialIbHistoricalTradeTick
+{
+    public long UnixTimeSeconds { get; init; }
+    public decimal Price { get; init; }
+    public decimal Size { get; init; }
+    public string Exchange { get; init; } = string.Empty;
+    public string SpecialConditions { get; init; } = string.Empty;
+    public bool Unreported { get; init; }
+}
+
+public sealed record OfficialIbHistoricalBidAskTick
+{
+    public long UnixTimeSeconds { get; init; }
+    public decimal BidPrice { get; init; }
+    public decimal AskPrice { get; init; }
+    public decimal BidSize { get; init; }
+    public decimal AskSize { get; init; }
+}
+
+public sealed record OfficialIbHistoricalMidpointTick
+{
+    public long UnixTimeSeconds { get; init; }
+    public decimal Price { get; init; }
+}

@@ -171,7 +171,7 @@ public static class PortfolioProjection
       }
       // Not-ready overrides completion and clears CompletedAtUtc, so completion is stamped again
       // once the account is ready.
-      if (!next.AccountReady)
+      if (!next.AccountReady && next.Values.Any(value => value.Key.Equals("AccountReady", StringComparison.OrdinalIgnoreCase)))
       {
          return next with
          {
