@@ -111,7 +111,7 @@ public sealed record OfficialIbHistoricalBar
 public sealed record OfficialIbHistoricalTicksRequest
 {
     /// <summary>
-    /// A repair that may be skipped when it cannot run at once; the transport passes it on as asked.
+    /// Marks a repair that the caller may skip; TWS receives the same request either way.
     /// </summary>
     public bool OpportunisticRepair { get; init; }
     public string EndDateTime { get; init; } = string.Empty;

@@ -57,12 +57,17 @@ public sealed partial class OfficialIbTransport : IOfficialIbTransport, EWrapper
         var client = new EClientSocket(this, signal);
         var attempt = new ConnectAttempt(options.ClientId);
         Volatile.Write(ref _attempt, attempt);
-        await Task.Run(() => client.eConnect(options.Host, options.Port, options.ClientId), cancellationToken).ConfigureAwait(false);
-        if (!client.IsConnected())
+        try
+        {
+            await Task.Run(() => client.eConnect(options.Host, options.Port, options.ClientId), cancellationToken).ConfigureAwait(false);
+            if (!client.IsConnected())
+                throw attempt.Completion.Task.Exception?.InnerException
+                    ?? new IOException($"Couldn't connect to TWS on {options.Host}:{options.Port}.");
+        }
+        catch
         {
             Volatile.Write(ref _attempt, null);
-            throw attempt.Completion.Task.Exception?.InnerException
-                ?? new IOException($"Couldn't connect to TWS on {options.Host}:{options.Port}.");
+            throw;
         }
 
         var connection = new Connection(client, signal, Guid.NewGuid().ToString("N"),
@@ -314,7 +319,8 @@ public sealed partial class OfficialIbTransport : IOfficialIbTransport, EWrapper
     /// </summary>
     public void error(int id, int errorCode, string errorMsg)
     {
-        var informational = errorCode is >= 2100 and < 2200 or 10167;
+        // Farm status (21xx), delayed-data notices and the cancel confirmation (202) are notices.
+        var informational = errorCode is >= 2100 and < 2200 or 10167 or 202;
         if (id < 0 && !informational && Volatile.Read(ref _attempt) is { } attempt)
         {
             attempt.Fail(errorCode == BrokerClientIdInUseException.ErrorCode
