@@ -1,0 +1,70 @@
+using DorneRa.Host;
+using TwsStandIn;
+
+namespace DorneRa.Tests.Host;
+
+/// <summary>
+/// The start's two classes as a test begins behind the licence gate: a Workstation under a fresh
+/// data root and its command shell, with the TWS stand-in started in-process on a free port.
+/// </summary>
+public sealed class HostFixture : IAsyncDisposable
+{
+    private readonly StringWriter _output = new();
+
+    private HostFixture(string dataRoot, TwsStandInServer? tws, HostSettings settings)
+    {
+        DataRoot = dataRoot;
+        Tws = tws;
+        Workstation = new Workstation(dataRoot, settings, _output);
+        Shell = new CommandShell(_output);
+        Workstation.RegisterCommands(Shell);
+    }
+
+    public string DataRoot { get; }
+    public TwsStandInServer? Tws { get; }
+    public Workstation Workstation { get; }
+    public CommandShell Shell { get; }
+
+    public static HostFixture Start(bool withTws = true, string? dataRoot = null, HostSettings? settings = null)
+    {
+        dataRoot ??= Path.Combine(Path.GetTempPath(), "dornera-test-" + Guid.NewGuid().ToString("N"));
+        TwsStandInServer? tws = null;
+        settings ??= new HostSettings();
+        if (withTws)
+        {
+            tws = new TwsStandInServer(seed: 1, alwaysOpen: true, instrumentFile: null);
+            settings = settings with { TwsPort = tws.Start(0) };
+        }
+        return new HostFixture(dataRoot, tws, settings);
+    }
+
+    /// <summary>Runs one command line and returns what it printed.</summary>
+    public async Task<string> RunAsync(string line)
+    {
+        var start = _output.GetStringBuilder().Length;
+        await Shell.RunAsync(line);
+        return _output.GetStringBuilder().ToString(start, _output.GetStringBuilder().Length - start);
+    }
+
+    /// <summary>Runs a command until its output satisfies the condition or the time runs out.</summary>
+    public async Task<string> RunUntilAsync(string line, Func<string, bool> done, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        string text;
+        do
+        {
+            text = await RunAsync(line);
+            if (done(text)) return text;
+            await Task.Delay(250);
+        }
+        while (DateTime.UtcNow < deadline);
+        return text;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Workstation.DisposeAsync();
+        if (Tws is not null) await Tws.DisposeAsync();
+        try { Directory.Delete(DataRoot, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
