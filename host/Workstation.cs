@@ -55,6 +55,13 @@ public sealed partial class Workstation : IAsyncDisposable
     public BrokerSessionCoordinator Broker { get; }
     public QuoteWorkspaceService Workspace { get; }
 
+    /// <summary>
+    /// The session plan's actions that another area carries out: the order area sets the scheduled
+    /// close, the recording area the workstation backup.
+    /// </summary>
+    public Func<SessionTaskDefinition, SessionOccurrence, CancellationToken, Task<SessionActionResult>>? ScheduledCloseAction { get; set; }
+    public Func<SessionTaskDefinition, SessionOccurrence, CancellationToken, Task<SessionActionResult>>? WorkstationBackupAction { get; set; }
+
     /// <summary>The connection the broker commands use unless a command names another.</summary>
     public BrokerSessionOptions SessionOptions => new() { Host = Settings.TwsHost, Port = Settings.TwsPort, ClientId = Settings.ClientId };
 
