@@ -19,19 +19,58 @@ public sealed class UpdateCheckTests
         // The update signature key is made here; it has nothing to do with the licence check.
         using var key = RSA.Create(2048);
 
+        var (manifest, writeEnvelopeAsync) = await PublishReleaseAsync(data, server.BaseUri, key);
+        var package = await File.ReadAllBytesAsync(Path.Combine(data, "updates", "stable", "linux-x64", "DorneRa-1.1.0-full.nupkg"));
+
+        var configuration = new DesktopUpdateConfiguration
+        {
+            ProductName = "DorneRa",
+            RuntimeIdentifier = "linux-x64",
+            Channel = DesktopUpdateChannel.Stable,
+            ManifestUri = new Uri(server.BaseUri, "updates/stable/manifest.json"),
+            PublicKeysById = new Dictionary<string, string> { ["release-2026"] = key.ExportSubjectPublicKeyInfoPem() },
+        };
+        var install = Directory.CreateDirectory(Path.Combine(data, "install")).FullName;
+        var locator = new TestVelopackLocator("DorneRa", "1.0.0", Directory.CreateDirectory(Path.Combine(install, "packages")).FullName,
+            install, install, Path.Combine(install, "Update"), "linux-x64-stable");
+
+        await writeEnvelopeAsync(manifest);
+        var offered = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
+        Assert.Equal(DesktopUpdateStatus.Available, offered.Status);
+        Assert.Equal("1.0.0", offered.CurrentVersion);
+        Assert.Equal("1.1.0", offered.Candidate!.Version);
+        Assert.Equal(Hex(package), offered.Candidate.PackageSha256);
+
+        // The same signature over another manifest text (its hash recomputed) is refused.
+        await writeEnvelopeAsync(manifest.Replace("\"1.1.0\"", "\"1.2.0\""));
+        var refused = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
+        Assert.Equal(DesktopUpdateStatus.Failed, refused.Status);
+        Assert.Null(refused.Candidate);
+        Assert.Contains("authenticity", refused.UserMessage);
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
+    /// Publishes DorneRa 1.1.0 for linux-x64 on the stand-in's stable channel: the package, its
+    /// Velopack feed and the manifest naming both; returns the manifest text and the writer of its
+    /// envelope signed by the key.
+    /// </summary>
+    internal static async Task<(string Manifest, Func<string, Task> WriteEnvelopeAsync)> PublishReleaseAsync(string data, Uri origin, RSA key)
+    {
         var folder = Directory.CreateDirectory(Path.Combine(data, "updates", "stable", "linux-x64")).FullName;
         var package = RandomNumberGenerator.GetBytes(4096);
         await File.WriteAllBytesAsync(Path.Combine(folder, "DorneRa-1.1.0-full.nupkg"), package);
+        // Velopack's feed names its hashes in upper case, as Velopack compares them.
         var feed = JsonSerializer.SerializeToUtf8Bytes(new
         {
             Assets = new[]
             {
                 new { PackageId = "DorneRa", Version = "1.1.0", Type = "Full", FileName = "DorneRa-1.1.0-full.nupkg",
-                    SHA1 = Convert.ToHexStringLower(SHA1.HashData(package)), SHA256 = Hex(package), Size = package.LongLength },
+                    SHA1 = Convert.ToHexString(SHA1.HashData(package)), SHA256 = Convert.ToHexString(SHA256.HashData(package)), Size = package.LongLength },
             },
         });
         await File.WriteAllBytesAsync(Path.Combine(folder, "releases.linux-x64-stable.json"), feed);
-        var baseUri = new Uri(server.BaseUri, "updates/stable/linux-x64/");
+        var baseUri = new Uri(origin, "updates/stable/linux-x64/");
         var manifest = JsonSerializer.Serialize(new
         {
             schemaVersion = 1, product = "DorneRa", channel = "stable", version = "1.1.0", publishedAt = DateTimeOffset.UtcNow,
@@ -56,33 +95,7 @@ public sealed class UpdateCheckTests
             schemaVersion = 1, algorithm = "RS256", keyId = "release-2026", manifest = text,
             manifestSha256 = Hex(Encoding.UTF8.GetBytes(text)), signature,
         }));
-
-        var configuration = new DesktopUpdateConfiguration
-        {
-            ProductName = "DorneRa",
-            RuntimeIdentifier = "linux-x64",
-            Channel = DesktopUpdateChannel.Stable,
-            ManifestUri = new Uri(server.BaseUri, "updates/stable/manifest.json"),
-            PublicKeysById = new Dictionary<string, string> { ["release-2026"] = key.ExportSubjectPublicKeyInfoPem() },
-        };
-        var install = Directory.CreateDirectory(Path.Combine(data, "install")).FullName;
-        var locator = new TestVelopackLocator("DorneRa", "1.0.0", Directory.CreateDirectory(Path.Combine(install, "packages")).FullName,
-            install, install, Path.Combine(install, "Update"), "linux-x64-stable");
-
-        await WriteEnvelopeAsync(manifest);
-        var offered = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
-        Assert.Equal(DesktopUpdateStatus.Available, offered.Status);
-        Assert.Equal("1.0.0", offered.CurrentVersion);
-        Assert.Equal("1.1.0", offered.Candidate!.Version);
-        Assert.Equal(Hex(package), offered.Candidate.PackageSha256);
-
-        // The same signature over another manifest text (its hash recomputed) is refused.
-        await WriteEnvelopeAsync(manifest.Replace("\"1.1.0\"", "\"1.2.0\""));
-        var refused = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
-        Assert.Equal(DesktopUpdateStatus.Failed, refused.Status);
-        Assert.Null(refused.Candidate);
-        Assert.Contains("authenticity", refused.UserMessage);
-        Directory.Delete(data, true);
+        return (manifest, WriteEnvelopeAsync);
     }
 
     private static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
