@@ -85,7 +85,9 @@ public sealed class RecordingCopyStore
                             await Task.Run(() => from.BackupDatabase(to), token);
                             break;
                         }
-                        catch (SqliteException ex) when ((ex.SqliteErrorCode is 5 or 6) &&
+                        // Extended codes, such as 261 (busy during WAL recovery), keep the
+                        // primary busy or locked code in their low byte.
+                        catch (SqliteException ex) when (((ex.SqliteErrorCode & 0xff) is 5 or 6) &&
                                                           System.Diagnostics.Stopwatch.GetElapsedTime(started)
                                                           < TimeSpan.FromSeconds(10))
                         {

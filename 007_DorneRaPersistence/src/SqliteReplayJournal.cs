@@ -366,6 +366,18 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         _ => $"{item.Kind}:{item.InstrumentKey}:{item.Sequence}"
     };
 
+    /// <summary>
+    /// False while a writer is still creating the day file (its tables come one statement at a
+    /// time): the archive's readers then take it as a day with nothing recorded yet.
+    /// </summary>
+    internal static async Task<bool> HasJournalAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='replay_info'";
+        return (long)(await command.ExecuteScalarAsync(token))! > 0;
+    }
+
     internal static async Task<bool> RequireFormatAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
     {
         await using var command = connection.CreateCommand();

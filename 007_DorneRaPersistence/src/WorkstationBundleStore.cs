@@ -87,9 +87,12 @@ public sealed class WorkstationBundleStore
 
             progress?.Report(new("Recordings", 0, 1));
             var journal = Path.Combine(root, "archives", MarketJournalLocation.DirectoryName);
-            var recordings = Directory.Exists(journal) ? Directory.GetFiles(journal, "*.sqlite").Order(StringComparer.Ordinal).ToArray() : [];
+            var recordings = new List<string>();
+            // A day file that holds only bars restored for its date, with no journal event, is not a recording.
+            foreach (var file in (Directory.Exists(journal) ? Directory.GetFiles(journal, "*.sqlite") : []).Order(StringComparer.Ordinal))
+                if ((await LocalMarketStorage.JournalHead(file, token)).MaxSequence > 0) recordings.Add(file);
             RecordingCopyInspection? copy = null;
-            if (recordings.Length > 0)
+            if (recordings.Count > 0)
             {
                 copy = await new RecordingCopyStore().CreateAsync(recordings, Path.Combine(stage, "recordings"), productVersion, token);
                 foreach (var file in copy.Manifest.Files) await AddAsync(Path.Combine("recordings", file.Name), WorkstationBundleFileKind.Recording);

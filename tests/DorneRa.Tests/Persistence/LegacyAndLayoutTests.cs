@@ -11,19 +11,21 @@ public sealed class LegacyAndLayoutTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
+    /// <summary>A legacy Contracts export: one selected and one available contract.</summary>
+    internal const string ContractsXml = """
+        <?xml version="1.0" encoding="utf-8"?>
+        <ArrayOfContractsDB>
+          <ContractsDB><stock>Apple</stock><symbol>AAPL</symbol><type>STK</type><tws_id>265598</tws_id><expiry></expiry><multiplier></multiplier><exchange>SMART</exchange><currency>USD</currency><category>Tech</category><industry>Hardware</industry><activity>Devices</activity><subactivity>Phones</subactivity><tick>0.01</tick><selected>true</selected></ContractsDB>
+          <ContractsDB><stock>Total</stock><symbol>TTE</symbol><type>STK</type><tws_id>29612193</tws_id><expiry></expiry><multiplier></multiplier><exchange>SBF</exchange><currency>EUR</currency><category>Energy</category><industry>Oil</industry><activity>Integrated</activity><subactivity>Majors</subactivity><tick>0.005</tick><selected>false</selected></ContractsDB>
+        </ArrayOfContractsDB>
+        """;
+
     private string WriteContracts(string name)
     {
-        const string xml = """
-            <?xml version="1.0" encoding="utf-8"?>
-            <ArrayOfContractsDB>
-              <ContractsDB><stock>Apple</stock><symbol>AAPL</symbol><type>STK</type><tws_id>265598</tws_id><expiry></expiry><multiplier></multiplier><exchange>SMART</exchange><currency>USD</currency><category>Tech</category><industry>Hardware</industry><activity>Devices</activity><subactivity>Phones</subactivity><tick>0.01</tick><selected>true</selected></ContractsDB>
-              <ContractsDB><stock>Total</stock><symbol>TTE</symbol><type>STK</type><tws_id>29612193</tws_id><expiry></expiry><multiplier></multiplier><exchange>SBF</exchange><currency>EUR</currency><category>Energy</category><industry>Oil</industry><activity>Integrated</activity><subactivity>Majors</subactivity><tick>0.005</tick><selected>false</selected></ContractsDB>
-            </ArrayOfContractsDB>
-            """;
         var path = Path.Combine(_root, name);
         using (var file = File.Create(path))
         using (var gzip = new GZipStream(file, CompressionMode.Compress))
-            gzip.Write(Encoding.UTF8.GetBytes(xml));
+            gzip.Write(Encoding.UTF8.GetBytes(ContractsXml));
         return path;
     }
 
