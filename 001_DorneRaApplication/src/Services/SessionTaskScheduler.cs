@@ -293,7 +293,7 @@ public sealed class SessionTaskScheduler
     };
 
     /// <summary>Validates one task in a bounded one-rule plan.</summary>
-    public static void ValidateTask(SessionTaskDefinition rule) => Validate(WithRequiredVersion(new SessionPlanDocument { Tasks = [rule] }));
+    public static void ValidateTask(SessionTaskDefinition rule) => Validate(WithRequiredVersion(new SessionPlanDocument { Version = 1, Tasks = [rule] }));
 
     /// <summary>Validates the action's status-derived evidence without considering schedule eligibility.</summary>
     public static void ValidateWindowPositionOccurrence(SessionOccurrence occurrence)

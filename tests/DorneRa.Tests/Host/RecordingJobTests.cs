@@ -88,6 +88,25 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
+    public async Task J23_the_session_plans_backup_task_writes_its_bundle_only_under_a_running_claim()
+    {
+        await using var host = HostFixture.Start(withTws: false);
+        var task = new SessionTaskDefinition
+        {
+            Id = "backup", Name = "Nightly backup", Action = SessionTaskAction.BackupWorkstation, BackupTarget = new WorkstationBackupTarget(_outside)
+        };
+        var now = DateTimeOffset.UtcNow;
+        SessionOccurrence Occurrence(string id) => new(id, task.Id, task.Name, DateOnly.FromDateTime(now.UtcDateTime), now, SessionRunState.Running, "", now) { BackupTask = task };
+        var plans = new SqliteSessionPlanStore(Path.Combine(host.DataRoot, "session-desk.sqlite"));
+        Assert.True(await plans.TryClaimAsync(Occurrence("backup:1")));
+
+        var result = await host.Workstation.WorkstationBackupAction!(task, Occurrence("backup:1"), default);
+        Assert.Equal(ScheduledWorkstationBackup.Destination(Occurrence("backup:1")), result.Backup?.Directory);
+        Assert.True(File.Exists(Path.Combine(result.Backup!.Directory, "databases", "session-desk.sqlite")));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.Workstation.WorkstationBackupAction!(task, Occurrence("backup:2"), default));
+    }
+
+    [Fact]
     public async Task J24_the_inventory_lists_the_data_folder_and_a_queued_cleanup_runs_at_the_next_start_sparing_protected_files()
     {
         await using var host = HostFixture.Start(withTws: false);
@@ -135,6 +154,7 @@ public sealed class RecordingJobTests : IDisposable
             Id = "t1", Kind = TradingEventKind.SnapshotStarted, Account = "DU123", Connection = "127.0.0.1:7497/1", Generation = "t1", ReceivedAtUtc = at
         });
 
+        Assert.Contains("Portfolio recording", await host.RunAsync($"recording-inspect {host.DataRoot}/portfolio.sqlite"));
         var equity = await host.RunAsync("equity DU123 127.0.0.1:7497/1");
         Assert.Contains("4 NetLiquidation observations from 9 events", equity);
         Assert.Contains("10000 → 10100 (change 100), maximum drawdown 525 (5 %)", equity);
