@@ -31,7 +31,7 @@ public sealed partial class Workstation : IAsyncDisposable
         BrokerClient = new OfficialBrokerSessionClient();
         Broker = new BrokerSessionCoordinator(BrokerClient, Diagnostics, Runtime, InstrumentState, Archive, Archive);
         Workspace = new QuoteWorkspaceService(WorkspaceCoordinator, Broker, Runtime, Diagnostics, Archive,
-            timeProvider: Time, tradeEvidenceVerifier: new CboeTradeEvidenceVerifier(Http));
+            timeProvider: Time, tradeEvidenceVerifier: new CboeTradeEvidenceVerifier(Http, settings.CboeBaseUri));
         Workspace.SessionRecovery = new SessionRecoveryService(BrokerClient, Archive, Workspace.RestoreSessionEventsAsync,
             null, Time, Workspace.ApplySessionEmptyCoverage, Workspace.EnsureSessionBarsAsync, Workspace.TryReadLoadedSessionBars);
         CreateOrderServices();

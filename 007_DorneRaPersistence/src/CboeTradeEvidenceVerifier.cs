@@ -5,14 +5,16 @@ using System.Text;
 using DorneRa.Application.Abstractions;
 using DorneRa.Domain;
 
-/// <summary>Vérifie l'empreinte d'un CSV Cboe et la présence de l'enregistrement exact avant de persister.</summary>
-public sealed class CboeTradeEvidenceVerifier(HttpClient http) : ITradeEvidenceVerifier
+/// <summary>Vérifie l'empreinte d'un CSV Cboe et la présence de l'enregistrement exact avant de persister.
+/// Le fichier nommé par la preuve est téléchargé sous l'adresse de base (par défaut https://cdn.cboe.com/).</summary>
+public sealed class CboeTradeEvidenceVerifier(HttpClient http, Uri? baseAddress = null) : ITradeEvidenceVerifier
 {
   /// <summary>Télécharge le CSV canonique et contrôle ses octets SHA256 et l'enregistrement brut.</summary>
   public async Task VerifyAsync(TradeQualificationEvidence evidence, CancellationToken token)
   {
     if (!Uri.TryCreate(evidence.SourceUrl, UriKind.Absolute, out Uri? source) || source.Scheme != "https" || source.Host != "cdn.cboe.com" || !source.AbsolutePath.StartsWith("/data/europe/equities/delayed_data/", StringComparison.Ordinal) || !source.AbsolutePath.EndsWith(".csv", StringComparison.Ordinal))
       throw new InvalidDataException("Une URL de publication CSV Cboe est requise.");
+    source = new Uri(baseAddress ?? new Uri("https://cdn.cboe.com/"), source.AbsolutePath);
     using HttpResponseMessage response = await http.GetAsync(source, HttpCompletionOption.ResponseHeadersRead, token);
     response.EnsureSuccessStatusCode();
     // When redirects are followed, the request URI reflects the final hop, so this rejects

@@ -127,10 +127,15 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
     }
     internal static async Task EnsureDayFileAsync(SqliteConnection connection, CancellationToken token)
     {
+        // One transaction, so a reader of the day file sees either no recording tables or all of
+        // them with their format row.
+        await using (var created = (SqliteTransaction)await connection.BeginTransactionAsync(token))
         using (var schema = connection.CreateCommand())
         {
+            schema.Transaction = created;
             schema.CommandText = CreateSchemaSql;
             await schema.ExecuteNonQueryAsync(token);
+            await created.CommitAsync(token);
         }
         // The format is checked after the schema statement runs and before any identity is
         // written, so an unsupported file fails before it is changed.

@@ -366,6 +366,18 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         _ => $"{item.Kind}:{item.InstrumentKey}:{item.Sequence}"
     };
 
+    /// <summary>
+    /// False for a day file whose recording tables another connection has not committed yet; the
+    /// day archive's readers skip it as they skip a missing day.
+    /// </summary>
+    internal static async Task<bool> HasFormatAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='replay_info'";
+        return (long)(await command.ExecuteScalarAsync(token) ?? 0L) != 0;
+    }
+
     internal static async Task<bool> RequireFormatAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
     {
         await using var command = connection.CreateCommand();

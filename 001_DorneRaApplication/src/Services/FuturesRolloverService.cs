@@ -135,6 +135,7 @@ public sealed class FuturesRolloverService(
         // The watchlist is updated before the dependent scan below, so that scan sees the
         // successor and not the old contract.
         ReplaceInWatchlist(watchlist, oldInstrument.StableKey, newInstrument, merged);
+        await _workspace.SaveWatchlistAsync(watchlist, cancellationToken);
 
         var preferences = await _workspace.LoadPreferencesAsync(merged ? newInstrument.StableKey : oldInstrument.StableKey, cancellationToken);
         preferences = preferences with { InstrumentKey = newInstrument.StableKey };

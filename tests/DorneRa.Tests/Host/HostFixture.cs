@@ -10,11 +10,13 @@ namespace DorneRa.Tests.Host;
 public sealed class HostFixture : IAsyncDisposable
 {
     private readonly StringWriter _output = new();
+    private readonly HostSettings _settings;
 
     private HostFixture(string dataRoot, TwsStandInServer? tws, HostSettings settings)
     {
         DataRoot = dataRoot;
         Tws = tws;
+        _settings = settings;
         Workstation = new Workstation(dataRoot, settings, _output);
         Shell = new CommandShell(_output);
         Workstation.RegisterCommands(Shell);
@@ -22,8 +24,8 @@ public sealed class HostFixture : IAsyncDisposable
 
     public string DataRoot { get; }
     public TwsStandInServer? Tws { get; }
-    public Workstation Workstation { get; }
-    public CommandShell Shell { get; }
+    public Workstation Workstation { get; private set; }
+    public CommandShell Shell { get; private set; }
 
     public static HostFixture Start(bool withTws = true, string? dataRoot = null, HostSettings? settings = null)
     {
@@ -36,6 +38,15 @@ public sealed class HostFixture : IAsyncDisposable
             settings = settings with { TwsPort = tws.Start(0) };
         }
         return new HostFixture(dataRoot, tws, settings);
+    }
+
+    /// <summary>Ends the Workstation and starts a new one on the same data root, as a restart does.</summary>
+    public async Task RestartAsync()
+    {
+        await Workstation.DisposeAsync();
+        Workstation = new Workstation(DataRoot, _settings, _output);
+        Shell = new CommandShell(_output);
+        Workstation.RegisterCommands(Shell);
     }
 
     /// <summary>Runs one command line and returns what it printed.</summary>

@@ -1,0 +1,188 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using DorneRa.Host;
+using TwsStandIn;
+
+namespace DorneRa.Tests.Host;
+
+// The broker and workspace jobs (J3–J10) through the start's commands against the TWS stand-in,
+// in four classes so that they run side by side.
+
+/// <summary>J3 and J4: the session and the instruments.</summary>
+public sealed class BrokerSessionJobTests
+{
+    [Fact]
+    public async Task J3_connects_retries_a_taken_client_id_reconnects_and_refuses_a_closed_port()
+    {
+        await using var host = HostFixture.Start();
+        var port = host.Tws!.Port;
+        var text = await host.RunAsync("connect");
+        Assert.Contains($"Session: Connected 127.0.0.1:{port} client 1, accounts [{host.Tws.Account}] (Demo)", text);
+        Assert.Matches(@"server time \d{8} \d\d:\d\d:\d\d UTC", text);
+
+        // A second workstation is refused the taken id it names, and moves on to the next one by default.
+        await using var second = HostFixture.Start(withTws: false, settings: new HostSettings { TwsPort = port });
+        Assert.Contains("connect failed", await second.RunAsync($"connect 127.0.0.1 {port} 1"));
+        Assert.Contains("Connected 127.0.0.1:" + port + " client 2", await second.RunAsync("connect"));
+
+        // TWS restarts on the same port: the session reconnects by itself.
+        await host.Tws.DisposeAsync();
+        await using var restarted = new TwsStandInServer(seed: 1, alwaysOpen: true, instrumentFile: null);
+        restarted.Start(port);
+        Assert.Contains("Reconnected.", await host.RunUntilAsync("session", output => output.Contains("Reconnected.")));
+        Assert.Contains("Session: Disconnected", await host.RunAsync("disconnect"));
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var closed = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Assert.Contains("connect failed", await host.RunAsync($"connect 127.0.0.1 {closed}"));
+    }
+
+    [Fact]
+    public async Task J4_searches_resolves_lists_a_future_chain_and_refuses_an_unknown_symbol()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        Assert.Contains("IB:1003 conId 1003 AAPL STK SMART/NASDAQ USD", await host.RunAsync("search AAPL"));
+        Assert.Contains("TOTALENERGIES SE", await host.RunAsync("resolve TTE STK SMART EUR"));
+        var chain = (await host.RunAsync("chain GC COMEX")).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.True(chain.Length >= 2 && chain.All(line => line.Contains(" FUT COMEX USD ")), string.Join('\n', chain));
+        Assert.Contains("resolve failed: No security definition", await host.RunAsync("resolve ZZZZ"));
+    }
+
+}
+
+/// <summary>J5 and J9: the workspace and the futures rollover.</summary>
+public sealed class WorkspaceJobTests
+{
+    [Fact]
+    public async Task J5_keeps_the_watchlist_benchmark_dashboard_desk_and_applies_a_preset()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        await host.RunAsync("watchlist add AAPL");
+        Assert.Contains("IB:1004", await host.RunAsync("watchlist add JPM"));
+        await host.RunAsync("subscribe AAPL");
+        await host.RunAsync("subscribe JPM");
+        Assert.Contains("IB:1003 vs IB:1004 (JPM)", await host.RunAsync("benchmark AAPL JPM"));
+        Assert.Contains("Dashboard: 8 columns.", await host.RunAsync("dashboard columns 8"));
+        Assert.Contains("1 to 12 columns", await host.RunAsync("dashboard columns 40"));
+        Assert.Contains("1 benchmarks, dashboard of 8 columns", await host.RunAsync("layout"));
+        await host.RunAsync("trading-desk sort Symbol desc");
+        Assert.Contains("sort Symbol desc", await host.RunAsync("trading-desk"));
+        Assert.DoesNotContain("IB:1004", await host.RunAsync("watchlist remove JPM"));
+
+        var preset = Path.Combine(host.DataRoot, "preset.json");
+        await File.WriteAllTextAsync(preset, """
+            { "name": "Banks", "instruments": [ { "symbol": "JPM", "displaySymbol": "JPM", "securityType": "STK",
+              "exchange": "SMART", "primaryExchange": "NYSE", "currency": "USD" } ] }
+            """);
+        var applied = await host.RunAsync($"preset apply {preset}");
+        Assert.Contains("Preset Banks applied.", applied);
+        Assert.Contains("IB:1004 conId 1004 JPM", applied);
+        Assert.DoesNotContain("AAPL", applied);
+    }
+
+    [Fact]
+    public async Task J9_rolls_an_expired_future_to_its_successor_and_stops_on_one_without_successor()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        var preset = Path.Combine(host.DataRoot, "preset.json");
+        await File.WriteAllTextAsync(preset, """
+            { "name": "Gold", "instruments": [ { "persistenceKey": "IB:330001", "conId": 330001, "symbol": "GC", "displaySymbol": "GCZ5",
+              "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "multiplier": "100", "lastTradeDateOrContractMonth": "20251227" } ] }
+            """);
+        await host.RunAsync($"preset apply {preset}");
+        Assert.Matches(@"GCZ5 \(2025-12-27\) -> GC\w\d \d{8}", await host.RunAsync("rollover"));
+        Assert.DoesNotContain("GCZ5", await host.RunAsync("watchlist"));
+
+        await File.WriteAllTextAsync(preset, """
+            { "name": "Dead", "instruments": [ { "persistenceKey": "IB:999001", "conId": 999001, "symbol": "ZZ", "displaySymbol": "ZZZ5",
+              "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "lastTradeDateOrContractMonth": "20251227" } ] }
+            """);
+        Assert.Contains("preset failed", await host.RunAsync($"preset apply {preset}"));
+    }
+
+}
+
+/// <summary>J6 and J7: market data, its day archive and history.</summary>
+public sealed class MarketDataJobTests
+{
+    private static int Count(string text, string pattern) => int.Parse(Regex.Match(text, pattern).Groups[1].Value);
+
+    [Fact]
+    public async Task J6_streams_a_moving_quote_archives_its_bars_and_reads_them_back_after_a_restart()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        await host.RunAsync("watchlist add AAPL");
+        Assert.Contains("IB:1003: Quote Accepted", await host.RunAsync("subscribe AAPL"));
+        Assert.Contains("tape precision on", await host.RunAsync("feeds AAPL precision on"));
+        static string Last(string quotes) => Regex.Match(quotes, @"last (\S+) bid").Groups[1].Value;
+        var first = Last(await host.RunUntilAsync("quotes AAPL", output => output.Contains("feeds quote Live") && Last(output) != "0"));
+        Assert.NotEqual(first, Last(await host.RunUntilAsync("quotes AAPL", output => Last(output) != first)));
+        var archived = await host.RunUntilAsync("bars AAPL 10", output => Count(output, @"IB:1003: (\d+) bars") > 0, seconds: 60);
+        Assert.Contains("Gold (Gold): IB:", await host.RunAsync("pulse"));
+        // Tape precision is for stocks and futures only.
+        await host.RunAsync("subscribe CAC40 IND MONEP EUR");
+        Assert.Contains("available for stocks and futures", await host.RunAsync("feeds CAC40 precision on"));
+
+        await host.RestartAsync();
+        var reread = await host.RunAsync("bars AAPL 10");
+        Assert.True(Count(reread, @"IB:1003: (\d+) bars") >= Count(archived, @"IB:1003: (\d+) bars"), reread);
+        Assert.Contains("IB:1003 AAPL (not subscribed)", await host.RunAsync("quotes AAPL"));
+    }
+
+    [Fact]
+    public async Task J7_backfills_history_schedules_the_session_recovery_and_reports_a_range_without_data()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        await host.RunAsync("subscribe AAPL");
+        Assert.True(Count(await host.RunAsync("backfill AAPL 2"), @"IB:1003: (\d+) bars") > 0);
+        Assert.Contains("IB:1003:", await host.RunAsync("bars AAPL 5 session"));
+        Assert.Contains("IB:1003: ", await host.RunAsync("recovery AAPL"));
+        Assert.Contains("HMDS query returned no data", await host.RunAsync("backfill AAPL 10 1999-06-01"));
+    }
+
+}
+
+/// <summary>J8 and J10: transactions and trade evidence, diagnostics.</summary>
+public sealed class RecoveryAndDiagnosticsJobTests
+{
+    [Fact]
+    public async Task J8_rereads_other_operations_and_refuses_evidence_and_recovery_it_cannot_apply()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        await host.RunAsync("subscribe TTE STK SMART EUR");
+        Assert.Matches(@"official:\S+ \S+ [\d.]+ x \d+ \w+ Unknown",
+            await host.RunUntilAsync("operations-other TTE", output => output.Contains(" Unknown"), seconds: 60));
+
+        var evidence = Path.Combine(host.DataRoot, "evidence.json");
+        await File.WriteAllTextAsync(evidence, $$"""
+            [ { "instrumentKey": "IB:1001", "observationId": "absent", "brokerTimestampUtc": "{{DateTimeOffset.UtcNow:O}}",
+                "brokerPrice": 56.6, "size": 10, "evidence": { "provider": "Cboe" } } ]
+            """);
+        Assert.Contains("introuvable", await host.RunAsync($"evidence import {evidence}"));
+        await host.RunAsync("subscribe CAC40 IND MONEP EUR");
+        Assert.Contains("available for stocks and futures", await host.RunAsync("transactions CAC40"));
+    }
+
+    [Fact]
+    public async Task J10_reports_diagnostics_operations_capture_and_the_trace_files()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        await host.RunAsync("subscribe AAPL");
+        await host.RunAsync("resolve ZZZZ");
+        Assert.Contains("No security definition", await host.RunAsync("diagnostics 200"));
+        Assert.Contains("instrument-context IB:1003", await host.RunAsync("diagnostics 200"));
+        Assert.DoesNotContain("failed", await host.RunAsync("operations"));
+        await host.RunUntilAsync("capture", output => Regex.IsMatch(output, @"normalized-market: .* in [1-9]"));
+        Assert.Matches(@"logs[/\\]trace[/\\]\d{4}-\d\d-\d\d\.sqlite [1-9]\d* bytes", await host.RunAsync("trace"));
+    }
+}
