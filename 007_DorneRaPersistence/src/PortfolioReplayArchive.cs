@@ -8,7 +8,7 @@ internal sealed class PortfolioReplayArchive() : BusinessReplayArchive<Portfolio
     /// <summary>The rules every recorded portfolio event meets; capture markers have their own.</summary>
     public static void Validate(PortfolioEvent item)
     {
-        if (string.IsNullOrWhiteSpace(item.Id) || !Enum.IsDefined(item.Kind) || item.ReceivedAtUtc == default)
+        if (!Enum.IsDefined(item.Kind) || item.ReceivedAtUtc == default)
             throw new InvalidDataException("Invalid portfolio journal event.");
     }
 

@@ -125,6 +125,22 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
         // Accepts "5 sec", "5.0 secs" and similar sizes with exactly two parts.
         return parts.Length == 2 && parts[0] is "5" or "5.0" && parts[1].StartsWith("sec", StringComparison.OrdinalIgnoreCase);
     }
+    /// <summary>
+    /// Creates a missing day file with its schema under a temporary name and moves it into place,
+    /// so that no reader of the folder ever opens a day file without its tables.
+    /// </summary>
+    internal static async Task CreateDayFileAsync(string path, CancellationToken token)
+    {
+        if (File.Exists(path)) return;
+        var temporary = path + ".creating-" + Guid.NewGuid().ToString("N");
+        await using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = temporary, Pooling = false }.ToString()))
+        {
+            await connection.OpenAsync(token);
+            await EnsureDayFileAsync(connection, token);
+        }
+        try { File.Move(temporary, path); }
+        catch (IOException) when (File.Exists(path)) { File.Delete(temporary); }
+    }
     internal static async Task EnsureDayFileAsync(SqliteConnection connection, CancellationToken token)
     {
         using (var schema = connection.CreateCommand())

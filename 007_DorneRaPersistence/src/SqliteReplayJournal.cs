@@ -460,6 +460,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
     private async Task AppendDayAsync(string path, IReadOnlyList<ReplayEvent> events, CancellationToken token)
     {
         Directory.CreateDirectory(_directory);
+        await CreateDayFileAsync(path, token);
         var observed = SqliteSchemaMemo.Observe(path);
         await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
         await connection.OpenAsync(token);

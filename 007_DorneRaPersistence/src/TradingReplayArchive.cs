@@ -8,7 +8,7 @@ internal sealed class TradingReplayArchive() : BusinessReplayArchive<TradingEven
     /// <summary>The rules every recorded trading event meets; capture markers have their own.</summary>
     public static void Validate(TradingEvent item)
     {
-        if (string.IsNullOrWhiteSpace(item.Id) || !Enum.IsDefined(item.Kind) || item.ReceivedAtUtc == default)
+        if (!Enum.IsDefined(item.Kind) || item.ReceivedAtUtc == default)
             throw new InvalidDataException("Invalid trading journal event.");
     }
 

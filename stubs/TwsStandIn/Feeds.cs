@@ -109,8 +109,6 @@ internal sealed class QuoteFeed(Session owner, int reqId, Instrument inst, strin
     private readonly string[] _generic = genericTicks.Split(',', StringSplitOptions.TrimEntries);
     private BarBuilder _day = new();
     private long _sessionStart = -1;
-    private double _bid, _ask;
-    private decimal _bidSize = -1, _askSize = -1;
 
     public override void Start(long now)
     {
@@ -180,10 +178,10 @@ internal sealed class QuoteFeed(Session owner, int reqId, Instrument inst, strin
     {
         var (bid, ask) = Inst.Quote(t);
         decimal bidSize = Inst.QuoteSize(t, 0, 1), askSize = Inst.QuoteSize(t, 0, 0);
-        if (bid != _bid) Price(TickType.BID, _bid = bid);
-        if (bidSize != _bidSize) Send("tickSize", TickType.BID_SIZE, _bidSize = bidSize);
-        if (ask != _ask) Price(TickType.ASK, _ask = ask);
-        if (askSize != _askSize) Send("tickSize", TickType.ASK_SIZE, _askSize = askSize);
+        Price(TickType.BID, bid);
+        Send("tickSize", TickType.BID_SIZE, bidSize);
+        Price(TickType.ASK, ask);
+        Send("tickSize", TickType.ASK_SIZE, askSize);
     }
 
     private void Price(int field, double price) => Send("tickPrice", field, price, new TickAttrib());

@@ -21,11 +21,12 @@ public sealed partial class OrderCommandService
             OrderRiskContext context = await WithStoredIntents(cancellationToken);
             await RequireEntryRisk(draft, policy, context, cancellationToken);
             OrderIdReservation reservation = await orders.ReserveBracketIdsAsync(cancellationToken);
-            var plan = new PreparedBracket { Draft = draft, Connection = BrokerConnectionIdentity.From(context.Session), Reservation = reservation };
+            string id = NewId("IBO-");
+            var plan = new PreparedBracket { Draft = draft, Connection = BrokerConnectionIdentity.From(context.Session), Reservation = reservation, Reference = id };
             DateTimeOffset now = _time.GetUtcNow();
             var intent = new OrderIntent
             {
-                Id = NewId("IBO-"), Plan = plan, State = OrderIntentState.Prepared, CreatedAtUtc = now, UpdatedAtUtc = now,
+                Id = id, Plan = plan, State = OrderIntentState.Prepared, CreatedAtUtc = now, UpdatedAtUtc = now,
                 Policy = policy, Message = "Bracket prepared after the pre-trade risk check. No order was sent."
             };
             try

@@ -1,0 +1,175 @@
+using System.Globalization;
+using static System.FormattableString;
+
+namespace DorneRa.Tests.Host;
+
+// J11–J15 through the command shell against the TWS stand-in, one class a job so that they run
+// side by side: brackets under the pre-trade risk check and paper consent, amendments,
+// cancellations and the scheduled close, the portfolio, the trading ledger, the order desk and the
+// account dashboard.
+
+public sealed class BracketJobTests
+{
+    [Fact]
+    public async Task J11_a_bracket_passes_the_risk_check_and_is_sent_only_under_paper_consent()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account, entry) = (session.Host, session.Account, session.Entry);
+
+        var refused = await host.RunAsync(Invariant($"bracket {account} AIR buy 10 {entry} {entry - 3} {entry + 3} budget=10"));
+        Assert.Contains("Account nominal stop risk including working entries and earlier proposals would exceed its budget.", refused);
+        Assert.Contains("No order was sent.", refused);
+
+        var id = OrderSession.Id(await session.PrepareBracketAsync());
+        Assert.Contains("Confirm the paper session", await host.RunAsync($"bracket-send {id}"));
+        Assert.Contains("Armed interactive consent for " + account, await host.RunAsync($"arm {account}"));
+        Assert.Contains("SentAwaitingBroker", await session.SendBracketAsync(id));
+        await host.RunUntilAsync($"account {account}", text => text.Contains("1 open positions"));
+        Assert.Contains("Reconciled", await host.RunAsync($"bracket-reconcile {id}"));
+    }
+
+}
+
+public sealed class AmendmentJobTests
+{
+    [Fact]
+    public async Task J12_an_acknowledged_stop_amendment_is_sent_and_observed_and_a_repair_finds_nothing_to_do()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account, entry) = (session.Host, session.Account, session.Entry);
+        var id = await session.FilledBracketAsync();
+
+        Assert.Contains("Acknowledge the linked-order risk", await host.RunAsync(Invariant($"amend {id} stop stop={entry - 2.5m}")));
+        var amendment = OrderSession.Id(await host.RunAsync(Invariant($"amend {id} stop stop={entry - 2.5m} ack")));
+        Assert.Contains("SentAwaitingBroker", await host.RunAsync($"amend-send {amendment}"));
+        await host.RunUntilAsync($"account {account}", text => text.Contains("Orders: Ready"));
+        Assert.Contains("ObservedRequestedParameters", await host.RunAsync($"amend-reconcile {amendment}"));
+        Assert.Contains($"stp {entry - 2.5m:0.####} ref", await host.RunAsync("ledger"));
+        Assert.Contains("The exit quantities already match the open exposure.", await host.RunAsync($"repair {id} ack"));
+    }
+
+}
+
+public sealed class CloseJobTests
+{
+    [Fact]
+    public async Task J13_a_cancelled_target_and_the_scheduled_close_leave_the_account_flat()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account) = (session.Host, session.Account);
+        var id = await session.FilledBracketAsync();
+
+        Assert.Contains("Cancel and reconcile every owned order first.", await host.RunAsync($"liquidate {id} 10 ack"));
+        var cancellation = OrderSession.Id(await host.RunAsync($"cancel {id} target ack"));
+        Assert.Contains("SentAwaitingBroker", await host.RunAsync($"cancel-send {cancellation}"));
+        await host.RunUntilAsync($"account {account}", text => text.Contains("Orders: Ready"));
+        Assert.Contains("ConfirmedCancelled", await host.RunAsync($"cancel-reconcile {cancellation}"));
+
+        Assert.Contains("acknowledge cancellation and market-execution risk", await host.RunAsync($"close {id}"));
+        await host.RunAsync($"arm-mandate {account}");
+        var closed = await host.RunAsync($"close {id} ack");
+        Assert.Contains("LiquidationObserved", closed);
+        Assert.Contains("Closed: All owned orders are terminal and the fresh account position is flat.", closed);
+        Assert.Contains("0 open positions", await host.RunAsync("positions"));
+    }
+
+}
+
+public sealed class PortfolioJobTests
+{
+    [Fact]
+    public async Task J14_the_portfolio_of_a_reported_account_shows_its_values_positions_and_pnl()
+    {
+        await using var session = await OrderSession.StartAsync(selectAccount: false);
+        var (host, account) = (session.Host, session.Account);
+
+        Assert.Contains(account, await host.RunAsync("accounts"));
+        Assert.Contains("Select an account reported by IB.", await host.RunAsync("account DU0000001"));
+        Assert.Contains($"Portfolio {account}: Ready, 0 open positions.", await host.RunAsync($"account {account}"));
+        Assert.Contains("AvailableFunds = ", await host.RunAsync("values AvailableFunds"));
+        Assert.Contains("Account: daily", await host.RunUntilAsync("pnl", text => text.Contains("Account: daily")));
+    }
+
+}
+
+public sealed class LedgerJobTests
+{
+    [Fact]
+    public async Task J15_the_ledger_desk_dashboard_and_stop_risk_show_a_protected_bracket()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account) = (session.Host, session.Account);
+        var id = await session.FilledBracketAsync();
+
+        var ledger = await host.RunAsync("ledger");
+        var entryOrder = ledger.Split('\n').First(line => line.Contains("BUY 10 AIR LMT")).Trim().Split(' ')[1];
+        Assert.Contains($"ref {id}: Filled, executed 10", ledger);
+        Assert.Contains($"Bracket {id} Buy 10 AIR: Reconciled, protection StopCovered (open 10)", await host.RunAsync("orders"));
+        Assert.Contains($"Ticket: {account} Buy 10 AIR", await host.RunAsync($"ticket {entryOrder}"));
+        Assert.Contains("Select the root entry order", await host.RunAsync($"ticket {int.Parse(entryOrder, CultureInfo.InvariantCulture) + 2}"));
+        var dashboard = await host.RunAsync("account-dashboard");
+        Assert.Contains("complete snapshots", dashboard);
+        Assert.Contains("Opened 1 / 4", dashboard);
+        Assert.Matches(@"Stop risk \d+\.\d+ of 100 EUR\.", await host.RunAsync("stoprisk 100"));
+    }
+
+}
+
+/// <summary>A connected workstation with AIR's live quote and, unless asked not to, the paper account selected.</summary>
+internal sealed class OrderSession : IAsyncDisposable
+{
+    public required HostFixture Host { get; init; }
+    public required string Account { get; init; }
+    /// <summary>A buy limit a little above the ask, on the price grid, so that it fills at once.</summary>
+    public required decimal Entry { get; init; }
+
+    public static async Task<OrderSession> StartAsync(bool selectAccount = true)
+    {
+        var host = HostFixture.Start();
+        var workstation = host.Workstation;
+        await workstation.Workspace.ConnectAsync(workstation.SessionOptions);
+        var air = (await workstation.Workspace.SearchAsync("AIR"))[0];
+        await workstation.Workspace.SubscribeAsync(await workstation.Workspace.ResolveAsync(air));
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        decimal ask;
+        while ((ask = workstation.Workspace.GetRuntimeSnapshot().FirstOrDefault(state => state.Instrument.Symbol == "AIR")?.Quote?.Ask ?? 0) <= 0
+            && DateTime.UtcNow < deadline) await Task.Delay(100);
+        var account = workstation.BrokerClient.Snapshot.ManagedAccounts;
+        if (selectAccount) await host.RunAsync($"account {account}");
+        return new OrderSession { Host = host, Account = account, Entry = Math.Ceiling(ask / 0.05m) * 0.05m + 0.5m };
+    }
+
+    /// <summary>A bracket sent under consent, its entry filled and its three legs reconciled.</summary>
+    public async Task<string> FilledBracketAsync()
+    {
+        var id = OrderSession.Id(await PrepareBracketAsync());
+        await Host.RunAsync($"arm {Account}");
+        await SendBracketAsync(id);
+        await Host.RunUntilAsync($"account {Account}", text => text.Contains("1 open positions"));
+        Assert.Contains("Reconciled", await Host.RunAsync($"bracket-reconcile {id}"));
+        return id;
+    }
+
+    /// <summary>
+    /// The risk check needs a fresh live quote, which a heavily loaded machine may hold back for a
+    /// while: the checked steps run until they pass, and print the last refusal if they never do.
+    /// </summary>
+    public async Task<string> PrepareBracketAsync()
+    {
+        var prepared = await Host.RunUntilAsync(Invariant($"bracket {Account} AIR buy 10 {Entry} {Entry - 3} {Entry + 3}"),
+            text => text.StartsWith("Bracket IBO-", StringComparison.Ordinal));
+        Assert.True(prepared.StartsWith("Bracket IBO-", StringComparison.Ordinal), prepared);
+        return prepared;
+    }
+
+    public async Task<string> SendBracketAsync(string id)
+    {
+        var sent = await Host.RunUntilAsync($"bracket-send {id}", text => text.Contains("SentAwaitingBroker"));
+        Assert.True(sent.Contains("SentAwaitingBroker"), sent);
+        return sent;
+    }
+
+    public ValueTask DisposeAsync() => Host.DisposeAsync();
+
+    public static string Id(string printed) => printed.Split(' ')[1];
+}
