@@ -470,7 +470,9 @@ public sealed partial class OfficialBrokerSessionClient :
         Close = bar.Close,
         Wap = bar.Wap,
         Volume = bar.Volume,
-        TradeCount = bar.TradeCount
+        TradeCount = bar.TradeCount,
+        // Midpoint bars say so, as the index session markers read only midpoint bars.
+        Source = request.WhatToShow.Equals("MIDPOINT", StringComparison.OrdinalIgnoreCase) ? MarketTradeSource.Midpoint : MarketTradeSource.BrokerBars
     };
 
     private static DateTimeOffset ParseHistoricalBarTimestamp(

@@ -48,9 +48,12 @@ public sealed record SessionOccurrence(
     public WorkstationBackupReceipt? BackupResult { get; init; }
 }
 
-/// <summary>The stored session plan: its schema version and its tasks.</summary>
+/// <summary>
+/// The stored session plan: its schema version (1, the oldest the scheduler accepts, unless set)
+/// and its tasks.
+/// </summary>
 public sealed record SessionPlanDocument
 {
-    public int Version { get; init; }
+    public int Version { get; init; } = 1;
     public IReadOnlyList<SessionTaskDefinition> Tasks { get; init; } = [];
 }

@@ -50,6 +50,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore : IMarketDataArchi
             await connection.OpenAsync(token);
             // A single read-only transaction keeps every kind read from the same file consistent.
             using var transaction = connection.BeginTransaction(true);
+            if (await SqliteReplayJournal.IsBeingCreatedAsync(connection, transaction, token)) continue;
             await SqliteReplayJournal.RequireFormatAsync(connection, transaction, token);
             var blocks = new ReplayBlockStore(connection, transaction);
             foreach (var kind in kinds)

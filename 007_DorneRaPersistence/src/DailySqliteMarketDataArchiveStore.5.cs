@@ -106,6 +106,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
             // A deferred transaction gives the format check and all kind reads one consistent
             // snapshot of the file.
             using var transaction = connection.BeginTransaction(deferred: true);
+            if (await SqliteReplayJournal.IsBeingCreatedAsync(connection, transaction, token)) yield break;
             // Runs before any block is read so a file in an unexpected format fails instead of
             // being misread.
             await SqliteReplayJournal.RequireFormatAsync(connection, transaction, token);

@@ -366,6 +366,19 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         _ => $"{item.Kind}:{item.InstrumentKey}:{item.Sequence}"
     };
 
+    /// <summary>
+    /// A day file of the archive that the writer is still creating has no replay_blocks table yet
+    /// (its bar tables, then replay_info and replay_commits come first): a reader of the archive's
+    /// own folder finds nothing in it rather than an unsupported format.
+    /// </summary>
+    internal static async Task<bool> IsBeingCreatedAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='replay_blocks'";
+        return Convert.ToInt64(await command.ExecuteScalarAsync(token)) == 0;
+    }
+
     internal static async Task<bool> RequireFormatAsync(SqliteConnection connection, SqliteTransaction transaction, CancellationToken token)
     {
         await using var command = connection.CreateCommand();

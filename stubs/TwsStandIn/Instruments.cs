@@ -399,7 +399,7 @@ internal sealed class InstrumentTable
         {
             var spec = inst.Spec;
             if ((c.ConId > 0 && c.ConId != inst.ConId) || !Same(c.Symbol, spec.Symbol) || !Same(c.SecType, spec.SecType) || !Same(c.Currency, spec.Currency)
-                || !Same(c.PrimaryExch, spec.PrimaryExch) || !Same(c.TradingClass, spec.TradingClass) || !Same(c.LocalSymbol, inst.LocalSymbol)
+                || !Same(c.PrimaryExch, inst.TradeExchange) || !Same(c.TradingClass, spec.TradingClass) || !Same(c.LocalSymbol, inst.LocalSymbol)
                 || (!string.IsNullOrWhiteSpace(c.Multiplier) && Math.Abs(double.Parse(c.Multiplier, CultureInfo.InvariantCulture) - inst.Multiplier) > 1e-9)
                 || (!string.IsNullOrWhiteSpace(c.LastTradeDateOrContractMonth) && !inst.Expiry.StartsWith(c.LastTradeDateOrContractMonth.Trim(), StringComparison.Ordinal)))
                 continue;

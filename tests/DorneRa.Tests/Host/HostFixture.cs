@@ -10,13 +10,16 @@ namespace DorneRa.Tests.Host;
 public sealed class HostFixture : IAsyncDisposable
 {
     private readonly StringWriter _output = new();
+    // Background work (audio cues, the session scheduler) prints too: writes and reads share a lock.
+    private readonly TextWriter _synced;
 
     private HostFixture(string dataRoot, TwsStandInServer? tws, HostSettings settings)
     {
         DataRoot = dataRoot;
         Tws = tws;
-        Workstation = new Workstation(dataRoot, settings, _output);
-        Shell = new CommandShell(_output);
+        _synced = TextWriter.Synchronized(_output);
+        Workstation = new Workstation(dataRoot, settings, _synced);
+        Shell = new CommandShell(_synced);
         Workstation.RegisterCommands(Shell);
     }
 
@@ -38,12 +41,16 @@ public sealed class HostFixture : IAsyncDisposable
         return new HostFixture(dataRoot, tws, settings);
     }
 
+    /// <summary>Everything printed so far, by commands and by background work.</summary>
+    public string Printed { get { lock (_synced) return _output.ToString(); } }
+
     /// <summary>Runs one command line and returns what it printed.</summary>
     public async Task<string> RunAsync(string line)
     {
-        var start = _output.GetStringBuilder().Length;
+        int start;
+        lock (_synced) start = _output.GetStringBuilder().Length;
         await Shell.RunAsync(line);
-        return _output.GetStringBuilder().ToString(start, _output.GetStringBuilder().Length - start);
+        lock (_synced) return _output.GetStringBuilder().ToString(start, _output.GetStringBuilder().Length - start);
     }
 
     /// <summary>Runs a command until its output satisfies the condition or the time runs out.</summary>
