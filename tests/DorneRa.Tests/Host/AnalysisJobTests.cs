@@ -41,7 +41,10 @@ public sealed class AnalysisJobTests
         Assert.Matches(measured, scan);
         Assert.Contains("Breadth: 2 rows", scan);
         Assert.Matches(@"TTE \d{4}-\d\d-\d\d: previous close \d", await host.RunAsync("daily TTE"));
-        Assert.Matches(@"\d{4}-\d\d-\d\d\* last \d", await host.RunAsync("week TTE"));
+        var week = await host.RunAsync("week TTE");
+        Assert.Contains("TTE: five-day performance", week);
+        // The live row of today's session shows on weekdays only.
+        if (TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Europe/Paris")).DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)) Assert.Matches(@"\d{4}-\d\d-\d\d\* last \d", week);
         Assert.Contains("TTE: gap ", await host.RunAsync("gap TTE"));
         Assert.Contains("Comparison budget: 5000 EUR", await host.RunAsync("liquidity TTE 5000"));
         Assert.Contains("No instrument BNP in the workspace", await host.RunAsync("daily BNP"));
@@ -85,7 +88,7 @@ public sealed class AnalysisJobTests
         var text = await host.RunUntilAsync($"opportunities {fce.StableKey} {ym.StableKey}", output => output.Contains("TTE"));
         Assert.Contains("connected)", text);
         Assert.Contains($"Futures {fce.DisplaySymbol} / {ym.DisplaySymbol}", text);
-        Assert.Matches(@"TTE\s+\w+ \w+ session Open", text);
+        Assert.Matches(@"TTE\s+\w+ \w+ session \w+ strength", text);
         Assert.Contains("No instrument NOPE", await host.RunAsync("opportunities NOPE YM"));
     }
 
@@ -95,7 +98,9 @@ public sealed class AnalysisJobTests
         await using var host = HostFixture.Start();
         var tte = await SubscribeAsync(host, "TTE");
         var cac = await SubscribeAsync(host, "CAC40", "IND");
-        var end = DateTimeOffset.UtcNow.AddMinutes(-1);
+        // Yesterday noon (UTC): the archive's day and the Paris market day agree, and no live bar
+        // joins the backfilled ones.
+        var end = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-1).AddHours(12), TimeSpan.Zero);
         // Midpoint bars fill every five seconds, so each minute has the bar at second 55 it needs.
         await BackfillAsync(host, tte, end, "MIDPOINT");
         await BackfillAsync(host, cac, end, "MIDPOINT");
@@ -104,12 +109,12 @@ public sealed class AnalysisJobTests
         var csv = Path.Combine(host.DataRoot, "base100.csv");
 
         var text = await host.RunAsync($"base100 {tte.StableKey} {cac.StableKey} date={anchor:yyyy-MM-dd} anchor={anchor:HH:mm}:55 csv={csv}");
-        var points = int.Parse(System.Text.RegularExpressions.Regex.Match(text, @"(\d+) common minute").Groups[1].Value, CultureInfo.InvariantCulture);
-        Assert.InRange(points, 2, 6);
-        Assert.Matches(@"source 100 benchmark 100 trend 0", text);
+        // 11:57:55, 11:58:55 and 11:59:55 UTC, the first being the anchor itself.
+        Assert.Contains("3 common minute(s)", text);
+        Assert.Matches(@"\d\d:57:55 source 100 benchmark 100 trend 0", text);
         var rows = File.ReadAllLines(csv);
         Assert.StartsWith("Method,CapturedAtUtc,SourceKey", rows[0]);
-        Assert.Equal(points + 1, rows.Length);
+        Assert.Equal(4, rows.Length);
         Assert.Contains("Missing Base100 anchor", await host.RunAsync($"base100 {tte.StableKey} {cac.StableKey} anchor=03:00:55"));
     }
 }
