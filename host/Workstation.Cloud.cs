@@ -82,10 +82,10 @@ public sealed partial class Workstation
             ReadLoadedSessionBars = Workspace.TryReadLoadedSessionBars,
         };
         marketSync.StatusChanged += status => _marketSyncStatus = status;
-        var profileStore = new SqliteStrategyProfileStore(Path.Combine(DataRoot, SqliteStrategyProfileStore.FileName));
-        var planStore = new SqliteSessionPlanStore(Path.Combine(DataRoot, "session-desk.sqlite"));
+        var profileStore = StrategyProfiles;
+        var planStore = SessionDesk;
         ICloudSettingsClient Document(CloudSettingsResource resource) => new CommercialSettingsApiClient(http, options, credentials, false, resource);
-        var trades = new TradeJournalSync(http, origin, credentials, new SqliteTradingStore(Path.Combine(DataRoot, "trading.sqlite")),
+        var trades = new TradeJournalSync(http, origin, credentials, TradingJournal,
             Path.Combine(folder, "trade-sync.json"));
         var cloud = new CloudServices(
             market,
@@ -109,6 +109,7 @@ public sealed partial class Workstation
         _owned.Add(trades);
         // Session bars are read through the market cloud's shared local history from now on.
         Workspace.SessionBarCache = marketSync;
+        SessionDeskCloud = cloud.Desk;
         return _cloud = cloud;
     }
 

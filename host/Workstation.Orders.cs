@@ -54,6 +54,8 @@ public sealed partial class Workstation
             return new SessionActionResult("Scheduled close completed: the bracket's owned orders are terminal and its position is flat.");
         };
         AccountDashboard = new AccountDashboardService(clock: Time);
+        ObservationRiskContext = OrderContext;
+        TradeCueLedger = LedgerSnapshot;
         _tradingPump = PumpTradingAsync(_tradingLifetime.Token);
         _owned.Add(new OrderAreaShutdown(this));
     }

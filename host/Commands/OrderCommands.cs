@@ -213,9 +213,6 @@ public sealed partial class Workstation
 
     private static decimal Number(string[] args, int index) => decimal.Parse(Arg(args, index), CultureInfo.InvariantCulture);
 
-    private static string? Option(string[] args, string name) =>
-        args.FirstOrDefault(item => item.StartsWith(name + "=", StringComparison.OrdinalIgnoreCase))?[(name.Length + 1)..];
-
     private static decimal? OptionNumber(string[] args, string name) =>
         Option(args, name) is { } text ? decimal.Parse(text, CultureInfo.InvariantCulture) : null;
 
