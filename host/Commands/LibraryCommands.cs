@@ -11,7 +11,7 @@ namespace DorneRa.Host.Commands;
 internal sealed class LibraryCommands(Workstation workstation)
 {
     private TextWriter Output => workstation.Output;
-    private readonly SqliteSessionPlanStore _presets = new(Path.Combine(workstation.DataRoot, "session-desk.sqlite"));
+    private readonly SqliteSessionPlanStore _presets = workstation.SessionDesk;
 
     public void Register(CommandShell shell)
     {

@@ -207,8 +207,7 @@ public sealed class StrategyAudioPlanJobTests
         Assert.Contains("Completed. Preset Morning applied: 1 instrument(s).", await host.RunAsync("plan run morning"));
         await host.RunAsync($"plan add exit CloseBracket 17:25 key={tte.StableKey} intent=i-1 account=DU123 ack");
         var close = await host.RunAsync("plan run exit");
-        Assert.Contains("the scheduled close is unavailable", close);
-        Assert.Contains("Failed. The scheduled close is unavailable.", close);
+        Assert.Contains("Failed. Select an account reported by IB.", close);
         Assert.Contains("Removed exit.", await host.RunAsync("plan remove exit"));
         Assert.DoesNotContain("exit:", await host.RunAsync("plan list"));
     }
