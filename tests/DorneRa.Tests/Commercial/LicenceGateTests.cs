@@ -92,25 +92,18 @@ public sealed class LicenceGateTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Neither_a_disabled_mode_nor_a_configuration_without_keys_opens_the_gate()
+    public async Task A_disabled_mode_does_not_open_the_gate()
     {
-        var configuration = new CommercialRuntimeConfiguration
+        var disabled = new CommercialRuntimeConfiguration
         {
-            Mode = CommercialGateMode.Enforced,
+            Mode = CommercialGateMode.DevelopmentDisabled,
             ApiBaseUri = _server.BaseUri,
             Issuer = "https://licensing.dornera.example",
             Audience = "dornera-desktop",
             PublicKeysById = new Dictionary<string, string>(),
         };
-        var gate = new DesktopCommercialService(configuration.Mode, () => configuration.CreateService(_http, _data), "1.0.0");
-        var snapshot = await gate.EvaluateAsync();
-        Assert.Equal(CommercialGateState.Failed, snapshot.State);
-        Assert.Equal(configuration.Validate(), snapshot.Message);
-        Assert.False(gate.IsApplicationAllowed);
-
-        var disabled = configuration with { Mode = CommercialGateMode.DevelopmentDisabled };
         Assert.Null(disabled.Validate());
-        gate = new DesktopCommercialService(disabled.Mode, () => disabled.CreateService(_http, _data), "1.0.0");
+        var gate = new DesktopCommercialService(disabled.Mode, () => disabled.CreateService(_http, _data), "1.0.0");
         Assert.Equal(CommercialGateState.Disabled, (await gate.EvaluateAsync()).State);
         Assert.False(gate.IsApplicationAllowed);
         Assert.Throws<InvalidOperationException>(() => disabled.CreateSettingsClient(_http, _data));

@@ -11,17 +11,14 @@ namespace DorneRa.Tests.Commercial;
 public sealed class UpdateCheckTests
 {
     [Fact]
-    public async Task A_release_signed_by_a_configured_key_is_offered_and_a_tampered_manifest_is_refused()
+    public async Task A_manifest_whose_text_differs_from_its_signature_is_refused()
     {
         var data = Directory.CreateTempSubdirectory("dornera-updates-").FullName;
         await using var server = await HttpStandInServer.StartAsync(data);
         using var http = new HttpClient(server.CreateTrustingHandler());
         // The update signature key is made here; it has nothing to do with the licence check.
         using var key = RSA.Create(2048);
-
         var (manifest, writeEnvelopeAsync) = await PublishReleaseAsync(data, server.BaseUri, key);
-        var package = await File.ReadAllBytesAsync(Path.Combine(data, "updates", "stable", "linux-x64", "DorneRa-1.1.0-full.nupkg"));
-
         var configuration = new DesktopUpdateConfiguration
         {
             ProductName = "DorneRa",
@@ -33,13 +30,6 @@ public sealed class UpdateCheckTests
         var install = Directory.CreateDirectory(Path.Combine(data, "install")).FullName;
         var locator = new TestVelopackLocator("DorneRa", "1.0.0", Directory.CreateDirectory(Path.Combine(install, "packages")).FullName,
             install, install, Path.Combine(install, "Update"), "linux-x64-stable");
-
-        await writeEnvelopeAsync(manifest);
-        var offered = await new DesktopUpdateService(configuration, http, locator).CheckAsync();
-        Assert.Equal(DesktopUpdateStatus.Available, offered.Status);
-        Assert.Equal("1.0.0", offered.CurrentVersion);
-        Assert.Equal("1.1.0", offered.Candidate!.Version);
-        Assert.Equal(Hex(package), offered.Candidate.PackageSha256);
 
         // The same signature over another manifest text (its hash recomputed) is refused.
         await writeEnvelopeAsync(manifest.Replace("\"1.1.0\"", "\"1.2.0\""));

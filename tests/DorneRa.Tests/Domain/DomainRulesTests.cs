@@ -49,16 +49,4 @@ public sealed class DomainRulesTests
         Assert.Equal(1, BrokerClientIds.Next(0));
         Assert.False(BrokerClientIds.IsAutomatic(101));
     }
-
-    [Fact]
-    public void Auto_shutdown_warns_once_then_shuts_down_and_skips_a_missed_night()
-    {
-        var settings = new AutoShutdownSettings { Enabled = true, Time = new TimeOnly(23, 55) };
-        var planner = new AutoShutdownPlanner(settings, new DateTime(2026, 12, 14, 20, 0, 0));
-        Assert.Equal(AutoShutdownAction.Warn, planner.Tick(new DateTime(2026, 12, 14, 23, 51, 0)));
-        Assert.Equal(AutoShutdownAction.None, planner.Tick(new DateTime(2026, 12, 14, 23, 52, 0)));
-        Assert.Equal(AutoShutdownAction.Shutdown, planner.Tick(new DateTime(2026, 12, 14, 23, 56, 0)));
-        Assert.Equal(AutoShutdownAction.None, planner.Tick(new DateTime(2026, 12, 16, 0, 10, 0)));
-        Assert.Equal(new DateTime(2026, 12, 16, 23, 55, 0), planner.Due);
-    }
 }

@@ -182,7 +182,9 @@ public sealed class RecoveryAndDiagnosticsJobTests
         Assert.Contains("No security definition", await host.RunAsync("diagnostics 200"));
         Assert.Contains("instrument-context IB:1003", await host.RunAsync("diagnostics 200"));
         Assert.DoesNotContain("failed", await host.RunAsync("operations"));
-        await host.RunUntilAsync("capture", output => Regex.IsMatch(output, @"normalized-market: .* in [1-9]"));
+        var capture = await host.RunUntilAsync("capture", output => Regex.IsMatch(output, @"normalized-market: .* in [1-9]"));
+        Assert.Matches(@"official-market-callbacks: queued \d+ \(high \d+\), in [1-9]\d* out [1-9]", capture);
+        Assert.Matches(@"normalized-market: queued \d+ \(high \d+\), in [1-9]\d* out [1-9]", capture);
         Assert.Matches(@"logs[/\\]trace[/\\]\d{4}-\d\d-\d\d\.sqlite [1-9]\d* bytes", await host.RunAsync("trace"));
     }
 }

@@ -143,6 +143,15 @@ public sealed class CloudJobTests : IAsyncLifetime
             JsonSerializer.SerializeToElement(preset, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }), 0);
 
         Assert.Contains("Morning desk (morning.desk): 1 instruments", await host.RunAsync("cloud-presets"));
+        var settings = Path.Combine(host.DataRoot, "momentum.json");
+        await File.WriteAllTextAsync(settings, JsonSerializer.Serialize(new StrategyProfileSettings("Momentum", new BacktestConfiguration
+        {
+            Strategy = BacktestStrategy.AutoTrade, ExecutionModel = BacktestExecutionModel.NextQuoteSizeV1,
+            AutoTrade = new AutoTradeConfiguration { EnabledInstrumentKeys = ["IB:1001"] }
+        }, new TradingRiskPolicy())));
+        Assert.Contains("Saved Momentum", await host.RunAsync($"strategy save Momentum {settings}"));
+        Assert.Contains("1 strategy profiles in step with the cloud.", await host.RunAsync("cloud-profiles"));
+        Assert.Equal("Momentum", Assert.Single((await new StrategyProfilesApiClient(_http, options, other).ListAsync())!).Name);
         Assert.Contains("Gateway: 127.0.0.1:4002 client 7", await host.RunAsync("cloud-connections add Gateway 127.0.0.1 4002 7"));
         Assert.StartsWith("Connection: 127.0.0.1:7496 client ", await host.RunAsync("cloud-connection publish"));
         Assert.Equal($"Session plan executor: {Environment.MachineName} (this computer).", (await host.RunAsync("cloud-desk designate")).TrimEnd());

@@ -45,6 +45,7 @@ public sealed class AmendmentJobTests
         await host.RunUntilAsync($"account {account}", text => text.Contains("Orders: Ready"));
         Assert.Contains("ObservedRequestedParameters", await host.RunAsync($"amend-reconcile {amendment}"));
         Assert.Contains($"stp {entry - 2.5m:0.####} ref", await host.RunAsync("ledger"));
+        Assert.Contains($"Bracket {id} Buy 10 AIR: Reconciled, protection StopCovered (open 10)", await host.RunAsync("orders"));
         Assert.Contains("The exit quantities already match the open exposure.", await host.RunAsync($"repair {id} ack"));
     }
 

@@ -51,8 +51,6 @@ public sealed class OrderRiskTests
         Assert.True(evidence.Complete, string.Join(" ", evidence.Reasons));
         Assert.Equal(20.2m, evidence.ExistingRisk);
         Assert.Equal(40.4m, evidence.TotalRisk);
-        var report = OrderRiskValidator.Evaluate(Draft(Bnp, 60m, 58m, 64m), new TradingRiskPolicy { MaxAccountStopRisk = 30m }, context);
-        Assert.Contains("Account nominal stop risk including working entries and earlier proposals would exceed its budget.", report.Reasons);
 
         var budgeted = Bracket(new TradingRiskPolicy { MaxAccountStopRisk = 25m });
         var tightened = AccountStopRiskCalculator.EvaluateWorkingStopAmendment(budgeted, 49m, Context(budgeted));

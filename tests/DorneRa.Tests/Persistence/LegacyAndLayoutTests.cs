@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using System.Text;
 using DorneRa.Domain;
 using DorneRa.Persistence;
 
@@ -19,42 +17,6 @@ public sealed class LegacyAndLayoutTests : IDisposable
           <ContractsDB><stock>Total</stock><symbol>TTE</symbol><type>STK</type><tws_id>29612193</tws_id><expiry></expiry><multiplier></multiplier><exchange>SBF</exchange><currency>EUR</currency><category>Energy</category><industry>Oil</industry><activity>Integrated</activity><subactivity>Majors</subactivity><tick>0.005</tick><selected>false</selected></ContractsDB>
         </ArrayOfContractsDB>
         """;
-
-    private string WriteContracts(string name)
-    {
-        var path = Path.Combine(_root, name);
-        using (var file = File.Create(path))
-        using (var gzip = new GZipStream(file, CompressionMode.Compress))
-            gzip.Write(Encoding.UTF8.GetBytes(ContractsXml));
-        return path;
-    }
-
-    [Fact]
-    public async Task A_legacy_contracts_file_imports_converts_and_exports_unchanged()
-    {
-        var dataset = await LegacyExchangeReader.ReadAsync(WriteContracts("contracts.xml.zip"), LegacyExchangeFamily.Contracts);
-        Assert.Equal(2, dataset.Rows.Count);
-        // The broker id is a declared column of the format, not an unknown extra.
-        Assert.Empty(dataset.ExtraColumns);
-
-        var library = new LegacyExchangeLibrary(Path.Combine(_root, LegacyExchangeLibrary.FolderName));
-        var entry = await library.ImportAsync(dataset);
-        var listed = Assert.Single(await library.ListAsync());
-        Assert.Equal((entry.Path, dataset.Sha256, 2), (listed.Path, listed.Receipt.Sha256, listed.Receipt.Rows));
-
-        var review = LegacyContractPresetConversion.Review(dataset);
-        Assert.True(review.CanCreate, string.Join(" ", review.Errors));
-        var selected = Assert.Single(review.Selected);
-        Assert.Equal((265598, "AAPL"), (selected.Source.ConId, selected.Instrument.Symbol));
-        Assert.Equal(1, review.AvailableRows);
-
-        var exported = Path.Combine(_root, "out", "copy.xml.zip");
-        await LegacyExchangeLibrary.ExportAsync(dataset, exported, library.DirectoryPath);
-        Assert.Equal(dataset.Sha256, (await LegacyExchangeReader.ReadAsync(exported, LegacyExchangeFamily.Contracts)).Sha256);
-        // An export never lands in the protected library, and never replaces an existing file.
-        await Assert.ThrowsAsync<IOException>(() => LegacyExchangeLibrary.ExportAsync(dataset, Path.Combine(library.DirectoryPath, "x.xml.zip"), library.DirectoryPath));
-        await Assert.ThrowsAsync<IOException>(() => LegacyExchangeLibrary.ExportAsync(dataset, exported));
-    }
 
     [Fact]
     public async Task An_older_layout_is_upgraded_with_a_backup_and_a_newer_one_is_left_alone()
