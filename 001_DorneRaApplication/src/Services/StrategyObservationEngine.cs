@@ -49,9 +49,9 @@ public sealed class StrategyObservationEngine
             signals.TargetPoints <= 0 || signals.EntryTimeout <= TimeSpan.Zero ||
             signals.EntryTimeout > TimeSpan.FromDays(1) || signals.MaxQuoteAge <= TimeSpan.Zero)
             throw new ArgumentException("Invalid observation account, connection, strategy or bracket configuration.");
-        // The private runtime publishes no updates; market state comes only from the replayed
+        // Snapshots and live market data are off, so market state comes only from the replayed
         // events.
-        _runtime = new InstrumentRuntimeCoordinator(_clock, publishUpdates: false);
+        _runtime = new InstrumentRuntimeCoordinator(_clock, accountSnapshotsEnabled: false, marketDataEnabled: false);
         if (signals.Strategy == BacktestStrategy.FutureTrendFollowing)
             _ftf = new(signals.SourceKey, signals.BenchmarkKey, signals.TradingTimeZoneId, signals.TradingStart, signals.TradingEnd, benchmarkIndex);
         else
