@@ -191,9 +191,11 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
 
     /// <summary>
     /// Publishes instrument context to replay observers and to the archive, when one is configured.
-    /// History is only included when requested and the instrument exists in runtime.
+    /// History is only included when requested and the instrument exists in runtime. Every call
+    /// writes the context, so a forced write (a caller republishing what it just changed) needs no
+    /// branch of its own.
     /// </summary>
-    public async Task RecordRuntimeContextAsync(ResolvedInstrument instrument, bool includeHistory = false, CancellationToken cancellationToken = default, bool isPresent = true)
+    public async Task RecordRuntimeContextAsync(ResolvedInstrument instrument, bool includeHistory = false, CancellationToken cancellationToken = default, bool isPresent = true, bool force = false, bool forceDailyBenchmarkReload = false)
     {
         var runtime = _runtimeCoordinator.GetState(instrument.StableKey);
         MarketObserver?.Invoke(new ReplayEvent
@@ -238,5 +240,17 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
 
         // This is called even when no archive is configured and no runtime state exists.
         await RecordInstrumentResolvedAsync(instrument, false, cancellationToken, isPresent);
+
+        if (forceDailyBenchmarkReload && runtime is not null)
+        {
+            // The daily bars of the instrument and of its daily benchmark are queued again; the
+            // historical-repair pump loads them while connected. As for a range-only backfill, a
+            // broker previous close is kept.
+            foreach (var key in new[] { instrument.StableKey, runtime.Preferences.DailyBenchmarkInstrumentKey })
+                if (key is not null && _runtimeCoordinator.GetState(key) is { } daily)
+                    _runtimeCoordinator.DailyBarBackfillQueue.TryEnqueue(DailyBarBackfillRequest.Create(key, DateTimeOffset.UtcNow,
+                        MarketSessionResolver.ResolveTimeZone(daily.Instrument.TimeZoneId)?.Id, _runtimeCoordinator.Base100AnchorBackfillQueue.Options)
+                        with { PreserveObservedPreviousClose = daily.Quote?.PreviousClose is > 0 });
+        }
     }
 }

@@ -117,8 +117,13 @@ public sealed class InstrumentRuntimeCoordinator
         }
     }
 
+    /// <summary>
+    /// enforcePrestreamLimit is false where the call is no new subscription (a refreshed contract
+    /// keeps its flag); this runtime sets no limit on instruments before their stream, so the flag
+    /// changes nothing here.
+    /// </summary>
     public void EnsureInstrument(ResolvedInstrument instrument, QuotePreferences preferences, bool subscribed,
-        bool isSystemInstrument = false)
+        bool isSystemInstrument = false, bool enforcePrestreamLimit = true)
     {
         lock (_stateGate)
         {

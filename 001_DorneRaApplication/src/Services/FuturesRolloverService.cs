@@ -186,7 +186,9 @@ public sealed class FuturesRolloverService(
         var state = _runtime.GetState(instrument.StableKey);
         if (state is not null)
         {
-            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken);
+            // Forces a daily benchmark reload so the runtime does not keep data for the previous
+            // benchmark key.
+            await _broker.RecordRuntimeContextAsync(state.Instrument, cancellationToken: cancellationToken, forceDailyBenchmarkReload: true);
         }
 
         if (selfReference)

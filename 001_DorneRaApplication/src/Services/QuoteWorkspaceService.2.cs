@@ -178,7 +178,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         var updatedState = _runtime.GetState(preferences.InstrumentKey);
         if (updatedState is not null)
         {
-            await _broker.RecordRuntimeContextAsync(updatedState.Instrument, false, cancellationToken);
+            await _broker.RecordRuntimeContextAsync(updatedState.Instrument, false, cancellationToken, force: true);
         }
         if (prior.Feeds.ExtendedSessionEnabled != preferences.Feeds.ExtendedSessionEnabled
             || prior.Feeds.TransactionPrecisionEnabled != preferences.Feeds.TransactionPrecisionEnabled)
@@ -358,7 +358,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         var first = _runtime.Snapshot().FirstOrDefault();
         if (first is not null)
         {
-            await _broker.RecordRuntimeContextAsync(first.Instrument, false, cancellationToken);
+            await _broker.RecordRuntimeContextAsync(first.Instrument, false, cancellationToken, force: true);
         }
         await _diagnostics.RecordAsync(new IBrokerDiagnosticsEvent
         {
@@ -432,7 +432,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         _runtime.MarkAllUnsubscribed("Disconnected.");
         foreach (var state in _runtime.Snapshot())
         {
-            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken);
+            await _broker.RecordRuntimeContextAsync(state.Instrument, false, cancellationToken, force: true);
         }
     }
 
@@ -558,7 +558,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                     _runtime.EnsureInstrument(
                         instrument,
                         preferences,
-                        wasSubscribed);
+                        wasSubscribed,
+                        enforcePrestreamLimit: false);
                 }
                 // Quotes being outside hours unsubscribes the instrument, and quotes coming back
                 // into hours subscribes it. Otherwise a subscribed instrument's feeds change only
