@@ -126,7 +126,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         // stamped with the confirming trade time.
         var corrected = (latest ?? new DailyBarSnapshot { InstrumentKey = instrument.StableKey, Date = date.Value, TimestampUtc = evidence.TradeTimestampUtc }) with { Close = evidence.Price, CloseEvidence = evidence };
         _runtimeCoordinator.ApplyDailyBar(corrected, false, false);
-        ObserveDailyBars(new[] { corrected }, false);
+        ObserveDailyBars(new SingleItemList<DailyBarSnapshot>(corrected), false);
         await ArchiveMarketDataAsync(() => _marketDataArchive!.AppendDailyBarAsync(corrected, token), instrument.StableKey, "previous-close-confirmation", token);
         // The stored close is replaced even when it equals the broker close; the outcome only
         // labels whether the reference changed.
