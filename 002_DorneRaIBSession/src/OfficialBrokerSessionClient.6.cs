@@ -180,6 +180,20 @@ public sealed partial class OfficialBrokerSessionClient :
                     // Each failed attempt drops the transport with no token, so a half-open
                     // session cannot survive into the next attempt.
                     await _transport.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
+                    // Recording-backlog failures are final rather than transient. The state goes
+                    // to Faulted and the exception is rethrown, which ends the loop.
+                    // QueueReconnectLoop refuses to restart while the state is Faulted.
+                    if (exception is MarketCapturePollutionException or OfflineMarketQueueFullException)
+                    {
+                        UpdateSnapshot(current => current with
+                        {
+                            State = BrokerConnectionState.Faulted,
+                            StatusMessage = "Automatic reconnect stopped: market recording could not be drained: " +
+                                exception.Message
+                        });
+                        throw;
+                    }
+
                     UpdateSnapshot(current => current with
                     {
                         State = BrokerConnectionState.Reconnecting,
