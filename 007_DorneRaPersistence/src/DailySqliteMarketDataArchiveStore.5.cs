@@ -34,6 +34,82 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
         }
     }
 
+    /// <summary>
+    /// Every <c>.sqlite</c> in <paramref name="directory"/>; when present, require a complete v1+
+    /// format marker or fail — never pass through raw <c>blocks.jsonl</c>.
+    /// </summary>
+    public async IAsyncEnumerable<TradePrint> ReadTradeFilesAsync(
+        string directory,
+        DateTimeOffset fromUtc,
+        DateTimeOffset toUtc,
+        [EnumeratorCancellation] CancellationToken token = default)
+    {
+        if (!Directory.Exists(directory))
+            yield break;
+
+        // Sorted by path so files are read in a stable order.
+        foreach (var file in Directory.EnumerateFiles(directory, "*.sqlite").OrderBy(path => path))
+        {
+            await foreach (var entry in ReadTakerSessionFileAsync(
+                file,
+                TradeKinds,
+                instrumentKey: null,
+                fromUtc,
+                toUtc,
+                takerSession: true,
+                ReplayJournal.DefaultFormat + 1,
+                token).ConfigureAwait(false))
+            {
+                if (entry.Trade is not null)
+                    yield return entry.Trade;
+            }
+        }
+    }
+
+    /// <summary>
+    /// One recording file, read whole: a file without its format row, or of a format below
+    /// minimumFormat, fails. Context rows are kept only for a taker session.
+    /// </summary>
+    private static async IAsyncEnumerable<ReplayEvent> ReadTakerSessionFileAsync(
+        string path,
+        IEnumerable<ReplayEventKind> kinds,
+        string? instrumentKey,
+        DateTimeOffset fromUtc,
+        DateTimeOffset toUtc,
+        bool takerSession,
+        int minimumFormat,
+        [EnumeratorCancellation] CancellationToken token = default)
+    {
+        // The only format read is ReplayBlockStore.FormatVersion, which RequireFormatAsync checks.
+        if (ReplayBlockStore.FormatVersion < minimumFormat)
+            throw new InvalidDataException("Unsupported market recording format.");
+        var entries = new List<ReplayEvent>();
+        await using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = path,
+            Mode = SqliteOpenMode.ReadOnly,
+            Pooling = false,
+        }.ToString()))
+        {
+            await connection.OpenAsync(token);
+            using var transaction = connection.BeginTransaction(deferred: true);
+            await SqliteReplayJournal.RequireFormatAsync(connection, transaction, token);
+            var store = new ReplayBlockStore(connection, transaction);
+            foreach (var kind in kinds)
+                await foreach (var entry in store.ReadKindAsync(kind, instrumentKey, fromUtc, toUtc, token))
+                {
+                    // Blocks overlap the range; each entry's own market time is checked again.
+                    var time = new DateTimeOffset(ReplayBlockStore.MarketTime(entry), TimeSpan.Zero);
+                    if ((takerSession || !entry.IsContext) && time >= fromUtc && time <= toUtc)
+                        entries.Add(entry);
+                }
+        }
+
+        // Entries are yielded after the file is closed, in recorded order.
+        foreach (var entry in entries.OrderBy(entry => entry.Sequence))
+            yield return entry;
+    }
+
     // Committed-delivery reads: one code path with the journal store, scoped to this daily
     // store's day/instrument/range with fixed kinds. ICommittedMarketSource itself only streams
     // (SubscribeCommittedAsync); named differently from the daily-semantics methods above to keep

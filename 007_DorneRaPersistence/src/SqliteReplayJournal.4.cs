@@ -81,7 +81,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 .Where(entry => entry.Event.Kind != ReplayEventKind.Instrument)
                 .Select(entry => RecoveryEventKey(entry.Event))
                 .ToHashSet(StringComparer.Ordinal);
-            // Only book, trade, session and vendor events for this instrument are merged. Other
+            // Only quote, depth, trade and bar events for this instrument are merged. Other
             // kinds in the input are ignored, and they count as neither appended nor skipped.
             var candidateEvents = events
                 .Where(item => string.Equals(item.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase))
