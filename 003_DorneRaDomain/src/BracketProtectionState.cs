@@ -22,15 +22,7 @@ public enum BracketProtectionState
     Indeterminate,
     AccountReview,
     Conflict,
-    Open,
     PartiallyConfirmed,
-    Protected,
-    ValidProtection,
-    FilledUnprotected,
-    Cancelled,
-    Completed,
-    NoExposure,
-    Unreconciled,
 }
 
 /// <summary>
