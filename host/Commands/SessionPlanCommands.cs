@@ -181,6 +181,11 @@ public sealed partial class Workstation
             case SessionTaskAction.Unsubscribe:
                 await Workspace.UnsubscribeAsync(rule.InstrumentKey, token);
                 return new($"{rule.InstrumentKey} unsubscribed.");
+            case SessionTaskAction.RefreshDaily:
+                // The daily history reload of a rollover: the instrument's and its daily benchmark's daily bars.
+                var daily = StateOf(rule.InstrumentKey) ?? throw new InvalidOperationException($"{rule.InstrumentKey} is not in the workspace.");
+                await Broker.RecordRuntimeContextAsync(daily.Instrument, cancellationToken: token, forceDailyBenchmarkReload: true);
+                return new($"Daily history of {daily.Instrument.DisplaySymbol} queued for reload.");
             default:
                 throw new InvalidOperationException($"The action {rule.Action} has no job in this start.");
         }
