@@ -68,14 +68,17 @@ internal sealed class RecordingCommands(Workstation workstation)
             if (archive.MarketDates.Count > 0) Output.WriteLine("Market dates: " + string.Join(", ", archive.MarketDates.Select(day => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
             Output.WriteLine(archive.QualityMessage);
         });
-        Add(shell, Output, 1, "recording-read REC [COUNT] [INSTRUMENT]: the first COUNT events (20) in replay order", async args =>
+        Add(shell, Output, 1, "recording-read REC [COUNT] [INSTRUMENT]: the first COUNT events (20) in replay order, of the instrument named by key or symbol", async args =>
         {
             var count = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 20;
             var archive = await _archive.InspectAsync(Recording(args[0]));
             var shown = 0;
+            // A symbol names the keys whose definitions in the recording carry it; definitions replay first.
+            var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { args.Length > 2 ? args[2] : "" };
             await foreach (var item in _archive.ReadAsync(archive))
             {
-                if (args.Length > 2 && !item.InstrumentKey.Equals(args[2], StringComparison.OrdinalIgnoreCase)) continue;
+                if (args.Length > 2 && item.Definition?.Instrument.DisplaySymbol.Equals(args[2], StringComparison.OrdinalIgnoreCase) == true) keys.Add(item.Definition.Instrument.StableKey);
+                if (args.Length > 2 && !keys.Contains(item.InstrumentKey)) continue;
                 Output.WriteLine($"{item.Sequence,8} {item.AvailableAtUtc:HH:mm:ss.fff} {item.Kind,-14} {item.InstrumentKey,-14} {Describe(item)}");
                 if (++shown == count) break;
             }
@@ -133,9 +136,9 @@ internal sealed class RecordingCommands(Workstation workstation)
         Add(shell, Output, 1, "recording-copy-check DIR: verify a recording copy set against its manifest", async args =>
             PrintCopy(await new RecordingCopyStore().InspectAsync(args[0])));
 
-        Add(shell, Output, 2, "equity ACCOUNT CONNECTION [JOURNAL...]: NetLiquidation curve and drawdown from the portfolio journal (default portfolio.sqlite and trading.sqlite)", async args =>
+        Add(shell, Output, 2, "equity ACCOUNT CONNECTION [JOURNAL...]: NetLiquidation curve and drawdown from the portfolio journal (default portfolio.sqlite and trading.sqlite); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
             PrintEquity(await EquityAsync(args[0], args[1], args[2..])));
-        Add(shell, Output, 3, "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv)", async args =>
+        Add(shell, Output, 3, "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
         {
             var report = await EquityAsync(args[1], args[2], args[3..]);
             if (args[0].EndsWith(".csv", StringComparison.OrdinalIgnoreCase))

@@ -55,7 +55,7 @@ public sealed class RecordedPortfolioCoordinator
         var stateKey = (source, entry.Account, connection);
         // Entries for a generation other than the one held for this connection are ignored.
         if (_states.TryGetValue(stateKey, out var current) && current.Generation == entry.Generation)
-            _states[stateKey] = entry.Kind is PortfolioEventKind.SubscriptionStarted
+            _states[stateKey] = entry.Kind is PortfolioEventKind.SubscriptionStarted or PortfolioEventKind.Reconciliation
                 or PortfolioEventKind.ConnectionRestored or PortfolioEventKind.SubscriptionFailed
                 ? current with { Message = entry.Message }
                 : PortfolioProjection.Apply(current, entry);

@@ -169,6 +169,24 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
+    public async Task J26_equity_reads_the_portfolio_journal_of_two_account_snapshots_with_their_reconciliation()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        var session = host.Workstation.BrokerClient.Snapshot;
+        await host.RunAsync($"account {session.ManagedAccounts}");
+        await host.RunAsync($"account {session.ManagedAccounts}");
+        static int Count(string text, string kind) => text.Split('\n').Count(line => line.Contains(kind));
+
+        // The second snapshot is reconciled against the first, and the broker's P&L follows each.
+        var journal = await host.RunUntilAsync($"recording-read {host.DataRoot}/portfolio.sqlite 1000", text => Count(text, " BrokerPnl ") >= 2);
+        Assert.Equal(1, Count(journal, " Reconciliation "));
+        var equity = await host.RunAsync($"equity {session.ManagedAccounts} {session.Host}:{session.Port}/client:{session.ClientId}");
+        Assert.Contains("Segment 1 ", equity);
+        Assert.Contains("Segment 3 ", equity);
+    }
+
+    [Fact]
     public async Task J27_a_saved_backtest_is_listed_and_opened_only_while_its_result_matches_its_fingerprint()
     {
         await using var host = HostFixture.Start(withTws: false);
@@ -191,6 +209,25 @@ public sealed class RecordingJobTests : IDisposable
 
         await File.AppendAllTextAsync(Path.Combine(host.DataRoot, WorkstationBundleStore.BacktestFolder, id, "result.json"), " ");
         Assert.Contains("failed: Saved result changed or is incomplete", await host.RunAsync($"backtest-open {id}"));
+    }
+
+    [Fact]
+    public async Task J27_a_run_whose_signal_method_the_library_would_not_list_is_refused_at_save()
+    {
+        await using var host = HostFixture.Start(withTws: false);
+        var run = new BacktestRunDocument
+        {
+            RunId = Guid.NewGuid(), CreatedAtUtc = DateTimeOffset.UtcNow, ProductVersion = "test", InputIdentity = "market/2026-03-02",
+            Result = new BacktestResult(new BacktestConfiguration { Strategy = BacktestStrategy.AutoTrade }, 10250m, 250m, 0m, 80m, 0m, "Completed study.", [], [], [])
+            {
+                Study = new BacktestStudyProgress { Phase = BacktestStudyPhase.Completed }
+            }
+        };
+        var file = Elsewhere("autotrade.json");
+        await File.WriteAllTextAsync(file, JsonSerializer.Serialize(run, BacktestRunComparison.JsonOptions));
+
+        Assert.Contains("failed: AutoTrade v2 run has an incompatible signal method", await host.RunAsync($"backtest-save {file}"));
+        Assert.Contains("0 saved runs", await host.RunAsync("backtests"));
     }
 
     [Fact]
