@@ -381,9 +381,9 @@ public static class LegacyParameterPresetConversion
                     }
                 },
                 (p, _) => Text(get(p.Layout.Window.EventsSettings ?? new EventsWindowSettings()))));
-        // Source 1 selects Logs, 2 selects System, and 0 selects Events.
+        // Source 1 selects Logs, 2 selects System, and 0 selects Events; the read-back gives the number.
         Events("FORM_EVENTS_ACTIVETAB", "ActiveTab", value => Int(value, 0, 2),
-            (a, v) => a with { ActiveTab = v == "1" ? "Logs" : v == "2" ? "System" : "Events" }, a => a.ActiveTab);
+            (a, v) => a with { ActiveTab = v == "1" ? "Logs" : v == "2" ? "System" : "Events" }, a => a.ActiveTab == "Logs" ? 1 : a.ActiveTab == "System" ? 2 : 0);
         Events("FORM_EVENTS_LEGEND", "LegendVisible", Bool, (a, v) => a with { LegendVisible = bool.Parse(v) }, a => a.LegendVisible);
         Events("FORM_EVENTS_ANALOG_NEWSBULLETIN", "NewsVisible", Bool, (a, v) => a with { NewsVisible = bool.Parse(v) }, a => a.NewsVisible);
         Events("PARAMETERS_SYSTEM_DISPLAY_SMARTTAB", "SmartTab", Bool, (a, v) => a with { SmartTab = bool.Parse(v) }, a => a.SmartTab);

@@ -56,19 +56,11 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
             await EnsureIdentityAsync(connection, transaction, cancellationToken);
             var store = new MarketStore.ReplayBlockStore(connection, transaction);
             var targetEvents = new List<(ReplayEvent Event, DateTimeOffset Available, long OriginalSequence)>();
-            var hasTargetEvents = false;
             // Every stored event is read, whatever the instrument, because the whole table is
             // rewritten below.
             await foreach (var replayEvent in store.ReadAsync(0, long.MaxValue, cancellationToken))
             {
                 var available = replayEvent.AvailableAtUtc.ToUniversalTime();
-                // hasTargetEvents is set only by a stored event whose Definition carries this
-                // instrument's key. It controls whether a definition is added later.
-                if (string.Equals(replayEvent.Definition?.Instrument.StableKey, definition.Instrument.StableKey, StringComparison.OrdinalIgnoreCase))
-                {
-                    hasTargetEvents = true;
-                }
-
                 targetEvents.Add((replayEvent with { AvailableAtUtc = available }, available, replayEvent.Sequence));
             }
 
@@ -77,6 +69,9 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
             var retainedTargetEvents = replaceExistingInstrumentData
                 ? targetEvents.Where(entry => !string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase)).ToList()
                 : targetEvents.ToList();
+            // hasTargetEvents is set only by a kept event whose Definition carries this
+            // instrument's key. It controls whether a definition is added later.
+            var hasTargetEvents = retainedTargetEvents.Any(entry => string.Equals(entry.Event.Definition?.Instrument.StableKey, targetKey, StringComparison.OrdinalIgnoreCase));
             var definedKeys = retainedTargetEvents
                 .Where(entry => entry.Event.Kind != ReplayEventKind.Instrument)
                 .Select(entry => RecoveryEventKey(entry.Event))

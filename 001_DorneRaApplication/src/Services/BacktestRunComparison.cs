@@ -56,6 +56,10 @@ public static class BacktestRunComparison
             throw new InvalidDataException("The run has no identity, product version or input identity.");
         if (result.Study.Phase != BacktestStudyPhase.Completed)
             throw new InvalidDataException("Only a completed backtest study can be saved.");
+        // The run library lists a schema 3 run only with its strategy's signal method.
+        if (SummarySchema(result.Configuration) == 3 && result.SignalRuleVersion != (result.Configuration.Strategy == BacktestStrategy.Combined
+                ? "ftf-autotrade-shared-account-v2" : "autotrade-simulated-account-selection-v2"))
+            throw new InvalidDataException("AutoTrade v2 run has an incompatible signal method.");
         return new BacktestRunSummary
         {
             SchemaVersion = SummarySchema(result.Configuration),

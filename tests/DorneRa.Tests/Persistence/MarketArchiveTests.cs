@@ -88,6 +88,24 @@ public sealed class MarketArchiveTests : IDisposable
     }
 
     [Fact]
+    public async Task A_replacing_append_keeps_the_instrument_definition()
+    {
+        var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
+        var instrument = new ResolvedInstrument { ConId = 1, PersistenceKey = "IB:1", Symbol = "AIR", DisplaySymbol = "AIR", SecurityType = "STK", Exchange = "SBF", Currency = "EUR" };
+        await store.AppendBatchAsync([MarketDataArchiveRecord.FromInstrument(instrument, new QuotePreferences()) with { ReceivedAtUtc = At }]);
+        await AppendAsync(store);
+        var path = store.GetArchivePath(At);
+        var journal = new SqliteReplayJournal(Path.GetDirectoryName(path)!);
+        var events = await journal.ReadAsync(await journal.InspectAsync(path)).ToListAsync();
+
+        // The instrument's events are replaced by the recovered ones, its definition first.
+        var result = await journal.AppendRecoveredAsync(path, events[0].Definition!, events, replaceExistingInstrumentData: true);
+        Assert.Equal(new(2, 1, true), result);
+        var replaced = await journal.ReadAsync(await journal.InspectAsync(path)).ToListAsync();
+        Assert.Equal([ReplayEventKind.Instrument, ReplayEventKind.RealtimeBar, ReplayEventKind.Quote], replaced.Select(item => item.Kind));
+    }
+
+    [Fact]
     public void The_block_codec_round_trips_events_through_zstd_and_rejects_trailing_bytes()
     {
         var events = Enumerable.Range(1, 200).Select(i => new ReplayEvent
