@@ -55,8 +55,15 @@ internal abstract class BusinessReplayArchive<T>(string prefix, int maximumVersi
         if (scan.Count != archive.EventCount || archive.SourceFingerprint is { } expected && expected != scan.Fingerprint)
             throw new InvalidDataException("The recorded journal prefix changed. Reopen the file before replaying it.");
         long sequence = 0;
+        var available = DateTimeOffset.MinValue;
         await foreach (var row in ReadRowsAsync(connection, transaction, archive.LastSequence, cancellationToken))
-            yield return ToReplay(row.Item) with { Sequence = ++sequence, SourceRecordingId = scan.Source };
+        {
+            // Journal order is replay order: an event journaled after another (a stamped marker
+            // ahead of callbacks received earlier) is available no earlier than it.
+            var item = ToReplay(row.Item);
+            available = item.AvailableAtUtc > available ? item.AvailableAtUtc : available;
+            yield return item with { Sequence = ++sequence, SourceRecordingId = scan.Source, AvailableAtUtc = available };
+        }
     }
 
     private async Task<Scan> ScanAsync(SqliteConnection connection, SqliteTransaction transaction, long upTo, CancellationToken token)

@@ -201,8 +201,7 @@ public sealed class PortfolioService : IAsyncDisposable
                         await store.SaveSnapshotAsync(after, _lifetime.Token);
                         // Reconciliation against the saved baseline runs only on the first
                         // transition to Complete. Clearing _previous stops later Complete events
-                        // from reporting again. It takes the completing event's receipt time, so
-                        // the events queued behind it are never journaled earlier than it.
+                        // from reporting again.
                         if (before.State != PortfolioState.Ready &&
                             _previous is { } previous) {
                             var report = Reconcile(previous, after);
@@ -211,7 +210,7 @@ public sealed class PortfolioService : IAsyncDisposable
                                 Account = after.Account, Connection = after.Connection,
                                 Generation = after.Generation,
                                 Kind = PortfolioEventKind.Reconciliation,
-                                ReceivedAtUtc = item.ReceivedAtUtc, Message = report
+                                ReceivedAtUtc = _clock.GetUtcNow(), Message = report
                             }, _lifetime.Token);
                             _previous = null;
                         }

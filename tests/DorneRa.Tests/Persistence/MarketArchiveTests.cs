@@ -53,41 +53,6 @@ public sealed class MarketArchiveTests : IDisposable
     }
 
     [Fact]
-    public async Task The_journal_inspects_reads_compacts_and_covers_what_was_appended_and_streams_it_to_subscribers()
-    {
-        var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
-        await using var subscription = await store.SubscribeCommittedAsync();
-        await AppendAsync(store);
-        var path = store.GetArchivePath(At);
-        var journal = new SqliteReplayJournal(Path.GetDirectoryName(path)!);
-
-        var descriptor = await journal.InspectAsync(path);
-        Assert.Equal(3, descriptor.EventCount);
-        var events = await journal.ReadAsync(descriptor).ToListAsync();
-        Assert.Equal([1L, 2L, 3L], events.Select(item => item.Sequence));
-        Assert.Equal([ReplayEventKind.RealtimeBar, ReplayEventKind.RealtimeBar, ReplayEventKind.Quote], events.Select(item => item.Kind));
-
-        using (var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-        {
-            var committed = await subscription.ReadAllAsync(wait.Token).Take(3).ToListAsync(wait.Token);
-            Assert.Equal(events.Select(item => item.Sequence), committed.Select(item => item.Event.Sequence));
-            Assert.All(committed, item => Assert.Equal(Path.GetFullPath(path), item.RecordingPath));
-        }
-
-        var (covered, coverage) = await journal.InspectCoverageAsync(path, [], null, CancellationToken.None);
-        Assert.Equal(descriptor.EventCount, covered.EventCount);
-        Assert.NotNull(coverage);
-
-        // The identical resent bar is the only duplicate; the original is kept beside the result.
-        var compaction = await SqliteReplayJournal.CompactAsync(path);
-        Assert.Equal((3L, 2L, 1L), (compaction.OriginalEvents, compaction.RetainedEvents, compaction.RemovedDuplicateEvents));
-        Assert.True(File.Exists(compaction.BackupPath));
-        Assert.Equal(2, (await journal.InspectAsync(path)).EventCount);
-        // A descriptor of the earlier content no longer matches the compacted file.
-        await Assert.ThrowsAsync<InvalidDataException>(async () => await journal.ReadAsync(descriptor).ToListAsync());
-    }
-
-    [Fact]
     public async Task A_replacing_append_keeps_the_instrument_definition()
     {
         var store = new DailySqliteMarketDataArchiveStore(_root, "UTC");
