@@ -368,6 +368,9 @@ public sealed class MarketCloudSync(
     /// <summary>Upload one journal page, halving it while the backend reports it as too large.</summary>
     private async Task<MarketCloudPage> UploadJournalPageAsync(string file, Cursor? cursor, MarketCloudPage page, CancellationToken token)
     {
+        // A page with no market rows (an empty day file, or only skipped rows) has nothing to send;
+        // it is confirmed as read.
+        if (page.Events.Count == 0) return page;
         while (true)
         {
             try

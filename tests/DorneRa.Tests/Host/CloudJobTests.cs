@@ -116,6 +116,10 @@ public sealed class CloudJobTests : IAsyncLifetime
             InstrumentKey = "IB:756733", Source = MarketTradeSource.Last, PricePolicyVersion = TradePricePolicy.Version,
             TimestampUtc = start.AddSeconds(5 * i), Open = 500 + i, High = 501 + i, Low = 499 + i, Close = 500.5m + i, Wap = 500.25m + i, Volume = 100, TradeCount = 10,
         }) with { ReceivedAtUtc = start.AddSeconds(5 * i + 5) })]);
+        // A session bar of the day before, as `connect` backfills it: a day file with no rows to send,
+        // which the sync passes over.
+        await host.Workstation.Archive.AppendHistoricalBarAsync(new HistoricalBarSnapshot
+            { InstrumentKey = "IB:756733", TimestampUtc = start.AddDays(-1), BarSize = "1 min", Open = 500, High = 501, Low = 499, Close = 500.5m });
         credentials.State = MemoryCredentialStore.Registered().State;
         var day = $"{start.UtcDateTime:yyyy-MM-dd}";
         var export = Path.Combine(_data, "day.ndjson");
