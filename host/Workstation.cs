@@ -62,8 +62,8 @@ public sealed partial class Workstation : IAsyncDisposable
     public Func<SessionTaskDefinition, SessionOccurrence, CancellationToken, Task<SessionActionResult>>? ScheduledCloseAction { get; set; }
     public Func<SessionTaskDefinition, SessionOccurrence, CancellationToken, Task<SessionActionResult>>? WorkstationBackupAction { get; set; }
 
-    /// <summary>The connection the broker commands use unless a command names another.</summary>
-    public BrokerSessionOptions SessionOptions => new() { Host = Settings.TwsHost, Port = Settings.TwsPort, ClientId = Settings.ClientId };
+    /// <summary>The connection the broker commands use unless a command names another; its client id is this installation's own.</summary>
+    public BrokerSessionOptions SessionOptions => new() { Host = Settings.TwsHost, Port = Settings.TwsPort, ClientId = Settings.ClientId, LocalClientId = Settings.ClientId };
 
     /// <summary>Adds every area's commands to the shell.</summary>
     public void RegisterCommands(CommandShell shell)
