@@ -129,7 +129,7 @@ public sealed partial class Workstation
             var ledger = LedgerSnapshot();
             Output.WriteLine($"Ledger {ledger.Account}: {ledger.State}. {ledger.Message}");
             foreach (var item in ledger.Orders)
-                Output.WriteLine($"  order {item.Order.OrderId} {item.Order.Side} {item.Order.Quantity} {item.Order.Instrument.DisplaySymbol} {item.Order.OrderType} " +
+                Output.WriteLine($"  order {item.Order.OrderId} client {item.Order.ClientId} {item.Order.Side} {item.Order.Quantity} {item.Order.Instrument.DisplaySymbol} {item.Order.OrderType} " +
                     $"lmt {item.Order.LimitPrice} stp {item.Order.StopPrice} ref {item.Order.OrderReference}: {OrderLiquidationContract.Status(item)}, " +
                     $"executed {item.ExecutionQuantity}{(item.ObservedInCurrentSnapshot ? "" : " (not in this snapshot)")}");
             foreach (var item in ledger.Executions)
@@ -157,7 +157,7 @@ public sealed partial class Workstation
             await CatchUpLedgerAsync();
             var context = OrderContext();
             var orderId = int.Parse(Arg(args, 0), CultureInfo.InvariantCulture);
-            var selected = context.Ledger.Orders.LastOrDefault(item => item.Order.OrderId == orderId)
+            var selected = context.Ledger.Orders.LastOrDefault(item => item.Order.OrderId == orderId && item.Order.ClientId == context.Session.ClientId)
                 ?? throw new InvalidOperationException($"Order {orderId} is not in the ledger.");
             var seed = ObservedOrderTicketProjection.FromCurrentRootLimit(selected, context.Ledger.Connection, context);
             Output.WriteLine($"Ticket: {seed.Account} {seed.Direction} {seed.Quantity} {seed.Instrument.DisplaySymbol} limit {seed.EntryLimit}. {seed.SourceDescription}");
