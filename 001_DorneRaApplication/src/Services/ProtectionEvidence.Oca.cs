@@ -43,7 +43,6 @@ public static partial class ProtectionEvidence
         foreach (var observedOrder in new[] { stops[0], targets[0] })
         {
             var order = observedOrder.Order;
-            var status = observedOrder.LastStatus;
             bool isStop = observedOrder == stops[0];
             bool terminal = OrderLiquidationContract.Terminal(observedOrder);
             // Linked fills reduce both legs proportionally, so a leg may be smaller than the
@@ -54,21 +53,9 @@ public static partial class ProtectionEvidence
                 || order.TimeInForce != "GTC" || order.OutsideRegularHours || !order.Transmit
                 || !string.IsNullOrEmpty(order.GoodTillDate) || order.OcaGroup != intent.Id || order.OcaType != 2
                 || order.TrailingPercent is not null
-                || (!terminal && (isStop
-                    ? order.TrailingAmount != expectedTrail
-                        || (expectedTrail is null
-                            ? order.StopPrice != expectedStop
-                            : (order.StopPrice is not > 0m
-                                || (draft.Direction == OrderDirection.Buy ? order.StopPrice < expectedStop : order.StopPrice > expectedStop)))
-                    : order.LimitPrice != expectedLimit))
-                || order.Quantity is not > 0m || order.Quantity > plan.Exposure.Quantity || status is null
-                || status.OrderId != order.OrderId || status.PermanentId != order.PermanentId
-                || status.ClientId != order.ClientId || status.ParentId != 0
-                || status.Filled is not >= 0m || status.Filled > order.Quantity
-                || status.Filled != observedOrder.ExecutionQuantity
-                || (OrderLiquidationContract.Status(observedOrder) == "Filled"
-                    && (status.Filled != order.Quantity || status.Remaining != 0m))
-                || (!terminal && (status.Remaining is not >= 0m || status.Remaining != order.Quantity - status.Filled))
+                || (isStop ? StopDisagrees(observedOrder, draft.Direction, expectedStop, expectedTrail)
+                    : !terminal && order.LimitPrice != expectedLimit)
+                || order.Quantity is not > 0m || order.Quantity > plan.Exposure.Quantity || FillsDisagree(observedOrder)
                 || (requireCurrent && !observedOrder.ObservedInCurrentSnapshot))
                 throw new InvalidOperationException(
                     "OCA protection identity, requested quantity, cumulative fills or effective executions disagree.");

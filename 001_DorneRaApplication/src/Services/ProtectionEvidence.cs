@@ -43,7 +43,6 @@ public static partial class ProtectionEvidence
                 : amendment.Plan.Change.TrailingAmount ?? amendment.Plan.Target.Order.TrailingAmount;
             var observedOrder = matches[0];
             var order = observedOrder.Order;
-            var status = observedOrder.LastStatus;
             var draft = parent.Plan.Draft;
             // A protection must be a standalone GTC stop or trail on the opposite side of the
             // entry, transmitted, outside any OCA group, with no expiry date.
@@ -55,24 +54,8 @@ public static partial class ProtectionEvidence
                 || order.TimeInForce != "GTC" || order.OutsideRegularHours || !order.Transmit
                 || !string.IsNullOrEmpty(order.GoodTillDate) || !string.IsNullOrEmpty(order.OcaGroup)
                 || order.OcaType != 0 || order.TrailingPercent is not null
-                || (!OrderLiquidationContract.Terminal(observedOrder)
-                    && (order.TrailingAmount != expectedTrail
-                        || (expectedTrail is null
-                            ? order.StopPrice != expectedStop
-                            : (order.StopPrice is not > 0m
-                                || (draft.Direction == OrderDirection.Buy
-                                    ? order.StopPrice < expectedStop
-                                    : order.StopPrice > expectedStop)))))
-                || order.Quantity != intent.Plan.Exposure.Quantity || status is null
-                || status.OrderId != order.OrderId || status.PermanentId != order.PermanentId
-                || status.ClientId != order.ClientId || status.ParentId != 0
-                || status.Filled is not >= 0m || status.Filled > order.Quantity
-                || status.Filled != observedOrder.ExecutionQuantity
-                || (OrderLiquidationContract.Status(observedOrder) == "Filled"
-                    && (status.Filled != order.Quantity || status.Remaining != 0m))
-                || (!OrderLiquidationContract.Terminal(observedOrder)
-                    && (status.Remaining is not >= 0m
-                        || status.Remaining != order.Quantity - status.Filled)))
+                || StopDisagrees(observedOrder, draft.Direction, expectedStop, expectedTrail)
+                || order.Quantity != intent.Plan.Exposure.Quantity || FillsDisagree(observedOrder))
                 throw new InvalidOperationException(
                     "Protection identity, requested quantity, cumulative fills or effective executions disagree.");
             // Executions are gathered by either permanent id or reference, so one carrying the
@@ -89,5 +72,39 @@ public static partial class ProtectionEvidence
             observed.Add(observedOrder);
         }
         return observed;
+    }
+
+    /// <summary>
+    /// A working stop must carry the expected trail and the expected stop; a working trail a
+    /// positive stop no worse than the expected one.
+    /// </summary>
+    private static bool StopDisagrees(ObservedOrder observedOrder, OrderDirection direction, decimal? expectedStop, decimal? expectedTrail)
+    {
+        var order = observedOrder.Order;
+        return !OrderLiquidationContract.Terminal(observedOrder)
+            && (order.TrailingAmount != expectedTrail
+                || (expectedTrail is null
+                    ? order.StopPrice != expectedStop
+                    : (order.StopPrice is not > 0m
+                        || (direction == OrderDirection.Buy
+                            ? order.StopPrice < expectedStop
+                            : order.StopPrice > expectedStop))));
+    }
+
+    /// <summary>The order's last status must name the order and agree with its quantity and executions.</summary>
+    private static bool FillsDisagree(ObservedOrder observedOrder)
+    {
+        var order = observedOrder.Order;
+        var status = observedOrder.LastStatus;
+        return status is null
+            || status.OrderId != order.OrderId || status.PermanentId != order.PermanentId
+            || status.ClientId != order.ClientId || status.ParentId != 0
+            || status.Filled is not >= 0m || status.Filled > order.Quantity
+            || status.Filled != observedOrder.ExecutionQuantity
+            || (OrderLiquidationContract.Status(observedOrder) == "Filled"
+                && (status.Filled != order.Quantity || status.Remaining != 0m))
+            || (!OrderLiquidationContract.Terminal(observedOrder)
+                && (status.Remaining is not >= 0m
+                    || status.Remaining != order.Quantity - status.Filled));
     }
 }
