@@ -85,11 +85,12 @@ public sealed class FuturesRolloverService(
             });
         }
 
-        // Runs after every swap so that system instruments whose keys were just rolled out of the
-        // watchlist are unsubscribed, lose display interest and leave the runtime. A system
-        // instrument still in the watchlist is kept.
+        // Runs after every swap so that instruments whose keys were just rolled out of the
+        // watchlist are unsubscribed, lose display interest and leave the runtime. Any other
+        // instrument (a market pulse future, one still in the watchlist) is kept.
         var retained = watchlist.Select(instrument => instrument.StableKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var removed = _runtime.Snapshot().Where(state => state.IsSystemInstrument && !retained.Contains(state.Instrument.StableKey)).ToArray();
+        var removed = _runtime.Snapshot().Where(state => !retained.Contains(state.Instrument.StableKey)
+            && replacements.Any(replacement => replacement.OldInstrument.StableKey.Equals(state.Instrument.StableKey, StringComparison.OrdinalIgnoreCase))).ToArray();
         foreach (var state in removed)
         {
             await _broker.UnsubscribeAsync(state.Instrument.StableKey, cancellationToken);

@@ -45,12 +45,12 @@ public sealed partial class QuoteWorkspaceService
     };
 
     /// <summary>
-    /// An index result with no exchange but a primary exchange gets the primary exchange copied
-    /// into Exchange before it is resolved.
+    /// An index result with no exchange (or the SMART the search mapper fills in) but a primary
+    /// exchange gets the primary exchange copied into Exchange before it is resolved.
     /// </summary>
     private static ResolvedInstrument NormalizeMarketPulseSearchCandidate(ResolvedInstrument instrument)
         => instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase)
-            && string.IsNullOrWhiteSpace(instrument.Exchange)
+            && (string.IsNullOrWhiteSpace(instrument.Exchange) || instrument.Exchange.Equals("SMART", StringComparison.OrdinalIgnoreCase))
             && !string.IsNullOrWhiteSpace(instrument.PrimaryExchange)
             ? instrument with { Exchange = instrument.PrimaryExchange }
             : instrument;

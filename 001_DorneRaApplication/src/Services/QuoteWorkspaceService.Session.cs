@@ -51,8 +51,27 @@ public sealed partial class QuoteWorkspaceService
     public async Task<IReadOnlyList<ResolvedInstrument>> LoadWatchlistAsync(CancellationToken cancellationToken = default) =>
         await _workspace.LoadWatchlistAsync(cancellationToken);
 
-    public async Task SaveWatchlistAsync(IReadOnlyList<ResolvedInstrument> instruments, CancellationToken cancellationToken = default) =>
+    /// <summary>
+    /// The runtime follows at once: added instruments enter it, removed ones are unsubscribed and
+    /// leave unless the market pulse holds them. While the workspace runs, its acquisition-hours
+    /// check subscribes the added ones now; a preset and the start subscribe after their rollover.
+    /// </summary>
+    public async Task SaveWatchlistAsync(IReadOnlyList<ResolvedInstrument> instruments, CancellationToken cancellationToken = default)
+    {
+        var pulse = (await _workspace.LoadLayoutAsync(cancellationToken)).MarketPulse.Normalize().Items.Select(item => item.ResolvedInstrumentKey);
+        var leaving = (await _workspace.LoadWatchlistAsync(cancellationToken)).Select(instrument => instrument.StableKey)
+            .Except(instruments.Select(instrument => instrument.StableKey).Concat(pulse), StringComparer.OrdinalIgnoreCase).ToArray();
+        var added = instruments.Where(instrument => _runtime.GetState(instrument.StableKey) is null).ToArray();
         await _workspace.SaveWatchlistAsync(instruments, cancellationToken);
+        foreach (var key in leaving.Where(key => _runtime.GetState(key) is { IsSubscribed: true }))
+            await UnsubscribeAsync(key, cancellationToken);
+        await RemoveMissingRecordedAsync(_runtime.Snapshot().Select(state => state.Instrument.StableKey).Except(leaving, StringComparer.OrdinalIgnoreCase), cancellationToken);
+        foreach (var instrument in added)
+            _runtime.EnsureInstrument(instrument, await _workspace.LoadPreferencesAsync(instrument.StableKey, cancellationToken)
+                ?? QuotePreferences.CreateDefault(instrument.StableKey), subscribed: false);
+        if (_acquisitionHoursMonitorTask is not null)
+            await ReconcileAcquisitionHoursAsync(added.Select(instrument => instrument.StableKey).ToArray(), cancellationToken);
+    }
 
     /// <summary>The session opens with the history queues drained, then the workspace starts.</summary>
     public async Task ConnectAsync(BrokerSessionOptions options, CancellationToken cancellationToken = default)

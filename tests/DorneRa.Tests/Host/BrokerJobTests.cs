@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using DorneRa.Application.Services;
+using DorneRa.Domain;
 using DorneRa.Host;
 using TwsStandIn;
 
@@ -79,6 +81,8 @@ public sealed class WorkspaceJobTests
             { "name": "Banks", "instruments": [ { "symbol": "JPM", "displaySymbol": "JPM", "securityType": "STK",
               "exchange": "SMART", "primaryExchange": "NYSE", "currency": "USD" } ] }
             """);
+        // A preset waits for the broker operations (the pulse's and the watchlist's daily bars).
+        await host.RunUntilAsync("operations", output => !output.Contains(" Pending ") && !output.Contains(" Running "));
         var applied = await host.RunAsync($"preset apply {preset}");
         Assert.Contains("Preset Banks applied.", applied);
         Assert.Contains("IB:1004 conId 1004 JPM", applied);
@@ -95,6 +99,7 @@ public sealed class WorkspaceJobTests
             { "name": "Gold", "instruments": [ { "persistenceKey": "IB:330001", "conId": 330001, "symbol": "GC", "displaySymbol": "GCZ5",
               "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "multiplier": "100", "lastTradeDateOrContractMonth": "20251227" } ] }
             """);
+        await host.RunUntilAsync("operations", output => !output.Contains(" Pending ") && !output.Contains(" Running "));
         await host.RunAsync($"preset apply {preset}");
         Assert.Matches(@"GCZ5 \(2025-12-27\) -> GC\w\d \d{8}", await host.RunAsync("rollover"));
         Assert.DoesNotContain("GCZ5", await host.RunAsync("watchlist"));
@@ -104,6 +109,33 @@ public sealed class WorkspaceJobTests
               "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "lastTradeDateOrContractMonth": "20251227" } ] }
             """);
         Assert.Contains("preset failed", await host.RunAsync($"preset apply {preset}"));
+    }
+
+    [Fact]
+    public async Task An_added_watchlist_instrument_is_in_the_runtime_when_the_save_returns()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        var workspace = host.Workstation.Workspace;
+        var apple = await workspace.ResolveAsync(ResolvedInstrument.CreateLookupSeed("AAPL"));
+        await workspace.SaveWatchlistAsync([apple]);
+        Assert.True(host.Workstation.Runtime.GetState(apple.StableKey)?.IsSubscribed);
+        await workspace.SaveWatchlistAsync([]);
+        Assert.Null(host.Workstation.Runtime.GetState(apple.StableKey));
+    }
+
+    [Fact]
+    public async Task A_market_pulse_future_survives_the_rollover_of_another_future()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        var workstation = host.Workstation;
+        var oil = (await workstation.Workspace.LoadLayoutAsync()).MarketPulse.Items.Single(item => item.Role == MarketPulseRole.Oil).ResolvedInstrumentKey;
+        await workstation.WorkspaceCoordinator.SaveWatchlistAsync([new ResolvedInstrument { PersistenceKey = "IB:330001", ConId = 330001, Symbol = "GC",
+            DisplaySymbol = "GCZ5", SecurityType = "FUT", Exchange = "COMEX", Currency = "USD", Multiplier = "100", LastTradeDateOrContractMonth = "20251227" }]);
+        var rollover = await new FuturesRolloverService(workstation.WorkspaceCoordinator, workstation.Broker, workstation.Runtime, workstation.Diagnostics).RunAsync();
+        Assert.Single(rollover.Replacements);
+        Assert.True(workstation.Runtime.GetState(oil)?.IsSubscribed);
     }
 
 }
@@ -146,6 +178,16 @@ public sealed class MarketDataJobTests
         Assert.Contains("IB:1003:", await host.RunAsync("bars AAPL 5 session"));
         Assert.Contains("IB:1003: ", await host.RunAsync("recovery AAPL"));
         Assert.Contains("HMDS query returned no data", await host.RunAsync("backfill AAPL 10 1999-06-01"));
+    }
+
+    [Fact]
+    public async Task The_market_pulse_resolves_an_index_search_result_on_its_primary_exchange()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        var pulse = await host.RunAsync("pulse");
+        Assert.Contains("CAC 40 (Cac40): IB:2001", pulse);
+        Assert.Contains("Dow Jones (DowJones): IB:2002", pulse);
     }
 
 }
