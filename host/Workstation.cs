@@ -20,7 +20,8 @@ public sealed partial class Workstation : IAsyncDisposable
         Output = output;
         Time = time ?? TimeProvider.System;
         Http = new HttpClient();
-        Diagnostics = new DiagnosticsCoordinator(new CompositeDiagnosticsStore(
+        // An empty primary: the SQLite trace and the day files are both mirrors that `trace` switches.
+        Diagnostics = new DiagnosticsCoordinator(new CompositeDiagnosticsStore(new CompositeDiagnosticsStore(),
             new DailySqliteRuntimeTraceStore(Path.Combine(DataRoot, "logs", "trace")),
             new TextFileDiagnosticsStore(Path.Combine(DataRoot, "logs"))));
         Runtime = new InstrumentRuntimeCoordinator(Time);
@@ -31,7 +32,7 @@ public sealed partial class Workstation : IAsyncDisposable
         BrokerClient = new OfficialBrokerSessionClient();
         Broker = new BrokerSessionCoordinator(BrokerClient, Diagnostics, Runtime, InstrumentState, Archive, Archive);
         Workspace = new QuoteWorkspaceService(WorkspaceCoordinator, Broker, Runtime, Diagnostics, Archive,
-            timeProvider: Time, tradeEvidenceVerifier: new CboeTradeEvidenceVerifier(Http, settings.CboeBaseUri));
+            timeProvider: Time, tradeEvidenceVerifier: TradeEvidenceVerifier = new CboeTradeEvidenceVerifier(Http, settings.CboeBaseUri));
         Workspace.SessionRecovery = new SessionRecoveryService(BrokerClient, Archive, Workspace.RestoreSessionEventsAsync,
             null, Time, Workspace.ApplySessionEmptyCoverage, Workspace.EnsureSessionBarsAsync, Workspace.TryReadLoadedSessionBars);
         CreateOrderServices();
@@ -54,6 +55,7 @@ public sealed partial class Workstation : IAsyncDisposable
     public OfficialBrokerSessionClient BrokerClient { get; }
     public BrokerSessionCoordinator Broker { get; }
     public QuoteWorkspaceService Workspace { get; }
+    public CboeTradeEvidenceVerifier TradeEvidenceVerifier { get; }
 
     /// <summary>
     /// The session plan's actions that another area carries out: the order area sets the scheduled

@@ -17,6 +17,8 @@ internal sealed class BrokerCommands(Workstation workstation)
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly Dictionary<string, SessionRecoveryStatus> _recoveryStatuses = new(StringComparer.OrdinalIgnoreCase);
+    // The diagnostics recording switches as `trace` last set them.
+    private DebugWindowSettings _trace = new();
 
     private QuoteWorkspaceService Workspace => workstation.Workspace;
     private TextWriter Output => workstation.Output;
@@ -55,7 +57,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             PrintInstrument(await Workspace.ResolveAsync(Seed(args))));
         shell.Add("chain", "chain SYMBOL [EXCHANGE] [CURRENCY]: the symbol's future contracts, nearest first", async args =>
         {
-            foreach (var instrument in await Workspace.FindFutureChainAsync(Seed([args[0], "FUT", .. args[1..]]))) PrintInstrument(instrument);
+            foreach (var instrument in await Workspace.FindFutureChainAsync(Seed([Workstation.Arg(args, 0), "FUT", .. args[1..]]))) PrintInstrument(instrument);
         });
 
         // J5: watchlist, layout, dashboard, benchmark, preset, trading desk.
@@ -93,8 +95,8 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("preset", "preset apply FILE: apply a saved workspace preset (layout, instruments, preferences)", async args =>
         {
-            if (args[0] != "apply") throw new ArgumentException("Use `preset apply FILE`.");
-            var preset = JsonWorkspaceLayoutStore.NormalizePreset(Read<WorkspacePreset>(args[1]));
+            if (Workstation.Arg(args, 0) != "apply") throw new ArgumentException("Use `preset apply FILE`.");
+            var preset = JsonWorkspaceLayoutStore.NormalizePreset(Read<WorkspacePreset>(Workstation.Arg(args, 1)));
             await Workspace.ApplyPresetAsync(preset);
             Output.WriteLine($"Preset {preset.Name} applied.");
             foreach (var instrument in await Workspace.LoadWatchlistAsync()) PrintInstrument(instrument);
@@ -204,7 +206,7 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("evidence", "evidence import|verify FILE: verify the CBOE evidence in a JSON file and import it for its archived prints", async args =>
         {
-            var evidence = Read<List<TradeEvidenceImport>>(args[1]);
+            var evidence = Read<List<TradeEvidenceImport>>(Workstation.Arg(args, 1));
             if (args[0] == "verify")
                 foreach (var link in evidence)
                 {
@@ -213,8 +215,7 @@ internal sealed class BrokerCommands(Workstation workstation)
                 }
             else if (args[0] == "import")
             {
-                await Workspace.ImportTradeEvidenceAsync(evidence);
-                Output.WriteLine($"{evidence.Count} evidence imported.");
+                Output.WriteLine($"{await Workspace.ImportTradeEvidenceAsync(evidence)} evidence imported.");
             }
             else throw new ArgumentException("Use `evidence import FILE` or `evidence verify FILE`.");
         });
@@ -255,12 +256,19 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("trace", "trace [sqlite on|off] [file on|off]: where the diagnostics are recorded (day files under logs)", args =>
         {
-            var settings = new DebugWindowSettings();
             for (var index = 0; index + 1 < args.Length; index += 2)
-                settings = args[index] == "file" ? settings with { RecordFile = args[index + 1] == "on" } : settings with { RecordSqlite = args[index + 1] == "on" };
-            Workspace.ConfigureDiagnosticRecording(settings);
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(workstation.DataRoot, "logs"), "*", SearchOption.AllDirectories).Order())
-                Output.WriteLine($"{Path.GetRelativePath(workstation.DataRoot, file)} {new FileInfo(file).Length} bytes");
+                _trace = args[index] switch
+                {
+                    "file" => _trace with { RecordFile = args[index + 1] == "on" },
+                    "sqlite" => _trace with { RecordSqlite = args[index + 1] == "on" },
+                    var other => throw new ArgumentException($"Unknown trace `{other}`; use sqlite or file."),
+                };
+            Workspace.ConfigureDiagnosticRecording(_trace);
+            Output.WriteLine($"Trace: sqlite {OnOff(_trace.RecordSqlite)}, file {OnOff(_trace.RecordFile)}.");
+            var logs = Path.Combine(workstation.DataRoot, "logs");
+            if (Directory.Exists(logs))
+                foreach (var file in Directory.EnumerateFiles(logs, "*", SearchOption.AllDirectories).Order())
+                    Output.WriteLine($"{Path.GetRelativePath(workstation.DataRoot, file)} {new FileInfo(file).Length} bytes");
             return Task.CompletedTask;
         });
     }
@@ -280,12 +288,12 @@ internal sealed class BrokerCommands(Workstation workstation)
     }
 
     /// <summary>The verifier that the trade-evidence import hands each evidence to.</summary>
-    private ITradeEvidenceVerifier TradeEvidenceVerifier => new CboeTradeEvidenceVerifier(workstation.Http, Settings.CboeBaseUri);
+    private ITradeEvidenceVerifier TradeEvidenceVerifier => workstation.TradeEvidenceVerifier;
 
     /// <summary>A contract seed from the words SYMBOL [TYPE] [EXCHANGE] [CURRENCY] [MONTH].</summary>
     private static ResolvedInstrument Seed(string[] args)
     {
-        var seed = ResolvedInstrument.CreateLookupSeed(args[0]);
+        var seed = ResolvedInstrument.CreateLookupSeed(Workstation.Arg(args, 0));
         string At(int index, string fallback) => args.Length > index ? args[index].ToUpperInvariant() : fallback;
         return seed with { SecurityType = At(1, seed.SecurityType), Exchange = At(2, seed.Exchange), Currency = At(3, seed.Currency), LastTradeDateOrContractMonth = At(4, "") };
     }

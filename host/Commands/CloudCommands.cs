@@ -26,15 +26,15 @@ public sealed partial class Workstation
         shell.Add("cloud-restore", "cloud-restore SYMBOL|CONID FROM TO: restore session bars from the cloud (ISO times)", async args =>
         {
             var cloud = await CloudAsync();
-            var instrument = await CloudInstrumentAsync(args[0]);
+            var instrument = await CloudInstrumentAsync(Arg(args, 0));
             var before = Interlocked.Read(ref _restoredEvents);
-            var coverage = await cloud.MarketSync.RestoreAsync(instrument, CloudTime(args[1]), CloudTime(args[2]), default);
+            var coverage = await cloud.MarketSync.RestoreAsync(instrument, CloudTime(Arg(args, 1)), CloudTime(Arg(args, 2)), default);
             Output.WriteLine($"Restored {Interlocked.Read(ref _restoredEvents) - before} bar events for {instrument.StableKey}; covered: " +
                 (coverage.Count == 0 ? "nothing" : string.Join(", ", coverage.Select(c => $"{c.From:HH:mm:ss}-{c.To:HH:mm:ss} {c.Stream}{(c.Empty ? " empty" : "")}"))) + ".");
         });
         shell.Add("cloud-recordings", "cloud-recordings FROM TO [OFFSET]: list the cloud's market recordings of those days", async args =>
         {
-            var catalog = await (await CloudAsync()).Replay.ListAsync(CloudDay(args[0]), CloudDay(args[1]), args.Length > 2 ? int.Parse(args[2]) : 0, default);
+            var catalog = await (await CloudAsync()).Replay.ListAsync(CloudDay(Arg(args, 0)), CloudDay(Arg(args, 1)), args.Length > 2 ? int.Parse(args[2]) : 0, default);
             foreach (var recording in catalog.Recordings)
                 Output.WriteLine($"{recording.Date:yyyy-MM-dd} conId {recording.ConId} {recording.Origin} source {recording.SourceId}: " +
                     $"{recording.EventCount} events, last #{recording.LastSequence}, snapshot {recording.SnapshotUtc:u}");
@@ -130,7 +130,7 @@ public sealed partial class Workstation
             var catalog = (await CloudAsync()).Catalog;
             var profiles = await catalog.LoadLocalAsync([new BrokerConnectionProfile { Name = "Settings", Host = Settings.TwsHost, Port = Settings.TwsPort, ClientId = Settings.ClientId }]);
             if (args.FirstOrDefault() == "add")
-                await catalog.SaveLocalAsync([.. profiles, new BrokerConnectionProfile { Name = args[1], Host = args[2], Port = int.Parse(args[3]), ClientId = int.Parse(args[4]) }]);
+                await catalog.SaveLocalAsync([.. profiles, new BrokerConnectionProfile { Name = Arg(args, 1), Host = Arg(args, 2), Port = int.Parse(Arg(args, 3)), ClientId = int.Parse(Arg(args, 4)) }]);
             await catalog.SynchronizeAsync();
             foreach (var profile in await catalog.LoadLocalAsync([])) Output.WriteLine($"  {profile.Name}: {profile.Host}:{profile.Port} client {profile.ClientId}");
             if (catalog.ConflictingProfileNames.Count > 0) Output.WriteLine("In conflict: " + string.Join(", ", catalog.ConflictingProfileNames));

@@ -208,7 +208,7 @@ public sealed partial class Workstation
     private void PrintPortfolio(PortfolioSnapshot snapshot) => Output.WriteLine(
         $"Portfolio {snapshot.Account}: {snapshot.State}, {snapshot.Positions.Count(item => item.Quantity != 0)} open positions. {snapshot.Message}");
 
-    private static string Arg(string[] args, int index) =>
+    internal static string Arg(string[] args, int index) =>
         index < args.Length ? args[index] : throw new ArgumentException($"Missing argument {index + 1}; see `help`.");
 
     private static decimal Number(string[] args, int index) => decimal.Parse(Arg(args, index), CultureInfo.InvariantCulture);

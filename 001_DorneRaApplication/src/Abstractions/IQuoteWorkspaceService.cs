@@ -79,8 +79,9 @@ public interface IQuoteWorkspaceService
     Task<string> LoadOtherOperationsAsync(string key, DateOnly date, CancellationToken token = default) =>
         Task.FromResult("Archive indisponible.");
 
-    Task ImportTradeEvidenceAsync(IReadOnlyList<TradeEvidenceImport> evidence, CancellationToken token = default) =>
-        Task.FromException(new NotSupportedException("Import de preuves indisponible."));
+    /// <summary>Returns how many revisions were imported; those already archived are skipped.</summary>
+    Task<int> ImportTradeEvidenceAsync(IReadOnlyList<TradeEvidenceImport> evidence, CancellationToken token = default) =>
+        Task.FromException<int>(new NotSupportedException("Import de preuves indisponible."));
 
     /// <summary>
     /// Without rollover support the state stays Initial.

@@ -169,7 +169,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     /// Every link is checked and verified before anything is written. A failure on any link throws
     /// before the first append, so a batch is stored in full or not at all.
     /// </summary>
-    public async Task ImportTradeEvidenceAsync(IReadOnlyList<TradeEvidenceImport> evidence, CancellationToken token = default)
+    public async Task<int> ImportTradeEvidenceAsync(IReadOnlyList<TradeEvidenceImport> evidence, CancellationToken token = default)
     {
         if (_marketDataArchiveReader is not IMarketDataArchiveStore store)
             throw new InvalidOperationException("Archive locale indisponible.");
@@ -233,6 +233,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         await store.FlushAsync(token);
         // Reclassification is an immutable receipt that supplements the original observation.
         _runtime.ApplyHistoricalTradePrints(revisions);
+        return revisions.DistinctBy(r => r.ObservationId).Count();
     }
     public async Task<string> RecoverTransactionsAsync(
         string key,
