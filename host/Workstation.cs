@@ -23,7 +23,7 @@ public sealed partial class Workstation : IAsyncDisposable
         Diagnostics = new DiagnosticsCoordinator(new CompositeDiagnosticsStore(
             new DailySqliteRuntimeTraceStore(Path.Combine(DataRoot, "logs", "trace")),
             new TextFileDiagnosticsStore(Path.Combine(DataRoot, "logs"))));
-        Runtime = new InstrumentRuntimeCoordinator(Time);
+        Runtime = new InstrumentRuntimeCoordinator(Time, requirePreviousSessionRange: true);
         InstrumentState = new JsonInstrumentStateStore(Path.Combine(DataRoot, "instrument-state.json"));
         Layouts = new JsonWorkspaceLayoutStore(Path.Combine(DataRoot, "workspace-layout.json"));
         WorkspaceCoordinator = new WorkspaceCoordinator(Layouts, InstrumentState);

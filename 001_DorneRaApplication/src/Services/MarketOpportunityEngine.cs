@@ -69,7 +69,7 @@ public sealed class MarketOpportunityEngine
     }
     public void OnEvent(ReplayEvent item)
     {
-        if(item.Kind is not(ReplayEventKind.Quote or ReplayEventKind.RealtimeBar or ReplayEventKind.Instrument or ReplayEventKind.HistoricalRealtimeBar))return;
+        if(item.Kind is not(ReplayEventKind.Quote or ReplayEventKind.RealtimeBar or ReplayEventKind.Instrument or ReplayEventKind.HistoricalRealtimeBar or ReplayEventKind.TradePrint))return;
         if(item.AvailableAtUtc==default)throw new InvalidDataException("Market observation requires its reception time.");
         // The clock only moves forward, so an out-of-order reception time never rewinds freshness
         // checks or deferred recomputes.

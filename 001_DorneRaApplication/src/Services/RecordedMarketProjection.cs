@@ -71,17 +71,18 @@ internal static class RecordedMarketProjection
         {
             case ReplayEventKind.Quote:
                 var quote = item.Quote ?? throw InvalidPayload();
+                var held = runtime.GetState(item.InstrumentKey)?.Quote;
                 // Only these last-price sources are kept as recorded; for any other source the
-                // last price, last size and volume are zeroed, and component volume cleared,
-                // before applying.
+                // last price and size stay those of the last live trade print (zero before one),
+                // volume is zeroed and component volume cleared, before applying.
                 runtime.ApplyQuote(quote.LastSource switch
                 {
                     QuoteLastSource.Synthetic =>
                         quote,
                     _ => quote with
                     {
-                        Last = 0m,
-                        LastSize = 0m,
+                        Last = held?.Last ?? 0m,
+                        LastSize = held?.LastSize ?? 0m,
                         Volume = 0,
                         Components = quote.Components is null
                             ? null
@@ -108,7 +109,18 @@ internal static class RecordedMarketProjection
                 if (item.IsContext)
                     runtime.ApplyHistoricalTradePrint(item.Trade ?? throw InvalidPayload());
                 else
-                    runtime.ApplyTradePrint(item.Trade ?? throw InvalidPayload());
+                {
+                    var trade = item.Trade ?? throw InvalidPayload();
+                    runtime.ApplyTradePrint(trade);
+                    // A live print of the tape is the quote's last.
+                    if (TradePricePolicy.IsEligible(trade) && runtime.GetState(item.InstrumentKey)?.Quote is { } current)
+                        runtime.ApplyQuote(current with
+                        {
+                            Last = trade.Price,
+                            LastSize = trade.Size,
+                            Components = current.Components is null ? null : current.Components with { Last = trade.TimestampUtc },
+                        });
+                }
                 break;
             case ReplayEventKind.MarketDepth:
                 runtime.ApplyMarketDepth(item.Depth ?? throw InvalidPayload());

@@ -152,4 +152,26 @@ public sealed class MarketAnalysisTests
         Assert.Contains("Market session disconnected or paused", row.Reasons);
         Assert.Equal(0, snapshot.ReadyTransitions);
     }
+
+    [Fact]
+    public void Opportunity_scanner_takes_a_live_trade_print_as_its_runtime_last()
+    {
+        var engine = new MarketOpportunityEngine();
+        var stock = Stock("BNP");
+        void On(ReplayEventKind kind, DateTimeOffset at, QuoteTick? quote = null, TradePrint? trade = null) => engine.OnEvent(new ReplayEvent
+        {
+            Kind = kind, AvailableAtUtc = at, InstrumentKey = stock.StableKey, Quote = quote, Trade = trade,
+            Definition = kind == ReplayEventKind.Instrument ? new(stock, QuotePreferences.CreateDefault(stock.StableKey)) : null
+        });
+        On(ReplayEventKind.Instrument, Now);
+        On(ReplayEventKind.Quote, Now, Live(stock, Now, 50m).Quote! with { LastSource = QuoteLastSource.IbLast });
+        On(ReplayEventKind.TradePrint, Now, trade: new TradePrint
+        {
+            InstrumentKey = stock.StableKey, TimestampUtc = Now, Price = 50.5m, Size = 10, Source = MarketTradeSource.Last
+        });
+        // The broker's own Last is not kept; the print's stays through the next quote.
+        On(ReplayEventKind.Quote, Now.AddSeconds(1), Live(stock, Now.AddSeconds(1), 51m).Quote! with { LastSource = QuoteLastSource.IbLast });
+
+        Assert.Equal(50.5m, Assert.Single(engine.Snapshot(Now.AddSeconds(1)).Instruments).Quote!.Last);
+    }
 }

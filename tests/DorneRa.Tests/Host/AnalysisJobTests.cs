@@ -51,6 +51,16 @@ public sealed class AnalysisJobTests
     }
 
     [Fact]
+    public async Task A_stock_quoted_with_its_previous_close_gets_the_previous_sessions_range()
+    {
+        await using var host = HostFixture.Start();
+        await SubscribeAsync(host, "TTE");
+        // The stand-in's quote carries the previous close; the range comes from the daily bars.
+        const string range = @"previous session \d{4}-\d\d-\d\d high [1-9][\d.]* low [1-9]";
+        Assert.Matches(range, await host.RunUntilAsync("gap TTE", text => System.Text.RegularExpressions.Regex.IsMatch(text, range)));
+    }
+
+    [Fact]
     public async Task Market_events_follow_the_triggers_and_index_markers_read_the_archived_bell_bar()
     {
         await using var host = HostFixture.Start();

@@ -79,7 +79,8 @@ public sealed class WorkspaceJobTests
             { "name": "Banks", "instruments": [ { "symbol": "JPM", "displaySymbol": "JPM", "securityType": "STK",
               "exchange": "SMART", "primaryExchange": "NYSE", "currency": "USD" } ] }
             """);
-        var applied = await host.RunAsync($"preset apply {preset}");
+        // The subscriptions' daily-bar backfills are broker operations a preset waits for.
+        var applied = await host.RunUntilAsync($"preset apply {preset}", text => !text.Contains("Wait for the broker operations"));
         Assert.Contains("Preset Banks applied.", applied);
         Assert.Contains("IB:1004 conId 1004 JPM", applied);
         Assert.DoesNotContain("AAPL", applied);
