@@ -605,6 +605,7 @@ public sealed class InstrumentRuntimeCoordinator
                 !_slots.TryGetValue(bar.InstrumentKey, out var slot)) return;
             _relativeStrength.ApplyRealtimeBar(bar);
             if (AdvanceExtremeMarketDate(slot, bar.TimestampUtc)) ObserveLiveBarExtremes(slot, bar);
+            ObserveTapeTransaction(slot, bar);
             slot.State = slot.State with
             {
                 Bars = MergeBar(slot.State.Bars, bar),
@@ -1484,6 +1485,22 @@ public sealed class InstrumentRuntimeCoordinator
                 slot.NewLowRevision++;
             slot.LiveBarLow = Math.Min(slot.LiveBarLow ?? bar.Low, bar.Low);
         }
+    }
+
+    /// <summary>
+    /// A live bar whose volume crosses a tape threshold is a new tape transaction: its revision
+    /// rises once, with the same bounds as the tape flags (an event below the alert value).
+    /// </summary>
+    private static void ObserveTapeTransaction(RuntimeSlot slot, RealtimeBarSnapshot bar)
+    {
+        var triggers = slot.State.Preferences.Triggers;
+        var held = slot.State.Bars.FirstOrDefault(item => item.TimestampUtc == bar.TimestampUtc)?.Volume ?? 0;
+        if (triggers.TapeTransactionEventEnabled && held < triggers.TapeTransactionEventValue &&
+            bar.Volume >= triggers.TapeTransactionEventValue && bar.Volume < triggers.TapeTransactionAlertValue)
+            slot.TapeEventRevision++;
+        if (triggers.TapeTransactionAlertEnabled && held < triggers.TapeTransactionAlertValue &&
+            bar.Volume >= triggers.TapeTransactionAlertValue)
+            slot.TapeAlertRevision++;
     }
 
     /// <summary>

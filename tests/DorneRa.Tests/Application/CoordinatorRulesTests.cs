@@ -1,4 +1,5 @@
 using DorneRa.Application.Coordinators;
+using DorneRa.Application.Services;
 using DorneRa.Domain;
 using DorneRa.Persistence;
 
@@ -93,6 +94,28 @@ public sealed class CoordinatorRulesTests
         var corroborated = Assert.Single(runtime.GetState(key)!.Tape);
         Assert.Equal(MarketTradeSource.RtTradeVolume, corroborated.Source);
         Assert.Equal(100.02m, corroborated.Price);
+    }
+
+    [Fact]
+    public void Runtime_raises_the_tape_revision_when_a_live_bar_crosses_its_threshold_and_the_observer_reports_it()
+    {
+        var runtime = new InstrumentRuntimeCoordinator(new Clock(Noon));
+        var instrument = Stock("MSFT");
+        var key = instrument.StableKey;
+        var preferences = QuotePreferences.CreateDefault(key);
+        runtime.EnsureInstrument(instrument, preferences with
+        {
+            Triggers = preferences.Triggers with { TapeTransactionEventEnabled = true, TapeTransactionEventValue = 500 }
+        }, subscribed: true);
+        var observer = new MarketAnalysisObserver();
+        runtime.ApplyRealtimeBar(Bar(key, Noon.AddSeconds(-10), 100m, 100));
+        Assert.Empty(observer.Observe(runtime.GetState(key)!, Noon));
+
+        runtime.ApplyRealtimeBar(Bar(key, Noon.AddSeconds(-5), 100.5m, 800));
+        var state = runtime.GetState(key)!;
+        Assert.Equal(1, state.Indicators.TapeEventRevision);
+        Assert.Equal(MarketAnalysisKind.TapeEvent, Assert.Single(observer.Observe(state, Noon)).Kind);
+        Assert.Empty(observer.Observe(state, Noon.AddSeconds(1)));
     }
 
     [Fact]
