@@ -164,6 +164,8 @@ internal sealed class BrokerCommands(Workstation workstation)
                 InstrumentKey = instrument.StableKey,
                 EndTimestampUtc = args.Length > 2 ? DateTimeOffset.Parse(args[2], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal) : Time.GetUtcNow(),
                 Duration = TimeSpan.FromMinutes(args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 30),
+                // An index prints no trades: its bars are the midpoint ones the index markers read.
+                WhatToShow = instrument.SecurityType.Equals("IND", StringComparison.OrdinalIgnoreCase) ? "MIDPOINT" : "TRADES",
             });
             Output.WriteLine($"{result.InstrumentKey}: {result.BarCount} bars {result.FirstTimestampUtc:u} to {result.LastTimestampUtc:u}. {result.Message}");
         });
