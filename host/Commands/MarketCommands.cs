@@ -113,6 +113,8 @@ public sealed partial class Workstation
         shell.Add("base100", "base100 SOURCE BENCHMARK [date=yyyy-MM-dd] [anchor=HH:mm:ss] [csv=FILE]: base-100 relative strength replayed from the archive", async args =>
         {
             if (args.Length < 2) throw new ArgumentException("Name the source and the benchmark instrument keys.");
+            // A symbol names the key of its instrument in the workspace, as in the other commands.
+            for (var index = 0; index < 2; index++) args[index] = StateOf(args[index])?.Instrument.StableKey ?? args[index];
             var zone = MarketBase100Readout.ParisTime(Time.GetUtcNow());
             var date = Option(args, "date") is { } day ? DateOnly.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateOnly.FromDateTime(zone.Date);
             var anchor = new Base100Anchor { Id = "base100", Label = "Base 100", TimeZoneId = "Europe/Paris" };
