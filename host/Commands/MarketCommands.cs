@@ -13,14 +13,18 @@ public sealed partial class Workstation
 {
     private void RegisterMarketCommands(CommandShell shell)
     {
-        shell.Add("scan", "scan [short] [market=NAME] [search=TEXT] [sort=Change|Symbol|Spread|Volume/min]: market scan of the subscribed instruments", args =>
+        shell.Add("scan", "scan [short] [market=NAME] [search=TEXT] [sort=Change|Symbol|Spread|Volume/min] [desc]: market scan of the subscribed instruments", args =>
         {
+            // A market name may hold spaces (market=USD stocks): it runs to the next option.
+            bool Flag(string arg) => arg.Contains('=') || arg.Equals("short", StringComparison.OrdinalIgnoreCase) || arg.Equals("desc", StringComparison.OrdinalIgnoreCase);
+            var market = args.SkipWhile(arg => !arg.StartsWith("market=", StringComparison.OrdinalIgnoreCase)).ToArray();
             var snapshot = Analysis.Build(Runtime.Snapshot(), Time.GetUtcNow(), new MarketScanOptions
             {
                 ShortCandidates = args.Contains("short", StringComparer.OrdinalIgnoreCase),
-                Market = Option(args, "market") ?? "All",
+                Market = market.Length > 0 ? string.Join(' ', [market[0][7..], .. market.Skip(1).TakeWhile(arg => !Flag(arg))]) : "All",
                 Search = Option(args, "search") ?? "",
-                SortBy = Option(args, "sort") ?? "Change"
+                SortBy = Option(args, "sort") ?? "Change",
+                Descending = args.Contains("desc", StringComparer.OrdinalIgnoreCase)
             });
             if (snapshot.Rows.Count == 0) Output.WriteLine("No instrument to scan: subscribe instruments first.");
             foreach (var row in snapshot.Rows)
