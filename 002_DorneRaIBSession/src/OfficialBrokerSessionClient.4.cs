@@ -224,7 +224,10 @@ public sealed partial class OfficialBrokerSessionClient
                 Close = tick.Close,
                 Wap = tick.Wap,
                 Volume = tick.Volume,
-                TradeCount = tick.TradeCount
+                TradeCount = tick.TradeCount,
+                // An index prints no trades: its bars are midpoint bars, the ones its session
+                // markers read at the bell.
+                Source = state?.Instrument.SecurityType == "IND" ? MarketTradeSource.Midpoint : MarketTradeSource.BrokerBars
             }
         }, token);
     }
