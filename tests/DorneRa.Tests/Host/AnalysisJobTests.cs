@@ -69,6 +69,8 @@ public sealed class AnalysisJobTests
         Assert.Contains("No market event yet.", await host.RunAsync("events"));
         // A block event on the book once the first quotes are the baseline.
         await host.RunUntilAsync("scan", text => text.Contains("spread 0"));
+        // The background watch (twice a second) takes that baseline before the trigger is enabled.
+        await Task.Delay(TimeSpan.FromSeconds(2));
         var preferences = await host.Workstation.Workspace.LoadPreferencesAsync(tte.StableKey);
         await host.Workstation.Workspace.SavePreferencesAsync(preferences with
         {

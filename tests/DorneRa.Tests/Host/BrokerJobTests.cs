@@ -131,6 +131,8 @@ public sealed class WorkspaceJobTests
         await host.RunAsync("connect");
         var workstation = host.Workstation;
         var oil = (await workstation.Workspace.LoadLayoutAsync()).MarketPulse.Items.Single(item => item.Role == MarketPulseRole.Oil).ResolvedInstrumentKey;
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (workstation.Runtime.GetState(oil!)?.IsSubscribed != true && DateTime.UtcNow < deadline) await Task.Delay(100);
         await workstation.WorkspaceCoordinator.SaveWatchlistAsync([new ResolvedInstrument { PersistenceKey = "IB:330001", ConId = 330001, Symbol = "GC",
             DisplaySymbol = "GCZ5", SecurityType = "FUT", Exchange = "COMEX", Currency = "USD", Multiplier = "100", LastTradeDateOrContractMonth = "20251227" }]);
         var rollover = await new FuturesRolloverService(workstation.WorkspaceCoordinator, workstation.Broker, workstation.Runtime, workstation.Diagnostics).RunAsync();
