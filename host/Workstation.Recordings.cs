@@ -1,5 +1,4 @@
 using DorneRa.Application.Abstractions;
-using DorneRa.Host.Commands;
 using DorneRa.Persistence;
 using DorneRa.Persistence.MarketStore;
 

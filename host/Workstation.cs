@@ -12,14 +12,14 @@ namespace DorneRa.Host;
 /// </summary>
 public sealed partial class Workstation : IAsyncDisposable
 {
-    public Workstation(string dataRoot, HostSettings settings, TextWriter output, TimeProvider? time = null)
+    public Workstation(string dataRoot, HostSettings settings, TextWriter output, TimeProvider? time = null, HttpClient? http = null)
     {
         DataRoot = Path.GetFullPath(dataRoot);
         Directory.CreateDirectory(DataRoot);
         Settings = settings;
         Output = output;
         Time = time ?? TimeProvider.System;
-        Http = new HttpClient();
+        Http = http ?? new HttpClient();
         // An empty primary: the SQLite trace and the day files are both mirrors that `trace` switches.
         Diagnostics = new DiagnosticsCoordinator(new CompositeDiagnosticsStore(new CompositeDiagnosticsStore(),
             new DailySqliteRuntimeTraceStore(Path.Combine(DataRoot, "logs", "trace")),

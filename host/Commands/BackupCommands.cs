@@ -1,7 +1,7 @@
 using DorneRa.Application.Abstractions;
 using DorneRa.Persistence;
 
-namespace DorneRa.Host.Commands;
+namespace DorneRa.Host;
 
 /// <summary>
 /// Workstation backups and their two-step recovery (J23), and the local storage inventory with its
@@ -14,27 +14,27 @@ internal sealed class BackupCommands(Workstation workstation)
 
     public void Register(CommandShell shell)
     {
-        RecordingCommands.Add(shell, Output, 1, "backup DIR: write a verified workstation backup into the new folder DIR", async args =>
+        shell.Add("backup", "backup DIR: write a verified workstation backup into the new folder DIR", async args =>
         {
-            var inspection = await new WorkstationBundleStore().CreateAsync(workstation.DataRoot, Path.GetFullPath(args[0]),
+            var inspection = await new WorkstationBundleStore().CreateAsync(workstation.DataRoot, Path.GetFullPath(Workstation.Arg(args, 0)),
                 await RecordingCommands.CurrentWorkspaceAsync(workstation.WorkspaceCoordinator), Program.Version, AppContext.BaseDirectory);
             Output.WriteLine($"Verified workstation backup: {inspection.Directory}");
             Output.WriteLine($"{inspection.Manifest.Files.Count:N0} files · {inspection.Recordings?.Recordings.Sum(r => r.EventCount) ?? 0:N0} replay events · " +
                 $"{inspection.ObservationEvents:N0} observation frames · {inspection.BacktestRuns:N0} saved backtests · " +
                 $"{inspection.Manifest.MissingAudio.Count:N0} unavailable audio references. Manifest SHA-256: {inspection.ManifestSha256}");
         });
-        RecordingCommands.Add(shell, Output, 1, "backup-delete DIR: move a workstation backup into a recovery receipt (restorable until finished)", async args =>
-            Print(await workstation.BackupRecovery.StageDeletionAsync(args[0])));
-        RecordingCommands.Add(shell, Output, 1, "backup-receipt RECEIPT: check a recovery receipt's held files and the choices it offers", async args =>
-            Print(await workstation.BackupRecovery.PreviewAsync(Receipt(args[0]))));
-        RecordingCommands.Add(shell, Output, 1, "backup-restore RECEIPT: restore a verified copy of the backup to its original folder", args =>
+        shell.Add("backup-delete", "backup-delete DIR: move a workstation backup into a recovery receipt (restorable until finished)", async args =>
+            Print(await workstation.BackupRecovery.StageDeletionAsync(Workstation.Arg(args, 0))));
+        shell.Add("backup-receipt", "backup-receipt RECEIPT: check a recovery receipt's held files and the choices it offers", async args =>
+            Print(await workstation.BackupRecovery.PreviewAsync(Receipt(Workstation.Arg(args, 0)))));
+        shell.Add("backup-restore", "backup-restore RECEIPT: restore a verified copy of the backup to its original folder", args =>
             ExecuteAsync(args, BackupRecoveryAction.RestoreCopy));
-        RecordingCommands.Add(shell, Output, 1, "backup-finish RECEIPT: delete the held files of the backup for good", args =>
+        shell.Add("backup-finish", "backup-finish RECEIPT: delete the held files of the backup for good", args =>
             ExecuteAsync(args, BackupRecoveryAction.FinishDeletion));
-        RecordingCommands.Add(shell, Output, 1, "backup-finalize RECEIPT: remove a receipt whose backup was restored or fully deleted", args =>
+        shell.Add("backup-finalize", "backup-finalize RECEIPT: remove a receipt whose backup was restored or fully deleted", args =>
             ExecuteAsync(args, BackupRecoveryAction.FinalizeReceipt));
 
-        RecordingCommands.Add(shell, Output, 0, "storage: the local storage inventory, the cleanup queued for the next start and the last one", async _ =>
+        shell.Add("storage", "storage: the local storage inventory, the cleanup queued for the next start and the last one", async _ =>
         {
             var inventory = await workstation.LocalStorage.InspectAsync();
             foreach (var item in inventory.Items)
@@ -46,7 +46,7 @@ internal sealed class BackupCommands(Workstation workstation)
             if (await workstation.LocalStorage.PendingSummaryAsync() is { } pending) Output.WriteLine(pending);
             if (await workstation.LocalStorage.LastResultAsync() is { } last) Output.WriteLine(last);
         });
-        RecordingCommands.Add(shell, Output, 1, "storage-clean [--confirmed] KEY...: queue the listed items for deletion at the next start", async args =>
+        shell.Add("storage-clean", "storage-clean [--confirmed] KEY...: queue the listed items for deletion at the next start", async args =>
         {
             var confirmedOnly = args.Contains("--confirmed");
             var keys = args.Where(arg => arg != "--confirmed").ToHashSet(StringComparer.Ordinal);
@@ -55,7 +55,7 @@ internal sealed class BackupCommands(Workstation workstation)
             await workstation.LocalStorage.QueueCleanupAsync(items, confirmedOnly);
             Output.WriteLine(await workstation.LocalStorage.PendingSummaryAsync());
         });
-        RecordingCommands.Add(shell, Output, 0, "storage-cancel: cancel the queued cleanup", async _ =>
+        shell.Add("storage-cancel", "storage-cancel: cancel the queued cleanup", async _ =>
         {
             await workstation.LocalStorage.CancelCleanupAsync();
             Output.WriteLine("No cleanup is queued.");
@@ -67,7 +67,7 @@ internal sealed class BackupCommands(Workstation workstation)
 
     private async Task ExecuteAsync(string[] args, BackupRecoveryAction action)
     {
-        var preview = await workstation.BackupRecovery.PreviewAsync(Receipt(args[0]));
+        var preview = await workstation.BackupRecovery.PreviewAsync(Receipt(Workstation.Arg(args, 0)));
         var result = await workstation.BackupRecovery.ExecuteAsync(preview, action);
         Output.WriteLine($"{result.Action} done for receipt {Path.GetFileName(result.ReceiptDirectory)}" +
             (result.RestoredDirectory is { } restored ? $"; verified copy at {restored}" : "") +

@@ -4,7 +4,7 @@ using DorneRa.Application.Services;
 using DorneRa.Domain;
 using DorneRa.Persistence;
 
-namespace DorneRa.Host.Commands;
+namespace DorneRa.Host;
 
 /// <summary>
 /// Recordings (J25): the market day files the archive writes, or any recording file given, read
@@ -17,15 +17,6 @@ internal sealed class RecordingCommands(Workstation workstation)
     private readonly V4ReplayArchive _archive = new();
     private readonly ReplayPreviewArchive _preview = new();
     private TextWriter Output => workstation.Output;
-
-    /// <summary>Adds a command named by the first word of its help; with too few arguments it prints its help.</summary>
-    internal static void Add(CommandShell shell, TextWriter output, int required, string help, Func<string[], Task> run) =>
-        shell.Add(help.Split(' ', ':')[0], help, args =>
-        {
-            if (args.Length >= required) return run(args);
-            output.WriteLine("Usage: " + help);
-            return Task.CompletedTask;
-        });
 
     /// <summary>The workspace as it stands: its layout, watchlist and the saved preferences of each instrument.</summary>
     internal static async Task<WorkspacePreset> CurrentWorkspaceAsync(WorkspaceCoordinator workspace, CancellationToken token = default)
@@ -40,7 +31,7 @@ internal sealed class RecordingCommands(Workstation workstation)
 
     public void Register(CommandShell shell)
     {
-        Add(shell, Output, 0, "recordings: the market day files with a quick look at each", async _ =>
+        shell.Add("recordings", "recordings: the market day files with a quick look at each", async _ =>
         {
             var files = Directory.Exists(workstation.MarketRecordingDirectory)
                 ? Directory.GetFiles(workstation.MarketRecordingDirectory, "*.sqlite").Order(StringComparer.Ordinal).ToArray() : [];
@@ -58,9 +49,9 @@ internal sealed class RecordingCommands(Workstation workstation)
             }
             Output.WriteLine($"{files.Length} market day files under {workstation.MarketRecordingDirectory}.");
         });
-        Add(shell, Output, 1, "recording-inspect REC: verify a market, trading or portfolio recording and describe it", async args =>
+        shell.Add("recording-inspect", "recording-inspect REC: verify a market, trading or portfolio recording and describe it", async args =>
         {
-            var archive = await _archive.InspectAsync(Recording(args[0]));
+            var archive = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
             Output.WriteLine($"{archive.Kind} recording {archive.Path}");
             Output.WriteLine($"{archive.EventCount:N0} events, last sequence {archive.LastSequence:N0}, {archive.StartUtc:u} – {archive.EndUtc:u}, " +
                 $"reception order {(archive.HasReceptionOrder ? "recorded" : "unavailable")}, capture {archive.CaptureSummary?.Closure.ToString() ?? "-"}");
@@ -68,10 +59,10 @@ internal sealed class RecordingCommands(Workstation workstation)
             if (archive.MarketDates.Count > 0) Output.WriteLine("Market dates: " + string.Join(", ", archive.MarketDates.Select(day => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
             Output.WriteLine(archive.QualityMessage);
         });
-        Add(shell, Output, 1, "recording-read REC [COUNT] [INSTRUMENT]: the first COUNT events (20) in replay order, of the instrument named by key or symbol", async args =>
+        shell.Add("recording-read", "recording-read REC [COUNT] [INSTRUMENT]: the first COUNT events (20) in replay order, of the instrument named by key or symbol", async args =>
         {
             var count = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 20;
-            var archive = await _archive.InspectAsync(Recording(args[0]));
+            var archive = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
             var shown = 0;
             // A symbol names the keys whose definitions in the recording carry it; definitions replay first.
             var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { args.Length > 2 ? args[2] : "" };
@@ -84,9 +75,9 @@ internal sealed class RecordingCommands(Workstation workstation)
             }
             Output.WriteLine($"{shown} of {archive.EventCount:N0} events shown.");
         });
-        Add(shell, Output, 1, "recording-coverage REC: 5-second bar coverage and activity of each instrument of a market recording", async args =>
+        shell.Add("recording-coverage", "recording-coverage REC: 5-second bar coverage and activity of each instrument of a market recording", async args =>
         {
-            var path = Recording(args[0]);
+            var path = Recording(Workstation.Arg(args, 0));
             var preview = await _preview.InspectAsync(path);
             var inspection = await workstation.InspectionCache.TryLoadAsync(preview, default);
             var cached = inspection is not null;
@@ -108,48 +99,48 @@ internal sealed class RecordingCommands(Workstation workstation)
             }
             Output.WriteLine($"Bars {inspection.Coverage.BarEvents:N0}: {inspection.Coverage.UniqueBars:N0} unique, {inspection.Coverage.DuplicateBars:N0} duplicates, {inspection.Coverage.ConflictingBars:N0} conflicting.");
         });
-        Add(shell, Output, 1, "recording-compact REC: drop identical repeated bars of a market recording (the original is kept beside it)", async args =>
+        shell.Add("recording-compact", "recording-compact REC: drop identical repeated bars of a market recording (the original is kept beside it)", async args =>
         {
-            var result = await SqliteReplayJournal.CompactAsync(Recording(args[0]));
+            var result = await SqliteReplayJournal.CompactAsync(Recording(Workstation.Arg(args, 0)));
             Output.WriteLine($"Compacted {result.Path}: {result.OriginalEvents:N0} events, {result.RetainedEvents:N0} kept, " +
                 $"{result.RemovedDuplicateEvents:N0} identical repeats removed, {result.ConflictingBarEvents:N0} conflicting bars kept." +
                 (result.BackupPath.Length > 0 ? $" Original kept at {result.BackupPath}." : " Nothing to remove; the file is unchanged."));
         });
-        Add(shell, Output, 3, "recording-append TARGET SOURCE INSTRUMENT [--replace]: append an instrument's events recovered in SOURCE to the TARGET recording", async args =>
+        shell.Add("recording-append", "recording-append TARGET SOURCE INSTRUMENT [--replace]: append an instrument's events recovered in SOURCE to the TARGET recording", async args =>
         {
-            var source = await _archive.InspectAsync(Recording(args[1]));
+            var source = await _archive.InspectAsync(Recording(Workstation.Arg(args, 1)));
             var events = new List<ReplayEvent>();
             ReplayInstrument? definition = null;
             await foreach (var item in _archive.ReadAsync(source))
             {
-                if (!item.InstrumentKey.Equals(args[2], StringComparison.OrdinalIgnoreCase)) continue;
+                if (!item.InstrumentKey.Equals(Workstation.Arg(args, 2), StringComparison.OrdinalIgnoreCase)) continue;
                 definition = item.Definition ?? definition;
                 events.Add(item);
             }
             if (definition is null) throw new InvalidDataException($"{args[2]} has no instrument definition in {source.Path}.");
-            var result = await workstation.RecordingJournal.AppendRecoveredAsync(Recording(args[0]), definition, events, args.Contains("--replace"));
+            var result = await workstation.RecordingJournal.AppendRecoveredAsync(Recording(Workstation.Arg(args, 0)), definition, events, args.Contains("--replace"));
             Output.WriteLine($"{result.AddedEvents:N0} events appended, {result.SkippedExistingEvents:N0} already present" +
                 (result.DefinitionAdded ? "; the instrument's definition was added." : "."));
         });
-        Add(shell, Output, 2, "recording-copy DIR REC...: copy recordings into the new folder DIR as a verified, self-standing set", async args =>
-            PrintCopy(await new RecordingCopyStore().CreateAsync(args[1..].Select(Recording).ToArray(), Path.GetFullPath(args[0]), Program.Version)));
-        Add(shell, Output, 1, "recording-copy-check DIR: verify a recording copy set against its manifest", async args =>
-            PrintCopy(await new RecordingCopyStore().InspectAsync(args[0])));
+        shell.Add("recording-copy", "recording-copy DIR REC...: copy recordings into the new folder DIR as a verified, self-standing set", async args =>
+            PrintCopy(await new RecordingCopyStore().CreateAsync(args[1..].Select(Recording).ToArray(), Path.GetFullPath(Workstation.Arg(args, 0)), Program.Version)));
+        shell.Add("recording-copy-check", "recording-copy-check DIR: verify a recording copy set against its manifest", async args =>
+            PrintCopy(await new RecordingCopyStore().InspectAsync(Workstation.Arg(args, 0))));
 
-        Add(shell, Output, 2, "equity ACCOUNT CONNECTION [JOURNAL...]: NetLiquidation curve and drawdown from the portfolio journal (default portfolio.sqlite and trading.sqlite); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
-            PrintEquity(await EquityAsync(args[0], args[1], args[2..])));
-        Add(shell, Output, 3, "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
+        shell.Add("equity", "equity ACCOUNT CONNECTION [JOURNAL...]: NetLiquidation curve and drawdown from the portfolio journal (default portfolio.sqlite and trading.sqlite); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
+            PrintEquity(await EquityAsync(Workstation.Arg(args, 0), Workstation.Arg(args, 1), args[2..])));
+        shell.Add("equity-export", "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
         {
-            var report = await EquityAsync(args[1], args[2], args[3..]);
-            if (args[0].EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
+            var report = await EquityAsync(Workstation.Arg(args, 1), Workstation.Arg(args, 2), args[3..]);
+            if (Workstation.Arg(args, 0).EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 await AtomicFileExport.PublishAsync(args[0], (temporary, token) => File.WriteAllTextAsync(temporary, PortfolioEquityExport.PointsCsv(report), token), [], false);
             else
                 await PortfolioPerformanceFile.ExportAsync(args[0], new PortfolioPerformanceReport { Equity = report }, [], protectedDirectory: workstation.DataRoot);
             Output.WriteLine($"Exported {report.Points.Count} equity points to {Path.GetFullPath(args[0])} (input {report.InputSha256}).");
         });
-        Add(shell, Output, 1, "equity-verify FILE: read an exported performance audit back, recomputing everything it derives", async args =>
+        shell.Add("equity-verify", "equity-verify FILE: read an exported performance audit back, recomputing everything it derives", async args =>
         {
-            await using var input = File.OpenRead(args[0]);
+            await using var input = File.OpenRead(Workstation.Arg(args, 0));
             PrintEquity((await PortfolioPerformance.ReadVerifiedAsync(input)).Equity);
         });
     }

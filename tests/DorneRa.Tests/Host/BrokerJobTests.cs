@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using DorneRa.Application.Services;
 using DorneRa.Domain;
 using DorneRa.Host;
+using HttpStandIn;
 using TwsStandIn;
 
 namespace DorneRa.Tests.Host;
@@ -198,9 +201,11 @@ public sealed class MarketDataJobTests
 public sealed class RecoveryAndDiagnosticsJobTests
 {
     [Fact]
-    public async Task J8_rereads_other_operations_and_refuses_evidence_and_recovery_it_cannot_apply()
+    public async Task J8_rereads_other_operations_verifies_evidence_and_refuses_evidence_and_recovery_it_cannot_apply()
     {
-        await using var host = HostFixture.Start();
+        var standInData = Directory.CreateTempSubdirectory("dornera-cboe-").FullName;
+        await using var standIn = await HttpStandInServer.StartAsync(standInData);
+        await using var host = HostFixture.Start(settings: new HostSettings { CboeBaseUri = standIn.BaseUri }, http: new HttpClient(standIn.CreateTrustingHandler()));
         await host.RunAsync("connect");
         await host.RunAsync("subscribe TTE STK SMART EUR");
         Assert.Matches(@"official:\S+ \S+ [\d.]+ x \d+ \w+ Unknown",
@@ -212,6 +217,18 @@ public sealed class RecoveryAndDiagnosticsJobTests
                 "brokerPrice": 56.6, "size": 10, "evidence": { "provider": "Cboe" } } ]
             """);
         Assert.Contains("introuvable", await host.RunAsync($"evidence import {evidence}"));
+
+        // The CBOE file the evidence names, served by the HTTP stand-in at the `cboeBaseUri` setting.
+        const string record = "2026-12-11T09:00:01.123Z,TTE,56.60,10";
+        var csv = Encoding.UTF8.GetBytes("time,symbol,price,size\n" + record + "\n");
+        Directory.CreateDirectory(Path.Combine(standInData, "cboe"));
+        await File.WriteAllBytesAsync(Path.Combine(standInData, "cboe", "tte.csv"), csv);
+        await File.WriteAllTextAsync(evidence, $$"""
+            [ { "instrumentKey": "IB:1001", "observationId": "tte-1", "brokerTimestampUtc": "{{DateTimeOffset.UtcNow:O}}", "brokerPrice": 56.6, "size": 10,
+                "evidence": { "provider": "Cboe", "sourceUrl": "https://cdn.cboe.com{{HttpStandInServer.CboePath}}/tte.csv",
+                  "sha256": "{{Convert.ToHexString(SHA256.HashData(csv))}}", "rawRecord": "{{record}}" } } ]
+            """);
+        Assert.Contains($"tte-1: verified against https://cdn.cboe.com{HttpStandInServer.CboePath}/tte.csv.", await host.RunAsync($"evidence verify {evidence}"));
         await host.RunAsync("subscribe CAC40 IND MONEP EUR");
         Assert.Contains("available for stocks and futures", await host.RunAsync("transactions CAC40"));
     }

@@ -14,13 +14,13 @@ public sealed class HostFixture : IAsyncDisposable
     // Background work (audio cues, the session scheduler) prints too: writes and reads share a lock.
     private readonly TextWriter _synced;
 
-    private HostFixture(string dataRoot, TwsStandInServer? tws, HostSettings settings)
+    private HostFixture(string dataRoot, TwsStandInServer? tws, HostSettings settings, HttpClient? http)
     {
         DataRoot = dataRoot;
         Tws = tws;
         _settings = settings;
         _synced = TextWriter.Synchronized(_output);
-        Workstation = new Workstation(dataRoot, settings, _synced);
+        Workstation = new Workstation(dataRoot, settings, _synced, http: http);
         Shell = new CommandShell(_synced);
         Workstation.RegisterCommands(Shell);
     }
@@ -30,7 +30,7 @@ public sealed class HostFixture : IAsyncDisposable
     public Workstation Workstation { get; private set; }
     public CommandShell Shell { get; private set; }
 
-    public static HostFixture Start(bool withTws = true, string? dataRoot = null, HostSettings? settings = null)
+    public static HostFixture Start(bool withTws = true, string? dataRoot = null, HostSettings? settings = null, HttpClient? http = null)
     {
         dataRoot ??= Path.Combine(Path.GetTempPath(), "dornera-test-" + Guid.NewGuid().ToString("N"));
         TwsStandInServer? tws = null;
@@ -40,7 +40,7 @@ public sealed class HostFixture : IAsyncDisposable
             tws = new TwsStandInServer(seed: 1, alwaysOpen: true, instrumentFile: null);
             settings = settings with { TwsPort = tws.Start(0) };
         }
-        return new HostFixture(dataRoot, tws, settings);
+        return new HostFixture(dataRoot, tws, settings, http);
     }
 
     /// <summary>Ends the Workstation and starts a new one on the same data root, as a restart does.</summary>
