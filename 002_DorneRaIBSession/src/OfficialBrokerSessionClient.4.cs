@@ -199,10 +199,25 @@ public sealed partial class OfficialBrokerSessionClient
         }
 
         // When trades are being reconstructed, a broker bar whose period the reconstructor already
-        // completed is dropped, so each bar is published only once.
+        // completed is dropped, so each bar is published only once. A period in which nothing
+        // traded first gets the reconstructor's filler bar at the last traded price, on the same
+        // derived stream as the bars it closes.
         if (TryGetSubscription(tick.RequestId, out var state) &&
             state.Request.ReconstructTransactions)
         {
+            RealtimeBarSnapshot? filler = null;
+            lock (state.Transactions)
+                if (state.Transactions.LastTradeSource is { } source)
+                    filler = state.Transactions.EmptyInterval(tick.TimestampUtc, source, state.PrecisionConfirmed, nativeHadTrades: tick.Volume > 0);
+            if (filler is not null)
+                await PublishMarketAsync(new(ingress with
+                {
+                    StreamId = ingress.StreamId + ":candles",
+                    Sequence = Interlocked.Increment(ref _derivedBarSequence)
+                })
+                {
+                    Bar = filler
+                }, token);
             lock (state.Transactions)
             {
                 if (state.Transactions.HasCompleteBar(tick.TimestampUtc))

@@ -224,6 +224,8 @@ public sealed class TransactionBarBuilder {
     readonly HashSet<long> _dirty = [];
     readonly Dictionary<MarketTradeSource, TransactionBarBuilder> _parsers = [];
     public TransactionBarBuilder(string key, DateTimeOffset startedAt) { _key = key; _startedAt = startedAt; }
+    /// <summary>The source of the last trade applied: the source of the bars being built, and of their fillers.</summary>
+    public MarketTradeSource? LastTradeSource { get; private set; }
     public TradePrint? ParseRtVolume(string payload, DateTimeOffset receivedAt, MarketTradeSource source = MarketTradeSource.RtVolume) {
         // Each non-aggregated source gets its own child builder, so duplicate and ordering checks
         // run per source. The result is re-tagged with the source and tick type 77.
@@ -305,7 +307,7 @@ public sealed class TransactionBarBuilder {
         if (bar?.TradeCount == 0) bar = null;
         // The carried price follows the newest timestamp, so a late trade updates its bar but not
         // the filler price.
-        if (_lastPriceAt is null || ts >= _lastPriceAt) { _lastPrice = trade.Price; _lastPriceAt = trade.TimestampUtc; }
+        if (_lastPriceAt is null || ts >= _lastPriceAt) { _lastPrice = trade.Price; _lastPriceAt = trade.TimestampUtc; LastTradeSource = trade.Source; }
         // Throws OverflowException if the bar volume would exceed the long range.
         var volume = checked((bar?.Volume ?? 0) + (long)trade.Size);
         var notional = (_notional.GetValueOrDefault(key)) + trade.Price * trade.Size;

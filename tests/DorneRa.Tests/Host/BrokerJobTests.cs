@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using DorneRa.Application.Services;
 using DorneRa.Domain;
 using DorneRa.Host;
+using DorneRa.IB.Session;
 using HttpStandIn;
 using TwsStandIn;
 
@@ -195,6 +196,22 @@ public sealed class MarketDataJobTests
         Assert.Contains("Dow Jones (DowJones): IB:2002", pulse);
     }
 
+    [Fact]
+    public void A_quiet_five_second_slot_gets_a_filler_bar_at_the_last_traded_price()
+    {
+        // As the session joins the builder: a trade, then the broker's bars of the next two slots.
+        var start = DateTimeOffset.FromUnixTimeSeconds(1_800_000_000);
+        var builder = new TransactionBarBuilder("IB:1001", start);
+        builder.Apply(new TradePrint { SchemaVersion = 1, InstrumentKey = "IB:1001", TimestampUtc = start.AddSeconds(6), Price = 57.08m, Size = 100, Source = MarketTradeSource.Last });
+        var quiet = builder.EmptyInterval(start.AddSeconds(10), builder.LastTradeSource!.Value, precisionConfirmed: true, nativeHadTrades: false)!;
+        Assert.Equal((57.08m, 57.08m, 0L, false, MarketTradeSource.Last), (quiet.Open, quiet.Close, quiet.Volume, quiet.IsPartial, quiet.Source));
+        // The filler is complete, so the broker's own bar of that slot is not published.
+        Assert.True(builder.HasCompleteBar(start.AddSeconds(10)));
+        // Where the broker saw volume that no trade explains, the filler is partial and keeps the broker's bar.
+        var unexplained = builder.EmptyInterval(start.AddSeconds(15), MarketTradeSource.Last, precisionConfirmed: true, nativeHadTrades: true)!;
+        Assert.True(unexplained.IsPartial && unexplained.HasVolumeGap);
+        Assert.False(builder.HasCompleteBar(start.AddSeconds(15)));
+    }
 }
 
 /// <summary>J8 and J10: transactions and trade evidence, diagnostics.</summary>
