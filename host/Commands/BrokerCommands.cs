@@ -36,7 +36,9 @@ internal sealed class BrokerCommands(Workstation workstation)
         // J3: the session.
         shell.Add("connect", "connect [HOST] [PORT] [CLIENTID]: open the TWS session (defaults from the settings; without a client id a taken one is retried with the next)", async args =>
         {
-            await Workspace.ConnectAsync(workstation.SessionOptions with
+            if (Workspace.Session.State is not (BrokerConnectionState.Disconnected or BrokerConnectionState.Faulted))
+                Output.WriteLine("The session is left as it is; `disconnect` first to change it.");
+            else await Workspace.ConnectAsync(workstation.SessionOptions with
             {
                 Host = args.Length > 0 ? args[0] : Settings.TwsHost,
                 Port = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : Settings.TwsPort,
@@ -113,14 +115,14 @@ internal sealed class BrokerCommands(Workstation workstation)
         // J6: subscriptions, quotes, feed preferences, market pulse.
         shell.Add("subscribe", "subscribe SYMBOL [TYPE] [EXCHANGE] [CURRENCY] [MONTH] | KEY: stream an instrument's quotes, bars, tape and depth", async args =>
         {
-            var instrument = Find(Workspace.GetRuntimeSnapshot().Select(state => state.Instrument).ToArray(), args[0])
-                ?? Find(await Workspace.LoadWatchlistAsync(), args[0]) ?? await Workspace.ResolveAsync(Seed(args));
+            var instrument = (args.Length > 1 ? null : Find(Workspace.GetRuntimeSnapshot().Select(state => state.Instrument).ToArray(), Workstation.Arg(args, 0))
+                ?? Find(await Workspace.LoadWatchlistAsync(), args[0])) ?? await Workspace.ResolveAsync(Seed(args));
             var result = await Workspace.SubscribeAsync(instrument);
             Output.WriteLine($"{result.InstrumentKey}: " + string.Join(", ", result.Feeds.Select(feed => $"{feed.Feed} {feed.State}{(feed.ErrorCode is { } code ? $" {code}" : "")}{(feed.Message.Length > 0 ? $" ({feed.Message})" : "")}")));
         });
         shell.Add("unsubscribe", "unsubscribe KEY: stop an instrument's streams", async args =>
         {
-            var key = await KeyAsync(args[0]);
+            var key = await KeyAsync(Workstation.Arg(args, 0));
             await Workspace.UnsubscribeAsync(key);
             PrintQuotes(key);
         });
@@ -128,7 +130,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             PrintQuotes(args.Length > 0 ? await KeyAsync(args[0]) : null));
         shell.Add("feeds", "feeds KEY [depth on|off] [precision on|off] [extended on|off]: an instrument's feed preferences", async args =>
         {
-            var key = await KeyAsync(args[0]);
+            var key = await KeyAsync(Workstation.Arg(args, 0));
             var preferences = await Workspace.LoadPreferencesAsync(key);
             var feeds = preferences.Feeds;
             for (var index = 1; index + 1 < args.Length; index += 2)
@@ -160,7 +162,7 @@ internal sealed class BrokerCommands(Workstation workstation)
         // J7: history.
         shell.Add("backfill", "backfill KEY [MINUTES] [END]: request the 5-second bars of the minutes before END (default now) from TWS", async args =>
         {
-            var instrument = await InstrumentAsync(args[0]);
+            var instrument = await InstrumentAsync(Workstation.Arg(args, 0));
             var result = await Workspace.BackfillHistoricalRealtimeBarsAsync(instrument, new HistoricalRealtimeBarBackfillRequest
             {
                 InstrumentKey = instrument.StableKey,
@@ -173,7 +175,7 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("bars", "bars KEY [MINUTES] [archive|session]: the last minutes' 5-second bars from the day archive or the session", async args =>
         {
-            var instrument = await InstrumentAsync(args[0]);
+            var instrument = await InstrumentAsync(Workstation.Arg(args, 0));
             var to = Time.GetUtcNow();
             var from = to.AddMinutes(-(args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 30));
             var bars = args.Length > 2 && args[2] == "session"
@@ -197,10 +199,10 @@ internal sealed class BrokerCommands(Workstation workstation)
 
         // J8: transactions and trade evidence.
         shell.Add("transactions", "transactions KEY: recover the session's transactions from TWS's tick history", async args =>
-            Output.WriteLine(await Workspace.RecoverTransactionsAsync(await KeyAsync(args[0]), new PrintedProgress(Output))));
+            Output.WriteLine(await Workspace.RecoverTransactionsAsync(await KeyAsync(Workstation.Arg(args, 0)), new PrintedProgress(Output))));
         shell.Add("operations-other", "operations-other KEY [DATE]: reread a day's archived prints and list the particular operations", async args =>
         {
-            var key = await KeyAsync(args[0]);
+            var key = await KeyAsync(Workstation.Arg(args, 0));
             Output.WriteLine(await Workspace.LoadOtherOperationsAsync(key, args.Length > 1 ? DateOnly.Parse(args[1], CultureInfo.InvariantCulture)
                 : DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(Time.GetUtcNow(), WorkspaceTimeZone.Resolve(WorkspaceTimeZone.DefaultId)).Date)));
             foreach (var print in Workspace.GetRuntimeSnapshot().FirstOrDefault(state => state.Instrument.StableKey == key)?.OtherOperations ?? [])
@@ -208,14 +210,15 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("evidence", "evidence import|verify FILE: verify the CBOE evidence in a JSON file and import it for its archived prints", async args =>
         {
+            var verb = Workstation.Arg(args, 0);
             var evidence = Read<List<TradeEvidenceImport>>(Workstation.Arg(args, 1));
-            if (args[0] == "verify")
+            if (verb == "verify")
                 foreach (var link in evidence)
                 {
                     await TradeEvidenceVerifier.VerifyAsync(link.Evidence, CancellationToken.None);
                     Output.WriteLine($"{link.ObservationId}: verified against {link.Evidence.SourceUrl}.");
                 }
-            else if (args[0] == "import")
+            else if (verb == "import")
             {
                 Output.WriteLine($"{await Workspace.ImportTradeEvidenceAsync(evidence)} evidence imported.");
             }
@@ -258,11 +261,11 @@ internal sealed class BrokerCommands(Workstation workstation)
         });
         shell.Add("trace", "trace [sqlite on|off] [file on|off]: where the diagnostics are recorded (day files under logs)", args =>
         {
-            for (var index = 0; index + 1 < args.Length; index += 2)
+            for (var index = 0; index < args.Length; index += 2)
                 _trace = args[index] switch
                 {
-                    "file" => _trace with { RecordFile = args[index + 1] == "on" },
-                    "sqlite" => _trace with { RecordSqlite = args[index + 1] == "on" },
+                    "file" => _trace with { RecordFile = On(Workstation.Arg(args, index + 1)) },
+                    "sqlite" => _trace with { RecordSqlite = On(Workstation.Arg(args, index + 1)) },
                     var other => throw new ArgumentException($"Unknown trace `{other}`; use sqlite or file."),
                 };
             Workspace.ConfigureDiagnosticRecording(_trace);
@@ -317,6 +320,8 @@ internal sealed class BrokerCommands(Workstation workstation)
         JsonSerializer.Deserialize<T>(File.ReadAllText(path), Json) ?? throw new InvalidDataException($"{path} holds no document.");
 
     private static string OnOff(bool on) => on ? "on" : "off";
+
+    private static bool On(string word) => word is "on" or "off" ? word == "on" : throw new ArgumentException($"Use on or off, not `{word}`.");
 
     private void PrintSession()
     {

@@ -46,6 +46,15 @@ public sealed class BrokerSessionJobTests
     }
 
     [Fact]
+    public async Task J3_a_second_connect_leaves_the_connected_session_connected()
+    {
+        await using var host = HostFixture.Start();
+        await host.RunAsync("connect");
+        Assert.Contains("Session: Connected", await host.RunAsync("connect"));
+        Assert.Contains("IB:1003 conId 1003 AAPL", await host.RunAsync("search AAPL"));
+    }
+
+    [Fact]
     public async Task J4_searches_resolves_lists_a_future_chain_and_refuses_an_unknown_symbol()
     {
         await using var host = HostFixture.Start();
