@@ -1,4 +1,5 @@
 using DorneRa.Application.Abstractions;
+using DorneRa.Application.Services;
 using DorneRa.Persistence;
 
 namespace DorneRa.Host;
@@ -16,6 +17,7 @@ internal sealed class BackupCommands(Workstation workstation)
     {
         shell.Add("backup", "backup DIR: write a verified workstation backup into the new folder DIR", async args =>
         {
+            AtomicFileExport.ValidateOutsideDirectory(Workstation.Arg(args, 0), workstation.DataRoot);
             var inspection = await new WorkstationBundleStore().CreateAsync(workstation.DataRoot, Path.GetFullPath(Workstation.Arg(args, 0)),
                 await RecordingCommands.CurrentWorkspaceAsync(workstation.WorkspaceCoordinator), Program.Version, AppContext.BaseDirectory);
             Output.WriteLine($"Verified workstation backup: {inspection.Directory}");

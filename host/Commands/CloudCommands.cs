@@ -43,16 +43,17 @@ public sealed partial class Workstation
         shell.Add("cloud-replay", "cloud-replay DAY SYMBOL|CONID [FILE]: read a cloud recording through the replay cache, or save it as a replay FILE", async args =>
         {
             var cloud = await CloudAsync();
-            var instrument = await CloudInstrumentAsync(args[1]);
+            var day = CloudDay(Arg(args, 0));
+            var instrument = await CloudInstrumentAsync(Arg(args, 1));
             CloudMarketRecording? recording = null;
             for (int? offset = 0; recording is null && offset is { } at;)
             {
-                var page = await cloud.Replay.ListAsync(CloudDay(args[0]), CloudDay(args[0]), at, default);
+                var page = await cloud.Replay.ListAsync(day, day, at, default);
                 recording = page.Recordings.FirstOrDefault(item => item.ConId == instrument.ConId);
                 offset = page.NextOffset;
             }
             if (recording is null) { Output.WriteLine($"No cloud recording of conId {instrument.ConId} on {args[0]}."); return; }
-            var identity = $"{recording.Origin}:{recording.Date:yyyy-MM-dd}:{recording.ConId}:{recording.SourceId}:{recording.InstallationId}:{recording.LastSequence}:{recording.SnapshotUtc:O}";
+            var identity = $"{recording.Origin}:{recording.Date:yyyy-MM-dd}:{recording.ConId}:{recording.SourceId}:{recording.InstallationId}:{recording.LastSequence}";
             var definition = new ReplayInstrument(instrument, new QuotePreferences { InstrumentKey = instrument.StableKey });
             ReplayArchiveDescriptor descriptor;
             var kinds = new SortedDictionary<ReplayEventKind, int>();
@@ -73,37 +74,45 @@ public sealed partial class Workstation
             Output.WriteLine($"Replay {descriptor.Path}: {descriptor.EventCount} events {descriptor.StartUtc:u} to {descriptor.EndUtc:u}" +
                 (kinds.Count > 0 ? "; " + string.Join(", ", kinds.Select(kind => $"{kind.Value} {kind.Key}")) : "") + ".");
         });
-        shell.Add("cloud-storage", "cloud-storage [FROM TO [CATEGORY]] | preview DAY | remove DAY | export DAY FILE [CONID]: the cloud's market storage", async args =>
+        shell.Add("cloud-storage", "cloud-storage [FROM TO [CATEGORY [OFFSET]]] | preview DAY | remove DAY | export DAY FILE [CONID]: the cloud's market storage", async args =>
         {
             var storage = (await CloudAsync()).Storage;
             switch (args.FirstOrDefault())
             {
                 case "preview":
-                    var preview = await storage.PreviewAsync(args[1], default);
+                    var preview = await storage.PreviewAsync(Arg(args, 1), default);
                     Output.WriteLine($"{preview.Day}: {preview.EventCount} events would be removed{(preview.AlreadyRemoved ? " (already removed)" : "")}.");
                     break;
                 case "remove":
-                    var removal = await storage.PreviewAsync(args[1], default);
+                    var removal = await storage.PreviewAsync(Arg(args, 1), default);
                     Output.WriteLine(await storage.RemoveAsync(removal, default)
                         ? $"Removed {removal.EventCount} events of {removal.Day} from the cloud." : $"{removal.Day} was not removed.");
                     break;
                 case "export":
-                    var inventory = await storage.InspectAsync(args[1], args[1], "all", 0, default);
-                    await using (var file = File.Create(args[2]))
+                    var inventory = await storage.InspectAsync(Arg(args, 1), args[1], "all", 0, default);
+                    var path = Arg(args, 2);
+                    var found = inventory.Entries.FirstOrDefault(item => item.ConId.ToString() == args.ElementAtOrDefault(3));
+                    while (args.Length > 3 && found is null && inventory.NextOffset is { } next)
+                        found = (inventory = await storage.InspectAsync(args[1], args[1], "all", next, default)).Entries.FirstOrDefault(item => item.ConId.ToString() == args[3]);
+                    var heldDay = inventory.Days?.FirstOrDefault(item => item.Day == args[1]);
+                    if (args.Length > 3 ? found is null : heldDay is null)
+                    { Output.WriteLine(args.Length > 3 ? $"No cloud recording of conId {args[3]} on {args[1]}." : $"No cloud data on {args[1]}."); break; }
+                    await using (var file = File.Create(path))
                     {
                         if (args.Length > 3)
-                            await storage.ExportAsync(inventory.Entries.First(entry => entry.ConId.ToString() == args[3]), inventory.SnapshotUtc, "all", file, default);
+                            await storage.ExportAsync(found!, inventory.SnapshotUtc, "all", file, default);
                         else
-                            await storage.ExportDayAsync(inventory.Days!.First(day => day.Day == args[1]), inventory.SnapshotUtc, file, default);
+                            await storage.ExportDayAsync(heldDay!, inventory.SnapshotUtc, file, default);
                     }
                     Output.WriteLine($"Exported {File.ReadLines(args[2]).Count() - 1} events of {args[1]} to {Path.GetFullPath(args[2])}.");
                     break;
                 default:
-                    var held = await storage.InspectAsync(args.ElementAtOrDefault(0), args.ElementAtOrDefault(1), args.ElementAtOrDefault(2) ?? "all", 0, default);
+                    var held = await storage.InspectAsync(args.ElementAtOrDefault(0), args.ElementAtOrDefault(1), args.ElementAtOrDefault(2) ?? "all", args.Length > 3 ? int.Parse(args[3]) : 0, default);
                     Output.WriteLine($"Cloud storage at {held.SnapshotUtc:u}: {held.Total.EventCount} events, ~{held.Total.EstimatedCompressedBytes} bytes compressed.");
                     foreach (var category in held.Categories) Output.WriteLine($"  {category.Category}: {category.EventCount} events");
                     foreach (var entry in held.Entries)
                         Output.WriteLine($"  {entry.Day} conId {entry.ConId} {entry.Origin} source {entry.SourceId} installation {entry.InstallationId}: {entry.EventCount} events");
+                    Output.WriteLine($"  {held.Entries.Length} entries" + (held.NextOffset is { } more ? $"; more from offset {more}." : "."));
                     foreach (var removed in held.Removals) Output.WriteLine($"  removed {removed.Day}{(removed.Completed ? "" : " (in progress)")}");
                     break;
             }

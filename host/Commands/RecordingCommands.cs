@@ -123,7 +123,10 @@ internal sealed class RecordingCommands(Workstation workstation)
                 (result.DefinitionAdded ? "; the instrument's definition was added." : "."));
         });
         shell.Add("recording-copy", "recording-copy DIR REC...: copy recordings into the new folder DIR as a verified, self-standing set", async args =>
-            PrintCopy(await new RecordingCopyStore().CreateAsync(args[1..].Select(Recording).ToArray(), Path.GetFullPath(Workstation.Arg(args, 0)), Program.Version)));
+        {
+            AtomicFileExport.ValidateOutsideDirectory(Workstation.Arg(args, 0), workstation.DataRoot);
+            PrintCopy(await new RecordingCopyStore().CreateAsync(args[1..].Select(Recording).ToArray(), Path.GetFullPath(Workstation.Arg(args, 0)), Program.Version));
+        });
         shell.Add("recording-copy-check", "recording-copy-check DIR: verify a recording copy set against its manifest", async args =>
             PrintCopy(await new RecordingCopyStore().InspectAsync(Workstation.Arg(args, 0))));
 
@@ -132,6 +135,7 @@ internal sealed class RecordingCommands(Workstation workstation)
         shell.Add("equity-export", "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
         {
             var report = await EquityAsync(Workstation.Arg(args, 1), Workstation.Arg(args, 2), args[3..]);
+            AtomicFileExport.ValidateOutsideDirectory(Workstation.Arg(args, 0), workstation.DataRoot);
             if (Workstation.Arg(args, 0).EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 await AtomicFileExport.PublishAsync(args[0], (temporary, token) => File.WriteAllTextAsync(temporary, PortfolioEquityExport.PointsCsv(report), token), [], false);
             else
@@ -157,6 +161,7 @@ internal sealed class RecordingCommands(Workstation workstation)
         { Definition: { } definition } => $"{definition.Instrument.DisplaySymbol} {definition.Instrument.SecurityType} {definition.Instrument.Exchange} {definition.Instrument.Currency}",
         { Quote: { } quote } => $"bid {quote.Bid} ask {quote.Ask} last {quote.Last}",
         { Bar: { } bar } => $"{bar.TimestampUtc:HH:mm:ss} O {bar.Open} H {bar.High} L {bar.Low} C {bar.Close} V {bar.Volume}",
+        { DailyBar: { } daily } => $"{daily.Date:yyyy-MM-dd} O {daily.Open} H {daily.High} L {daily.Low} C {daily.Close} V {daily.Volume}",
         { HistoricalBar: { } bar } => $"{bar.BarSize} {bar.TimestampUtc:HH:mm:ss} O {bar.Open} H {bar.High} L {bar.Low} C {bar.Close} V {bar.Volume}",
         { Trade: { } trade } => $"{trade.Size} @ {trade.Price}",
         { Depth: { } depth } => $"depth {depth.Levels.Count} levels",
