@@ -71,7 +71,7 @@ public sealed partial class Workstation
 
     /// <summary>
     /// Selects the account for the portfolio capture and starts a fresh snapshot of its orders and
-    /// executions; another account starts a ledger of its own.
+    /// executions; another account starts a ledger of its own, read from the journal's start.
     /// </summary>
     public async Task ObserveAccountAsync(string account, CancellationToken token = default)
     {
@@ -84,8 +84,8 @@ public sealed partial class Workstation
             lock (_ledgerSync)
             {
                 var header = _ledger.Snapshot();
-                if (header.Account.Length > 0 && (header.Account != account || header.Connection != connection))
-                    _ledger = new TradingLedger();
+                if (header.Account.Length == 0 || header.Account != account || header.Connection != connection)
+                    (_ledger, _ledgerSequence) = (new TradingLedger(), 0);
                 (_ledgerAccount, _ledgerGeneration) = (account, generation);
             }
         }

@@ -181,7 +181,7 @@ public sealed partial class OfficialIbTransport
         var observation = new TradingObservation(account, generation, connection.Key, NextRequestId());
         Volatile.Write(ref _trading, observation);
         PublishTrading(observation, TradingEventKind.SnapshotStarted, "Requesting open orders, completed orders and executions.");
-        connection.Client.reqOpenOrders();
+        connection.Client.reqAllOpenOrders();
         connection.Client.reqCompletedOrders(true);
         connection.Client.reqExecutions(observation.ExecutionsRequestId, new ExecutionFilter { AcctCode = account });
         return Task.CompletedTask;
@@ -417,6 +417,8 @@ public sealed partial class OfficialIbTransport
         _orderAccounts[(order.ClientId, order.OrderId)] = order.Account;
         if (Observing(order.Account) is { } observation)
             PublishTrading(observation, TradingEventKind.OpenOrder, order: ToBrokerOrder(order.OrderId, contract, order, orderState, true));
+        // A completed order carries its final state: published as its status, it replaces one missed while unobserved.
+        orderStatus(order.OrderId, orderState.Status, order.FilledQuantity, order.TotalQuantity - order.FilledQuantity, double.MaxValue, order.PermId, order.ParentId, double.MaxValue, order.ClientId, "", 0);
     }
 
     public void completedOrdersEnd()

@@ -1,6 +1,6 @@
 // Stand-in for TWS's order management and the paper account behind it: orders (MKT, LMT, STP,
-// TRAIL; brackets by ParentId and Transmit; OCA groups) filled against the walk's own bid/ask,
-// executions and commissions, positions, account values, portfolio and PnL.
+// TRAIL; brackets by ParentId and Transmit; OCA groups) filled against the walk's own bid/ask, up
+// to the size quoted there, executions and commissions, positions, account values, portfolio and PnL.
 using System.Globalization;
 using IBApi;
 
@@ -131,7 +131,8 @@ internal sealed class Broker
     {
         (order.Status, order.CompletedTime) = ("Cancelled", Time(now));
         Report(order);
-        foreach (var child in _orders.Where(o => o.Order.ClientId == order.Order.ClientId && o.Order.ParentId == order.Order.OrderId && !o.Terminal).ToArray())
+        // The children of an order that filled in part stay: they cover the filled quantity.
+        foreach (var child in _orders.Where(o => order.Filled == 0 && o.Order.ClientId == order.Order.ClientId && o.Order.ParentId == order.Order.OrderId && !o.Terminal).ToArray())
             CancelOrder(child, now);
     }
 
@@ -196,7 +197,7 @@ internal sealed class Broker
         {
             if (!order.Working || !order.Inst.IsOpen(t)) continue;
             var parent = order.Order.ParentId != 0 ? Find(order.Order.ClientId, order.Order.ParentId) : null;
-            if (parent is not null && parent.Status != "Filled") continue;
+            if (parent is { Working: true }) continue;
             var (bid, ask) = order.Inst.Quote(t);
             var o = order.Order;
             var buy = o.Action == "BUY";
@@ -224,7 +225,8 @@ internal sealed class Broker
     private void Fill(Placed order, double price, long t)
     {
         var (o, inst) = (order.Order, order.Inst);
-        var quantity = o.TotalQuantity - order.Filled;
+        // At most the size quoted on that side; the rest stays working.
+        var quantity = Math.Min(o.TotalQuantity - order.Filled, inst.QuoteSize(t, 0, o.Action == "BUY" ? 0 : 1));
         var signed = o.Action == "BUY" ? quantity : -quantity;
         var holding = _holdings.TryGetValue(inst.ConId, out var h) ? h : _holdings[inst.ConId] = new Holding(inst, order.Contract);
         var realized = holding.Apply(signed, price);
@@ -235,7 +237,8 @@ internal sealed class Broker
         _cash[currency] = _cash.GetValueOrDefault(currency) - commission + (inst.Spec.SecType == "FUT" ? realized : -(double)signed * price * inst.Multiplier);
 
         order.AverageFill = (order.AverageFill * (double)order.Filled + price * (double)quantity) / (double)(order.Filled + quantity);
-        (order.Filled, o.FilledQuantity, order.LastFill, order.Status, order.CompletedTime) = (o.TotalQuantity, o.TotalQuantity, price, "Filled", Time(t));
+        (order.Filled, o.FilledQuantity, order.LastFill) = (order.Filled + quantity, order.Filled + quantity, price);
+        if (order.Filled == o.TotalQuantity) (order.Status, order.CompletedTime) = ("Filled", Time(t));
         var execution = new Execution
         {
             OrderId = o.OrderId, ClientId = o.ClientId, ExecId = $"{o.PermId:x8}.{_executions.Count + 1:x8}.01.01", Time = Time(t),
@@ -260,7 +263,7 @@ internal sealed class Broker
             Report(child);
         }
 
-        if (o.OcaGroup.Length > 0)
+        if (o.OcaGroup.Length > 0 && order.Terminal)
             foreach (var sibling in _orders.Where(c => c != order && !c.Terminal && c.Status.Length > 0 && c.Order.OcaGroup == o.OcaGroup && c.Order.Account == o.Account).ToArray())
                 CancelOrder(sibling, t);
 

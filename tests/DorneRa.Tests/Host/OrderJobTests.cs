@@ -1,4 +1,5 @@
 using System.Globalization;
+using DorneRa.Domain;
 using static System.FormattableString;
 
 namespace DorneRa.Tests.Host;
@@ -114,6 +115,47 @@ public sealed class LedgerJobTests
         Assert.Matches(@"Stop risk \d+\.\d+ of 100 EUR\.", await host.RunAsync("stoprisk 100"));
     }
 
+}
+
+public sealed class LateFillRuleTests
+{
+    [Fact]
+    public async Task An_entry_that_fills_before_the_account_is_observed_is_covered_once_it_is()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account, entry) = (session.Host, session.Account, session.Entry);
+        // More than the stand-in ever quotes at once: the entry fills in parts, the last ones after the restart.
+        var intent = await host.Workstation.Orders.PrepareBracketAsync(new BracketDraft
+        {
+            Account = account, Instrument = host.Workstation.Workspace.GetRuntimeSnapshot().First(state => state.Instrument.Symbol == "AIR").Instrument, Quantity = 1000,
+            EntryLimit = entry, StopPrice = entry - 3, TargetPrice = entry + 3, GoodTillUtc = DateTimeOffset.UtcNow.AddHours(1),
+        }, new TradingRiskPolicy { MaxOrderNotional = 1e6m, MaxAccountGrossNotional = 1e6m, MaxStopRisk = 1e4m });
+        await host.RunAsync($"arm {account}");
+        await session.SendBracketAsync(intent.Id);
+        await host.RunUntilAsync("ledger", text => text.Contains("BUY 1000 AIR LMT"));
+        await host.RestartAsync();
+        await host.RunAsync("connect");
+        await host.Workstation.Portfolio.SelectAsync(account);
+        await host.RunUntilAsync("positions", text => text.Contains("AIR 1000 @"));
+        await host.RunAsync($"account {account}");
+        Assert.Contains($"Bracket {intent.Id} Buy 1000 AIR: SentAwaitingBroker, protection StopCovered (open 1000)", await host.RunAsync("orders"));
+    }
+}
+
+public sealed class EarlyLedgerRuleTests
+{
+    [Fact]
+    public async Task Reading_the_ledger_before_an_account_is_selected_loses_none_of_its_journal()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account) = (session.Host, session.Account);
+        await session.FilledBracketAsync();
+        await host.RestartAsync();
+        await host.RunAsync("connect");
+        await host.RunAsync("ledger");
+        await host.RunAsync($"account {account}");
+        Assert.Matches(@"Stop risk \d+\.\d+ of 100 EUR\.", await host.RunAsync("stoprisk 100"));
+    }
 }
 
 /// <summary>A connected workstation with AIR's live quote and, unless asked not to, the paper account selected.</summary>
