@@ -133,8 +133,7 @@ public sealed class LateFillRuleTests
         await host.RunAsync($"arm {account}");
         await session.SendBracketAsync(intent.Id);
         await host.RunUntilAsync("ledger", text => text.Contains("BUY 1000 AIR LMT"));
-        await host.RestartAsync();
-        await host.RunAsync("connect");
+        await session.RestartAndConnectAsync();
         await host.Workstation.Portfolio.SelectAsync(account);
         await host.RunUntilAsync("positions", text => text.Contains("AIR 1000 @"));
         await host.RunAsync($"account {account}");
@@ -150,8 +149,7 @@ public sealed class EarlyLedgerRuleTests
         await using var session = await OrderSession.StartAsync();
         var (host, account) = (session.Host, session.Account);
         await session.FilledBracketAsync();
-        await host.RestartAsync();
-        await host.RunAsync("connect");
+        await session.RestartAndConnectAsync();
         await host.RunAsync("ledger");
         await host.RunAsync($"account {account}");
         Assert.Matches(@"Stop risk \d+\.\d+ of 100 EUR\.", await host.RunAsync("stoprisk 100"));
@@ -210,6 +208,18 @@ internal sealed class OrderSession : IAsyncDisposable
         var sent = await Host.RunUntilAsync($"bracket-send {id}", text => text.Contains("SentAwaitingBroker"));
         Assert.True(sent.Contains("SentAwaitingBroker"), sent);
         return sent;
+    }
+
+    /// <summary>
+    /// Restarts and connects again as the same client once TWS has let the old connection go: a
+    /// taken client id would give another connection, whose brackets are not its own.
+    /// </summary>
+    public async Task RestartAndConnectAsync()
+    {
+        await Host.RestartAsync();
+        var settings = Host.Workstation.Settings;
+        Assert.Contains("Session: Connected", await Host.RunUntilAsync($"connect {settings.TwsHost} {settings.TwsPort} {settings.ClientId}",
+            text => text.Contains("Session: Connected")));
     }
 
     public ValueTask DisposeAsync() => Host.DisposeAsync();
