@@ -180,12 +180,13 @@ internal sealed class OrderSession : IAsyncDisposable
         return new OrderSession { Host = host, Account = account, Entry = Math.Ceiling(ask / 0.05m) * 0.05m + 0.5m };
     }
 
-    /// <summary>A bracket sent under consent, its entry filled and its three legs reconciled.</summary>
+    /// <summary>A bracket sent under consent, its entry filled in full (the stand-in may fill it in parts) and its three legs reconciled.</summary>
     public async Task<string> FilledBracketAsync()
     {
         var id = OrderSession.Id(await PrepareBracketAsync());
         await Host.RunAsync($"arm {Account}");
         await SendBracketAsync(id);
+        await Host.RunUntilAsync("ledger", text => text.Contains($"ref {id}: Filled, executed 10"));
         await Host.RunUntilAsync($"account {Account}", text => text.Contains("1 open positions"));
         Assert.Contains("Reconciled", await Host.RunAsync($"bracket-reconcile {id}"));
         return id;
