@@ -36,7 +36,9 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             _depthPump = PumpAsync(_sessionClient.ReadMarketDepthAsync(token), (depth, t) => HandleDepthAsync(depth, null, t), "depth", token);
         }
         _diagnosticPump = PumpAsync(_sessionClient.ReadDiagnosticsAsync(token), HandleDiagnosticAsync, "diagnostics", token);
-        _sessionPump = PumpAsync(_sessionClient.ReadSessionUpdatesAsync(token), HandleSessionSnapshotAsync, "session", token);
+        // Updates queued before the pumps start are older than the snapshot that connect applied, so
+        // each update applies the session's current snapshot and a replayed Connecting cannot follow it.
+        _sessionPump = PumpAsync(_sessionClient.ReadSessionUpdatesAsync(token), (_, t) => HandleSessionSnapshotAsync(_sessionClient.Snapshot, t), "session", token);
         _stalePump = MonitorStaleAsync(token);
         _base100BackfillPump = MonitorHistoricalRepairsAsync(token);
         _captureHealthPump = MonitorCaptureHealthAsync(token);

@@ -266,7 +266,7 @@ public sealed class RecoveryAndDiagnosticsJobTests
         await host.RunAsync("connect");
         await host.RunAsync("subscribe AAPL");
         await host.RunAsync("resolve ZZZZ");
-        Assert.Contains("No security definition", await host.RunAsync("diagnostics 200"));
+        Assert.Contains("No security definition", await host.RunUntilAsync("diagnostics 200", text => text.Contains("No security definition")));
         Assert.Contains("instrument-context IB:1003", await host.RunAsync("diagnostics 200"));
         Assert.DoesNotContain("failed", await host.RunAsync("operations"));
         var capture = await host.RunUntilAsync("capture", output => Regex.IsMatch(output, @"normalized-market: .* in [1-9]"));
