@@ -210,14 +210,7 @@ public sealed partial class OfficialBrokerSessionClient
                 if (state.Transactions.LastTradeSource is { } source)
                     filler = state.Transactions.EmptyInterval(tick.TimestampUtc, source, state.PrecisionConfirmed, nativeHadTrades: tick.Volume > 0);
             if (filler is not null)
-                await PublishMarketAsync(new(ingress with
-                {
-                    StreamId = ingress.StreamId + ":candles",
-                    Sequence = Interlocked.Increment(ref _derivedBarSequence)
-                })
-                {
-                    Bar = filler
-                }, token);
+                await PublishDerivedBarAsync(filler, ingress, token);
             lock (state.Transactions)
             {
                 if (state.Transactions.HasCompleteBar(tick.TimestampUtc))

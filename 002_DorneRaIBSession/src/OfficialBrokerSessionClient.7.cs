@@ -31,16 +31,20 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 bars = subscription.Transactions.CloseThrough(at.AddSeconds(-1));
 
             foreach (var bar in bars)
-                await PublishMarketAsync(new(ingress with
-                {
-                    StreamId = ingress.StreamId + ":candles",
-                    Sequence = Interlocked.Increment(ref _derivedBarSequence)
-                })
-                {
-                    Bar = bar
-                }, token);
+                await PublishDerivedBarAsync(bar, ingress, token);
         }
     }
+
+    /// <summary>A bar built from trades goes out on the derived candle stream, in its own sequence.</summary>
+    private ValueTask PublishDerivedBarAsync(DorneRa.Domain.RealtimeBarSnapshot bar, DorneRa.Domain.MarketIngressStamp ingress, CancellationToken token)
+        => PublishMarketAsync(new(ingress with
+        {
+            StreamId = ingress.StreamId + ":candles",
+            Sequence = Interlocked.Increment(ref _derivedBarSequence)
+        })
+        {
+            Bar = bar
+        }, token);
 
     public async ValueTask PublishTickStringAsync(
         DorneRa.IB.Transport.Official.OfficialIbStringTick tick,

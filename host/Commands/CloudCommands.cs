@@ -107,7 +107,7 @@ public sealed partial class Workstation
                     Output.WriteLine($"Exported {File.ReadLines(args[2]).Count() - 1} events of {args[1]} to {Path.GetFullPath(args[2])}.");
                     break;
                 default:
-                    var held = await storage.InspectAsync(args.ElementAtOrDefault(0), args.ElementAtOrDefault(1), args.ElementAtOrDefault(2) ?? "all", args.Length > 3 ? int.Parse(args[3]) : 0, default);
+                    var held = await storage.InspectAsync(args.ElementAtOrDefault(0), args.ElementAtOrDefault(1), args.ElementAtOrDefault(2) ?? "all", args.Length > 3 ? int.Parse(args[3], CultureInfo.InvariantCulture) : 0, default);
                     Output.WriteLine($"Cloud storage at {held.SnapshotUtc:u}: {held.Total.EventCount} events, ~{held.Total.EstimatedCompressedBytes} bytes compressed.");
                     foreach (var category in held.Categories) Output.WriteLine($"  {category.Category}: {category.EventCount} events");
                     foreach (var entry in held.Entries)
