@@ -216,7 +216,8 @@ public sealed class StrategyAudioPlanJobTests
         var saved = await host.RunAsync("plan save-preset Morning");
         var preset = System.Text.RegularExpressions.Regex.Match(saved, "Saved preset ([0-9a-f]{32})").Groups[1].Value;
         await host.RunAsync($"plan add morning ApplyPreset 08:00 preset={preset}");
-        Assert.Contains("Completed. Preset Morning applied: 1 instrument(s).", await host.RunAsync("plan run morning"));
+        // A preset waits for the broker operations: the subscription queues its previous session's daily bar.
+        Assert.Contains("Completed. Preset Morning applied: 1 instrument(s).", await host.RunUntilAsync("plan run morning", text => text.Contains("Completed.")));
         await host.RunAsync($"plan add exit CloseBracket 17:25 key={tte.StableKey} intent=i-1 account=DU123 ack");
         var close = await host.RunAsync("plan run exit");
         Assert.Contains("Failed. Select an account reported by IB.", close);
