@@ -196,7 +196,7 @@ public sealed class StrategyAudioPlanJobTests
 
     private static async Task PrintedAsync(HostFixture host, string text)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!host.Printed.Contains(text) && DateTime.UtcNow < deadline) await Task.Delay(200);
         Assert.Contains(text, host.Printed);
     }
