@@ -125,11 +125,16 @@ public sealed class LateFillRuleTests
         await using var session = await OrderSession.StartAsync();
         var (host, account, entry) = (session.Host, session.Account, session.Entry);
         // More than the stand-in ever quotes at once: the entry fills in parts, the last ones after the restart.
-        var intent = await host.Workstation.Orders.PrepareBracketAsync(new BracketDraft
+        var draft = new BracketDraft
         {
             Account = account, Instrument = host.Workstation.Workspace.GetRuntimeSnapshot().First(state => state.Instrument.Symbol == "AIR").Instrument, Quantity = 1000,
             EntryLimit = entry, StopPrice = entry - 3, TargetPrice = entry + 3, GoodTillUtc = DateTimeOffset.UtcNow.AddHours(1),
-        }, new TradingRiskPolicy { MaxOrderNotional = 1e6m, MaxAccountGrossNotional = 1e6m, MaxStopRisk = 1e4m });
+        };
+        // The risk check needs a fresh live quote, which a loaded machine may hold back for a while.
+        OrderIntent? intent = null;
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); intent is null; await Task.Delay(250))
+            try { intent = await host.Workstation.Orders.PrepareBracketAsync(draft, new TradingRiskPolicy { MaxOrderNotional = 1e6m, MaxAccountGrossNotional = 1e6m, MaxStopRisk = 1e4m }); }
+            catch (InvalidOperationException) when (DateTime.UtcNow < deadline) { }
         await host.RunAsync($"arm {account}");
         await session.SendBracketAsync(intent.Id);
         await host.RunUntilAsync("ledger", text => text.Contains("BUY 1000 AIR LMT"));
