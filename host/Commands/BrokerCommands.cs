@@ -133,14 +133,13 @@ internal sealed class BrokerCommands(Workstation workstation)
             var key = await KeyAsync(Workstation.Arg(args, 0));
             var preferences = await Workspace.LoadPreferencesAsync(key);
             var feeds = preferences.Feeds;
-            for (var index = 1; index + 1 < args.Length; index += 2)
+            for (var index = 1; index < args.Length; index += 2)
             {
-                var on = args[index + 1] == "on";
                 feeds = args[index] switch
                 {
-                    "depth" => feeds with { DepthEnabled = on },
-                    "precision" => feeds with { TransactionPrecisionEnabled = on },
-                    "extended" => feeds with { ExtendedSessionEnabled = on },
+                    "depth" => feeds with { DepthEnabled = On(Workstation.Arg(args, index + 1)) },
+                    "precision" => feeds with { TransactionPrecisionEnabled = On(Workstation.Arg(args, index + 1)) },
+                    "extended" => feeds with { ExtendedSessionEnabled = On(Workstation.Arg(args, index + 1)) },
                     var other => throw new ArgumentException($"Unknown feed `{other}`."),
                 };
             }

@@ -108,7 +108,8 @@ public sealed partial class Workstation
             }
             await Workspace.Opportunities.DrainAsync();
             var snapshot = Workspace.Opportunities.Snapshot;
-            Output.WriteLine($"Scanner (revision {snapshot.Revision}, {(snapshot.Connected ? "connected" : "not connected")}): {snapshot.Message} Market {snapshot.Market}, trend {snapshot.Trend}.");
+            Output.WriteLine($"Scanner (revision {snapshot.Revision}, {(snapshot.Connected ? "connected" : "not connected")}): {snapshot.Message} Market {snapshot.Market}, trend {snapshot.Trend}." +
+                (snapshot.ReadyTransitions > 0 ? $" {snapshot.ReadyTransitions} ready since the start; last: {snapshot.LastNotification}." : ""));
             Output.WriteLine($"  Futures {snapshot.Futures.Source?.DisplaySymbol ?? "—"} / {snapshot.Futures.Benchmark?.DisplaySymbol ?? "—"}: {snapshot.Futures.State}, {snapshot.Futures.Message} {string.Join("; ", snapshot.Futures.Reasons)}");
             foreach (var row in snapshot.Opportunities)
                 Output.WriteLine($"  {row.Symbol,-10} {row.State} {(row.Direction > 0 ? "long" : row.Direction < 0 ? "short" : "flat")} session {row.SessionState} strength {F(row.Strength)}: {string.Join("; ", row.Reasons)}");

@@ -108,6 +108,7 @@ internal sealed class RecordingCommands(Workstation workstation)
         });
         shell.Add("recording-append", "recording-append TARGET SOURCE INSTRUMENT [--replace]: append an instrument's events recovered in SOURCE to the TARGET recording", async args =>
         {
+            var target = Recording(Workstation.Arg(args, 0));
             var source = await _archive.InspectAsync(Recording(Workstation.Arg(args, 1)));
             var events = new List<ReplayEvent>();
             ReplayInstrument? definition = null;
@@ -118,7 +119,7 @@ internal sealed class RecordingCommands(Workstation workstation)
                 events.Add(item);
             }
             if (definition is null) throw new InvalidDataException($"{args[2]} has no instrument definition in {source.Path}.");
-            var result = await workstation.RecordingJournal.AppendRecoveredAsync(Recording(Workstation.Arg(args, 0)), definition, events, args.Contains("--replace"));
+            var result = await workstation.RecordingJournal.AppendRecoveredAsync(target, definition, events, args.Contains("--replace"));
             Output.WriteLine($"{result.AddedEvents:N0} events appended, {result.SkippedExistingEvents:N0} already present" +
                 (result.DefinitionAdded ? "; the instrument's definition was added." : "."));
         });
@@ -134,8 +135,8 @@ internal sealed class RecordingCommands(Workstation workstation)
             PrintEquity(await EquityAsync(Workstation.Arg(args, 0), Workstation.Arg(args, 1), args[2..])));
         shell.Add("equity-export", "equity-export FILE ACCOUNT CONNECTION [JOURNAL...]: export the performance audit (.json) or the equity points (.csv); CONNECTION as recorded, HOST:PORT/client:ID", async args =>
         {
-            var report = await EquityAsync(Workstation.Arg(args, 1), Workstation.Arg(args, 2), args[3..]);
             AtomicFileExport.ValidateOutsideDirectory(Workstation.Arg(args, 0), workstation.DataRoot);
+            var report = await EquityAsync(Workstation.Arg(args, 1), Workstation.Arg(args, 2), args[3..]);
             if (Workstation.Arg(args, 0).EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 await AtomicFileExport.PublishAsync(args[0], (temporary, token) => File.WriteAllTextAsync(temporary, PortfolioEquityExport.PointsCsv(report), token), [], false);
             else

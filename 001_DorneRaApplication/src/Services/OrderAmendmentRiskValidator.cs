@@ -12,7 +12,7 @@ public sealed class OrderAmendmentRiskTrace
 /// <summary>
 /// Risk review of a change to one leg of a bracket under the bracket's own mandate: the stop is
 /// never looser than drafted, the target stays beyond the entry, a quantity change is only the
-/// repair's total, and the resulting stop risk stays within the mandate and the account budget.
+/// repair's total, and a price change keeps the stop risk within the mandate and the account budget.
 /// </summary>
 public static class OrderAmendmentRiskValidator
 {
@@ -35,8 +35,11 @@ public static class OrderAmendmentRiskValidator
                 throw new InvalidOperationException("An exit quantity may only be set to the repair's total for that exit.");
             risk = repair.NominalStopRisk;
         }
-        else risk = PriceRisk(parent, legs, legOffset, change, snapshot);
-        RequireAccountBudget(parent, change.StopPrice ?? legs[2].Order.StopPrice ?? 0m, snapshot, trace);
+        else
+        {
+            risk = PriceRisk(parent, legs, legOffset, change, snapshot);
+            RequireAccountBudget(parent, change.StopPrice ?? legs[2].Order.StopPrice ?? 0m, snapshot, trace);
+        }
         return risk;
     }
 

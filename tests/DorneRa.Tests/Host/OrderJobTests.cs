@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using DorneRa.Domain;
 using static System.FormattableString;
 
@@ -123,18 +124,9 @@ public sealed class LateFillRuleTests
     public async Task An_entry_that_fills_before_the_account_is_observed_is_covered_once_it_is()
     {
         await using var session = await OrderSession.StartAsync();
-        var (host, account, entry) = (session.Host, session.Account, session.Entry);
+        var (host, account) = (session.Host, session.Account);
         // More than the stand-in ever quotes at once: the entry fills in parts, the last ones after the restart.
-        var draft = new BracketDraft
-        {
-            Account = account, Instrument = host.Workstation.Workspace.GetRuntimeSnapshot().First(state => state.Instrument.Symbol == "AIR").Instrument, Quantity = 1000,
-            EntryLimit = entry, StopPrice = entry - 3, TargetPrice = entry + 3, GoodTillUtc = DateTimeOffset.UtcNow.AddHours(1),
-        };
-        // The risk check needs a fresh live quote, which a loaded machine may hold back for a while.
-        OrderIntent? intent = null;
-        for (var deadline = DateTime.UtcNow.AddSeconds(20); intent is null; await Task.Delay(250))
-            try { intent = await host.Workstation.Orders.PrepareBracketAsync(draft, new TradingRiskPolicy { MaxOrderNotional = 1e6m, MaxAccountGrossNotional = 1e6m, MaxStopRisk = 1e4m }); }
-            catch (InvalidOperationException) when (DateTime.UtcNow < deadline) { }
+        var intent = await session.PrepareBracketAsync(1000, new TradingRiskPolicy { MaxOrderNotional = 1e6m, MaxAccountGrossNotional = 1e6m, MaxStopRisk = 1e4m });
         await host.RunAsync($"arm {account}");
         await session.SendBracketAsync(intent.Id);
         await host.RunUntilAsync("ledger", text => text.Contains("BUY 1000 AIR LMT"));
@@ -143,6 +135,30 @@ public sealed class LateFillRuleTests
         await host.RunUntilAsync("positions", text => text.Contains("AIR 1000 @"));
         await host.RunAsync($"account {account}");
         Assert.Contains($"Bracket {intent.Id} Buy 1000 AIR: SentAwaitingBroker, protection StopCovered (open 1000)", await host.RunAsync("orders"));
+    }
+}
+
+public sealed class BudgetRepairRuleTests
+{
+    [Fact]
+    public async Task A_budgeted_bracket_whose_entry_was_cut_short_gets_its_exit_repair_but_no_stop_move()
+    {
+        await using var session = await OrderSession.StartAsync();
+        var (host, account) = (session.Host, session.Account);
+        // Far more than the stand-in fills in a few seconds: the entry is still working, part-filled, when it is cancelled.
+        var intent = await session.PrepareBracketAsync(5000, new TradingRiskPolicy
+            { MaxOrderNotional = 1e7m, MaxAccountGrossNotional = 1e7m, MaxStopRisk = 1e5m, MaxAccountStopRisk = 1e5m });
+        await host.RunAsync($"arm {account}");
+        await session.SendBracketAsync(intent.Id);
+        await host.RunUntilAsync("ledger", text => Regex.IsMatch(text, $@"BUY 5000 AIR LMT .* ref {intent.Id}: Submitted, executed [1-9]"));
+        var cancellation = OrderSession.Id(await host.RunAsync($"cancel {intent.Id} entry ack"));
+        Assert.Contains("SentAwaitingBroker", await host.RunAsync($"cancel-send {cancellation}"));
+        await host.RunUntilAsync($"account {account}", text => text.Contains("Orders: Ready"));
+        Assert.Contains("ConfirmedCancelled", await host.RunAsync($"cancel-reconcile {cancellation}"));
+        await host.RunUntilAsync("orders", text => text.Contains("protection Conflict"));
+
+        Assert.Contains("is unknown: Conflict", await host.RunAsync(Invariant($"amend {intent.Id} stop stop={session.Entry - 2.5m} ack")));
+        Assert.Contains(": Prepared.", await host.RunAsync($"repair {intent.Id} ack"));
     }
 }
 
@@ -207,6 +223,22 @@ internal sealed class OrderSession : IAsyncDisposable
             text => text.StartsWith("Bracket IBO-", StringComparison.Ordinal));
         Assert.True(prepared.StartsWith("Bracket IBO-", StringComparison.Ordinal), prepared);
         return prepared;
+    }
+
+    /// <summary>
+    /// A bracket of AIR under its own policy, prepared through the order desk as `bracket` does; the
+    /// risk check runs for up to 20 seconds, as a loaded machine may hold the fresh live quote back.
+    /// </summary>
+    public async Task<OrderIntent> PrepareBracketAsync(decimal quantity, TradingRiskPolicy policy)
+    {
+        var draft = new BracketDraft
+        {
+            Account = Account, Instrument = Host.Workstation.Workspace.GetRuntimeSnapshot().First(state => state.Instrument.Symbol == "AIR").Instrument, Quantity = quantity,
+            EntryLimit = Entry, StopPrice = Entry - 3, TargetPrice = Entry + 3, GoodTillUtc = DateTimeOffset.UtcNow.AddHours(1),
+        };
+        for (var deadline = DateTime.UtcNow.AddSeconds(20); ; await Task.Delay(250))
+            try { return await Host.Workstation.Orders.PrepareBracketAsync(draft, policy); }
+            catch (InvalidOperationException) when (DateTime.UtcNow < deadline) { }
     }
 
     public async Task<string> SendBracketAsync(string id)
