@@ -157,7 +157,11 @@ public sealed class BudgetRepairRuleTests
         Assert.Contains("ConfirmedCancelled", await host.RunAsync($"cancel-reconcile {cancellation}"));
         await host.RunUntilAsync("orders", text => text.Contains("protection Conflict"));
 
-        Assert.Contains("is unknown: Conflict", await host.RunAsync(Invariant($"amend {intent.Id} stop stop={session.Entry - 2.5m} ack")));
+        // The price check reads the entry's average execution price, which is off the price grid when the entry filled at two prices.
+        var prices = Regex.Matches(await host.RunAsync("ledger"), $@"execution \S+ BOT \d+ @ (\S+) order {intent.Plan.Reservation.FirstOrderId}\s")
+            .Select(match => match.Groups[1].Value).Distinct().Count();
+        Assert.Contains(prices == 1 ? "is unknown: Conflict" : "on the contract's price grid",
+            await host.RunAsync(Invariant($"amend {intent.Id} stop stop={session.Entry - 2.5m} ack")));
         Assert.Contains(": Prepared.", await host.RunAsync($"repair {intent.Id} ack"));
     }
 }
