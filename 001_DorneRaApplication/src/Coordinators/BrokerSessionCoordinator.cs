@@ -317,9 +317,13 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        // The client is disposed even when disconnecting throws.
+        // The pumps are stopped and the client is disposed even when disconnecting throws.
         try { await DisconnectAsync(); }
-        finally { await _sessionClient.DisposeAsync(); }
+        finally
+        {
+            try { await StopPumpsAsync(); }
+            finally { await _sessionClient.DisposeAsync(); }
+        }
     }
 
     public Task<IReadOnlyList<ResolvedInstrument>> SearchAsync(string query, CancellationToken cancellationToken = default)
