@@ -123,11 +123,11 @@ public sealed class AutoTradeReplaySignals(BacktestConfiguration config, bool ma
 			// when the trend moved, not when it was last re-read.
 			if(accepted==observed)continue;
 			extreme.LastPoint=(point.TimestampUtc,point.Delta);
-			// The first value of an anchor only seeds High without setting HighAt, so a fresh
-			// anchor never counts as a new high. Context events move the level but never stamp a
+			// The first value of an anchor only seeds High and Low without setting HighAt or LowAt, so a fresh
+			// anchor never counts as a new high or low. Context events move the level but never stamp a
 			// time.
-			if(point.Delta>extreme.High){if(extreme.HighInitialized&&!item.IsContext)extreme.HighAt=item.AvailableAtUtc;extreme.High=point.Delta;extreme.HighInitialized=true;}
-			if(point.Delta<extreme.Low){if(extreme.LowInitialized&&!item.IsContext)extreme.LowAt=item.AvailableAtUtc;extreme.Low=point.Delta;extreme.LowInitialized=true;}
+			if(!extreme.HighInitialized||point.Delta>extreme.High){if(extreme.HighInitialized&&!item.IsContext)extreme.HighAt=item.AvailableAtUtc;extreme.High=point.Delta;extreme.HighInitialized=true;}
+			if(!extreme.LowInitialized||point.Delta<extreme.Low){if(extreme.LowInitialized&&!item.IsContext)extreme.LowAt=item.AvailableAtUtc;extreme.Low=point.Delta;extreme.LowInitialized=true;}
 		}
 		// With a bar wait set, every non-context event goes through Deferred, so events of any
 		// kind can complete a pending minute.
