@@ -267,7 +267,10 @@ public sealed class MarketOpportunityService : IAsyncDisposable
                 // Readiness is recorded outside the lock so that an awaited diagnostics write
                 // never holds up Snapshot readers.
                 if (diagnostic is not null)
-                    await RecordReadinessAsync(diagnostic);
+                {
+                    try { await RecordReadinessAsync(diagnostic); }
+                    catch { /* diagnostics sink failure must not block market input */ }
+                }
             }
             catch (Exception ex)
             {
