@@ -175,7 +175,7 @@ public static class PortfolioProjection
       {
          return next with
          {
-            State = PortfolioState.Stale,
+            State = PortfolioState.Loading,
             CompletedAtUtc = null,
             Message = "IB reports that the account is not ready. Refresh after the broker reset completes.",
          };

@@ -81,7 +81,12 @@ public sealed class LedgerAndPortfolioTests
         {
             Value = new AccountValue { Key = "AccountReady", RawValue = "false", ReceivedAtUtc = Now }
         });
-        Assert.Equal(PortfolioState.Stale, notReady.State);
+        Assert.Equal(PortfolioState.Loading, notReady.State);
         Assert.Null(notReady.CompletedAtUtc);
+        // The broker's reset ends with the account ready again, which completes the same snapshot.
+        Assert.Equal(PortfolioState.Ready, PortfolioProjection.Apply(notReady, Event(PortfolioEventKind.AccountValue) with
+        {
+            Value = new AccountValue { Key = "AccountReady", RawValue = "true", ReceivedAtUtc = Now }
+        }).State);
     }
 }
