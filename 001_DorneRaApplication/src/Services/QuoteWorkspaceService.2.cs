@@ -121,10 +121,9 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         var prior = await _workspace.LoadPreferencesAsync(instrumentKey, cancellationToken);
         var updated = prior with { Feeds = prior.Feeds with { DepthEnabled = true } };
-        // The refusal is cleared here only when depth actually turns on and the session is
-        // connected. SavePreferencesAsync also clears it whenever depth goes from off to on, so on
-        // that path it is cleared twice.
-        if (Session.State == BrokerConnectionState.Connected && prior.Feeds.DepthEnabled != updated.Feeds.DepthEnabled)
+        // The refusal is cleared here when the session is connected and depth is already on.
+        // SavePreferencesAsync clears it whenever depth goes from off to on.
+        if (Session.State == BrokerConnectionState.Connected && prior.Feeds.DepthEnabled)
         {
             await ClearDepthRefusalAsync(instrumentKey, cancellationToken);
         }
