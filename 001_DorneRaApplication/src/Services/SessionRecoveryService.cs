@@ -36,6 +36,7 @@ public sealed class SessionRecoveryService(
     private readonly Dictionary<string, (ResolvedInstrument Instrument, QuoteFeedPreferences Feeds)> _deferred =
         new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _cloudOnly = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _deferredCloudOnly = new(StringComparer.OrdinalIgnoreCase);
 
     public event Action<SessionRecoveryStatus>? Progress;
     public bool IsPaused
@@ -66,7 +67,7 @@ public sealed class SessionRecoveryService(
             var cloud = false;
             // The cloud-only flag is consumed per instrument, so each deferred entry is replayed
             // in the mode of the request that queued it.
-            lock (_taskGate) cloud = _cloudOnly.Remove(release.Instrument.StableKey);
+            lock (_taskGate) cloud = _deferredCloudOnly.Remove(release.Instrument.StableKey);
             if (cloud)
             {
                 ScheduleFromCloud(release.Instrument, release.Feeds);
@@ -92,7 +93,7 @@ public sealed class SessionRecoveryService(
             // as selections for Resume instead.
             if (_deferrals > 0 && !_paused)
             {
-                _cloudOnly.Remove(key);
+                _deferredCloudOnly.Remove(key);
                 _deferred[key] = (instrument, feeds);
                 Publish(new SessionRecoveryStatus(
                     key, instrument.DisplaySymbol, "Queued",
@@ -187,7 +188,7 @@ public sealed class SessionRecoveryService(
                 // A full request that is already deferred is not downgraded to cloud-only.
                 if (_deferred.ContainsKey(key)) return;
                 _deferred[key] = (instrument, feeds);
-                _cloudOnly.Add(key);
+                _deferredCloudOnly.Add(key);
                 return;
             }
 
