@@ -90,6 +90,7 @@ public sealed record WindowLayoutDocument
     /// <summary>
     /// Keys compare case-insensitively, so "Main" and "main" address the same window layout.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, DeskWindowLayout> DeskWindows { get; init; } = new(StringComparer.OrdinalIgnoreCase);
 
     public MarketsLayoutDocument Markets { get; init; } = new();
