@@ -767,7 +767,7 @@ public sealed class MarketCloudSync(
 
     public async ValueTask DisposeAsync()
     {
-        await _stop.CancelAsync();
+        if (!_stop.IsCancellationRequested) await _stop.CancelAsync();
         if (_pump is not null) await _pump;
         if (_state is not null)
         {
