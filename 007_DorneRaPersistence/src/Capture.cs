@@ -459,6 +459,8 @@ internal sealed class BusinessCaptureWriter
             // violation, leaves the segment certifiable because that write did not land.
             if (_owner.Segment is not null && (error is IOException or SqliteException { SqliteErrorCode: not 19 }))
                 _owner._failure ??= error;
+            else if (error is SqliteException { SqliteErrorCode: 19 })
+                Touched = false;
         }
         /// <summary>
         /// The begin marker counts as written only once its transaction has committed.
