@@ -76,7 +76,7 @@ public sealed class CloudConnectionSelection : IConnectionSelection
                     && !UsedByOthers(remote, id).Contains(local.LocalClientId)
                     ? local.LocalClientId : DrawUnused(remote, id, Random.Shared);
                 pending = Entry.From(local, clientId, _time.GetUtcNow());
-                _journal = journal with { PendingEntry = pending, PendingDefault = true };
+                _journal = journal with { PendingEntry = pending, PendingDefault = remote is not null };
                 resolved = Apply(local, pending);
             }
             else return local;
