@@ -141,13 +141,24 @@ public sealed class CloudWorkspacePresetSync
 
         var localWins = false;
         // Local wins: the remote version is archived under its own name with this machine's local
-        // fields, unless the remote entry is a deletion or has no payload, in which case nothing
-        // is archived.
+        // fields, unless the remote entry is a deletion, has no payload or has an unreadable
+        // payload, in which case nothing is archived.
         if (!theirs.Deleted && theirs.Preset is { } theirsPreset)
         {
-            var localWinner = await WithLocalFieldsAsync(Read(theirsPreset) with { Name = theirs.Name }, mine, token);
-            await SaveCopyAsync(localWinner, token);
-            localWins = true;
+            WorkspacePreset? remoteCopy = null;
+            try
+            {
+                remoteCopy = Read(theirsPreset) with { Name = theirs.Name };
+            }
+            catch (JsonException)
+            {
+            }
+            if (remoteCopy is not null)
+            {
+                var localWinner = await WithLocalFieldsAsync(remoteCopy, mine, token);
+                await SaveCopyAsync(localWinner, token);
+                localWins = true;
+            }
         }
         var published = await PublishLocalAsync(id, mine, theirs, token);
         return (published, localWins);
