@@ -32,10 +32,13 @@ public sealed class JsonWorkspaceLayoutStore : IWorkspaceLayoutStore
             return created;
         }
 
-        // The read stream stays open until this method returns. Saves further down write a temp
-        // file and move it over _path while this stream is still open.
-        await using var stream = File.OpenRead(_path);
-        var document = await JsonSerializer.DeserializeAsync<WorkspaceLayoutDocument>(stream, SerializerOptions, cancellationToken);
+        // The read stream is closed before any save below writes a temp file and moves it over
+        // _path.
+        WorkspaceLayoutDocument? document;
+        await using (var stream = File.OpenRead(_path))
+        {
+            document = await JsonSerializer.DeserializeAsync<WorkspaceLayoutDocument>(stream, SerializerOptions, cancellationToken);
+        }
         if (document is null)
         {
             return new WorkspaceLayoutDocument();
