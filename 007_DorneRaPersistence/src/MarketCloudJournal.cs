@@ -122,7 +122,7 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
                     reader.GetString(0), CultureInfo.InvariantCulture).ToUniversalTime();
                 // Old local caches lack the trade-only observation.
                 var canonical = reader.IsDBNull(8)
-                    ? null : JsonSerializer.Deserialize<RealtimeBarSnapshot>(reader.GetString(8));
+                    ? null : JsonSerializer.Deserialize<RealtimeBarSnapshot>(reader.GetString(8), WireJson);
                 // A trade-only observation that fails the price policy drops the row entirely
                 // instead of falling back to the raw columns.
                 if (canonical is not null && !TradePricePolicy.IsEligible(canonical)) continue;
