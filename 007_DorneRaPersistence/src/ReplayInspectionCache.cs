@@ -83,7 +83,7 @@ public sealed class ReplayInspectionCache(string directory, IReadOnlyList<Replay
             long total = 0; int count = 0; foreach (var file in new DirectoryInfo(_directory).EnumerateFiles("*.json").OrderByDescending(file => file.LastAccessTimeUtc))
                 { total += file.Length; if (++count > 256 || total > 64L * 1024 * 1024) try { file.Delete(); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or OperationCanceledException) { }
         finally { if (temporary is not null) try { File.Delete(temporary); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
     }
 
