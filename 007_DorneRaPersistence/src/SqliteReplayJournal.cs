@@ -38,7 +38,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         var fullPath = Path.GetFullPath(path);
         if (!File.Exists(fullPath))
             throw new FileNotFoundException("Replay recording was not found.", fullPath);
-        var before = FileStamp(fullPath);
+        var before = FileStamp(fullPath) + "|" + FileStamp(fullPath + "-wal");
         var temporaryPath = fullPath + ".compacting-" + Guid.NewGuid().ToString("N") + ".sqlite";
         long originalEvents = 0, retainedEvents = 0, removedDuplicates = 0, conflictingBars = 0;
         var barFingerprints = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -123,9 +123,9 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
             var temporaryDescriptor = await temporaryJournal.InspectAsync(temporaryPath, cancellationToken);
             if (temporaryDescriptor.EventCount != retainedEvents)
                 throw new InvalidDataException("Compacted replay event count does not match the written prefix.");
-            // The size and write-time stamp taken before copying must still match; any append
-            // during the rewrite aborts before the swap so those events are not lost.
-            if (FileStamp(fullPath) != before)
+            // The size and write-time stamps of the file and its WAL taken before copying must
+            // still match; any append during the rewrite aborts before the swap so those events are not lost.
+            if (FileStamp(fullPath) + "|" + FileStamp(fullPath + "-wal") != before)
                 throw new IOException("Replay recording changed while it was being compacted. The original was left untouched.");
 
             var backupPath = NextBackupPath(fullPath);
@@ -244,7 +244,9 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
     private static string FileStamp(string path)
     {
         var info = new FileInfo(path);
-        if (!info.Exists)
+        // An empty file holds no data, as a missing one: the read-only copy pass leaves an empty
+        // WAL behind.
+        if (!info.Exists || info.Length == 0)
             return "missing";
         // Length plus last write ticks detects appends cheaply; a missing file yields its own
         // stamp so deletion also counts as a change.
