@@ -498,13 +498,16 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
 
     /// <summary>
     /// Disconnect runs first, while the transport and lifecycle gate still exist, and only then are
-    /// they disposed.
+    /// they disposed, also when disconnecting throws.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
-        await DisconnectAsync().ConfigureAwait(false);
-        await _transport.DisposeAsync().ConfigureAwait(false);
-        _lifecycleGate.Dispose();
+        try { await DisconnectAsync().ConfigureAwait(false); }
+        finally
+        {
+            await _transport.DisposeAsync().ConfigureAwait(false);
+            _lifecycleGate.Dispose();
+        }
     }
 
     private async Task ConnectTransportAsync(
