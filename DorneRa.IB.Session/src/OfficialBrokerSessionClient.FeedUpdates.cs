@@ -89,7 +89,7 @@ public sealed partial class OfficialBrokerSessionClient
             }
 
             // A Strategic kind is reported as Activity once the event is tied to a routed feed.
-            var feed = @event with
+            var routedEvent = @event with
             {
                 InstrumentKey = string.IsNullOrWhiteSpace(@event.InstrumentKey)
                     ? route.InstrumentKey
@@ -100,7 +100,7 @@ public sealed partial class OfficialBrokerSessionClient
                 Source = GetFeedSource(route.Kind),
                 Message = PrefixDiagnosticMessage(route.InstrumentDisplaySymbol, @event.Message)
             };
-            return _diagnostics.Writer.WriteAsync(feed);
+            return _diagnostics.Writer.WriteAsync(routedEvent);
         }
 
         return _diagnostics.Writer.WriteAsync(@event);
@@ -486,17 +486,17 @@ public sealed partial class OfficialBrokerSessionClient
             (feed == BrokerFeedKind.Depth &&
              state.Request.IsFeedDisabledByBrokerCapability(feed)))
         {
-            var completedCapabilitySkip =
+            var capabilitySkip =
                 state.Request.IsFeedDisabledByBrokerCapability(feed);
             return Task.FromResult(new BrokerFeedSubscriptionResult
             {
                 Feed = feed,
                 State = BrokerFeedSubscriptionState.Skipped,
                 IsOptional = true,
-                IsBrokerCapabilitySkip = completedCapabilitySkip,
+                IsBrokerCapabilitySkip = capabilitySkip,
                 Message =
                     GetFeedSource(ToRouteFeedKind(feed)) +
-                    (completedCapabilitySkip
+                    (capabilitySkip
                         ? " subscription skipped: broker capability unavailable or permission-limited."
                         : " subscription skipped: disabled by preference.")
             });

@@ -95,13 +95,13 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
     public IReadOnlyList<MarketCaptureQueueSnapshot> GetMarketCaptureHealth()
     {
         // A transport that does not report capture health contributes nothing rather than failing.
-        var transport = (_transport as IMarketCaptureHealthProvider)?.GetMarketCaptureHealth()
+        var transportHealth = (_transport as IMarketCaptureHealthProvider)?.GetMarketCaptureHealth()
             ?? Array.Empty<MarketCaptureQueueSnapshot>();
         // The ordered queue exists as an observation point only in ordered mode.
         var observations = _orderedMarketDelivery
             ? new[] { _marketEvents.Snapshot() }
             : Array.Empty<MarketCaptureQueueSnapshot>();
-        return [.. transport, .. observations];
+        return [.. transportHealth, .. observations];
     }
 
     public void EnableOrderedMarketDelivery()

@@ -118,7 +118,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                 ApplySessionEvent(await _transport.ConnectAsync(options, cancellationToken).ConfigureAwait(false));
                 return options;
             }
-            catch (BrokerClientIdInUseException) when (options.AutomaticClientId && attempt < 10)
+            catch (BrokerClientIdInUseException) when (options.AutomaticClientId && attempt < BrokerClientIds.MaximumAutomaticAttempts)
             {
                 // A replacement session may connect before the broker removes
                 // the old socket. Never authenticate as a second request

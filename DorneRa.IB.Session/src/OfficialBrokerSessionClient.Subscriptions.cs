@@ -576,13 +576,13 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
         var ceiling = requested + 64;
         for (var candidate = requested; candidate <= ceiling; candidate++)
         {
-            int currentSnapshotAssignment;
+            int previousClientId;
             var candidateOptions = options with { ClientId = candidate };
             lock (_snapshotGate)
             {
                 // The previous snapshot client id is kept so it can be restored when no candidate
                 // connects.
-                currentSnapshotAssignment = Snapshot.ClientId;
+                previousClientId = Snapshot.ClientId;
                 UpdateSnapshot(current =>
                     current with { ClientId = candidate, StatusMessage = $"Connecting with Client ID {candidate}..." });
             }
@@ -604,7 +604,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
                         : "Official IB TWS is already retaining an in-process partial session. Restart TWS once, then reconnect.";
                     lock (_snapshotGate)
                     {
-                        UpdateSnapshot(current => current with { ClientId = currentSnapshotAssignment, StatusMessage = message });
+                        UpdateSnapshot(current => current with { ClientId = previousClientId, StatusMessage = message });
                     }
                     throw new OfficialIbConnectionException(
                         OfficialIbConnectionFailureReason.NoFreeClientId,
@@ -618,7 +618,7 @@ public sealed partial class OfficialBrokerSessionClient : IBrokerSessionClient, 
             {
                 lock (_snapshotGate)
                 {
-                    UpdateSnapshot(current => current with { ClientId = currentSnapshotAssignment });
+                    UpdateSnapshot(current => current with { ClientId = previousClientId });
                 }
                 throw;
             }

@@ -137,7 +137,7 @@ public sealed class OfficialQuoteAccumulator {
                 Volume = Convert.ToInt64(tick.Size);
                 break;
             case 21: AverageVolume = Convert.ToInt64(tick.Size); break;
-            case 89: ShortableShares = Convert.ToInt64(tick.Size); break;
+            case IBApi.TickType.SHORTABLE_SHARES: ShortableShares = Convert.ToInt64(tick.Size); break;
         }
         return Snapshot(instrumentKey, tick.TimestampUtc);
     }
@@ -152,7 +152,7 @@ public sealed class OfficialQuoteAccumulator {
             try {
                 _lastTradeTimestampUtc = DateTimeOffset.FromUnixTimeSeconds(epochSeconds);
             } catch (ArgumentOutOfRangeException) { }
-        if (tick.Field is 77) {
+        if (tick.Field is IBApi.TickType.RT_TRD_VOLUME) {
             var parts = tick.Value.Split(';');
             // The fourth field must be a whole, non-negative number that fits a long, so the cast
             // below cannot overflow or truncate.
@@ -184,7 +184,7 @@ public sealed class OfficialQuoteAccumulator {
             _components = _components with { HaltState = tick.TimestampUtc };
             // Any halt code other than 0, 1 or 2 maps to Unknown.
             HaltState = tick.Value switch { 0 => TradingHaltState.NotHalted, 1 => TradingHaltState.GeneralHalt, 2 => TradingHaltState.VolatilityHalt, _ => TradingHaltState.Unknown };
-        } else if (tick.Field is 46) Shortable = StableNumerics.ToDecimal(tick.Value);
+        } else if (tick.Field is IBApi.TickType.SHORTABLE) Shortable = StableNumerics.ToDecimal(tick.Value);
         return Snapshot(instrumentKey, tick.TimestampUtc);
     }
 
@@ -214,7 +214,7 @@ public sealed class OfficialQuoteAccumulator {
 public sealed class TransactionBarBuilder {
     readonly string _key;
     readonly DateTimeOffset _startedAt;
-    (long V, decimal P, decimal S, long C)? _lastRt;
+    (long Millis, decimal Price, decimal Size, long CumulativeVolume)? _lastRt;
     MarketTradeSource? _source;
     long? _sourceBoundary;
     decimal? _lastPrice;
@@ -232,7 +232,7 @@ public sealed class TransactionBarBuilder {
         if (source != MarketTradeSource.RtVolume) {
             if (!_parsers.TryGetValue(source, out var parser))
                 _parsers[source] = parser = new TransactionBarBuilder(_key, _startedAt);
-            return parser.ParseRtVolume(payload, receivedAt) is { } parsed ? parsed with { Source = source, BrokerTickType = 77 } : null;
+            return parser.ParseRtVolume(payload, receivedAt) is { } parsed ? parsed with { Source = source, BrokerTickType = IBApi.TickType.RT_TRD_VOLUME } : null;
         }
         var p = payload.Split(';');
         if (p.Length < 4 || !decimal.TryParse(p[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var price)
@@ -245,10 +245,10 @@ public sealed class TransactionBarBuilder {
         try { at = DateTimeOffset.FromUnixTimeMilliseconds(millis); } catch (ArgumentOutOfRangeException) { return null; }
         // Rejects samples older than the last one, a cumulative drop at the same millisecond, and
         // exact repeats. For example, (1000, 10.5, 100, 5000) seen twice yields one print.
-        if (_lastRt is { } last && (millis < last.V || (volume < last.C && millis == last.V) || (millis == last.V && price == last.P && size == last.S && volume == last.C))) return null;
+        if (_lastRt is { } last && (millis < last.Millis || (volume < last.CumulativeVolume && millis == last.Millis) || (millis == last.Millis && price == last.Price && size == last.Size && volume == last.CumulativeVolume))) return null;
         // The first sample, and any sample whose cumulative volume equals the prior one, counts as
         // corroborating. A changed cumulative marks a new boundary.
-        var observation = _lastRt is not { } priorRt || priorRt.C == volume ? RtVolumeObservationKind.Snapshot : RtVolumeObservationKind.Incremental;
+        var observation = _lastRt is not { } priorRt || priorRt.CumulativeVolume == volume ? RtVolumeObservationKind.Snapshot : RtVolumeObservationKind.Incremental;
         var previousRt = _lastRt;
         // The sample is recorded before the time-window check, so a print outside the window still
         // advances duplicate detection.
@@ -256,8 +256,7 @@ public sealed class TransactionBarBuilder {
         if (at < _startedAt || at > receivedAt.AddSeconds(5)) return null;
         // A gap is flagged when the cumulative delta differs from the print size. For example,
         // prior 5000 plus size 100 giving 5150 is a gap.
-        var trade = new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = 48, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.RtVolume, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.C != size };
-        return trade;
+        return new TradePrint { SchemaVersion = 1, ReceivedAtUtc = receivedAt, RawBrokerPayload = payload, BrokerTickType = IBApi.TickType.RT_VOLUME, RtVolumeObservation = observation, InstrumentKey = _key, TimestampUtc = at, Price = price, Size = size, Source = MarketTradeSource.RtVolume, CumulativeVolume = volume, HasVolumeGap = previousRt is { } priorForGap && volume - priorForGap.CumulativeVolume != size };
     }
     public void ChangeSource(MarketTradeSource source, DateTimeOffset boundary) {
         if (_source is { } existing && existing != source) {
@@ -286,7 +285,7 @@ public sealed class TransactionBarBuilder {
         // No filler bar is made before any price is known, over an existing bar, or at or before a
         // source boundary.
         if (_lastPrice is not { } price || _bars.ContainsKey(key) || (_sourceBoundary is { } boundary && key <= boundary)) return null;
-        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = 3, IsPartial = source == MarketTradeSource.RtVolume || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
+        var bar = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = start, Open = price, High = price, Low = price, Close = price, Source = source, PricePolicyVersion = TradePricePolicy.Version, IsPartial = source == MarketTradeSource.RtVolume || !precisionConfirmed || nativeHadTrades, HasVolumeGap = nativeHadTrades };
         _bars[key] = bar; _notional[key] = 0; Trim();
         return bar;
     }
@@ -311,7 +310,7 @@ public sealed class TransactionBarBuilder {
         // Throws OverflowException if the bar volume would exceed the long range.
         var volume = checked((bar?.Volume ?? 0) + (long)trade.Size);
         var notional = (_notional.GetValueOrDefault(key)) + trade.Price * trade.Size;
-        var next = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(key), Open = bar?.Open ?? trade.Price, High = Math.Max(bar?.High ?? trade.Price, trade.Price), Low = Math.Min(bar?.Low ?? trade.Price, trade.Price), Close = trade.Price, Volume = volume, Wap = volume > 0 ? notional / volume : trade.Price, TradeCount = (bar?.TradeCount ?? 0) + 1, Source = trade.Source, PricePolicyVersion = 3,
+        var next = new RealtimeBarSnapshot { InstrumentKey = _key, TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(key), Open = bar?.Open ?? trade.Price, High = Math.Max(bar?.High ?? trade.Price, trade.Price), Low = Math.Min(bar?.Low ?? trade.Price, trade.Price), Close = trade.Price, Volume = volume, Wap = volume > 0 ? notional / volume : trade.Price, TradeCount = (bar?.TradeCount ?? 0) + 1, Source = trade.Source, PricePolicyVersion = TradePricePolicy.Version,
             IsPartial = decimal.Truncate(trade.Size) != trade.Size || trade.Source is MarketTradeSource.RtVolume or MarketTradeSource.Mixed || bar?.IsPartial == true || key <= _startedAt.ToUnixTimeSeconds() / 5 * 5,
             HasVolumeGap = trade.HasVolumeGap || bar?.HasVolumeGap == true };
         _bars[key] = next; _notional[key] = notional; _dirty.Add(key); Trim();

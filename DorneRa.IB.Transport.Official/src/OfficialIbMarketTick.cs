@@ -4,7 +4,7 @@ using DorneRa.Domain;
 
 namespace DorneRa.IB.Transport.Official;
 
-/// <summary>Phase 1 official market tick.</summary>
+/// <summary>Official market tick.</summary>
 public abstract record OfficialIbMarketTick;
 
 /// <summary>A queued capture/mapper pause that has reached the market tick stream.</summary>
@@ -21,10 +21,10 @@ public sealed record OfficialIbMarketBarrier(
     TaskCompletionSource Completion,
     bool InvalidateMarketFeeds = false) : OfficialIbMarketTick;
 
-/// <summary>Phase 1 market event with monotonic ingress stamp.</summary>
+/// <summary>Market event with monotonic ingress stamp.</summary>
 public sealed record OfficialIbMarketEvent(MarketIngressStamp Ingress, OfficialIbMarketTick Tick);
 
-/// <summary>Phase 1 official price tick.</summary>
+/// <summary>Official price tick.</summary>
 public sealed record OfficialIbPriceTick : OfficialIbMarketTick
 {
     /// <summary>
@@ -44,7 +44,7 @@ public sealed record OfficialIbPriceTick : OfficialIbMarketTick
     public DateTimeOffset TimestampUtc { get; init; } = DateTimeOffset.UtcNow;
 }
 
-/// <summary>Phase 1 official size tick.</summary>
+/// <summary>Official size tick.</summary>
 public sealed record OfficialIbSizeTick : OfficialIbMarketTick
 {
     public int RequestId { get; init; }

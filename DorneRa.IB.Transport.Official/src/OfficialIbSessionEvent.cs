@@ -4,7 +4,7 @@ using DorneRa.Domain;
 namespace DorneRa.IB.Transport.Official;
 
 /// <summary>
-/// Phase 1 official session event.
+/// Official session event.
 /// </summary>
 public sealed record OfficialIbSessionEvent
 {

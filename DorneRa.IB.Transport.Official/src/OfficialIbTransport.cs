@@ -367,21 +367,21 @@ public sealed partial class OfficialIbTransport : IOfficialIbTransport, EWrapper
     /// <summary>Completes once TWS has announced both the managed accounts and the next order id.</summary>
     private sealed class ConnectAttempt(int clientId)
     {
-        private bool _accounts;
+        private bool _accountsReceived;
         public int ClientId { get; } = clientId;
         public int? NextValidOrderId { get; private set; }
         public TaskCompletionSource Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public void AccountsReceived()
         {
-            _accounts = true;
+            _accountsReceived = true;
             if (NextValidOrderId is not null) Completion.TrySetResult();
         }
 
         public void NextIdReceived(int orderId)
         {
             NextValidOrderId = orderId;
-            if (_accounts) Completion.TrySetResult();
+            if (_accountsReceived) Completion.TrySetResult();
         }
 
         public void Fail(Exception exception) => Completion.TrySetException(exception);

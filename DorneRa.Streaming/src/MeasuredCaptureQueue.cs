@@ -189,7 +189,7 @@ public sealed class MeasuredCaptureQueue<T>
         {
             // One timestamp is shared by both ages, so they are measured against the same instant.
             long now = _clock.GetTimestamp();
-            MarketCaptureQueueSnapshot snapshot = new()
+            return new MarketCaptureQueueSnapshot
             {
                 Stage = _stage,
                 Capacity = _capacity,
@@ -211,7 +211,6 @@ public sealed class MeasuredCaptureQueue<T>
                 WriterCompleted = _completed,
                 ErrorType = _errorType
             };
-            return snapshot;
         }
     }
 

@@ -71,17 +71,17 @@ public sealed class AcknowledgedCaptureStream<T>
 
 			// Checked so that sequence overflow throws instead of wrapping, which would break the
 			// acknowledgement order check.
-			var now = checked(_published + 1);
+			var sequence = checked(_published + 1);
 			// TryWrite never waits for space: a full queue fails the whole stream instead of
 			// dropping one event, since the recorded prefix would otherwise have a silent gap.
-			if (!_channel.Writer.TryWrite(new Entry(now, item)))
+			if (!_channel.Writer.TryWrite(new Entry(sequence, item)))
 			{
 				_rejected++;
 				Fail(new IOException($"Business capture queue capacity {_capacity} exceeded after {_published} admitted events. The recorded prefix is incomplete; restart capture with a new owner."));
 				return false;
 			}
 
-			_published = now;
+			_published = sequence;
 			_highWatermark = Math.Max(_highWatermark, _channel.Reader.Count);
 			return true;
 		}
@@ -147,11 +147,10 @@ public sealed class AcknowledgedCaptureStream<T>
 				Entry entry;
 				lock (_gate)
 				{
-					if (!_channel.Reader.TryRead(out var read))
+					if (!_channel.Reader.TryRead(out entry))
 					{
 						continue;
 					}
-					entry = read;
 					delivering = entry.Sequence;
 				}
 

@@ -57,10 +57,10 @@ public sealed class SharedHistoricalRequestBudget(string path, TimeProvider? tim
         Reservation[] recent = requests.Where(r => r.At > now.AddMinutes(-10)).OrderBy(r => r.At).ToArray();
         // Every request of any kind must come at least 2.1 seconds after the newest recorded one.
         DateTimeOffset earliest = recent.Length == 0 ? now : recent[^1].At.AddSeconds(2.1);
-        Reservation? activeContract = recent.LastOrDefault(r => r.Fingerprint == fingerprint);
+        Reservation? lastSameFingerprint = recent.LastOrDefault(r => r.Fingerprint == fingerprint);
         // The same fingerprint may not repeat within 15 seconds.
-        if (activeContract is not null && activeContract.At.AddSeconds(15) > earliest)
-            earliest = activeContract.At.AddSeconds(15);
+        if (lastSameFingerprint is not null && lastSameFingerprint.At.AddSeconds(15) > earliest)
+            earliest = lastSameFingerprint.At.AddSeconds(15);
         Reservation? cooldown = recent.LastOrDefault(r => r.Fingerprint == "ib:pacing-cooldown");
         // After a recorded pacing cooldown, every request waits a full 10 minutes.
         if (cooldown is not null && cooldown.At.AddMinutes(10) > earliest)
