@@ -41,7 +41,7 @@ public static partial class MarketEventRowCodec
     /// result is always in UTC.
     /// </summary>
     public static DateTimeOffset MarketTime(ReplayEvent item) =>
-        (item.Quote?.TimestampUtc ?? item.Bar?.TimestampUtc ?? item.Trade?.TimestampUtc ?? item.Depth?.TimestampUtc ?? item.HistoricalBar?.TimestampUtc ?? (DateTimeOffset?)item.DailyBar?.TimestampUtc ?? item.AvailableAtUtc).ToUniversalTime();
+        (item.Quote?.TimestampUtc ?? item.Bar?.TimestampUtc ?? item.Trade?.TimestampUtc ?? item.Depth?.TimestampUtc ?? item.HistoricalBar?.TimestampUtc ?? item.DailyBar?.TimestampUtc ?? item.AvailableAtUtc).ToUniversalTime();
 
     public static ReplayEvent FromLine(string line) => FromRow(JsonNode.Parse(line) as JsonObject ?? throw new InvalidDataException("Market row is not an object."));
 

@@ -10,10 +10,9 @@ public static class AccountStopRiskCalculator
     public static AccountStopRiskAmendmentAssessment EvaluateWorkingStopAmendment(
         OrderIntent parent, decimal proposedStop, OrderRiskContext context)
     {
-        OrderRiskContext evidenceContext = context;
         // The current state is evaluated with a zero proposed risk, so the total reflects existing
         // exposure only.
-        var current = Evaluate(parent.Plan.Draft, parent.Policy, evidenceContext, 0);
+        var current = Evaluate(parent.Plan.Draft, parent.Policy, context, 0);
         if (!current.Complete)
             return new(current, null, null, current.Reasons);
 
@@ -122,7 +121,7 @@ public static class AccountStopRiskCalculator
     {
         var limit = policy.MaxAccountStopRisk!.Value;
         var components = new List<AccountStopRiskComponent>();
-        decimal riskAtRisk = 0;
+        decimal existingRisk = 0;
         decimal reservedRisk = 0;
         var claimed = new HashSet<(int ClientId, int OrderId)>();
         var positionContracts = new HashSet<int>();
@@ -194,7 +193,7 @@ public static class AccountStopRiskCalculator
                     basis = draft.Direction == OrderDirection.Buy ? prices.Max(e => e.Price) : prices.Min(e => e.Price);
                 }
                 var risk = NominalRisk(draft.Direction, quantity.Value, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide);
-                riskAtRisk += risk;
+                existingRisk += risk;
                 components.Add(new(intent.Id, draft.Instrument.ConId, draft.Instrument.StableKey, draft.Direction, assessment.OpenQuantity!.Value,
                     assessment.State == BracketProtectionState.AwaitingEntry ? quantity.Value : 0, basis, stop, multiplier, policy.EstimatedFeePerUnitPerSide, risk));
             }
@@ -228,8 +227,8 @@ public static class AccountStopRiskCalculator
             // Totals are published only when no reason was raised. Any reason leaves them null so
             // that a partial sum is never compared with the budget.
             return new(policy.Currency, limit, policy.EstimatedFeePerUnitPerSide,
-                reasons.Count == 0 ? riskAtRisk : null, reasons.Count == 0 ? reservedRisk : null, proposedRisk,
-                reasons.Count == 0 ? riskAtRisk + reservedRisk + proposedRisk : null, components, reservedDrafts, reasons.Distinct().ToArray());
+                reasons.Count == 0 ? existingRisk : null, reasons.Count == 0 ? reservedRisk : null, proposedRisk,
+                reasons.Count == 0 ? existingRisk + reservedRisk + proposedRisk : null, components, reservedDrafts, reasons.Distinct().ToArray());
         }
         catch (Exception exception) when (exception is OverflowException or InvalidOperationException)
         {

@@ -23,7 +23,7 @@ public static class AutoTradeLegacySignalProjection
         }
         // Copy the committed observation scope only. WinForms AccountParameters
         // loads the persisted max_close_slots row, logs the out-of-range case
-        // at ERROR, and falls back to the saved default (SPEC-0018 §5). Do
+        // at ERROR, and falls back to the saved default. Do
         // not split and parse the observation's singular P/x/y tuple here: an
         // ordinary multiplex scope would exceed the WinForms tuple grammar.
         return new DashboardCapacity(
@@ -67,16 +67,16 @@ public static class AutoTradeLegacySignalProjection
         var relativeStrength = refresh.MarketRelativeStrength;
         // Market direction is the sign of last minus open; a flat market (last equal to open)
         // counts as rising.
-        var eurBenchmark = last >= open ? 1 : -1;
+        var direction = last >= open ? 1 : -1;
         var frPositive = relativeStrength > 0;
         // The expected currency is EUR when relative strength and market direction agree in sign,
         // otherwise USD.
-        var currency = frPositive == (eurBenchmark > 0) ? "EUR" : "USD";
+        var currency = frPositive == (direction > 0) ? "EUR" : "USD";
         // A signal is valid only when both prices are positive, relative strength is present and
         // non-zero, and the refresh's own direction and currency both match what these inputs
         // imply.
         var valid = last > 0m && open > 0m && relativeStrength is not null
-            && relativeStrength != 0m && refresh.Direction == eurBenchmark
+            && relativeStrength != 0m && refresh.Direction == direction
             && refresh.Currency == currency;
         var detail =
             $"Committed AutoTrade market signal at {refresh.AvailableAtUtc.UtcDateTime:yyyy-MM-dd HH:mm:ss} UTC. "
@@ -85,7 +85,7 @@ public static class AutoTradeLegacySignalProjection
         return valid
             ? new Signal(
                 refresh.Currency == "EUR" ? "FR" : "US",
-                eurBenchmark > 0 ? "BULL" : "BEAR", refresh.AvailableAtUtc, detail)
+                direction > 0 ? "BULL" : "BEAR", refresh.AvailableAtUtc, detail)
             // WinForms leaves the previous label text and only grays their
             // colors after market-data disconnect; project inconsistent live
             // evidence as unavailable instead of a confident trend.

@@ -50,10 +50,9 @@ public sealed class AutoTradeRecordedLiquidity
             state.Last = (state.Last is not { } last || bar.TimestampUtc > last)
                 ? bar.TimestampUtc : last;
         }
-        // Floors the timestamp to the minute: 600,000,000 ticks is 60 seconds, so 10:15:35 becomes
-        // 10:15:00.
+        // Floors the timestamp to the minute, so 10:15:35 becomes 10:15:00.
         var minute = new DateTimeOffset(
-            bar.TimestampUtc.UtcTicks - bar.TimestampUtc.UtcTicks % 600_000_000L, TimeSpan.Zero);
+            bar.TimestampUtc.UtcTicks - bar.TimestampUtc.UtcTicks % TimeSpan.TicksPerMinute, TimeSpan.Zero);
         if (state.Minute is not { } current || minute > current)
         {
             state.Minute = minute;

@@ -51,10 +51,10 @@ public sealed class AutoTradeRecordedTrends
         // 5-second boundary.
         if (bar.TimestampUtc.AddSeconds(5) > item.AvailableAtUtc ||
             bar.TimestampUtc.UtcTicks % TimeSpan.FromSeconds(5).Ticks != 0) return;
-        var symbolLocal = TimeZoneInfo.ConvertTime(bar.TimestampUtc, _zone);
+        var barLocal = TimeZoneInfo.ConvertTime(bar.TimestampUtc, _zone);
         // The bar's own local date must match the event's, or a bar straddling local midnight
         // would be filed under the wrong day.
-        if (DateOnly.FromDateTime(symbolLocal.DateTime) != day) return;
+        if (DateOnly.FromDateTime(barLocal.DateTime) != day) return;
 
         if (!_minutes.TryGetValue(item.InstrumentKey, out var sorted))
             _minutes[item.InstrumentKey] = sorted = new SortedList<DateTimeOffset, Minute>();
@@ -166,8 +166,8 @@ public sealed class AutoTradeRecordedTrends
     public string Coverage(ResolvedInstrument instrument, string benchmarkKey)
     {
         var anchor = instrument.SecurityType == "STK" ? instrument.Currency.Equals("USD", StringComparison.OrdinalIgnoreCase) ? new TimeOnly(15,30) : new TimeOnly(9,0) : new TimeOnly(8,0);
-        return $"{(_canonicalClosedMinutes ? "Desk canonical closed-minute averages" : "Recorded complete-minute averages")} · {_day:yyyy-MM-dd} {anchor:HH:mm} {_zone.Id} · {key(instrument.StableKey)} · {key(benchmarkKey)}. No missing sample is invented.";
-        string key(string name)
+        return $"{(_canonicalClosedMinutes ? "Desk canonical closed-minute averages" : "Recorded complete-minute averages")} · {_day:yyyy-MM-dd} {anchor:HH:mm} {_zone.Id} · {AnchorSamples(instrument.StableKey)} · {AnchorSamples(benchmarkKey)}. No missing sample is invented.";
+        string AnchorSamples(string name)
         {
             var minute = _minutes.GetValueOrDefault(name) is { } sorted ? sorted.FirstOrDefault(pair => TimeOnly.FromDateTime(TimeZoneInfo.ConvertTime(pair.Key, _zone).DateTime) == anchor).Value : null;
             return $"{name}: {minute?.Bars.Count ?? 0}/12 observed anchor samples, :55 {(minute?.Bars.ContainsKey(55) == true ? "present" : "missing")}";

@@ -35,12 +35,12 @@ public static class BracketProtectionEvaluator
             .Where(item => item.Order.Account == draft.Account && item.Order.OrderReference == intent.Id)
             .ToArray();
         int first = plan.Reservation.FirstOrderId;
-        const int integerSpan = 3;
+        const int legCount = 3;
         // The bound keeps first + 2 within int range so the id range cannot overflow. Each id must
         // appear exactly once with the connection's client id: first = 100 needs orders 100, 101
         // and 102.
-        if (legs.Length != integerSpan || first < 0 || first > int.MaxValue - 2
-            || !Enumerable.Range(first, integerSpan).All(id => legs.Count(item =>
+        if (legs.Length != legCount || first < 0 || first > int.MaxValue - 2
+            || !Enumerable.Range(first, legCount).All(id => legs.Count(item =>
                 item.Order.OrderId == id && item.Order.ClientId == plan.Connection.ClientId) == 1))
             return Outcome(
                 BracketProtectionState.Indeterminate,
@@ -372,9 +372,9 @@ public static class BracketProtectionEvaluator
     {
         // Only GTC stops confined to regular hours are supported.
         if (stop.Order.TimeInForce != "GTC" || stop.Order.OutsideRegularHours) return false;
-        decimal emitted;
-        if (draft.TrailingAmount is { } minimumTrail)
-            emitted = minimumTrail;
+        decimal maximumTrail;
+        if (draft.TrailingAmount is { } draftTrail)
+            maximumTrail = draftTrail;
         else if (stop.Order.OrderType == "STP" && stop.Order.StopPrice is > 0)
         {
             // LMT is not substituted for a stop-limit exit: IB does not certify its execution price rule,
@@ -387,6 +387,6 @@ public static class BracketProtectionEvaluator
         // The trail must be positive, no wider than the drafted amount, and not percentage based.
         // A draft trail of 2 accepts 1.5 but not 2.5.
         return stop.Order.OrderType == "TRAIL" && stop.Order.TrailingAmount is > 0
-            && stop.Order.TrailingAmount <= emitted && stop.Order.TrailingPercent is null;
+            && stop.Order.TrailingAmount <= maximumTrail && stop.Order.TrailingPercent is null;
     }
 }

@@ -31,11 +31,11 @@ public static class ExitQuantityRepairEvaluator
             // Cumulative fills stay fixed, so the new total quantity is filled plus open, which
             // leaves remaining equal to open. For example, filled 2 with 5 open gives a quantity
             // of 7.
-            var repairedFilled = status.Filled.Value + open; var repairedOrder = leg.Order with { Quantity = repairedFilled }; var current = leg.Order.Quantity!.Value;
-            if (repairedFilled != current)
+            var desiredTotal = status.Filled.Value + open; var repairedOrder = leg.Order with { Quantity = desiredTotal }; var current = leg.Order.Quantity!.Value;
+            if (desiredTotal != current)
             {
                 if (!OrderAmendmentContract.Fingerprint(leg.Order.NativeParametersFingerprint) || !OrderAmendmentContract.Fingerprint(leg.Order.NativeQuantityIndependentFingerprint) || !string.IsNullOrEmpty(leg.Order.NativeParametersIssue)) throw new InvalidOperationException("Refresh the complete native parameters of each exit needing adjustment.");
-                steps.Add(new(offset, leg.Order.OrderId, leg.Order.PermanentId, status.Filled.Value, status.Remaining.Value, open, repairedFilled));
+                steps.Add(new(offset, leg.Order.OrderId, leg.Order.PermanentId, status.Filled.Value, status.Remaining.Value, open, desiredTotal));
             }
             // The leg is projected even when its quantity is unchanged, so the re-check sees
             // remaining set to open.

@@ -153,8 +153,8 @@ public static class IntradayRealtimeBarBackfillPlanner
             // window. A slot starting at t counts only if t+5s <= To. For example, an interval
             // 10:00:02-10:00:12 yields only the slot at 10:00:05.
             for (var timestamp = AlignUp(empty.From > window.StartUtc ? empty.From : window.StartUtc);
-                timestamp <= window.EndUtc && timestamp.AddSeconds(5) <= empty.To;
-                timestamp = timestamp.AddSeconds(5)
+                timestamp <= window.EndUtc && timestamp + BarInterval <= empty.To;
+                timestamp += BarInterval
             ) {
                 // A slot that has a bar is never also counted as empty.
                 if (!usable.ContainsKey(timestamp))
@@ -248,9 +248,9 @@ public static class IntradayRealtimeBarBackfillPlanner
         // The opening gap is requested before interior gaps. This request covers the window start
         // up to the slot before the first bar.
         if (firstBar > window.StartUtc + OpeningCoverageTolerance) {
-            var maintenanceWindow = new IntradayRealtimeBarBackfillWindow(window.StartUtc, firstBar - BarInterval, window.TimeZoneId);
+            var openingGapWindow = new IntradayRealtimeBarBackfillWindow(window.StartUtc, firstBar - BarInterval, window.TimeZoneId);
             return new IntradayRealtimeBarBackfillDecision(
-                CreateRequest(instrument, maintenanceWindow),
+                CreateRequest(instrument, openingGapWindow),
                 existingCount,
                 expectedCount,
                 missingCount,
@@ -266,9 +266,9 @@ public static class IntradayRealtimeBarBackfillPlanner
         // The same applies to the tail. The request runs from the slot after the last bar to the
         // window end.
         if (lastBar < window.EndUtc - EndCoverageTolerance) {
-            var maintenanceWindow = new IntradayRealtimeBarBackfillWindow(lastBar + BarInterval, window.EndUtc, window.TimeZoneId);
+            var closingGapWindow = new IntradayRealtimeBarBackfillWindow(lastBar + BarInterval, window.EndUtc, window.TimeZoneId);
             return new IntradayRealtimeBarBackfillDecision(
-                CreateRequest(instrument, maintenanceWindow),
+                CreateRequest(instrument, closingGapWindow),
                 existingCount,
                 expectedCount,
                 missingCount,
@@ -430,7 +430,7 @@ public static class IntradayRealtimeBarBackfillPlanner
 
             var expected = 0;
             var observed = 0;
-            long missingVolume = 0;
+            long observedVolume = 0;
             for (var timestamp = AlignUp(minuteStart); timestamp <= minuteEnd; timestamp += BarInterval) {
                 // Slots already proven empty are left out of this count, so they are not also
                 // counted as validated missing bars.
@@ -438,13 +438,13 @@ public static class IntradayRealtimeBarBackfillPlanner
                 expected++;
                 if (!fiveSecondBars.TryGetValue(timestamp, out var fiveSecondBar)) continue;
                 observed++;
-                missingVolume += fiveSecondBar.Volume;
+                observedVolume += fiveSecondBar.Volume;
             }
 
             var missing = expected - observed;
             // Minutes with nothing missing, or with no minute bar, add to neither total.
             if (missing <= 0 || !minuteBars.TryGetValue(minute, out var minuteBar)) continue;
-            if (minuteBar.Volume == missingVolume)
+            if (minuteBar.Volume == observedVolume)
                 validated += missing;
             else
                 mismatched++;

@@ -23,13 +23,12 @@ public sealed class MarketAnalysisService
             token.ThrowIfCancellationRequested();
             var market = MarketOf(state.Instrument);
             if (options.Market != "All" && !market.Equals(options.Market, StringComparison.OrdinalIgnoreCase)) continue;
-            var legacyClassification = state.Preferences.Classification ?? new MarketClassification
+            var classification = state.Preferences.Classification ?? new MarketClassification
             {
                 Industry = state.Instrument.Industry,
                 Activity = state.Instrument.Category,
                 Subactivity = state.Instrument.Subcategory
             };
-            var classification = legacyClassification;
             if (options.Industry.Length > 0 && NormalizeGroup(classification.Industry) != options.Industry) continue;
             if (options.Activity.Length > 0 && NormalizeGroup(classification.Activity) != options.Activity) continue;
             if (!string.IsNullOrWhiteSpace(options.Search) &&
@@ -143,15 +142,15 @@ public sealed class MarketAnalysisService
             state.Instrument, nowUtc, currentQuote.SessionHigh, QuoteFreshness.SessionHighAt(currentQuote));
         var low = currentQuote is null ? null : CurrentSessionValue(
             state.Instrument, nowUtc, currentQuote.SessionLow, QuoteFreshness.SessionLowAt(currentQuote));
-        // Here range is the opening gap in price points, for example open 102 against previous
+        // The opening gap in price points, for example open 102 against previous
         // close 100 gives 2.
-        decimal? range = open is > 0m && previousClose is > 0m ? open.Value - previousClose.Value : null;
+        decimal? openingGapPoints = open is > 0m && previousClose is > 0m ? open.Value - previousClose.Value : null;
         var gap = LegacyRangeGapReadout.Calculate(lastHistory, low, high);
         var rows = DailyRows(state, benchmark, nowUtc, history, sessions, base100);
         // The reference date is reported only when the chosen previous close is the history close,
         // so a close taken from the quote carries no date.
         return new(currentDate, lastHistory is not null && lastHistory.Close == previousClose ? lastHistory.Date : (DateOnly?)null,
-            previousClose, range, Percent(open, previousClose), gap.State, gap.RemainingPoints, rows)
+            previousClose, openingGapPoints, Percent(open, previousClose), gap.State, gap.RemainingPoints, rows)
             { OpeningGap = OpeningGapAnalyzer.Analyze(state, nowUtc, token) };
     }
 
@@ -311,7 +310,7 @@ public sealed class MarketAnalysisService
             : !sourceReferenceValid ? DailyRelativeStatus.SourceReferenceMissing
             : !benchmarkReferenceValid ? DailyRelativeStatus.BenchmarkReferenceMissing
             : DailyRelativeStatus.Available : DailyRelativeStatus.SourceCloseUnavailable);
-        var row = new DailyAnalysisRow(date,
+        return new DailyAnalysisRow(date,
             open, high, low, close is > 0m ? close : null, volume,
             change, status is DailyRelativeStatus.Available ? change - benchmarkChange : null, current)
             { ReferenceDate = previous?.Date, ReferenceClose = sourceReferenceValid
@@ -328,7 +327,6 @@ public sealed class MarketAnalysisService
                     BenchmarkChangePercent = benchmarkChange,
                     BenchmarkPriceObservedAtUtc = benchmarkObserved
                 } };
-        return row;
     }
 
     public static LegacyRangeGapReadout ReadLegacyGap(InstrumentRuntimeState state, DateTimeOffset now)
@@ -339,9 +337,8 @@ public sealed class MarketAnalysisService
                 state.Instrument, lastHistory.Date, currentDate))
             lastHistory = null;
         var currentQuote = state.Quote;
-        var quote = currentQuote is { TimestampUtc: var observed } && observed <= now &&
+        var currentObservation = currentQuote is { TimestampUtc: var observed } && observed <= now &&
             MarketDate(state.Instrument, observed) == currentDate ? currentQuote : null;
-        var currentObservation = quote;
         return LegacyRangeGapReadout.Calculate(lastHistory,
             currentObservation is null ? null
                 : CurrentSessionValue(state.Instrument, now, currentObservation.SessionLow,

@@ -57,9 +57,9 @@ public sealed record MarketLiquidityReadout(
         var intervalGauge = thresholds.MaximumMeanPositiveBarIntervalSeconds / meanInterval;
         // The tightest of the three constraints sets the reported multiple. The result is clamped
         // at zero.
-        var maximum = Math.Min(minuteGauge, Math.Min(meanBarGauge, intervalGauge));
+        var minimumMultiple = Math.Min(minuteGauge, Math.Min(meanBarGauge, intervalGauge));
         return new MarketLiquidityReadout(
-            Math.Max(0m, maximum),
+            Math.Max(0m, minimumMultiple),
             evidence +
             " Gauge = the smallest capacity ratio across minute volume, mean bar volume and bar interval. " +
             "1× is the threshold boundary; strict volume comparisons remain unchanged. Not a historical percentile or a fill guarantee.");

@@ -208,12 +208,12 @@ public sealed class MarketOpportunityEngine
             var trigger=_auto?.ExtremeAt(state.Instrument.StableKey,auto!.Direction);
             // A ready signal lasts two minutes from its extreme. Example: extreme at 10:00:30
             // gives Ready until 10:02:30, then Expired.
-            var age=trigger?.AddMinutes(2);
+            var validUntil=trigger?.AddMinutes(2);
             var currentState=reasons.Count>0?MarketOpportunityState.Excluded:MarketOpportunityState.Waiting;
             string? strategySignalId=null;
             if(ready&&!selected.Exclusions.Contains(AutoTradeExclusion.NoRecentExtreme)&&trigger!=null)
             {
-                currentState=now<age?MarketOpportunityState.Ready:MarketOpportunityState.Expired;
+                currentState=now<validUntil?MarketOpportunityState.Ready:MarketOpportunityState.Expired;
                 // The id hashes strategy, key, contract id, direction and trigger time, so the
                 // same extreme yields the same id and is notified once per day.
                 strategySignalId=SignalId("autotrade-selection-v1",state.Instrument,auto.Direction,trigger.Value);
@@ -238,13 +238,12 @@ public sealed class MarketOpportunityEngine
                 currentState=MarketOpportunityState.Excluded;ready=false;strategySignalId=null;
                 reasons.Insert(0,session==MarketSessionState.Closed?"Market closed":"Regular-session calendar unavailable");
             }
-            var row=new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,auto!.Direction,
-                currentState,ready,strategySignalId,trigger,age,input?.RelativeStrength,selected.Input,reasons.Distinct().ToArray())
+            return new MarketOpportunity(state.Instrument.StableKey,state.Instrument.DisplaySymbol,state.Instrument.Currency,auto!.Direction,
+                currentState,ready,strategySignalId,trigger,validUntil,input?.RelativeStrength,selected.Input,reasons.Distinct().ToArray())
             {SessionState=session,CurrentInput=input,
             TrendEvidence=_auto?.TrendCoverage(state.Instrument),
             NewHighUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,1)?.AddMinutes(2),
             NewLowUntilUtc=session!=MarketSessionState.Open?null:_auto?.ExtremeAt(state.Instrument.StableKey,-1)?.AddMinutes(2)};
-            return row;
         }).ToArray();
         // The FTF block is Ready for two minutes after its decision became available, only when
         // both legs are fresh and explicitly NotHalted; any other halt state blocks.
