@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace DorneRa.Domain;
 
 /// <summary>
-/// Derived 1-minute Base-100 series for one instrument on one market date (spec §6.1).
+/// Derived 1-minute Base-100 series for one instrument on one market date.
 /// </summary>
 public sealed record Base100Series
 {

@@ -77,7 +77,7 @@ public static class CombinedPaperContract
         // These are phase shapes that cannot hold mid-batch. A claim needs no intent and at least
         // one attempt, a start is at member 0 with no intent, and completion only comes once
         // Member equals the dispatch count.
-        var startsBatch = p.Outcome == StrategyPaperOutcome.AttemptClaimed &&
+        var invalidPhaseShape = p.Outcome == StrategyPaperOutcome.AttemptClaimed &&
           (p.IntentId is not null || p.Attempts == 0) ||
           p.Outcome == StrategyPaperOutcome.CombinedBatchStarted &&
           (batch.Member != 0 || p.IntentId is not null) ||
@@ -86,14 +86,14 @@ public static class CombinedPaperContract
         // Member counts from 1 once a member is selected, so Dispatches[Member - 1] is the current
         // member. Dispatch phases need that member to be Eligible, and a skip needs it to be
         // non-eligible.
-        var selected = startsBatch is false &&
+        var ineligibleDispatch = invalidPhaseShape is false &&
             p.Outcome is StrategyPaperOutcome.AttemptClaimed or StrategyPaperOutcome.Prepared or
               StrategyPaperOutcome.Submitted or
               StrategyPaperOutcome.RefreshStarted or StrategyPaperOutcome.RefreshCompleted &&
             (batch.Member == 0 ||
               combinedDecision.Dispatches[batch.Member - 1].Decision.Disposition !=
                 StrategyObservationDisposition.Eligible);
-        if (startsBatch || selected || p.Outcome == StrategyPaperOutcome.CombinedMemberSkipped && (
+        if (invalidPhaseShape || ineligibleDispatch || p.Outcome == StrategyPaperOutcome.CombinedMemberSkipped && (
             batch.Member == 0 || p.IntentId is not null ||
             combinedDecision.Dispatches[batch.Member - 1].Decision.Disposition ==
               StrategyObservationDisposition.Eligible))

@@ -70,22 +70,22 @@ public static class StrategyObservationHistoryContract
         if (history is null) return;
         // Frame indexes run across parts cumulatively. For example, with parts of 5 and 3 events,
         // index 7 lies in the second part at sequence 2.
-        long first = 0;
+        long eventsBefore = 0;
         foreach (var part in history.Parts)
         {
-            var last = checked(first + part.EventCount);
+            var last = checked(eventsBefore + part.EventCount);
             if (frame.Index <= last)
             {
                 // Frames inside the recorded prefix are warm-up: positive index, proposals off,
                 // same file and matching sequence. Frames past the prefix are not checked here.
                 if (frame.Index <= 0 || frame.ProposalsEnabled ||
                   frame.RecordingPath != part.RecordingPath ||
-                  frame.MarketEvent.Sequence != frame.Index - first)
+                  frame.MarketEvent.Sequence != frame.Index - eventsBefore)
                     throw new InvalidDataException(
                       "Observation warm-up differs from its bound recorded prefix or enabled proposals prematurely.");
                 return;
             }
-            first = last;
+            eventsBefore = last;
         }
     }
 }

@@ -21,21 +21,21 @@ public static class ObservedTradeCandles
             {
                 // Trades are re-sorted by time so Open and Close are the earliest and latest
                 // prints in the bucket.
-                var trades = group.OrderBy(t => t.TimestampUtc).ToArray();
-                var volume = trades.Sum(t => t.Size);
+                var bucket = group.OrderBy(t => t.TimestampUtc).ToArray();
+                var volume = bucket.Sum(t => t.Size);
                 return new RealtimeBarSnapshot
                 {
-                    InstrumentKey = trades[0].InstrumentKey,
+                    InstrumentKey = bucket[0].InstrumentKey,
                     TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(group.Key),
-                    Open = trades[0].Price,
-                    High = trades.Max(t => t.Price),
-                    Low = trades.Min(t => t.Price),
-                    Close = trades[^1].Price,
+                    Open = bucket[0].Price,
+                    High = bucket.Max(t => t.Price),
+                    Low = bucket.Min(t => t.Price),
+                    Close = bucket[^1].Price,
                     Volume = volume <= long.MaxValue ? (long)volume : 0L,
-                    Wap = trades.Sum(t => t.Price * t.Size) / volume,
-                    TradeCount = trades.Length,
+                    Wap = bucket.Sum(t => t.Price * t.Size) / volume,
+                    TradeCount = bucket.Length,
                     Source = MarketTradeSource.HistoricalTicks,
-                    PricePolicyVersion = 3,
+                    PricePolicyVersion = TradePricePolicy.Version,
                     IsPartial = group.Key < coveredFrom.ToUnixTimeSeconds()
                         || group.Key + 5 > coveredTo.ToUnixTimeSeconds()
                 };

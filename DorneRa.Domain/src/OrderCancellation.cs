@@ -27,21 +27,21 @@ public static class OrderCancellationContract
         if (replacement is null)
             return plan.ParentIntentId == plan.Target.Order.OrderReference;
         OrderProtectionContract.Validate(replacement);
-        var protected_ = replacement.Plan.Exposure;
+        var exposure = replacement.Plan.Exposure;
         var target = plan.Target.Order;
         // The target must be a top-level order (ParentId 0) on the same account, contract and
         // client, on the side opposite the parent entry, so a Buy parent expects a SELL target.
         return OrderProtectionContract.CanCancel(replacement)
-            && protected_.Parent.Id == plan.ParentIntentId
-            && protected_.Connection.Key == plan.Connection.Key
+            && exposure.Parent.Id == plan.ParentIntentId
+            && exposure.Connection.Key == plan.Connection.Key
             && target.OrderReference == replacement.Id
-            && (target.OrderId == protected_.Reservation.FirstOrderId
+            && (target.OrderId == exposure.Reservation.FirstOrderId
                 || target.OrderId == replacement.Plan.OcaTarget?.Reservation.FirstOrderId)
-            && target.ClientId == protected_.Connection.ClientId
+            && target.ClientId == exposure.Connection.ClientId
             && target.ParentId == 0
-            && target.Account == protected_.Parent.Plan.Draft.Account
-            && target.Instrument.ConId == protected_.Parent.Plan.Draft.Instrument.ConId
-            && target.Side == (protected_.Parent.Plan.Draft.Direction == OrderDirection.Buy
+            && target.Account == exposure.Parent.Plan.Draft.Account
+            && target.Instrument.ConId == exposure.Parent.Plan.Draft.Instrument.ConId
+            && target.Side == (exposure.Parent.Plan.Draft.Direction == OrderDirection.Buy
                 ? "SELL"
                 : "BUY");
     }

@@ -69,42 +69,42 @@ public static class ScheduledCloseContract
             ScheduledClosePhase.LiquidationPrepared or ScheduledClosePhase.LiquidationObserved;
         if (sent != (!string.IsNullOrWhiteSpace(progress.CommandId)) || progress.CommandId?.Length > 100)
             throw new InvalidDataException("Scheduled close command reference does not match its phase.");
-        ScheduledCloseEvidence? open = progress.Evidence;
-        if (open is not null)
+        ScheduledCloseEvidence? evidence = progress.Evidence;
+        if (evidence is not null)
         {
             // A bracket must show at least three orders, each from the current snapshot, on the
             // target account and instrument, with a unique positive permanent ID. Reported
             // executions must match the last status fill and stay within the order quantity.
-            if (string.IsNullOrWhiteSpace(open.TradingGeneration) || string.IsNullOrWhiteSpace(open.PortfolioGeneration)
-                || open.ObservedAtUtc > progress.UpdatedAtUtc || open.OpenQuantity < 0 || open.Orders is null ||
-                open.Orders.Count < 3 || open.Orders.Any(order => !order.ObservedInCurrentSnapshot ||
+            if (string.IsNullOrWhiteSpace(evidence.TradingGeneration) || string.IsNullOrWhiteSpace(evidence.PortfolioGeneration)
+                || evidence.ObservedAtUtc > progress.UpdatedAtUtc || evidence.OpenQuantity < 0 || evidence.Orders is null ||
+                evidence.Orders.Count < 3 || evidence.Orders.Any(order => !order.ObservedInCurrentSnapshot ||
                     order.Order.Account != target.Account || order.Order.Instrument.StableKey != target.InstrumentKey ||
                         order.Order.PermanentId <= 0 || order.ExecutionQuantity < 0 ||
                         order.ExecutionQuantity != order.LastStatus?.Filled || order.Order.Quantity is not > 0 ||
                         order.Order.Quantity < order.ExecutionQuantity || OrderLiquidationContract.Status(order) == "Filled" &&
                         order.ExecutionQuantity != order.Order.Quantity) ||
-                open.Orders.Select(order => order.Order.PermanentId).Distinct().Count() != open.Orders.Count)
+                evidence.Orders.Select(order => order.Order.PermanentId).Distinct().Count() != evidence.Orders.Count)
                 throw new InvalidDataException("Invalid scheduled close exposure evidence.");
             // The entry is the single top-level order (ParentId 0) carrying the bracket's intent
             // reference; all other orders must be on the opposite side.
-            ObservedOrder[] entries = open.Orders.Where(order => order.Order.OrderReference ==
+            ObservedOrder[] entries = evidence.Orders.Where(order => order.Order.OrderReference ==
                 target.ParentIntentId && order.Order.ParentId == 0).ToArray();
             // Open quantity is entry fills minus child fills, for example 10 bought and 4 sold
             // leaves 6. The account position is that amount, negated for a SELL entry.
             if (entries.Length != 1 || entries[0].Order.Side is not ("BUY" or "SELL") ||
-                open.Orders.Where(order => order != entries[0]).Any(order => order.Order.Side !=
+                evidence.Orders.Where(order => order != entries[0]).Any(order => order.Order.Side !=
                     (entries[0].Order.Side == "BUY" ? "SELL" : "BUY")) ||
-                entries[0].ExecutionQuantity - open.Orders.Where(order => order != entries[0]).Sum(order => order.ExecutionQuantity) != open.OpenQuantity ||
-                open.AccountPosition != (entries[0].Order.Side == "BUY" ? open.OpenQuantity : -open.OpenQuantity))
+                entries[0].ExecutionQuantity - evidence.Orders.Where(order => order != entries[0]).Sum(order => order.ExecutionQuantity) != evidence.OpenQuantity ||
+                evidence.AccountPosition != (entries[0].Order.Side == "BUY" ? evidence.OpenQuantity : -evidence.OpenQuantity))
                 throw new InvalidDataException("Scheduled close fills and position do not explain the recorded exposure.");
         }
         if (progress.Phase == ScheduledClosePhase.Closed)
         {
             // Closed needs evidence even though the block above accepts a null Evidence for other
             // phases.
-            ScheduledCloseEvidence? quiet = progress.Evidence;
-            if (quiet is null || quiet.OpenQuantity != 0 || quiet.AccountPosition != 0 ||
-                quiet.Orders.Any(order => !OrderLiquidationContract.Terminal(order)))
+            ScheduledCloseEvidence? closedEvidence = progress.Evidence;
+            if (closedEvidence is null || closedEvidence.OpenQuantity != 0 || closedEvidence.AccountPosition != 0 ||
+                closedEvidence.Orders.Any(order => !OrderLiquidationContract.Terminal(order)))
                 throw new InvalidDataException("Closing a scheduled run requires flat position and terminal-order evidence.");
         }
     }

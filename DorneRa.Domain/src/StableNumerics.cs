@@ -40,7 +40,7 @@ public static class StableNumerics
         } else if (exponent == -1 && magnitude < 1e15) {
             exponent = 0;
         } else {
-            magnitude /= DoublePowers10[(int)(-exponent)];
+            magnitude /= DoublePowers10[-exponent];
         }
         // The log estimate can undershoot by one digit; one extra multiply restores the 15th
         // digit.

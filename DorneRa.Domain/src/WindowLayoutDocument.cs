@@ -39,9 +39,9 @@ public sealed record WindowLayoutDocument
 
     public bool DebugWindowOpen { get; init; }
 
-    public double WorkspaceZoom { get; init; } = 1.0;
+    public double WorkspaceZoom { get; init; } = WorkspacePanelLayout.DefaultWorkspaceZoom;
 
-    public double ToolPaneHeight { get; init; } = 260;
+    public double ToolPaneHeight { get; init; } = WorkspacePanelLayout.DefaultToolPaneHeight;
 
     /// <summary>Collapsed so the Crop Symbols pane is hidden by default.</summary>
     public bool ToolPaneCollapsed { get; init; } = true;

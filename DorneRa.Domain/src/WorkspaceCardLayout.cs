@@ -39,7 +39,7 @@ public sealed class WorkspaceCardLayout
         // Reading a live panel snapshot requires normalisation: single-row cards
         // that meet or overlap form one band, and each tall card joins the band
         // that starts near its top edge, or starts a band of its own.
-        var tallBands = Bands(snapshot.Values.Where(frame => Span(frame.Height) == 1))
+        var bands = Bands(snapshot.Values.Where(frame => Span(frame.Height) == 1))
             .Select(band => (Y: band.Min(frame => frame.Y), Cards: band.ToList()))
             .ToList();
         foreach (var tall in snapshot.Values
@@ -50,14 +50,14 @@ public sealed class WorkspaceCardLayout
         {
             // 92 is half of RowHeight. A tall card joins a band whose top is within half a row of
             // its own top.
-            var band = tallBands.FindIndex(candidate => Math.Abs(candidate.Y - tall.Y) < 92);
-            if (band >= 0) tallBands[band].Cards.Add(tall);
-            else tallBands.Add((tall.Y, [tall]));
+            var band = bands.FindIndex(candidate => Math.Abs(candidate.Y - tall.Y) < 92);
+            if (band >= 0) bands[band].Cards.Add(tall);
+            else bands.Add((tall.Y, [tall]));
         }
 
         var cards = new Dictionary<string, Card>(StringComparer.OrdinalIgnoreCase);
         var lastLeftRow = -1;
-        foreach (var band in tallBands.OrderBy(band => band.Y))
+        foreach (var band in bands.OrderBy(band => band.Y))
         {
             // Each band gets a row strictly after the previous band's row, so two bands never
             // merge. The row is rounded from Y, so Y=170 gives round(0.92)=1.
@@ -118,7 +118,7 @@ public sealed class WorkspaceCardLayout
     public CardDropTarget DropTarget(string key, double left, double top, CardDropTarget? previous = null)
     {
         // 345 is the width used when the key is not on the board.
-        var width = _cards.TryGetValue(key, out var held) ? held.Width : 345;
+        var width = _cards.TryGetValue(key, out var held) ? held.Width : WorkspacePanelLayout.PanelWidth;
         if (_frames.TryGetValue(key, out var current) &&
             Math.Abs(current.X - left) < 0.5 && Math.Abs(current.Y - top) < 0.5)
         {
@@ -416,7 +416,7 @@ public sealed class WorkspaceCardLayout
                 // A tall card reserves only the rows below its start row. Cards placed later in
                 // those rows are pushed past its right edge.
                 if (span > 1) protectedRects.Add((row + 1, row + span, left, left + card.Width));
-                cursor = left + card.Width + 0;
+                cursor = left + card.Width + WorkspacePanelLayout.PanelGap;
             }
         }
         return placed;

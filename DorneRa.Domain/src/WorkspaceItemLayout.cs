@@ -12,8 +12,8 @@ public sealed record WorkspaceItemLayout
     public string ItemId { get; init; } = string.Empty;
     public WorkspaceItemKind ItemKind { get; init; }
     public string ReferenceKey { get; init; } = string.Empty;
-    public double Width { get; init; } = 345d;
-    public double Height { get; init; } = 184d;
+    public double Width { get; init; } = WorkspacePanelLayout.PanelWidth;
+    public double Height { get; init; } = WorkspacePanelLayout.PanelHeight;
     public bool AutoHideEnabled { get; init; }
     /// <summary>
     /// Legacy fields are written under their short JSON names so older saved layouts still load;

@@ -216,7 +216,7 @@ public static class WorkspacePanelLayout
             .FirstOrDefault(value => Math.Abs(value - width) <= SnapStep);
         return expanded > 0
             ? expanded
-            : supported.OrderBy(supported => Math.Abs(supported - width)).First();
+            : supported.OrderBy(candidate => Math.Abs(candidate - width)).First();
     }
 
     public static double ResolvePanelWidth(

@@ -299,7 +299,7 @@ public static class WorkspaceLayouts
             ItemId = CardItemId(key),
             ReferenceKey = key.Trim(),
             Width = WorkspacePanelLayout.NormalizePanelWidth(width),
-            Height = 184d,
+            Height = WorkspacePanelLayout.PanelHeight,
         };
         // The card is added with a 184 height and then shown only in the given profile. Other
         // profiles do not list it.
