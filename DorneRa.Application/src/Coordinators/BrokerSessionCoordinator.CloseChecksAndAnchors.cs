@@ -150,20 +150,20 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         var fromUtc = request.EndTimestampUtc - request.Duration;
         // True means the shared session has already put bars for this window into runtime state,
         // so they are read back from there.
-        var archiveLoaded = SessionBarsLoaded is null
+        var loadedFromSession = SessionBarsLoaded is null
             ? false
             : await SessionBarsLoaded(
                 state.Instrument,
                 fromUtc,
                 request.EndTimestampUtc,
                 cancellationToken);
-        var localInstrumentBars = archiveLoaded
+        var localInstrumentBars = loadedFromSession
             ? _runtimeCoordinator.GetState(request.InstrumentKey)?.Bars
                 .Where(b => b.TimestampUtc >= fromUtc && b.TimestampUtc <= request.EndTimestampUtc)
                 .OrderBy(b => b.TimestampUtc)
                 .ToArray() ?? Array.Empty<RealtimeBarSnapshot>()
             : Array.Empty<RealtimeBarSnapshot>();
-        var archiveBars = archiveLoaded
+        var archiveBars = loadedFromSession
             ? localInstrumentBars
             : await TryLoadBase100AnchorFromArchiveAsync(
                 request,
@@ -171,7 +171,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
                 cancellationToken);
         // Shared session bars are used only if they contain the anchor bar; otherwise the broker
         // is asked. Archive results are not checked in this way.
-        if (archiveLoaded
+        if (loadedFromSession
             && !Base100Calculator.ComputeBase100Series(
                     archiveBars,
                     request.Anchor,
@@ -187,7 +187,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             if (archiveBars[^1] is { } last)
                 await RecordDataCapabilityAsync(last.InstrumentKey, BrokerFeedKind.Bars, last.TimestampUtc, cancellationToken, true);
 
-            var archiveSource = archiveLoaded ? "shared session" : "archive";
+            var archiveSource = loadedFromSession ? "shared session" : "archive";
             var completedMessage =
                 $"{instrumentLabel}: base100-backfill {request.Anchor.Id} found {archiveBars.Count} bars in {archiveSource}; broker request skipped.";
             await _diagnostics.RecordAsync(

@@ -9,7 +9,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
 {
 	private sealed record CloseCheck(
 		DateOnly Session, decimal BrokerClose, decimal? DailyClose,
-		(string Decision, string Resolution, string Reason) Calendar,
+		(string TimeZoneId, string LiquidHours, string TradingHours) Calendar,
 		int Attempts, DateTimeOffset RetryAtUtc, bool Completed);
 
 	/// <summary>

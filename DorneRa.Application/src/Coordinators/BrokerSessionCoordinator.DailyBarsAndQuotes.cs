@@ -95,7 +95,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         // The summary text is chosen by priority. Retained close evidence wins first. Next, when
         // the observed previous close is preserved, only the range is reported. Otherwise the
         // plain daily close is reported.
-        var gap = retainedDaily?.CloseEvidence is null
+        var summary = retainedDaily?.CloseEvidence is null
             ? request.PreserveObservedPreviousClose
                 ? $"Previous session range {dailySnapshot.Low}–{dailySnapshot.High} from daily bar {dailySnapshot.Date:yyyy-MM-dd}; observed close retained."
                 : $"Previous close {dailySnapshot.Close} from daily bar {dailySnapshot.Date:yyyy-MM-dd}."
@@ -107,9 +107,9 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             Kind = BrokerDiagnosticKind.Request,
             Source = "daily-bar-backfill",
             InstrumentKey = request.InstrumentKey,
-            Message = $"{label}: {gap}",
+            Message = $"{label}: {summary}",
         }, cancellationToken);
-        UpsertDailyBarOperation(request, BrokerOperationState.Succeeded, gap);
+        UpsertDailyBarOperation(request, BrokerOperationState.Succeeded, summary);
     }
 
     public async Task IngestQuoteAsync(QuoteTick quote, CancellationToken cancellationToken, MarketIngressStamp? ingress = null)
@@ -247,10 +247,10 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
             // historical-repair pump loads them while connected. As for a range-only backfill, a
             // broker previous close is kept.
             foreach (var key in new[] { instrument.StableKey, runtime.Preferences.DailyBenchmarkInstrumentKey })
-                if (key is not null && _runtimeCoordinator.GetState(key) is { } daily)
+                if (key is not null && _runtimeCoordinator.GetState(key) is { } keyState)
                     _runtimeCoordinator.DailyBarBackfillQueue.TryEnqueue(DailyBarBackfillRequest.Create(key, DateTimeOffset.UtcNow,
-                        MarketSessionResolver.ResolveTimeZone(daily.Instrument.TimeZoneId)?.Id, _runtimeCoordinator.Base100AnchorBackfillQueue.Options)
-                        with { PreserveObservedPreviousClose = daily.Quote?.PreviousClose is > 0 });
+                        MarketSessionResolver.ResolveTimeZone(keyState.Instrument.TimeZoneId)?.Id, _runtimeCoordinator.Base100AnchorBackfillQueue.Options)
+                        with { PreserveObservedPreviousClose = keyState.Quote?.PreviousClose is > 0 });
         }
     }
 }

@@ -51,25 +51,25 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         }
         // Window bounds are half-open: a bar stamped exactly at EndUtc is excluded, here and in
         // both archive reads.
-        var evidenceTrades = state.Bars.Where(bar => bar.TimestampUtc >= window.StartUtc && bar.TimestampUtc < window.EndUtc).ToList();
+        var evidenceBars = state.Bars.Where(bar => bar.TimestampUtc >= window.StartUtc && bar.TimestampUtc < window.EndUtc).ToList();
         if (_marketDataArchiveReader is not null)
         {
             await foreach (var bar in _marketDataArchiveReader.ReadRealtimeBarsAsync(date.Value, instrument.StableKey, window.StartUtc, window.EndUtc, token))
-                if (bar.TimestampUtc >= window.StartUtc && bar.TimestampUtc < window.EndUtc && bar.Close > 0 && bar.Volume > 0) evidenceTrades.Add(bar);
+                if (bar.TimestampUtc >= window.StartUtc && bar.TimestampUtc < window.EndUtc && bar.Close > 0 && bar.Volume > 0) evidenceBars.Add(bar);
             // Historical one-minute bars are only a fallback when neither live bars nor realtime
             // archive bars fall in the window.
-            if (evidenceTrades.Count == 0)
+            if (evidenceBars.Count == 0)
                 await foreach (var bar in _marketDataArchiveReader.ReadHistoricalBarsAsync(
                     date.Value, instrument.StableKey, "1 min", window.StartUtc, window.EndUtc, token))
                     if (bar.TimestampUtc >= window.StartUtc && bar.TimestampUtc < window.EndUtc && bar.Close > 0 && bar.Volume > 0 &&
                         bar.WhatToShow.Equals("TRADES", StringComparison.OrdinalIgnoreCase))
-                        evidenceTrades.Add(new RealtimeBarSnapshot { InstrumentKey = bar.InstrumentKey, TimestampUtc = bar.TimestampUtc, Close = bar.Close, Volume = bar.Volume });
+                        evidenceBars.Add(new RealtimeBarSnapshot { InstrumentKey = bar.InstrumentKey, TimestampUtc = bar.TimestampUtc, Close = bar.Close, Volume = bar.Volume });
         }
-        var latestEvidence = evidenceTrades.OrderBy(bar => bar.TimestampUtc).LastOrDefault();
-        var dailyAgreesWithTicks = latestEvidence is not null && latestEvidence.Close == brokerClose;
+        var latestEvidence = evidenceBars.OrderBy(bar => bar.TimestampUtc).LastOrDefault();
+        var lastBarMatchesTickClose = latestEvidence is not null && latestEvidence.Close == brokerClose;
         // Agreement with ticks is enough only when no persisted daily bar contradicts the broker
         // close.
-        if (dailyAgreesWithTicks && (persisted is null || persisted.Close == brokerClose)) return true;
+        if (lastBarMatchesTickClose && (persisted is null || persisted.Close == brokerClose)) return true;
         // Missing evidence with a consistent or absent daily bar is reported as evidence-missing;
         // any disagreement is a contradiction.
         var outcome = latestEvidence is null && (persisted is null || persisted.Close == brokerClose) ? "evidence-missing" : "contradiction";

@@ -40,7 +40,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         // each update applies the session's current snapshot and a replayed Connecting cannot follow it.
         _sessionPump = PumpAsync(_sessionClient.ReadSessionUpdatesAsync(token), (_, t) => HandleSessionSnapshotAsync(_sessionClient.Snapshot, t), "session", token);
         _stalePump = MonitorStaleAsync(token);
-        _base100BackfillPump = MonitorHistoricalRepairsAsync(token);
+        _historicalRepairPump = MonitorHistoricalRepairsAsync(token);
         _captureHealthPump = MonitorCaptureHealthAsync(token);
     }
 
@@ -52,9 +52,9 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
         await cancellation.CancelAsync();
         // Every pump ends on cancellation without throwing, so this waits for them all.
         await Task.WhenAll(new[] { _orderedMarketPump, _quotePump, _barPump, _tapePump, _depthPump, _diagnosticPump,
-            _sessionPump, _stalePump, _base100BackfillPump, _captureHealthPump }.OfType<Task>());
+            _sessionPump, _stalePump, _historicalRepairPump, _captureHealthPump }.OfType<Task>());
         _orderedMarketPump = _quotePump = _barPump = _tapePump = _depthPump = _diagnosticPump = null;
-        _sessionPump = _stalePump = _base100BackfillPump = _captureHealthPump = null;
+        _sessionPump = _stalePump = _historicalRepairPump = _captureHealthPump = null;
         cancellation.Dispose();
     }
 

@@ -118,7 +118,7 @@ public sealed partial class BrokerSessionCoordinator : IAsyncDisposable
     private Task? _diagnosticPump;
     private Task? _sessionPump;
     private Task? _stalePump;
-    private Task? _base100BackfillPump;
+    private Task? _historicalRepairPump;
     private CancellationTokenSource? _pumpCancellation;
     private readonly ConcurrentDictionary<string, QuoteTick> _previousCloseInputs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, CloseCheck> _closeChecks = new(StringComparer.OrdinalIgnoreCase);

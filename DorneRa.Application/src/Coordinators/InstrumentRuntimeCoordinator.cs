@@ -287,14 +287,14 @@ public sealed class InstrumentRuntimeCoordinator
             if (!_slots.TryGetValue(key, out var slot)) return;
             // The last broker error is cleared only when it is the one that failed depth, so
             // errors from other feeds survive a depth retry.
-            var resetLevelLimit = slot.State.DepthStatus.ErrorCode is { } depthErrorCode &&
+            var clearDepthError = slot.State.DepthStatus.ErrorCode is { } depthErrorCode &&
                                   slot.State.LastBrokerErrorCode == depthErrorCode;
             slot.State = slot.State with
             {
                 MarketDepth = null,
                 DepthStatus = CreatePendingFeedStatus(slot.State.DepthStatus, "Depth") with { LastDataUtc = null },
-                LastBrokerErrorCode = resetLevelLimit ? null : slot.State.LastBrokerErrorCode,
-                LastBrokerMessage = resetLevelLimit ? "Depth retry requested." : slot.State.LastBrokerMessage
+                LastBrokerErrorCode = clearDepthError ? null : slot.State.LastBrokerErrorCode,
+                LastBrokerMessage = clearDepthError ? "Depth retry requested." : slot.State.LastBrokerMessage
             };
             Publish(Recompute(key));
         }
@@ -886,10 +886,10 @@ public sealed class InstrumentRuntimeCoordinator
             foreach (var trade in trades) slot.TradeStatistics.Apply(trade, now);
             // Without warmTape, only the statistics are warmed and the visible tape is left alone.
             if (!warmTape) return;
-            var supplemental = trades
+            var ineligible = trades
                 .Where(trade => !trade.IsSupplementalObservation &&
                     !TradePricePolicy.IsEligible(trade));
-            foreach (var trade in supplemental.Where(trade => trade.QualificationEvidence is not null))
+            foreach (var trade in ineligible.Where(trade => trade.QualificationEvidence is not null))
                 RouteOtherOperation(trade, false);
 
             // Original identities that already have qualified rows are removed from both the tape
@@ -898,7 +898,7 @@ public sealed class InstrumentRuntimeCoordinator
                 .Where(trade => trade.QualificationEvidence is not null)
                 .Select(TradePricePolicy.OriginalIdentity)
                 .Where(id => id.Length > 0).ToHashSet(StringComparer.Ordinal);
-            var other = supplemental.Where(trade =>
+            var other = ineligible.Where(trade =>
                     trade.QualificationEvidence is null &&
                     !excluded.Contains(TradePricePolicy.OriginalIdentity(trade)))
                 .Concat(slot.State.OtherOperations)
@@ -1196,9 +1196,6 @@ public sealed class InstrumentRuntimeCoordinator
             : recomputeKind.HasFlag(RuntimeRecomputeKind.Bars)
                 ? UpdateObservedVolumeSnapshot(slot, state, indicators.DayVolume)
                 : indicators.DayVolume;
-        decimal averageTradeSize = trades.AverageTradeSize;
-        TimeSpan? timeBetweenTrades = trades.AverageTimeBetweenTrades;
-        decimal? sessionTradesPerMinute = trades.SessionTradesPerMinute;
         var volumeRate = rebuildHistorical ? ComputeVolumeRate(state.Bars) : indicators.VolumeRate;
         var (instantTrend, trend, benchmarkKey, benchmarkSymbol, relativeStrength) = recomputeTrend
             ? ComputeRelativeTrend(state)
@@ -1208,7 +1205,7 @@ public sealed class InstrumentRuntimeCoordinator
             : ComputeQuoteExtremes(state.Instrument, slot.ExtremeMarketDate, quote, indicators);
         // Bars are held newest first, so index 0 is the current bar, and its volume drives the
         // tape triggers.
-        var tapeCount = state.Bars.Count == 0 ? 0 : state.Bars[0].Volume;
+        var currentBarVolume = state.Bars.Count == 0 ? 0 : state.Bars[0].Volume;
         var indicatorsState = new InstrumentRuntimeIndicators
         {
             InstrumentKey = instrumentKey,
@@ -1216,9 +1213,9 @@ public sealed class InstrumentRuntimeCoordinator
             SpreadPercent = spreadPercent,
             DayVolume = reconstructedVolume,
             SessionTradeCount = trades.SessionTradeCount,
-            SessionTradesPerMinute = sessionTradesPerMinute,
-            AverageTradeSize = averageTradeSize,
-            AverageTimeBetweenTrades = timeBetweenTrades,
+            SessionTradesPerMinute = trades.SessionTradesPerMinute,
+            AverageTradeSize = trades.AverageTradeSize,
+            AverageTimeBetweenTrades = trades.AverageTimeBetweenTrades,
             VolumeRate = volumeRate,
             InstantTrend = instantTrend,
             MainTrend = trend,
@@ -1240,11 +1237,11 @@ public sealed class InstrumentRuntimeCoordinator
             SpreadLiquidityActive = state.Preferences.Triggers.BookSpreadLiquidityEnabled && spreadPoints > 0 && spreadPoints <= state.Preferences.Triggers.BookSpreadLiquidityValue,
             SpreadAlertActive = state.Preferences.Triggers.BookSpreadAlertEnabled && spreadPoints >= state.Preferences.Triggers.BookSpreadAlertValue,
             TapeEventActive = state.Preferences.Triggers.TapeTransactionEventEnabled && state.Bars.Count > 0 &&
-                              (rebuildBars ? tapeCount >= state.Preferences.Triggers.TapeTransactionEventValue &&
-                                   tapeCount < state.Preferences.Triggers.TapeTransactionAlertValue
+                              (rebuildBars ? currentBarVolume >= state.Preferences.Triggers.TapeTransactionEventValue &&
+                                   currentBarVolume < state.Preferences.Triggers.TapeTransactionAlertValue
                                    : indicators.TapeEventActive),
             TapeAlertActive = state.Preferences.Triggers.TapeTransactionAlertEnabled && state.Bars.Count > 0 &&
-                              (rebuildBars ? tapeCount >= state.Preferences.Triggers.TapeTransactionAlertValue
+                              (rebuildBars ? currentBarVolume >= state.Preferences.Triggers.TapeTransactionAlertValue
                                    : indicators.TapeAlertActive),
             TapeEventRevision = slot.TapeEventRevision,
             TapeAlertRevision = slot.TapeAlertRevision,
@@ -1476,17 +1473,17 @@ public sealed class InstrumentRuntimeCoordinator
     {
         var date = slot.ExtremeMarketDate!.Value;
         var quote = slot.State.Quote;
-        var quoteHigh = quote is null || !QuoteHighOnDate(slot.State.Instrument, quote, date);
-        var quoteLow = quote is null || !QuoteLowOnDate(slot.State.Instrument, quote, date);
+        var quoteLacksHigh = quote is null || !QuoteHighOnDate(slot.State.Instrument, quote, date);
+        var quoteLacksLow = quote is null || !QuoteLowOnDate(slot.State.Instrument, quote, date);
         if (bar.High > 0)
         {
-            if (quoteHigh && slot.LiveBarHigh is { } previous && bar.High > previous)
+            if (quoteLacksHigh && slot.LiveBarHigh is { } previous && bar.High > previous)
                 slot.NewHighRevision++;
             slot.LiveBarHigh = Math.Max(slot.LiveBarHigh ?? bar.High, bar.High);
         }
         if (bar.Low > 0)
         {
-            if (quoteLow && slot.LiveBarLow is { } previous && bar.Low < previous)
+            if (quoteLacksLow && slot.LiveBarLow is { } previous && bar.Low < previous)
                 slot.NewLowRevision++;
             slot.LiveBarLow = Math.Min(slot.LiveBarLow ?? bar.Low, bar.Low);
         }

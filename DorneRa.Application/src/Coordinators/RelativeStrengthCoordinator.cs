@@ -132,7 +132,7 @@ public sealed class RelativeStrengthCoordinator
     public RuntimeRelativeStrengthSnapshot Compute(InstrumentRuntimeState sourceState)
     {
         var now = _utcNow();
-        var dayStart = SelectIndexDate(now);
+        var indexDate = SelectIndexDate(now);
         var instrumentKey = sourceState.Instrument.StableKey;
         if (!_benchmarks.TryGetValue(instrumentKey, out var relation) ||
             string.IsNullOrWhiteSpace(relation.BenchmarkInstrumentKey) ||
@@ -161,7 +161,7 @@ public sealed class RelativeStrengthCoordinator
         // and no bar is newer than the compute time. A clock that moved backwards also forces a
         // recompute.
         if (_computed.TryGetValue(instrumentKey, out var computed) &&
-            computed.Date == dayStart && computed.Anchor == selectedAnchor &&
+            computed.Date == indexDate && computed.Anchor == selectedAnchor &&
             computed.SourceRevision == sourceIndex.Revision && computed.BenchmarkRevision == benchmarkIndex.Revision &&
             now >= computed.ComputedAt && (sourceMinutes.Count == 0 || sourceMinutes[^1].TimestampUtc <= computed.ComputedAt) &&
             (benchmarkMinutes.Count == 0 || benchmarkMinutes[^1].TimestampUtc <= computed.ComputedAt))
@@ -182,7 +182,7 @@ public sealed class RelativeStrengthCoordinator
             sourceMinutes.Where(bar => bar.TimestampUtc <= now),
             benchmarkMinutes.Where(bar => bar.TimestampUtc <= now),
             selectedAnchor,
-            dayStart);
+            indexDate);
         // A not-ready or empty series is cached as pending together with the series itself, so
         // cache hits can re-enqueue only the sides that lack the anchor.
         if (!series.IsReady || series.Points.Count == 0)
@@ -192,7 +192,7 @@ public sealed class RelativeStrengthCoordinator
                 relation.BenchmarkInstrumentKey,
                 ResolveBenchmarkDisplaySymbol(relation, benchmarkInstrument),
                 string.IsNullOrWhiteSpace(series.MissingDataMessage) ? $"Awaiting Base100 anchor {selectedAnchor.Id}." : series.MissingDataMessage);
-            _computed[instrumentKey] = new ComputedSeries(dayStart, selectedAnchor, sourceIndex.Revision, benchmarkIndex.Revision, now, pendingSnapshot, series);
+            _computed[instrumentKey] = new ComputedSeries(indexDate, selectedAnchor, sourceIndex.Revision, benchmarkIndex.Revision, now, pendingSnapshot, series);
             return pendingSnapshot;
         }
 
@@ -211,9 +211,9 @@ public sealed class RelativeStrengthCoordinator
             IsDeltaHigh = latest.IsDeltaHigh,
             IsDeltaLow = latest.IsDeltaLow,
             Points = series.Points,
-            Status = $"Base100 {selectedAnchor.Label} · {dayStart:yyyy-MM-dd}"
+            Status = $"Base100 {selectedAnchor.Label} · {indexDate:yyyy-MM-dd}"
         };
-        _computed[instrumentKey] = new ComputedSeries(dayStart, selectedAnchor, sourceIndex.Revision, benchmarkIndex.Revision, now, snapshot);
+        _computed[instrumentKey] = new ComputedSeries(indexDate, selectedAnchor, sourceIndex.Revision, benchmarkIndex.Revision, now, snapshot);
         return snapshot;
     }
 

@@ -31,8 +31,7 @@ public static class ObservedPriceVolume
 			return null;
 		}
 
-		var observedAt = QuoteFreshness.VolumeAt(quote);
-		return observedAt is { } volumeAt &&
+		return QuoteFreshness.VolumeAt(quote) is { } volumeAt &&
 			volumeAt <= now &&
 			MarketAnalysisService.MarketDate(state.Instrument, volumeAt) ==
 			MarketAnalysisService.MarketDate(state.Instrument, now)

@@ -282,14 +282,14 @@ public sealed partial class OrderCommandService(
         // The cancellation review supplies the baseline target, position and protection. The
         // amendment reuses the same target checks.
         OrderCancellationPlan baseline = ReviewCancellation(parent, legOffset, acknowledged, snapshot);
-        decimal expectedLinkedLoss = OrderAmendmentRiskValidator.Validate(parent, legOffset, change, snapshot, trace);
+        decimal nominalStopRisk = OrderAmendmentRiskValidator.Validate(parent, legOffset, change, snapshot, trace);
         // Exits are this parent's orders on the target's account, ordered by order id, so the
         // bracket order is stable between reviews.
         ObservedOrder[] exits = [.. snapshot.Ledger.Orders.Where(item => item.Order.OrderReference == parent.Id
             && item.Order.Account == baseline.Target.Order.Account).OrderBy(item => item.Order.OrderId)];
         return new OrderAmendmentPlan(baseline.ParentIntentId, baseline.Connection, baseline.TradingGeneration,
             baseline.Target, baseline.AccountPosition, baseline.Protection, acknowledged,
-            baseline.ReviewedAtUtc, change, exits, expectedLinkedLoss, "");
+            baseline.ReviewedAtUtc, change, exits, nominalStopRisk, "");
     }
 
     private async Task CheckAmendmentUnchanged(OrderIntent parent, OrderAmendmentPlan plan,

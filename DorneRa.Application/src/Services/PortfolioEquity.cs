@@ -141,7 +141,7 @@ public static class PortfolioEquityHistory
             .Select(group => Period(group, group.Key.Currency, group.Key.Segment, group.Key.Day)).ToArray();
         // The fingerprint covers only inputs and settings, never derived results, so a
         // recomputation from the same inputs reproduces it.
-        var version = System.Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
+        var inputSha256 = System.Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new
         {
             input.SchemaVersion,
             input.Method,
@@ -158,7 +158,7 @@ public static class PortfolioEquityHistory
         // through verification.
         token.ThrowIfCancellationRequested(); return input with
         {
-            InputSha256 = version, Points = points, Gaps = gaps,
+            InputSha256 = inputSha256, Points = points, Gaps = gaps,
             Segments = segments, Daily = daily, Status = status, Assumptions = new PortfolioEquityReport().Assumptions
         };
     }

@@ -60,14 +60,14 @@ public sealed class PriceSpeechFormatter
         var integer = decimal.ToInt64(decimal.Truncate(value));
         var integerText = FormatInteger(ApplyIntegerDrop(integer, integerDigitsToDrop));
         if (fractionDigits == 0) return prefix + integerText;
-        var chosenDigits = StableNumerics.ToDecimal(Math.Pow(10, fractionDigits));
+        var scale = StableNumerics.ToDecimal(Math.Pow(10, fractionDigits));
         // Example: 12.996 with two digits gives 99.6, rounded to 100, which equals the scale and
         // carries into the integer as 13.
-        var fraction = (int)Math.Round((value - decimal.Truncate(value)) * chosenDigits,
+        var fraction = (int)Math.Round((value - decimal.Truncate(value)) * scale,
             MidpointRounding.AwayFromZero);
         // A fraction rounding to zero is not spoken, so 5.001 at two digits reads as "cinq".
         if (fraction == 0) return prefix + integerText;
-        if (fraction >= (int)chosenDigits)
+        if (fraction >= (int)scale)
         {
             integerText = FormatInteger(ApplyIntegerDrop(integer + 1, integerDigitsToDrop));
             fraction = 0;

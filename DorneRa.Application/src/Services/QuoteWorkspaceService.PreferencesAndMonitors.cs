@@ -143,10 +143,10 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         }
         if (preferences.Feeds.TransactionPrecisionEnabled)
         {
-            var fueState = _runtime.GetState(preferences.InstrumentKey);
+            var runtimeState = _runtime.GetState(preferences.InstrumentKey);
             // A null runtime state also fails this pattern, so precision cannot be enabled for an
             // instrument that is not loaded.
-            if (fueState?.Instrument.SecurityType is not ("STK" or "FUT"))
+            if (runtimeState?.Instrument.SecurityType is not ("STK" or "FUT"))
             {
                 throw new InvalidOperationException("Transaction precision is available for stocks and futures.");
             }
@@ -829,7 +829,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 window.Value.FromUtc,
                 window.Value.ToUtc,
                 "1 min",
-                30000,
+                StartupArchiveReplayMaxBars,
                 cancellationToken,
                 reader);
     }

@@ -29,9 +29,9 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             return;
         var waiting = Stopwatch.GetTimestamp();
         await _sessionTradesGate.WaitAsync(token);
-        var startupAccumulator = _startupCardTiming.Value;
-        if (startupAccumulator is not null && startupAccumulator.InstrumentKey == instrument.StableKey)
-            startupAccumulator.TradesLockWaitMs += Stopwatch.GetElapsedTime(waiting).TotalMilliseconds;
+        var timing = _startupCardTiming.Value;
+        if (timing is not null && timing.InstrumentKey == instrument.StableKey)
+            timing.TradesLockWaitMs += Stopwatch.GetElapsedTime(waiting).TotalMilliseconds;
         try
         {
             // The session is described again under the gate because another caller may have
@@ -102,8 +102,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         // its own start.
         if (calendar.OvernightSession(now) is { } overnight)
             return new(overnight.Date, overnight.StartUtc, instrument.ConId, instrument.LastTradeDateOrContractMonth);
-        var displayDate = calendar.DisplayDate(now);
-        var date = displayDate ?? MarketDate(now);
+        var date = calendar.DisplayDate(now) ?? MarketDate(now);
         var start = ArchiveMidnight(date);
         if (calendar.TimeZone is { } zone)
         {
@@ -254,9 +253,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 throw new InvalidOperationException("Transaction recovery is available for stocks and futures.");
             if (Session.State != BrokerConnectionState.Connected)
                 throw new InvalidOperationException("Connect to TWS first.");
-            var effective = _timeProvider.GetUtcNow();
             var windows = IntradayRealtimeBarBackfillPlanner.RecoveryWindows(
-                state.Instrument, effective, state.Preferences.Feeds);
+                state.Instrument, _timeProvider.GetUtcNow(), state.Preferences.Feeds);
             if (windows.Count == 0)
                 return "No completed session interval to recover.";
             var from = windows.Min(w => w.From);

@@ -91,10 +91,10 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
             _runtime.ApplyBrokerCapability(capability);
         // A visible trade view re-enables depth for the runtime state unless the broker capability
         // itself forbids it. The request still carries the unfiltered list.
-        var requestedEnabled = !request.TemporaryDepthRequested || brokerCapabilityDisabledOptionalFeeds.Contains(BrokerFeedKind.Depth)
+        var runtimeDisabledFeeds = !request.TemporaryDepthRequested || brokerCapabilityDisabledOptionalFeeds.Contains(BrokerFeedKind.Depth)
             ? disabledOptionalFeeds
             : disabledOptionalFeeds.Where(feed => feed != BrokerFeedKind.Depth).ToArray();
-        _runtime.MarkSubscriptionRequested(instrument.StableKey, requestedEnabled, brokerCapabilityDisabledOptionalFeeds);
+        _runtime.MarkSubscriptionRequested(instrument.StableKey, runtimeDisabledFeeds, brokerCapabilityDisabledOptionalFeeds);
         try
         {
             var result = await _broker.SubscribeAsync(resolved, cancellationToken, request).ConfigureAwait(false);

@@ -79,8 +79,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // 10:00:07.
                 var dueUtc = now.AddSeconds(2);
                 if (_liveTapeAttempts.TryGetValue(trade.InstrumentKey, out var attemptedUtc)
-                    && attemptedUtc.AddSeconds(15) > dueUtc)
-                    dueUtc = attemptedUtc.AddSeconds(15);
+                    && attemptedUtc + LiveTapeRetryDelay > dueUtc)
+                    dueUtc = attemptedUtc + LiveTapeRetryDelay;
                 _liveTapePending[trade.InstrumentKey] = pending = new PendingTapeConfirmation(dueUtc);
             }
 
@@ -197,8 +197,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
                 // An instrument is tried at most once every 5 minutes, unless the extended-session
                 // setting has changed since the last try.
                 if (_recentTapeAttempts.TryGetValue(key, out var attempt)
-                    && attempt.Item2 == extended
-                    && now - attempt.Item1 < TimeSpan.FromMinutes(5))
+                    && attempt.ExtendedSession == extended
+                    && now - attempt.At < TimeSpan.FromMinutes(5))
                     continue;
                 _recentTapeAttempts[key] = (now, extended);
 

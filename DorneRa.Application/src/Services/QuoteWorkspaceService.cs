@@ -44,7 +44,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     private readonly Dictionary<string, PendingTapeConfirmation> _liveTapePending = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTimeOffset> _liveTapeAttempts = new(StringComparer.OrdinalIgnoreCase);
     private Task _liveTapeWorker = Task.CompletedTask;
-    private readonly Dictionary<string, (DateTimeOffset At, bool NoData)> _recentTapeAttempts = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (DateTimeOffset At, bool ExtendedSession)> _recentTapeAttempts = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _sessionBarsGate = new(1, 1);
     private readonly SemaphoreSlim _sessionTradesGate = new(1, 1);
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, SessionLoad> _loadedBars = new(StringComparer.OrdinalIgnoreCase);
@@ -61,7 +61,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         // retention 1–365 days. For example, a stored 0 becomes 10 seconds and 1 day.
         MarketSyncIntervalSeconds = Math.Clamp(layout.MarketSyncIntervalSeconds, 10, 300);
         KeepLocalMarketArchives = layout.KeepLocalMarketArchives;
-        LocalMarketRetentionDays = Math.Clamp(layout.LocalMarketRetentionDays, 1, 365);
+        LocalMarketRetentionDays = Math.Clamp(layout.LocalMarketRetentionDays, 1, IMarketCloudJournal.MaxLocalRetentionDays);
     }
 
     private SessionRecoveryService _sessionRecovery;
@@ -100,8 +100,8 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
         {
             // Events marked LOCAL_CACHE already come from this machine's store. Appending them
             // again would duplicate archive records.
-            foreach (var evidence in events.Where(e => e.SourceRecordingId != "LOCAL_CACHE"))
-                await store.AppendRestoredEventAsync(evidence, token);
+            foreach (var replayEvent in events.Where(e => e.SourceRecordingId != "LOCAL_CACHE"))
+                await store.AppendRestoredEventAsync(replayEvent, token);
         }
         // Bars go to both the runtime and the broker observer; daily bars likewise, after being
         // applied one at a time.
@@ -113,7 +113,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     }
     public WorkspaceRolloverState RolloverState => Volatile.Read(ref _rolloverState);
     public int MarketSyncIntervalSeconds { get; private set; } = 60;
-    public int LocalMarketRetentionDays { get; private set; } = 7;
+    public int LocalMarketRetentionDays { get; private set; } = IMarketCloudJournal.LocalRetentionDays;
     public FuturesRolloverResult LastFuturesRollover { get; private set; } = FuturesRolloverResult.Empty;
 
     public QuoteWorkspaceService(
@@ -256,7 +256,7 @@ public sealed partial class QuoteWorkspaceService : IQuoteWorkspaceService, IAsy
     {
         // The preset is rejected as a whole: schema version 5 only, at most 500 instruments, every
         // StableKey non-blank and unique ignoring case. This runs before any state is touched.
-        if (preset.Layout.SchemaVersion != 5 ||
+        if (preset.Layout.SchemaVersion != WorkspaceLayoutDocument.CurrentSchemaVersion ||
             preset.Instruments.Count > 500 ||
             preset.Instruments.Any(instrument => string.IsNullOrWhiteSpace(instrument.StableKey)) ||
             preset.Instruments.Select(instrument => instrument.StableKey).Distinct(StringComparer.OrdinalIgnoreCase).Count() != preset.Instruments.Count)

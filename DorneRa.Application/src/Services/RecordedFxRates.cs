@@ -115,14 +115,14 @@ public sealed class RecordedFxRates
                 quote.Bid <= 0 || quote.Ask < quote.Bid) continue;
             // Positive amounts use the side that yields less, negative the other. Example: EURUSD
             // bid 1.10, ask 1.12: 100 EUR→USD gives 110; 100 USD→EUR gives 100/1.12 ≈ 89.29.
-            var directRate = direct
+            var rate = direct
                 ? amount > 0 ? quote.Bid : quote.Ask
                 : amount > 0 ? 1 / quote.Ask : 1 / quote.Bid;
-            value = amount * directRate;
+            value = amount * rate;
             evidence = new FxConversionEvidence(
                 from, to, pair.Key, item.Sequence, quote.TimestampUtc,
                 item.AvailableAtUtc, quote.Bid, quote.Ask, inverse,
-                item.IsContext, directRate)
+                item.IsContext, rate)
             {
                 QuoteComponents = quote.Components
             };

@@ -224,8 +224,8 @@ public static class ReplayCoverageAnalyzer
         var marketDates = bucketsByMarketDate.Keys.Order().ToArray();
         long expected = 0;
         long complete = 0;
-        long off = 0;
-        long grid = 0;
+        long offSession = 0;
+        long offGrid = 0;
         long invalid = 0;
         var scheduleAvailable = false;
 
@@ -250,7 +250,7 @@ public static class ReplayCoverageAnalyzer
 
                 if (window == null)
                 {
-                    off++;
+                    offSession++;
                     continue;
                 }
 
@@ -259,7 +259,7 @@ public static class ReplayCoverageAnalyzer
                 var offsetTicks = (bar.TimestampUtc - window.StartUtc).Ticks;
                 if (offsetTicks % BarInterval.Ticks != 0)
                 {
-                    grid++;
+                    offGrid++;
                     continue;
                 }
 
@@ -298,7 +298,7 @@ public static class ReplayCoverageAnalyzer
             ? ReplayCoverageStatus.Incomplete
             : !scheduleAvailable
                 ? ReplayCoverageStatus.Unknown
-                : off > 0 || grid > 0
+                : offSession > 0 || offGrid > 0
                     ? ReplayCoverageStatus.Incomplete
                     : missing > 0
                         ? ReplayCoverageStatus.Incomplete
@@ -310,10 +310,10 @@ public static class ReplayCoverageAnalyzer
             ? $"5 sec bars: {complete:N0}/{expected:N0}; missing {missing:N0}; duplicates {accumulator.DuplicateBars:N0}."
             : $"No TradingHours schedule was available for the observed market date; {accumulator.BarEvents:N0} live bars and {accumulator.DuplicateBars:N0} duplicates were observed, so completeness is not verifiable.";
 
-        if (off > 0)
-            detail += $" Outside session: {off:N0}.";
-        if (grid > 0)
-            detail += $" Off-grid timestamps: {grid:N0}.";
+        if (offSession > 0)
+            detail += $" Outside session: {offSession:N0}.";
+        if (offGrid > 0)
+            detail += $" Off-grid timestamps: {offGrid:N0}.";
         if (invalid > 0)
             detail += $" Invalid bars: {invalid:N0}.";
         if (accumulator.ConflictingBars > 0)
@@ -333,8 +333,8 @@ public static class ReplayCoverageAnalyzer
             ConflictingBars = accumulator.ConflictingBars,
             ExpectedBars = scheduleAvailable ? expected : null,
             MissingBars = missing,
-            OutOfSessionBars = off,
-            OffGridBars = grid,
+            OutOfSessionBars = offSession,
+            OffGridBars = offGrid,
             InvalidBars = invalid,
             TradePrints = accumulator.TradePrints,
             ContextTradePrints = accumulator.ContextTradePrints,

@@ -46,7 +46,7 @@ public sealed class SessionRecoveryProgressTracker
             ?? all.OrderByDescending(e => e.Order).First();
 
         var loadedInstruments = all.Count(e => e.Loaded);
-        var totalPercent = all.Sum(e => e.Fraction);
+        var fractionSum = all.Sum(e => e.Fraction);
         var headline = $"Session bars · {loadedInstruments}/{all.Length} checked" +
             (paused ? " · paused" : "") +
             (pending > 0 ? $" · {pending} pending" : "") +
@@ -68,7 +68,7 @@ public sealed class SessionRecoveryProgressTracker
             _ => $"Checking · {current.Available:N0} bars"
         };
         return new SessionRecoveryProgressSnapshot(loadedInstruments, all.Length, pending, refreshing, incomplete,
-            100 * totalPercent / all.Length, totalPercent == 0 && live.Length > 0 && live.All(e => e.Status.TotalWindows == 0),
+            100 * fractionSum / all.Length, fractionSum == 0 && live.Length > 0 && live.All(e => e.Status.TotalWindows == 0),
             headline, paused ? "Recovery paused · live stays on" : $"{current.Status.Symbol} · {phase}",
             string.Join(Environment.NewLine, all.Select(e =>
                 $"{e.Status.Symbol} · {e.Status.Stage} · {e.Status.CompletedWindows}/{e.Status.TotalWindows} intervals · {e.Available:N0} bars available · {e.Bars:N0} recovered from IB · {e.Status.Message}" +

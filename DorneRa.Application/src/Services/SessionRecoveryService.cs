@@ -64,11 +64,11 @@ public sealed class SessionRecoveryService(
 
         foreach (var release in releases)
         {
-            var cloud = false;
+            var cloudOnly = false;
             // The cloud-only flag is consumed per instrument, so each deferred entry is replayed
             // in the mode of the request that queued it.
-            lock (_taskGate) cloud = _deferredCloudOnly.Remove(release.Instrument.StableKey);
-            if (cloud)
+            lock (_taskGate) cloudOnly = _deferredCloudOnly.Remove(release.Instrument.StableKey);
+            if (cloudOnly)
             {
                 ScheduleFromCloud(release.Instrument, release.Feeds);
             }
@@ -258,15 +258,15 @@ public sealed class SessionRecoveryService(
         QuoteFeedPreferences feeds, CancellationToken token,
         bool cloudOnly = false)
     {
-        using var item = CancellationTokenSource.CreateLinkedTokenSource(token, _stop.Token);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, _stop.Token);
         try
         {
-            await RecoverAsync(instrument, item.Token, feeds, cloudOnly);
+            await RecoverAsync(instrument, linked.Token, feeds, cloudOnly);
         }
-        catch (OperationCanceledException) when (item.IsCancellationRequested)
+        catch (OperationCanceledException) when (linked.IsCancellationRequested)
         {
         }
-        catch (Exception ex) when (!item.IsCancellationRequested)
+        catch (Exception ex) when (!linked.IsCancellationRequested)
         {
             SessionRecoveryStatus? last;
             lock (_taskGate) _statuses.TryGetValue(instrument.StableKey, out last);
@@ -470,7 +470,7 @@ public sealed class SessionRecoveryService(
                     var before = available;
                     try
                     {
-                        var bars = await cloud.RestoreAsync(instrument, range.From, range.To,
+                        var restoredCoverage = await cloud.RestoreAsync(instrument, range.From, range.To,
                             cloudDeadline.Token,
                             new InlineProgress<SessionMarketProgress>(p =>
                             {
@@ -482,7 +482,7 @@ public sealed class SessionRecoveryService(
                                     : 0;
                                 Report(p.Stage, p.Message, done, chunks.Length, p.Cursor ?? range.From);
                             }));
-                        var coverage = bars.Select(c => c with
+                        var coverage = restoredCoverage.Select(c => c with
                         {
                             Evidence = c.Empty ? c.Evidence ?? "IB_VERIFIED_EMPTY" : c.Evidence
                         }).ToArray();

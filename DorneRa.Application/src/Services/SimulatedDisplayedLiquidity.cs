@@ -72,8 +72,8 @@ public sealed class SimulatedDisplayedLiquidity
         var price = buy ? item.Quote?.Ask : item.Quote?.Bid;
         // Capacity exists only if this exact event last wrote the level at the book's latest
         // timestamp with the same displayed size. Otherwise the result is zero.
-        if (price is not { } select || !_books.TryGetValue(Identity(item.InstrumentKey), out var book)
-            || item.Quote.TimestampUtc != book.LatestTimestamp || !book.Levels.TryGetValue((buy ? "ASK" : "BID", select), out var level)
+        if (price is not { } bestPrice || !_books.TryGetValue(Identity(item.InstrumentKey), out var book)
+            || item.Quote.TimestampUtc != book.LatestTimestamp || !book.Levels.TryGetValue((buy ? "ASK" : "BID", bestPrice), out var level)
             || level.Sequence != item.Sequence || level.SourceRecordingId != item.SourceRecordingId || level.Displayed != (buy ? quote.AskSize : quote.BidSize)) return 0;
         return level.Available;
     }

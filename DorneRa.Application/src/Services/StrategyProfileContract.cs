@@ -21,7 +21,7 @@ public static class StrategyProfileContract
         => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(settings)));
 
     /// <summary>
-    /// Label depends only on the strategy type; CombinedKnv gets its own method.
+    /// Label depends only on the strategy type; the Combined strategy gets its own method.
     /// </summary>
     public static string Method(StrategyProfileSettings settings)
         => settings.Signals.Strategy == BacktestStrategy.Combined

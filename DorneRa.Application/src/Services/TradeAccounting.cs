@@ -49,15 +49,15 @@ public static class TradeAccounting
         var open = new List<AccountedOpenLot>();
         foreach (var contract in fills.GroupBy(fill => fill.Key, StringComparer.Ordinal).OrderBy(group => group.Key, StringComparer.Ordinal))
         {
-            var first = contract.OrderBy(fill => fill.TimeUtc).ThenBy(fill => fill.Source.FirstObservationOrdinal).ToArray();
-            var instrument = first[0].Source.Execution.Instrument;
+            var ordered = contract.OrderBy(fill => fill.TimeUtc).ThenBy(fill => fill.Source.FirstObservationOrdinal).ToArray();
+            var instrument = ordered[0].Source.Execution.Instrument;
             var book = new List<Open>();
             var opening = configuration.OpeningLots.Where(lot => Key(lot.Instrument) == contract.Key).OrderBy(lot => lot.OpenedAtUtc).ToArray();
             foreach (var lot in opening)
                 book.Add(new(lot.Id, lot.OpenedAtUtc, lot.SignedQuantity, lot.Price, lot.NativeFees is { } fees && lot.SignedQuantity != 0 ? fees / Math.Abs(lot.SignedQuantity) : null, lot.Strategy));
             if (opening.Length == 0 && !configuration.AssumeFlatBeforeFirstExecution)
-            { issues.Add(new(contract.Key, first[0].Source.Execution.ExecutionId, "Opening inventory is unknown; supply it or assume a flat book before the first execution.")); continue; }
-            foreach (var fill in first)
+            { issues.Add(new(contract.Key, ordered[0].Source.Execution.ExecutionId, "Opening inventory is unknown; supply it or assume a flat book before the first execution.")); continue; }
+            foreach (var fill in ordered)
             {
                 var remaining = fill.Signed;
                 while (remaining != 0 && book.Count > 0 && Math.Sign(book[0].Signed) != Math.Sign(remaining))
