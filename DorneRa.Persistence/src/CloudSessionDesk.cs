@@ -117,7 +117,7 @@ public sealed class CloudSessionDesk : ISessionDeskCloud {
                         [.. merged.Select(task => task.DeepClone())]),
                     Runs = runs
                 };
-                var desired = snapshot;
+                var accepted = snapshot;
                 // Writing happens only when the document differs from what was read, so an
                 // unchanged pass sends nothing and keeps the ETag.
                 if (!JsonNode.DeepEquals(
@@ -126,7 +126,7 @@ public sealed class CloudSessionDesk : ISessionDeskCloud {
                     try {
                         // The write is conditional on the fetched ETag. A conflict means another
                         // computer wrote first, and the loop starts over from a fresh fetch.
-                        desired = await client.PutAsync(
+                        accepted = await client.PutAsync(
                             JsonSerializer.SerializeToElement(document, Json),
                             snapshot.ETag,
                             cancellationToken);
@@ -151,8 +151,8 @@ public sealed class CloudSessionDesk : ISessionDeskCloud {
                 // The merged tasks become the new baseline, so the next merge treats them as the
                 // common ancestor.
                 _journal = new Journal(
-                    Read(desired.Document),
-                    desired.ETag,
+                    Read(accepted.Document),
+                    accepted.ETag,
                     merged);
                 await PersistAsync(cancellationToken);
                 // Listeners are notified only on a visible change: saved tasks, a different

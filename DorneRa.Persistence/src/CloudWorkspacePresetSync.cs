@@ -139,7 +139,7 @@ public sealed class CloudWorkspacePresetSync
             return (remoteResult.Seen, remoteResult.Changed || saved);
         }
 
-        var localWins = false;
+        var savedCopy = false;
         // Local wins: the remote version is archived under its own name with this machine's local
         // fields, unless the remote entry is a deletion, has no payload or has an unreadable
         // payload, in which case nothing is archived.
@@ -155,13 +155,13 @@ public sealed class CloudWorkspacePresetSync
             }
             if (remoteCopy is not null)
             {
-                var localWinner = await WithLocalFieldsAsync(remoteCopy, mine, token);
-                await SaveCopyAsync(localWinner, token);
-                localWins = true;
+                var archivedRemote = await WithLocalFieldsAsync(remoteCopy, mine, token);
+                await SaveCopyAsync(archivedRemote, token);
+                savedCopy = true;
             }
         }
         var published = await PublishLocalAsync(id, mine, theirs, token);
-        return (published, localWins);
+        return (published, savedCopy);
     }
 
     private async Task<Seen?> PublishLocalAsync(string id, WorkspacePreset? mine,

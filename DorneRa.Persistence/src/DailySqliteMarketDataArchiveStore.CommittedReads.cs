@@ -50,13 +50,13 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
         // Sorted by path so files are read in a stable order.
         foreach (var file in Directory.EnumerateFiles(directory, "*.sqlite").OrderBy(path => path))
         {
-            await foreach (var entry in ReadTakerSessionFileAsync(
+            await foreach (var entry in ReadRecordingFileAsync(
                 file,
                 TradeKinds,
                 instrumentKey: null,
                 fromUtc,
                 toUtc,
-                takerSession: true,
+                includeContext: true,
                 ReplayJournal.DefaultFormat + 1,
                 token).ConfigureAwait(false))
             {
@@ -68,15 +68,15 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
 
     /// <summary>
     /// One recording file, read whole: a file without its format row, or of a format below
-    /// minimumFormat, fails. Context rows are kept only for a taker session.
+    /// minimumFormat, fails. Context rows are kept only when includeContext is set.
     /// </summary>
-    private static async IAsyncEnumerable<ReplayEvent> ReadTakerSessionFileAsync(
+    private static async IAsyncEnumerable<ReplayEvent> ReadRecordingFileAsync(
         string path,
         IEnumerable<ReplayEventKind> kinds,
         string? instrumentKey,
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
-        bool takerSession,
+        bool includeContext,
         int minimumFormat,
         [EnumeratorCancellation] CancellationToken token = default)
     {
@@ -100,7 +100,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore :
                 {
                     // Blocks overlap the range; each entry's own market time is checked again.
                     var time = new DateTimeOffset(ReplayBlockStore.MarketTime(entry), TimeSpan.Zero);
-                    if ((takerSession || !entry.IsContext) && time >= fromUtc && time <= toUtc)
+                    if ((includeContext || !entry.IsContext) && time >= fromUtc && time <= toUtc)
                         entries.Add(entry);
                 }
         }

@@ -28,8 +28,8 @@ public sealed partial class DailySqliteMarketDataArchiveStore : IMarketDataArchi
         var dayEnd = new DateTimeOffset(localEnd, _archiveTimeZone.GetUtcOffset(localEnd)).ToUniversalTime();
         // Caller bounds only narrow the day, never widen it. For example, a fromUtc before
         // dayStart is replaced by dayStart.
-        var start = fromUtc is { } sticky && sticky > dayStart ? sticky : dayStart;
-        var end = toUtc is { } releaseBoundary && releaseBoundary < dayEnd ? releaseBoundary : dayEnd;
+        var start = fromUtc is { } requestedFrom && requestedFrom > dayStart ? requestedFrom : dayStart;
+        var end = toUtc is { } requestedTo && requestedTo < dayEnd ? requestedTo : dayEnd;
         // An inverted or empty range yields nothing, and no files are opened.
         if (end < start)
             yield break;
@@ -40,7 +40,7 @@ public sealed partial class DailySqliteMarketDataArchiveStore : IMarketDataArchi
         // timestamps.
         foreach (var path in Directory.GetFiles(JournalDirectory, "*.sqlite").Order(StringComparer.Ordinal))
         {
-            var sequence = fileIndex++;
+            fileIndex++;
             await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
             {
                 DataSource = path,

@@ -66,9 +66,9 @@ public static class LegacyContractPresetConversion
             // The tws_id value is kept as a local request id only; the instrument below is built
             // with ConId 0, so duplicate tws_id values are caught here rather than by the conId
             // set.
-            if (!int.TryParse(V(row, "tws_id"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var conId) || conId <= 0)
+            if (!int.TryParse(V(row, "tws_id"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var localRequestId) || localRequestId <= 0)
                 rowErrors.Add("local request id must be positive");
-            else if (!localIds.Add(conId)) rowErrors.Add("duplicate local request id " + conId);
+            else if (!localIds.Add(localRequestId)) rowErrors.Add("duplicate local request id " + localRequestId);
             if (type != "FUT" && expiry.Length > 0 && !LegacyFutureContractChoices.ValidExpiry(expiry)) rowErrors.Add("expiry must be a valid yyyyMM or yyyyMMdd");
             // A non-future row with any expiry fails here even when the expiry is well formed, so
             // the format message above only adds detail for malformed text.
@@ -98,7 +98,7 @@ public static class LegacyContractPresetConversion
             // The persistence key must be set before StableKey is read for the source row, because
             // later duplicate and choice checks all key on StableKey.
             instrument = instrument with { PersistenceKey = LegacyFutureContractChoices.LookupKey(instrument) };
-            var source = new LegacyContractPresetRow(rowNumber, conId, longName, V(row, "category"), instrument.StableKey);
+            var source = new LegacyContractPresetRow(rowNumber, localRequestId, longName, V(row, "category"), instrument.StableKey);
             if (type == "FUT")
             {
                 var request = new LegacyFutureContractRequest(dataset.Sha256, source, instrument);

@@ -221,10 +221,10 @@ public sealed class LegacyCurrentExport
         // Row count, field length and XML character checks run over everything built, so one
         // failing value records an error for each offending field.
         if (rows.Count == 0) errors.Add("No representable rows in the captured source.");
-        if (rows.Count > 100_000) errors.Add("The export exceeds the 100,000-row legacy reader limit.");
+        if (rows.Count > LegacyExchangeReader.MaximumRows) errors.Add("The export exceeds the 100,000-row legacy reader limit.");
         foreach (var row in rows) foreach (var v in row.Values.Where(v => v is not null))
         {
-            if (v!.Length > 65_536) errors.Add("A value exceeds the legacy field length limit.");
+            if (v!.Length > LegacyExchangeReader.MaximumValueCharacters) errors.Add("A value exceeds the legacy field length limit.");
             try { XmlConvert.VerifyXmlChars(v); }
             catch (XmlException) { errors.Add("A captured value contains characters that cannot be represented in legacy XML."); }
         }

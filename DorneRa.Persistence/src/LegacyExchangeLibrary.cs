@@ -108,7 +108,7 @@ public sealed class LegacyExchangeLibrary(string directory)
         // Every field is checked, including the id, which must equal the folder name so a receipt
         // cannot be moved into another copy.
         if (receipt.SchemaVersion != 1 || receipt.Id != id || !Enum.IsDefined(receipt.Family) || string.IsNullOrWhiteSpace(receipt.OriginalName) ||
-            receipt.OriginalName.Length > 1024 || receipt.Bytes is <= 0 or > 64 * 1024 * 1024 || receipt.Rows is < 0 or > 100000 ||
+            receipt.OriginalName.Length > 1024 || receipt.Bytes is <= 0 or > LegacyExchangeReader.MaximumCompressedBytes || receipt.Rows is < 0 or > LegacyExchangeReader.MaximumRows ||
             receipt.ImportedUtc == default || receipt.Sha256 is null || receipt.Sha256.Length != 64 || receipt.Sha256.Any(c => !Uri.IsHexDigit(c)))
             throw new InvalidDataException("Invalid legacy receipt.");
         var dataset = await LegacyExchangeReader.ReadAsync(Path.Combine(path, SourceName), receipt.Family, token);

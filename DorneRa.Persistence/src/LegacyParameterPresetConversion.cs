@@ -21,10 +21,10 @@ public static class LegacyParameterPresetConversion
         Func<WorkspacePreset, string, string> Get);
 
     /// <summary>
-    /// Path = true marks a legacy MDI child, which is converted with the Mdi frame. The other
+    /// IsMdiChild = true marks a legacy MDI child, which is converted with the Mdi frame. The other
     /// windows use the Screen frame.
     /// </summary>
-    private static readonly (string Parameter, string Label, bool Path)[] DeskPositionTargets =
+    private static readonly (string Parameter, string Label, bool IsMdiChild)[] DeskPositionTargets =
     {
         ("MAIN_FORM", "Main desk", false),
         ("FORM_MARKETS", "Markets", false),
@@ -151,9 +151,9 @@ public static class LegacyParameterPresetConversion
                 continue;
             }
 
-            var frame = target.Path ? mapping.Mdi : mapping.Screen;
+            var frame = target.IsMdiChild ? mapping.Mdi : mapping.Screen;
             // Worked example: source 1300 with source origin 100, source scale 1, target origin 0
-            // and target scale 1.25 gives 0 + (1300 - 100) / 1 × 1.25 = 1500. The Path flag of the
+            // and target scale 1.25 gives 0 + (1300 - 100) / 1 × 1.25 = 1500. The IsMdiChild flag of the
             // target picks the MDI frame over the screen frame.
             var newX = frame.TargetX + ((double)sourceX - frame.SourceX) / frame.SourceScale * frame.TargetScale;
             var newY = frame.TargetY + ((double)sourceY - frame.SourceY) / frame.SourceScale * frame.TargetScale;
@@ -209,7 +209,7 @@ public static class LegacyParameterPresetConversion
                     Before = before is null ? "Not saved" : Text(before),
                     After = Text(isX ? x : y),
                     Note =
-                        FormattableString.Invariant($"{(target.Path ? "Legacy MDI child" : "Legacy screen window")} mapping: source origin ({frame.SourceX}, {frame.SourceY}), scale {frame.SourceScale}; target origin ({frame.TargetX}, {frame.TargetY}), scale {frame.TargetScale}. Target = target origin + (source - source origin) / source scale × target scale; rounded to screen pixels. Captured dimensions, maximized state and opening choices kept.") +
+                        FormattableString.Invariant($"{(target.IsMdiChild ? "Legacy MDI child" : "Legacy screen window")} mapping: source origin ({frame.SourceX}, {frame.SourceY}), scale {frame.SourceScale}; target origin ({frame.TargetX}, {frame.TargetY}), scale {frame.TargetScale}. Target = target origin + (source - source origin) / source scale × target scale; rounded to screen pixels. Captured dimensions, maximized state and opening choices kept.") +
                         (target.Label.StartsWith("Heatmap · ", StringComparison.Ordinal)
                             ? " This selected regional Heatmap position uses the screen mapping above. Captured FR/US sizes, market, grouping, refresh interval, hidden quotes and resize option kept."
                             : "") +
@@ -339,12 +339,12 @@ public static class LegacyParameterPresetConversion
                 _ when !path => a.NewLowEnabled,
                 _ => a.NewLowPath
             };
-            void Path(string suffix, string target, bool path) =>
-                Quote(suffix, target, path ? (Func<string, string>)Sound : Bool,
-                    (p, v) => p with { Audio = p.Audio with { Sounds = SoundSet(p.Audio.Sounds, v, path) } },
-                    p => SoundGet(p.Audio.Sounds, path));
-            Path($"_SOUND_{name}_ENABLE", $"Audio.Sounds.{name}Enabled", false);
-            Path($"_SOUND_{name}_PATH", $"Audio.Sounds.{name}Path", true);
+            void SoundRule(string suffix, string target, bool isPath) =>
+                Quote(suffix, target, isPath ? (Func<string, string>)Sound : Bool,
+                    (p, v) => p with { Audio = p.Audio with { Sounds = SoundSet(p.Audio.Sounds, v, isPath) } },
+                    p => SoundGet(p.Audio.Sounds, isPath));
+            SoundRule($"_SOUND_{name}_ENABLE", $"Audio.Sounds.{name}Enabled", false);
+            SoundRule($"_SOUND_{name}_PATH", $"Audio.Sounds.{name}Path", true);
         }
 
         Trigger("BOOK_BLOCK_EVENT_CHECK", "BookBlockEventEnabled", Bool, (p, v) => p with { BookBlockEventEnabled = bool.Parse(v) }, p => p.BookBlockEventEnabled);

@@ -190,17 +190,17 @@ public sealed class MarketCloudJournal(string directory) : IMarketCloudJournal
             // other keys are found.
             await foreach (var e in store.ReadKindAsync(ReplayEventKind.Instrument, token: token))
                 if (e.Definition?.Instrument.ConId == conId) keys.Add(e.Definition.Instrument.StableKey);
-            foreach (var e in new[]
+            foreach (var kind in new[]
                 {
                     ReplayEventKind.RealtimeBar,
                     ReplayEventKind.HistoricalRealtimeBar
                 })
-                await foreach (var bar in store.ReadKindAsync(e, fromUtc: from, toUtc: to, token: token))
-                    if (bar.Bar is { } b && keys.Contains(bar.InstrumentKey)
-                        && b.TimestampUtc >= from && b.TimestampUtc < to
-                        && (!result.TryGetValue(b.TimestampUtc, out var old)
-                            || MarketBarQuality.ShouldReplace(old.Bar, b)))
-                        result[b.TimestampUtc] = bar;
+                await foreach (var item in store.ReadKindAsync(kind, fromUtc: from, toUtc: to, token: token))
+                    if (item.Bar is { } bar && keys.Contains(item.InstrumentKey)
+                        && bar.TimestampUtc >= from && bar.TimestampUtc < to
+                        && (!result.TryGetValue(bar.TimestampUtc, out var old)
+                            || MarketBarQuality.ShouldReplace(old.Bar, bar)))
+                        result[bar.TimestampUtc] = item;
         }
         return result.OrderBy(p => p.Key).Select(p => p.Value).ToArray();
     }

@@ -44,12 +44,12 @@ public sealed class ReplayPreviewArchive : IReplayArchive
                     throw new InvalidDataException("Invalid persistent recording identity.");
                 identity = "market/" + recording.ToString("N");
             }
-            // The cloud_history_info table marks an observation recording; its absence selects the
+            // The cloud_history_info table marks a cloud-history recording; its absence selects the
             // market-history kind.
-            bool observation = tables.Contains("cloud_history_info");
+            bool cloudHistory = tables.Contains("cloud_history_info");
             return new(Path.GetFullPath(path), DateTimeOffset.Parse(first, System.Globalization.CultureInfo.InvariantCulture), DateTimeOffset.Parse(end, System.Globalization.CultureInfo.InvariantCulture),
-                last, last, !observation, "Interactive preview · integrity and data coverage are being checked in the background. Backtests and repairs require the verified recording.")
-                { SourceFingerprint = Preview, MergeIdentity = identity, Kind = observation ? ReplayRecordingKind.CloudMarket : ReplayRecordingKind.Market };
+                last, last, !cloudHistory, "Interactive preview · integrity and data coverage are being checked in the background. Backtests and repairs require the verified recording.")
+                { SourceFingerprint = Preview, MergeIdentity = identity, Kind = cloudHistory ? ReplayRecordingKind.CloudMarket : ReplayRecordingKind.Market };
         }
         finally { await connection.DisposeAsync(); }
     }

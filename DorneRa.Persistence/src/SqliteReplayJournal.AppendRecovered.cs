@@ -69,9 +69,9 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
             var retainedTargetEvents = replaceExistingInstrumentData
                 ? targetEvents.Where(entry => !string.Equals(entry.Event.InstrumentKey, targetKey, StringComparison.OrdinalIgnoreCase)).ToList()
                 : targetEvents.ToList();
-            // hasTargetEvents is set only by a kept event whose Definition carries this
+            // hasTargetDefinition is set only by a kept event whose Definition carries this
             // instrument's key. It controls whether a definition is added later.
-            var hasTargetEvents = retainedTargetEvents.Any(entry => string.Equals(entry.Event.Definition?.Instrument.StableKey, targetKey, StringComparison.OrdinalIgnoreCase));
+            var hasTargetDefinition = retainedTargetEvents.Any(entry => string.Equals(entry.Event.Definition?.Instrument.StableKey, targetKey, StringComparison.OrdinalIgnoreCase));
             var definedKeys = retainedTargetEvents
                 .Where(entry => entry.Event.Kind != ReplayEventKind.Instrument)
                 .Select(entry => RecoveryEventKey(entry.Event))
@@ -131,7 +131,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
             }
 
             bool synthesizedDefinition = false;
-            if (!hasTargetEvents)
+            if (!hasTargetDefinition)
             {
                 // The added definition takes the earliest appended time, otherwise the earliest
                 // kept time. With nothing at all it uses the current time. long.MinValue makes it

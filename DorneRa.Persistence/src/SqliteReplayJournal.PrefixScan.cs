@@ -212,14 +212,14 @@ WHERE NOT EXISTS (SELECT 1 FROM replay_identity) AND NOT EXISTS (SELECT 1 FROM r
     private async Task<ReplayArchiveDescriptor> InspectHistoryPartAsync(CommittedMarketHistoryPart part, CancellationToken token)
     {
         await using var connection = await OpenReadOnlyAsync(part.RecordingPath, token);
-        await using var transaction = (SqliteTransaction)connection.BeginTransaction(deferred: true);
-        var item = await ScanPrefixAsync(connection, transaction, part.LastSequence, token);
+        await using var transaction = connection.BeginTransaction(deferred: true);
+        var scan = await ScanPrefixAsync(connection, transaction, part.LastSequence, token);
         // A prefix scan that finds fewer events than the part promised means the file lost
         // committed events.
-        if (item.Count != part.EventCount) throw new InvalidDataException("The captured market history was truncated.");
-        return new ReplayArchiveDescriptor(part.RecordingPath, item.Start, item.End, item.Count, part.LastSequence, true,
-            "Complete captured history followed by this writer's future commits. " + item.Capture.QualityMessage)
-        { SourceFingerprint = item.Fingerprint, MergeIdentity = item.Identity, CaptureSummary = item.Capture };
+        if (scan.Count != part.EventCount) throw new InvalidDataException("The captured market history was truncated.");
+        return new ReplayArchiveDescriptor(part.RecordingPath, scan.Start, scan.End, scan.Count, part.LastSequence, true,
+            "Complete captured history followed by this writer's future commits. " + scan.Capture.QualityMessage)
+        { SourceFingerprint = scan.Fingerprint, MergeIdentity = scan.Identity, CaptureSummary = scan.Capture };
     }
     internal bool TracksCaptureLifecycle => _trackCaptureLifecycle;
     internal sealed class PendingCommit(long nextSequence)

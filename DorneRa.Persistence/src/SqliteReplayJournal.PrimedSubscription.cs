@@ -17,15 +17,15 @@ public sealed partial class SqliteReplayJournal :
     /// registered under the writer lock right after that history was bounded.
     /// </summary>
     private sealed partial class PrimedSubscription(
-        SqliteReplayJournal archive_, Subscription journal_, CommittedMarketHistoryBoundary registry_) : IPrimedCommittedMarketSubscription
+        SqliteReplayJournal owner, Subscription live, CommittedMarketHistoryBoundary history) : IPrimedCommittedMarketSubscription
     {
         private Exception? _failure;
 
-        public Exception? Failure => Volatile.Read(ref _failure) ?? journal_.Failure;
+        public Exception? Failure => Volatile.Read(ref _failure) ?? live.Failure;
 
-        public CommittedMarketHistoryBoundary History => registry_;
+        public CommittedMarketHistoryBoundary History => history;
 
-        public ValueTask DisposeAsync() => journal_.DisposeAsync();
+        public ValueTask DisposeAsync() => live.DisposeAsync();
 
         public async IAsyncEnumerable<CommittedMarketEvent> ReadAllAsync([EnumeratorCancellation] CancellationToken token = default)
         {
@@ -57,13 +57,13 @@ public sealed partial class SqliteReplayJournal :
             var pending = new PriorityQueue<int, (DateTimeOffset Time, int Segment)>();
             try
             {
-                for (var segment = 0; segment < registry_.Parts.Count; segment++)
+                for (var segment = 0; segment < history.Parts.Count; segment++)
                 {
                     token.ThrowIfCancellationRequested();
                     if (Failure is { } setFailure) throw setFailure;
 
-                    var descriptor = await archive_.InspectHistoryPartAsync(registry_.Parts[segment], token);
-                    var enumerator = archive_.ReadAsync(descriptor, token).GetAsyncEnumerator(token);
+                    var descriptor = await owner.InspectHistoryPartAsync(history.Parts[segment], token);
+                    var enumerator = owner.ReadAsync(descriptor, token).GetAsyncEnumerator(token);
                     enumerators.Add(enumerator);
                     // Each segment is primed with its first event; an empty segment never enters
                     // the queue.
@@ -76,7 +76,7 @@ public sealed partial class SqliteReplayJournal :
                     if (Failure is { } setFailure) throw setFailure;
 
                     var enumerator = enumerators[selected];
-                    yield return new(registry_.Parts[selected].RecordingPath, enumerator.Current);
+                    yield return new(history.Parts[selected].RecordingPath, enumerator.Current);
                     // Only the segment just yielded is advanced and re-queued, so each queued
                     // index always holds an unconsumed Current.
                     if (await enumerator.MoveNextAsync()) pending.Enqueue(selected, (enumerator.Current.AvailableAtUtc, selected));
@@ -89,7 +89,7 @@ public sealed partial class SqliteReplayJournal :
                 foreach (var enumerator in enumerators) await enumerator.DisposeAsync();
             }
 
-            await foreach (var committed in journal_.ReadAllAsync(token))
+            await foreach (var committed in live.ReadAllAsync(token))
             {
                 yield return committed;
             }

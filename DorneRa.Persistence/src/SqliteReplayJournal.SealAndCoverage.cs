@@ -66,8 +66,7 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                 var commit = new PendingCommit(await blocks.MaxSequenceAsync(token) + 1);
                 // The end marker never sorts before the last stored block, even if the wall clock
                 // is behind the file.
-                var startedAt = capturedAt > fallbackTime ? capturedAt : fallbackTime;
-                var endedAt = startedAt;
+                var endedAt = capturedAt > fallbackTime ? capturedAt : fallbackTime;
                 // Keeps the journal-wide availability time strictly increasing: if the last value
                 // was 10:00:05, an end computed as 10:00:03 becomes 10:00:05 plus one tick.
                 if (_lastAvailableUtc >= endedAt)

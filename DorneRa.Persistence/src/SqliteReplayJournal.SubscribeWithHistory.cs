@@ -44,17 +44,15 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                         // treated as gaps.
                         if (await MarketJournalRetention.IsRawRemovedAsync(connection, transaction, token))
                             continue;
-                        var (first, count, maximum) = await new ReplayBlockStore(connection, transaction).BoundsAsync(token);
-                        // A first sequence of zero means the file holds no blocks, so it adds
-                        // nothing to the history.
-                        if (first == 0) continue;
-                        // The bounds must show one contiguous range, with maximum equal to first +
-                        // count - 1, and count must be exactly 1. For example, first 5 and count 1
-                        // require maximum 5. Anything else fails the whole subscription rather
-                        // than registering a gap.
-                        if (maximum != first + count - 1 || count != 1)
+                        var (rows, firstSequence, lastSequence) = await new ReplayBlockStore(connection, transaction).BoundsAsync(token);
+                        // A file with no committed rows adds nothing to the history.
+                        if (rows == 0) continue;
+                        // The commits must form one contiguous range that starts at sequence 1, so
+                        // the last sequence equals the row count: 5 rows require sequences 1..5.
+                        // Anything else fails the whole subscription rather than registering a gap.
+                        if (lastSequence != rows + firstSequence - 1 || firstSequence != 1)
                             throw new InvalidDataException("The selected market history has missing source sequences.");
-                        history.Add(new CommittedMarketHistoryPart(Path.GetFullPath(path), first, maximum));
+                        history.Add(new CommittedMarketHistoryPart(Path.GetFullPath(path), rows, lastSequence));
                     }
                     finally { await connection.DisposeAsync(); }
                 }

@@ -390,7 +390,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
             await using var reader = await command.ExecuteReaderAsync(token);
             // An empty info table or any version other than 6 is rejected; a missing table
             // surfaces as a SqliteException and is reported the same way.
-            if (!await reader.ReadAsync(token) || reader.GetInt32(0) != 6)
+            if (!await reader.ReadAsync(token) || reader.GetInt32(0) != MarketStore.ReplayBlockStore.FormatVersion)
                 throw new InvalidDataException("Unsupported market recording format.");
             return reader.GetInt64(1) != 0;
         }
@@ -407,8 +407,7 @@ public sealed partial class SqliteReplayJournal(string directory, bool trackCapt
         string path, IReadOnlyList<ReplayInstrument> definitions, CancellationToken token,
         long? lastSequence = null, Action<IReadOnlyList<Application.Services.ReplayCoverageAnalyzer.InstrumentProgress>>? progress = null)
     {
-        var (descriptor, coverage) = await InspectCoverageAsync(path, definitions, progress, token, lastSequence);
-        return (descriptor, coverage);
+        return await InspectCoverageAsync(path, definitions, progress, token, lastSequence);
     }
 
     private async Task<ReplayArchiveDescriptor> InspectCoreAsync(

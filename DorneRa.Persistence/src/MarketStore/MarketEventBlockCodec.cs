@@ -66,11 +66,11 @@ public static class MarketEventBlockCodec
         writer.WriteStartObject();
         foreach (var (name, child) in node.Children)
         {
-            var value = PresentValue(child, columns, row);
-            if (value >= 0)
+            var valueColumn = PresentValue(child, columns, row);
+            if (valueColumn >= 0)
             {
                 writer.WritePropertyName(name);
-                WriteValue(writer, columns[value], row);
+                WriteValue(writer, columns[valueColumn], row);
             }
             else if (HasObject(child, columns, row))
             {
@@ -419,8 +419,8 @@ public static class MarketEventBlockCodec
                 // writable property.
                 if (member.Property is not { } contract) continue;
                 object? value;
-                var value32 = PresentValue(member.Node, _columns, row);
-                if (value32 >= 0) value = Convert(_columns[value32], row, contract, json);
+                var valueColumn = PresentValue(member.Node, _columns, row);
+                if (valueColumn >= 0) value = Convert(_columns[valueColumn], row, contract, json);
                 else if (HasObject(member.Node, _columns, row))
                     value = member.Nested?.Materialize(row, json) ?? json.ReadObject(member.Node, _columns, row, contract.Info.PropertyType);
                 else continue;

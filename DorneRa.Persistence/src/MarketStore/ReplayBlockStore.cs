@@ -237,7 +237,7 @@ internal sealed class ReplayBlockStore(SqliteConnection connection, SqliteTransa
     private async Task WriteBlockAsync(long commitFirst, List<ReplayEvent> block, CancellationToken token)
     {
         var raw = MarketEventBlockCodec.Encode(block);
-        var compressed = MarketEventBlockCodec.Compress(raw, 9);
+        var compressed = MarketEventBlockCodec.Compress(raw, MarketEventBlockCodec.DefaultCompressionLevel);
         var keys = block.Select(item => item.InstrumentKey).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         // Time bounds use each event's market timestamp, falling back to its availability time, so
         // the range query sees the same times as MarketTime.
@@ -257,8 +257,8 @@ internal sealed class ReplayBlockStore(SqliteConnection connection, SqliteTransa
         command.Parameters.AddWithValue("$count", block.Count);
         command.Parameters.AddWithValue("$from", ticks.Min());
         command.Parameters.AddWithValue("$to", ticks.Max());
-        command.Parameters.AddWithValue("$layout", 1);
-        command.Parameters.AddWithValue("$codec", 1);
+        command.Parameters.AddWithValue("$layout", MarketEventBlockCodec.Layout);
+        command.Parameters.AddWithValue("$codec", MarketEventBlockCodec.ZstandardCodec);
         command.Parameters.AddWithValue("$raw", raw.Length);
         // The hash covers the compressed bytes, which is what DecodeBlock checks before
         // decompressing.
@@ -294,7 +294,7 @@ internal sealed class ReplayBlockStore(SqliteConnection connection, SqliteTransa
         var sha = (byte[])reader.GetValue(0);
         var compressed = (byte[])reader.GetValue(1);
         // Only codec 1 with layout 1 is understood; anything else is refused.
-        if (reader.GetInt32(3) != 1 || reader.GetInt32(4) != 1) throw new InvalidDataException("Unsupported market block format.");
+        if (reader.GetInt32(3) != MarketEventBlockCodec.ZstandardCodec || reader.GetInt32(4) != MarketEventBlockCodec.Layout) throw new InvalidDataException("Unsupported market block format.");
         if (!SHA256.HashData(compressed).AsSpan().SequenceEqual(sha)) throw new InvalidDataException("A market block is corrupted.");
         // raw_length gives the decompressor the size the encoded block had before compression.
         return MarketEventBlockCodec.Decode(MarketEventBlockCodec.Decompress(compressed, reader.GetInt32(2)));
