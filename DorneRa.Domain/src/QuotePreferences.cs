@@ -9,7 +9,7 @@ public sealed record QuotePreferences
     public string InstrumentKey { get; init; } = string.Empty;
 
     /// <summary>
-    /// WhenWritingNull never drops a non-nullable enum, so Classification is always written.
+    /// Classification is a record, left out of the JSON while it is null.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore(
         Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
