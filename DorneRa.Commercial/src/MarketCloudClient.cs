@@ -132,16 +132,16 @@ public sealed class MarketCloudClient
             // Other writes rely on the fixed interval alone.
             var marketWrite = !read && request.RequestUri?.AbsolutePath == MarketEventsPath;
 
-            var minimum = read ? _lastRead : _lastWrite;
+            var lastSent = read ? _lastRead : _lastWrite;
             // An explicit interval applies to every request on this lane. Without one, market
             // writes rely on the token bucket, so their fixed pace is zero, while other requests
             // are spaced 1050 ms apart.
             var pace = _requestInterval ?? (marketWrite ? TimeSpan.Zero : TimeSpan.FromMilliseconds(1050));
             // A zero timestamp means the lane has not sent yet, so the first request goes without
             // delay.
-            if (minimum != 0)
+            if (lastSent != 0)
             {
-                var delay = pace - Stopwatch.GetElapsedTime(minimum);
+                var delay = pace - Stopwatch.GetElapsedTime(lastSent);
                 if (delay > TimeSpan.Zero) await Task.Delay(delay, token);
             }
             if (marketWrite) await WaitForMarketWriteCreditAsync(token);
@@ -294,12 +294,12 @@ public sealed class MarketCloudClient
         var raw = Encoding.UTF8.GetBytes(ndjson.ToString());
         // Size the buffer for the worst-case zstd output of the raw NDJSON. The checked cast
         // throws OverflowException if that bound exceeds an int.
-        var rented = new byte[checked((int)ZstandardEncoder.GetMaxCompressedLength(raw.Length))];
-        if (!ZstandardEncoder.TryCompress(raw, rented, out var compressed, 9, 24))
+        var buffer = new byte[checked((int)ZstandardEncoder.GetMaxCompressedLength(raw.Length))];
+        if (!ZstandardEncoder.TryCompress(raw, buffer, out var compressedLength, 9, 24))
             throw new InvalidOperationException("Market batch compression failed.");
 
         // Only the compressed prefix of the buffer is sent.
-        var content = new ByteArrayContent(rented, 0, compressed);
+        var content = new ByteArrayContent(buffer, 0, compressedLength);
         content.Headers.ContentType = new MediaTypeHeaderValue("application/x-ndjson");
         content.Headers.ContentEncoding.Add("zstd");
         return content;
@@ -353,12 +353,12 @@ public sealed class MarketCloudClient
                     // each find an identical match.
                     if (!rows.TryGetValue(sequence, out var local)) continue;
 
-                    var existing = JsonNode.Parse(local.Row)!.AsObject();
+                    var localRow = JsonNode.Parse(local.Row)!.AsObject();
                     // Rows match only if their provenance and their event JSON, as produced by
                     // MarketEventRowCodec, both agree.
-                    if (row["provenance"]?.GetValue<string>() != existing["provenance"]?.GetValue<string>() ||
+                    if (row["provenance"]?.GetValue<string>() != localRow["provenance"]?.GetValue<string>() ||
                         MarketEventRowCodec.EventJson(row) !=
-                        MarketEventRowCodec.EventJson(existing))
+                        MarketEventRowCodec.EventJson(localRow))
                         return false;
                     rows.Remove(sequence);
                 }

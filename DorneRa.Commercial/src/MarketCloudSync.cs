@@ -396,24 +396,24 @@ public sealed class MarketCloudSync(
     {
         // A pending closing batch is resent unchanged, provided the journal still holds the same rows
         // after the same cursor.
-        var batch = ClosingBatchPath(Path.GetFileName(file));
-        if (!File.Exists(batch))
+        var batchPath = ClosingBatchPath(Path.GetFileName(file));
+        if (!File.Exists(batchPath))
             return await journal.ReadUploadPageAsync(file, cursor?.Sequence ?? 0, token);
-        var pending = JsonSerializer.Deserialize<ClosingBatch>(await File.ReadAllTextAsync(batch, token), MarketCloudClient.Json)
+        var pending = JsonSerializer.Deserialize<ClosingBatch>(await File.ReadAllTextAsync(batchPath, token), MarketCloudClient.Json)
             ?? throw new InvalidDataException("Invalid closing market batch.");
         // A saved batch that starts before the confirmed cursor was already confirmed, so it is
         // discarded and a fresh page is read from the cursor.
         if (pending.After < (cursor?.Sequence ?? 0))
         {
-            File.Delete(batch);
+            File.Delete(batchPath);
             return await journal.ReadUploadPageAsync(file, cursor?.Sequence ?? 0, token);
         }
-        var rows = await journal.ReadUploadPageAsync(file, pending.After, token);
+        var journalPage = await journal.ReadUploadPageAsync(file, pending.After, token);
         // A batch is resent only if it begins exactly at the cursor, the source is the same, and
         // the journal still begins with the same rows. Otherwise the retained file makes every
         // pass throw until the mismatch is resolved.
-        if (pending.After != (cursor?.Sequence ?? 0) || rows.SourceId != pending.Page.SourceId
-            || rows.LastSequence < pending.Page.LastSequence || !pending.Page.Events.SequenceEqual(rows.Events.Take(pending.Page.Events.Count)))
+        if (pending.After != (cursor?.Sequence ?? 0) || journalPage.SourceId != pending.Page.SourceId
+            || journalPage.LastSequence < pending.Page.LastSequence || !pending.Page.Events.SequenceEqual(journalPage.Events.Take(pending.Page.Events.Count)))
             throw new InvalidDataException("The market recording changed; the closing batch was retained.");
         // The stored page is returned unchanged so the resend carries the same event range and
         // idempotency key as the first attempt.
@@ -456,8 +456,7 @@ public sealed class MarketCloudSync(
             try
             {
                 // Only today's journal is uploaded at shutdown; older data stays with the ordinary loop.
-                var utcDay = DateTime.UtcNow;
-                var todayName = utcDay.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".sqlite";
+                var todayName = DateTime.UtcNow.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + ".sqlite";
                 var file = journal.Files().FirstOrDefault(path => Path.GetFileName(path) == todayName);
                 if (file is null) return MarketClosingUpload.NoBatch;
                 var installation = await credentials.LoadAsync(token);

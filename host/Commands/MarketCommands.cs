@@ -120,8 +120,8 @@ public sealed partial class Workstation
             if (args.Length < 2) throw new ArgumentException("Name the source and the benchmark instrument keys.");
             // A symbol names the key of its instrument in the workspace, as in the other commands.
             for (var index = 0; index < 2; index++) args[index] = StateOf(args[index])?.Instrument.StableKey ?? args[index];
-            var zone = MarketBase100Readout.ParisTime(Time.GetUtcNow());
-            var date = Option(args, "date") is { } day ? DateOnly.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateOnly.FromDateTime(zone.Date);
+            var parisNow = MarketBase100Readout.ParisTime(Time.GetUtcNow());
+            var date = Option(args, "date") is { } day ? DateOnly.ParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture) : DateOnly.FromDateTime(parisNow.Date);
             var anchor = new Base100Anchor { Id = "base100", Label = "Base 100", TimeZoneId = "Europe/Paris" };
             if (Option(args, "anchor") is { } at) anchor = anchor with { LocalTime = TimeOnly.ParseExact(at, ["HH:mm:ss", "HH:mm"], CultureInfo.InvariantCulture) };
             var series = await Base100Replay.ReplayRelativeStrengthAsync(date, args[0], args[1], anchor);

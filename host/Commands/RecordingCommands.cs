@@ -7,9 +7,9 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// Recordings (J25): the market day files the archive writes, or any recording file given, read
+/// Recordings: the market day files the archive writes, or any recording file given, read
 /// through the replay readers; and the equity curve with its drawdown from the portfolio journal,
-/// with its performance export (J26). A recording is named by its path, by a day
+/// with its performance export. A recording is named by its path, by a day
 /// (<c>yyyy-MM-dd</c>, a market day file) or by <c>today</c>.
 /// </summary>
 internal sealed class RecordingCommands(Workstation workstation)
@@ -51,29 +51,29 @@ internal sealed class RecordingCommands(Workstation workstation)
         });
         shell.Add("recording-inspect", "recording-inspect REC: verify a market, trading or portfolio recording and describe it", async args =>
         {
-            var archive = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
-            Output.WriteLine($"{archive.Kind} recording {archive.Path}");
-            Output.WriteLine($"{archive.EventCount:N0} events, last sequence {archive.LastSequence:N0}, {archive.StartUtc:u} – {archive.EndUtc:u}, " +
-                $"reception order {(archive.HasReceptionOrder ? "recorded" : "unavailable")}, capture {archive.CaptureSummary?.Closure.ToString() ?? "-"}");
-            Output.WriteLine($"Identity {archive.MergeIdentity ?? archive.SourceRecordingId ?? "-"}; fingerprint {archive.SourceFingerprint}");
-            if (archive.MarketDates.Count > 0) Output.WriteLine("Market dates: " + string.Join(", ", archive.MarketDates.Select(day => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
-            Output.WriteLine(archive.QualityMessage);
+            var descriptor = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
+            Output.WriteLine($"{descriptor.Kind} recording {descriptor.Path}");
+            Output.WriteLine($"{descriptor.EventCount:N0} events, last sequence {descriptor.LastSequence:N0}, {descriptor.StartUtc:u} – {descriptor.EndUtc:u}, " +
+                $"reception order {(descriptor.HasReceptionOrder ? "recorded" : "unavailable")}, capture {descriptor.CaptureSummary?.Closure.ToString() ?? "-"}");
+            Output.WriteLine($"Identity {descriptor.MergeIdentity ?? descriptor.SourceRecordingId ?? "-"}; fingerprint {descriptor.SourceFingerprint}");
+            if (descriptor.MarketDates.Count > 0) Output.WriteLine("Market dates: " + string.Join(", ", descriptor.MarketDates.Select(day => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
+            Output.WriteLine(descriptor.QualityMessage);
         });
         shell.Add("recording-read", "recording-read REC [COUNT] [INSTRUMENT]: the first COUNT events (20) in replay order, of the instrument named by key or symbol", async args =>
         {
             var count = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 20;
-            var archive = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
+            var descriptor = await _archive.InspectAsync(Recording(Workstation.Arg(args, 0)));
             var shown = 0;
             // A symbol names the keys whose definitions in the recording carry it; definitions replay first.
             var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { args.Length > 2 ? args[2] : "" };
-            await foreach (var item in _archive.ReadAsync(archive))
+            await foreach (var item in _archive.ReadAsync(descriptor))
             {
                 if (args.Length > 2 && item.Definition?.Instrument.DisplaySymbol.Equals(args[2], StringComparison.OrdinalIgnoreCase) == true) keys.Add(item.Definition.Instrument.StableKey);
                 if (args.Length > 2 && !keys.Contains(item.InstrumentKey)) continue;
                 Output.WriteLine($"{item.Sequence,8} {item.AvailableAtUtc:HH:mm:ss.fff} {item.Kind,-14} {item.InstrumentKey,-14} {Describe(item)}");
                 if (++shown == count) break;
             }
-            Output.WriteLine($"{shown} of {archive.EventCount:N0} events shown.");
+            Output.WriteLine($"{shown} of {descriptor.EventCount:N0} events shown.");
         });
         shell.Add("recording-coverage", "recording-coverage REC: 5-second bar coverage and activity of each instrument of a market recording", async args =>
         {
@@ -188,9 +188,9 @@ internal sealed class RecordingCommands(Workstation workstation)
         foreach (var journal in journals) parts.Add(await _archive.InspectAsync(Recording(journal)));
         var portfolio = parts.FirstOrDefault(part => part.Kind == ReplayRecordingKind.Portfolio)
             ?? throw new InvalidDataException("Choose a portfolio journal (portfolio.sqlite under the data folder).");
-        var archive = parts.Count == 1 ? portfolio : new ReplayArchiveDescriptor("", parts.Min(part => part.StartUtc), parts.Max(part => part.EndUtc),
+        var descriptor = parts.Count == 1 ? portfolio : new ReplayArchiveDescriptor("", parts.Min(part => part.StartUtc), parts.Max(part => part.EndUtc),
             parts.Sum(part => part.EventCount), parts.Sum(part => part.EventCount), parts.All(part => part.HasReceptionOrder), "Recorded journals.") { Parts = parts };
-        return await PortfolioEquityHistory.BuildAsync(_archive, archive, archive.EventCount, portfolio.SourceRecordingId!, account, connection,
+        return await PortfolioEquityHistory.BuildAsync(_archive, descriptor, descriptor.EventCount, portfolio.SourceRecordingId!, account, connection,
             new PortfolioEquityConfiguration(), Program.Version);
     }
 

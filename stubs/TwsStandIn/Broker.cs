@@ -230,8 +230,8 @@ internal sealed class Broker
         var signed = o.Action == "BUY" ? quantity : -quantity;
         var holding = _holdings.TryGetValue(inst.ConId, out var h) ? h : _holdings[inst.ConId] = new Holding(inst, order.Contract);
         var realized = holding.Apply(signed, price);
-        var spec = inst.Spec.Commission;
-        var commission = Math.Round(Math.Max(spec[2], spec[0] * (double)quantity + spec[1] * price * (double)quantity * inst.Multiplier), 2);
+        var rates = inst.Spec.Commission;
+        var commission = Math.Round(Math.Max(rates[2], rates[0] * (double)quantity + rates[1] * price * (double)quantity * inst.Multiplier), 2);
         holding.Realized += realized - commission;
         var currency = inst.Spec.Currency;
         _cash[currency] = _cash.GetValueOrDefault(currency) - commission + (inst.Spec.SecType == "FUT" ? realized : -(double)signed * price * inst.Multiplier);

@@ -236,7 +236,7 @@ public sealed class TwsStandInServer : IDisposable, IAsyncDisposable
                     _feeds.Cancel(s, a.Name.Replace("cancel", "req"), a.I(0));
                     return;
                 case "placeOrder":
-                    if (Resolve(s, a.I(0), a.T<Contract>(1)) is { } order) _broker.Place(s, a.I(0), order.Instrument, order.Exchange, a.T<Order>(2), now);
+                    if (Resolve(s, a.I(0), a.T<Contract>(1)) is { } resolved) _broker.Place(s, a.I(0), resolved.Instrument, resolved.Exchange, a.T<Order>(2), now);
                     return;
                 case "cancelOrder": _broker.Cancel(s, a.I(0), now); return;
                 case "reqOpenOrders": _broker.OpenOrders(s, allClients: false); return;

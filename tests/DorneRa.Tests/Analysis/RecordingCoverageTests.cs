@@ -42,13 +42,13 @@ public sealed class RecordingCoverageTests
 
         var report = await ReplayCoverageAnalyzer.AnalyzeAsync(Events(events), definitions);
 
-        var byKey = report.Instruments.ToDictionary(item => item.DisplaySymbol);
-        Assert.Equal(ReplayCoverageStatus.CompleteWithDuplicates, byKey["AAA"].Status);
-        Assert.Equal((12L, 0L, 1L), (byKey["AAA"].ExpectedBars!.Value, byKey["AAA"].MissingBars, byKey["AAA"].DuplicateBars));
-        Assert.Equal(ReplayCoverageStatus.Incomplete, byKey["BBB"].Status);
-        Assert.Equal((1L, 1L), (byKey["BBB"].MissingBars, byKey["BBB"].OffGridBars));
-        Assert.Equal(ReplayCoverageStatus.Unknown, byKey["CCC"].Status);
-        Assert.Null(byKey["CCC"].ExpectedBars);
+        var bySymbol = report.Instruments.ToDictionary(item => item.DisplaySymbol);
+        Assert.Equal(ReplayCoverageStatus.CompleteWithDuplicates, bySymbol["AAA"].Status);
+        Assert.Equal((12L, 0L, 1L), (bySymbol["AAA"].ExpectedBars!.Value, bySymbol["AAA"].MissingBars, bySymbol["AAA"].DuplicateBars));
+        Assert.Equal(ReplayCoverageStatus.Incomplete, bySymbol["BBB"].Status);
+        Assert.Equal((1L, 1L), (bySymbol["BBB"].MissingBars, bySymbol["BBB"].OffGridBars));
+        Assert.Equal(ReplayCoverageStatus.Unknown, bySymbol["CCC"].Status);
+        Assert.Null(bySymbol["CCC"].ExpectedBars);
         Assert.Equal(new[] { new DateOnly(2026, 12, 15) }, report.MarketDates);
 
         // A corrected copy that differs from the stored bar makes the day incomplete.

@@ -72,8 +72,8 @@ public sealed class UpdateCheckTests
                     rid = "linux-x64", os = "linux", architecture = "x64", updateChannel = "linux-x64-stable", codeSigned = false, notarized = false,
                     artifacts = new[]
                     {
-                        new { fileName = "releases.linux-x64-stable.json", kind = "feed", url = new Uri(baseUri, "releases.linux-x64-stable.json"), sha256 = Hex(feed), size = feed.LongLength },
-                        new { fileName = "DorneRa-1.1.0-full.nupkg", kind = "full", url = new Uri(baseUri, "DorneRa-1.1.0-full.nupkg"), sha256 = Hex(package), size = package.LongLength },
+                        new { fileName = "releases.linux-x64-stable.json", kind = "feed", url = new Uri(baseUri, "releases.linux-x64-stable.json"), sha256 = Sha256Hex(feed), size = feed.LongLength },
+                        new { fileName = "DorneRa-1.1.0-full.nupkg", kind = "full", url = new Uri(baseUri, "DorneRa-1.1.0-full.nupkg"), sha256 = Sha256Hex(package), size = package.LongLength },
                     },
                 },
             },
@@ -83,10 +83,10 @@ public sealed class UpdateCheckTests
         Task WriteEnvelopeAsync(string text) => File.WriteAllTextAsync(envelopePath, JsonSerializer.Serialize(new
         {
             schemaVersion = 1, algorithm = "RS256", keyId = "release-2026", manifest = text,
-            manifestSha256 = Hex(Encoding.UTF8.GetBytes(text)), signature,
+            manifestSha256 = Sha256Hex(Encoding.UTF8.GetBytes(text)), signature,
         }));
         return (manifest, WriteEnvelopeAsync);
     }
 
-    private static string Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    private static string Sha256Hex(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 }
