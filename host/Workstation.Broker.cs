@@ -3,7 +3,7 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// The broker and workspace area (J3–J10): the trading desk's store under the data root; its
+/// The broker and workspace area: the trading desk's store under the data root; its
 /// commands are in <see cref="BrokerCommands"/>.
 /// </summary>
 public sealed partial class Workstation

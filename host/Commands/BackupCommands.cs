@@ -5,8 +5,8 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// Workstation backups and their two-step recovery (J23), and the local storage inventory with its
-/// cleanup at the next start (J24).
+/// Workstation backups and their two-step recovery, and the local storage inventory with its
+/// cleanup at the next start.
 /// </summary>
 internal sealed class BackupCommands(Workstation workstation)
 {

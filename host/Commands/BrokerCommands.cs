@@ -8,7 +8,7 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// The broker and workspace commands (J3–J10): session, instruments, watchlist and layout,
+/// The broker and workspace commands: session, instruments, watchlist and layout,
 /// subscriptions and quotes, history and recovery, transactions and trade evidence, rollover and
 /// diagnostics. Each parses its words, calls the workstation's workspace service and prints what
 /// it returns.
@@ -33,7 +33,7 @@ internal sealed class BrokerCommands(Workstation workstation)
         var opened = Workspace.InitializeAsync();
         var shell = new AddAfter(outer, opened);
 
-        // J3: the session.
+        // The session.
         shell.Add("connect", "connect [HOST] [PORT] [CLIENTID]: open the TWS session (defaults from the settings; without a client id a taken one is retried with the next)", async args =>
         {
             if (Workspace.Session.State is not (BrokerConnectionState.Disconnected or BrokerConnectionState.Faulted))
@@ -50,7 +50,7 @@ internal sealed class BrokerCommands(Workstation workstation)
         shell.Add("disconnect", "disconnect: close the TWS session", async _ => { await Workspace.DisconnectAsync(); PrintSession(); });
         shell.Add("session", "session: the TWS session's state, accounts, client id and server time", _ => { PrintSession(); return Task.CompletedTask; });
 
-        // J4: instruments.
+        // Instruments.
         shell.Add("search", "search TEXT: the instruments TWS finds for the text", async args =>
         {
             foreach (var instrument in await Workspace.SearchAsync(string.Join(' ', args))) PrintInstrument(instrument);
@@ -62,7 +62,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             foreach (var instrument in await Workspace.FindFutureChainAsync(Seed([Workstation.Arg(args, 0), "FUT", .. args[1..]]))) PrintInstrument(instrument);
         });
 
-        // J5: watchlist, layout, dashboard, benchmark, preset, trading desk.
+        // Watchlist, layout, dashboard, benchmark, preset, trading desk.
         shell.Add("watchlist", "watchlist [add SYMBOL [TYPE] [EXCHANGE] [CURRENCY] [MONTH] | remove KEY]: the saved instruments", async args =>
         {
             var watchlist = await Workspace.LoadWatchlistAsync();
@@ -112,7 +112,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             Output.WriteLine($"Trading desk: view {desk.SelectedView}, sort {desk.SortColumn}{(desk.Descending ? " desc" : "")}, filter \"{desk.Filter}\", market \"{desk.MarketFilter}\", hidden [{string.Join(' ', desk.HiddenColumns)}].");
         });
 
-        // J6: subscriptions, quotes, feed preferences, market pulse.
+        // Subscriptions, quotes, feed preferences, market pulse.
         shell.Add("subscribe", "subscribe SYMBOL [TYPE] [EXCHANGE] [CURRENCY] [MONTH] | KEY: stream an instrument's quotes, bars, tape and depth", async args =>
         {
             var instrument = (args.Length > 1 ? null : Find(Workspace.GetRuntimeSnapshot().Select(state => state.Instrument).ToArray(), Workstation.Arg(args, 0))
@@ -158,7 +158,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             }
         });
 
-        // J7: history.
+        // History.
         shell.Add("backfill", "backfill KEY [MINUTES] [END]: request the 5-second bars of the minutes before END (default now) from TWS", async args =>
         {
             var instrument = await InstrumentAsync(Workstation.Arg(args, 0));
@@ -196,7 +196,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             }
         });
 
-        // J8: transactions and trade evidence.
+        // Transactions and trade evidence.
         shell.Add("transactions", "transactions KEY: recover the session's transactions from TWS's tick history", async args =>
             Output.WriteLine(await Workspace.RecoverTransactionsAsync(await KeyAsync(Workstation.Arg(args, 0)), new PrintedProgress(Output))));
         shell.Add("operations-other", "operations-other KEY [DATE]: reread a day's archived prints and list the particular operations", async args =>
@@ -224,7 +224,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             else throw new ArgumentException("Use `evidence import FILE` or `evidence verify FILE`.");
         });
 
-        // J9: futures rollover.
+        // Futures rollover.
         shell.Add("rollover", "rollover: the last futures rollover (run at connect and each hour)", _ =>
         {
             var rollover = Workspace.LastFuturesRollover;
@@ -235,7 +235,7 @@ internal sealed class BrokerCommands(Workstation workstation)
             return Task.CompletedTask;
         });
 
-        // J10: diagnostics, operations, capture health, runtime trace.
+        // Diagnostics, operations, capture health, runtime trace.
         shell.Add("diagnostics", "diagnostics [N]: the latest broker diagnostics", args =>
         {
             foreach (var entry in Workspace.GetDiagnosticsSnapshot().Take(args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 20).Reverse())

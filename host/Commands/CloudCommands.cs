@@ -6,7 +6,7 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// `update` and the account cloud commands (J2, J29, J30). Each cloud command starts the cloud on
+/// `update` and the account cloud commands. Each cloud command starts the cloud on
 /// first use and fails with the reason when no installation credential is stored.
 /// </summary>
 public sealed partial class Workstation

@@ -5,8 +5,8 @@ using DorneRa.Persistence;
 namespace DorneRa.Host;
 
 /// <summary>
-/// The saved backtest runs (J27) and the legacy exchange files: import into the library, preset
-/// conversion of contracts and parameters, and the export of the current snapshot (J28).
+/// The saved backtest runs and the legacy exchange files: import into the library, preset
+/// conversion of contracts and parameters, and the export of the current snapshot.
 /// </summary>
 internal sealed class LibraryCommands(Workstation workstation)
 {

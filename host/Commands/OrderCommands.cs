@@ -5,7 +5,7 @@ using DorneRa.Domain;
 namespace DorneRa.Host;
 
 /// <summary>
-/// The order and account commands (J11–J15): paper consent, brackets under the pre-trade risk
+/// The order and account commands: paper consent, brackets under the pre-trade risk
 /// check, amendments, cancellations, market exits, the scheduled close, the portfolio, the
 /// trading ledger, the order desk, the account dashboard and the observed stop risk. Commands
 /// that change an order name the linked-order risk they accept with the word `ack`.
@@ -14,7 +14,7 @@ public sealed partial class Workstation
 {
     partial void RegisterOrderCommands(CommandShell shell)
     {
-        // J11: consent and brackets.
+        // Consent and brackets.
         shell.Add("arm", "arm ACCOUNT [MINUTES]: consent to sending orders on this paper account (default 60 minutes)", args =>
             Print(Orders.ConsentToPaperSession(Arg(args, 0), TimeSpan.FromMinutes(args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 60))));
         shell.Add("arm-mandate", "arm-mandate ACCOUNT [MINUTES]: consent to scheduled closes on this paper account", args =>
@@ -40,7 +40,7 @@ public sealed partial class Workstation
         shell.Add("bracket-reconcile", "bracket-reconcile ID: confirm a sent bracket's three legs in a fresh snapshot (refresh first)", async args => Print(await Orders.ReconcileBracketAsync(Arg(args, 0))));
         shell.Add("bracket-discard", "bracket-discard ID: discard a bracket that was never sent", async args => Print(await Orders.DiscardBracketAsync(Arg(args, 0))));
 
-        // J12: amendments, protection amendments, exit quantity repair.
+        // Amendments, protection amendments, exit quantity repair.
         shell.Add("amend", "amend ID entry|target|stop [limit=P] [stop=P] [trail=A] [qty=N] [ack]: prepare an amendment of one bracket leg", async args =>
             Print(await Orders.PrepareAmendmentAsync(Arg(args, 0), Leg(Arg(args, 1)), Change(args), Ack(args))));
         shell.Add("protection-amend", "protection-amend PROTECTION_ID [target] [limit=P] [stop=P] [trail=A] [ack]: prepare an amendment of a replacement protection", async args =>
@@ -51,7 +51,7 @@ public sealed partial class Workstation
         shell.Add("amend-reconcile", "amend-reconcile ID: confirm a sent amendment in a fresh snapshot", async args => Print(await Orders.ReconcileAmendmentAsync(Arg(args, 0))));
         shell.Add("amend-discard", "amend-discard ID: discard an amendment that was never sent", async args => Print(await Orders.DiscardAmendmentAsync(Arg(args, 0))));
 
-        // J13: cancellation, market exit, scheduled close.
+        // Cancellation, market exit, scheduled close.
         shell.Add("cancel", "cancel ID entry|target|stop [ack]: prepare the cancellation of one bracket leg", async args =>
             Print(await Orders.PrepareCancellationAsync(Arg(args, 0), Leg(Arg(args, 1)), Ack(args))));
         shell.Add("cancel-send", "cancel-send ID: send a prepared cancellation once", async args => Print(await Orders.SendCancellationAsync(Arg(args, 0))));
@@ -81,7 +81,7 @@ public sealed partial class Workstation
                 Output.WriteLine($"{step!.Phase}: {step.Message}");
         });
 
-        // J14: portfolio.
+        // Portfolio.
         shell.Add("accounts", "accounts: the accounts the connected session manages", _ =>
         {
             Output.WriteLine(Portfolio.Accounts.Count == 0 ? "No account: connect first." : string.Join(", ", Portfolio.Accounts));
@@ -122,7 +122,7 @@ public sealed partial class Workstation
             return Task.CompletedTask;
         });
 
-        // J15: ledger, order desk, dashboard, stop risk.
+        // Ledger, order desk, dashboard, stop risk.
         shell.Add("ledger", "ledger: the observed orders and executions of the selected account", async _ =>
         {
             await CatchUpLedgerAsync();

@@ -12,14 +12,14 @@ using TwsStandIn;
 
 namespace DorneRa.Tests.Host;
 
-// The broker and workspace jobs (J3–J10) through the start's commands against the TWS stand-in,
+// The broker and workspace jobs through the start's commands against the TWS stand-in,
 // in four classes so that they run side by side.
 
-/// <summary>J3 and J4: the session and the instruments.</summary>
+/// <summary>The session and the instruments.</summary>
 public sealed class BrokerSessionJobTests
 {
     [Fact]
-    public async Task J3_connects_retries_a_taken_client_id_reconnects_and_refuses_a_closed_port()
+    public async Task Connects_retries_a_taken_client_id_reconnects_and_refuses_a_closed_port()
     {
         await using var host = HostFixture.Start();
         var port = host.Tws!.Port;
@@ -47,7 +47,7 @@ public sealed class BrokerSessionJobTests
     }
 
     [Fact]
-    public async Task J3_a_second_connect_leaves_the_connected_session_connected()
+    public async Task A_second_connect_leaves_the_connected_session_connected()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -56,7 +56,7 @@ public sealed class BrokerSessionJobTests
     }
 
     [Fact]
-    public async Task J4_searches_resolves_lists_a_future_chain_and_refuses_an_unknown_symbol()
+    public async Task Searches_resolves_lists_a_future_chain_and_refuses_an_unknown_symbol()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -69,11 +69,11 @@ public sealed class BrokerSessionJobTests
 
 }
 
-/// <summary>J5 and J9: the workspace and the futures rollover.</summary>
+/// <summary>The workspace and the futures rollover.</summary>
 public sealed class WorkspaceJobTests
 {
     [Fact]
-    public async Task J5_keeps_the_watchlist_benchmark_dashboard_desk_and_applies_a_preset()
+    public async Task Keeps_the_watchlist_benchmark_dashboard_desk_and_applies_a_preset()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -103,7 +103,7 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
-    public async Task J9_rolls_an_expired_future_to_its_successor_and_stops_on_one_without_successor()
+    public async Task Rolls_an_expired_future_to_its_successor_and_stops_on_one_without_successor()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -155,13 +155,13 @@ public sealed class WorkspaceJobTests
 
 }
 
-/// <summary>J6 and J7: market data, its day archive and history.</summary>
+/// <summary>Market data, its day archive and history.</summary>
 public sealed class MarketDataJobTests
 {
     private static int Count(string text, string pattern) => int.Parse(Regex.Match(text, pattern).Groups[1].Value);
 
     [Fact]
-    public async Task J6_streams_a_moving_quote_archives_its_bars_and_reads_them_back_after_a_restart()
+    public async Task Streams_a_moving_quote_archives_its_bars_and_reads_them_back_after_a_restart()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -184,7 +184,7 @@ public sealed class MarketDataJobTests
     }
 
     [Fact]
-    public async Task J7_backfills_history_schedules_the_session_recovery_and_reports_a_range_without_data()
+    public async Task Backfills_history_schedules_the_session_recovery_and_reports_a_range_without_data()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -223,11 +223,11 @@ public sealed class MarketDataJobTests
     }
 }
 
-/// <summary>J8 and J10: transactions and trade evidence, diagnostics.</summary>
+/// <summary>Transactions and trade evidence, diagnostics.</summary>
 public sealed class RecoveryAndDiagnosticsJobTests
 {
     [Fact]
-    public async Task J8_rereads_other_operations_verifies_evidence_and_refuses_evidence_and_recovery_it_cannot_apply()
+    public async Task Rereads_other_operations_verifies_evidence_and_refuses_evidence_and_recovery_it_cannot_apply()
     {
         var standInData = Directory.CreateTempSubdirectory("dornera-cboe-").FullName;
         await using var standIn = await HttpStandInServer.StartAsync(standInData);
@@ -260,7 +260,7 @@ public sealed class RecoveryAndDiagnosticsJobTests
     }
 
     [Fact]
-    public async Task J10_reports_diagnostics_operations_capture_and_the_trace_files()
+    public async Task Reports_diagnostics_operations_capture_and_the_trace_files()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");

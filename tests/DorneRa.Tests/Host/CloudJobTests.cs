@@ -12,8 +12,8 @@ using Velopack.Locators;
 namespace DorneRa.Tests.Host;
 
 /// <summary>
-/// The start's licence gate and update command (J1, J2), then the cloud commands behind the gate
-/// (J29, J30) with a credential the test places, all against the HTTP stand-in in-process.
+/// The start's licence gate and update command, then the cloud commands behind the gate
+/// with a credential the test places, all against the HTTP stand-in in-process.
 /// </summary>
 public sealed class CloudJobTests : IAsyncLifetime
 {
@@ -35,7 +35,7 @@ public sealed class CloudJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J1_the_gate_reports_its_configuration_message_and_activate_pair_and_update_say_why_they_are_refused()
+    public async Task The_gate_reports_its_configuration_message_and_activate_pair_and_update_say_why_they_are_refused()
     {
         var settings = new HostSettings { VendorApiBaseUri = _server.BaseUri };
         var gate = Program.CreateGate(settings, _http, _data);
@@ -56,7 +56,7 @@ public sealed class CloudJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J2_an_installed_copy_checks_downloads_and_applies_the_signed_update_and_the_next_start_reports_it()
+    public async Task An_installed_copy_checks_downloads_and_applies_the_signed_update_and_the_next_start_reports_it()
     {
         // The update signature key is made here; it has nothing to do with the licence check.
         using var key = RSA.Create(2048);
@@ -103,7 +103,7 @@ public sealed class CloudJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J29_recorded_market_data_is_sent_listed_replayed_restored_exported_and_removed_in_the_cloud()
+    public async Task Recorded_market_data_is_sent_listed_replayed_restored_exported_and_removed_in_the_cloud()
     {
         var credentials = new MemoryCredentialStore();
         await using var host = Workstation(credentials);
@@ -136,7 +136,7 @@ public sealed class CloudJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J30_presets_connections_session_desk_and_trades_are_kept_in_step_with_the_account_cloud()
+    public async Task Presets_connections_session_desk_and_trades_are_kept_in_step_with_the_account_cloud()
     {
         await using var host = Workstation(MemoryCredentialStore.Registered());
         var options = new CommercialApiOptions { BaseUri = _server.BaseUri };

@@ -5,7 +5,7 @@ using static System.FormattableString;
 
 namespace DorneRa.Tests.Host;
 
-// J11–J15 through the command shell against the TWS stand-in, one class a job so that they run
+// The order and account jobs through the command shell against the TWS stand-in, one class a job so that they run
 // side by side: brackets under the pre-trade risk check and paper consent, amendments,
 // cancellations and the scheduled close, the portfolio, the trading ledger, the order desk and the
 // account dashboard.
@@ -13,7 +13,7 @@ namespace DorneRa.Tests.Host;
 public sealed class BracketJobTests
 {
     [Fact]
-    public async Task J11_a_bracket_passes_the_risk_check_and_is_sent_only_under_paper_consent()
+    public async Task A_bracket_passes_the_risk_check_and_is_sent_only_under_paper_consent()
     {
         await using var session = await OrderSession.StartAsync();
         var (host, account, entry) = (session.Host, session.Account, session.Entry);
@@ -35,7 +35,7 @@ public sealed class BracketJobTests
 public sealed class AmendmentJobTests
 {
     [Fact]
-    public async Task J12_an_acknowledged_stop_amendment_is_sent_and_observed_and_a_repair_finds_nothing_to_do()
+    public async Task An_acknowledged_stop_amendment_is_sent_and_observed_and_a_repair_finds_nothing_to_do()
     {
         await using var session = await OrderSession.StartAsync();
         var (host, account, entry) = (session.Host, session.Account, session.Entry);
@@ -56,7 +56,7 @@ public sealed class AmendmentJobTests
 public sealed class CloseJobTests
 {
     [Fact]
-    public async Task J13_a_cancelled_target_and_the_scheduled_close_leave_the_account_flat()
+    public async Task A_cancelled_target_and_the_scheduled_close_leave_the_account_flat()
     {
         await using var session = await OrderSession.StartAsync();
         var (host, account) = (session.Host, session.Account);
@@ -81,7 +81,7 @@ public sealed class CloseJobTests
 public sealed class PortfolioJobTests
 {
     [Fact]
-    public async Task J14_the_portfolio_of_a_reported_account_shows_its_values_positions_and_pnl()
+    public async Task The_portfolio_of_a_reported_account_shows_its_values_positions_and_pnl()
     {
         await using var session = await OrderSession.StartAsync(selectAccount: false);
         var (host, account) = (session.Host, session.Account);
@@ -98,7 +98,7 @@ public sealed class PortfolioJobTests
 public sealed class LedgerJobTests
 {
     [Fact]
-    public async Task J15_the_ledger_desk_dashboard_and_stop_risk_show_a_protected_bracket()
+    public async Task The_ledger_desk_dashboard_and_stop_risk_show_a_protected_bracket()
     {
         await using var session = await OrderSession.StartAsync();
         var (host, account) = (session.Host, session.Account);

@@ -7,7 +7,7 @@ using DorneRa.Persistence;
 
 namespace DorneRa.Tests.Host;
 
-/// <summary>The backup, storage, recording, equity, backtest and legacy jobs (J23–J28) through the start's shell.</summary>
+/// <summary>The backup, storage, recording, equity, backtest and legacy jobs through the start's shell.</summary>
 public sealed class RecordingJobTests : IDisposable
 {
     /// <summary>Backups, copies and exports go outside the data folder.</summary>
@@ -18,7 +18,7 @@ public sealed class RecordingJobTests : IDisposable
     private string Elsewhere(string name) => Path.Combine(_outside, name);
 
     [Fact]
-    public async Task J25_the_day_file_recorded_from_the_broker_is_inspected_read_copied_covered_recovered_into_and_compacted()
+    public async Task The_day_file_recorded_from_the_broker_is_inspected_read_copied_covered_recovered_into_and_compacted()
     {
         await using var host = HostFixture.Start();
         var workspace = host.Workstation.Workspace;
@@ -52,7 +52,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J23_a_backup_is_written_verified_held_in_a_receipt_restored_and_a_changed_receipt_refuses_restore()
+    public async Task A_backup_is_written_verified_held_in_a_receipt_restored_and_a_changed_receipt_refuses_restore()
     {
         await using var host = HostFixture.Start(withTws: false);
         string Id(string text) => text.Split(' ', ':')[1];
@@ -88,7 +88,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J23_the_session_plans_backup_task_writes_its_bundle_only_under_a_running_claim()
+    public async Task The_session_plans_backup_task_writes_its_bundle_only_under_a_running_claim()
     {
         await using var host = HostFixture.Start(withTws: false);
         var task = new SessionTaskDefinition
@@ -107,7 +107,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J24_the_inventory_lists_the_data_folder_and_a_queued_cleanup_runs_at_the_next_start_sparing_protected_files()
+    public async Task The_inventory_lists_the_data_folder_and_a_queued_cleanup_runs_at_the_next_start_sparing_protected_files()
     {
         await using var host = HostFixture.Start(withTws: false);
         var old = Path.Combine(host.DataRoot, "cache", "old-query.bin");
@@ -131,7 +131,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J26_the_equity_curve_and_drawdown_come_from_the_recorded_journals_and_an_edited_export_is_refused()
+    public async Task The_equity_curve_and_drawdown_come_from_the_recorded_journals_and_an_edited_export_is_refused()
     {
         await using var host = HostFixture.Start(withTws: false);
         var at = new DateTimeOffset(2026, 3, 2, 9, 0, 0, TimeSpan.Zero);
@@ -169,7 +169,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J26_equity_reads_the_portfolio_journal_of_two_account_snapshots_with_their_reconciliation()
+    public async Task Equity_reads_the_portfolio_journal_of_two_account_snapshots_with_their_reconciliation()
     {
         await using var host = HostFixture.Start();
         await host.RunAsync("connect");
@@ -187,7 +187,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J27_a_saved_backtest_is_listed_and_opened_only_while_its_result_matches_its_fingerprint()
+    public async Task A_saved_backtest_is_listed_and_opened_only_while_its_result_matches_its_fingerprint()
     {
         await using var host = HostFixture.Start(withTws: false);
         var run = new BacktestRunDocument
@@ -212,7 +212,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J27_a_run_whose_signal_method_the_library_would_not_list_is_refused_at_save()
+    public async Task A_run_whose_signal_method_the_library_would_not_list_is_refused_at_save()
     {
         await using var host = HostFixture.Start(withTws: false);
         var run = new BacktestRunDocument
@@ -231,7 +231,7 @@ public sealed class RecordingJobTests : IDisposable
     }
 
     [Fact]
-    public async Task J28_a_legacy_contracts_file_is_imported_converted_into_a_preset_and_the_current_parameters_exported()
+    public async Task A_legacy_contracts_file_is_imported_converted_into_a_preset_and_the_current_parameters_exported()
     {
         await using var host = HostFixture.Start(withTws: false);
         var file = Elsewhere("contracts.xml.zip");
