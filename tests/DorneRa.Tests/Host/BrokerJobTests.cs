@@ -94,9 +94,9 @@ public sealed class WorkspaceJobTests
             { "name": "Banks", "instruments": [ { "symbol": "JPM", "displaySymbol": "JPM", "securityType": "STK",
               "exchange": "SMART", "primaryExchange": "NYSE", "currency": "USD" } ] }
             """);
-        // A preset waits for the broker operations (the pulse's and the watchlist's daily bars).
-        await host.RunUntilAsync("operations", output => !output.Contains(" Pending ") && !output.Contains(" Running "));
-        var applied = await host.RunAsync($"preset apply {preset}");
+        // A preset is refused, before it touches anything, while broker operations (the daily bars
+        // that arriving quotes queue) are pending or running, so it is tried again until they finish.
+        var applied = await host.RunUntilAsync($"preset apply {preset}", output => !output.Contains("Wait for the broker operations"));
         Assert.Contains("Preset Banks applied.", applied);
         Assert.Contains("IB:1004 conId 1004 JPM", applied);
         Assert.DoesNotContain("AAPL", applied);
@@ -112,8 +112,7 @@ public sealed class WorkspaceJobTests
             { "name": "Gold", "instruments": [ { "persistenceKey": "IB:330001", "conId": 330001, "symbol": "GC", "displaySymbol": "GCZ5",
               "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "multiplier": "100", "lastTradeDateOrContractMonth": "20251227" } ] }
             """);
-        await host.RunUntilAsync("operations", output => !output.Contains(" Pending ") && !output.Contains(" Running "));
-        await host.RunAsync($"preset apply {preset}");
+        await host.RunUntilAsync($"preset apply {preset}", output => !output.Contains("Wait for the broker operations"));
         Assert.Matches(@"GCZ5 \(2025-12-27\) -> GC\w\d \d{8}", await host.RunAsync("rollover"));
         Assert.DoesNotContain("GCZ5", await host.RunAsync("watchlist"));
 
@@ -121,7 +120,7 @@ public sealed class WorkspaceJobTests
             { "name": "Dead", "instruments": [ { "persistenceKey": "IB:999001", "conId": 999001, "symbol": "ZZ", "displaySymbol": "ZZZ5",
               "securityType": "FUT", "exchange": "COMEX", "currency": "USD", "lastTradeDateOrContractMonth": "20251227" } ] }
             """);
-        Assert.Contains("preset failed", await host.RunAsync($"preset apply {preset}"));
+        Assert.Contains("preset failed", await host.RunUntilAsync($"preset apply {preset}", output => !output.Contains("Wait for the broker operations")));
     }
 
     [Fact]
