@@ -103,10 +103,10 @@ public sealed partial class SqliteReplayJournal : IReplayArchive, ICommittedMark
                     continue;
                 }
 
-                // Archive sequences count down from long.MaxValue, so on a full ordering tie an
-                // appended event sorts after every stored event. Among appended events, later ones
-                // in candidate order sort first.
-                targetCandidateEvents.Add((source.Event with { AvailableAtUtc = source.Available.ToUniversalTime() }, source.Available.ToUniversalTime(), long.MaxValue - targetCandidateEvents.Count));
+                // Archive sequences count up to long.MaxValue, so on a full ordering tie an
+                // appended event sorts after every stored event. Among appended events, candidate
+                // order is kept.
+                targetCandidateEvents.Add((source.Event with { AvailableAtUtc = source.Available.ToUniversalTime() }, source.Available.ToUniversalTime(), long.MaxValue - candidateEvents.Length + targetCandidateEvents.Count));
                 appendedCandidateEvents++;
             }
 

@@ -68,6 +68,12 @@ public sealed class MarketArchiveTests : IDisposable
         Assert.Equal(new(2, 1, true), result);
         var replaced = await journal.ReadAsync(await journal.InspectAsync(path)).ToListAsync();
         Assert.Equal([ReplayEventKind.Instrument, ReplayEventKind.RealtimeBar, ReplayEventKind.Quote], replaced.Select(item => item.Kind));
+
+        // Two quotes stamped alike are appended in the order they were recovered.
+        var first = events[0] with { Kind = ReplayEventKind.Quote, Definition = null, Quote = Quote(At.AddSeconds(7)) };
+        await journal.AppendRecoveredAsync(path, events[0].Definition!, [first, first with { Quote = first.Quote! with { Bid = 10.6m } }]);
+        var appended = await journal.ReadAsync(await journal.InspectAsync(path)).ToListAsync();
+        Assert.Equal([10.7m, 10.6m], appended.TakeLast(2).Select(item => item.Quote!.Bid));
     }
 
     [Fact]
