@@ -20,6 +20,7 @@ public sealed class TradeJournalSync : IAsyncDisposable
     private Task? _pump;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private Checkpoint? _checkpoint;
+    private int _stopped;
 
     public TradeJournalSync(HttpClient http, Uri origin, IInstallationCredentialStore credentials, ITradingStore journal, string checkpointPath)
     {
@@ -220,6 +221,8 @@ public sealed class TradeJournalSync : IAsyncDisposable
     public ValueTask DisposeAsync() => StopAsync(uploadPending: true);
     public async ValueTask StopAsync(bool uploadPending)
     {
+        // Only the first stop runs; a later dispose finds the token source already disposed.
+        if (Interlocked.Exchange(ref _stopped, 1) != 0) return;
         // The pump is cancelled and awaited first, so the final upload below cannot overlap a
         // background pass.
         await _lifetime.CancelAsync();

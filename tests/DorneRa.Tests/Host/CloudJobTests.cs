@@ -174,5 +174,12 @@ public sealed class CloudJobTests : IAsyncLifetime
         Assert.Contains("\"name\":\"Gateway\",\"host\":\"127.0.0.1\",\"port\":4002", await DocumentAsync(CloudSettingsResource.ConnectionCatalog));
         Assert.Contains("\"default\":{\"profileId\":null,\"host\":\"127.0.0.1\",\"port\":7496", await DocumentAsync(CloudSettingsResource.ConnectionSelection));
         Assert.Contains($"\"machineName\":\"{Environment.MachineName}\"", await DocumentAsync(CloudSettingsResource.SessionDesk));
+
+        // A trade sync stopped and then disposed, as `await using` does after a stop, ends without a throw.
+        var trades = new TradeJournalSync(_http, _server.BaseUri, other, new SqliteTradingStore(Path.Combine(host.DataRoot, "other-trading.sqlite")),
+            Path.Combine(host.DataRoot, "other-trade-sync.json"));
+        await trades.StartAsync();
+        await trades.StopAsync(uploadPending: false);
+        await trades.DisposeAsync();
     }
 }
