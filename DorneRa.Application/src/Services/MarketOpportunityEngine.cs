@@ -115,7 +115,7 @@ public sealed class MarketOpportunityEngine
         var decision=_auto?.OnEvent(due,states,new AutoTradeGate(),_=>false);if(decision!=null){_autoDecision=decision;_revision++;}
         // A minute bar clears the auto decision, so a decision only survives until the next bar
         // arrives.
-        if(item.Kind==ReplayEventKind.RealtimeBar)_autoDecision=null;
+        if(item.Kind==ReplayEventKind.RealtimeBar&&decision==null)_autoDecision=null;
         // Context events update state but never count as ready transitions.
         if(!item.IsContext)NotifyReady(Snapshot(item.AvailableAtUtc));
     }
