@@ -189,9 +189,11 @@ public sealed class PortfolioService : IAsyncDisposable
                         item.Generation != _snapshot.Generation)
                         continue;
                     // A connection change on the current capture triggers a resubscribe, unless
-                    // shutdown has begun.
+                    // shutdown has begun or the broker is not connected yet; the connection check
+                    // then resubscribes once the new session is up.
                     if (item.Kind == PortfolioEventKind.ConnectionRestored) {
-                        if (Volatile.Read(ref _stopping) == 0)
+                        if (Volatile.Read(ref _stopping) == 0 &&
+                            source.Snapshot.State == BrokerConnectionState.Connected)
                             await SubscribeCoreAsync(_lifetime.Token);
                         continue;
                     }
